@@ -1,0 +1,901 @@
+using System;
+using TorveNix;
+
+namespace BelvaVel
+{
+	public partial class AsClient
+	{
+		private int sectionCutter(AsClient.InsideInfo insInf, string tagName, string key, string endTag, KjByte kjb, bool innerMode)
+		{
+			string text = "[sectionCutter]";
+			int result = 0;
+			string enc = "UTF-8";
+			bool debugNow = ElvaTo.DebugNow;
+			if (debugNow)
+			{
+				text += "[" + tagName + "][" + key + "]";
+				this.log(text + " Enter, key=\"" + key + "\", innerMode=" + innerMode);
+			}
+			if (key == null)
+			{
+				return result;
+			}
+			string text3 = null;
+			// The key may carry suffixes that are stripped in a fixed order: first the URL part
+			// after "¶¶¶", then the replacement after "♐»»", then the condition after "♎♎". Each
+			// suffix runs to the end of what is left, so a full key must read
+			// key♎♎cond♐»»repl¶¶¶url.
+			int num = key.IndexOf("¶¶¶", StringComparison.Ordinal);
+			// The URL marker counts only when at least four characters come before it.
+			if (num >= 4)
+			{
+				text3 = key.Substring(num + 3);
+				key = key.Substring(0, num);
+				// The suffix must match UrlParts starting at its first "/". With no UrlParts, or
+				// no "/" in it, the filter applies to every page.
+				if (insInf.netInfo.UrlParts != null)
+				{
+					int num16 = insInf.netInfo.UrlParts.indexOf("/");
+					if (num16 >= 0)
+					{
+						if (!insInf.netInfo.UrlParts.StartsWith(text3, num16))
+						{
+							debugNow = ElvaTo.DebugNow;
+							if (debugNow)
+							{
+								this.log(text + " NotForThis, " + insInf.netInfo.UrlParts.String);
+							}
+							return 0;
+						}
+						debugNow = ElvaTo.DebugNow;
+						if (debugNow)
+						{
+							this.log(string.Concat(new string[]
+							{
+								text,
+								" UrlParts=",
+								insInf.netInfo.UrlParts.String,
+								" urlStartsWith=",
+								text3
+							}));
+						}
+					}
+				}
+			}
+			string text4 = null;
+			byte[] replaceKey = null;
+			num = key.IndexOf("♐»»");
+			bool debugNow2;
+			// The marker at position 0 is ignored. With no replacement text, matched sections are
+			// deleted instead of replaced.
+			if (num > 0)
+			{
+				text4 = key.Substring(num + 3);
+				key = key.Substring(0, num);
+				debugNow2 = ElvaTo.DebugNow;
+				if (debugNow2)
+				{
+					this.log(string.Concat(new string[]
+					{
+						text,
+						" key=\"",
+						key,
+						"\" replaceStr=\"",
+						text4,
+						"\""
+					}));
+				}
+			}
+			string text5 = null;
+			byte[] binKey = null;
+			bool negMode = false;
+			num = key.IndexOf("♎♎");
+			if (num > 0)
+			{
+				text5 = key.Substring(num + 2);
+				// A leading '☍' inverts the condition, so the section is cut only when the text is
+				// absent. A lone '☍' is kept as the text itself.
+				if (text5.Length > 1 && text5[0] == '☍')
+				{
+					negMode = true;
+					text5 = text5.Substring(1);
+				}
+				key = key.Substring(0, num);
+				debugNow = ElvaTo.DebugNow;
+				if (debugNow)
+				{
+					this.log(string.Concat(new string[]
+					{
+						text,
+						" key=\"",
+						key,
+						"\" ifContains=\"",
+						text5,
+						"\""
+					}));
+				}
+			}
+			// An optional ">>>enc:" prefix picks the decoding used for tag text. For
+			// ">>>Shift_JIS:id:ads", enc becomes "Shift_JIS" and key becomes "id:ads". The check
+			// num2 >= 4 rejects an empty name.
+			if (key.StartsWith(">>>"))
+			{
+				int num2 = key.IndexOf(':', 3);
+				if (num2 >= 4)
+				{
+					enc = key.Substring(3, num2 - 3);
+					debugNow = ElvaTo.DebugNow;
+					if (debugNow)
+					{
+						this.log(text + " encType=\"" + enc + "\"");
+					}
+					key = key.Substring(num2 + 1);
+				}
+			}
+			string text7 = null;
+			int num3 = 0;
+			// Inner mode accepts only double-colon prefixes, giving kinds 17 to 25, each 16 above
+			// its single-colon counterpart. A single-colon key in inner mode leaves kind 0 and
+			// returns below.
+			if (innerMode)
+			{
+				if (key.StartsWith("id::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 17;
+					text7 = key.Substring(4);
+				}
+				else if (key.StartsWith("class::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 18;
+					text7 = key.Substring(7);
+				}
+				else if (key.StartsWith("summary::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 19;
+					text7 = key.Substring(9);
+				}
+				else if (key.StartsWith("style::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 20;
+					text7 = key.Substring(7);
+				}
+				else if (key.StartsWith("classid::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 21;
+					text7 = key.Substring(9);
+				}
+				else if (key.StartsWith("codebase::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 22;
+					text7 = key.Substring(10);
+				}
+				else if (key.StartsWith("name::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 23;
+					text7 = key.Substring(6);
+				}
+				else if (key.StartsWith("type::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 24;
+					text7 = key.Substring(6);
+				}
+				else if (key.StartsWith("src::", StringComparison.OrdinalIgnoreCase))
+				{
+					num3 = 25;
+					text7 = key.Substring(5);
+				}
+			}
+			else if (key.StartsWith("id:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 1;
+				text7 = key.Substring(3);
+			}
+			else if (key.StartsWith("class:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 2;
+				text7 = key.Substring(6);
+			}
+			else if (key.StartsWith("summary:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 3;
+				text7 = key.Substring(8);
+			}
+			else if (key.StartsWith("style:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 4;
+				text7 = key.Substring(6);
+			}
+			else if (key.StartsWith("classid:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 5;
+				text7 = key.Substring(8);
+			}
+			else if (key.StartsWith("codebase:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 6;
+				text7 = key.Substring(9);
+			}
+			else if (key.StartsWith("name:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 7;
+				text7 = key.Substring(5);
+			}
+			else if (key.StartsWith("type:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 8;
+				text7 = key.Substring(5);
+			}
+			else if (key.StartsWith("src:", StringComparison.OrdinalIgnoreCase))
+			{
+				num3 = 9;
+				text7 = key.Substring(4);
+			}
+			// A key with no recognised prefix cuts nothing and returns 0.
+			if (num3 < 1)
+			{
+				return result;
+			}
+			int num4 = 0;
+			// A single leading '^', '$' or '*' selects prefix, suffix or contains matching, all
+			// case-insensitive. Without one, the match is exact and case-sensitive. A
+			// one-character value is never treated as a marker.
+			while (text7.Length > 1)
+			{
+				if (text7[0] == '^')
+				{
+					num4 = 1;
+					text7 = text7.Substring(1);
+					break;
+				}
+				if (text7[0] == '$')
+				{
+					num4 = 2;
+					text7 = text7.Substring(1);
+					break;
+				}
+				if (text7[0] != '*')
+				{
+					break;
+				}
+				num4 = 3;
+				text7 = text7.Substring(1);
+				break;
+			}
+			debugNow2 = ElvaTo.DebugNow;
+			if (debugNow2)
+			{
+				this.log(string.Concat(new object[]
+				{
+					text,
+					" clsIdName=\"",
+					text7,
+					"\", mMode=",
+					num4,
+					", key=\"",
+					key,
+					"\", kind=0x",
+					num3.ToString("X")
+				}));
+			}
+			num = 0;
+			while (true)
+			{
+				int num5 = kjb.indexOf_igC(tagName, num);
+				if (num5 < 0)
+				{
+					break;
+				}
+				// The opening tag is taken to end at the first '>' after its name.
+				int num6 = kjb.indexOf(num5 + tagName.Length, (byte)'>');
+				if (num6 < 0)
+				{
+					break;
+				}
+				new KjString(kjb.getAs(enc, num5, num6 - num5 + 1));
+				// A tag with fewer than five bytes between the name and '>' is too short to hold
+				// the attribute, so scanning resumes after it.
+				if (num6 < num5 + tagName.Length + 5)
+				{
+					num = num6 + 1;
+				}
+				else
+				{
+					byte b = kjb[num5 + tagName.Length];
+					// The byte after the name must be space, tab, CR or LF. This skips longer tag
+					// names that merely begin with tagName.
+					if (b != 32 && b != 9 && b != 13 && b != 10)
+					{
+						debugNow = ElvaTo.DebugNow;
+						if (debugNow)
+						{
+							KjString kjString = new KjString(kjb.getAs(enc, num5, num6 - num5 + 1));
+							this.log(string.Concat(new string[]
+							{
+								text,
+								" SP/HT/CR/LF以外 \"",
+								b.ToString(),
+								"\", div=",
+								kjString.String
+							}));
+						}
+						num = num6 + 1;
+					}
+					else
+					{
+						KjString kjString2 = new KjString(kjb.getAs(enc, num5, num6 - num5 + 1));
+						string text8 = null;
+						if (num3 == 1 || num3 == 17)
+						{
+							// Kinds n and n+16 read the same attribute; only the cut range
+							// differs.
+							text8 = this.divCutter2_getId(kjString2.String, "id");
+						}
+						else if (num3 == 2 || num3 == 18)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "class");
+						}
+						else if (num3 == 3 || num3 == 19)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "summary");
+						}
+						else if (num3 == 4 || num3 == 20)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "style");
+						}
+						else if (num3 == 5 || num3 == 21)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "classid");
+						}
+						else if (num3 == 6 || num3 == 22)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "codebase");
+						}
+						else if (num3 == 7 || num3 == 23)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "name");
+						}
+						else if (num3 == 8 || num3 == 24)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "type");
+						}
+						else if (num3 == 9 || num3 == 25)
+						{
+							text8 = this.divCutter2_getId(kjString2.String, "src");
+						}
+						// A tag without the attribute is skipped.
+						if (text8 == null)
+						{
+							num = num6 + 1;
+						}
+						else
+						{
+							bool flag = false;
+							if (num4 == 0)
+							{
+								if (text8.Equals(text7))
+								{
+									flag = true;
+								}
+							}
+							else if (num4 == 1)
+							{
+								if (text8.StartsWith(text7, StringComparison.OrdinalIgnoreCase))
+								{
+									flag = true;
+								}
+							}
+							else if (num4 == 2)
+							{
+								if (text8.EndsWith(text7, StringComparison.OrdinalIgnoreCase))
+								{
+									flag = true;
+								}
+							}
+							else if (num4 == 3 && text8.IndexOf(text7, StringComparison.OrdinalIgnoreCase) >= 0)
+							{
+								flag = true;
+							}
+							if (!flag)
+							{
+								num = num6 + 1;
+							}
+							else
+							{
+								debugNow2 = ElvaTo.DebugNow;
+								if (debugNow2)
+								{
+									this.log(string.Concat(new object[]
+									{
+										text,
+										" deleting... kind=",
+										num3,
+										" mMode=",
+										num4,
+										" tagId=",
+										text8,
+										" clsIdName=",
+										text7
+									}));
+								}
+								// num7 is the nesting depth of same-named tags inside the section.
+								// The first closing endTag seen at depth 0 ends the section.
+								int i = num6 + 1;
+								int num7 = 0;
+								int num8 = -1;
+								while (true)
+								{
+									int num9 = kjb.indexOf(i, (byte)'<');
+									if (num9 < 0)
+									{
+										break;
+									}
+									if (kjb[num9 + 1] == 47)
+									{
+										if (kjb.isStartsWith_igC(endTag, num9 + 2))
+										{
+											if (num7 < 1)
+											{
+												// num8 is the index of the last byte of endTag in
+												// the closing tag.
+												num8 = num9 + 1 + endTag.Length;
+												break;
+											}
+											num7--;
+											i = num9 + 2 + endTag.Length;
+										}
+										i = num9 + 2;
+									}
+									else
+									{
+										num9++;
+										if (kjb.isStartsWith_igC(tagName, num9 - 1))
+										{
+											int num13 = num9 - 1 + tagName.Length;
+											// A nested opening tag raises the depth only when its
+											// name is followed by space, tab or '>'.
+											if (kjb[num13] == 32 || kjb[num13] == 9 || kjb[num13] == 62)
+											{
+												num7++;
+												i = kjb.indexOf(num13, (byte)'>');
+												if (i < 0)
+												{
+													break;
+												}
+												i++;
+											}
+											else
+											{
+												i = kjb.indexOf(num13 + 1, (byte)'>');
+												if (i < 0)
+												{
+													break;
+												}
+												i++;
+											}
+										}
+										bool dlSkipped = false;
+										// A dl block is jumped over up to its "</dl>", so tags
+										// inside it never change the depth.
+										if (kjb.isStartsWith_igC("dl", num9))
+										{
+											int i2 = num9 + 2;
+											if (kjb[i2] == 32 || kjb[i2] == 9 || kjb[i2] == 62)
+											{
+												i2 = kjb.indexOf_igC("</dl>", i2 + 1);
+												if (i2 >= 0)
+												{
+													num9 = i2 + 3;
+													dlSkipped = true;
+												}
+											}
+										}
+										// Comment bodies are skipped so that tags written inside
+										// them are not counted.
+										if (!dlSkipped && kjb.isStartsWith_igC("!--", num9))
+										{
+											int j = kjb.indexOf_igC("-->", num9 + 3);
+											if (j >= 0)
+											{
+												num9 = j + 2;
+											}
+										}
+										i = kjb.indexOf(num9, (byte)'>');
+										if (i < 0)
+										{
+											break;
+										}
+										i++;
+									}
+								}
+								// Without a matching close, this tag is left alone and the search
+								// resumes after its '>'.
+								if (num8 < 0)
+								{
+									num = num6 + 1;
+								}
+								else
+								{
+									// The condition is searched as bytes within the whole matched
+									// section. The converted key is built once and reused for
+									// later matches.
+									if (text5 != null)
+									{
+										if (binKey == null)
+										{
+											binKey = convToBinKey(text5);
+										}
+										if (kjb.indexOf(binKey, num5, num8) < 0)
+										{
+											debugNow = ElvaTo.DebugNow;
+											if (debugNow)
+											{
+												this.log(string.Concat(new object[]
+												{
+													text,
+													" NotFound ",
+													text5,
+													", negMode=",
+													negMode
+												}));
+											}
+											// Sections failing the condition are passed over
+											// whole, not rescanned from inside.
+											if (!negMode)
+											{
+												num = num8 + 1;
+												continue;
+											}
+										}
+										else
+										{
+											debugNow = ElvaTo.DebugNow;
+											if (debugNow)
+											{
+												this.log(string.Concat(new object[]
+												{
+													text,
+													" Found ",
+													text5,
+													", negMode=",
+													negMode
+												}));
+											}
+											if (negMode)
+											{
+												num = num8 + 1;
+												continue;
+											}
+										}
+									}
+									// Inner mode narrows the range so that the opening tag and the
+									// closing tag both survive. The start moves past the opening
+									// '>', and the end moves to just before the '<' of the closing
+									// tag.
+									if (innerMode)
+									{
+										int num10 = kjb.indexOf(num5, (byte)'>');
+										if (num10 < 0)
+										{
+											num = num5;
+											continue;
+										}
+										num10++;
+										int num11 = kjb.lastIndexOf((byte)'<', num8, num5);
+										// The num11 < 1 guard keeps the decrement from going
+										// negative.
+										if (num11 < 1)
+										{
+											num = num5;
+											continue;
+										}
+										num11--;
+										num5 = num10;
+										num8 = num11;
+									}
+									if (text4 == null)
+									{
+										if (kjb.deleteBetween(num5, num8))
+										{
+											result++;
+										}
+										// Bytes after num5 have shifted down, so the scan restarts
+										// at num5 to inspect what now sits there.
+										num = num5;
+									}
+									else
+									{
+										// Replacement rebuilds the buffer as: bytes before num5,
+										// the replacement bytes, then the bytes after num8.
+										KjByte kjByte = new KjByte(kjb.duplicateBytes(0, num5));
+										num = num5;
+										if (replaceKey == null)
+										{
+											replaceKey = convToBinKey(text4);
+										}
+										// If no replacement bytes are produced, the section is
+										// simply removed, yet still counted.
+										if (replaceKey != null)
+										{
+											kjByte.append(replaceKey);
+											// The scan position skips the inserted bytes so they
+											// are never matched again.
+											num += replaceKey.Length;
+										}
+										kjByte.append(kjb, num8 + 1);
+										kjb.Copy(kjByte);
+										result++;
+									}
+									debugNow2 = ElvaTo.DebugNow;
+									if (debugNow2)
+									{
+										this.log(string.Concat(new string[]
+										{
+											text,
+											" delete/replace, tagId=",
+											text8,
+											", key=",
+											key
+										}));
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+			debugNow = ElvaTo.DebugNow;
+			if (debugNow)
+			{
+				this.log(text + KjString.str_End);
+			}
+			// The result is the number of sections deleted or replaced.
+			return result;
+		}
+
+		/// <summary>
+		/// Returns the value of the named attribute from one tag's text, or null when the attribute
+		/// is absent.
+		/// </summary>
+		private string divCutter2_getId(string src, string elementName)
+		{
+			string text = null;
+			KjString kjString = new KjString(src);
+			// The name is searched case-insensitively. An occurrence not followed by '=' (after
+			// spaces or tabs) is passed over and the next one is tried.
+			while (kjString.DivideKey_igC(elementName))
+			{
+				kjString.useLatter();
+				kjString.TrimStart(new char[]
+				{
+					' ',
+					'\t'
+				});
+				if (kjString[0] == '=')
+				{
+					// A double-quoted value is tried first, then a single-quoted one.
+					string word = kjString.get_oneWord(1, " \t", "\"");
+					if (word != null)
+					{
+						text = word;
+						break;
+					}
+					word = kjString.get_oneWord(1, " \t", "'");
+					if (word != null)
+					{
+						text = word;
+						break;
+					}
+					kjString.TrimStart(new char[]
+					{
+						'=',
+						' ',
+						'\t'
+					});
+					// An unquoted value ends at a space, tab, '>' or '"'. With no such end in the
+					// tag text, null is returned.
+					int num = kjString.indexOfAny(" \t>\"", 0);
+					if (num < 0)
+					{
+						break;
+					}
+					kjString.substring(0, num, true);
+					text = kjString.String;
+					break;
+				}
+			}
+			return text;
+		}
+
+        /// <summary>
+        /// Cuts every section that opens with tagS+elemName, contains key anywhere in its opening
+        /// tag, and closes with tagS+elemName2+tagE. Nested openings are counted so the matching
+        /// close is found. Returns the number of deletions.
+        /// </summary>
+        private int sectionCutter2(string tagS, string tagE, string elemName, string elemName2, string key, KjByte kjb)
+        {
+            string text = "[sectionCutter2][" + elemName + "]";
+            int result = 0;
+            bool debugNow = ElvaTo.DebugNow;
+            if (debugNow)
+            {
+                this.log(string.Concat(new string[]
+                {
+                    text,
+                    KjString.str_Enter,
+                    ", key=\"",
+                    key,
+                    "\""
+                }));
+            }
+            if (key == null)
+            {
+                return result;
+            }
+            // The default decoding here is US-ASCII. A ">>>enc:" prefix on key overrides it, as in
+            // sectionCutter.
+            string enc = "US-ASCII";
+            string text3 = tagS + elemName;
+            string text4 = elemName2 + tagE;
+            if (key.StartsWith(">>>"))
+            {
+                int num = key.IndexOf(':', 3);
+                if (num >= 4)
+                {
+                    enc = key.Substring(3, num - 3);
+                    debugNow = ElvaTo.DebugNow;
+                    if (debugNow)
+                    {
+                        this.log(text + " encType=\"" + enc + "\"");
+                    }
+                    key = key.Substring(num + 1);
+                }
+            }
+            int num2 = 0;
+            for (; ; )
+            {
+                int num3 = kjb.indexOf_igC(text3, num2);
+                if (num3 < 0)
+                {
+                    break;
+                }
+                int num4 = kjb.indexOf_igC(tagE, num3 + text3.Length);
+                if (num4 < 0)
+                {
+                    break;
+                }
+                new KjString(kjb.getAs(enc, num3, num4 - num3 + tagE.Length));
+                // An opening tag with fewer than two bytes before tagE cannot hold the key and is
+                // skipped.
+                if (num4 < num3 + text3.Length + 2)
+                {
+                    num2 = num4 + tagE.Length;
+                }
+                else if (kjb[num3 + text3.Length] != 32 && kjb[num3 + text3.Length] != 9)
+                {
+                    num2 = num4 + tagE.Length;
+                }
+                else
+                {
+                    KjString kjString = new KjString(kjb.getAs(enc, num3, num4 - num3 + tagE.Length));
+                    // Unlike sectionCutter, the key is a plain case-insensitive substring of the
+                    // whole opening tag, not an attribute value.
+                    if (kjString.indexOf_igC(0, key) < 0)
+                    {
+                        num2 = num4 + tagE.Length;
+                    }
+                    else
+                    {
+                        debugNow = ElvaTo.DebugNow;
+                        if (debugNow)
+                        {
+                            this.log(string.Concat(new string[]
+                            {
+                                text,
+                                " ",
+                                text3,
+                                " deleting... key=",
+                                key
+                            }));
+                        }
+                        int num5 = num4 + tagE.Length;
+                        int num6 = 0;
+                        int num7 = -1;
+                        while (true)
+                        {
+                            int num8 = kjb.indexOf_igC(tagS, num5);
+                            if (num8 < 0)
+                            {
+                                break;
+                            }
+                            // The closing sequence is tagS followed immediately by text4.
+                            if (kjb.isStartsWith_igC(text4, num8 + tagS.Length))
+                            {
+                                if (num6 < 1)
+                                {
+                                    // num7 is the index of the last byte of that closing sequence,
+                                    // so the deletion spans from the opening tagS through the
+                                    // closing tagE.
+                                    num7 = num8 + tagS.Length + text4.Length - 1;
+                                    break;
+                                }
+                                num6--;
+                                num5 = num8 + tagS.Length + text4.Length;
+                            }
+                            else
+                            {
+                                num8 += tagS.Length;
+                                if (kjb.isStartsWith_igC(elemName, num8))
+                                {
+                                    int num9 = num8 + elemName.Length;
+                                    // A nested opening counts when followed by space, tab, '>' or
+                                    // a backslash.
+                                    if (kjb[num9] == 32 || kjb[num9] == 9 || kjb[num9] == 62 || kjb[num9] == 92)
+                                    {
+                                        num6++;
+                                        num5 = kjb.indexOf_igC(tagE, num9);
+                                        if (num5 < 0)
+                                        {
+                                            break;
+                                        }
+                                        num5 += tagE.Length;
+                                    }
+                                    else
+                                    {
+                                        num5 = kjb.indexOf_igC(tagE, num9);
+                                        if (num5 < 0)
+                                        {
+                                            break;
+                                        }
+                                        num5 += tagE.Length;
+                                    }
+                                }
+                                else
+                                {
+                                    num5 = kjb.indexOf_igC(tagE, num8);
+                                    if (num5 < 0)
+                                    {
+                                        break;
+                                    }
+                                    num5 += tagE.Length;
+                                }
+                            }
+                        }
+                        // Without a matching close, the section is left and the search continues
+                        // after its opening tag.
+                        if (num7 < 0)
+                        {
+                            num2 = num4 + tagE.Length;
+                        }
+                        else
+                        {
+                            if (kjb.deleteBetween(num3, num7))
+                            {
+                                result++;
+                            }
+                            debugNow = ElvaTo.DebugNow;
+                            if (debugNow)
+                            {
+                                this.log(string.Concat(new string[]
+                                {
+                                    text,
+                                    " ",
+                                    text3,
+                                    " deleted, elemName=",
+                                    elemName,
+                                    ", key=",
+                                    key
+                                }));
+                            }
+                            // The scan restarts at the deletion point, because later bytes have
+                            // moved down.
+                            num2 = num3;
+                        }
+                    }
+                }
+            }
+            this.log(text + KjString.str_End);
+            return result;
+        }
+
+	}
+}
