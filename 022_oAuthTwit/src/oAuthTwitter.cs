@@ -131,6 +131,11 @@ namespace oAuthTwit
             }
         }
 
+        /// <summary>Form of get_authorizationLink for callers that pass the response by ref.</summary>
+        public string get_authorizationLink(ref string response, bool byRef = true) {
+            return get_authorizationLink(out response);
+        }
+
         /// <summary>
         /// 認証でユーザの許可を得てからtwitter.comから 認証に必要なaccess tokenを取得する
         /// </summary>
@@ -161,6 +166,11 @@ namespace oAuthTwit
             } catch (Exception ex) {
                 return KjString.NGEX_PREFIX + ex.ToString();
             }
+        }
+
+        /// <summary>Form of get_accessToken for callers that pass the response by ref.</summary>
+        public string get_accessToken(ref string response, bool byRef = true) {
+            return get_accessToken(out response);
         }
 
         #endregion
@@ -409,6 +419,11 @@ namespace oAuthTwit
                 eLog(logM + ex.ToString());
                 return KjString.NG_PREFIX + ex.ToString();
             }
+        }
+
+        /// <summary>Form of oAuthWebRequest for callers that pass the result code by ref.</summary>
+        public string oAuthWebRequest(Method method, string url, string postData, ref int resultCode, bool byRef = true) {
+            return oAuthWebRequest(method, url, postData, out resultCode);
         }
 
         #region supplied WebRequest Function
