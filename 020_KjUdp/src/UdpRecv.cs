@@ -898,14 +898,14 @@ namespace KjUdp
 				//
 				// リトライ値と時間を変更したい場合はこのメソッドに。
 				//
-				string	ret	= beginReceiveWrapper(rInfo, 256, 50);
+				string	ret2	= beginReceiveWrapper(rInfo, 256, 50);
 				if (Debug)
 				{
-					log(method_name + " End, beginReceiveWrapper() returned " + ret);
+					log(method_name + " End, beginReceiveWrapper() returned " + ret2);
 				}
-				if (ret.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
+				if (ret2.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
 				{
-					receiveError = ret;
+					receiveError = ret2;
 				}
 
 				if (Debug)

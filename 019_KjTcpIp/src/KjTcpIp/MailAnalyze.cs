@@ -142,7 +142,14 @@ namespace KjTcpIp
 		}
 		public bool WithDot{ get { return _withDot; } }
 
-		public enum DotMode : byte { No = 0, Yes = 1, AutoDetect = 2 };
+		public enum DotMode : byte { No = 0, Yes = 1, AutoDetect = 2,
+			UNKNOWN = AutoDetect, MAY_BE_DOT_STUFFING = AutoDetect, body = No, PUT_HIRUNE = No, off = No };
+
+		/// <summary>コンストラクタ(ドットの有無は自動判定)</summary>
+		public MailAnalyze(bool headerOnly, string base_dir, string fromFile)
+			: this(headerOnly, base_dir, fromFile, DotMode.AutoDetect)
+		{
+		}
 
 
 		///<summary>コンストラクタ
@@ -955,6 +962,25 @@ namespace KjTcpIp
 		public string get_boundary()
 		{
 			return _boundary;
+		}
+
+		/// <summary>指定のcTypeの全blockの内容。無ければ(recursiveなら)添付メールの中も探す。</summary>
+		public string get_blocksContentsAny(string ctype, bool recursive)
+		{
+			string s = get_blocksContents(ctype, "", int.MaxValue);
+			if (!KjString.isNOZLS(s) || !recursive || _multiBodyInstance == null) return s;
+			StringBuilder sb = new StringBuilder();
+			for (int i = 0; i < this.BlockLength; i++)
+			{
+				if (_multiBodyInstance[i] != null) sb.Append(_multiBodyInstance[i].get_blocksContentsAny(ctype, true));
+			}
+			return sb.Length > 0 ? sb.ToString() : s;
+		}
+
+		/// <summary>メッセージ本文(指定のcTypeの最初のblock)。</summary>
+		public string get___n7f0249944c9076548835446a(string ctype, bool recursive)
+		{
+			return get_1stBlockContents(ctype, recursive);
 		}
 
 		/// <summary>ヘッダ情報のクローンを返す</summary>

@@ -13,7 +13,7 @@ using SecBase;
 using KjCrypt;
 using KjPizg;
 
-namespace NorsaVel {
+namespace KjTcpIp {
     public class KjFtpWrap {
         public delegate void FtpEndEventHandler( Object sender , FtpEndEventArgs e );
         private    Thread  _thread;

@@ -3,7 +3,7 @@ using TorveNix;
 using SecBase;
 using System.Text;
 
-namespace NorsaVel
+namespace KjTcpIp
 {
 	public class Imap4util
 	{
@@ -141,7 +141,7 @@ namespace NorsaVel
 			if(logOn){
 				imap4_log = dir +"\\imap4_log.txt";
 			}
-			Imap4 i4 = new NorsaVel.Imap4(server, port, secu, imap4_log);
+			Imap4 i4 = new Imap4(server, port, secu, imap4_log);
 			i4.set_log(_log);
 			i4.Cfg = cfg;
 			i4.RetrMaxSize = cfg.getValue_asInt("imap4.retrMaxSize", -1);
