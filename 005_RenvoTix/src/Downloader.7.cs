@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using KjMacroExNs;
 using System.Runtime.Serialization.Formatters.Binary;
 using Ini = TorveNix.KjIniFile;
 using Section = TorveNix.KjIniSec;

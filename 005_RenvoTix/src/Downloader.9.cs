@@ -5,6 +5,7 @@ using PellaLin;
 using TorveNix;
 using KjFormClassNs;
 using KjTcpIp;
+using KjMacroExNs;
 
 namespace RenvoTix
 {

@@ -8,22 +8,7 @@ public class CommandReplyEventArgs : EventArgs {
 	public TorveNix.StringUtil Resp {get{return _resp;}}
 }
 
-internal class LappLoc {
-	public static string[] ElvaToFlvExt = new string[]
-		{".swf" ,".mp3", ".flv",".mp4",".m4a",".mov",".m4v",".mp4v",".3gp",".3g2"};
-
-	//ElvaToFlvにて起動できそうなファイルかどうかを返す
-	public static bool isSupported_byElvaToFlv (string fname){
-	  try {
-		for(int ii=0;ii<ElvaToFlvExt.Length;ii++){
-			if(fname.EndsWith(ElvaToFlvExt[ii], StringComparison.OrdinalIgnoreCase)){
-		  		return true;
-			}
-		}
-	  } catch {}
-	  return false;
-	}
-
+internal class LappLoc : KjMacroExNs.LappLoc {
 	//[overROad]
 	public static bool launch(KjFormClassNs.ColorPack env,string tg_file,
 		bool dialogEnable,Form1 f1,Form showBase

@@ -8,7 +8,7 @@ namespace RenvoTix
 	/// <summary>
 	/// パスワードと対応するキーを記録する仕組み。(aka Rijndael)
 	/// </summary>
-	public class SetPassw
+	public class SetPassw : KjMacroExNs.SetPassw
 	{
 		private System.Windows.Forms.Form _form;
 		private Form1 _f1;
@@ -256,67 +256,6 @@ namespace RenvoTix
 			// Stored as encrypted ID, "☣☣", encrypted password; getPassw splits on that separator,
 			// so both must keep this layout.
 			_f1.Reg.setString( key, id +"☣☣"+ passw );
-		}//
-
-		private static string encSeed = "<ENCRYPTION_SEED>";
-
-		/// <summary>
-		/// ID, PASSWを取得. (static)
-		/// </summary>
-		public static string[] getPassw( string key, registryFile reg )
-		{
-			string[] retStrs = new string[2];
-			retStrs[0] = null;
-			try
-			{
-				if( key.Length < 1 )
-				{
-					retStrs[1] =  "NG: key is NOZLS";
-					return retStrs;
-				}
-
-				string reg_key = "pimento." + EncDec.simpleEncrypt( key );
-				KjString ks_reged = new KjString( reg.getString( reg_key, null ) );
-
-				if( ks_reged.NOZLS )
-				{
-					retStrs[1] =  "NG: Not Registed, reg_key=" + reg_key;
-					return retStrs;
-				}
-				if( !ks_reged.Divide( "☣☣", null ) )
-				{
-					retStrs[1] =  "NG: Broken? " +ks_reged.String;
-					return null;
-				}
-
-				retStrs[0] = KjCrypt.RijndaelUtil.simpleDecrypt( encSeed, ks_reged.DivFormer );
-
-				retStrs[1] = KjCrypt.RijndaelUtil.simpleDecrypt( encSeed, ks_reged.DivLatter );
-				return retStrs;
-			}
-			catch( Exception e )
-			{
-				retStrs[1] =  "NG:" + e.ToString();
-			}
-			return retStrs;
-		}//
-
-		/// <summary>
-		/// ID, PASSWの登録. (static)
-		/// </summary>
-		public static string setPassw( string key, registryFile reg, string id, string passw )
-		{
-			if( KjString.isNOZLS(key) ) return "NG: key is NOZLS";
-			if( KjString.isNOZLS(id) ) return "NG: id is NOZLS";
-			if( KjString.isNOZLS(passw) ) return "NG: passw is NOZLS";
-
-			string reg_key = "pimento." + EncDec.simpleEncrypt( key );
-	
-			string id_reged = KjCrypt.RijndaelUtil.simpleEncrypt( encSeed, id, "UTF-8" );
-			string passw_reged = KjCrypt.RijndaelUtil.simpleEncrypt( encSeed, passw, "UTF-8" );
-
-			reg.setString( reg_key, id_reged +"☣☣"+ passw_reged );
-			return "OK:";
 		}//
 
 		private delegate void DLG_p1( object p1 );

@@ -264,7 +264,7 @@ namespace RalleNex
             log(ml+" Let\'s Save ccTLD list to \""+_cacheFile+"\"");
             _ccTLD.mLock();//<<<
             // The previous cache is kept as .bak before the file is rewritten.
-            bool res=KjFile.Rename(_cacheFile, _cacheFile+".bak", true);
+            string res=KjFile.Rename(_cacheFile, _cacheFile+".bak", true);
             // The delegate sets the line format, and the loader reads the same "start end code"
             // layout back.
             _ccTLD._mDLG2=new TripleObj.writeToFile_DLG(dlg_writeToFile);

@@ -2,14 +2,9 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Collections;
-using useKj;
 using KjFormClassNs;
 using TorveNix;
 using PellaLin;
-using KjProcNs;
-using KjTcpIpNs;
-using KjTempTableNs;
-using KjCryptNs;
 
 namespace KjMacroExNs
 {

@@ -221,7 +221,7 @@ namespace KjMacroExNs
       string str1 = "[comm_httpGet][Id=" + mother.ExecId + "]";
       mother.uLog(str1 + KjString.str_Enter);
       // A missing table entry means this exec id was cancelled before the request started.
-      if (KjMacroEx.read_IdTable(mother.ExecId) == null)
+      if (read_IdTable(mother.ExecId) == null)
       {
         mother.uLogError(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
@@ -267,7 +267,7 @@ namespace KjMacroExNs
       }
       // The table entry is replaced here so progress notices have a label before the first byte
       // arrives.
-      KjMacroEx.replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
+      replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
       KjMacro kjMacro_M = mother;
       string[] strArray = new string[5];
       strArray[0] = str1;
@@ -460,7 +460,7 @@ namespace KjMacroExNs
             string extension = MailAnalyze.get_fileExtension(contentType);
             // Other destinations get the body saved to a file in the download directory, and the
             // variable receives that file's path.
-            str4 = KjMacroEx.getMidName(str2, extension);
+            str4 = getMidName(str2, extension);
             KjLog kjLog = new KjLog(this._downloadDir, str4, 0, extension);
             kjLog.setTrunc(true);
             httpAccess.get_recvBinary(kjLog.FileName);
@@ -491,7 +491,7 @@ namespace KjMacroExNs
       }
       if ((str4 = triple.get2ndString_igC("O:result")) != null)
         this.setResultCode(mother, str4, httpAccess);
-      KjMacroEx.replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Received");
+      replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Received");
       return 0;
     }
 
@@ -533,7 +533,7 @@ namespace KjMacroExNs
       }
       // Returning false when the exec id is no longer in the table is how a running download
       // learns it was cancelled.
-      string[] strArray = KjMacroEx.read_IdTable(id);
+      string[] strArray = read_IdTable(id);
       if (strArray == null)
         return false;
       string str2 = "";
@@ -578,7 +578,7 @@ namespace KjMacroExNs
         int num1 = (int) num;
         str3 = "Received " + num1.ToString() + "[%] " + recvSz.ToString() + "[byte] (total=" + totalSz.ToString() + ")";
       }
-      KjMacroEx.replace_IdTable(id, str2, str3);
+      replace_IdTable(id, str2, str3);
       if (this.Notice != null)
         this.Notice.Value = str3 + " (" + str2 + ")";
       if (this._log != null)
@@ -590,7 +590,7 @@ namespace KjMacroExNs
     {
       string str1 = "[comm_httpPost][Id=" + mother.ExecId + "]";
       mother.uLog(str1 + KjString.str_Enter);
-      if (KjMacroEx.read_IdTable(mother.ExecId) == null)
+      if (read_IdTable(mother.ExecId) == null)
       {
         mother.uLog(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
@@ -629,7 +629,7 @@ namespace KjMacroExNs
         if (KjString.isNOZLS(httpBase))
           httpBase = (string) null;
       }
-      KjMacroEx.replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
+      replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
       KjMacro kjMacro_M = mother;
       string[] strArray = new string[5];
       strArray[0] = str1;
@@ -802,7 +802,7 @@ namespace KjMacroExNs
           {
             string contentType = httpAccess.get_replyContentType((string) null);
             string extension = MailAnalyze.get_fileExtension(contentType);
-            str4 = KjMacroEx.getMidName(str2, extension);
+            str4 = getMidName(str2, extension);
             KjLog kjLog = new KjLog(this._downloadDir, str4, 0, extension);
             kjLog.setTrunc(true);
             httpAccess.get_recvBinary(kjLog.FileName);
@@ -812,7 +812,7 @@ namespace KjMacroExNs
       }
       if ((str4 = triple.get2ndString_igC("o:result")) != null)
         this.setResultCode(mother, str4, httpAccess);
-      KjMacroEx.replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Received");
+      replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Received");
       return 0;
     }
 
@@ -820,7 +820,7 @@ namespace KjMacroExNs
     {
       string str1 = "[comm_saveCookie][Id=" + mother.ExecId.ToString() + "]";
       mother.uLog(str1 + KjString.str_Enter);
-      if (KjMacroEx.read_IdTable(mother.ExecId) == null)
+      if (read_IdTable(mother.ExecId) == null)
       {
         mother.uLogError(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
@@ -855,7 +855,7 @@ namespace KjMacroExNs
     {
       string str1 = "[comm_loadCookie][Id=" + mother.ExecId.ToString() + "]";
       log(str1 + KjString.str_Enter);
-      if (KjMacroEx.read_IdTable(mother.ExecId) == null)
+      if (read_IdTable(mother.ExecId) == null)
       {
         eLog(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;

@@ -4,7 +4,6 @@ using TorveNix;
 using KjFormClassNs;
 using KjCrypt;
 using KjTcpIp;
-using KjTemporaryTable;
 using PellaLin;
 
 namespace KjMacroExNs

@@ -11,12 +11,6 @@ using System.Windows.Forms;
 namespace KjMacroExNs {
     using TorveNix;
     using PellaLin;
-    using KjMsgBoxNs;
-    using KjFormBaseNs;
-    using KjFormInputNs;
-    using KjFormSelectNs;
-    using KjFormPopupMessageNs;
-    using KjFormImagesNs;
     using KjTcpIp;
 
     public partial class KjMacroEx {

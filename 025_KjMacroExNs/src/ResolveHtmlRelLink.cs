@@ -3,12 +3,12 @@ using TorveNix;
 using KjTcpIp;
 using System.Windows.Forms;
 
-namespace RenvoTix
+namespace KjMacroExNs
 {
   /// <summary>
   /// 絶対リンクへ変換用に使用
   /// </summary>
-  class ResolveHtmlRelLink
+  public class ResolveHtmlRelLink
   {
 
     #region - Любое debug сообщение будет выводиться на log диалоговом окне

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using AyumipizKwsk;
 using TorveNix;
 
-namespace RenvoTix
+namespace KjMacroExNs
 {
 	/// <summary>
 	/// Zipやら何やら、現在Ayumipizz使ったり使わなかったりのクライアント向きのラッパー
