@@ -10,7 +10,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 
 using TorveNix;
-using KjMacro;
 
 namespace KjFormClassNs
 {
@@ -398,7 +397,7 @@ namespace KjFormClassNs
         ///  何かトラブルがおきた時は、　def がかえる.
         ///   def は null であっても良い.
         /// </summary>
-        public static KjString getClipboard(string def)
+        public static KjString getClipboard(string def = null)
         {
             string str = def;
             KjString kj = null;

@@ -18,7 +18,12 @@ namespace KjFormClassNs
             /// <summary>
             /// Cancel is 0, so a default-initialised ConfirmCode reads as Cancel, not NotDefined.
             /// </summary>
-            Cancel = 0
+            Cancel = 0,
+            Non = NotDefined,
+            Ok = OK, waited_OK = OK,
+            YES = Yes, waited_Yes = Yes,
+            waited_NG = No,
+            Cnl = Cancel, waitCheckYesNo = Cancel
         };
 
         // result

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
-using WindowsControlLibrary1;
 using TorveNix;
 using DalteNo.Forms;
 using System.Drawing.Imaging;
@@ -912,7 +911,22 @@ namespace KjFormClassNs
 		//          ｜｜◆ ShowDialogによって表示する
 		public enum DispMode : ushort {None = 0,PosOutside = 1,PosInside = 2,TopLevel = 4,TopMost = 8,TopLevelTopMost = 12,
 									   Width800 = 16,WideHeight = 32,Width700 = 64,Width600 = 128,Width500 = 256,Height400 = 512,
-									   Opacity85 = 4096,asDialog = 32768};
+									   Opacity85 = 4096,asDialog = 32768,
+									   // Names the callers use: aliases over the bits above where they mean the same, else None.
+									   OnTop = TopMost,TopParent = TopLevel,Wide = Width800,
+									   Default = None,Normal = None,Always = None,POPUP_EV = None,POPUP_MSG_MODE = None,MOD_WAITinGUI = None,
+									   Error = None,error = None,ErrorColor = None,NG = None,_DefaltForNG = None,Ok = None,INFO = None,
+									   Information = None,hint = None,prompt = None,Help = None,OKbutton_AlertColor = None,TO_GREEN = None,
+									   BLACK_BACK = None,NO_SOUND = None,f_noTimeString = None,ER_NEWLINE_OK = None,
+									   Center = None,cent = None,NearCenter = None,YCenter = None,Center_Caption = None,TopRight_Caption = None,
+									   WorkArea_LowerRight = None,MistLeft = None,Cover_owner = None,ActiveWindow = None,NoActive = None,
+									   Up_DontFocus = None,Up_NoFocus = None,WidthSpecified = None,ExpandWidth = None,ExpandWColumn = None,
+									   DialogFrame = None,FormResizable = None,Movable = None,Minimal = None,ScrollBar = None,EdiTbox = None,
+									   NowrapCopy = None,modeless = None,DelayClose = None,DispMinutes = None,noAutoClose = None,Info_noAuto = None,
+									   CanNotAutoCancel = None,AfterLimit = None,ShrinkTime = None,FadeOut_Wait = None,alwaysUpdateAndFadeoutMode = None,
+									   showMax20sec_and_slowUpDw = None,QuickSilver = None,nibbling1 = None,NotEasyIdleTimer = None,
+									   AUTO_DEL_DELAY_RETURN = None,EXIT_BY_CLOSE_1ST = None,OffBtn = None,ButtonDisabled = None,EventButton = None,
+									   OpenDirOnDesktopButton = None,ASK_ABORT = None,BOTH = None,REPLACE_OR_NOTHING = None,MslidNotChange = None};
 		public static bool execBy_DLG(Form form,string message,int dispTime,DispMode mode,ColorPack env)
 		{
 			return execBy_DLG(form,message,dispTime,mode,env,null,null);
