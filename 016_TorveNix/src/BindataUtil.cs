@@ -1559,13 +1559,13 @@ namespace TorveNix
 		/// The array is sized from TotalSize, which must match the sum of the stored sizes or the
 		/// copy below runs past its end.
 		/// </summary>
-		public byte[] get_connectedData()
-		{
+		public byte[] connectedData
+		{ get {
 			byte[] sumData = new byte[TotalSize];
 			int ptr = 0;
 			_get_connectedData(ref sumData,ref ptr);
 			return sumData;
-		}
+		}}
 		
 		private void _get_connectedData(ref byte[] desti,ref int pos)
 		{

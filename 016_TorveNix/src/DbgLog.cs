@@ -86,13 +86,13 @@ namespace TorveNix
 		/// </summary>
 		/// <param name="encType">文字コード名</param>
 
-		public void set_encoding( string encType )
-		{
+		public string encoding
+		{ set {
 			lock (_fs_locker)
 			{
-				_mxEnc = TextEnc.getEncoding( encType );
+				_mxEnc = TextEnc.getEncoding( value );
 			}
-		}
+		}}
 
 		public bool wLog( string log_str )
 		{

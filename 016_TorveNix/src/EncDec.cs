@@ -639,7 +639,7 @@ namespace TorveNix
                 if (b == null || b.Length < 1) { break; }
                 kjb64bin.putDirectNS_nM(fetchNum, b);
             }
-            base64bin = kjb64bin.get_connectedData();
+            base64bin = kjb64bin.connectedData;
             return 0;
         }
 
@@ -1068,7 +1068,7 @@ namespace TorveNix
         {
             BindataUtil tmpBin = DecryptFile(sInputFilename, sKey_8chars, null);
             if (tmpBin == null) { return null; }
-            byte[] tmp = tmpBin.get_connectedData();
+            byte[] tmp = tmpBin.connectedData;
             if (tmp.Length < 1) { return null; }
             StringUtil sp = new StringUtil(null, 0);
             KjByte kjb = new KjByte(tmp, tmp.Length);

@@ -2033,7 +2033,7 @@ namespace TorveNix
                     struBU.appendTo(p, newKey);
                 }
             }
-            byte[] newSrc = struBU.get_connectedData();
+            byte[] newSrc = struBU.connectedData;
             return newSrc;
         }
         public static void swapChar(byte[] src,byte old_char,byte new_char)

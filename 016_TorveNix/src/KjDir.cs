@@ -165,13 +165,17 @@ namespace TorveNix
 		}
 
 		//--//--//--//  Listings  //--//--//--//
-		static StringUtil toSu(string[] paths)
+		/// <summary>
+		/// The listed paths as dir\rel, the way the callers join them.
+		/// </summary>
+		static StringUtil toSu(string dir, string[] paths)
 		{
 			StringUtil su = new StringUtil(null, 0);
 			Array.Sort(paths, StringComparer.Ordinal);
+			string head = dir.TrimEnd('\\', '/') + "\\";
 			foreach (string p in paths)
 			{
-				su.put(p);
+				su.put(head + p.Substring(Math.Min(dir.Length, p.Length)).TrimStart('\\', '/').Replace('/', '\\'));
 			}
 			return su;
 		}
@@ -179,7 +183,7 @@ namespace TorveNix
 		{
 			try
 			{
-				if (Directory.Exists(dir)) return toSu(Directory.GetDirectories(dir));
+				if (Directory.Exists(dir)) return toSu(dir, Directory.GetDirectories(dir));
 			}
 			catch { }
 			return new StringUtil(null, 0);
@@ -193,9 +197,11 @@ namespace TorveNix
 			{
 				if (Directory.Exists(dir))
 				{
+					StringUtil su = new StringUtil(null, 0);
 					string[] ds = Directory.GetDirectories(dir);
-					for (int i = 0; i < ds.Length; i++) ds[i] = Path.GetFileName(ds[i]);
-					return toSu(ds);
+					Array.Sort(ds, StringComparer.Ordinal);
+					foreach (string d in ds) su.put(Path.GetFileName(d.TrimEnd('\\', '/')));
+					return su;
 				}
 			}
 			catch { }
@@ -226,7 +232,7 @@ namespace TorveNix
 					long limit = KjTime.Now - KjTime.convSecToTicks(olderThanSec);
 					fs = Array.FindAll(fs, f => File.GetLastWriteTime(f).Ticks <= limit);
 				}
-				su = toSu(fs);
+				su = toSu(dir, fs);
 				return "OK:";
 			}
 			catch (Exception ex)
@@ -242,7 +248,7 @@ namespace TorveNix
 			try
 			{
 				if (Directory.Exists(dir))
-					return toSu(Directory.GetFiles(dir, string.IsNullOrEmpty(pattern) ? "*" : pattern, SearchOption.AllDirectories));
+					return toSu(dir, Directory.GetFiles(dir, string.IsNullOrEmpty(pattern) ? "*" : pattern, SearchOption.AllDirectories));
 			}
 			catch { }
 			return new StringUtil(null, 0);

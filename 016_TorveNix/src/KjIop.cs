@@ -565,7 +565,7 @@ namespace TorveNix {
 		private DbgLog _log;
 		private bool _logF;
 		private System.Threading.Mutex _mtx;
-		public IntRosary( int baseLength, int def_value ) {
+		public IntRosary( int baseLength, int def_value = 0 ) {
 			_log = null; _logF = false;
 			// A minimum capacity of 16 means growth only starts at index 16 or higher.
 			if( baseLength < 16 ) baseLength = 16;

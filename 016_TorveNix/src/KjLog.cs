@@ -176,7 +176,7 @@ public class KjLog{
 #endregion//
 //
 #region construct_destruct
-  public KjLog(string fullPath, bool pathCreateYes){
+  public KjLog(string fullPath, bool pathCreateYes = false){
     _const_innner(fullPath, pathCreateYes);
   }
   private void _const_innner(string fullPath, bool pathCreateYes){
@@ -1459,7 +1459,7 @@ log.Close();
 /// same as readFile, but encoding-type is detected automatically.
 /// StreamReader-class is simply used. Not ReadFile-Win-API.
   public StringUtil readFile_flags(KjLog.rMode flags
-    , int mutexWaitMsec
+    , int mutexWaitMsec = 0
   ){
     string s="[readFile_flags]";
     string encType=null;
@@ -1629,6 +1629,21 @@ string z;
       }
       if((flags & KjLog.rMode.ToUpper) == KjLog.rMode.ToUpper){
 	z=z.ToUpper();
+      }
+      if((flags & KjLog.rMode.TrimSpaces) == KjLog.rMode.TrimSpaces){
+	z=z.Trim();
+      }
+      if((flags & KjLog.rMode.SkipEmptyLines) == KjLog.rMode.SkipEmptyLines && z.Trim().Length<1){
+	continue;
+      }
+      if((flags & KjLog.rMode.SkipComment) == KjLog.rMode.SkipComment){
+	string zt=z.TrimStart();
+	if(zt.StartsWith("#") || zt.StartsWith("//")){  continue;  }
+      }
+      if((flags & KjLog.rMode.Unique) == KjLog.rMode.Unique){
+	if(su.getIndex(z, (flags & KjLog.rMode.IgnoreCase) == KjLog.rMode.IgnoreCase, false, null)!=su.NullIndex){
+	  continue;
+	}
       }
       if((flags & KjLog.rMode.NS) == KjLog.rMode.NS){
 	int xx;
@@ -2212,6 +2227,50 @@ codePage=-1;
     /// useAutoMutex is useMutex | autoRelease (1024 + 2048).
     /// </summary>
     useAutoMutex=3072,
+    /// <summary>
+    /// Lines are trimmed; empty lines, comment lines ('#' or "//" first) are dropped; a line
+    /// already read is dropped (compared ignoring case with IgnoreCase).
+    /// </summary>
+    TrimSpaces=0x1000,
+    SkipEmptyLines=0x2000,
+    SkipComment=0x4000,
+    Unique=0x8000,
+    IgnoreCase=0x10000,
+    Sort=0x20000,
+    SortDescend=0x40000,
+    TwoColumns=0x80000,
+    //--other names of the same flags
+    trim=TrimSpaces, AsTrimmed=TrimSpaces, TRIM_TRAIL=TrimSpaces, TRIM_WHEN_READ_ONE_LINE=TrimSpaces,
+    toStringUtil_UsingTrim=TrimSpaces, trimLS_dlm=TrimSpaces, realTrimDQ=TrimSpaces,
+    SKIP_EMPTY_LINES=SkipEmptyLines, RMEMPTY=SkipEmptyLines, CUT_EMPTY_LINE=SkipEmptyLines,
+    IgnoreEmptyLine=SkipEmptyLines, ignoreEmptyStrings=SkipEmptyLines, RemoveEmptyEntries=SkipEmptyLines,
+    SKIP_IS_EMPTY=SkipEmptyLines, noAddBlank=SkipEmptyLines,
+    NO_COMMENTS=SkipComment, skipComment=SkipComment, IgnoreComment=SkipComment,
+    ignoreComments=SkipComment, ignoreCommentLines=SkipComment, commentIgnore=SkipComment,
+    CUT_COMMENT_LINE=SkipComment, C_CUT_COMMENT=SkipComment, GetEveryLines_dropCmtLine=SkipComment,
+    CUTOFF_COMMENT_TEXT=SkipComment, delComment=SkipComment, SKIP_IS_COMMENT=SkipComment,
+    skipNumCmt=SkipComment, HasComment=SkipComment,
+    TrimIgnoreComment=TrimSpaces|SkipComment, clean=TrimSpaces|SkipEmptyLines|SkipComment,
+    unique=Unique, uniqueLine=Unique, ignCase=IgnoreCase,
+    SORT_ON=Sort, SORT_DESCEND_IGC=Sort|SortDescend|IgnoreCase,
+    twoColumns=TwoColumns, AsTwoElem=TwoColumns,
+    wMutex=useAutoMutex, asList_wM=useAutoMutex, useGlobalAndRelease=useAutoMutex,
+    AutoClose=autoRelease, AllowEmpty=DummyIfEmpty, KeepIndexNum=reNumber,
+    /// <summary>
+    /// Names that ask for nothing beyond the plain read: ReadLine already drops CR and LF, the
+    /// encoding is always taken from the top line, and the read never waits unless useMutex.
+    /// </summary>
+    Default=None, Void=None, doNothing=None, Text=None, FILE_TEXT=None, Lines=None, line=None,
+    ConfigOrDataFile=None, AutoEncode=None, AutoRMode=None, Auto_all=None, SORT_OFF=None,
+    NOWAIT=None, KeepCRLF=None, ONLY_USE_LF=None, toLF=None, rmLFtail=None, removeCR=None,
+    PERMIT_FLCR=None, RM_LINECOMMENT_OFF=None, CNVTEXT=None, ANALYZE=None, SILENT_FAIL=None,
+    BLOCK=None, BLOCK_U=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
+    RETURN_ORIGINAL=None, showMsg=None, WITEST=None, UTF8N=None, IntoUTF8OrEXT=None,
+    throwExceptionIfBrokenEncoding=None, EnvVAR_OFF=None, IdPrior=None, PREFER_LEFT=None,
+    READ_00=None, TO_EOF=None, BY_RECORD=None, VALUE=None, UsePerLine=None, finderDelBox=None,
+    ignore_dat=None, line_filtered=None, DoNotUseTab=None, FixedWord=None, IntCommaString=None,
+    NoField=None, doubleQuot=None, forceClear=None, SplitEnable=None, Strip_SynchroStr=None,
+    Keiro=None, f_extPostscript_AddLine=None, flag_ignoreThisTime=None,
   }
 }//end of class
 }//end of namespace

@@ -35,10 +35,16 @@ namespace TorveNix
 			_orig = str.Substring(0, len);
 		}
 
+		public char get_Item(int index)
+		{
+			return this[index];
+		}
+
 		/// <summary>
 		/// A negative index counts from the end, so -1 is the last char. An index out of range, or
 		/// a null string, reads as '\0'.
 		/// </summary>
+		[System.Runtime.CompilerServices.IndexerName("Char")]
 		public char this[int index]
 		{
 			get
@@ -5776,14 +5782,14 @@ namespace TorveNix
 			KjString work = new KjString(element);
 			if (work.cIndexOf('&') >= 0)
 			{
-				// "&amp;" is decoded after "&gt;" and "&lt;", so "&amp;lt;" becomes the text
-				// "&lt;" and is not decoded twice.
-				string[] entities = new string[] { "&gt;", "&lt;", "&amp;", "&quot;", "&apos;" };
-				char[] replacements = new char[] { '>', '<', '&', '"', '\'' };
+				// "&amp;" is decoded last and each search goes on after the char just put in, so
+				// "&amp;lt;" becomes the text "&lt;" and is not decoded twice.
+				string[] entities = new string[] { "&gt;", "&lt;", "&quot;", "&apos;", "&amp;" };
+				char[] replacements = new char[] { '>', '<', '"', '\'', '&' };
 				for (int k = 0; k < entities.Length; k++)
 				{
-					int pos;
-					while ((pos = work.indexOf(entities[k])) >= 0)
+					int pos = -1;
+					while ((pos = work.indexOf(entities[k], pos + 1)) >= 0)
 					{
 						StringBuilder sb = new StringBuilder(512);
 						if (pos > 0)
@@ -6344,7 +6350,7 @@ namespace TorveNix
 
 		public static string yinyangPack(StringUtil su)
 		{
-			return yinyangPack(su.get_asStringArray());
+			return yinyangPack(su.asStringArray);
 		}
 
 		public static string yinyangPack(params string[] str)
@@ -6611,6 +6617,28 @@ namespace TorveNix
 		public static readonly string NG_PREFIX = "NG:";
 		public static readonly string NGEX_PREFIX = "NG:EX:";
 		public static readonly string CrLf = "\r\n";
+		public static readonly string CRLF = CrLf;
+		public static readonly string EmptyStr = "";
+		public static readonly string JapaneseSpaceString = "\u3000";
+		/// <summary>
+		/// The separator of yinyangPack.
+		/// </summary>
+		public static readonly string str_encStr_yin = "☯";
+		/// <summary>
+		/// FilenameCharsConvert's treatment of CR, LF and tab: kept (All_asIs, Default), spelled out
+		/// as markers, or deleted (ERROR: they cannot stand in a file name).
+		/// </summary>
+		public static class ccMode
+		{
+			public const int AsIs = 0;
+			public const int Marker = 1;
+			public const int ERROR = 2;
+		}
+		public static class filenameCharsMode
+		{
+			public const int All_asIs = 0;
+			public const int Default = 0;
+		}
 		public static readonly string FilenameCharsBad = "\\/:*?\"<>|";
 		public static readonly string FilenameCharsJpn = "￥／：＊？”＜＞｜";
 		public static readonly string str_Enter = " Enter";
@@ -6624,6 +6652,12 @@ namespace TorveNix
 			None = 0,
 			UnescapeCrLfHt = 1,
 			EscapeDquot = 2,
+			/// <summary>
+			/// Not read by embracingReplacer_reverse, which replaces case-sensitively.
+			/// </summary>
+			IgnoreCase = 4,
+			normal = None,
+			simpleEscape = UnescapeCrLfHt,
 		}
 	}
 }

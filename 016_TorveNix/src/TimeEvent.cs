@@ -355,7 +355,7 @@ public class TimeEvent{
 			// When the pending wait is at least the new interval (e.g. 3600 s left, new interval
 			// 600 s), the next tick is zeroed so the event fires on the next check instead of
 			// waiting out the old period.
-			long	interv	= KjTime.getDiff_tik2sec( lngNext );
+			long	interv	= -KjTime.getDiff_tik2sec( lngNext );
 			if( interv >= intv_sec ){
 				_nextTick.replace_wL( index, 0 );
 				log( head_str + " _nextTick cleared" );
@@ -723,7 +723,7 @@ public class TimeEvent{
 			return( -2 );
 		}
 
-		int	count	= su.count();
+		int	count	= su.count( 0 );	// renumbered from 0 after the lines taken above
 		if( count < 1 ){
 			return( 0 );
 		}

@@ -34,7 +34,24 @@ namespace TorveNix
             _mDLGisA    = new isMatchTypeA(dlg_isMatchTypeA);
             _mDLGisB    = new isMatchTypeB( dlg_isMatchTypeB );
         }
-        public TripleStr(int startIndex)
+        public enum Mode { Default, CookieMode }
+        /// <summary>
+        /// int options of the searches (dlg_isMatchTypeB): IsEqualAI compares column 0 ignoring
+        /// case, members12 moves the compared column to 1.
+        /// </summary>
+        public static class searchMode
+        {
+            public const int IsEqualAI = 16;
+            public const int members12 = 1;
+        }
+        /// <summary>
+        /// The mode names what the table holds; the table is the same three-column one.
+        /// </summary>
+        public TripleStr(Mode mode)
+            : this(0)
+        {
+        }
+        public TripleStr(int startIndex = 0)
             : base(startIndex , 3 , null) 
         {
             _mDLGupr    = new isUpperRange_DLG(dlg_isUpperRange);

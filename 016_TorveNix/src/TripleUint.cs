@@ -183,7 +183,7 @@ namespace TorveNix
 			uint c3 = Convert.ToUInt32(dotx[3], 10);
 			uint cx = c0 | c1 | c2 | c3;
 			tIdx = getIndexAndMembers_byTypeA(cx, ref or);
-			if (tIdx == TorveNix.TripleUint.NullIndex)	{ return false; }
+			if (tIdx == NullIndex)	{ return false; }
 			return true;
 		}/////////////////////
 		public int put_wM(string dotString ,out int tIdx)
@@ -513,7 +513,7 @@ namespace TorveNix
 		{
 			//tripleに登録されたA-Bの範囲内にあるか検査する。    「存在チェック」
 			int tIdx = getIndex1st_Inc_wM(val);
-			if (tIdx == TorveNix.TripleUint.NullIndex)	{ return false; }
+			if (tIdx == NullIndex)	{ return false; }
 			return true;
 		}/////////////////////
 		/// <summary>

@@ -124,6 +124,9 @@ public partial class StringUtil
 
 	// カウンタリセットをしてclone
 	public StringUtil( StringUtil copy_ ) {
+		if (copy_ == null) { // null: a new list, as (null, 0)
+			copy_ = new StringUtil( null, 0 ) ;
+		}
 		_members     = new string[ _membNum ] ;
 		_numb        = new int[ _membNum ] ;
 		_next        = null ;
@@ -1747,6 +1750,7 @@ public partial class StringUtil
 	}
 
 	// index で指定した文字列を戻す
+	[System.Runtime.CompilerServices.IndexerName("Line")]
 	public string this[ int key ] {
 		get {
 			return getString( key ) ;
@@ -2955,7 +2959,9 @@ public partial class StringUtil
 	// 正規表現によって文削除
 	public enum RemoveMode {
 		RegexUnmatch = 0x01 ,
-		RegexMatch   = 0x02
+		RegexMatch   = 0x02 ,
+		OnRemoveMatch = RegexMatch ,
+		OnLeaveMatch  = RegexUnmatch
 	}
 	/// <summary>
 	/// Deletes lines that match or do not match, depending on rmv. Null lines are kept, and a regex
@@ -3519,7 +3525,7 @@ public partial class StringUtil
 	}
 
 	// 全メンバーを配列で戻す
-	public string[] get_asStringArray() {
+	public string[] asStringArray { get {
 		try {
 			string[] rt = new string[ Length ] ;
 			if (rt == null || rt.Length < 1) {
@@ -3531,7 +3537,7 @@ public partial class StringUtil
 		} catch {
 		}
 		return null ;
-	}
+	}}
 	private void _get_asStringArray( ref string[] str, ref int idx ) {
 		uint fl		= 0x01 ;
 
@@ -5073,21 +5079,69 @@ public partial class StringUtil
 		notContains    = 64 ,
 		notEquals      = 128 ,
 		ignoreCase     = 256 ,
-		delete         = 32768
+		delete         = 32768 ,
+		/// <summary>
+		/// Flags that the searches here do not read: shortPass1 (first hit only, which every
+		/// search gives anyway), NOTHING_WHEN_ZLS (an empty key finds nothing) and NOT_BJ.
+		/// </summary>
+		shortPass1     = 512 ,
+		NOTHING_WHEN_ZLS = 1024 ,
+		NOT_BJ         = 2048 ,
+		// 別名
+		Equals = equals, EE = equals, ALL = equals, all = equals, equal = equals, exactMatch = equals,
+		strictMatch = equals, Complete = equals,
+		StartsWith = startsWith, startWith = startsWith, start = startsWith, SE = startsWith,
+		MatchTop = startsWith, cmpStart = startsWith, CP_HEAD = startsWith, BEFORE = startsWith,
+		FORWARD = startsWith, MatchFormer = startsWith, Prefix = startsWith, pre = startsWith,
+		sw = startsWith, b1_1 = startsWith, b3_1 = startsWith, UseTopOfString = startsWith,
+		LTrim_or_Ignore = startsWith, WithoutMnCHAR_LRound = startsWith, equalCase_exceptTop = startsWith,
+		EndWith = endsWith, end = endsWith, EW = endsWith, TAIL = endsWith, LastMatchOn = endsWith,
+		UseEndOfString = endsWith,
+		Include = include, Contains = include, SW = include, AnyPlace = include, C = include,
+		Brkt = include, ignoreSpace0D0A = include,
+		NotStartWith = notStartsWith,
+		IgnoreCase = ignoreCase, IGNORECASE = ignoreCase, igC = ignoreCase, OR_IGNORECASE = ignoreCase,
+		Decapital = ignoreCase,
+		EqualCI = equals_igC, EqualCaseless = equals_igC, EqualCaselessAsc = equals_igC,
+		EQUAL_WITHOUT_CASE = equals_igC, Caseless = equals_igC, MgCase = equals_igC,
+		IC_AS = startsWith_igC, IC_STARTS_WITH = startsWith_igC, nonCaseKey = startsWith_igC,
+		normalCmp_noCaseSense = startsWith_igC, FormerMatchCaselessAsc = startsWith_igC,
+		IgCaseAndFormer = startsWith_igC, AscOrDesc_igC = startsWith_igC,
+		UpperLower_insensitiveCase = startsWith_igC,
+		IC_ENDS_WITH = endsWith_igC, LatterMatchCaseless = endsWith_igC,
+		LatterMatchCaselessAsc = endsWith_igC, FILENAME = endsWith_igC, OpsMask_IndexerTop = endsWith_igC,
+		IC_PURE = contains_igC, nonCaseBrkt = contains_igC, Contains_igC = contains_igC,
+		MatchCaselessAsc = contains_igC,
+		NONE = None, Default = None
 	}
 
 	public enum opMode : byte {
 		None                  = 0 ,
 		Add_ifNotExists       = 1 ,
 		Del_ifExists          = 2 ,
-		AddAtLast_ifNotExists = 3
+		AddAtLast_ifNotExists = 3 ,
+		// 別名
+		add_once = Add_ifNotExists, ADD = Add_ifNotExists, MakeFirst = Add_ifNotExists,
+		remove = Del_ifExists,
+		AFTER_NC = AddAtLast_ifNotExists, AllElements = AddAtLast_ifNotExists,
+		BackCollect = AddAtLast_ifNotExists
 	}
 
 	public enum trimMode : byte {
 		None  = 0 ,
 		Start = 1 ,
 		End   = 2 ,
-		Both  = 3
+		Both  = 3 ,
+		trim  = Both ,
+		zLS   = Both
+	}
+
+	/// <summary>
+	/// deleteAllIfEmpty modes (all: null, empty and blank lines) and count start (none: from 0).
+	/// </summary>
+	public static class compacts {
+		public const int none = 0 ;
+		public const int all  = 15 ;
 	}
 	
 }
