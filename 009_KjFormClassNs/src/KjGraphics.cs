@@ -1326,6 +1326,7 @@ namespace KjFormClassNs
             justFit = 0b1,
             disposeBeforeDraw = 0b10,
             invisible = 0b100,
+            ASFULLAS = justFit,
         }
         /// <summary>
         /// kj042　Dialog

@@ -8,8 +8,6 @@ using System.ComponentModel;
 using System.Threading;			// Thread
 using System.Drawing.Printing;
 using System.Drawing.Imaging;	// imageFormat
-using KjFormBase;
-using KjFormInput;
 using TorveNix;
 using KjTcpIp;
 
@@ -149,6 +147,9 @@ public class KjImageView : System.Windows.Forms.Form
 		Undeletable		= 0x0,
 		Deletable		= 0x1,
 		CloseAtDelete	= 0x3,
+		Normal			= Deletable,
+		Mode_Plus		= Deletable,
+		viewJpeg		= Undeletable,
 	};
 	public KjImageView(int x, int y, string imageFile, ColorPack env, OpMode mode, string url, string urlRef )
 	{
@@ -1871,7 +1872,7 @@ public class KjImageView : System.Windows.Forms.Form
 		}
 		//
 		//jpegファイルで無かった場合は、単純にコピー
-		string ans2 = KjFile.copyFileAtoB( _imageFile, ans, true );
+		FileInfo ans2 = KjFile.copyFileAtoB( _imageFile, ans, true );
 		if( ans2 == null ){
 			KjMessageBox.showNow( this, _env,
 				"Error: Cannot copy",
@@ -1919,7 +1920,7 @@ public class KjImageView : System.Windows.Forms.Form
 		}
 		//
 		KjLog bako = new KjLog( ev.UserStr0, true );
-		bako.log = this._log;
+		bako.set_log( this._log );
 		if( false == bako.writeBin_open( true ) ){
 			KjMessageBox.showNow( this, _env,
 					"Error: writeBin_open()",

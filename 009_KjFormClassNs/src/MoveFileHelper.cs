@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.IO;
 using TorveNix;
 using KjFormClassNs;
-using KjFormMacro;
 
 namespace KjFormClassNs
 {

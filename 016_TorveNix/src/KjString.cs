@@ -6273,7 +6273,7 @@ namespace TorveNix
 		/// Each char in FilenameCharsBad is replaced by the char at the same position in
 		/// FilenameCharsJpn. clhConv 1 spells out CR, LF and tab as markers, and 2 deletes them.
 		/// </summary>
-		public static string FilenameCharsConvert(string src, int clhConv)
+		public static string FilenameCharsConvert(string src, int clhConv = 2)
 		{
 			try
 			{
