@@ -190,7 +190,7 @@ namespace TorveNix
 		/// </param>
 		/// <param name="startIndex">prevがnullの場合のみ有効とする 
 		/// </param>
-		public BindataUtil(BindataUtil prev, int startIndex)
+		public BindataUtil(BindataUtil prev = null, int startIndex = 0)
 		{
 			_members = new byte[_membNum][];
 			_numb    = new int[_membNum];
@@ -767,6 +767,14 @@ namespace TorveNix
 			return count_n + count_1;
 		}
 
+
+		/// <summary>
+		/// 登録済み件数 (番号は振り直さない)
+		/// </summary>
+		public int count()
+		{
+			return Length;
+		}
 
 		/// <summary>
 		/// 全ページの登録総数を戻します 

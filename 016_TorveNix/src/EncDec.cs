@@ -944,7 +944,7 @@ namespace TorveNix
         //
         // 指定ファイルをDES暗号化をして、ファイルに出力します
         //
-        public static void EncryptFile(string sInputFilename, string sOutputFilename, string sKey_8chars, byte[] sKey_8bytes)
+        public static void EncryptFile(string sInputFilename, string sOutputFilename, string sKey_8chars, byte[] sKey_8bytes = null)
         {
             CryptoStream cs1 = null;
 
@@ -1197,7 +1197,7 @@ namespace TorveNix
         /// def                   処理に失敗した場合に返す文字列
         /// return                16進X2(8文字)の文字列
         /// </summary>
-        public static string get_MD5hash8char(string src, string encType, string def)
+        public static string get_MD5hash8char(string src, string encType = "UTF-8", string def = null)
         {
             string type = "X2";
             get_MD5hash(src, encType, ref type);

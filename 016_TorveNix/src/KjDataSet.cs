@@ -20,7 +20,9 @@ namespace TorveNix
     private int _delCount = 0;
     public int delCount
     { get { return _delCount; } }
-    private DbgLog _log = null;
+    /// <summary>The logger (also set by set_log).</summary>
+    public DbgLog log;
+    private DbgLog _log{ get{ return log; } set{ log=value; } }
     private object _locker = new object();
     public KjDataSet( DataSet dSet )
     { _dSet = dSet; _delCount = 0; _log = null; }
@@ -33,7 +35,7 @@ namespace TorveNix
     public void mUnlock() { System.Threading.Monitor.Exit( _locker ); }
     public void mLock() { System.Threading.Monitor.Enter( _locker ); }
     public void set_log( DbgLog log ) { _log = log; }
-    private void log( string str )
+    private void wLog( string str )
     {
       if( _log == null ){ return; }
       _log.wLog( "[KjDataSet]" + str );
@@ -419,7 +421,7 @@ namespace TorveNix
     // @return string
     */ ////
     public string get_contentsStr( 
-     int tbIdx, int rowIdx, string cName, string def )
+     int tbIdx, int rowIdx, string cName, string def = null )
     {
       try {
         string ret = _dSet.Tables[tbIdx].Rows[rowIdx][cName] as string;
@@ -1228,7 +1230,7 @@ namespace TorveNix
         while( _dSet.Tables[tblIndex].Rows.Find( keyIntNew ) != null ){
           keyIntNew ++;
         }
-        log( "[importRow] pKey[0]=\"" +cName +"\" newKey=" +keyIntNew );
+        wLog( "[importRow] pKey[0]=\"" +cName +"\" newKey=" +keyIntNew );
         DataRow newRow = _dSet.Tables[tblIndex].NewRow();
         int max = _dSet.Tables[tblIndex].Columns.Count;
         for( int cIdx=0; cIdx<max; cIdx++ ) {
@@ -1441,7 +1443,7 @@ namespace TorveNix
       int rIdx;
       DataRow wRow = null;
       try {
-        log( INTNAME +" Enter descYes=" +descYes );
+        wLog( INTNAME +" Enter descYes=" +descYes );
         // The sorted copy replaces Tables[tbIdx] and ends up last in the collection. The returned
         // index is where it now lives, and callers holding tbIdx must switch to it.
         DataTable wTable = _dSet.Tables[tbIdx].Clone();
@@ -1454,7 +1456,7 @@ namespace TorveNix
         } else {
           dView.Sort = cName +" ASC"; // Specify ASC for search and sort by ascending order.
         }
-        log( INTNAME +" Sorted by dView.Sort=\"" +dView.Sort +"\"" );
+        wLog( INTNAME +" Sorted by dView.Sort=\"" +dView.Sort +"\"" );
         // rMax counts every row in the table, but the DataView lists only rows its default filter
         // shows. Deleted rows are left out of the view, so the two counts can differ.
         int rMax = get_rowCount( _dSet, tbIdx );

@@ -149,7 +149,7 @@ namespace TorveNix {
 		{
 		private int _intv, _init;
 		private bool _spinCheckingNow;
-		public MonitoredInt( int iniv ) {
+		public MonitoredInt( int iniv = 0 ) {
 			_intv = iniv; _init = iniv;
 		}
 		public MonitoredInt( bool trueFalse ) {

@@ -19,7 +19,9 @@ public class KjLog{
   private int _numberPart;
   private string _extentor;
   private FileStream _binR_fs;
-  private DbgLog _log;
+  /// <summary>The logger (also set by set_log).</summary>
+  public DbgLog log;
+  private DbgLog _log{ get{ return log; } set{ log=value; } }
   private string _fullName;
   private string _fileMidName;
   private string _originalName;
@@ -269,7 +271,7 @@ public class KjLog{
       if(createDirYes && ! KjFile.createDirectoryOfFile(_fullName)){
 	eLog( "[createFileName] createDirectoryOfFile() returned false, \""+_fullName+"\" " , null);
       }
-      log("[createFileName] determined. _fullName=\""+_fullName+"\"");
+      wLog("[createFileName] determined. _fullName=\""+_fullName+"\"");
       return _fullName;
     }
 #endregion
@@ -284,7 +286,7 @@ public class KjLog{
     string bf_E;
     if(_extentor!=null){ bf_E=convert_Keywords(_extentor); }
     else{		bf_E=null; }
-    log("[createFileName] path=\""+path+"\" _nameM=\""+bf_nM+"\"");
+    wLog("[createFileName] path=\""+path+"\" _nameM=\""+bf_nM+"\"");
     int i;
     string buffer;
     buffer="";
@@ -318,7 +320,7 @@ public class KjLog{
     // Only log mode stamps the tick. A name from a full path leaves _fullNameTick at its old
     // value.
     _fullNameTick=KjTime.Now;
-    log("[createFileName] determined. _fullName=\""+_fullName+"\"");
+    wLog("[createFileName] determined. _fullName=\""+_fullName+"\"");
     return _fullName;
   }
   public void Close(){
@@ -401,7 +403,7 @@ public class KjLog{
     int i;
     string copiedFile=null;
     bool rslt;
-    log("[copy_inThisDir_FORCE] nameParts=\""+nameParts+"\""
+    wLog("[copy_inThisDir_FORCE] nameParts=\""+nameParts+"\""
       +" loopN="+loopN.ToString()
       +" waitMsec="+waitMsec.ToString()
     );
@@ -420,10 +422,10 @@ public class KjLog{
 	rslt=true;
 	break;
       }
-      log("[copy_inThisDir_FORCE]  Retry!");
+      wLog("[copy_inThisDir_FORCE]  Retry!");
     }
     if(rslt){
-      log("[copy_inThisDir_FORCE] OK. Copied to \""+copiedFile+"\" ");
+      wLog("[copy_inThisDir_FORCE] OK. Copied to \""+copiedFile+"\" ");
       return copiedFile;
     }
     else{
@@ -467,9 +469,9 @@ public class KjLog{
   }
   public void set_log( DbgLog s){
     _log=s;
-    log("[LOGGING START] _fullName=\""+_fullName+"\" ");
+    wLog("[LOGGING START] _fullName=\""+_fullName+"\" ");
   }
-  private bool log(string str){
+  private bool wLog(string str){
     if(_log==null){  return false;  }
     _log.wLog("[KjLog]"+str);
     return true;
@@ -534,10 +536,10 @@ public class KjLog{
   public bool writeBin_open(bool newlyCreateYes){
     return writeText_open(null, newlyCreateYes, null, false);
   }
-  public bool writeText_openAfresh(string enc, bool writeEncYes){
+  public bool writeText_openAfresh(string enc = null, bool writeEncYes = true){
     return writeText_open(enc, true, "\r\n", writeEncYes);
   }
-  public bool writeText_openAppend(string enc, bool writeEncYes){
+  public bool writeText_openAppend(string enc = null, bool writeEncYes = true){
     return writeText_open(enc, false, "\r\n", writeEncYes);
   }
   public bool writeText_open(string enc, bool newlyCreateYes,
@@ -581,7 +583,7 @@ FileMode fm;
 	  eLog(s+" SetMutex() ERROR", null);
 	}
 	else{
-	  log(s+" SetMutex() OK");
+	  wLog(s+" SetMutex() OK");
 	}
       }
       _writeText=new FileStream(_fullName,
@@ -659,13 +661,13 @@ FileMode fm;
       gone=gone+nowW;
     }
   }
-  public int writeText_rev(StringUtil su, string appender){
+  public int writeText_rev(StringUtil su, string appender = null){
     int numW=0;
     if(su==null){ return -1; }
     su.writeToFile_rev(this, appender, out numW);
     return numW;
   }
-  public int writeStringUtil(StringUtil su, string appender){
+  public int writeStringUtil(StringUtil su, string appender = null){
     try{
       int ret=0;
       if(su.Length<1){  return 0;  }
@@ -799,7 +801,7 @@ FileMode fm;
   public bool writeXml_eTag(string elem_str){
     return writeXml__tag(true, elem_str, null);
   }
-  public bool writeXml_sTag(string elem_str, string options){
+  public bool writeXml_sTag(string elem_str, string options = null){
     return writeXml__tag(false, elem_str, options);
   }
   /// <summary>
@@ -1248,7 +1250,7 @@ log.Close();
 #region text.Read
 /// 指定文字コードがnullなら, ファイルの先頭行から文字コードを取得.
 /// 先頭行は消費される.
-  public bool readText_open(string encType){
+  public bool readText_open(string encType = null){
     bool skipTopLineReading_yes=false;
     Close();
     if(_fullName==null){
@@ -1349,7 +1351,7 @@ log.Close();
     if(_fullName==null){  createFileName(true);  }
     //--Read all
     if(_log!=null){
-      log(s+" ReadFile() START");
+      wLog(s+" ReadFile() START");
     }
     FileStream fstr=null;
     byte[] data=null;
@@ -1367,7 +1369,7 @@ log.Close();
     }catch{}
     try{  fstr.Close();  }catch{}
     if(_log!=null){
-      log(s+" ReadFile() END, readBuffSz="+readBuffSz);
+      wLog(s+" ReadFile() END, readBuffSz="+readBuffSz);
     }
     int codePage_;
     string encTypeHint;
@@ -1420,21 +1422,21 @@ log.Close();
     // is no LF) and the line-end bytes after it. No line end gives empty contents.
     if(enc1==TextEnc.EncodingDefinication.Style_KJS){
       offs=KjByte.indexOf(data, "\n");
-      log( s+" index of \\n is: "+offs);
+      wLog( s+" index of \\n is: "+offs);
       if(offs<0){
 	offs=KjByte.indexOf(data, "\r");
-	log( s+" index of \\r is: "+offs);
+	wLog( s+" index of \\r is: "+offs);
       }
       if(offs<0){
 	contents="";
-	log( s+KjString.str_End
+	wLog( s+KjString.str_End
 	  +" (nxtPos="+offs+", empty)");
 	return enc1;
       }
       offs=KjByte.indexOutOf(data, offs, readBuffSz, KjString.CrLf);
       if(offs<0){
 	contents="";
-	log( s+KjString.str_End
+	wLog( s+KjString.str_End
 	  +" (empty, code="+offs+")");
 	return enc1;
       }
@@ -1442,9 +1444,9 @@ log.Close();
     contents=ByteConv.other2Uni(encType, data, offs, readBuffSz );
     if(contents==null){
       contents="";
-      log( s+" other2Uni() returned null" );
+      wLog( s+" other2Uni() returned null" );
     }
-    log( s+KjString.str_End );
+    wLog( s+KjString.str_End );
     return enc1;
     }
     catch(Exception ex){
@@ -1464,7 +1466,7 @@ log.Close();
     string s="[readFile_flags]";
     string encType=null;
     if(_fullName==null){   createFileName(false);	}
-    log(s+" _fullName=\""+_fullName+"\"");
+    wLog(s+" _fullName=\""+_fullName+"\"");
     if((flags & KjLog.rMode.useMutex) == KjLog.rMode.useMutex){
       // A wait of 0 or less becomes 20000 ms, about 20 seconds. The lock is released only with the
       // autoRelease flag. Otherwise the caller must call UnsetMutex.
@@ -1474,7 +1476,7 @@ log.Close();
     // The top line is always treated as the encoding name, even when removeTop is not set.
     encType=readTopLine(_fullName, true);
     if(encType==null){ eLog(s+" readTopLine() returned null. "+_fullName, null); }
-    log(s+" Got enc=\""+encType+"\"");
+    wLog(s+" Got enc=\""+encType+"\"");
     StringUtil su=readFile_variations(encType, flags);
     if((flags & KjLog.rMode.autoRelease ) == KjLog.rMode.autoRelease){
       UnsetMutex();
@@ -1510,7 +1512,7 @@ log.Close();
       if(File.Exists(_fullName)){ defined=true; }
     }catch{}
     if(! defined){
-      log(s+" No File. \""+_fullName+"\" createDummy="+createDummyYES);
+      wLog(s+" No File. \""+_fullName+"\" createDummy="+createDummyYES);
       if(createDummyYES){
 	su=new StringUtil(null, 0);     }
       return su;
@@ -1522,7 +1524,7 @@ log.Close();
       encType=get_encTypeGuess_F(_fullName, encTypeHint);
     }
     Encoding enc=TextEnc.getEncoding(ref encType);
-    log(s+" Got Text.Encoding instance of \""+encType+"\"");
+    wLog(s+" Got Text.Encoding instance of \""+encType+"\"");
     try{
       sr=new StreamReader(_fullName, enc);
     }
@@ -1580,13 +1582,13 @@ string z;
       if(File.Exists(_fullName)){ defined=true; }
     }catch{}
     if(! defined){
-      log(s+" No File. \""+_fullName+"\"");
+      wLog(s+" No File. \""+_fullName+"\"");
       if((flags & KjLog.rMode.DummyIfEmpty)==KjLog.rMode.DummyIfEmpty){
 	return su; }
       return null;
     }
     Encoding enc=TextEnc.getEncoding(ref encType);
-    log(s+" Got Encoding isntance of \""+encType+"\"" );
+    wLog(s+" Got Encoding isntance of \""+encType+"\"" );
     try{
       sr=new StreamReader(_fullName, enc);
     }
@@ -1706,7 +1708,7 @@ string z;
     return rBytes;
   }
 #region utilities
-  public static string readFile2(string fname, string encType, string newCRLFcode, bool removeTop){
+  public static string readFile2(string fname, string encType, string newCRLFcode = "\r\n", bool removeTop = false){
     //--open
     KjLog kl=new KjLog(fname, false);
     StringUtil strs=kl.readFile(encType, false, null);
@@ -1804,12 +1806,12 @@ string z;
     catch(Exception ex){
       eLog(s+" FileStream Read error.", ex);
       if(bwk!=null){
-	log(s+"[check] buffer size="+bwk.Length);
+	wLog(s+"[check] buffer size="+bwk.Length);
       }else{
 	eLog(s+" buffer null", null);
       }
-      log(s+"[check] writing position (index)="+prevSz);
-      log(s+"[check] write order length="+readSz);
+      wLog(s+"[check] writing position (index)="+prevSz);
+      wLog(s+"[check] write order length="+readSz);
       readSize=-1;
       try{
 	_binR_fs.Close();
@@ -2099,7 +2101,7 @@ if(ks.isIncluding('[')){
     StringUtil su=ks.split("\\", 256, true, false);
     int len=su.Length;
     string nameParts=su.getString(len-1);
-    log("[CopyIntoDirectory] my nameParts=\""+nameParts+"\" ");
+    wLog("[CopyIntoDirectory] my nameParts=\""+nameParts+"\" ");
     FileInfo fifSource=new FileInfo(this.fileName(this._createDIRyes));
     fifSource.CopyTo(fullpath_dir+"\\"+nameParts, overwrite);
     fifSource= new FileInfo(fullpath_dir+"\\"+nameParts);

@@ -12,12 +12,14 @@ namespace TorveNix
 		private char[] _keys;
 		private int[] _dete;
 		private string _orig;
-		private DbgLog _log;
+		/// <summary>The logger (also set by set_log).</summary>
+		public DbgLog log;
+		private DbgLog _log{ get{ return log; } set{ log=value; } }
 		private string _divFormer;
 		private string _divLatter;
 		private string _skipGet_oneWord_keyChars = " \t;";
 
-		public KjString(string str)
+		public KjString(string str = null)
 		{
 			_orig = str;
 		}
@@ -202,10 +204,10 @@ namespace TorveNix
 		public void set_log(DbgLog s)
 		{
 			_log = s;
-			log("[LOGGING START] ");
+			wLog("[LOGGING START] ");
 		}
 
-		private void log(string str)
+		private void wLog(string str)
 		{
 			if (_log == null)
 			{
@@ -214,7 +216,7 @@ namespace TorveNix
 			_log.wLog("[KjS]" + str);
 		}
 
-		private void log(string str, int intv)
+		private void wLog(string str, int intv)
 		{
 			if (_log == null)
 			{
@@ -288,7 +290,7 @@ namespace TorveNix
 				}
 				return empty_value;
 			}
-			log("[skip_theseChars] Enter. _orig is \"" + _orig + "\" ");
+			wLog("[skip_theseChars] Enter. _orig is \"" + _orig + "\" ");
 			_keys = key_str.ToCharArray();
 			_dete = new int[_keys.Length];
 			int firstPos = -1;
@@ -323,7 +325,7 @@ namespace TorveNix
 			{
 				rest = empty_value;
 			}
-			log("[skip_theseChars] exstracted this \"" + rest + "\" ");
+			wLog("[skip_theseChars] exstracted this \"" + rest + "\" ");
 			if (replYes)
 			{
 				String = rest;
@@ -404,7 +406,7 @@ namespace TorveNix
 			return !isNOZLS(_orig);
 		}
 
-		public string trimTail(int chN, string ifNOZLS, bool replYes)
+		public string trimTail(int chN, string ifNOZLS = null, bool replYes = true)
 		{
 			if (chN < 1)
 			{
@@ -436,10 +438,10 @@ namespace TorveNix
 			_dete = null;
 			if (_orig == null)
 			{
-				log("[trim] Enter. _orig is null.");
+				wLog("[trim] Enter. _orig is null.");
 				return null;
 			}
-			log("[trim] Enter. _orig is \"" + _orig + "\" ");
+			wLog("[trim] Enter. _orig is \"" + _orig + "\" ");
 			_keys = key_chars.ToCharArray();
 			_dete = new int[_keys.Length];
 			if (_orig.Length < 1)
@@ -470,7 +472,7 @@ namespace TorveNix
 				return _orig;
 			}
 			string result = _orig.Substring(0, lastPos + 1);
-			log("[skip_theseChars] exstracted this \"" + result + "\" ");
+			wLog("[skip_theseChars] exstracted this \"" + result + "\" ");
 			if (replYes)
 			{
 				String = result;
@@ -567,7 +569,7 @@ namespace TorveNix
 			{
 				if (_keys[i] == c)
 				{
-					log("[get_detectedCount]  char " + _keys[i] + ", counted times = ", _dete[i]);
+					wLog("[get_detectedCount]  char " + _keys[i] + ", counted times = ", _dete[i]);
 					return _dete[i];
 				}
 			}
@@ -602,7 +604,7 @@ namespace TorveNix
 		/// Quoted words are returned without their quotes, honouring backslash escapes when
 		/// bsEscYes is set. Other words end at any char of skipGet_oneWord_keyChars.
 		/// </summary>
-		public string skipGet_oneWord(string skip_chars, bool bsEscYes, string ifNOZLS)
+		public string skipGet_oneWord(string skip_chars = null, bool bsEscYes = false, string ifNOZLS = null)
 		{
 			if (_orig == null)
 			{
@@ -976,7 +978,7 @@ namespace TorveNix
 		/// right at idx. Without an end char, the rest of the text is returned, or null when
 		/// getWholeIfNoEndChars is false.
 		/// </summary>
-		public string substringUntil(int idx, string endChars, string ifZLS, bool getWholeIfNoEndChars)
+		public string substringUntil(int idx, string endChars, string ifZLS = null, bool getWholeIfNoEndChars = true)
 		{
 			if (_orig == null)
 			{
@@ -1007,7 +1009,7 @@ namespace TorveNix
 			return _orig.Substring(idx, endPos - idx);
 		}
 
-		public string substringUntil(int idx, char[] endChars, string ifZLS, bool getWholeIfNoEndChars)
+		public string substringUntil(int idx, char[] endChars, string ifZLS = null, bool getWholeIfNoEndChars = true)
 		{
 			if (_orig == null)
 			{
@@ -1020,7 +1022,7 @@ namespace TorveNix
 			int endPos = _orig.IndexOfAny(endChars, idx);
 			if (_log != null)
 			{
-				log("[substringUntil] _orig=" + _orig + " lasPos=" + endPos + " idx=" + idx + " endChars.Length=" + endChars.Length);
+				wLog("[substringUntil] _orig=" + _orig + " lasPos=" + endPos + " idx=" + idx + " endChars.Length=" + endChars.Length);
 			}
 			if (endPos < 0)
 			{
@@ -1410,12 +1412,12 @@ namespace TorveNix
 			return __divide_byKey(key, 3, emptyValue, startIdx, keyPrev_chars);
 		}
 
-		public bool Divide_igC(string key, string emptyValue)
+		public bool Divide_igC(string key, string emptyValue = null)
 		{
 			return __divide_byKey(key, 1, emptyValue, 0, null);
 		}
 
-		public bool Divide(string key, string emptyValue)
+		public bool Divide(string key, string emptyValue = null)
 		{
 			return __divide_byKey(key, 3, emptyValue, 0, null);
 		}
@@ -1425,7 +1427,7 @@ namespace TorveNix
 			return __divide_byKey(key, 3, emptyValue, startIdx, null);
 		}
 
-		public bool LastDivide(string key, string emptyValue)
+		public bool LastDivide(string key, string emptyValue = null)
 		{
 			return __divide_byKey(key, 4, emptyValue, -1, null);
 		}
@@ -1481,7 +1483,7 @@ namespace TorveNix
 			return true;
 		}
 
-		public bool DivideRev(string key, string emptyValue)
+		public bool DivideRev(string key, string emptyValue = null)
 		{
 			if (string.IsNullOrEmpty(_orig) || string.IsNullOrEmpty(key))
 			{
@@ -1543,7 +1545,7 @@ namespace TorveNix
 			}
 		}
 
-		public bool divideBy_ASCIIchars(string def)
+		public bool divideBy_ASCIIchars(string def = null)
 		{
 			_divFormer = def;
 			_divLatter = def;
@@ -1919,12 +1921,12 @@ namespace TorveNix
 			return first;
 		}
 
-		public int lastIndexOf(int startIdx, int stopIdx, string key, bool replByAfterParts)
+		public int lastIndexOf(int startIdx, int stopIdx, string key, bool replByAfterParts = false)
 		{
 			return lastIndexOf(false, startIdx, stopIdx, key, replByAfterParts);
 		}
 
-		public int lastIndexOf_igC(int startIdx, int stopIdx, string key, bool replByAfterParts)
+		public int lastIndexOf_igC(int startIdx, int stopIdx, string key, bool replByAfterParts = false)
 		{
 			return lastIndexOf(true, startIdx, stopIdx, key, replByAfterParts);
 		}
@@ -2841,7 +2843,7 @@ namespace TorveNix
 			byte[] data = null;
 			if (mode == "B" || mode == "b")
 			{
-				log(fn + " \"B\" is detected. decode this: \"" + parts[modeIdx + 1] + "\"");
+				wLog(fn + " \"B\" is detected. decode this: \"" + parts[modeIdx + 1] + "\"");
 				try
 				{
 					data = Convert.FromBase64String(parts[modeIdx + 1]);
@@ -2868,7 +2870,7 @@ namespace TorveNix
 						{
 							break;
 						}
-						log(fn + " Try: \"" + work.String + "\"");
+						wLog(fn + " Try: \"" + work.String + "\"");
 						try
 						{
 							data = Convert.FromBase64String(work.String);
@@ -2882,7 +2884,7 @@ namespace TorveNix
 			}
 			if (mode == "Q" || mode == "q")
 			{
-				log(fn + " \"Q\" is detected. decode this: \"" + parts[modeIdx + 1] + "\" ");
+				wLog(fn + " \"Q\" is detected. decode this: \"" + parts[modeIdx + 1] + "\" ");
 				data = EncDec.convFromQencodeString(parts[modeIdx + 1]);
 			}
 			if (data == null || data.Length < 1)
@@ -3421,6 +3423,21 @@ namespace TorveNix
 			return convToInteger(str, 0, false, ref def, ref unused);
 		}
 
+		/// <summary>
+		/// The out forms; val is 0 when the text is no number.
+		/// </summary>
+		public static bool convToInteger32(object str, out int val)
+		{
+			val = 0;
+			return convToInteger32(str as string, ref val);
+		}
+
+		public static bool convertToInt64(object str, out long val)
+		{
+			val = 0;
+			return convertToInt64(str as string, ref val);
+		}
+
 		public static bool convToInteger64(string str, ref long def)
 		{
 			int unused = 0;
@@ -3558,7 +3575,7 @@ namespace TorveNix
 			return def;
 		}
 
-		public static bool convToBool(string src, bool def)
+		public static bool convToBool(string src, bool def = false)
 		{
 			try
 			{
@@ -3604,7 +3621,7 @@ namespace TorveNix
 			str = str.Replace(oldStr, newStr);
 		}
 
-		public bool swap_str(string oldStr, char newChar, bool repeatYes)
+		public bool swap_str(string oldStr, char newChar, bool repeatYes = true)
 		{
 			return Replace(oldStr, newChar.ToString(), repeatYes);
 		}
@@ -4489,7 +4506,7 @@ namespace TorveNix
 		/// or ", and backslash escapes inside quotes give \r, \n or the char itself. Key-only items
 		/// are added with tag 0 and empty value; key=value items get tag 1.
 		/// </summary>
-		public TripleStr get_elementValue_bsEsc(bool withEmbCh)
+		public TripleStr get_elementValue_bsEsc(bool withEmbCh = true)
 		{
 			if (isNOZLS(_orig))
 			{
@@ -4777,7 +4794,7 @@ namespace TorveNix
 		/// reversed. The value runs forward to the next blank or ';' unless it is quoted. "a=1;
 		/// b='x y'" gives a→1 and b→x y.
 		/// </summary>
-		public SSSutil get_elementValue(bool LkeyToLowerYes, bool RkeyToLowerYes)
+		public SSSutil get_elementValue(bool LkeyToLowerYes = true, bool RkeyToLowerYes = false)
 		{
 			SSSutil result = new SSSutil();
 			if (cIndexOf('=') < 0)
@@ -4910,7 +4927,7 @@ namespace TorveNix
 					sb.Append(ch);
 				}
 				string leftKey = sb.ToString();
-				log("[get_elementValue2] Lkey=\"" + leftKey + "\" ");
+				wLog("[get_elementValue2] Lkey=\"" + leftKey + "\" ");
 				leftKey = reverse(leftKey);
 				int k = eqPos + 1;
 				for (; k < _orig.Length; k++)
@@ -5553,7 +5570,7 @@ namespace TorveNix
 			}
 		}
 
-		public string Xml_getTag_byAttr(string eName, int sPos, string attrName, string attrValue, bool startWith, string def)
+		public string Xml_getTag_byAttr(string eName, int sPos, string attrName, string attrValue, bool startWith, string def = null)
 		{
 			try
 			{
@@ -5665,7 +5682,7 @@ namespace TorveNix
 			}
 		}
 
-		public string Xml_getElement(string eName, string def)
+		public string Xml_getElement(string eName, string def = null)
 		{
 			return Xml_getElement(eName, 0, def);
 		}
@@ -5767,7 +5784,7 @@ namespace TorveNix
 			}
 		}
 
-		public string Xml_getElement_wConv(string eName, string def)
+		public string Xml_getElement_wConv(string eName, string def = null)
 		{
 			return Xml_getElement_wConv(eName, 0, def);
 		}
@@ -5839,7 +5856,7 @@ namespace TorveNix
 			return sb.ToString();
 		}
 
-		public string UrlEncodeX(string encType, bool encodeRsvStxCls, string doNotEncode, bool encodeUnrsvChars, string sp_replace)
+		public string UrlEncodeX(string encType, bool encodeRsvStxCls, string doNotEncode = null, bool encodeUnrsvChars = true, string sp_replace = "%20")
 		{
 			Encoding enc = TextEnc.getEncoding(encType);
 			if (encodeUnrsvChars)
@@ -6042,7 +6059,7 @@ namespace TorveNix
 							part = _orig.Substring(i, 2);
 							if (_log != null)
 							{
-								log(escChar + ": \"" + part + "\"");
+								wLog(escChar + ": \"" + part + "\"");
 							}
 							// Escaped bytes accumulate in buf as a pending run. The run is decoded
 							// as a whole so multi-byte sequences such as UTF-8 "%E3%81%82" form
@@ -6073,7 +6090,7 @@ namespace TorveNix
 							// or the output order would change.
 							part = ByteConv.other2Uni_byCount(cType, buf, pendStart, pendCount);
 							sb.Append(part);
-							log(escChar + "u発見、滞留吐き出し(滞留長=" + pendCount + ") \"" + part + "\"");
+							wLog(escChar + "u発見、滞留吐き出し(滞留長=" + pendCount + ") \"" + part + "\"");
 							pendStart = -1;
 							pendCount = 0;
 						}
@@ -6089,7 +6106,7 @@ namespace TorveNix
 						buf[bufLen] = (byte)(code & 255);
 						string uniChar = Encoding.Unicode.GetString(buf, bufLen, 2);
 						sb.Append(uniChar);
-						log(escChar + "u: \"" + part + "\" " + code + ", 0x" + code.ToString("X") + " " + uniChar);
+						wLog(escChar + "u: \"" + part + "\" " + code + ", 0x" + code.ToString("X") + " " + uniChar);
 						bufLen += 2;
 					}
 					catch
@@ -6112,11 +6129,11 @@ namespace TorveNix
 						{
 							part = ByteConv.other2Uni_byCount(cType, buf, pendStart, pendCount);
 							sb.Append(part);
-							log("平文発見、滞留吐き出し(滞留長=" + pendCount + ") \"" + part + "\"");
+							wLog("平文発見、滞留吐き出し(滞留長=" + pendCount + ") \"" + part + "\"");
 							pendStart = -1;
 							pendCount = 0;
 						}
-						log("Single: " + _orig[i]);
+						wLog("Single: " + _orig[i]);
 						// Plain chars are also copied into buf (low byte only). This only advances
 						// bufLen; the text itself goes straight into sb.
 						buf[bufLen] = (byte)(_orig[i] & 255);
@@ -6438,7 +6455,7 @@ namespace TorveNix
 			}
 		}
 
-		public static string yinyangPackAppend(string src, string append, bool allowDup)
+		public static string yinyangPackAppend(string src, string append, bool allowDup = false)
 		{
 			bool conflicted;
 			return yinyangPackAppend(src, append, allowDup, out conflicted);

@@ -157,7 +157,7 @@ public class SSSutil {
 	/// Deletes an existing row first, checked through column 0 only, so the new values never sit
 	/// beside stale ones at the same index.
 	/// </summary>
-	public int	putOrReplace(int idx, string str0, string str1, string str2, string str3, bool mutexYes){
+	public int	putOrReplace(int idx, string str0, string str1, string str2, string str3, bool mutexYes = true){
 		string	dmp = null;
 		if(mutexYes) mLock();
 		// dmp only receives the old value; the boolean result is what decides the delete.

@@ -1031,7 +1031,7 @@ namespace TorveNix
 			return NullIndex;
 		}
 
-		public int getTop_wM( ref object[] ref_val , bool deleteYes )
+		public int getTop_wM( ref object[] ref_val , bool deleteYes = true )
 		{
 			mLock();
 			int tIdx;

@@ -495,7 +495,7 @@ public partial class StringUtil
 		return dst ;
 	}
 	
-	public string get_startsWith_igC( string str,bool deleteYes ) {
+	public string get_startsWith_igC( string str,bool deleteYes = false ) {
 		int tIdx ;
 		string rt = get_startsWith_igC( str,deleteYes,out tIdx ) ;
 		return rt ;
@@ -2217,7 +2217,7 @@ public partial class StringUtil
 		}
 		return rt ;
 	}
-	public KjString getTop_asKjString(bool deleteYes,bool skipNullYes) {
+	public KjString getTop_asKjString(bool deleteYes,bool skipNullYes = false) {
 		string dest ;
 		dest = null ;
 		int tIdx = getTop( ref dest, deleteYes, skipNullYes ) ;
@@ -2269,7 +2269,7 @@ public partial class StringUtil
 	
 	// 先頭を取得．(値のみ　行を返す).
 	// deleteYes なら取得して，それを削除する
-	public string getTop( bool deleteYes ) {
+	public string getTop( bool deleteYes = true ) {
 		string dest ;
 		dest = null ;
 		int tIdx = getTop( ref dest, deleteYes, false ) ;
@@ -2680,7 +2680,7 @@ public partial class StringUtil
 
 
 	// "", null member を削除する
-	public void deleteAllIfEmpty( int mode ) {
+	public void deleteAllIfEmpty( int mode = 7 ) {
 		int i ;
 		uint fl		= 0x01 ;
 
@@ -2860,7 +2860,7 @@ public partial class StringUtil
 
 
 	// 条件に一致したメンバーを全て削除する．
-	public void deleteALL_if( string str, cmpMode mode ) {
+	public void deleteALL_if( string str, cmpMode mode = cmpMode.equals ) {
 		if (_prev==null) { // ルート初期化
 			if (str != null) {
 				if ((mode & cmpMode.ignoreCase) == cmpMode.ignoreCase) {
@@ -3234,7 +3234,7 @@ public partial class StringUtil
 		return split_byString( src, delim, false, null ) ;
 	}
 	// 区切り文字列で分割して add する．末尾が区切り文字列で終わっていたら true
-	public bool split_byString( string src, string delim, bool regZLyes, string regIfZL ) {
+	public bool split_byString( string src, string delim, bool regZLyes, string regIfZL = null ) {
 		if (KjString.isNOZLS(src)) {
 			return false ;
 		}
@@ -3285,6 +3285,10 @@ public partial class StringUtil
 
 	public int split_byChar_useEsc( string src, char key, bool regZLS, char escS, char escE ) {
 		return split_byChar( src, key, regZLS, true, escS, escE ) ;
+	}
+	// 同じ文字で囲む
+	public int split_byChar_useEsc( string src, char key, bool regZLS, char esc ) {
+		return split_byChar_useEsc( src, key, regZLS, esc, esc ) ;
 	}
 	public int split_byChar_noEsc( string src, char key, bool regZLS ) {
 		return split_byChar( src, key, regZLS, false, '*', '*' ) ;
@@ -3582,7 +3586,7 @@ public partial class StringUtil
 		}
 	}
 
-	public string getValue_igC( string key, string def ) {
+	public string getValue_igC( string key, string def = null ) {
 		return getValue_igC( key, def, false, false ) ;
 	}
 	public string getValue_wM( string key, string def ) {
@@ -3599,7 +3603,7 @@ public partial class StringUtil
 		}
 		return _getValue( line, key_sep, def, true, bs_esc ) ;
 	}
-	public string getValue_ssC( string key, string def ) {
+	public string getValue_ssC( string key, string def = null ) {
 		return getValue_ssC( key, def, false, false ) ;
 	}
 	public string getValue_ssC( string key, string def, bool deleteYes, bool bs_esc ) {
@@ -4325,7 +4329,7 @@ public partial class StringUtil
 	public bool Contains_wM( string val_str ) {
 		return Contains_wM( val_str, opMode.None ) ;
 	}
-	public bool Contains_nM( string val_str, opMode addMode ) {
+	public bool Contains_nM( string val_str, opMode addMode = opMode.None ) {
 		int[] pIdx = getPageIndex( val_str ) ;
 		if (pIdx == null) {
 			if (addMode == opMode.Add_ifNotExists) {
