@@ -732,7 +732,7 @@ namespace PellaLin
 
         //
         #region [PARSERs]
-        public string get_filenameFullpath(TripleStr tStr, bool checkExists)
+        public string get_filenameFullpath(TripleStr tStr, bool checkExists = true)
         {
             string stage = "[get_filenameFullpath]";
 

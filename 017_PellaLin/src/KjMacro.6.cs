@@ -78,7 +78,6 @@ namespace PellaLin
 		// プラグイン
 		// ===============================
 
-		public delegate int DLG_plugInComm(KjMacro mother, string comm);
 
 		public enum hKeyType
 		{
@@ -89,7 +88,7 @@ namespace PellaLin
 		}
 
 		// bit_is* はマスク操作用
-		public enum varType : uint {
+		public enum varType : int {
 			bit_isString	= 0x00000001,
 			bit_isLocal		= 0x00000002,
 			bit_isInput		= 0x00000004,
@@ -104,14 +103,51 @@ namespace PellaLin
 			binGlobal   = bit_isBinary,
 			binLocal    = bit_isBinary | bit_isLocal,
 
-			error	= 0x80000000,
+			error	= int.MinValue,
+
+			// other names used by callers
+			MIN_VALUE = error, Unknown = error, unknown = error, Unchecked = error, Unspecified = error,
+			VT_NONE = error, kVTNOTHING = error, INVALID = error, invalid = error, DONT_KNOW_INIT = error,
+			empty = error, rtt_BadParam = error, asValue = error,
+			STRING = strGlobal, StrHash = strGlobal, VT_STR8 = strGlobal, VT_STR16 = strGlobal, VT_STR32 = strGlobal,
+			STRINGL = strLocal, StrList = strLocal,
+			TYPE_BIN = bit_isBinary, vt_Bin = bit_isBinary, VarBin = bit_isBinary, kVTBinaryMask = bit_isBinary,
+			vt_long = bit_isLong, VT_INT64 = bit_isLong, VT_UINT64 = bit_isLong,
 		}
 
-		public enum varKind : uint {
-			error	= 0x80000000,
+		public enum varKind : int {
+			error	= int.MinValue,
 			STR		= 0x00000001,
 			LONG	= 0x00000010,
 			BIN		= 0x00000008,
+			ARRAY	= 0x00000100,
+			Nonindexed		= 0x00000200,
+			vkt_targetPlane	= 0x00000400,
+
+			// other names used by callers
+			Unknown = error,
+			TYPE_STR = STR, kVSTRING = STR, PtString = STR, StrHash = STR,
+			TYPE_LONG = LONG, kVLONG = LONG, VK_INT64 = LONG,
+		}
+
+		public const varType TYPE_BINARY = varType.bit_isBinary;
+		public const varType TYPE_STRING = varType.bit_isString;
+
+		/// <summary>
+		/// what a host keeps for a running exec id: { url (or macro name), status }
+		/// </summary>
+		public class IdExecInfo
+		{
+			public string Url;
+			public string Status;
+			public static implicit operator IdExecInfo(string[] sts)
+			{
+				if(sts == null) return null;
+				IdExecInfo i = new IdExecInfo();
+				if(sts.Length > 0) i.Url = sts[0];
+				if(sts.Length > 1) i.Status = sts[1];
+				return i;
+			}
 		}
 
 		private enum winRegSubkeyMode

@@ -220,7 +220,7 @@ namespace PellaLin
             if(_log == null) { return; }
             _log.wLog("[Macro]" + mess);
         }
-        private void eLog(string str, Exception ex)
+        private void eLog(string str, Exception ex = null)
         {
             if(_log == null) { return; }
             _log.wLog("[!][Macro]" + str);

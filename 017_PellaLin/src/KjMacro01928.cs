@@ -164,7 +164,7 @@ namespace PellaLin {
 				return _pos + 1;
 			}
 			//# ラベル名でメンバを取得
-			TorveNix.StringUtil strU = _nestName.collectMembersNS_noM(2, jabel.String);
+			TorveNix.SSSutil strU = _nestName.collectMembersNS_noM(2, jabel.String);
 			if(strU == null) {
 				this.uLogError(fname + " Label \"" + jabel.String + "\" is NOT found!");
 				_nestName.dump(this._userLog);

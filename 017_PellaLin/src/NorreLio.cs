@@ -4,7 +4,7 @@ using TorveNix;
 
 namespace PellaLin
 {
-    public partial class NorreLio
+    public partial class KjMacro
     {
         /// <summary>
         /// Runs the file named by 'file=' with the shell verb given by 'verb='. Both values must
