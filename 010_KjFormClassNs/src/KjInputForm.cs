@@ -941,7 +941,7 @@ namespace KjFormClassNs
 				string msg = check(i, cleaned(i));
 				if (msg != null)
 				{
-					MessageBox.Show(this, msg, this.Text);
+					showError(msg);
 					if (combos[i].Visible) combos[i].Focus();
 					return;
 				}
@@ -950,6 +950,13 @@ namespace KjFormClassNs
 			if (!writeResultFile(ev)) return;
 			this.DialogResult = DialogResult.OK;
 			endDialog(ev);
+		}
+
+		/// <summary>検査の結果を案内ラベルに出します(ダイアログは開いたまま).</summary>
+		void showError(string msg)
+		{
+			labelGuide.Text = msg;
+			labelGuide.ForeColor = Color.Red;
 		}
 
 		private void buttonCancel_Click(object sender, EventArgs e)
@@ -1002,7 +1009,7 @@ namespace KjFormClassNs
 			catch (Exception ex)
 			{
 				log(" ResultFileMode " + ex.Message);
-				MessageBox.Show(this, ex.Message, this.Text);
+				showError(ex.Message);
 			}
 			return false;
 		}
