@@ -49,14 +49,20 @@ public static class TextEnc{
 
   /// <summary>
   /// Looks the name up. On success name becomes the canonical name and codePage the code page;
-  /// otherwise codePage is -1 and name is kept. tableOnly accepts only the names of the table above
-  /// (for words cut out of free text and file names); false also accepts every name the framework
-  /// knows.
+  /// otherwise codePage is -1 and name is kept. token: name is one word cut out of free text or a
+  /// file name, and only the names of the table above count. Otherwise the first line of name
+  /// (a charset name, or a file's top line) is taken, and every name the framework knows counts.
   /// </summary>
-  public static EncodingDefinication getEncodeInt(ref string name, out int codePage, bool tableOnly){
+  public static EncodingDefinication getEncodeInt(ref string name, out int codePage, bool token){
     codePage=-1;
     if(name==null){ return EncodingDefinication.None; }
-    string t=name.Trim(' ', '\t', '\r', '\n', '"', '\'', '\u3000');
+    string t=name;
+    if(! token){
+      int eol=t.IndexOfAny(new char[]{'\r', '\n'});
+      if(eol>=0){ t=t.Substring(0, eol); }
+      if(t.Length>64){ return EncodingDefinication.None; }
+    }
+    t=t.Trim(' ', '\t', '\r', '\n', '"', '\'', '\u3000');
     if(t.Length<1){ return EncodingDefinication.None; }
     string lo=t.ToLowerInvariant();
     for(int i=0; i<_aliases.Length; i++){
@@ -66,7 +72,7 @@ public static class TextEnc{
 	return EncodingDefinication.Style_KJS;
       }
     }
-    if(tableOnly){ return EncodingDefinication.None; }
+    if(token){ return EncodingDefinication.None; }
     try{
       Encoding e=Encoding.GetEncoding(t);
       name=e.WebName;
