@@ -74,9 +74,11 @@ namespace KjFormClassNs
 			this._sound.Log = log;
 			// The constructor always sets a full theme, so every colour property is set before
 			// first use.
-			this.set_backColor(str);
+			this.setBackColor(str);
 		}
-		public void set_backColor(string str)
+		/// <summary>Theme by name, as backColor = "navy".</summary>
+		public string backColor { set { this.setBackColor(value); } }
+		public void setBackColor(string str)
 		{
 			if (str != null)
 			{

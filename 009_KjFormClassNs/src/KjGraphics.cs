@@ -15,7 +15,9 @@ namespace KjFormClassNs
         /// <summary>
         /// log out, Handler
         /// </summary>
-        private DbgLog _log;
+        /// <summary>The logger (also set by set_log).</summary>
+        public DbgLog log;
+        private DbgLog _log{ get{ return log; } set{ log=value; } }
 
         /// <summary>
         /// コンストラクタ
@@ -38,7 +40,7 @@ namespace KjFormClassNs
         /// log out
         /// </summary>
         /// <param name="str"> </param>
-        private void log(string str)
+        private void wLog(string str)
         {
             // Logging does nothing until set_log gives a handler.
             if (_log == null) return;
@@ -182,7 +184,7 @@ namespace KjFormClassNs
                 else
                 {
                     //button のインプット領域のサイズより画像が大きいので縮小する。
-                    log("[drawButtonBackImage] box_w=" + box_w.ToString() + " box_h=" + box_h.ToString());
+                    wLog("[drawButtonBackImage] box_w=" + box_w.ToString() + " box_h=" + box_h.ToString());
                     float zPara = 1.0f;
                     // The smaller of the two ratios keeps the whole image inside the box. For
                     // example, a 200x100 box and a 400x400 image give rw 0.5 and rh 0.25, so the
@@ -199,7 +201,7 @@ namespace KjFormClassNs
                     }
                     int w0 = (int)(bmap.Width * zPara);
                     int h0 = (int)(bmap.Height * zPara);
-                    log("[drawButtonBackImage] zPara=" + zPara.ToString() + " w0=" + w0.ToString() + " h0=" + h0.ToString());
+                    wLog("[drawButtonBackImage] zPara=" + zPara.ToString() + " w0=" + w0.ToString() + " h0=" + h0.ToString());
                     bmap_back = new Bitmap(w0, h0);
                     gph = Graphics.FromImage(bmap_back);
                     ImageAttributes imgAttr = get_imAttr(aValue);
@@ -234,7 +236,7 @@ namespace KjFormClassNs
                 eLog(pre_str, ex);
                 return false;
             }
-            log(pre_str + KjString.str_End);
+            wLog(pre_str + KjString.str_End);
             return true;
         }
 
@@ -286,7 +288,7 @@ namespace KjFormClassNs
                 if (dispIndex >= 0 && pages > dispIndex)
                 {
                     img.SelectActiveFrame(fd, dispIndex);
-                    log("[pageCount][pages=" + pages + "] set dispIndex=" + dispIndex);
+                    wLog("[pageCount][pages=" + pages + "] set dispIndex=" + dispIndex);
                 }
                 else
                 {
@@ -413,7 +415,7 @@ namespace KjFormClassNs
             catch
             {
             }
-            log("[drawPicBox_Text] Image is loaded in " + pBox.ToString());
+            wLog("[drawPicBox_Text] Image is loaded in " + pBox.ToString());
             return true;
         }
         //-------------------------
@@ -836,7 +838,7 @@ namespace KjFormClassNs
             {
                 if (_log != null)
                 {
-                    log(pre_str + KjString.str_Enter + ", srcf=" + srcf);
+                    wLog(pre_str + KjString.str_Enter + ", srcf=" + srcf);
                 }
                 Bitmap? bmap = new Bitmap(srcf);
                 if (bmap == null)
@@ -886,7 +888,7 @@ namespace KjFormClassNs
                         gra.FillRectangle(bk, 0, 0, newWidth, newHeight);
                         if (_log != null)
                         {
-                            log(pre_str + " filled, w=" + newWidth + " h=" + newHeight);
+                            wLog(pre_str + " filled, w=" + newWidth + " h=" + newHeight);
                         }
                     }
                     Rectangle srcRect = new Rectangle(0, 0, widt, heig);
@@ -908,7 +910,7 @@ namespace KjFormClassNs
                 {
                     for (int j = 0; j < matrixFiles.Length; j++)
                     {
-                        log(pre_str + " matrixFiles[" + j + "] " + matrixFiles[j]);
+                        wLog(pre_str + " matrixFiles[" + j + "] " + matrixFiles[j]);
                         try
                         {
                             ImageAttributes imgAttr = imageAttributes_readFile(matrixFiles[j]);
@@ -977,7 +979,7 @@ namespace KjFormClassNs
             string pre_str = "[imageAttributes_readFile]";
             try
             {
-                log(pre_str + KjString.str_Enter);
+                wLog(pre_str + KjString.str_Enter);
                 float[][]? array = matrix_readFile(fname);
                 if (array == null)
                 {
@@ -992,7 +994,7 @@ namespace KjFormClassNs
                 ImageAttributes imgAtt = new ImageAttributes();
                 //属性オブジェクトにカラーマトリクスを設定
                 imgAtt.SetColorMatrix(colorMatrix);
-                log(pre_str + KjString.str_End);
+                wLog(pre_str + KjString.str_End);
                 return imgAtt;
             }
             catch (Exception e)
@@ -1012,7 +1014,7 @@ namespace KjFormClassNs
             string pre_str = "[matrix_readFile]";
             try
             {
-                log(pre_str + KjString.str_Enter + ", fname=" + fname);
+                wLog(pre_str + KjString.str_Enter + ", fname=" + fname);
                 //マトリクスファイルを読む
                 KjLog matrixFile = new KjLog(fname, false);
                 StringUtil? ss = matrixFile.readFile_flags(KjLog.rMode.delComment | KjLog.rMode.clean, 0);
@@ -1083,7 +1085,7 @@ namespace KjFormClassNs
                     values4,
                     values5
                 };
-                log(pre_str + KjString.str_End);
+                wLog(pre_str + KjString.str_End);
                 return array;
             }
             catch (Exception ee)
@@ -1548,7 +1550,7 @@ namespace KjFormClassNs
                     {
                     }
                     bmap_w = b;
-                    log(pre_str + " System.Drawing.Graphics is newly created");
+                    wLog(pre_str + " System.Drawing.Graphics is newly created");
                 }
                 if (bmap_ovw == null)
                 {
@@ -1691,7 +1693,7 @@ namespace KjFormClassNs
                         {
                             bmap.Dispose();
                             bmap = b;
-                            log(pre_str + " System.Drawing.Graphics is newly created");
+                            wLog(pre_str + " System.Drawing.Graphics is newly created");
                         }
                     }
                     // On an existing image, a non-null backBrush paints over the whole picture
@@ -1824,7 +1826,7 @@ namespace KjFormClassNs
             string pre_str = "[get_reducedImage]";
             try
             {
-                log(pre_str + KjString.str_Enter);
+                wLog(pre_str + KjString.str_Enter);
                 if (KjFile.Size(src) <= limitsize)
                 {
                     return src;
@@ -1895,7 +1897,7 @@ namespace KjFormClassNs
                     // extension.
                     string fname_n = workdir + @"\" + fInf[1] + "_" + zPara + "%_" + KjTime.Now + "." + fInf[2];
                     string cret = ph.get_halfSize(src, fname_n, zPara, quality);
-                    log(pre_str + " get_halfSize() " + zPara + "[%] returned " + cret);
+                    wLog(pre_str + " get_halfSize() " + zPara + "[%] returned " + cret);
                     // If the resize fails, both older candidates are deleted first. The failed
                     // trial's file is still returned when it exists and fits under the limit.
                     if (cret.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
@@ -2041,7 +2043,7 @@ namespace KjFormClassNs
                         }
                     }
                 }
-                log(pre_str + KjString.str_End);
+                wLog(pre_str + KjString.str_End);
                 return KjString.NG_PREFIX + "MAZE:";
             }
             catch (Exception e)
@@ -2137,7 +2139,7 @@ namespace KjFormClassNs
             fname = KjLog.convert_Keywords(fname);
             if (!KjFile.Exists(fname,false))
             {
-                log("[createPictureBox] No file. \"" + fname + "\" ");
+                wLog("[createPictureBox] No file. \"" + fname + "\" ");
                 return null;
             }
             try
@@ -2189,7 +2191,7 @@ namespace KjFormClassNs
                 Image? img = Image.FromFile(fname);
                 if (img == null)
                 {
-                    log(pre_str + " img null fname=" + fname);
+                    wLog(pre_str + " img null fname=" + fname);
                     return false;
                 }
                 //透過度を設定するカラーマトリックス
@@ -2205,7 +2207,7 @@ namespace KjFormClassNs
                 ImageAttributes imgAttr = new ImageAttributes();
                 //ImageAttributesにColorMatrix(カラーマトリックス)を追加
                 imgAttr.SetColorMatrix(cm);
-                log(pre_str + " fname=" + fname + " w=" + img.Width + " h=" + img.Height);
+                wLog(pre_str + " fname=" + fname + " w=" + img.Width + " h=" + img.Height);
                 //Imageオブジェクトの描画処理時にImageAttributesを追加付与する
                 gph.DrawImage(img, new Rectangle(0, 0, img.Width, img.Height), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imgAttr);
                 if (setVisiYes)
@@ -2288,7 +2290,7 @@ namespace KjFormClassNs
 
                 int w = img.Width;
                 int h = img.Height;
-                log(pre_str + " w=" + w + " h=" + h + " cp.Entries=" + pal.Entries.Length + " alpha=" + transparentIndex);
+                wLog(pre_str + " w=" + w + " h=" + h + " cp.Entries=" + pal.Entries.Length + " alpha=" + transparentIndex);
                 var imgB = (Bitmap)img;
                 Rectangle imageRect = new Rectangle(0, 0, w, h);
                 BitmapData map = imgB.LockBits(imageRect, ImageLockMode.ReadWrite, img.PixelFormat);
@@ -2310,7 +2312,7 @@ namespace KjFormClassNs
                         int pos = trcYpos * stride + trcXpos;
                         int idx = values[pos];
                         trc = pal.Entries[idx];
-                        log(pre_str + "透過色決定: trcYpos=" + trcYpos + " trcXpos=" + trcXpos + " cp.Entries[" + idx + "]=" + trc.ToString());
+                        wLog(pre_str + "透過色決定: trcYpos=" + trcYpos + " trcXpos=" + trcXpos + " cp.Entries[" + idx + "]=" + trc.ToString());
                     }
                     catch (Exception ee)
                     {
@@ -2399,7 +2401,7 @@ namespace KjFormClassNs
                 }
                 int w = img.Width;
                 int h = img.Height;
-                log(pre_str + " w=" + w + " h=" + h + " cp.Entries=" + pal.Entries.Length + " alphaZeroIndex=" + transparentIndex);
+                wLog(pre_str + " w=" + w + " h=" + h + " cp.Entries=" + pal.Entries.Length + " alphaZeroIndex=" + transparentIndex);
                 if (transparentIndex < 0)
                 {
                     try

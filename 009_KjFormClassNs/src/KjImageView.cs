@@ -37,7 +37,9 @@ public class KjImageView : System.Windows.Forms.Form
 		int		_prevH = -1;
 		MonitoredInt	pd_PrintPage_count = new MonitoredInt(0);
 	private System.Windows.Forms.PictureBox pictureBox1;
-		DbgLog _log;
+		/// <summary>The logger (also set by set_log).</summary>
+		public DbgLog log;
+		DbgLog _log{ get{ return log; } set{ log=value; } }
 	private System.Windows.Forms.MenuItem menuItem1;
 	private System.Windows.Forms.MenuItem menuItem4;
 	private System.Windows.Forms.MenuItem menuItem5;
@@ -419,7 +421,7 @@ public class KjImageView : System.Windows.Forms.Form
 				DbgLog	log ){
 			_log = log;
 		}
-		private void log( string str ){
+		private void wLog( string str ){
 			if( _log == null ){ return; }
 			_log.wLog( "[KjImageView]" + str );
 		}
@@ -955,7 +957,7 @@ public class KjImageView : System.Windows.Forms.Form
 				statusBarPanel4.Text = "NO FILE";
 				return false;
 			}
-			log( where + " Let's draw \""+ this._imageFile + "\"..." );
+			wLog( where + " Let's draw \""+ this._imageFile + "\"..." );
 			KjGraphics g = new KjGraphics();
 			Bitmap	bmp = new Bitmap( _imageFile );
 			if( bmp == null ){
@@ -1067,7 +1069,7 @@ public class KjImageView : System.Windows.Forms.Form
 		const string __log__ = "[KjImageView_Load]";
 		try{
 			if( _log != null ){
-				log(__log__ + " Enter, _x=" + _x + ", _y=" + _y );
+				wLog(__log__ + " Enter, _x=" + _x + ", _y=" + _y );
 			}
 			//
 			KjGraphics g = new KjGraphics();
@@ -1085,7 +1087,7 @@ public class KjImageView : System.Windows.Forms.Form
 			int disp_h = Screen.PrimaryScreen.Bounds.Height - 30;
 			int form_h = this.Height - this.ClientRectangle.Height;
 			if( _log != null ){
-				log(__log__+" FormMargin=" + form_h );
+				wLog(__log__+" FormMargin=" + form_h );
 			}
 			form_h = 100;
 			if( _y + _wh[1] + form_h <= disp_h ){
@@ -1133,7 +1135,7 @@ public class KjImageView : System.Windows.Forms.Form
 				menuItem22.Enabled = false;
 			}
 			if( _log != null ){
-				log(__log__+KjString.str_End);
+				wLog(__log__+KjString.str_End);
 			}
 		}catch( Exception ex ){
 			eLog( __log__ , ex );
@@ -1604,7 +1606,7 @@ public class KjImageView : System.Windows.Forms.Form
 			e.Graphics.InterpolationMode = get_interpolationMode(null);
 		}else{
 			e.Graphics.InterpolationMode = get_interpolationMode(this._interpolationMode);
-			log("[pd_PrintPage] InterpolationMode="+e.Graphics.InterpolationMode.ToString());
+			wLog("[pd_PrintPage] InterpolationMode="+e.Graphics.InterpolationMode.ToString());
 		}
 		e.Graphics.DrawImage( v, 0, 0, v.Width, v.Height );
 		//画面表示にも使用する
@@ -1933,7 +1935,7 @@ public class KjImageView : System.Windows.Forms.Form
 			//
 			if( false == ana.getNextInfo( out offset_p,
 						out marker_u, out size_i ) ){ break; }
-			log( "DEBUG!  offset=" + offset_p
+			wLog( "DEBUG!  offset=" + offset_p
 					+ " marker=0x" + marker_u.ToString("X4")
 					+ " size=" + size_i );
 
@@ -2095,7 +2097,7 @@ public class KjImageView : System.Windows.Forms.Form
 		// workディレクトリ下に作成し、閲覧する
 		const string where = "[resizeAttachmentImage]";
 		try{
-			log( where + KjString.str_Enter );
+			wLog( where + KjString.str_Enter );
 			//
 			KjGraphics	gx = new KjGraphics();
 			int[]	wh = gx.get_imageSize( this._imageFile );
@@ -2152,7 +2154,7 @@ public class KjImageView : System.Windows.Forms.Form
 	private void resizeAttachmentImageEv( object s, InputEndEventArgs ev ){
 		const string where = "[resizeAttachmentImageEv]";
 		try{
-		log( where + KjString.str_Enter );
+		wLog( where + KjString.str_Enter );
 		//
 		if( ev.result == false ){ return; }
 		int[]	wh = ev.UserObj as int[];
@@ -2200,7 +2202,7 @@ public class KjImageView : System.Windows.Forms.Form
 				null, null );
 		v.Show( this );
 		//
-		log( where + KjString.str_End );
+		wLog( where + KjString.str_End );
 		}catch( Exception e ){
 			eLog( where, e );
 		}
@@ -2396,7 +2398,7 @@ public class KjImageView : System.Windows.Forms.Form
 				}
 				//保存できなかった場合はメッセージ表示
 				if( this._log != null ){
-					log( where + ans );
+					wLog( where + ans );
 					MessageBox.Show( this, where+ans );
 				}
 			}
@@ -2603,7 +2605,7 @@ public class KjImageView : System.Windows.Forms.Form
 		string[] fnames = KjFile.get_fInfStrings( ev.Select1 );
 		string label = conType + ";name=\"" +
 				fnames[1] + "." + fnames[2] + "\"";
-		log( where + " file=\"" + ev.Select1 + "\" label=" + label );
+		wLog( where + " file=\"" + ev.Select1 + "\" label=" + label );
 		KjByte	add = ana.mkCapsule_type00( label, ev.Select1 );
 		if( add == null ){
 			MessageBox.Show( this,
@@ -2645,7 +2647,7 @@ public class KjImageView : System.Windows.Forms.Form
 		jpgAnalyzer ana = new jpgAnalyzer( this._imageFile );
 		ana.Log = this._log;
 		if( false == ana.analyze() ){
-			log( where + " ana.analyze() error, but continue" );
+			wLog( where + " ana.analyze() error, but continue" );
 		}
 		byte[]	ba = ana.getConnectedPayload();
 		if( ba == null ){
@@ -2662,7 +2664,7 @@ public class KjImageView : System.Windows.Forms.Form
 			MessageBox.Show( this, "No label" );
 			return;
 		}
-		log( where + " name=" + part_name[0] +"."+ part_name[1] );
+		wLog( where + " name=" + part_name[0] +"."+ part_name[1] );
 		KjFormCls	fCls = new KjFormCls();
 		fCls.setFileFilter( "Jpeg", "jpg,jpeg,jpe" );
 		fCls.setFileFilter( "All files", "*" );
@@ -2736,7 +2738,7 @@ public class KjImageView : System.Windows.Forms.Form
 		string[] fnames = KjFile.get_fInfStrings( ev.Select1 );
 		string label = "mailaddress/xmf;name=\"" +
 				fnames[1] + "." + fnames[2] + "\"";
-		log( where + " file=\"" + ev.Select1 + "\" label=" + label );
+		wLog( where + " file=\"" + ev.Select1 + "\" label=" + label );
 		KjByte	add = ana.mkCapsule_type00( label, ev.Select1 );
 		if( add == null ){
 			MessageBox.Show( this,
