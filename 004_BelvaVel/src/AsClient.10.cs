@@ -62,11 +62,15 @@ namespace BelvaVel
 				ErrorEnd_Timeout = 2,
 
 				ErrorEnd_suddenDeath = 3,
+
+				Receiving = NotCompleted,
 			}
 
 			public enum TransferMode
 			{
 				Unknown = 0,
+				NotDecided = Unknown,
+				Undecided = Unknown,
 				Stack = 1,
 				Concurrent = 2,
 				NSNC = 3,

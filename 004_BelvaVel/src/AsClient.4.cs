@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using System.Threading;
 
-using AntiAd;
 
 using KjCrypt;
 using TorveNix;

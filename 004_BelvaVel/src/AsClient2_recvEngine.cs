@@ -8,7 +8,7 @@ namespace BelvaVel{
     /// until its own Id is at the top, then sends. Its order is removed only with lastData, which
     /// lets the next response proceed.
     /// </summary>
-    public string sendToInside(AsClient.InsideInfo insInf, AsClient.CallerId callerId, bool lastData, TorveNix.KjByte directSendData){
+    public string sendToInside(AsClient.InsideInfo insInf, AsClient.CallerId callerId, bool lastData, TorveNix.KjByte directSendData = null){
       // (1) directSendData is not null -> ignore insInf.netInfo.recvBytes
       // (2) directSendData is null     -> send insInf.netInfo.recvBytes
       string mn = "[sendToInside]";

@@ -418,6 +418,14 @@ namespace BelvaVel {
 					UDPr.close(myName);
 				}
 
+				// プロキシの待ち受けを閉じる
+				if ((object)_asServer_n != null) {
+					_asServer_n.Close();
+				}
+				if ((object)_asServer_s != null) {
+					_asServer_s.Close();
+				}
+
 				string fnm = _ctrlDir + "\\verifyMode.txt";
 				if (AsClient.save_credMode(fnm)) {
 					log(myName + " Saved \"" + fnm +  "\"");
@@ -694,6 +702,7 @@ namespace BelvaVel {
 						}
 						if (st.isEquals(0, "STOP-SERV")) {
 							_onStop(myName);
+							Stop();
 							Dispose(true);
 							return;
 						}

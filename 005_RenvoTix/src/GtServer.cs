@@ -638,17 +638,4 @@ namespace RenvoTix
         }
     }
 
-    public class NetsideConnectEventArgs : System.EventArgs
-    {
-        public string HostName;
-        public int HostPort;
-        public bool SecureConn;
-
-        public NetsideConnectEventArgs(string hostName, int port)
-        {
-            this.HostName = hostName;
-            this.HostPort = port;
-        }
-    } // class
-
 } // namespace
