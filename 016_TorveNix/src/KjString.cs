@@ -4794,6 +4794,18 @@ namespace TorveNix
 		/// reversed. The value runs forward to the next blank or ';' unless it is quoted. "a=1;
 		/// b='x y'" gives a→1 and b→x y.
 		/// </summary>
+		/// <summary>
+		/// Pairs split by pairSep, key and value joined by keySep; they are read as ';' and '='.
+		/// </summary>
+		public SSSutil get_elementValue(bool LkeyToLowerYes, bool RkeyToLowerYes, char pairSep, char keySep)
+		{
+			if (pairSep == ';' && keySep == '=')
+			{
+				return get_elementValue(LkeyToLowerYes, RkeyToLowerYes);
+			}
+			return new KjString(_orig == null ? null : _orig.Replace(pairSep, ';').Replace(keySep, '=')).get_elementValue(LkeyToLowerYes, RkeyToLowerYes);
+		}
+
 		public SSSutil get_elementValue(bool LkeyToLowerYes = true, bool RkeyToLowerYes = false)
 		{
 			SSSutil result = new SSSutil();

@@ -8,13 +8,14 @@ namespace TorveNix
   /// <summary>
   /// A key/value store kept in one text file (not the Windows registry). A key holds one value or
   /// a list of values (newest first, see setAppend). Keys compare ignoring case. Every change is
-  /// written back at once. File: UTF-8, one "key TAB value" line per value, with '\', TAB, CR and
-  /// LF written as \\, \t, \r, \n.
+  /// written back at once, and the file is read again when another writer changed it. File:
+  /// UTF-8, one "key TAB value" line per value, with '\', TAB, CR and LF written as \\, \t, \r, \n.
   /// </summary>
 public class registryFile{
   private string _file;
   private DbgLog _log;
   private List<string[]> _rows=new List<string[]>();
+  private DateTime _stamp=DateTime.MinValue;
 
   public registryFile(string file, DbgLog log){
     _file=file;
@@ -24,10 +25,19 @@ public class registryFile{
   private void log(string str){
     if(_log!=null){ _log.wLog("[registryFile]"+str); }
   }
+  private DateTime stampOf(){
+    try{ return File.GetLastWriteTimeUtc(_file); }catch{}
+    return DateTime.MinValue;
+  }
+  /// Reads the file again when it changed since it was last read or written here.
+  private void refresh(){
+    if(stampOf()!=_stamp){ load(); }
+  }
   private void load(){
     lock(_rows){
       _rows.Clear();
       try{
+	_stamp=stampOf();
 	if(! File.Exists(_file)){ return; }
 	foreach(string line in File.ReadAllLines(_file, Encoding.UTF8)){
 	  int t=line.IndexOf('\t');
@@ -49,6 +59,7 @@ public class registryFile{
 	sb.Append(escape(r[0])).Append('\t').Append(escape(r[1])).Append("\r\n");
       }
       File.WriteAllText(_file, sb.ToString(), new UTF8Encoding(false));
+      _stamp=stampOf();
       return 0;
     }catch(Exception ex){
       log("[save] "+_file+" "+ex.Message);
@@ -78,6 +89,7 @@ public class registryFile{
   /// The (first) value of key, def when there is none.
   public string getString(string key, string def = null){
     lock(_rows){
+      refresh();
       foreach(string[] r in _rows){
 	if(isKey(r, key)){ return r[1]; }
       }
@@ -88,6 +100,7 @@ public class registryFile{
   public StringUtil getValues(string key){
     StringUtil su=new StringUtil(null, 0);
     lock(_rows){
+      refresh();
       foreach(string[] r in _rows){
 	if(isKey(r, key)){ su.add(r[1]); }
       }
@@ -100,6 +113,7 @@ public class registryFile{
     if(keyPrefix==null){ return sss; }
     StringComparison sc=ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
     lock(_rows){
+      refresh();
       foreach(string[] r in _rows){
 	if(r[0].StartsWith(keyPrefix, sc)){ sss.put_nM(r[0], r[1], v2); }
       }
@@ -145,6 +159,7 @@ public class registryFile{
     if(key==null){ return -1; }
     if(value==null){ value=""; }
     lock(_rows){
+      refresh();
       int first=-1, n=0;
       for(int i=0; i<_rows.Count; i++){
 	if(! isKey(_rows[i], key)){ continue; }
@@ -168,6 +183,7 @@ public class registryFile{
   public int setString(string key, string value){
     if(key==null){ return -1; }
     lock(_rows){
+      refresh();
       int at=_rows.FindIndex(r => isKey(r, key));
       _rows.RemoveAll(r => isKey(r, key));
       _rows.Insert(at<0 ? _rows.Count : at, new string[]{ key, value==null ? "" : value });
@@ -180,6 +196,7 @@ public class registryFile{
   /// Removes key; returns the count of values removed.
   public int unregAllKeys(string key){
     lock(_rows){
+      refresh();
       int n=_rows.RemoveAll(r => isKey(r, key));
       if(n>0){ save(); }
       return n;
@@ -188,6 +205,7 @@ public class registryFile{
   public int unregAllKeys_startsWith(string keyPrefix){
     if(keyPrefix==null){ return 0; }
     lock(_rows){
+      refresh();
       int n=_rows.RemoveAll(r => r[0].StartsWith(keyPrefix, StringComparison.OrdinalIgnoreCase));
       if(n>0){ save(); }
       return n;
