@@ -365,7 +365,7 @@ public class ExtRelations
 		return "\"" + targetObj + "\"";
 	}
 	// 拡張子の一覧を、表示名と拡張子と対応するExeの組のリストで得る
-	public string[] get_extensions()
+	public string[] extensions { get
 	{
 		_appList.mLock();
 		try{
@@ -419,7 +419,7 @@ public class ExtRelations
 		_appList.mUnlock();
 		string[] empty = new string[0];
 		return empty;
-	}
+	} }
 	//
 	// Windows提供の機能
 	//

@@ -884,7 +884,7 @@ namespace PellaLin
         /// <summary>
         /// Any missing, unreadable or non-boolean attribute value yields def.
         /// </summary>
-        public bool readAsBool(TripleStr tStr, string attrib, bool def)    // 150818
+        public bool readAsBool(TripleStr tStr, string attrib, bool def = false)    // 150818
         {
             try
             {
