@@ -536,10 +536,10 @@ public class KjLog{
   public bool writeBin_open(bool newlyCreateYes){
     return writeText_open(null, newlyCreateYes, null, false);
   }
-  public bool writeText_openAfresh(string enc = null, bool writeEncYes = true){
+  public bool writeText_openAfresh(string enc = null, bool writeEncYes = false){
     return writeText_open(enc, true, "\r\n", writeEncYes);
   }
-  public bool writeText_openAppend(string enc = null, bool writeEncYes = true){
+  public bool writeText_openAppend(string enc = null, bool writeEncYes = false){
     return writeText_open(enc, false, "\r\n", writeEncYes);
   }
   public bool writeText_open(string enc, bool newlyCreateYes,
@@ -2257,7 +2257,7 @@ codePage=-1;
     SORT_ON=Sort, SORT_DESCEND_IGC=Sort|SortDescend|IgnoreCase,
     twoColumns=TwoColumns, AsTwoElem=TwoColumns,
     wMutex=useAutoMutex, asList_wM=useAutoMutex, useGlobalAndRelease=useAutoMutex,
-    AutoClose=autoRelease, AllowEmpty=DummyIfEmpty, KeepIndexNum=reNumber,
+    AutoClose=autoRelease, AllowEmpty=NS|DummyIfEmpty, KeepIndexNum=reNumber,
     /// <summary>
     /// Names that ask for nothing beyond the plain read: ReadLine already drops CR and LF, the
     /// encoding is always taken from the top line, and the read never waits unless useMutex.
