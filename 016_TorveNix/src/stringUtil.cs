@@ -5093,7 +5093,7 @@ public partial class StringUtil
 		NOT_BJ         = 2048 ,
 		// 別名
 		Equals = equals, EE = equals, ALL = equals, all = equals, equal = equals, exactMatch = equals,
-		strictMatch = equals, Complete = equals,
+		strictMatch = equals,
 		StartsWith = startsWith, startWith = startsWith, start = startsWith, SE = startsWith,
 		MatchTop = startsWith, cmpStart = startsWith, CP_HEAD = startsWith, BEFORE = startsWith,
 		FORWARD = startsWith, MatchFormer = startsWith, Prefix = startsWith, pre = startsWith,
@@ -5104,6 +5104,8 @@ public partial class StringUtil
 		Include = include, Contains = include, SW = include, AnyPlace = include, C = include,
 		Brkt = include, ignoreSpace0D0A = include,
 		NotStartWith = notStartsWith,
+		// ExtRelations.load_appList drops the pieces between the quoted fields with it
+		Complete = notContains,
 		IgnoreCase = ignoreCase, IGNORECASE = ignoreCase, igC = ignoreCase, OR_IGNORECASE = ignoreCase,
 		Decapital = ignoreCase,
 		EqualCI = equals_igC, EqualCaseless = equals_igC, EqualCaselessAsc = equals_igC,
