@@ -78,7 +78,6 @@ namespace PellaLin
 		// プラグイン
 		// ===============================
 
-
 		public enum hKeyType
 		{
 			Error=0,
