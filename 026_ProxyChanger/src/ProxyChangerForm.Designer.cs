@@ -816,7 +816,8 @@ namespace ProxyChanger
                 //他のプロセスを確認して、トレイ格納または終了する。
                 System.Diagnostics.Process[] ps = null;
                 try {
-                    ps = System.Diagnostics.Process.GetProcessesByName("ProxyChanger");
+                    // Under Mono the other instances are named mono(-sgen): their command line tells.
+                    ps = System.Array.FindAll(System.Diagnostics.Process.GetProcesses(), p => p.ProcessName == "ProxyChanger" || (p.ProcessName.StartsWith("mono") && System.IO.File.Exists("/proc/" + p.Id + "/cmdline") && System.IO.File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("ProxyChanger.exe")));
                 } catch {
                 }
                 if (ps == null || ps.Length < 1) {
