@@ -171,67 +171,174 @@ namespace KjTcpIp
 
 		#region メールの作成と送信
 		/// <summary>
-		/// 作成ファイル(*.mail.txt: ##ElvaTo.CMD## 指示行、ヘッダ、本文)を送信用のメールファイルに変換する。
-		/// ret: 0 成功、負はエラー(sendFile_getErrorMessage)。
+		/// 作成ファイル(*.mail.txt)を送信用のメールファイル(prefix_元の名前)に変換する。ret: 0 成功、負はエラー。
+		/// 指示行: ##ElvaTo.CMD##DATE/ID/MULTIPART-MIXED/BOUNDARY/BOUNDARY--、##ElvaTo.CMD##INC と Attachment(ファイルを
+		/// base64 の部分に)、.ElvaTo.encodeThis: ～ .ElvaTo.encodeEnd:(その間を send-charset で)、.ElvaTo.include:(テキスト
+		/// ファイルを)、.ElvaTo.includeDirect:(ファイルをそのまま)。X-Subject-encoding はヘッダの符号化に使い、送らない。
 		/// </summary>
 		public int createMail_txREAL(string src, string prefix, out string textFname, out string attFname, ref MonitoredInt terminate)
 		{
 			textFname = null; attFname = null;
-			string[] lines;
-			try { lines = File.ReadAllLines(src, Encoding.UTF8); } catch { return -1; }
-			StringBuilder sb = new StringBuilder();
+			string text = null, cs = "UTF-8";
+			int cp = 65001;
+			try { new KjLog(src, false).readFileContents(ref text, ref cs, ref cp); } catch { }
+			if (text == null) return -1;
+			string[] lines = text.Replace("\r\n", "\n").Split('\n');
 			string boundary = "----=_Part_" + Guid.NewGuid().ToString("N");
-			string subjEnc = "UTF-8";
-			bool inHeader = true, multipart = false;
-			foreach (string l0 in lines) {
-				if (terminate != null && terminate.Value != 0) return -9;
-				string l = l0;
-				if (l.StartsWith("//")) continue;
+			string hdrEnc = "UTF-8";
+			bool multipart = false;
+			List<string> heads = new List<string>();
+			List<string> attach = new List<string>();
+			MemoryStream body = new MemoryStream();
+			int n = 0;
+			// ヘッダ部
+			for (; n < lines.Length; n++) {
+				string l = lines[n];
 				if (l.StartsWith("##ElvaTo.CMD##")) {
 					string c = l.Substring(14);
-					if (c.StartsWith("DATE ")) sb.Append("Date: ").Append(c.Substring(5).Trim()).Append("\r\n");
+					if (c.StartsWith("DATE ")) heads.Add("Date: " + c.Substring(5).Trim());
 					else if (c.StartsWith("ID")) {
 						MessageID = "<" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + Guid.NewGuid().ToString("N").Substring(0, 12) + "@" + Environment.MachineName + ">";
-						sb.Append("Message-ID: ").Append(MessageID).Append("\r\n");
+						heads.Add("Message-ID: " + MessageID);
 					}
-					else if (c.StartsWith("MULTIPART-MIXED")) { multipart = true; sb.Append("Content-Type: multipart/mixed; boundary=\"").Append(boundary).Append("\"\r\n"); }
-					else if (c.StartsWith("BOUNDARY--")) sb.Append("--").Append(boundary).Append("--\r\n");
-					else if (c.StartsWith("BOUNDARY")) sb.Append("--").Append(boundary).Append("\r\n");
+					else if (c.StartsWith("MULTIPART-MIXED")) multipart = true;
+					else if (c.StartsWith("Attachment")) { multipart = true; attach.Add(c.Substring(10)); }
+					continue;
+				}
+				if (l.Length == 0) { n++; break; }
+				if (l.StartsWith("X-Subject-encoding:", StringComparison.OrdinalIgnoreCase)) { hdrEnc = l.Substring(19).Trim(); continue; }
+				heads.Add(l);
+			}
+			// 本文
+			bool inPart = false;
+			for (; n < lines.Length; n++) {
+				if (terminate != null && terminate.Value != 0) return -9;
+				string l = lines[n];
+				if (l.StartsWith("##ElvaTo.CMD##BOUNDARY")) {
+					if (l.EndsWith("--")) {
+						foreach (string a in attach) { write(body, "--" + boundary + "\r\n"); if (!writeFilePart(body, a)) return -6; }
+						attach.Clear();
+						write(body, "--" + boundary + "--\r\n");
+					} else {
+						write(body, "--" + boundary + "\r\n");
+					}
+					inPart = true;
+					continue;
+				}
+				if (l.StartsWith("##ElvaTo.CMD##INC")) {
+					if (!writeFilePart(body, l.Substring(17))) return -6;
+					continue;
+				}
+				if (l.StartsWith(".ElvaTo.encodeThis:")) {
+					StringBuilder sb = new StringBuilder();
+					for (n++; n < lines.Length && !lines[n].StartsWith(".ElvaTo.encodeEnd:"); n++) sb.Append(lines[n]).Append("\r\n");
+					string prm = l.Substring(19);
+					byte[] dat = textBytes(sb.ToString(), param(prm, "send-charset") ?? "UTF-8");
+					writeTextPart(body, multipart ? null : heads, prm, dat, param(prm, "as") ?? "text/plain");
+					continue;
+				}
+				if (l.StartsWith(".ElvaTo.include:")) {
+					string prm = l.Substring(16);
+					string t;
+					try { t = File.ReadAllText(param(prm, "file"), enc(param(prm, "src-charset") ?? "UTF-8")); } catch { return -6; }
+					writeTextPart(body, multipart ? null : heads, prm, textBytes(t, param(prm, "send-charset") ?? "UTF-8"), "text/plain");
 					continue;
 				}
 				if (l.StartsWith(".ElvaTo.includeDirect:")) {
-					Match m = Regex.Match(l, "file=\"([^\"]*)\"");
-					Match m2 = Regex.Match(l, "cType=\"([^\"]*)\"");
-					sb.Append("Content-Type: ").Append(m2.Success ? m2.Groups[1].Value : "message/rfc822").Append("\r\n\r\n");
-					try { sb.Append(File.ReadAllText(m.Groups[1].Value.Replace('\\', Path.DirectorySeparatorChar), Encoding.UTF8)).Append("\r\n"); } catch { return -1; }
+					string prm = l.Substring(22);
+					byte[] f;
+					try { f = File.ReadAllBytes(param(prm, "file")); } catch { return -6; }
+					write(body, "Content-Type: " + (param(prm, "cType") ?? "application/octet-stream") + "\r\n\r\n");
+					body.Write(f, 0, f.Length);
+					write(body, "\r\n");
 					continue;
 				}
-				if (inHeader) {
-					if (l.Length == 0) {
-						inHeader = false;
-						if (!multipart) sb.Append("Content-Type: text/plain; charset=\"UTF-8\"\r\nContent-Transfer-Encoding: 8bit\r\n");
-					} else if (l.StartsWith("X-Subject-encoding:", StringComparison.OrdinalIgnoreCase)) {
-						subjEnc = l.Substring(19).Trim();
-						continue;
-					}
+				if (!multipart && !inPart && body.Length == 0 && !heads.Exists(h => h.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))) {
+					// 指示の無い本文は UTF-8
+					StringBuilder sb = new StringBuilder();
+					for (; n < lines.Length; n++) sb.Append(lines[n]).Append("\r\n");
+					writeTextPart(body, heads, "", Encoding.UTF8.GetBytes(sb.ToString().TrimEnd('\r', '\n') + "\r\n"), "text/plain");
+					break;
 				}
-				sb.Append(l).Append("\r\n");
+				write(body, l + "\r\n");
 			}
-			// 非 ASCII のヘッダは encoded-word にする
-			string all = sb.ToString();
-			int hEnd = all.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-			string head = hEnd < 0 ? all : all.Substring(0, hEnd);
-			Encoding enc;
-			try { enc = Encoding.GetEncoding(subjEnc); } catch { enc = Encoding.UTF8; }
-			head = Regex.Replace(head, "^(Subject|From|To|Cc): (.*)$", m => {
-				string v = m.Groups[2].Value;
-				foreach (char ch in v) if (ch > 0x7e) return m.Groups[1].Value + ": =?" + enc.WebName + "?B?" + Convert.ToBase64String(enc.GetBytes(v)) + "?=";
-				return m.Value;
-			}, RegexOptions.Multiline);
-			all = head + (hEnd < 0 ? "" : all.Substring(hEnd));
+			if (attach.Count > 0) {
+				// Attachment 指示で境界線の無い本文: 本文を最初の部分に、ファイルを次の部分に
+				MemoryStream mp = new MemoryStream();
+				write(mp, "--" + boundary + "\r\nContent-Type: text/plain; charset=UTF-8\r\nContent-Transfer-Encoding: 8bit\r\n\r\n");
+				body.WriteTo(mp);
+				foreach (string a in attach) { write(mp, "\r\n--" + boundary + "\r\n"); if (!writeFilePart(mp, a)) return -6; }
+				write(mp, "--" + boundary + "--\r\n");
+				body = mp;
+			}
+			if (multipart) heads.Add("Content-Type: multipart/mixed; boundary=\"" + boundary + "\"");
+			MemoryStream all = new MemoryStream();
+			foreach (string h in heads) write(all, encodeHeader(h, hdrEnc) + "\r\n");
+			write(all, "\r\n");
+			body.WriteTo(all);
 			textFname = Path.Combine(Path.GetDirectoryName(src), prefix + "_" + Path.GetFileName(src));
-			try { File.WriteAllText(textFname, all, new UTF8Encoding(false)); } catch { return -1; }
+			try { File.WriteAllBytes(textFname, all.ToArray()); } catch { return -1; }
 			return 0;
+		}
+
+		private static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
+		private static void write(Stream s, string ascii) { byte[] b = Latin1.GetBytes(ascii); s.Write(b, 0, b.Length); }
+		private static Encoding enc(string name) { try { return Encoding.GetEncoding(name); } catch { return Encoding.UTF8; } }
+		private static byte[] textBytes(string t, string charset) { return enc(charset).GetBytes(t); }
+
+		// 'name=value' または 'name="value"'
+		private static string param(string prm, string name)
+		{
+			Match m = Regex.Match(prm, "(?:^|\\s)" + Regex.Escape(name) + "=(\"([^\"]*)\"|(\\S+))");
+			return m.Success ? (m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value) : null;
+		}
+
+		// ASCII 以外を含むヘッダ値は encoded-word (B) にする
+		private static string encodeHeader(string h, string charset)
+		{
+			int c = h.IndexOf(':');
+			if (c < 0) return h;
+			string v = h.Substring(c + 1).Trim();
+			bool ascii = true;
+			foreach (char ch in v) if (ch > 0x7e) ascii = false;
+			if (ascii) return h;
+			Encoding e = enc(charset);
+			return h.Substring(0, c) + ": =?" + charset + "?B?" + Convert.ToBase64String(e.GetBytes(v)) + "?=";
+		}
+
+		// テキストの部分。heads があれば(単一部分のメール)Content-* はメールのヘッダに入れる
+		private static void writeTextPart(Stream body, List<string> heads, string prm, byte[] dat, string ctype)
+		{
+			string cte = param(prm, "send-ctEnc") ?? "8bit";
+			string cset = param(prm, "send-charset") ?? "UTF-8";
+			List<string> h = new List<string>();
+			h.Add("Content-Type: " + ctype + "; charset=" + cset + (param(prm, "name") != null ? "; name=\"" + param(prm, "name") + "\"" : ""));
+			h.Add("Content-Transfer-Encoding: " + cte);
+			if (param(prm, "cDisposition") != null) h.Add("Content-Disposition: " + param(prm, "cDisposition") + (param(prm, "name") != null ? "; filename=\"" + param(prm, "name") + "\"" : ""));
+			if (heads != null) heads.AddRange(h); else foreach (string l in h) write(body, l + "\r\n");
+			if (heads == null) write(body, "\r\n");
+			if (cte.Equals("base64", StringComparison.OrdinalIgnoreCase)) write(body, Convert.ToBase64String(dat, Base64FormattingOptions.InsertLineBreaks) + "\r\n");
+			else body.Write(dat, 0, dat.Length);
+		}
+
+		// as="ctype" file="path" filename="name" の部分を base64 で
+		private static bool writeFilePart(Stream body, string prm)
+		{
+			string file = param(prm, "file");
+			byte[] f;
+			try { f = File.ReadAllBytes(file); } catch { return false; }
+			string name = param(prm, "filename") ?? Path.GetFileName(file);
+			string ctype = param(prm, "as") ?? MailAnalyze.get_cType(name, "application/octet-stream");
+			string fnEnc = param(prm, "filename-encType") ?? "UTF-8";
+			bool ascii = true;
+			foreach (char ch in name) if (ch > 0x7e || ch < 0x20) ascii = false;
+			string dispName = ascii ? "filename=\"" + name + "\""
+				: param(prm, "cDisposition-rfc2231") == "true" ? MailAnalyze.create_rfc2231filename(name, fnEnc, "filename")
+				: "filename=\"" + encodeHeader("x:" + name, fnEnc).Substring(3) + "\"";
+			string ctName = ascii || param(prm, "cType-rfc2231") != "true" ? "name=\"" + (ascii ? name : encodeHeader("x:" + name, fnEnc).Substring(3)) + "\"" : MailAnalyze.create_rfc2231filename(name, fnEnc, "name");
+			write(body, "Content-Type: " + ctype + "; " + ctName + "\r\nContent-Transfer-Encoding: base64\r\nContent-Disposition: attachment; " + dispName + "\r\n\r\n");
+			write(body, Convert.ToBase64String(f, Base64FormattingOptions.InsertLineBreaks) + "\r\n");
+			return true;
 		}
 
 		/// <summary>
@@ -242,8 +349,8 @@ namespace KjTcpIp
 		{
 			RcptToError.deleteALL_wM();
 			string mail;
-			try { mail = File.ReadAllText(fname, Encoding.UTF8); } catch { return -1; }
-			if (terminateSignal != null && File.Exists(terminateSignal.Replace('\\', Path.DirectorySeparatorChar))) return -9;
+			try { mail = Latin1.GetString(File.ReadAllBytes(fname)); } catch { return -1; }
+			if (terminateSignal != null && File.Exists(terminateSignal)) return -9;
 			int hEnd = mail.IndexOf("\r\n\r\n", StringComparison.Ordinal);
 			if (hEnd < 0) hEnd = mail.IndexOf("\n\n", StringComparison.Ordinal);
 			if (hEnd < 0) return -5;
@@ -274,7 +381,7 @@ namespace KjTcpIp
 			body = Regex.Replace(body.Replace("\r\n", "\n").Replace("\n", "\r\n"), "^\\.", "..", RegexOptions.Multiline);
 			if (!body.EndsWith("\r\n")) body += "\r\n";
 			try {
-				_nc.send(Encoding.UTF8.GetBytes(body));
+				_nc.send(Latin1.GetBytes(body));
 			} catch {
 				return -4;
 			}
@@ -291,6 +398,7 @@ namespace KjTcpIp
 				case -3: return "no recipient was accepted";
 				case -4: return "DATA was rejected or the connection was lost";
 				case -5: return "From or recipients are missing in the mail header";
+				case -6: return "a file to attach or include cannot be read";
 				case -9: return "terminated";
 			}
 			return "error " + code;
