@@ -98,7 +98,8 @@ namespace KjFormClassNs
 		public string ResultFileMode_prefix;
 
 		public int FormWidth { get { return this.Width; } set { this.Width = value; } }
-		public int FormHeight { get { return this.Height; } set { this.Height = value; } }
+		public int FormHeight { get { return this.Height; } set { this.Height = value; _formHeight = value; } }
+		int _formHeight;
 
 		ColorPack _env;
 		string _locationKey;
@@ -502,7 +503,7 @@ namespace KjFormClassNs
 			buttonCancel.SetBounds(w - 92, y + 6, 80, 26);
 			linkHelp.Location = new Point(12, y + 12);
 			this.ClientSize = new Size(w, y + 40);
-			if (this.Height < this.MinimumSize.Height) this.Height = this.MinimumSize.Height;
+			if (this.Height < _formHeight) this.Height = _formHeight;
 
 			for (int i = 1; i <= 3; i++)
 			{
