@@ -24,7 +24,7 @@ namespace BelvaVel{
         }
         while(true){
           object[] tmp_o = null;
-          int resId = _sendOrder.getTop_wM(ref tmp_o); // depend on TCO
+          int resId = _sendOrder.getTop_wM(ref tmp_o, false); // depend on TCO
           if(ElvaTo.DebugNow)log(mn+" Got _sendOrder object, id="+resId);
           if(resId == insInf.netInfo.Id){ // 　自分の注文なので受け取る
             break;

@@ -475,7 +475,7 @@ namespace BelvaVel
 			
 			KjLog stF = new KjLog(stop_list, false);
 			StringUtil ans = stF.readFile_flags( 
-				KjLog.rMode.doubleQuot | KjLog.rMode.wMutex , 0);
+				KjLog.rMode.doubleQuot | KjLog.rMode.wMutex | KjLog.rMode.DummyIfEmpty , 0);
 			stF.Close();
 			
 			// Duplicate entries are collapsed before the file existence check.

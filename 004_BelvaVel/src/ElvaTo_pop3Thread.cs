@@ -609,11 +609,11 @@ namespace BelvaVel {
 		private bool	write_mailList(string fDirToday, string fname) {
 			string	wl_fun	= "[write_mailList][" + fname + "]";
 			MailAnalyze	ma_src	= new MailAnalyze(true, fDirToday, fname, MailAnalyze.DotMode.UNKNOWN);
-			ma_src.log	= _log;
+			ma_src.set_log(_log);
 			byte[]		headerByte;
 			int			bodyPoint;
 			ma_src.analyze_headerOnly(out headerByte, out bodyPoint);
-			log(wl_fun + " boundary=" + ma_src.boundary);
+			log(wl_fun + " boundary=" + ma_src.get_boundary());
 			string	mailList_fname	= _pop3_dirCfg.getValue_ssC("pop3.mailList", null);
 			mailList_fname	= KjLog.convert_Keywords(mailList_fname);
 			if (KjString.isNOZLS(mailList_fname)) {
@@ -632,7 +632,7 @@ namespace BelvaVel {
 			long	dateTick	= ma_src.get_date(_tZone, ref dateYMD, ref dateHMS);
 			string	contentType	= ma_src.get_headerStr("content-type", null, true);
 			string	toAddr		= ma_src.get_toAddress("");
-			string	ReceivedList	= ma_src.ReceivedList;
+			string	ReceivedList	= ma_src.get_ReceivedList();
 
 			long	recvTick	= KjTime.Now;
 			string[]	recvLocal	= KjTime.convTicksToString(recvTick, "//", "::");
