@@ -702,8 +702,9 @@ namespace BelvaVel {
 						}
 						if (st.isEquals(0, "STOP-SERV")) {
 							_onStop(myName);
-							Stop();
 							Dispose(true);
+							// サービスのプロセスを終了 (mono-service は ServiceBase.Stop() では終わらない)
+							Environment.Exit(0);
 							return;
 						}
 						if (_log != null) {
