@@ -2026,7 +2026,7 @@ namespace TorveNix
 			return result;
 		}
 
-		public StringUtil split(string charArray, int num, bool returnNullIfVoid, bool regVoidYes)
+		public StringUtil split(string charArray, int num = 4096, bool returnNullIfVoid = true, bool regVoidYes = false)
 		{
 			StringUtil result = new StringUtil((StringUtil)null, 0);
 			if (NOZLS)
@@ -3650,7 +3650,7 @@ namespace TorveNix
 		/// <summary>
 		/// repeatYes replaces every occurrence; otherwise only the first, through Divide.
 		/// </summary>
-		public bool Replace(string oldStr, string newStr, bool repeatYes)
+		public bool Replace(string oldStr, string newStr, bool repeatYes = true)
 		{
 			if (NOZLS)
 			{
