@@ -41,7 +41,12 @@ namespace SecShare
 		UserCanceled = 90,				// 5a
 		NoRenegotiation = 100,			// 64
 		// following is error code for certificate verification
-		VerifyNG = 128
+		VerifyNG = 128,
+		// names the handshakers use for the codes above
+		ERR_PROTOCOL = UnexpectedMessage,
+		ERR_HELLO = HandshakeFailure,
+		SP_EXPORT_REGULATION = ExportRestriction,
+		ERR_UNKNOW = InternalError
 	} // enum ErrorEnum
 
 } /* namespace SecShare */

@@ -18,7 +18,8 @@ namespace SecShare
 		// following values are for internal use
 		ShuttingDown = 253,
 		ChangeCipherSpec = 254,
-		Nothing = 255
+		Nothing = 255,
+		NoMessage = Nothing
 	} // enum HSmessType
 
 	/// <summary>
@@ -182,6 +183,8 @@ namespace SecShare
 			_fragment[offset + 1] = (byte)(val % 256);
 		} // set_2byteInt
 
+		public void set_UInt16(int offset, int val) { set_2byteInt(offset, val); }
+
 		public int read_1byteInt(int offset)
 		{
 			int result = (int)_fragment[offset];
@@ -278,8 +281,8 @@ namespace SecShare
 		} // get_bodySize
 
 		// Only server_hello method
-		public byte[] get_gmtUnixTime()
-		{
+		public byte[] gmtUnixTime
+		{ get {
 			if (_type == HSmessType.ServerHello)
 			{
 				if (_fragment == null || _fragment.Length < 6)
@@ -294,10 +297,10 @@ namespace SecShare
 			{
 				return null;
 			}
-		} // get_gmtUnixTime
+		} } // get_gmtUnixTime
 
-		public byte[] get_randomBytes()
-		{
+		public byte[] randomBytes
+		{ get {
 			if (_type == HSmessType.ServerHello)
 			{
 				if (_fragment == null || _fragment.Length < 34)
@@ -312,10 +315,10 @@ namespace SecShare
 			{
 				return null;
 			}
-		} // get_randomBytes
+		} } // get_randomBytes
 
-		public byte[] get_sessionID()
-		{
+		public byte[] sessionID
+		{ get {
 			if (_type == HSmessType.ServerHello)
 			{
 				if (_fragment == null || _fragment.Length < 35)
@@ -338,10 +341,10 @@ namespace SecShare
 			{
 				return null;
 			}
-		} // get_sessionID
+		} } // get_sessionID
 
-		public CipherFlags get_cipherType()
-		{
+		public CipherFlags cipherType
+		{ get {
 			if (_type == HSmessType.ServerHello)
 			{
 				// Every failure returns the all-ones flag value, so callers must check for it
@@ -363,7 +366,7 @@ namespace SecShare
 			{
 				return unchecked((CipherFlags)(-1)); // error
 			}
-		} // get_cipherType
+		} } // get_cipherType
 
 		public byte verMajor
 		{
@@ -406,10 +409,10 @@ namespace SecShare
 		/// <summary>
 		/// Only null compression is supported, so this ignores the message content.
 		/// </summary>
-		public CipherFlags get_compressionType()
-		{
+		public CipherFlags compressionType
+		{ get {
 			return CipherFlags.NullCompressionMethod;
-		} // get_compressionType
+		} } // get_compressionType
 
 	} /* class HandshakeMessage */
 

@@ -42,6 +42,10 @@ namespace SecShare
 		Local,
 		Remote,
 		LocalRemote,
-		All
+		All,
+		// names the handshakers use: every hash, all but the CertificateVerify one, the remote ones only
+		ALL = All,
+		NO_CERTSIGN = LocalRemote,
+		NO_MD5SHA = Remote
 	} // HasbriroLin
 } // Namespace
