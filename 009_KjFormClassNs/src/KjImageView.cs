@@ -1501,7 +1501,7 @@ public class KjImageView : System.Windows.Forms.Form
 	}
 	private void menuItem10_Ev( object sender, MessageConfEventArgs e ){
 		try{
-		if( e.Result != MessageConfEventArgs.ConfirmCode.OK ){ return; }
+		if( e.Result != MessageConfEventArgs.ConfirmCode.Yes ){ return; }
 		//　削除キャンセルされたなら、削除しない
 		//  以下、実際にファィル削除
 		menuItem10.Enabled = false;
