@@ -267,6 +267,7 @@ namespace KjTcpIp {
         byte[] Buffer = new byte[256];
         nBytes = 0;
 
+      rcvAgain:
         IAsyncResult ar = null; 
         bool isRcvEnd = false;
         try {
@@ -320,6 +321,8 @@ namespace KjTcpIp {
         // and code sit at offsets 20 and 21, which is why fewer than 24 bytes is refused.
         _resultType = (Int32)Buffer[20];
         _resultCode = (Int32)Buffer[21];
+        // On Linux a raw socket also receives the echo request itself when the host is local.
+        if ( _resultType == ICMP_ECHO ){ goto rcvAgain; }
         // Type 0 is an echo reply; any other type is reported with its code as an error reply.
         if ( _resultType == 0 ){ //normal
           closeSocket();

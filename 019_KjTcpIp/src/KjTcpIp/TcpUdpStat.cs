@@ -54,6 +54,8 @@ namespace KjTcpIp
 		// ret == null : error には "NG:..." が入る
 		public static IPEndPoint get_ipEndpointIpv4(string host, int port, ref string error)
 		{
+			// No host: the endpoint to listen or receive on (KjPing's receive side, servers).
+			if (host == null) return new IPEndPoint(IPAddress.Any, port);
 			IPAddress ip = get_ipv4Address(host);
 			if (ip == null) {
 				error = "NG: cannot resolve \"" + host + "\" to IPv4.";

@@ -1,0 +1,26 @@
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace Suite.Tests.Misc
+{
+    /// <summary>Paths in the checkout, and the loopback stand-ins the Misc tests start.</summary>
+    static class MiscRepo
+    {
+        public static string Root([CallerFilePath] string here = null)
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", ".."));
+        }
+
+        /// <summary>Starts stubs/whois/whois_standin.py on 127.0.0.1:port with its data file.</summary>
+        public static Process StartWhois(int port)
+        {
+            string dir = Path.Combine(Root(), "stubs", "whois");
+            var p = Process.Start(new ProcessStartInfo("python3", "whois_standin.py " + port + " whois_data.txt")
+            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true });
+            p.StandardOutput.ReadLine();   // "whois stand-in on ..." once it listens
+            return p;
+        }
+    }
+}

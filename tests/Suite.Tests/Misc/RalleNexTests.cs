@@ -1,0 +1,105 @@
+using System.IO;
+using RalleNex;
+using Suite.Tests.TorveNix;
+using TorveNix;
+using Xunit;
+
+namespace Suite.Tests.Misc
+{
+    public class RalleNexTests
+    {
+        [Fact]
+        public void IpRangeDbFindsTheNarrowestRangeAndKeepsOneEntryPerRange()
+        {
+            var db = new IpRangeDB(false);
+            int wide = db.addNetRangeDirect_nM(new NetInfo("10.0.0.0-10.255.255.255", "WIDE", -1));
+            int narrow = db.addNetRangeDirect_nM(new NetInfo("10.1.2.0-10.1.2.255", "NARROW", -1));
+            Assert.Equal(db.NullIndex, db.addNetRangeDirect_nM(new NetInfo("not an ip", null, 0)));
+
+            NetInfo f;
+            Assert.Equal(narrow, db.getNarrowerRange("10.1.2.3", out f));
+            Assert.Equal("NARROW", f.NetName);
+            Assert.Equal(wide, db.getNarrowerRange(new NetInfo("10.1.0.0-10.1.3.255", null, 0), out f));
+            Assert.Equal(db.NullIndex, db.getNarrowerRange("11.0.0.1", out f));
+            Assert.Null(f);
+
+            // the same range again replaces the entry in place
+            Assert.Equal(narrow, db.addNetRange_wM(new NetInfo("10.1.2.0-10.1.2.255", "N2", 1), false));
+            Assert.Equal(2, db.Length);
+            Assert.Equal("N2", db.getInfo_nM(narrow).NetName);
+            Assert.True(db.setAttribute_black_wM(narrow));
+            Assert.Equal(2, db.collectByAttribute_wM(-1).Length);
+
+            // the upper ranges of a single address, and deleting those that hold it
+            int tIdx;
+            Assert.Equal(2, db.collectUpperRange_wM(new NetInfo("10.1.2.9", null, 0), out tIdx).Length);
+            Assert.Equal(narrow, tIdx);
+            Assert.True(db.deleteAllRanges_between_wM(new NetInfo("10.1.2.9", null, 0)));
+            Assert.Equal(0, db.Length);
+        }
+
+        [Fact]
+        public void SpamCheckerCachesAreSavedAndLoaded()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                string bl = t.Dir + "\\bl.txt", al = t.Dir + "\\al.txt";
+                var sc = new SpamChecker(null, bl, al, null, false, "nslookup", null);
+                sc.IpRangeList.addNetRangeDirect_nM(new NetInfo("192.0.2.0-192.0.2.255", "BAD-NET", -1));
+                sc.IpRangeList.addNetRangeDirect_nM(new NetInfo("203.0.113.0-203.0.113.255", "OK-NET", 1));
+                Assert.False(sc.add_whiteIp("203.0.113.5", "APNIC"));   // a registry name is refused
+                sc.saveCacheFile();
+
+                var sc2 = new SpamChecker(null, bl, al, null, false, "nslookup", null);
+                Assert.Equal("BAD-NET", sc2.isBlackIp("192.0.2.7").NetName);
+                Assert.Null(sc2.isBlackIp("203.0.113.7"));
+                Assert.Equal("OK-NET", sc2.isAllowedIp("203.0.113.7").NetName);
+
+                SSSutil rslt;
+                Assert.True(sc2.isBlack("192.0.2.7,10.0.0.1", out rslt, null, true));
+                Assert.Equal("1", rslt.get_nM(0)[0]);
+                Assert.Equal("2", rslt.get_nM(1)[0]);   // a local address
+                sc2.saveCacheFile();
+            }
+        }
+
+        /// <summary>
+        /// .ci/run maps 99.2.0.192.bl.test to 127.0.0.2 in /etc/hosts (a DNSBL answer); the
+        /// reversed name of 192.0.2.98 resolves to nothing.
+        /// </summary>
+        [Fact]
+        public void DnsblListsHitsAndPassesMisses()
+        {
+            var sc = new SpamChecker(null, null, null, null, false, "nslookup", null);
+            string[] r;
+            Assert.True(sc.isBlackListed("bl.test", "192.0.2.99", false, out r));
+            Assert.Equal(new[] { "1", "192.0.2.99", "bl.test", "127.0.0.2" }, r);
+            Assert.False(sc.isBlackListed("bl.test", "192.0.2.98", false, out r));
+            Assert.Equal("0", r[0]);
+        }
+
+        [Fact]
+        public void WhoisAnswersFromTheStandInAreParsed()
+        {
+            using (var t = new TorveNixTestDir())
+            using (var stub = MiscRepo.StartWhois(4343))
+            {
+                try
+                {
+                    string db = Path.Combine(MiscRepo.Root(), "stubs", "whois", "tcpClient.inf");
+                    WhoIs.init_whoIsDb(null, db, t.Dir + "\\admin.txt", t.Dir + "\\admin2.txt", t.Dir + "\\ccTld.txt", t.Dir + "\\ccTldName.txt");
+                    var w = new WhoIs(null, t.Dir);
+                    WhoisResultEventArgs e = w.Search_exec("192.0.2.7", 3);
+                    Assert.True(e.Result);
+                    string[] n = e.getNetName();
+                    Assert.Equal("TEST-NET-1", n[0]);
+                    Assert.Equal("192.0.2.0 - 192.0.2.255", n[1]);
+
+                    e = w.Search_exec("203.0.113.1", 3);
+                    Assert.Equal(0, e.Info.Length);   // "% No entries found" holds no record
+                }
+                finally { stub.Kill(); }
+            }
+        }
+    }
+}
