@@ -211,7 +211,7 @@ namespace TorveNix
 		/// Files of the folder matching pattern (null: all). With olderThanSec > 0 only files whose
 		/// last write is at least that many seconds ago.
 		/// </summary>
-		public static StringUtil get_fileList(string dir, string pattern, int olderThanSec = -1)
+		public static StringUtil get_fileList(string dir, string pattern, long olderThanSec = -1)
 		{
 			StringUtil su = null;
 			get_fileList(dir, pattern, olderThanSec, ref su);
@@ -220,7 +220,7 @@ namespace TorveNix
 		/// <summary>
 		/// get_fileList into su; "OK:" or "NG: reason".
 		/// </summary>
-		public static string get_fileList(string dir, string pattern, int olderThanSec, ref StringUtil su)
+		public static string get_fileList(string dir, string pattern, long olderThanSec, ref StringUtil su)
 		{
 			su = new StringUtil(null, 0);
 			try
