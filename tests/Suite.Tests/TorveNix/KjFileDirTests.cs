@@ -45,6 +45,15 @@ namespace Suite.Tests.TorveNix
                 Assert.Equal(t.Dir + "\\a\\b\\new.mail.txt", KjDir.get_fileList_recur(t.Dir, "new.*").getTop(true));
                 Assert.Equal(1, KjDir.get_dirList(t.Dir).Length);
 
+                // a [YYYYMMDD] name is expanded the same way when written and when looked up
+                string dated = t.Dir + "\\log_[YYYYMMDD].txt";
+                kl = new KjLog(dated, false);
+                Assert.True(kl.writeText_openAfresh("UTF-8", true));
+                kl.Close();
+                Assert.False(KjFile.Exists(dated, false));
+                Assert.True(KjFile.Exists(ref dated, true));
+                Assert.Equal(t.Dir + "\\log_" + KjString.get_YYYYMMDD(null) + ".txt", dated);
+
                 Assert.True(KjDir.deleteDirectory(t.Dir + "\\a", true));
                 Assert.False(KjDir.Exists(sub));
                 Assert.True(KjFile.Delete(f));
