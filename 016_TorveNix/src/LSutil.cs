@@ -293,7 +293,7 @@ namespace TorveNix {
         /// A stored value equal to the list's default is treated as missing and the caller's
         /// default is returned.
         /// </summary>
-        public long getLong_nM(int idx, long def) {
+        public long getLong_nM(int idx, long def = -1) {
             long lv = _lu0.getLong(idx);
             if (_lu0.DefValue == lv) {
                 return def;
