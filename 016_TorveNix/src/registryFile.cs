@@ -140,7 +140,7 @@ public class registryFile{
   public bool get_flag(string key, ref bool val){
     return get_asBool(key, ref val);
   }
-  public int get_asInt(string key, int def){
+  public int get_asInt(string key, int def = -1){
     int v;
     if(int.TryParse((getString(key, null) ?? "").Trim(), out v)){ return v; }
     return def;
