@@ -1,0 +1,237 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Suite.Tests.Service
+{
+	/// <summary>The service started as mono-service starts it (OnStart), with a data folder made like the README's.</summary>
+	public class ElvaToFixture : IDisposable
+	{
+		class Svc : BelvaVel.ElvaTo
+		{
+			public void Start() { OnStart(new string[0]); }
+			public void Halt() { OnStop(); }
+		}
+
+		public const int HttpPort = 15678, HttpsPort = 16789, WebPort = 18080;
+		public readonly string Home = Path.Combine(Path.GetTempPath(), "elvato_" + Guid.NewGuid().ToString("N"));
+		public readonly KjUdp.UdpRecv View;
+		public int WebHits;
+		volatile bool _closing;
+		readonly Svc _svc = new Svc();
+		readonly HttpListener _web = new HttpListener();
+
+		public ElvaToFixture()
+		{
+			string ctrl = Path.Combine(Home, "ctrl");
+			Directory.CreateDirectory(Path.Combine(ctrl, "antiAdList"));
+			Directory.CreateDirectory(Path.Combine(Home, "mail1"));
+			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ELVATO_HOME.cfg"), Home);
+			File.WriteAllText(Path.Combine(ctrl, "ElvaTo.cfg"),
+				"ElvaTo.Recv.port: 19300\nProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + HttpsPort
+				+ "\nElvaTo.pfx.file: \"" + ctrl + "/ElvaTo.pfx\"\npop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n");
+			File.WriteAllText(Path.Combine(ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
+			File.WriteAllText(Path.Combine(ctrl, "antiAd.txt"), "* /ads/ +\n");
+			File.WriteAllBytes(Path.Combine(ctrl, "antiAd.gif"), Gif);
+			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageTop._html"), "<html><body>");
+			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageBottom._html"), "</body></html>");
+			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"),
+				"# schedule\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
+			File.WriteAllText(Path.Combine(Home, "mail1", "pop3.cfg"),
+				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: testuser\npop3.pass: testpass\npop3.deleteMail: no\n"
+				+ "pop3.fileDir: \"" + Home + "/mail1/fileDir\"\npop3.mailList: \"" + Home + "/mail1/mailList.xml\"\n");
+			// the HTTPS side's certificate, with the program's own default password
+			Process.Start(new ProcessStartInfo("openssl", "pkcs12 -export -legacy -in /tmp/suite_tls/cert.pem -inkey /tmp/suite_tls/key.pem"
+				+ " -out " + ctrl + "/ElvaTo.pfx -passout pass:<PFX_PASSWORD>") { UseShellExecute = false }).WaitForExit();
+			// one mail for the POP3 job
+			string maildir = "/tmp/suite_dovecot/home/testuser/Maildir/new/";
+			if (Directory.Exists(maildir))
+				File.WriteAllText(maildir + Guid.NewGuid().ToString("N") + ".svc", "From: s@example.com\r\nTo: testuser@example.com\r\nSubject: svc-test\r\n\r\nbody\r\n");
+
+			// the GUI's end of the UDP channel: the service reads its port from UDP_COMMAND_PORT_VIEW.txt
+			View = new KjUdp.UdpRecv("VIEW", 19400, 50, null);
+			View.portInfoFile_Create(Home);
+			new Thread(() => { while (!_closing && View.recvAndDecode() >= 0) { } }) { IsBackground = true }.Start();
+
+			_web.Prefixes.Add("http://127.0.0.1:" + WebPort + "/");
+			_web.Start();
+			new Thread(Web) { IsBackground = true }.Start();
+
+			_svc.Start();
+		}
+
+		public static readonly byte[] Gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
+
+		void Web()
+		{
+			while (_web.IsListening)
+			{
+				try
+				{
+					HttpListenerContext c = _web.GetContext();
+					Interlocked.Increment(ref WebHits);
+					byte[] b = Encoding.ASCII.GetBytes("hello from " + c.Request.Url.AbsolutePath);
+					c.Response.ContentType = "text/plain";
+					c.Response.ContentLength64 = b.Length;
+					c.Response.OutputStream.Write(b, 0, b.Length);
+					c.Response.Close();
+				}
+				catch { }
+			}
+		}
+
+		/// <summary>One request through the proxy on a fresh connection; returns the raw reply.</summary>
+		public static byte[] Request(int port, string request)
+		{
+			using (var tc = new TcpClient("127.0.0.1", port))
+			{
+				tc.ReceiveTimeout = 15000;
+				Stream s = tc.GetStream();
+				byte[] r = Encoding.ASCII.GetBytes(request);
+				s.Write(r, 0, r.Length);
+				return ReadReply(s);
+			}
+		}
+
+		/// <summary>Reads header and body (Content-Length, or until the peer closes).</summary>
+		public static byte[] ReadReply(Stream s)
+		{
+			var ms = new MemoryStream();
+			byte[] buf = new byte[8192];
+			int len = -1, n;
+			while (len < 0 || ms.Length < len)
+			{
+				try { n = s.Read(buf, 0, buf.Length); } catch (IOException) { break; }
+				if (n <= 0) break;
+				ms.Write(buf, 0, n);
+				string text = Encoding.ASCII.GetString(ms.ToArray());
+				int hEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+				int cl = text.IndexOf("\r\nContent-Length:", StringComparison.OrdinalIgnoreCase);
+				if (len < 0 && hEnd > 0 && cl > 0 && cl < hEnd)
+					len = hEnd + 4 + int.Parse(text.Substring(cl + 17, text.IndexOf('\r', cl + 2) - cl - 17).Trim());
+			}
+			return ms.ToArray();
+		}
+
+		public void Dispose()
+		{
+			_closing = true;
+			try { _svc.Halt(); } catch { }
+			try { _web.Stop(); } catch { }
+			try { View.close("test"); } catch { }
+		}
+	}
+
+	public class ElvaToServiceTests : IClassFixture<ElvaToFixture>
+	{
+		readonly ElvaToFixture _f;
+		public ElvaToServiceTests(ElvaToFixture f) { _f = f; }
+
+		static string Get(string url)
+		{
+			return "GET " + url + " HTTP/1.1\r\nHost: " + new Uri(url).Authority + "\r\nConnection: close\r\n\r\n";
+		}
+
+		[Fact]
+		public void ProxiedGetReachesTheWebServer()
+		{
+			string r = Encoding.ASCII.GetString(ElvaToFixture.Request(ElvaToFixture.HttpPort,
+				Get("http://127.0.0.1:" + ElvaToFixture.WebPort + "/index.html")));
+			Assert.StartsWith("HTTP/1.1 200", r);
+			Assert.EndsWith("hello from /index.html", r);
+		}
+
+		[Fact]
+		public void ListedUrlsAreAnsweredLocally()
+		{
+			int hits = _f.WebHits;
+			byte[] img = ElvaToFixture.Request(ElvaToFixture.HttpPort, Get("http://127.0.0.1:" + ElvaToFixture.WebPort + "/ads/banner.gif"));
+			string head = Encoding.ASCII.GetString(img);
+			Assert.Contains("Content-Type: image/gif", head);
+			byte[] tail = new byte[ElvaToFixture.Gif.Length];
+			Array.Copy(img, img.Length - tail.Length, tail, 0, tail.Length);
+			Assert.Equal(ElvaToFixture.Gif, tail);
+			string page = Encoding.ASCII.GetString(ElvaToFixture.Request(ElvaToFixture.HttpPort,
+				Get("http://127.0.0.1:" + ElvaToFixture.WebPort + "/ads/page.html")));
+			Assert.EndsWith("<html>AntiAd</html>", page);
+			Assert.Equal(hits, _f.WebHits);
+		}
+
+		[Fact]
+		public void ConnectTunnelsTlsWithTheServiceCertificate()
+		{
+			using (var tc = new TcpClient("127.0.0.1", ElvaToFixture.HttpsPort))
+			{
+				tc.ReceiveTimeout = 15000;
+				NetworkStream ns = tc.GetStream();
+				byte[] c = Encoding.ASCII.GetBytes("CONNECT 127.0.0.1:11443 HTTP/1.1\r\nHost: 127.0.0.1:11443\r\n\r\n");
+				ns.Write(c, 0, c.Length);
+				byte[] buf = new byte[256];
+				string reply = Encoding.ASCII.GetString(buf, 0, ns.Read(buf, 0, buf.Length));
+				Assert.StartsWith("HTTP/1.1 200", reply);
+				using (var ssl = new SslStream(ns, false, (a, b, d, e) => true))
+				{
+					ssl.AuthenticateAsClient("127.0.0.1", null, System.Security.Authentication.SslProtocols.Tls, false);
+					byte[] g = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1:11443\r\nConnection: close\r\n\r\n");
+					ssl.Write(g, 0, g.Length);
+					string r = Encoding.ASCII.GetString(ElvaToFixture.ReadReply(ssl));
+					Assert.StartsWith("HTTP/1.0 200", r);	// openssl s_server -www status page
+					Assert.Contains("s_server", r);
+				}
+			}
+		}
+
+		string WaitForFetchedMail()
+		{
+			string dir = Path.Combine(_f.Home, "mail1", "fileDir");
+			for (int i = 0; i < 300; i++)
+			{
+				if (File.Exists(Path.Combine(_f.Home, "mail1", "mailList.xml.use")) && Directory.Exists(dir)
+					&& Directory.GetFiles(dir, "pop3_*.txt", SearchOption.AllDirectories).Length > 0)
+					return dir;
+				Thread.Sleep(100);
+			}
+			return null;
+		}
+
+		[Fact]
+		public void Pop3FetchStoresTheMailsInTheMailFolder()
+		{
+			string dir = WaitForFetchedMail();
+			Assert.NotNull(dir);
+			bool found = false;
+			foreach (string f in Directory.GetFiles(dir, "pop3_*.txt", SearchOption.AllDirectories))
+				found |= File.ReadAllText(f).Contains("Subject: svc-test");
+			Assert.True(found);
+		}
+
+		[Fact]
+		public void MailListRequestIsAnsweredWithTheListXml()
+		{
+			Assert.NotNull(WaitForFetchedMail());
+			int serv = KjUdp.UdpRecv.portInfoFile_Read(_f.Home, "SERV");
+			Assert.True(_f.View.putMessage("mailList+++mail1+++", 3, "127.0.0.1", serv));
+			string xml = null;
+			for (int i = 0; i < 150 && xml == null; i++)
+			{
+				_f.View.sendMan(4);
+				Thread.Sleep(100);
+				global::TorveNix.StringUtil m = _f.View.getMessage(true, true);
+				string msg = m == null ? null : m.getString(2);
+				if (msg != null && msg.StartsWith("@mailList+++", StringComparison.Ordinal))
+					xml = msg;
+			}
+			Assert.NotNull(xml);
+			string[] p = xml.Split(new[] { "+++" }, StringSplitOptions.None);
+			Assert.Equal("OK", p[1]);
+			Assert.Equal("mail1", p[2]);
+			Assert.Contains("<subject>svc-test</subject>", File.ReadAllText(p[3].Replace('\\', '/')));
+		}
+	}
+}
