@@ -1746,7 +1746,7 @@ namespace twitteryGirls
         /// ignored, so positions only move forward. Example: stored 500, id 400 without force keeps
         /// 500; with force stores 400.
         /// </summary>
-        public void LatestId_set(string target_screen_name, long id, bool force)
+        public void LatestId_set(string target_screen_name, long id, bool force = false)
         {
             string mName = null;
 

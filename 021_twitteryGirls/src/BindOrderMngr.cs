@@ -5,7 +5,6 @@
 using System;
 using System.Collections;
 using TorveNix;
-using ProserpineMacroEx;
 
 namespace twitteryGirls
 {

@@ -289,8 +289,8 @@ namespace twitteryGirls
 				// A null or empty tab name selects the all-tab file in TwitDir instead of the
 				// per-tab folder. moveTweetCommonByScrname_th passes null here.
 				if(string.IsNullOrEmpty(pageId_str)){//共通フィルタ
-					string fname=_f1.TwitDir + @"\snFilter.bin";
-					return save_filterFile(fname,true,info);//v7.13 bool bkup,
+					string fname1=_f1.TwitDir + @"\snFilter.bin";
+					return save_filterFile(fname1,true,info);//v7.13 bool bkup,
 				}
 				//個別フィルタ
 				string fileName=KjString.FilenameCharsConvert(pageId_str,2);//タブ名変換
@@ -311,8 +311,8 @@ namespace twitteryGirls
 				// Same split as save_tabFilterSnam. It writes txFilter.bin for all tabs and
 				// '<tab>.tx.bin' for a single tab.
 				if(string.IsNullOrEmpty(pageId_str)){//共通フィルタ
-					string fname=_f1.TwitDir + @"\txFilter.bin";
-					return save_filterFile(fname,true,info);//v7.13 bool bkup,
+					string fname1=_f1.TwitDir + @"\txFilter.bin";
+					return save_filterFile(fname1,true,info);//v7.13 bool bkup,
 				}
 				//個別フィルタ
 				string fileName=KjString.FilenameCharsConvert(pageId_str,2);//タブ名変換
@@ -669,7 +669,7 @@ namespace twitteryGirls
 		}//end of getScreenName_fromString
 
 		//入力文字から、screenNameであると予想される部分文字列を抽出する
-		public string getScreenName_fromClipboard(string clipboard_str)
+		public string getScreenName_fromClipboard(string clipboard_str = null)
 		{
 			//入力文字
 			KjString kjs=null;
@@ -720,7 +720,7 @@ namespace twitteryGirls
 		}//end of getScreenName_fromClipboard
 
 		//「Text」エディットボックスの選択文字列
-		public string getScreenName_grBox1MsgboxSelectedText(int pageId)
+		public string getScreenName_grBox1MsgboxSelectedText(int pageId = -1)
 		{
 			try{
 				//オブジェクト取得
@@ -1061,7 +1061,7 @@ namespace twitteryGirls
 		}//end of collectScreenNames
 
 		//スクリーンネーム入力欄の設定
-		public void setScrnameParamSettings(ref KjInputForm f,int idx)
+		public void setScrnameParamSettings(ref KjInputForm f,int idx = 1)
 		{
 			// Sets the trim and tail character sets for input idx, ASCII mode '_', bad character
 			// '@' and a length range of 3 to 16. It then hooks setScrnameParamSettings_onPaste for

@@ -23,14 +23,9 @@ using System.Text.RegularExpressions;
 using TorveNix;
 using KjFormClassNs;
 using PellaLin;
-using KjUrlShorteningNs;
-using AntiAdAmazon;
 using oAuthTwit;
-using Json = KjJsonNs.Simple;
 using Regexp = System.Text.RegularExpressions.Regex;
 using IOPath = System.IO.Path;
-using WshLib = IWshRuntimeLibrary;
-using HttpReqParam = KjFormClassNs.webPageFormParams;
 
 
 

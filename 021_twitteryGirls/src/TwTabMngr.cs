@@ -19,25 +19,13 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.XPath;
 
-using webPageFormParams;
-using KjFormMsgBox;
 using KjTemporaryTableNs;
-using KjFormShortcutNs;
-using KjFormPopupMessage = KjFormPopupMessageNs.KjFormPopupMessge;
-using KjFormInput = KjFormInputNs.KjFormInput;
-using KjWebUtil;
 using oAuthTwit;
 using TorveNix;
 using KjFormTextBoxNs;
-using KjFormSelect;
-using KjFormMultiSelect;
 
-using ProserpineMacroEx;
-using KjMacro;
 
-using KjFormImages;
 
-using KjJsonW;
 
 
 namespace twitteryGirls
@@ -985,7 +973,7 @@ namespace twitteryGirls
 		/// WriteTabId and 1 are matched first. Then an id below 1, 0 included, is replaced by the
 		/// selected tab's id and resolved only through get_TwTab.
 		/// </summary>
-		public TextBox get_grBox1_messageTbox(int pageId)
+		public TextBox get_grBox1_messageTbox(int pageId = -1)
 		{
 			string mida = "[get_grBox1_messageTbox]";
 			try{

@@ -35,6 +35,8 @@ namespace twitteryGirls
 			Tw_All = 0x00,
 			Tw_Public = 0x02,
 			OTH_TL = 0x06,
+			One = 0x00,
+			RTW_Fav = 0x08,
 		};
 
 		/// <summary>"HOME TL"</summary>

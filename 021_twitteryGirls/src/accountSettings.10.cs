@@ -16,7 +16,6 @@ using System.Windows.Forms;
 using System.Text;
 using TorveNix;
 using KjFormClassNs;
-using webPageFormParams;
 
 namespace twitteryGirls
 {

@@ -20,7 +20,6 @@ using System.Windows.Forms;
 
 using TorveNix;
 using KjFormClassNs;
-using KjTemporaryTable;
 
 
 namespace twitteryGirls

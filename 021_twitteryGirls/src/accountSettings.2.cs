@@ -11,17 +11,10 @@
  */
 using KjFormClassNs;
 using TorveNix;
-using KjTcpIpClassNs;
-using oAuthTwitNs;
 using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Threading;
-using WpfPlayerNs;
-using yobiLogObjNs;
-using KjXmlObjectNs;
-using FormMacroNs;
-using AntiSpamFilterNs;
 
 namespace twitteryGirls
 {

@@ -22,12 +22,10 @@ using TorveNix;
 using KjTcpIp;
 using PellaLin;
 
-using KjFormImagesNs;
 using KjFormTextBoxNs;
 
 
 using System.Net.NetworkInformation;
-using AntiAdAmzNs;
 
 
 namespace twitteryGirls {

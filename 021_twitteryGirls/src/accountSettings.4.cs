@@ -21,11 +21,6 @@ namespace twitteryGirls
 {
 	public partial class accountSettings
 	{
-		/// <summary>
-		/// Main form used for account and profile lookups, error-text extraction, message display,
-		/// the environment registry and the RemoveToday list.
-		/// </summary>
-		private twGirlsForm _f1;
 
 		#region "follow/unfollow"
 		///<summary>

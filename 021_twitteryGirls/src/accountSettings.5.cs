@@ -50,7 +50,7 @@ namespace twitteryGirls {
 			// When check1 equals 1, every registered account is tried; if that list is null, or
 			// check1 has any other value, a one-item list with the Select1 account is built
 			// instead, so the loop always has at least one name.
-			if (ev2.check1 == 1) targetName = _f1.MyAccounts.MyLongnameList;
+			if (ev2.check1 == 1) targetName = _f1.MyAccounts.get_MyLongnameList();
 			if( targetName == null ) {
 				targetName = new StringUtil(null);
 				targetName.add( ev2.Select1 );
@@ -75,7 +75,7 @@ namespace twitteryGirls {
 				}
 
 				// 取得した oAuthTwitter
-				oAuthTwitter	oat = ac.oAuthTwitter;
+				oAuthTwitter	oat = ac.get_oAuthTwitter();
 				if (oat == null) {
 					_f1.showUserMessage_cft("!アカウント「"+longName+"」のoAuthTwitterがありません"
 						,"oAuthTwitter NotFound: "+longName ,false); continue;

@@ -412,7 +412,7 @@ namespace twitteryGirls
         /// </summary>
         public string get_followInfo(string longName, string scr_name, bool followingMode,
                                ref twUsersShow us_target,
-                               int add_count, out Hashtable infoTable, bool subInfo, int pgsMsg)
+                               int add_count, out Hashtable infoTable, bool subInfo, int pgsMsg = 50)
         {   // v170620
             string t1 = "[get_followInfo]";
             infoTable = null;

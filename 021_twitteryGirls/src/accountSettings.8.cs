@@ -15,9 +15,6 @@ using System.Threading;
 using System.Windows.Forms;
 using TorveNix;
 using KjFormClassNs;
-using ProserpineMacroNs;
-using url = KjUrlShortening.Url;
-using bitly = KjUrlShortening.bitly;
 using KjJson;
 
 namespace twitteryGirls

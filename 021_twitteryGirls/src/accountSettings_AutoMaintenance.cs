@@ -16,12 +16,8 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Collections;
 using oAuthTwit;
-using KjCountryCodeNs;
 using KjFormClassNs;
 using TorveNix;
-using KjConvNs;
-using KjNDumperNs;
-using KjTcpIpNs;
 
 
 namespace twitteryGirls

@@ -21,8 +21,6 @@ using KjColor = System.Drawing.Color;
 using TorveNix;
 
 using KjFormClassNs;
-using KjMacros;
-using KjData;
 
 namespace twitteryGirls
 {

@@ -321,5 +321,90 @@ namespace twitteryGirls
 			return getAccount(f1, account_str);
 			}catch{ return null; }
 		}
+		//-------------------------------------------------
+		// サブアカウントでリツイート(またはQT)する。
+		// vals7: [0]name [1]id [2]text [3]screen name of the post.
+		// loop_count sub-accounts are taken at random, each used once.
+		//-------------------------------------------------
+		public string exec(int rtfvMode, string[] vals7, int pageId, string comment, bool with_add_fav, int loop_count)
+		{
+			string me = "[exec]";
+			try{
+			StringUtil files = collectAccounts(_f1);
+			if(files == null) return KjString.NG_PREFIX + " no sub-account";
+			System.Collections.Generic.List<string> pool = new System.Collections.Generic.List<string>();
+			string f;
+			while((f = files.getTop(true)) != null) pool.Add(f);
+			Random rnd = new Random();
+			string ret = KjString.OK_PREFIX;
+			for(int i=0; i<loop_count && pool.Count > 0; i++){
+				int k = rnd.Next(pool.Count);
+				AccountContainer ac = new AccountContainer(_f1, pool[k]);
+				pool.RemoveAt(k);
+				string r;
+				if(comment == null){
+					r = _f1.status_retweet_cft(rtfvMode, ac, vals7, pageId, true);
+				}else{
+					r = _f1.postBot_postTweet_cft(ac, comment + " RT @" + vals7[3] + ": " + vals7[2], false, 0, vals7[1]);
+					if(with_add_fav && !r.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
+						r = _f1.status_retweet_cft(2, ac, vals7, pageId, true);
+				}
+				log(me + " " + ac.LongName + ": " + r);
+				if(r.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal)) ret = r;
+			}
+			return ret;
+			}catch(Exception ex){
+				eLog(me + ex.ToString());
+				return KjString.NGEX_PREFIX + ex.ToString();
+			}
+		}
+
+		//-------------------------------------------------
+		// サブアカウントを選んでツイートするダイアログ。
+		//-------------------------------------------------
+		public void tweetByRtAccoutsDialog(string preSelect)
+		{
+			try{
+			StringUtil scrnames = new StringUtil(null, 0);
+			collectAccountInfo(_f1, ref scrnames);
+			if(scrnames.Length < 1){
+				_f1.showUserMessage_cft("サブアカウントがありません。(No sub-account in " + _f1.AccountDir + @"\RT)", "No sub-account", false);
+				return;
+			}
+			KjFormClassNs.KjInputForm form = new KjFormClassNs.KjInputForm(_f1.Left + 10, _f1.Top + 10,
+				"サブアカウントでツイートします。", "Tweet by Sub-Accounts", _f1.Env);
+			form.set_selectList(1, ref scrnames, "Account: サブアカウント", true);
+			if(preSelect != null) form.set_selectDefault(1, preSelect);
+			StringUtil su2 = new StringUtil(null, 0);
+			su2.add("");
+			form.set_selectList(2, ref su2, "Tweet: ツイート");
+			form.Obligatory = 3;
+			form.addEv_OnInputEnd(new KjFormClassNs.KjInputForm.InputEndEventHandler(tweetByRtAccoutsDialogEv));
+			form.TopLevel = true;
+			form.Show(_f1);
+			}catch(Exception ex){
+				eLog("[tweetByRtAccoutsDialog]" + ex.ToString());
+			}
+		}
+		private void tweetByRtAccoutsDialogEv(object s, KjFormClassNs.InputEndEventArgs ev)
+		{
+			if(!ev.result) return;
+			Threader th = new Threader(tweetByRtAccouts_th, new object[]{ ev.Select1, ev.Select2 });
+			th.go();
+		}
+		private void tweetByRtAccouts_th(object[] prms)
+		{
+			try{
+			AccountContainer ac = getAccount(_f1, prms[0] as string);
+			if(ac == null){
+				_f1.showUserMessage_cft(null, "NotFound: " + prms[0], false);
+				return;
+			}
+			string r = _f1.postBot_postTweet_cft(ac, prms[1] as string, false, 1, null);
+			log("[tweetByRtAccouts_th] " + ac.LongName + ": " + r);
+			}catch(Exception ex){
+				eLog("[tweetByRtAccouts_th]" + ex.ToString());
+			}
+		}
 	} // public class powerRetweet
 }	//namespace twitteryGirls

@@ -4557,7 +4557,7 @@ namespace twitteryGirls
                 string fn;
                 // No files, or no directory, ends the cleanup at once.
                 TorveNix.StringUtil fList = TorveNix.KjDir.get_fileList(_cacheDir, "*.imgInfo"
-                                                , 3L * 24L * 3600L);
+                                                , 3 * 24 * 3600);
                 if (fList == null || fList.Length < 1) { return; }
 
                 // getTop(true) takes the names one by one from the list until it returns null.

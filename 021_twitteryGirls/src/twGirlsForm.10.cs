@@ -10,8 +10,6 @@
 using System;
 using System.Windows.Forms;
 using TorveNix;
-using KjTemporaryTable;
-using KjWebPageFormParams;
 
 namespace twitteryGirls
 {

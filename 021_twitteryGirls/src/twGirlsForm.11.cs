@@ -16,7 +16,6 @@ using KjTcpIp;
 using KjFormClassNs;
 using TorveNix;
 using AntiAdAmz;
-using Proserpine;
 
 namespace twitteryGirls
 {

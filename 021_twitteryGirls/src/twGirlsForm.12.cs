@@ -21,7 +21,6 @@ using System.Threading;
 using TorveNix;
 using KjFormClassNs;
 using PellaLin;
-using oAuthTwitter;
 
 namespace twitteryGirls
 {
@@ -1152,7 +1151,7 @@ namespace twitteryGirls
                   if(string.IsNullOrEmpty(wTmp[1]))break;
                   if(wTmp[2] == null)wTmp[2] = "";
                   this.qtSampleStr.add_nM(
-                    new object[] { wTmp[0], wTmp[1], wTmp[2] });
+                    new string[] { wTmp[0], wTmp[1], wTmp[2] });
                   break;
                 }
               } while(false);
@@ -1164,7 +1163,7 @@ namespace twitteryGirls
                   if(string.IsNullOrEmpty(wTmp[1]))break;
                   if(string.IsNullOrEmpty(wTmp[2]))break;
                   this.qtSampleStr.add_nM(
-                    new object[] { wTmp[0], wTmp[1], wTmp[2] });
+                    new string[] { wTmp[0], wTmp[1], wTmp[2] });
                   break;
                 }
               } while(false);

@@ -23,13 +23,8 @@ using TorveNix;
 using KjTcpIp;
 using KjFormClassNs;
 using oAuthTwit;
-using KjTemporaryTable;
-using KjMacro;
-using ProserpineMacroEx;
 using KjUrlShortening;
-using AntiAd;
 
-using webPageFormParams;
 
 namespace twitteryGirls
 {
@@ -63,7 +58,7 @@ public System.Windows.Forms.ToolTip
 public void urlLink_clicked(
 	object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e
 ) {
-string			rc;
+bool			rc;
 string			ep = "[urlLink_clicked]";
 int				pageId;
 string			url;
@@ -143,7 +138,7 @@ LinkLabel		ln;
 public void usersiteLink_clicked(
 	object sender, System.EventArgs e
 ) {
-string				rc;
+bool				rc;
 string				ep = "[usersiteLink_clicked]";
 int				pageId;
 string			url;
@@ -1010,7 +1005,7 @@ accountSettings.addSampleUsers(ref sample);
 	dlg.P_MaxLength[2] = 32;
 	
 	// The interval field accepts values from 60 to 300.
-	this.twAccessInterval.get_inputSelector(dlg, 3, "Interval: 自動更新間隔", 60, 300);
+	twAccessInterval.get_inputSelector(dlg, 3, "Interval: 自動更新間隔", 60, 300);
 	
 	dlg.set_checkBox1("FileMode: ファイル出力モード (タブには表示しない)");
 	

@@ -10,8 +10,6 @@
  */
 using System;
 using System.Windows.Forms;
-using ksKjTcpIpMx13;
-using webPageFormParams;
 using TorveNix;
 using KjFormClassNs;
 using oAuthTwit;

@@ -14,24 +14,15 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 using TorveNix;
-using KjJsonInf;
 using KjFormClassNs;
-using KjFormMsgBoxNs;
-using KjFormInputNs;
 using KjFormMultiSelectNs;
 using KjTemporaryTableNs;
 using KjTcpIp;
-using KjFormPopupMessageNs;
 using KjFormTextBoxNs;
-using KjFormImagesNs;
 using System.Threading;
 using System.Diagnostics;
 using System.Drawing;
-using KjFormBaseNs;
-using KjFormShortcutNs;
 using PellaLin;
-using KjProserpineMacroExNs;
-using KjCmdParser;
 
 namespace twitteryGirls
 {

@@ -15,14 +15,9 @@ using Microsoft.Win32;
 using TorveNix;
 using KjFormClassNs;
 using KjTcpIp;
-using KjMacro;
 using AntiAdAmz;
 using KjUrlShortening;
-using KjFormImages;
 using KjJson;
-using webPageFormParams;
-using ProserpineMacroEx;
-using KjTemporaryTable;
 
 namespace twitteryGirls
 {

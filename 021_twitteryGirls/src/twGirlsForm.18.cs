@@ -14,12 +14,7 @@ using System.IO;
 using System.Threading;
 using TorveNix;
 using KjFormClassNs;
-using KjFormBaseNs;
-using KjTcpIpNs;
-using KjJsonNs;
-using ProserpineMacroNs;
 using twitteryGirls;
-using KjUrlShorteningNs;
 using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
@@ -82,6 +77,15 @@ namespace twitteryGirls
             RegistedTab = 4,
             ALL = 7,
             RemoveFilemodePrefix = 8,
+            // the tab kinds the add-watch and stop-watch dialogs ask for: the open tabs and the cached ones
+            Timeline = Current,
+            Search = Current,
+            Extract = Closed,
+            Sample = Closed,
+            allMask_reject_all_timeViewMode = CurrentAndClosed,
+            v_origVal_unappendable = 0,
+            v_file1 = 0,
+            v_file2 = 0,
         }
 
         /// <summary>

@@ -256,7 +256,7 @@ namespace twitteryGirls
         /// the handle, so a call made before the handle exists throws and is swallowed, losing the
         /// update.
         /// </summary>
-        public void execDlg_p1(DLG_p1 mDLG, object p1)
+        public void execDlg_p1(DLG_p1 mDLG, object p1 = null)
         {
             try
             {
@@ -461,7 +461,7 @@ namespace twitteryGirls
                 grBox1_messageTbox_sc = new tweetTboxSc(
                     this,
                     (Form) this,
-                    (Control) grBox1_msgTbox,
+                    (TextBox) grBox1_msgTbox,
                     this.Env
                 );
 

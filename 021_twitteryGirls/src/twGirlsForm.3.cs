@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using TorveNix;
 using KjTemporaryTableNs;
 using KjTcpIp;
-using KjMacro;
 using KjFormClassNs;
 
 namespace twitteryGirls

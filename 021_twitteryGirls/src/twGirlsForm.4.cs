@@ -14,7 +14,6 @@ using System.Threading;
 
 using TorveNix;
 using KjFormClassNs;
-using KjTemporaryTable;
 using KjUrlShortening;
 using oAuthTwit;
 
@@ -420,22 +419,6 @@ namespace twitteryGirls
         }
         #endregion ---------
         #region TLタブ情報参照用 targetTab_info() [2016/10/12] /////////
-        /// <summary>
-        /// Bit flags that may be combined with OR. Current, RegistedTab and Closed choose which
-        /// sources targetTab_info collects from; RemoveFilemodePrefix rewrites the collected names
-        /// afterwards.
-        /// </summary>
-        [Flags]
-        public enum CTN_flags
-        {
-            Empty = 0x0000,
-
-            Current = 0x0001,
-            RegistedTab = 0x0002,
-            Closed = 0x1000, // キャッシュにあり、開いていないタブ
-
-            RemoveFilemodePrefix = 0x0100
-        }
         /// <summary>
         /// Builds one StringUtil list of tab identifiers from the sources chosen by flags, in the
         /// order current tabs, cache files, registered tabs. Returns an empty list when no source

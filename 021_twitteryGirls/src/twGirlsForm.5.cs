@@ -14,21 +14,10 @@ using System.Collections;
 using System.Threading;
 using System.Windows.Forms;
 
-using ProserpineMacroEx;
 using oAuthTwit;
 
 using TorveNix;
 using KjTcpIp;
-using KjMacro;
-using KjTemporaryTable;
-using KjFormBase;
-using KjFormShortcut;
-using KjFormMsgBox;
-using KjFormPopupMessage;
-using KjFormInput;
-using KjFormTextBox;
-using KjFormSelect;
-using KjFormMultiSelect;
 using KjUrlShortening;
 
 namespace twitteryGirls

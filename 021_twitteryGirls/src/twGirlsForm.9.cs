@@ -11,12 +11,8 @@
 using TorveNix;
 using KjFormClassNs;
 using KjFormTextBoxNs;
-using KjFormSelectNs;
 using KjFormMultiSelectNs;
-using KjFormImagesNs;
-using KjTemporaryNs;
 
-using ProserpineMacroEx;
 using System;
 using System.IO;
 using System.Windows.Forms;
@@ -462,7 +458,7 @@ namespace twitteryGirls
         /// Passes the same work through execDlg_p1 with a DLG_p1 delegate. This is the path the
         /// worker threads here use.
         /// </summary>
-        public void showUserMessage_cft(string popup_msg, string bottom_msg, bool logOnly)
+        public void showUserMessage_cft(string popup_msg, string bottom_msg, bool logOnly = false)
         {
             showUserMessage_cft(false, popup_msg, bottom_msg, logOnly, null, null, null);
         }

@@ -13,7 +13,6 @@ namespace twitteryGirls {
     using System.Windows.Forms;
     using TorveNix;
     using KjFormClassNs;
-    using webPageFormParams;
     using AntiAdAmz;
     using KjJson;
 

@@ -17,29 +17,18 @@ using System.Drawing;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
-using TorveNix = TorveNix;
 using KjStringNS = TorveNix.KjString;
 using KjTime = TorveNix.KjTime;
 using KjTimeEventClass = TorveNix.KjTimeEventClass;
 using TripleStr = TorveNix.TripleStr;
 using KjFormClassNS = KjFormClassNs;
 using KjFormClass = KjFormClassNs.KjFormCls;
-using KjJsonNS = KjJsonNs.KjJson;
 using KjTemporaryTableNS = KjTemporaryTableNs;
-using KjFormShortcutNS = KjFormShortcutNs;
-using KjFormPopupMessageNS = KjFormPopupMessageNs;
-using KjFormInputNS = KjFormInputNs;
-using KjFormMsgBoxNS = KjFormMsgBoxNs;
 using KjFormMultiSelectNS = KjFormMultiSelectNs;
 using KjFormTextBoxNS = KjFormTextBoxNs;
-using KjFormSelectNS = KjFormSelectNs;
-using KjFormImagesNS = KjFormImagesNs;
 using KjTcpIp;
 using PellaLin = PellaLin;
-using ProserpineMacroExNS = ProserpineMacroExNs;
 using oAuthTwit;
-using AntiAdAmzNS = AntiAdAmzNs;
-using KjUrlShorteningNS = KjUrlShorteningNs;
 
 namespace twitteryGirls
 {
@@ -76,7 +65,7 @@ namespace twitteryGirls
         ret = null;
         // Without an OAuth object the account cannot sign requests, so the call stops before any
         // network work.
-        t   = ac.oAuthTwitter;
+        t   = ac.get_oAuthTwitter();
         if (t == null)
           return KjStringNS.NG_PREFIX + "アカウント? " + ac.LongName;
 
@@ -237,7 +226,7 @@ namespace twitteryGirls
         log(mname + KjStringNS.str_Enter);
         // The method starts pessimistic. Every path below assigns ret before it is returned.
         ret     = KjStringNS.NG_PREFIX;
-        twitter = ac.oAuthTwitter;
+        twitter = ac.get_oAuthTwitter();
         if (twitter == null)
           return KjStringNS.NG_PREFIX + "AC:" + ac.LongName;
 
@@ -318,7 +307,7 @@ namespace twitteryGirls
       {
         log(mname + KjStringNS.str_Enter);
 
-        twitter = ac.oAuthTwitter;
+        twitter = ac.get_oAuthTwitter();
         if (twitter == null)
           return KjStringNS.NG_PREFIX + "AC:" + ac.LongName;
 

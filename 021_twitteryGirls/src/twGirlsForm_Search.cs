@@ -17,7 +17,6 @@ using System.Timers;
 using TorveNix;
 using KjTcpIp;
 using oAuthTwit;
-using ProserpineMacroEx;
 
 namespace twitteryGirls
 {

@@ -16,7 +16,6 @@ using TorveNix;
 using KjTcpIp;
 using KjFormClassNs;
 using oAuthTwit;
-using ProserpineMacroEx;
 
 namespace twitteryGirls
 {
@@ -61,7 +60,7 @@ namespace twitteryGirls
             TwitType tw_type, long sinceId, long maxId,
             out long minId,
             ref twRecvInfo tweetInfo,
-            StringUtil tw_text)
+            StringUtil tw_text = null)
         {
             string fname = "[getXml_userTimeline]";
             int nRet = 0;

@@ -26,15 +26,9 @@ using System.Windows.Forms;
 
 using TorveNix;
 using KjFormClassNs;
-using webPageFormParams;
-using ProserpineMacroEx;
-using KjTonkotsuMailTwitMg;
-using KjTemporaryTable;
 using KjTcpIp;
 using KjJson;
 using KjUrlShortening;
-using KjBinary;
-using KjAuthorization;
 
 
 
@@ -827,7 +821,7 @@ namespace twitteryGirls
 						log( e + " DummyBind Mode" );
 					}
 					
-					emsg = twDataSet.Bind( pageId, StatusDataSet.BindAction.BindDummyData );
+					emsg = twDataSet.Bind( pageId, StatusDataSet.BindAction.DUMMY_DSET );
 					if ( emsg.StartsWith( KjString.NG_PREFIX, StringComparison.Ordinal ) ) {
 						if ( DebugNow ) {
 							string abMsg = "Bind Error [DEBUG] " + emsg;
@@ -851,7 +845,7 @@ namespace twitteryGirls
 				// id is used only in the messages below.
 				string id = o_id as string;
 				
-				emsg = twDataSet.Bind( pageId, StatusDataSet.BindAction.BindNow );
+				emsg = twDataSet.Bind( pageId, StatusDataSet.BindAction.REAL_DSET );
 				if ( emsg.StartsWith( KjString.NG_PREFIX, StringComparison.Ordinal ) ) {
 					string ymMsg = "Bind Error, " + id + " " + emsg;
 					textBox1.Text = ymMsg;

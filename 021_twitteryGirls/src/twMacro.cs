@@ -119,7 +119,7 @@ namespace twitteryGirls
 			{
 				_mother.uLog(MethodName + KjString.str_Enter);
 
-				int rc = _macEx.get_hkey_rslt(_mother, comm, MethodName, ref hkey, ref rslt, ref rslt_type);
+				int rc = _macEx.get_hkey_rslt(_mother, comm, MethodName, out hkey, out rslt, out rslt_type);
 				if (rc != plugInRC_OK) return rc;
 
 				string msg = _mother.getStrValue(hkey, "str");
@@ -173,7 +173,7 @@ namespace twitteryGirls
 			{
 				_mother.uLog(MethodName + KjString.str_Enter);
 
-				int rc = _macEx.get_hkey_rslt(_mother, comm, MethodName, ref hkey, ref rslt, ref rslt_type);
+				int rc = _macEx.get_hkey_rslt(_mother, comm, MethodName, out hkey, out rslt, out rslt_type);
 				if (rc != plugInRC_OK) return rc;
 
 				//・target は、

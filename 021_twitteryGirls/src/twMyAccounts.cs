@@ -382,7 +382,7 @@ namespace twitteryGirls
 		/// <summary>
 		/// 存在していない場合でも、Logファイルからコンテナの作成を試みる
 		/// </summary>
-		public AccountContainer get_AccountContainer_alt(string longName, bool already_locked)
+		public AccountContainer get_AccountContainer_alt(string longName, bool already_locked = false)
 		{
 			try
 			{
@@ -722,7 +722,7 @@ namespace twitteryGirls
 		/// to the selected tab and a registered name copied to the clipboard come first. The
 		/// entries of _myLongNames follow in their stored order, without exact duplicates.
 		/// </summary>
-		public bool get_MyLongnameList_ex(ref StringUtil su, bool preSelect, string preSelect_default)
+		public bool get_MyLongnameList_ex(ref StringUtil su, bool preSelect = true, string preSelect_default = null)
 		{
 			string currMethod = "[get_MyLongnameList_ex]";
 

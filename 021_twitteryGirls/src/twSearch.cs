@@ -424,7 +424,7 @@ namespace twitteryGirls
     /// in UTF-8. It returns without touching the file when the file is missing, nothing is
     /// selected, or the file reads as empty.
     /// </summary>
-    private void stopSearchDialogPage2_Ev(object s, SelectOkEventArgs ev)
+    private void stopSearchDialogPage2_Ev(object sender, SelectOkEventArgs ev)
     {
       string tag = "[stopSearchDialogPage2_Ev]";
       try {
@@ -548,7 +548,7 @@ namespace twitteryGirls
     /// the value. It then starts a background thread that reopens the dialog with fresh rows so the
     /// user sees the result.
     /// </summary>
-    private void resetReadpointerDialogEv(object s, SelectOkEventArgs ev)
+    private void resetReadpointerDialogEv(object sender, SelectOkEventArgs ev)
     {
       string tag = "[resetReadpointerDialogEv]";
       try {

@@ -21,7 +21,6 @@ using TorveNix;
 using KjFormClassNs;
 using KjTcpIp;
 using oAuthTwit;
-using ProserpineMacroEx;
 
 namespace twitteryGirls
 {

@@ -20,10 +20,8 @@ using System.Threading;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 //
-using MacroEx;
 using TorveNix;
 using KjTcpIp;
-using KjMacro;
 
 namespace twitteryGirls
 {

@@ -322,7 +322,7 @@ public partial class twWatch
 				LongUtil elderTime = null;// dummy
 				// Fetched once and returned through the ref parameter, so add_watchingCount does
 				// not rebuild the list for each account.
-				events = twGirlsForm.timeEv3.getInfo_Events_sync(ref elderTime, 0, twGirlsForm.EvListMode.Normal);
+				events = twGirlsForm.timeEv3.getInfo_Events_sync(ref elderTime);
 				if( events == null ) return 0;
 			}
 			//

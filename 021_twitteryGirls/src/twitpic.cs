@@ -292,7 +292,7 @@ namespace twitteryGirls
                 // check file existence
                 if (!KjFile.Exists(imgfile, true))
                     return KjString.NG_PREFIX + "NOFILE:" + imgfile;
-                string imgFileType = KjFile.get_fInfStrings(imgfile);   //imgFt will be string.Empty for UNKOWN
+                string imgFileType = KjFile.get_fInfStrings(imgfile)[2];   //imgFt will be string.Empty for UNKOWN
 
                 // -------------------- v2 (X-Verify-Credentials-Authorization)
                 string req_url;
@@ -434,7 +434,7 @@ namespace twitteryGirls
                 // check file existence
                 if (!KjFile.Exists(imgfile, true))
                     return KjString.NG_PREFIX + "NOFILE:" + imgfile;
-                string imgFileType = KjFile.get_fInfStrings(imgfile);   //imgFt will be string.Empty for UNKOWN
+                string imgFileType = KjFile.get_fInfStrings(imgfile)[2];   //imgFt will be string.Empty for UNKOWN
 
                 // -------------------- v2 (X-Verify-Credentials-Authorization)
                 // OAuth echo

@@ -1352,7 +1352,7 @@ int inpWaitSetResult(string waitId,string rslt)
 				srcFile,MailAnalyze.DotMode.body);
 			if(DebugNow)
 			{
-				_mail.log=_log;
+				_mail.set_log(_log);
 			}
 			if(!_mail.analyze())
 			{

@@ -30,6 +30,13 @@ public class ProxySet {
 	}
 
 
+	/// <summary>
+	///  プロキシを使わない設定。
+	/// </summary>
+	public ProxySet() : this( false,true,null,0,null,0,null ){
+	}
+
+
 	public ProxySet( bool enable,bool absUri
 		,string sv,int port
 		,string svS,int portS,StringUtil outOfList )

@@ -205,6 +205,12 @@ namespace KjTcpIp
 			return string.Equals(v, want, sc);
 		}
 
+		public static int findTagByAttribute(string html, int pos, string tag, string attrName, string val)
+		{
+			SSSutil attrs;
+			return findTagByAttribute(html, pos, tag, attrName, val, StringUtil.cmpMode.Equals | StringUtil.cmpMode.Decapital, out attrs);
+		}
+
 		/// <summary>pos 以降で attr が val に合う tag ("&lt;img" 等) の位置。attrs にそのタグの属性(名前, 値)。無ければ -1。</summary>
 		public static int findTagByAttribute(string html, int pos, string tag, string attrName, string val, StringUtil.cmpMode mode, out SSSutil attrs)
 		{
