@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using KjFormClassNs;
+using KjMacroExNs;
+using KjTcpIp;
+using KjTemporaryTableNs;
+using Suite.Tests.TorveNix;
+using TorveNix;
+using Xunit;
+
+namespace Suite.Tests.Misc
+{
+    /// <summary>
+    /// Macros run through KjMacroEx as 021 runs them (exec on the calling thread), one command of
+    /// each family: HTTP, file, dialog.
+    /// </summary>
+    public class KjMacroExTests
+    {
+        static StringUtil Run(TorveNixTestDir t, Form form, StringUtil input, params string[] body)
+        {
+            string[] lines = new string[body.Length + 3];
+            lines[0] = ":Start {";
+            body.CopyTo(lines, 1);
+            lines[body.Length + 1] = " end:";
+            lines[body.Length + 2] = " }";
+            string mac = t.Write("test.macro", lines);
+            var env = new ColorPack("Blue", null) { WorkDir = t.Dir, Reg = new registryFile(t.Dir + "\\reg.txt", null) };
+            var ex = new KjMacroEx(input, mac, new StringUtil(null, 0), env, new KjTemporaryTable(),
+                new ProxySet(false, true, null, 0, null, 0, null), null);
+            Assert.Equal(KjString.OK_PREFIX, ex.exec(t.Dir, form, true));
+            return ex.MacroOutput;
+        }
+
+        static StringUtil Input(params string[] values)
+        {
+            var su = new StringUtil(null, 0);
+            foreach (string v in values) su.add(v);
+            return su;
+        }
+
+        [Fact]
+        public void HttpGetReadsAPageFromALoopbackServer()
+        {
+            var l = new HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:18931/");
+            l.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                HttpListenerContext c = l.GetContext();
+                byte[] b = Encoding.ASCII.GetBytes("hello " + c.Request.Url.AbsolutePath);
+                c.Response.ContentType = "text/plain";
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            });
+            try
+            {
+                using (var t = new TorveNixTestDir())
+                {
+                    StringUtil o = Run(t, null, Input("http://127.0.0.1:18931/a.txt"),
+                        " Ex:Http-Get: url=input[0] o:text=str[1];",
+                        " put: value=str[1];");
+                    Assert.Equal("hello /a.txt", o.getString(0));
+                }
+            }
+            finally { l.Close(); }
+        }
+
+        [Fact]
+        public void ZipArchivesAFolder()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                Directory.CreateDirectory(Path.Combine(t.Dir.Replace('\\', '/'), "img"));
+                File.WriteAllText(Path.Combine(t.Dir.Replace('\\', '/'), "img", "a.txt"), "a");
+                StringUtil o = Run(t, null, Input(t.Dir + "\\img", t.Dir + "\\img.zip"),
+                    " Ex:Zip: folder=input[0] zip=input[1] pathMode=inner o:result=str[1];",
+                    " put: value=str[1];");
+                Assert.Equal(KjString.OK_PREFIX, o.getString(0));
+                using (var z = Ionic.Zip.ZipFile.Read((t.Dir + "\\img.zip").Replace('\\', '/')))
+                    Assert.True(z.ContainsEntry("a.txt"));
+            }
+        }
+
+        /// <summary>A message box that closes itself, waited for by InputForm.Wait (under Xvfb).</summary>
+        [Fact]
+        public void MessageBoxShowsAndItsResultIsWaitedFor()
+        {
+            Form form = null;
+            var ready = new ManualResetEvent(false);
+            var ui = new Thread(() =>
+            {
+                form = new Form();
+                form.Load += (s, e) => ready.Set();
+                Application.Run(form);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ready.WaitOne(20000));
+            try
+            {
+                using (var t = new TorveNixTestDir())
+                {
+                    StringUtil o = Run(t, form, Input(),
+                        " Ex:MessageBox: mode=OK title=T text=Hello waitSec=3 o:waitId=str[1];",
+                        " Ex:InputForm.Wait: waitId=str[1] o:result=str[2];",
+                        " put: value=str[2];");
+                    Assert.Equal("CCL:0:", o.getString(0));   // closed by its timer: cancel, box unchecked
+                }
+            }
+            finally { form.Invoke((MethodInvoker)form.Close); ui.Join(5000); }
+        }
+    }
+}
