@@ -13,6 +13,8 @@ namespace ProxyChanger
         [STAThread]
         static void Main()
         {
+            // Windows always has the per-user Internet Settings key; Mono's registry starts empty.
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings").Close();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new ProxyChangerForm());
