@@ -126,6 +126,21 @@ namespace Suite.Tests.Forms
             Assert.Equal("u", got[0].UserObject);
             Assert.Equal("no", b.Answer);
 
+            // the static form most callers use: shown later on the owner's thread
+            Form owner = new Form();
+            owner.Show();
+            Pump();
+            Assert.True(KjMessageBox.execBy_DLG(owner, null, "yesno", "c", "m", null, null, "q",
+                PopupMessage.DispMode.TopMost, (s, e) => got[0] = e));
+            Pump();
+            KjMessageBox shown = null;
+            foreach (Form o in Application.OpenForms) if (o is KjMessageBox && o.Visible) shown = (KjMessageBox)o;
+            Assert.True(shown.TopMost);
+            Field<Button>(shown, "button1").PerformClick();
+            Pump();
+            Assert.True(got[0].isYes);
+            owner.Close();
+
             KjMessageBox b3 = new KjMessageBox(10, 10, null, "ok", "c", "m");
             b3.addEv_OnMessageConf((s, e) => got[0] = e);
             b3.Show();
