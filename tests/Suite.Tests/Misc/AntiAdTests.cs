@@ -1,4 +1,10 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using AntiAdNs;
+using KjTcpIp;
 using Suite.Tests.TorveNix;
 using TorveNix;
 using Xunit;
@@ -12,7 +18,8 @@ namespace Suite.Tests.Misc
         {
             using (var t = new TorveNixTestDir())
             {
-                t.Write("antiAd.txt", "# ad list", "http://ads.example.com/", "$ /track.gif");
+                t.Write("antiAd.txt", "# ad list", "http://ads.example.com/", "$ /track.gif",
+                    "RefSw www.example.com /img/ http://{{HOST}}{{PATH}}");
                 var aa = new AntiAd(new StringUtil(null, 0), t.Dir, t.Dir, null, null, null);
                 StringUtil filters;
                 Assert.NotNull(aa.isListed("http://ads.example.com/b.js", null, out filters));
@@ -26,7 +33,45 @@ namespace Suite.Tests.Misc
                 Assert.Equal(-2, aa.isTargetHost("ref.example.com"));
                 // a request referred by a referer-mode host passes for a while
                 Assert.Equal("allow:", aa.isListed("http://ads.example.com/b.js", "ref.example.com", out filters));
+
+                // the Referer of a request under a swapped prefix is rewritten
+                var req = new KjByte("GET /img/a.png HTTP/1.1\r\nHost: www.example.com\r\nReferer: http://other/\r\n\r\n");
+                int crlf = -1;
+                Assert.True(aa.RefSwap.swap("www.example.com", "GET /img/a.png HTTP/1.1", ref req, ref crlf));
+                Assert.Equal("GET /img/a.png HTTP/1.1\r\nHost: www.example.com\r\nReferer: http://www.example.com/img/a.png\r\n\r\n", req.getAsAscii());
             }
+        }
+
+        [Fact]
+        public void OnLoadListIsDownloadedThroughHttpAccess()
+        {
+            var l = new HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:18932/");
+            l.Start();
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                HttpListenerContext c = l.GetContext();
+                byte[] b = Encoding.ASCII.GetBytes("http://tracker.example.net/\r\n");
+                c.Response.OutputStream.Write(b, 0, b.Length);
+                c.Response.Close();
+            });
+            try
+            {
+                using (var t = new TorveNixTestDir())
+                {
+                    string dest = t.Dir + "\\antiAdList\\dl.txt";
+                    Directory.CreateDirectory(Path.Combine(t.Dir.Replace('\\', '/'), "antiAdList"));
+                    t.Write("antiAd.txt", "OnLoad.Http-Get: http://127.0.0.1:18932/list.txt " + dest);
+                    var saved = new ManualResetEvent(false);
+                    var aa = new AntiAd(new StringUtil(null, 0), t.Dir, t.Dir, new ProxySet(false, true, null, 0, null, 0, null), null,
+                        info => { saved.Set(); return true; });
+                    StringUtil filters;
+                    aa.isListed("http://www.example.com/", null, out filters);   // loads the list, which starts the download
+                    Assert.True(saved.WaitOne(30000));
+                    Assert.Equal("http://tracker.example.net/\r\n", File.ReadAllText(dest.Replace('\\', '/')));
+                }
+            }
+            finally { l.Close(); }
         }
 
         [Fact]
