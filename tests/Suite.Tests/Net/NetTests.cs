@@ -42,6 +42,11 @@ namespace Suite.Tests.Net
 						var ms = new MemoryStream();
 						using (var gz = new GZipStream(ms, CompressionMode.Compress, true)) gz.Write(body, 0, body.Length);
 						body = ms.ToArray(); r.AppendHeader("Content-Encoding", "gzip"); break;
+					case "/deflate":
+						var zs = new MemoryStream();
+						zs.WriteByte(0x78); zs.WriteByte(0x9C);
+						using (var df = new DeflateStream(zs, CompressionMode.Compress, true)) df.Write(body, 0, body.Length);
+						body = zs.ToArray(); r.AppendHeader("Content-Encoding", "deflate"); break;
 					case "/chunked": r.SendChunked = true; break;
 					case "/post": body = Encoding.UTF8.GetBytes(new StreamReader(q.InputStream).ReadToEnd() + "|" + q.ContentType); break;
 				}
@@ -80,6 +85,7 @@ namespace Suite.Tests.Net
 			ha = get("/gzip");
 			Assert.Null(ha.isRelocated(3));
 			Assert.Equal("<html>/gzip cookie=</html>", ha.PageTextBody);
+			Assert.Equal("<html>/deflate cookie=</html>", get("/deflate").PageTextBody);
 			Assert.Equal("<html>/chunked cookie=</html>", get("/chunked").PageTextBody);
 		}
 
