@@ -38,6 +38,26 @@ namespace Suite.Tests.Misc
             Assert.Equal(0, db.Length);
         }
 
+        /// <summary>Registry allocation lines: neighbouring blocks of one country are joined.</summary>
+        [Fact]
+        public void CcTldDelegatedListJoinsNeighbours()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                string f = t.Write("delegated.txt", "2|apnic|20240101|3|19830613|20240101|+1000",
+                    "apnic|JP|ipv4|192.0.2.0|128|20000101|allocated",
+                    "apnic|JP|ipv4|192.0.2.128|128|20000101|allocated",
+                    "arin|US|ipv4|198.51.100.0|256|20000101|allocated",
+                    "apnic|KR|ipv4|203.0.113.0|256|20000101|reserved");
+                IpRangeDB d = new CcTld(null, t.Dir + "\\cc.txt", null).read_delegatedSource(f);
+                Assert.Equal(2, d.Length);
+                NetInfo n;
+                d.getNarrowerRange("192.0.2.7", out n);
+                Assert.Equal("192.0.2.0-192.0.2.255", n.netRangeString("-"));
+                Assert.Equal("JP", n.NetName);
+            }
+        }
+
         [Fact]
         public void SpamCheckerCachesAreSavedAndLoaded()
         {
@@ -87,7 +107,10 @@ namespace Suite.Tests.Misc
                 try
                 {
                     string db = Path.Combine(MiscRepo.Root(), "stubs", "whois", "tcpClient.inf");
+                    t.Write("ccTld.txt", "192.0.2.0 192.0.2.255 jp");
                     WhoIs.init_whoIsDb(null, db, t.Dir + "\\admin.txt", t.Dir + "\\admin2.txt", t.Dir + "\\ccTld.txt", t.Dir + "\\ccTldName.txt");
+                    Assert.Equal("jp", WhoIs.ccTLD.get_ccTLD("192.0.2.7"));
+                    Assert.Null(WhoIs.ccTLD.get_ccTLD("198.51.100.7"));
                     var w = new WhoIs(null, t.Dir);
                     WhoisResultEventArgs e = w.Search_exec("192.0.2.7", 3);
                     Assert.True(e.Result);
@@ -97,6 +120,17 @@ namespace Suite.Tests.Misc
 
                     e = w.Search_exec("203.0.113.1", 3);
                     Assert.Equal(0, e.Info.Length);   // "% No entries found" holds no record
+
+                    // the gTLD lookup asks the same server and caches the range it answers
+                    Assert.True(SpamChecker_gTLD.SpamChecker_gTLD_init(t.Dir + "\\gtld.dat", t.Dir + "\\gtld2.dat", t.Dir + "\\gtld", t.Dir, null, null, null, null, null));
+                    var g = new SpamChecker_gTLD("192.0.2.7", "jp", null);
+                    Assert.True(g.gTLD_access());
+                    Assert.Equal("192.0.2.0 - 192.0.2.255", g.ipRange.waitWhileNull(100, 20000));
+                    Assert.Equal("TEST-NET-1", g.netName.Value);
+                    var g2 = new SpamChecker_gTLD("192.0.2.200", "jp", null);
+                    Assert.True(g2.gTLD_access());
+                    Assert.True(g2.onCache);
+                    Assert.Equal("TEST-NET-1", g2.netName.Value);
                 }
                 finally { stub.Kill(); }
             }
