@@ -2240,9 +2240,8 @@ codePage=-1;
     IgnoreCase=0x10000,
     Sort=0x20000,
     SortDescend=0x40000,
-    TwoColumns=0x80000,
     //--other names of the same flags
-    trim=TrimSpaces, AsTrimmed=TrimSpaces, TRIM_TRAIL=TrimSpaces, TRIM_WHEN_READ_ONE_LINE=TrimSpaces,
+    trim=TrimSpaces, TRIM_TRAIL=TrimSpaces, TRIM_WHEN_READ_ONE_LINE=TrimSpaces,
     toStringUtil_UsingTrim=TrimSpaces, trimLS_dlm=TrimSpaces, realTrimDQ=TrimSpaces,
     SKIP_EMPTY_LINES=SkipEmptyLines, RMEMPTY=SkipEmptyLines, CUT_EMPTY_LINE=SkipEmptyLines,
     IgnoreEmptyLine=SkipEmptyLines, ignoreEmptyStrings=SkipEmptyLines, RemoveEmptyEntries=SkipEmptyLines,
@@ -2255,22 +2254,23 @@ codePage=-1;
     TrimIgnoreComment=TrimSpaces|SkipComment, clean=TrimSpaces|SkipEmptyLines|SkipComment,
     unique=Unique, uniqueLine=Unique, ignCase=IgnoreCase,
     SORT_ON=Sort, SORT_DESCEND_IGC=Sort|SortDescend|IgnoreCase,
-    twoColumns=TwoColumns, AsTwoElem=TwoColumns,
+    /// Lines "number,text" (as StringUtil.writeToFile_withIndex writes them) keep their numbers.
+    twoColumns=NS, BLOCK_U=NS, removeCR=NS, IntCommaString=NS, AsTrimmed=NS|TrimSpaces,
     wMutex=useAutoMutex, asList_wM=useAutoMutex, useGlobalAndRelease=useAutoMutex,
-    AutoClose=autoRelease, AllowEmpty=NS|DummyIfEmpty, KeepIndexNum=reNumber,
+    AutoClose=autoRelease, AllowEmpty=DummyIfEmpty,
     /// <summary>
     /// Names that ask for nothing beyond the plain read: ReadLine already drops CR and LF, the
     /// encoding is always taken from the top line, and the read never waits unless useMutex.
     /// </summary>
     Default=None, Void=None, doNothing=None, Text=None, FILE_TEXT=None, Lines=None, line=None,
     ConfigOrDataFile=None, AutoEncode=None, AutoRMode=None, Auto_all=None, SORT_OFF=None,
-    NOWAIT=None, KeepCRLF=None, ONLY_USE_LF=None, toLF=None, rmLFtail=None, removeCR=None,
+    NOWAIT=None, KeepCRLF=None, ONLY_USE_LF=None, toLF=None, rmLFtail=None,
     PERMIT_FLCR=None, RM_LINECOMMENT_OFF=None, CNVTEXT=None, ANALYZE=None, SILENT_FAIL=None,
-    BLOCK=None, BLOCK_U=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
+    BLOCK=None, KeepIndexNum=None, AsTwoElem=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
     RETURN_ORIGINAL=None, showMsg=None, WITEST=None, UTF8N=None, IntoUTF8OrEXT=None,
     throwExceptionIfBrokenEncoding=None, EnvVAR_OFF=None, IdPrior=None, PREFER_LEFT=None,
     READ_00=None, TO_EOF=None, BY_RECORD=None, VALUE=None, UsePerLine=None, finderDelBox=None,
-    ignore_dat=None, line_filtered=None, DoNotUseTab=None, FixedWord=None, IntCommaString=None,
+    ignore_dat=None, line_filtered=None, DoNotUseTab=None, FixedWord=None,
     NoField=None, doubleQuot=None, forceClear=None, SplitEnable=None, Strip_SynchroStr=None,
     Keiro=None, f_extPostscript_AddLine=None, flag_ignoreThisTime=None,
   }
