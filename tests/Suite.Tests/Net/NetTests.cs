@@ -20,7 +20,10 @@ namespace Suite.Tests.Net
 		public HttpAccessTests()
 		{
 			Directory.CreateDirectory(_dir);
-			int port = 18000 + new Random().Next(2000);
+			var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
 			_base = "http://127.0.0.1:" + port + "/";
 			_ls.Prefixes.Add(_base);
 			_ls.Start();
