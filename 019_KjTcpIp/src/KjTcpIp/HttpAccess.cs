@@ -90,6 +90,9 @@ namespace KjTcpIp
 
 		public bool init_header(string server, int port, bool absoluteUri, string method, bool isResponseChk, string contentType)
 		{
+			Uri direct;
+			// No server given (004 ElvaTo_httpGet without a proxy): straight to the URL's host.
+			if (KjString.isNOZLS(server) && Uri.TryCreate(URL, UriKind.Absolute, out direct)) { server = direct.Host; port = direct.Port; }
 			if (KjString.isNOZLS(server) || port < 1 || KjString.isNOZLS(URL)) return false;
 			_server = server;
 			_port = port;
