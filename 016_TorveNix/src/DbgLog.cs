@@ -422,7 +422,9 @@ namespace TorveNix
 			    if ( ! success )
 			    {
 				    // Any seek or write failure closes the stream, so later writes are ignored
-				    // until Open runs again.
+				    // until Open runs again. It is dropped before Close, whose flush would
+				    // otherwise come back here (at exit the finalizer meets a stream already closed).
+				    lock ( _fs_locker ) { try { _fs.Close(); } catch { } _fs = null; }
 				    Close();
 				    return false;
 			    }
@@ -444,6 +446,7 @@ namespace TorveNix
 
 			    if ( ! success )
 			    {
+				    lock ( _fs_locker ) { try { _fs.Close(); } catch { } _fs = null; }
 				    Close();
 				    return false;
 			    }

@@ -411,6 +411,7 @@ namespace ProxyChanger
         /// </summary>
         private void execDlg(DLG_p0 mDLG) {
             try {
+                while (!this.IsHandleCreated && !this.IsDisposed) { System.Threading.Thread.Sleep(20); } // the command thread, started in the constructor, can finish before Application.Run has made the handle
                 this.BeginInvoke(mDLG);
             } catch {
             }

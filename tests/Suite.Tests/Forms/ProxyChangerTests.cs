@@ -20,9 +20,11 @@ namespace Suite.Tests.Forms
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(psi))
             {
-                string err = p.StandardError.ReadToEnd();
-                Assert.True(p.WaitForExit(60000));
-                Assert.True(File.Exists(res), err);
+                var err = p.StandardError.ReadToEndAsync();
+                bool exited = p.WaitForExit(60000);
+                if (!exited) p.Kill();
+                Assert.True(exited, "ProxyChanger " + string.Join(" ", args) + " did not exit");
+                Assert.True(File.Exists(res), err.Result);
             }
             return File.ReadAllText(res).Trim();
         }

@@ -23,8 +23,10 @@ namespace Suite.Tests.Macro
                 psi.RedirectStandardOutput = true;
                 using (var p = Process.Start(psi))
                 {
-                    p.StandardOutput.ReadToEnd();
-                    Assert.True(p.WaitForExit(60000));
+                    p.StandardOutput.ReadToEndAsync();
+                    bool exited = p.WaitForExit(60000);
+                    if (!exited) p.Kill();
+                    Assert.True(exited);
                 }
                 Assert.Equal("UTF-8\r\nOK:\r\njoined a-b\r\n", File.ReadAllText(t.Dir.Replace('\\', '/') + "/job.txt.out"));
             }

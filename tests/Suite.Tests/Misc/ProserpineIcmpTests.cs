@@ -23,8 +23,10 @@ namespace Suite.Tests.Misc
                 psi.EnvironmentVariables["MONO_IOMAP"] = "all";
                 using (var p = Process.Start(psi))
                 {
-                    p.StandardOutput.ReadToEnd();
-                    Assert.True(p.WaitForExit(30000));
+                    p.StandardOutput.ReadToEndAsync();
+                    bool exited = p.WaitForExit(30000);
+                    if (!exited) p.Kill();
+                    Assert.True(exited);
                 }
                 string[] lines = File.ReadAllLines((req + ".out").Replace('\\', '/'));
                 Assert.Contains("result: OK", lines);
