@@ -52,8 +52,8 @@ public class registryFile{
   /// 0 when written, -1 on error.
   private int save(){
     try{
-      string dir=Path.GetDirectoryName(_file);
-      if(! string.IsNullOrEmpty(dir) && ! Directory.Exists(dir)){ Directory.CreateDirectory(dir); }
+      int sep=_file.LastIndexOfAny(new char[]{'\\', '/'});
+      if(sep>0 && ! Directory.Exists(_file.Substring(0, sep))){ Directory.CreateDirectory(_file.Substring(0, sep)); }
       StringBuilder sb=new StringBuilder();
       foreach(string[] r in _rows){
 	sb.Append(escape(r[0])).Append('\t').Append(escape(r[1])).Append("\r\n");
