@@ -177,14 +177,15 @@ namespace TorveNix
 			return new int[] { dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second };
 		}
 		/// <summary>
-		/// Ticks of ymdhms[off..off+5]; -1 when the parts are out of range.
+		/// Ticks of ymdhms[off..off+5]. A part past its range rolls over into the next one (day
+		/// 32 of December is 1 January), as TimeEvent relies on; -1 when the year is out of range.
 		/// </summary>
 		public static long convYMDHMS_to_Ticks(int[] ymdhms, int off, DateTimeKind kind)
 		{
 			try
 			{
-				return new DateTime(ymdhms[off], ymdhms[off + 1], ymdhms[off + 2]
-					, ymdhms[off + 3], ymdhms[off + 4], ymdhms[off + 5], kind).Ticks;
+				return new DateTime(ymdhms[off], 1, 1, 0, 0, 0, kind).AddMonths(ymdhms[off + 1] - 1).AddDays(ymdhms[off + 2] - 1)
+					.AddHours(ymdhms[off + 3]).AddMinutes(ymdhms[off + 4]).AddSeconds(ymdhms[off + 5]).Ticks;
 			}
 			catch { }
 			return -1;

@@ -17,6 +17,7 @@ namespace Suite.Tests.TorveNix
             Assert.Equal("?", KjTime.convTicksToString(-5, "?"));
             Assert.Equal(new[] { 2011, 9, 2, 6, 5, 4 }, KjTime.convTicksToYMDHMS(T));
             Assert.Equal(T, KjTime.convYMDHMS_to_Ticks(new[] { 0, 2011, 9, 2, 6, 5, 4 }, 1, DateTimeKind.Local));
+            Assert.Equal(new DateTime(2012, 1, 2).Ticks, KjTime.convYMDHMS_to_Ticks(new[] { 2011, 12, 32, 24, 0, 0 }, 0, DateTimeKind.Local));
             Assert.Equal("Fri, 02 Sep 2011 06:05:04 JST", KjTime.createRfc822string(new[] { 2011, 9, 2, 6, 5, 4 }, "JST"));
         }
 
