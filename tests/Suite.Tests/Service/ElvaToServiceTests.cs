@@ -44,15 +44,15 @@ namespace Suite.Tests.Service
 			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"),
 				"# schedule\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
 			File.WriteAllText(Path.Combine(Home, "mail1", "pop3.cfg"),
-				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: testuser\npop3.pass: testpass\npop3.deleteMail: no\n"
+				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: svcuser\npop3.pass: testpass\npop3.deleteMail: no\n"
 				+ "pop3.fileDir: \"" + Home + "/mail1/fileDir\"\npop3.mailList: \"" + Home + "/mail1/mailList.xml\"\n");
 			// the HTTPS side's certificate, with the program's own default password
 			Process.Start(new ProcessStartInfo("openssl", "pkcs12 -export -legacy -in /tmp/suite_tls/cert.pem -inkey /tmp/suite_tls/key.pem"
 				+ " -out " + ctrl + "/ElvaTo.pfx -passout pass:<PFX_PASSWORD>") { UseShellExecute = false }).WaitForExit();
 			// one mail for the POP3 job
-			string maildir = "/tmp/suite_dovecot/home/testuser/Maildir/new/";
+			string maildir = "/tmp/suite_dovecot/home/svcuser/Maildir/new/";
 			if (Directory.Exists(maildir))
-				File.WriteAllText(maildir + Guid.NewGuid().ToString("N") + ".svc", "From: s@example.com\r\nTo: testuser@example.com\r\nSubject: svc-test\r\n\r\nbody\r\n");
+				File.WriteAllText(maildir + Guid.NewGuid().ToString("N") + ".svc", "From: s@example.com\r\nTo: svcuser@example.com\r\nSubject: svc-test\r\n\r\nbody\r\n");
 
 			// the GUI's end of the UDP channel: the service reads its port from UDP_COMMAND_PORT_VIEW.txt
 			View = new KjUdp.UdpRecv("VIEW", 19400, 50, null);
