@@ -333,7 +333,7 @@ namespace TorveNix
 			return rest;
 		}
 
-		public void Trim(string ifNOZLS, params char[] trimChars)
+		public void Trim(string ifNOZLS = null, params char[] trimChars)
 		{
 			try
 			{
@@ -3727,7 +3727,7 @@ namespace TorveNix
 		/// count is returned. A trailing oldChar ends the loop early, and nothing is appended after
 		/// it.
 		/// </summary>
-		public int swap_str(char oldChar, string newStr, bool repeatMode)
+		public int swap_str(char oldChar, string newStr, bool repeatMode = true)
 		{
 			if (!repeatMode)
 			{

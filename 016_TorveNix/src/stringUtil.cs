@@ -3589,7 +3589,7 @@ public partial class StringUtil
 	public string getValue_igC( string key, string def = null ) {
 		return getValue_igC( key, def, false, false ) ;
 	}
-	public string getValue_wM( string key, string def ) {
+	public string getValue_wM( string key, string def = null ) {
 		lock( SyncRoot ) { // LockTarget
 		return getValue_ssC( key, def, false, false ) ;
 		}
