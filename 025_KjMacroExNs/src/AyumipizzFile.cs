@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Ionic.Zip;
@@ -10,7 +11,7 @@ namespace AyumipizKwsk
 	/// The zip archive that KjZip writes, over DotNetZip's ZipFile: entry names in entryEnc,
 	/// optional password, entries placed relative to a base folder.
 	/// </summary>
-	public class AyumipizzFile : IDisposable
+	public class AyumipizzFile : IDisposable, IEnumerable<AyumipizzEntry>
 	{
 		private ZipFile _zip;
 		private DbgLog _log;
@@ -21,6 +22,34 @@ namespace AyumipizKwsk
 			_zip = (entryEnc == null) ? new ZipFile() : new ZipFile(entryEnc);
 			if (!compress) _zip.CompressionLevel = Ionic.Zlib.CompressionLevel.None;
 			_log = log;
+		}
+
+		/// <summary>
+		/// Opens an existing archive for reading; entry names not flagged UTF-8 are read in entryEnc
+		/// (utf8auto false: in entryEnc even when flagged).
+		/// </summary>
+		public static AyumipizzFile ReadOpen(string zipPath, string passw, Encoding entryEnc, bool utf8auto,
+			TextWriter statusWriter, DbgLog log)
+		{
+			ReadOptions opt = new ReadOptions();
+			opt.StatusMessageWriter = statusWriter;
+			if (entryEnc != null) opt.Encoding = entryEnc;
+			AyumipizzFile af = new AyumipizzFile(null, true, log);
+			af._zip.Dispose();
+			af._zip = ZipFile.Read(zipPath, opt);
+			if (!utf8auto && entryEnc != null) af._zip.AlternateEncodingUsage = ZipOption.Always;
+			if (passw != null) af._zip.Password = passw;
+			return af;
+		}
+
+		public IEnumerator<AyumipizzEntry> GetEnumerator()
+		{
+			foreach (ZipEntry ze in _zip) yield return new AyumipizzEntry(ze, _log);
+		}
+
+		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
 		}
 
 		public string Comment

@@ -205,6 +205,12 @@ namespace KjTcpIp
 			return string.Equals(v, want, sc);
 		}
 
+		/// <summary>attrName null: the first such tag from pos.</summary>
+		public static int findTagByAttribute(string html, int pos, string tag, string attrName)
+		{
+			return findTagByAttribute(html, pos, tag, attrName, null);
+		}
+
 		public static int findTagByAttribute(string html, int pos, string tag, string attrName, string val)
 		{
 			SSSutil attrs;
@@ -219,7 +225,7 @@ namespace KjTcpIp
 			if (!tag.StartsWith("<")) tag = "<" + tag;
 			Regex rg = new Regex(Regex.Escape(tag) + "\\b[^>]*>", RegexOptions.IgnoreCase);
 			for (Match m = rg.Match(html, Math.Max(0, Math.Min(pos, html.Length))); m.Success; m = m.NextMatch()) {
-				if (!cmp(attr(m.Value, attrName), val, mode)) continue;
+				if (attrName != null && !cmp(attr(m.Value, attrName), val, mode)) continue;
 				attrs = new SSSutil();
 				foreach (Match a in Regex.Matches(m.Value, "\\s([\\w:\\-]+)\\s*=\\s*(\"([^\"]*)\"|'([^']*)'|([^\\s>]+))")) {
 					attrs.put_nM(a.Groups[1].Value, a.Groups[3].Success ? a.Groups[3].Value : a.Groups[4].Success ? a.Groups[4].Value : a.Groups[5].Value, null);
