@@ -952,7 +952,8 @@ namespace twitteryGirls
 			// from Setup.get_ELVATO_HOME.
 			string[] cmds = Environment.GetCommandLineArgs();
 			if ( cmds != null && cmds.Length >= 2 ) {
-				BaseDir = cmds[ 1 ];					// ELVATO_HOME で上書きしてるかも。
+				// Made absolute: Mono maps the "\" joins only in absolute paths.
+				BaseDir = System.IO.Path.GetFullPath( cmds[ 1 ] );					// ELVATO_HOME で上書きしてるかも。
 			}
 
 			if ( !KjDir.Exists( BaseDir, true ) ) {

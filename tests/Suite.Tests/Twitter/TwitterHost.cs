@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using KjFormClassNs;
+using twitteryGirls;
+using TwitterStandin;
+using Xunit;
+
+namespace Suite.Tests.Twitter
+{
+    /// <summary>
+    /// One twitteryGirls main window, started as Program.Main starts it (its own UI thread), with
+    /// its data folder made as the README says and ctrl/proxySettings.txt pointing at an
+    /// in-process Twitter stand-in. alice and bob can log in; carol only posts.
+    /// </summary>
+    public class TwitterHost : IDisposable
+    {
+        public readonly Standin Server = new Standin();
+        public readonly string Home;
+        public twGirlsForm Form;
+        readonly Thread _ui;
+
+        public TwitterHost()
+        {
+            Server.AddApp(twGirlsForm.TW_consumerkey, twGirlsForm.TW_consumersecret);
+            Server.AddUser("alice", "pw-alice");
+            Server.AddUser("bob", "pw-bob");
+            Server.AddUser("carol", "");
+            Server.Start(0, null, null);
+
+            string root = Path.Combine(Path.GetTempPath(), "twit_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            // setDir takes the first command-line argument as the data folder when there is one
+            // (the test host's is "--port"), relative to the working folder.
+            Directory.CreateDirectory(root);
+            Environment.CurrentDirectory = root;
+            string[] argv = Environment.GetCommandLineArgs();
+            Home = Path.Combine(root, argv.Length > 1 ? argv[1] : "ELVATO_HOME");
+            Directory.CreateDirectory(Path.Combine(Home, "ctrl"));
+            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.reg"), "twGirlsForm.Version.executed\t" + twGirlsForm.Version + "\r\n");
+            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: false\r\n");
+            File.WriteAllText(Path.Combine(Home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + Server.Port
+                + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + Server.Port + "\r\n");
+            string cfgDir = Path.Combine(root, "config", "LORROFEN", "Proserpine");
+            Directory.CreateDirectory(cfgDir);
+            File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+
+            ManualResetEvent made = new ManualResetEvent(false);
+            Exception err = null;
+            _ui = new Thread(() => {
+                try { Form = new twGirlsForm(); } catch (Exception ex) { err = ex; }
+                made.Set();
+                if (Form != null) Application.Run(Form);
+            });
+            _ui.SetApartmentState(ApartmentState.STA);
+            _ui.IsBackground = true;
+            _ui.Start();
+            made.WaitOne(60000);
+            if (err != null) throw err;
+            WaitFor(() => Form.IsHandleCreated && Form.MyAccounts != null, 30);
+        }
+
+        public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
+        public void Ui(Action a) { Form.Invoke(a); }
+
+        public object Call(string method, params object[] args)
+        {
+            MethodInfo m = typeof(twGirlsForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            return m.Invoke(Form, args);
+        }
+        public T Field<T>(string name)
+        {
+            return (T)typeof(twGirlsForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);
+        }
+
+        public static void WaitFor(Func<bool> cond, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!cond()) {
+                if (DateTime.Now > end) throw new TimeoutException("condition not met in " + seconds + "s");
+                Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>The account, logged in once through the New Login job.</summary>
+        public AccountContainer Login(string user, string password)
+        {
+            AccountContainer ac = Form.MyAccounts.get_AccountContainer_alt(user);
+            if (ac != null) return ac;
+            Call("twitterLogin_th", new object[] { new object[] { new InputEndEventArgs(true, user, password, "60") } });
+            return Form.MyAccounts.get_AccountContainer_alt(user);
+        }
+
+        public void Dispose()
+        {
+            try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => Form.Close())); } catch { }
+            Server.Stop();
+        }
+    }
+
+    [CollectionDefinition("Twitter")]
+    public class TwitterCollection : ICollectionFixture<TwitterHost> { }
+}
