@@ -2,7 +2,6 @@ using System.Windows.Forms;
 using System.Threading;
 
 using TorveNix;
-using ALib = Ayumipiz.AyumiLibrary;
 
 namespace RenvoTix
 {

@@ -193,7 +193,7 @@ namespace RenvoTix{
 			// The output header starts as a copy of the first part's header.
 			StringUtil NewHeader = _ma0.duplicate_header();
 			if (NewHeader == null){	// まずありえない
-				return "NG: duplicate_header() returned null, file="+this._ma0.orig_fname;
+				return "NG: duplicate_header() returned null, file="+this._ma0.get_orig_fname();
 			}
 
 			int dummyLen;

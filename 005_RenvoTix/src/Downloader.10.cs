@@ -2,32 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
-using KjBaseNs;
 using TorveNix;
-using KjTcpIpClass;
 using PellaLin;
 using KjFormClassNs;
 
-using webPageFormParams;
 
 
 namespace RenvoTix
 {
     partial class Downloader
     {
-        Form _form = null;
-        KjMacro _mac = null;
-        ColorPack _env = null; //色等集
-        Form1 _f1 = null;
-
-
-        //wait/go方式：個別のwaitIdごとにスタック領域を持たせる
-        object _inpWaitLocker = new object();      //wait/go方式領域アクセス用。
-        StringUtil _inpWaitId = new StringUtil(); //wait/go 方式のローンチ時の waitIdの保持
-        LongUtil _inpWaitTicks = new LongUtil(); //wait/go 方式のローンチ時刻
-        StringUtil _inpWaitRslt = new StringUtil(); //wait/go 方式のローンチ時の結果の保持
-        //IWsh用
-        static MonitoredInt Id = new MonitoredInt(); //対応テーブル用
 
         /// <summary>
         /// ダイアログの入力完了結果の待機の起点設定。

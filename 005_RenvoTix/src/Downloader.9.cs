@@ -137,7 +137,7 @@ namespace RenvoTix
 				srcFile,MailAnalyze.DotMode.body);
 			if(_f1.DebugNow)
 			{
-				_mail.log=_log;
+				_mail.set_log(_log);
 			}
 			if(!_mail.analyze())
 			{

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Security.Cryptography;
 using KjCrypt;
 using TorveNix;
-using KjCertNs;
 using PellaLin;
 
 namespace RenvoTix
@@ -13,7 +12,6 @@ namespace RenvoTix
         private static TorveNix.MonitoredInt	Id = new TorveNix.MonitoredInt(0);
         private static Hashtable Ids = new Hashtable();
 
-        public delegate void DLG_endNotice(string macroFile, TorveNix.StringUtil output, int endCode);
         public delegate void DLG_p1(object p1);
         private delegate void DLG_p2(object p1, object p2);
 

@@ -676,7 +676,7 @@ namespace RenvoTix
                 eLog(methodName + " Bad mail \"" + src + "\"", null);
                 return null;
             }
-            ma.log = _log;
+            ma.set_log(_log);
             byte[] contents;
             int haS;
             if (!ma.analyze_headerOnly(out contents, out haS))
@@ -2045,7 +2045,7 @@ namespace RenvoTix
             }
 
             _ma = new MailAnalyze(false, _workDir, _mailBodySrc);
-            _ma.log = _log;
+            _ma.set_log(_log);
             if (!_ma.analyze())
             {
                 eLog(methodName + " ? ma.analyze()", null);
@@ -3564,7 +3564,7 @@ namespace RenvoTix
             {
                 // The name in Header(...) is itself a term, so it may be quoted or taken from
                 // Str[n].
-                string tmpChunk = kjs.chunk("(", ")", "in");
+                string[] tmpChunk = kjs.chunk("(", ")", "in");
                 if (tmpChunk == null) return null;
                 if (kjs.NOZLS)
                 {
@@ -3595,7 +3595,7 @@ namespace RenvoTix
 
             if (kjs.StartsWith_igC("Config("))
             {
-                string tmpChunk = kjs.chunk("(", ")", "in");
+                string[] tmpChunk = kjs.chunk("(", ")", "in");
                 if (tmpChunk == null) return null;
                 if (kjs.NOZLS)
                 {

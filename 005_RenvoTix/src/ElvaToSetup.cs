@@ -7,6 +7,7 @@ using System.ServiceProcess;
 using TorveNix;
 using KjFormClassNs;
 using PellaLin;
+using twitteryGirls;
 
 namespace RenvoTix {
 public class ElvaToSetup {
@@ -503,21 +504,21 @@ if(log) ayumiLog(funcName + " newBaseDir=" + newBaseDir);
 		  string scrFile = destDir + @"\" + qN[1] + "." + qN[2]; 
 		  // The "01 exceptionals" list itself is never copied into destDir; it was read above only
 		  // as a list.
-		  if(StringTool.isEquals_igC(qN[1], "01 exceptionals")) {
+		  if(KjString.isEquals_igC(qN[1], "01 exceptionals")) {
 			if(_form1.DebugNow) _form1.Henrietta.add_wM("Update対象外: " + line + KjString.CrLf);
 		    KjFile.Delete(line);
 			continue;
 		  }
 
 		  // ファイルをコピー
-		  string distFile;
+		  FileInfo distFile;
 		  if((distFile = KjFile.copyFileAtoB(line, scrFile, false)) != null) {
 		    if(_form1.DebugNow) _form1.Henrietta.add_wM("Created: " + scrFile + KjString.CrLf);
 		    KjFile.Delete(line);
 			continue;
 		  }
 		  // target:exe-temp(Old)
-		  if(StringTool.isEquals_igC(qN[1], "00 exceptionals")) {
+		  if(KjString.isEquals_igC(qN[1], "00 exceptionals")) {
 		    if(_form1.DebugNow) _form1.Henrietta.add_wM("Update対象外: " + scrFile + KjString.CrLf);
 		    KjFile.Delete(line);
 		    continue;

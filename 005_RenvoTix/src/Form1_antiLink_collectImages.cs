@@ -395,7 +395,7 @@ namespace RenvoTix
 					if( KjString.isNOZLS(linkname) ) continue;
 
 					HttpUrlCollector htcl = new HttpUrlCollector( linkname, a[0] );
-					htcl.log = _log;
+					htcl.set_log(_log);
 					// images and idflnms accumulate across all files because they are passed by
 					// ref.
 					htcl.collect( ref images, ref idflnms );
@@ -566,7 +566,7 @@ namespace RenvoTix
 			try
 			{
 				HttpUrlCollector htcl = new HttpUrlCollector( dedault_ref, null );
-				htcl.log = _log;
+				htcl.set_log(_log);
 
 				System.Collections.Hashtable extsTbl2 = null;
 				System.Collections.Hashtable extsTbl1 = null;

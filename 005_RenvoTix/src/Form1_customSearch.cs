@@ -6,13 +6,8 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 using TorveNix;
-using KjTcpIpNs;
-using KjCryptNs;
 using KjFormClassNs;
-using KjFormSelectClassNs;
 using KjFormMultiSelectNs;
-using KjSecCertNs;
-using RenleLorNs;
 
 namespace RenvoTix
 {

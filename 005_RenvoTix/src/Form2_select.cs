@@ -5,7 +5,6 @@ using System.Windows.Forms;
 
 using TorveNix;
 using KjFormClassNs;
-using KjPizgNs;
 
 
 namespace RenvoTix

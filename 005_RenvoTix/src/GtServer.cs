@@ -8,10 +8,7 @@ using System.Runtime.CompilerServices;
 using TorveNix;
 using KjCrypt;
 using KjTcpIp;
-using KjMacro;
-using webPageFormParams;
 using SecCert;
-using KjFormInput;
 using System.Windows.Forms;
 
 namespace RenvoTix
@@ -246,7 +243,7 @@ namespace RenvoTix
 				{
 					res=KjString.NG_PREFIX+" Listening now"; return res;
 				}
-				_socketEP=KjTcpIp.TcpUdpStat.get_ipEndpointIpv4(host, portNum, out err);
+				_socketEP=KjTcpIp.TcpUdpStat.get_ipEndpointIpv4(host, portNum, ref err);
 				if(_socketEP==null)
 				{
 					res=KjString.NG_PREFIX+" Listen() error, "+err; return res;

@@ -2,7 +2,6 @@
 
 using System;
 using System.Collections;
-using KjFormNs;
 using TorveNix;
 using System.Windows.Forms;
 using System.Net;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Windows.Forms;
 using TorveNix;
 using KjFormClassNs;
-using Ayumipiz;
 
 namespace RenvoTix
 {
@@ -266,7 +265,7 @@ namespace RenvoTix
 					rtn = isAllowed(mcrLog.FileName);
 					if (rtn.StartsWith("OK:"))
 						{
-						Downloader d = new Downloader((ElvaTo_data)null, mcrLog.FileName,
+						Downloader d = new Downloader((StringUtil)null, mcrLog.FileName,
 							_f1.Colors, _f1.PROXY, _log);
 						d.Notice = _f1.DownloadNotice;
 						d.mDLG_endNotice =
@@ -370,7 +369,7 @@ namespace RenvoTix
 					rtn = isAllowed(mcrLog.FileName);
 					if (rtn.StartsWith("OK:"))
 						{
-						Downloader d = new Downloader((ElvaTo_data)null, mcrLog.FileName,
+						Downloader d = new Downloader((StringUtil)null, mcrLog.FileName,
 							_f1.Colors, _f1.PROXY, _log);
 						d.Notice = _f1.DownloadNotice;
 						d.mDLG_endNotice =
@@ -578,7 +577,7 @@ namespace RenvoTix
 				rtn = addTo_allowList(mcFile);
 				log(fName + " addTo_allowList() returned " + rtn);
 				}
-			Downloader d = new Downloader((ElvaTo_data)null, mcFile,
+			Downloader d = new Downloader((StringUtil)null, mcFile,
 				_f1.Colors, _f1.PROXY, _log);
 			d.Notice = _f1.DownloadNotice;
 			d.mDLG_endNotice =

@@ -148,7 +148,7 @@ namespace RenvoTix {
                     return false ;
                 }
                 if (ks.EndsWith_igC(".lnk")){
-                    WshShell ws = new WshShell() ;
+                    WshShell ws = new WshShellClass() ;
                     IWshShortcut wt =(IWshShortcut)ws.CreateShortcut(ks.String) ;
                     string linkTo = wt.TargetPath ;
                     if (KjFile.Exists(linkTo,false)) {

@@ -9,10 +9,8 @@ using System.Net.Sockets;
 
 using TorveNix;
 using KjUdp;
-using KjFormBase;
 using KjFormClassNs;
 using KjTcpIp;
-using KjMacro;
 using KjPunycode;
 using KjCrypt;
 
@@ -1175,7 +1173,7 @@ namespace RenvoTix
 
 			string noticeFile = "";
 			KjTcpIp.RSSanalyze rss = new KjTcpIp.RSSanalyze(targetfile, _workDir);
-			rss.log = _log;
+			rss.set_log(_log);
 			if (!rss.readXmlFile(RSSanalyze.ITEM))
 			{
 				log(CDm + " ? readXmlFile() " + rss.errorCause);

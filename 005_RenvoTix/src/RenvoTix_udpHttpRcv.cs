@@ -100,7 +100,7 @@ namespace RenvoTix
 			// ("titleLoop" or "viewOnly"); keep them in step when changing either.
 			if ( cm.Equals( "RSStitleLoop" ) ) {
 				RSSanalyze	rss = new RSSanalyze( comd.get_Item( 2 ), _workDir );
-				rss.log = _log;
+				rss.set_log(_log);
 				if ( rss.readXmlFile( RSSanalyze.ITEM ) == false ) {
 					log( emsg + " readXmlFile() error! " + rss.errorCause );
 					return;
@@ -139,7 +139,7 @@ namespace RenvoTix
 				}
 			} else if ( cm.Equals( "RSStitleView" ) ) {
 				RSSanalyze	rss = new RSSanalyze( comd.getString( 2 ), _workDir );
-				rss.log = _log;
+				rss.set_log(_log);
 				if ( rss.readXmlFile( RSSanalyze.ITEM ) == false ) {
 					log( emsg + " readXmlFile() error! " + rss.errorCause );
 					return;

@@ -5,14 +5,8 @@ using System.Security.Permissions;
 using KjCrypt;
 using KjPunycode;
 using TorveNix;
-using KjFormBase;
-using KjFormSelect;
-using KjFormMultiSelect;
-using KjFormMsgBox;
-using KjFormPopupMessage;
 using SecBase;
 using AntiAdAmz;
-using KjAntiSpam;
 
 namespace RenvoTix {
 	/// <summary>

@@ -238,7 +238,7 @@ namespace RenvoTix
             }
 
             string md5X2 = "X2";
-            string md5 = TorveNix.EncDec.get_MD5hash(info, "UTF-8", ref md5X2);
+            byte[] md5 = TorveNix.EncDec.get_MD5hash(info, "UTF-8", ref md5X2);
             if (md5 == null)
                 return false;
 

@@ -148,7 +148,7 @@ namespace RenvoTix
 				return null;
 			}
 
-			ma.log = _log;
+			ma.set_log(_log);
 			byte[] body;
 			int    bodyLen;
 			ma.analyze_headerOnly( out body, out bodyLen );
@@ -179,7 +179,7 @@ namespace RenvoTix
 				retDR[ "date-ymd" ]     = date;
 				retDR[ "date-hms" ]     = time;
 				retDR[ "date-ticks" ]   = dtk;
-				retDR[ "source" ]       = ma.orig_fname;
+				retDR[ "source" ]       = ma.get_orig_fname();
 				retDR[ "content-type" ] = ma.get_headerStr("content-type",null,true);
 			}catch( Exception ex ){
 				eLog( log_str, ex );
@@ -200,12 +200,12 @@ namespace RenvoTix
 				retDR[ "recv-hms" ]     = YMD_HMS[1];
 				retDR[ "recv-ticks" ]   = ticks;
 				retDR[ "to-addr" ]      = ma.get_toAddress( "" );
-				retDR[ "size" ]         = KjFile.Size( ma.orig_fname );
+				retDR[ "size" ]         = KjFile.Size( ma.get_orig_fname() );
 			
 				retDR[ "mark1" ]        = "";
 				retDR[ "flag" ]         = null;
 				retDR[ "reFwd" ]        = "";
-				retDR[ "recvIpList"]   = ma.ReceivedList;
+				retDR[ "recvIpList"]   = ma.get_ReceivedList();
 
 				// The analyzer is disposed only on the success path. An exception returns before
 				// this line.
