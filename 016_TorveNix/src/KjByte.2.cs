@@ -18,8 +18,8 @@ namespace TorveNix
             return true;
         }
         /// <summary>
-        /// Finds key (keyLen bytes) from offset within the first srcLen bytes; offset moves to the
-        /// first byte after it. False, offset kept, when it is not there.
+        /// Finds key (keyLen bytes) from offset within the first srcLen bytes; offset moves to where
+        /// it starts (the block's outset). False, offset kept, when it is not there.
         /// </summary>
         public static bool get_outsetPos(byte[] src, int srcLen, ref int offset, byte[] key, int keyLen)
         {
@@ -27,12 +27,12 @@ namespace TorveNix
             if (srcLen < 0 || srcLen > src.Length) { srcLen = src.Length; }
             int p = IndexOf(src, resizeData(key, keyLen, false), offset, srcLen);
             if (p < 0) { return false; }
-            offset = p + keyLen;
+            offset = p;
             return true;
         }
         /// <summary>
-        /// The bytes from offset up to key; offset moves to the first byte after the key. Null,
-        /// offset kept, when the key is not there.
+        /// The bytes from offset up to and including key; offset moves to the first byte after the
+        /// key. Null, offset kept, when the key is not there.
         /// </summary>
         public static byte[] cutDataUntil(byte[] src, int srcLen, ref int offset, byte[] key, int keyLen)
         {
@@ -40,7 +40,7 @@ namespace TorveNix
             if (srcLen < 0 || srcLen > src.Length) { srcLen = src.Length; }
             int p = IndexOf(src, resizeData(key, keyLen, false), offset, srcLen);
             if (p < 0) { return null; }
-            byte[] res = new byte[p - offset];
+            byte[] res = new byte[p + keyLen - offset];
             Array.Copy(src, offset, res, 0, res.Length);
             offset = p + keyLen;
             return res;

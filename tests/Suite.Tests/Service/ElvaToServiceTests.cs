@@ -19,7 +19,7 @@ namespace Suite.Tests.Service
 			public void Halt() { OnStop(); }
 		}
 
-		public const int HttpPort = 15678, HttpsPort = 16789, WebPort = 18080;
+		public static readonly int HttpPort = FreePort(), HttpsPort = FreePort(), WebPort = FreePort();
 		public readonly string Home = Path.Combine(Path.GetTempPath(), "elvato_" + Guid.NewGuid().ToString("N"));
 		public readonly KjUdp.UdpRecv View;
 		public int WebHits;
@@ -64,6 +64,15 @@ namespace Suite.Tests.Service
 			new Thread(Web) { IsBackground = true }.Start();
 
 			_svc.Start();
+		}
+
+		static int FreePort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
 		}
 
 		public static readonly byte[] Gif = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
@@ -231,7 +240,9 @@ namespace Suite.Tests.Service
 			string[] p = xml.Split(new[] { "+++" }, StringSplitOptions.None);
 			Assert.Equal("OK", p[1]);
 			Assert.Equal("mail1", p[2]);
-			Assert.Contains("<subject>svc-test</subject>", File.ReadAllText(p[3].Replace('\\', '/')));
+			string list = File.ReadAllText(p[3].Replace('\\', '/'));
+			Assert.Contains("<mail>", list);
+			Assert.Contains("<subject>svc-test</subject>", list);
 		}
 	}
 }
