@@ -19,7 +19,8 @@ namespace Suite.Tests.Misc
             using (var t = new TorveNixTestDir())
             {
                 t.Write("antiAd.txt", "# ad list", "http://ads.example.com/", "$ /track.gif",
-                    "RefSw www.example.com /img/ http://{{HOST}}{{PATH}}");
+                    "RefSw www.example.com /img/ http://{{HOST}}{{PATH}}",
+                    "UrlNotice .example.com /news/ 60000 inf=news-seen");
                 var aa = new AntiAd(new StringUtil(null, 0), t.Dir, t.Dir, null, null, null);
                 StringUtil filters;
                 Assert.NotNull(aa.isListed("http://ads.example.com/b.js", null, out filters));
@@ -39,14 +40,20 @@ namespace Suite.Tests.Misc
                 int crlf = -1;
                 Assert.True(aa.RefSwap.swap("www.example.com", "GET /img/a.png HTTP/1.1", ref req, ref crlf));
                 Assert.Equal("GET /img/a.png HTTP/1.1\r\nHost: www.example.com\r\nReferer: http://www.example.com/img/a.png\r\n\r\n", req.getAsAscii());
+
+                // a watched URL is notified once per interval
+                Assert.Equal("news-seen", aa.UrlNotif.getCallbackInfo("www.example.com", "www.example.com/news/a.html"));
+                Assert.Null(aa.UrlNotif.getCallbackInfo("www.example.com", "www.example.com/news/b.html"));
+                Assert.Null(aa.UrlNotif.getCallbackInfo("www.example.com", "www.example.com/other/"));
             }
         }
 
         [Fact]
         public void OnLoadListIsDownloadedThroughHttpAccess()
         {
+            int port = MiscRepo.FreePort();
             var l = new HttpListener();
-            l.Prefixes.Add("http://127.0.0.1:18932/");
+            l.Prefixes.Add("http://127.0.0.1:" + port + "/");
             l.Start();
             ThreadPool.QueueUserWorkItem(_ =>
             {
@@ -61,7 +68,7 @@ namespace Suite.Tests.Misc
                 {
                     string dest = t.Dir + "\\antiAdList\\dl.txt";
                     Directory.CreateDirectory(Path.Combine(t.Dir.Replace('\\', '/'), "antiAdList"));
-                    t.Write("antiAd.txt", "OnLoad.Http-Get: http://127.0.0.1:18932/list.txt " + dest);
+                    t.Write("antiAd.txt", "OnLoad.Http-Get: http://127.0.0.1:" + port + "/list.txt " + dest);
                     var saved = new ManualResetEvent(false);
                     var aa = new AntiAd(new StringUtil(null, 0), t.Dir, t.Dir, new ProxySet(false, true, null, 0, null, 0, null), null,
                         info => { saved.Set(); return true; });

@@ -45,8 +45,9 @@ namespace Suite.Tests.Misc
         [Fact]
         public void HttpGetReadsAPageFromALoopbackServer()
         {
+            int port = MiscRepo.FreePort();
             var l = new HttpListener();
-            l.Prefixes.Add("http://127.0.0.1:18931/");
+            l.Prefixes.Add("http://127.0.0.1:" + port + "/");
             l.Start();
             ThreadPool.QueueUserWorkItem(_ =>
             {
@@ -60,7 +61,7 @@ namespace Suite.Tests.Misc
             {
                 using (var t = new TorveNixTestDir())
                 {
-                    StringUtil o = Run(t, null, Input("http://127.0.0.1:18931/a.txt"),
+                    StringUtil o = Run(t, null, Input("http://127.0.0.1:" + port + "/a.txt"),
                         " Ex:Http-Get: url=input[0] o:text=str[1];",
                         " put: value=str[1];");
                     Assert.Equal("hello /a.txt", o.getString(0));

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -11,6 +13,16 @@ namespace Suite.Tests.Misc
         public static string Root([CallerFilePath] string here = null)
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here), "..", "..", ".."));
+        }
+
+        /// <summary>A loopback port free now (other test runs may share the machine).</summary>
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         /// <summary>Starts stubs/whois/whois_standin.py on 127.0.0.1:port with its data file.</summary>
