@@ -1,0 +1,114 @@
+using System;
+using System.Data;
+using System.Windows.Forms;
+using TorveNix;
+
+namespace RenvoTix
+{
+	/// <summary>
+	/// The menus of the filtering, proxy, macro, certificate and network jobs (D-H): each item hands
+	/// on to the helper class that does the job.
+	/// </summary>
+	public partial class Form1
+	{
+		private Form1_AIS _ais;
+		private MenuItem _menuAisEnable, _menuAisEdit;
+
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
+			_menuAisEnable = new MenuItem("AIS 有効/無効", (s, a) => ais().enableMenuClicked());
+			_menuAisEdit = new MenuItem("AIS ダミーID", (s, a) => ais().editDummyId());
+			mainMenu1.MenuItems.Add(new MenuItem("フィルタ", new MenuItem[] {
+				new MenuItem("振り分け実行", (s, a) => exec_furiwake()),
+				new MenuItem("振り分けテスト", (s, a) => { FuriwakeTestMode = true; try { exec_furiwake(); } finally { FuriwakeTestMode = false; } }),
+				new MenuItem("SPAMとして学習", (s, a) => learn_wordDB(ElvaTo_wordSplit.culcMode.Ng)),
+				new MenuItem("通常メールとして学習", (s, a) => learn_wordDB(ElvaTo_wordSplit.culcMode.Ok)),
+				new MenuItem("DNSBL チェック", (s, a) => menu83_DNSBL()),
+				new MenuItem("Received 経路", (s, a) => menu84_SOA()),
+				new MenuItem("Whois (管理者)", (s, a) => whois_mailRelays()) }));
+			mainMenu1.MenuItems.Add(new MenuItem("プロキシ", new MenuItem[] {
+				new MenuItem("AntiAd 状態", (s, a) => new Form1_antiAdStartStop(this, 0)),
+				new MenuItem("AntiAd 開始/停止", (s, a) => new Form1_antiAdStartStop(this, 1)),
+				new MenuItem("AntiAd リセット", (s, a) => new Form1_antiAdStartStop(this, 2)),
+				new MenuItem("AntiAd 共通フィルタ", (s, a) => new Form1_antiAdStartStop(this, 3)),
+				new MenuItem("AntiAd キャプチャ開始/停止", (s, a) => new Form1_antiAdStartStop(this, 4)),
+				new MenuItem("AntiAd キャプチャ ログ", (s, a) => new Form1_antiAdStartStop(this, 5)),
+				new MenuItem("AntiAd 例外ホスト", (s, a) => new Form1_antiAdStartStop(this, 6)),
+				new MenuItem("ContentsFilter 開始/停止", (s, a) => ContFilter.menu_conFilter_startStop()),
+				new MenuItem("ContentsFilter OK学習", (s, a) => ContFilter.menu_conFilter_learnAsOk()),
+				new MenuItem("ContentsFilter NG学習", (s, a) => ContFilter.menu_conFilter_learnAsNg()),
+				new MenuItem("ContentsFilter ダイエット", (s, a) => ContFilter.menu_conFilter_diet()),
+				_menuAisEnable, _menuAisEdit,
+				new MenuItem("AIS 状態", (s, a) => ais().AisSendStatusComm()),
+				new MenuItem("ホスト名表示", (s, a) => Udp.disp_hostName(true)),
+				new MenuItem("Webメール チェック", (s, a) => WebMail.checkAccess()),
+				new MenuItem("Webメール 追加", (s, a) => WebMail.addEntry()),
+				new MenuItem("Webメール 表示", (s, a) => WebMail.showEntry()) }));
+			mainMenu1.MenuItems.Add(new MenuItem("ツール", new MenuItem[] {
+				new MenuItem("マクロ実行", (s, a) => new Form1_execMacroDialog(this, this).showDialog()),
+				new MenuItem("ID/パスワード (マクロ用)", (s, a) => new SetPassw(this, this).setPassw()),
+				new MenuItem("ダウンロードマクロ状態", (s, a) => new DownloaderGui(this, this).showDownloadMacroStatus()),
+				new MenuItem("自己署名証明書 作成", (s, a) => new Form1_createSelfsignedCert(this).show_certCreateDialog()),
+				new MenuItem("pfx 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpPfxDialog()),
+				new MenuItem("証明書 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpCertDialog()),
+				new MenuItem("証明書 検証", (s, a) => new VerifyCertUI(this).doCheck()),
+				new MenuItem("証明書 ストアから削除", (s, a) => new DelCertFromStore(this, false).doDelete()),
+				new MenuItem("Keyed-MD5", (s, a) => new Form1_keyedMd5Tool(this).show_toolDialog()),
+				new MenuItem("Ping", (s, a) => new execIcmpPing(this, this).ping(get_cfg().getValue_ssC("Ping.host", "127.0.0.1"), 2000)),
+				new MenuItem("UPnP ポート開放", (s, a) => upnp(true)),
+				new MenuItem("UPnP ポート閉鎖", (s, a) => upnp(false)),
+				new MenuItem("TCP/UDP ポート一覧", (s, a) => new Form16_tcpUdpInfo(Left + 10, Top + 10, Log).Show()),
+				new MenuItem("時報・チャイム", (s, a) => new Form1_optionsSound(this).show_chimeSettingDialog()),
+				new MenuItem("ポップアップヘルプ", (s, a) => new Form1_showPpopupHelp(this, this).show_yesNoDialog(Form1_showPpopupHelp.HelpType.MailFiltering)) }));
+		}
+
+		private Form1_AIS ais()
+		{
+			if (_ais == null) _ais = new Form1_AIS(this, _menuAisEnable, _menuAisEdit);
+			return _ais;
+		}
+
+		/// <summary>Sorts the mails of the list on screen by the rules of ctrl\furiwake.conf.</summary>
+		public int exec_furiwake()
+		{
+			StringUtil su;
+			string r = ElvaToFuriwake.readFilteringFile(CtrlDir + @"\furiwake.conf", 0, out su);
+			if (su == null || MailDataSet == null) { Henrietta.add_wM("[振り分け] " + r + "\r\n"); return 0; }
+			return new ElvaToFuriwake(this).furiwake(MailDataSet, su);
+		}
+
+		/// <summary>Learns the mail on screen as spam (Ng) or not (Ok) into ctrl\wordDB.txt.</summary>
+		public string learn_wordDB(ElvaTo_wordSplit.culcMode okNg)
+		{
+			if (_MAIL == null) return "NG: no mail";
+			load_wordDB();
+			lock (Locker) {
+				new ElvaTo_wordSplit(this, messageAreaText, okNg).feedBack(wordDB);
+				if (okNg == ElvaTo_wordSplit.culcMode.Ng) wordDB_nBad++; else wordDB_nGood++;
+				return ElvaTo_wordSplit.writeDB(wordDB, wordDB_nBad, wordDB_nGood, CtrlDir + @"\wordDB.txt");
+			}
+		}
+
+		/// <summary>Whois admin of each relay in the shown mail's Received headers (threads; shown in the message area).</summary>
+		public void whois_mailRelays()
+		{
+			if (_MAIL == null) return;
+			StringUtil ips = new StringUtil();
+			ips.split_byString(_MAIL.get_ReceivedList(), ",");
+			ElvaTo_WhoIs w = new ElvaTo_WhoIs(this, ips);
+			if (!w.go()) return;
+			new System.Threading.Thread(() => {
+				w.isAllThreadExecuted(60000);
+				for (int i = 0; i < ips.Length; i++) Henrietta.add_wM("[Whois] " + ips.getString(i) + ": " + w.get_AdminInfo(ips.getString(i)) + "\r\n");
+			}) { IsBackground = true }.Start();
+		}
+
+		private void upnp(bool open)
+		{
+			int port = get_cfg().getValue_asInt("UPnP.port", 9100);
+			bool ok = new upnpClient(Log, WorkDir).firewallPort_openClose(open, port);
+			MessageBox.Show(this, "UPnP " + (open ? "open " : "close ") + port + ": " + (ok ? "OK" : "NG"));
+		}
+	}
+}
