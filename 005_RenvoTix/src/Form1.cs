@@ -138,7 +138,8 @@ namespace RenvoTix
 			Colors.WorkDir = WorkDir;
 			Colors.HelpDir = HelpDir;
 			Colors.Reg = Reg;
-			PROXY = new ProxySet(_cfg.getValue_ssC("RenvoTix.proxySettings.config", CtrlDir + @"\proxySettings.txt"));
+			string pxF = _cfg.getValue_ssC("RenvoTix.proxySettings.config", CtrlDir + @"\proxySettings.txt");
+			PROXY = KjFile.Exists(pxF, false) ? new ProxySet(pxF) : new ProxySet();
 			AddressBook = new DataSet("addressBook");
 		}
 
@@ -182,7 +183,10 @@ namespace RenvoTix
 			int gtPort = _cfg.getValue_asInt("RenvoTix.GtServer.port", -1);
 			if (gtPort > 0) _gtServer = new GtServer(gtPort, this);
 
-			Setup.initialMessage();
+			// Windows' service manager (install macros, sc) is not there under Mono: the service is
+			// started by mono-service (README) and found over UDP (RenvoTix_udp's STARTUP).
+			if (OnWindows) Setup.initialMessage();
+			else Henrietta.add_wM("PROSERPINE(プロセルピナ) version " + const_Version + "\r\n[ベースポジション] ELVATO_HOME=\"" + BaseDir + "\"\r\n");
 			Setup.urlStart(true, true);
 			fill_accountCombo();
 			timer1.Start();
@@ -258,10 +262,17 @@ namespace RenvoTix
 
 		public void DEBUG() { if (DebugNow) log("[DEBUG] list=" + _mailListFile); }
 
-		/// <summary>Windows' service manager is not there under Mono: the service is asked over UDP.</summary>
+		public static bool OnWindows { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
+
+		/// <summary>Starts (or stops) the service through the service manager.</summary>
 		public void activateService(bool start)
 		{
-			if (start && Udp != null) Udp.mailListReq(get_selectedAccount(), null);
+			try {
+				System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController("PROSERPINE Service");
+				if (start) sc.Start(); else sc.Stop();
+			} catch (Exception ex) {
+				Henrietta.add_wM("[!] PROSERPINE Service: " + ex.Message + "\r\n");
+			}
 		}
 
 		public void enableMenu143(bool enable) { menuItem_autoSend.Enabled = enable; }

@@ -90,8 +90,11 @@ namespace RenvoTix
 
 		private void menu_checkService_Click(object sender, EventArgs e)
 		{
-			Henrietta.add_wM(Util.check_service("PROSERPINE Service") + "\r\n");
+			if (OnWindows) { Henrietta.add_wM(Util.check_service("PROSERPINE Service") + "\r\n"); return; }
+			Henrietta.add_wM("サービス (UDP): " + (UdpRecv_portFile("SERV") > 0 ? "port " + UdpRecv_portFile("SERV") : "なし") + "\r\n");
 		}
+
+		private int UdpRecv_portFile(string id) { return KjUdp.UdpRecv.portInfoFile_Read(BaseDir, id); }
 
 		private void menu_stopService_Click(object sender, EventArgs e)
 		{

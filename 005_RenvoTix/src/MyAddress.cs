@@ -84,7 +84,7 @@ namespace RenvoTix
 			while (true) {
 				// The loop only ends when this returns null, so each call must hand back a
 				// different "my.address:" line on the duplicated config.
-				string one = cfgLocal.get_startsWith_igC("my.address:");
+				string one = cfgLocal.get_startsWith_igC("my.address:", true);
 				if (one == null)
 					break;
 				KjString line = new KjString(one);
