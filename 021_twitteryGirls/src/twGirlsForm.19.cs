@@ -134,7 +134,7 @@ namespace twitteryGirls
 
         /// <summary>
         /// Send button of the Write tab: "DM" mode sends "@name text" as a direct message, any
-        /// other mode posts the text (with the chosen tag, and as a reply when a reply id is set)
+        /// other mode posts the text (with the chosen #tag, and as a reply when a reply id is set)
         /// from the chosen account.
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
@@ -155,7 +155,7 @@ namespace twitteryGirls
                 }
                 string text = writeTab_msgTbox.Text;
                 string tag = writeTab_tagCombox.Text.Trim(KjString.SpCrLfChars);
-                if (!string.IsNullOrEmpty(tag) && text.IndexOf(tag, StringComparison.Ordinal) < 0) text = text.TrimEnd(KjString.SpCrLfChars) + " " + tag;
+                if (tag.StartsWith("#", StringComparison.Ordinal) && text.IndexOf(tag, StringComparison.Ordinal) < 0) text = text.TrimEnd(KjString.SpCrLfChars) + " " + tag;
                 string replyto = writeTab_replyIdTbox.Text;
                 Threader th = new Threader(new Threader.X(postTweet_th), new object[] { lname, text, replyto, tag, smode });
                 th.go();

@@ -1205,7 +1205,6 @@ namespace twitteryGirls
             this.grBox2_accountCombox.Location = new System.Drawing.Point(6, 129);
             this.grBox2_accountCombox.Size = new System.Drawing.Size(300, 20);
             this.grBox2_accountCombox.Name = "grBox2_accountCombox";
-            this.grBox2_accountCombox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.groupBox2.Controls.Add(this.grBox2_accountCombox);
             this.grBox2_rtwfCheckbox.Location = new System.Drawing.Point(401, 132);
             this.grBox2_rtwfCheckbox.Size = new System.Drawing.Size(45, 16);
@@ -1228,7 +1227,6 @@ namespace twitteryGirls
             this.writeTab_accountCbox.Location = new System.Drawing.Point(5, 5);
             this.writeTab_accountCbox.Size = new System.Drawing.Size(300, 20);
             this.writeTab_accountCbox.Name = "writeTab_accountCbox";
-            this.writeTab_accountCbox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.tabPage2.Controls.Add(this.writeTab_accountCbox);
             this.writeTab_accountCbox.SelectedIndexChanged += this.writeTab_accountCbox_SelectedIndexChanged;
             this.writeTab_postmodeCbox.Location = new System.Drawing.Point(310, 5);
@@ -1292,7 +1290,6 @@ namespace twitteryGirls
             this.writeTab_grtTemplCombox.Location = new System.Drawing.Point(265, 143);
             this.writeTab_grtTemplCombox.Size = new System.Drawing.Size(200, 20);
             this.writeTab_grtTemplCombox.Name = "writeTab_grtTemplCombox";
-            this.writeTab_grtTemplCombox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.tabPage2.Controls.Add(this.writeTab_grtTemplCombox);
             this.writeTab_grtTemplCombox.SelectedIndexChanged += this.writeTab_grtTemplCombox_SelectedIndexChanged;
             this.writeTab_showMyDescriptionButton.Location = new System.Drawing.Point(470, 142);
@@ -1436,6 +1433,7 @@ namespace twitteryGirls
             this.textBox4.Multiline = true;
             this.textBox4.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.tabPage3.Controls.Add(this.textBox4);
+            this.writeTab_postmodeCbox.Items.AddRange(new object[] { "Tweet", "DM" });
             this.textBox4.ReadOnly = true;
             this.textBox1.ReadOnly = true;
             this.grBox1_msgTbox.ReadOnly = true;

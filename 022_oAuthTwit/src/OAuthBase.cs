@@ -62,7 +62,9 @@ namespace oAuthTwit
             string token, string tokenSecret, string httpMethod, string timeStamp, string nonce,
             out string normalizedUrl, out string normalizedRequestParameters, string verifier) {
             List<KeyValuePair<string, string>> prms = new List<KeyValuePair<string, string>>();
-            string query = url.Query;
+            // Mono's Uri.Query unescapes the values, so the query is cut from the string as given.
+            string query = url.OriginalString;
+            query = query.IndexOf('?') < 0 ? "" : query.Substring(query.IndexOf('?'));
             if (query.StartsWith("?")) query = query.Substring(1);
             foreach (string pair in query.Split('&')) {
                 if (pair.Length == 0 || pair.StartsWith("oauth_")) continue;

@@ -39,7 +39,7 @@ namespace Suite.Tests.Twitter
             Home = Path.Combine(root, argv.Length > 1 ? argv[1] : "ELVATO_HOME");
             Directory.CreateDirectory(Path.Combine(Home, "ctrl"));
             File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.reg"), "twGirlsForm.Version.executed\t" + twGirlsForm.Version + "\r\n");
-            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: false\r\n");
+            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(root, "twitteryGirls.log") + "\r\n");
             File.WriteAllText(Path.Combine(Home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + Server.Port
                 + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + Server.Port + "\r\n");
             string cfgDir = Path.Combine(root, "config", "LORROFEN", "Proserpine");
@@ -102,4 +102,22 @@ namespace Suite.Tests.Twitter
 
     [CollectionDefinition("Twitter")]
     public class TwitterCollection : ICollectionFixture<TwitterHost> { }
+}
+
+namespace Suite.Tests.Twitter
+{
+    public static class TabData
+    {
+        /// <summary>The "text" column of a tab's data set (empty when the tab has none yet).</summary>
+        public static System.Collections.Generic.List<string> Texts(TwitterHost h, string pageIdStr)
+        {
+            var r = new System.Collections.Generic.List<string>();
+            System.Data.DataSet ds = h.Form.TwTabManager.get_TwDataSet(pageIdStr);
+            if (ds == null || ds.Tables.Count == 0) return r;
+            lock (h.Form.TwTabManager.getLocker(pageIdStr)) {
+                foreach (System.Data.DataRow row in ds.Tables[0].Rows) r.Add(row["text"] as string ?? "");
+            }
+            return r;
+        }
+    }
 }

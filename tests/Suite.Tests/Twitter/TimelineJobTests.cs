@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using TorveNix;
+using twitteryGirls;
+using Xunit;
+
+namespace Suite.Tests.Twitter
+{
+    /// <summary>Fetching (#TL polling with since_id), posting, retweet/favourite/delete, search.</summary>
+    [Collection("Twitter")]
+    public class TimelineJobTests
+    {
+        readonly TwitterHost _h;
+        public TimelineJobTests(TwitterHost h) { _h = h; }
+
+        void Poll(string eventKey, TimeEvent te)
+        {
+            Assert.True(te.set_nextTick_sync(eventKey, KjTime.Now), "no event " + eventKey);
+        }
+
+        [Fact]
+        public void Timeline_poll_binds_new_statuses_and_keeps_since_id()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            var s1 = _h.Server.AddStatus("carol", "tl first " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s1.Text), 40);
+            TwitterHost.WaitFor(() => ac.LatestId("") >= s1.Id, 10);
+
+            var s2 = _h.Server.AddStatus("carol", "tl second " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s2.Text), 40);
+            Assert.Equal(s2.Id, ac.LatestId(""));
+            Assert.Single(TabData.Texts(_h, TwTabMngr.str_Timeline).Where(t => t == s1.Text));
+        }
+
+        [Fact]
+        public void Send_button_posts_a_tweet_and_a_DM()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string text = "posted " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            _h.Ui(() => {
+                _h.Field<System.Windows.Forms.ComboBox>("writeTab_accountCbox").Text = ac.LongName;
+                _h.Field<System.Windows.Forms.ComboBox>("writeTab_postmodeCbox").Text = "Tweet";
+                _h.Field<System.Windows.Forms.TextBox>("writeTab_msgTbox").Text = text;
+                _h.Call("button1_Click", null, EventArgs.Empty);
+            });
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(s => s.Text == text && s.UserId == _h.Server.FindUser("alice").Id), 30);
+
+            _h.Server.Follow("bob", "alice");
+            string dm = "dm " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            _h.Ui(() => {
+                _h.Field<System.Windows.Forms.ComboBox>("writeTab_postmodeCbox").Text = "DM";
+                _h.Field<System.Windows.Forms.TextBox>("writeTab_msgTbox").Text = "@bob " + dm;
+                _h.Call("button1_Click", null, EventArgs.Empty);
+            });
+            TwitterHost.WaitFor(() => _h.Server.Dms.ToArray().Any(d => d.Text == dm && d.Recipient == _h.Server.FindUser("bob").Id), 30);
+            _h.Ui(() => _h.Field<System.Windows.Forms.ComboBox>("writeTab_postmodeCbox").Text = "Tweet");
+        }
+
+        [Fact]
+        public void Retweet_favourite_and_delete_reach_the_server()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            var s = _h.Server.AddStatus("carol", "worth sharing " + Guid.NewGuid());
+            string[] twInfo = { "carol", s.Id.ToString(), s.Text, "carol" };
+            string r = _h.Form.status_retweet_cft(1 | 2, ac, twInfo, 0, true);
+            Assert.False(r != null && r.StartsWith(KjString.NG_PREFIX), r);
+            var alice = _h.Server.FindUser("alice");
+            Assert.Contains(_h.Server.Statuses.ToArray(), x => x.RetweetOf == s.Id && x.UserId == alice.Id);
+            Assert.Contains(s.Id, alice.Favs);
+
+            var mine = _h.Server.AddStatus("alice", "to be deleted " + Guid.NewGuid());
+            new twDeleteTweet(_h.Form).delete_cft(0, mine.Id.ToString(), ac.LongName, "alice", false);
+            Assert.DoesNotContain(_h.Server.Statuses.ToArray(), x => x.Id == mine.Id);
+        }
+
+        [Fact]
+        public void Search_job_fills_its_tab_from_search_atom()
+        {
+            _h.Login("alice", "pw-alice");
+            string word = "kumquat" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var s = _h.Server.AddStatus("carol", "I like " + word + " a lot");
+            _h.Server.AddStatus("carol", "nothing to see");
+            string r = (string)_h.Call("add_search", "#search: key=\"" + word + "\" tab=\"S_" + word + "\" interval=600");
+            Assert.StartsWith(KjString.OK_PREFIX, r);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, "S_" + word).Any(t => t.Contains(word)), 40);
+            Assert.Single(TabData.Texts(_h, "S_" + word));
+        }
+    }
+}
