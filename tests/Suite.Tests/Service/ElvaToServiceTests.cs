@@ -173,6 +173,16 @@ namespace Suite.Tests.Service
 		}
 
 		[Fact]
+		public void RequestToTheProxyItselfGetsTheControlPage()
+		{
+			// header and page go out as two sends of one reply
+			string r = Encoding.UTF8.GetString(ElvaToFixture.Request(ElvaToFixture.HttpPort,
+				Get("http://localhost:" + ElvaToFixture.HttpPort + "/ctrl/header/keep-alive")));
+			Assert.StartsWith("HTTP/1.1 200", r);
+			Assert.EndsWith("<html><body>Delete Keep-Alive Header: True</body></html>", r);
+		}
+
+		[Fact]
 		public void ConnectTunnelsTlsWithTheServiceCertificate()
 		{
 			using (var tc = new TcpClient("127.0.0.1", ElvaToFixture.HttpsPort))
