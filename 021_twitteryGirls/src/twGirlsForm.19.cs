@@ -148,7 +148,7 @@ namespace twitteryGirls
                 }
                 bool smode = checkBox1.Checked;
                 if (writeTab_postmodeCbox.Text.Equals("DM", StringComparison.Ordinal)) {
-                    Threader dm = new Threader(new Threader.X(directMessagesNew_th), new object[] { lname, smode, null });
+                    Threader dm = new Threader(new Threader.X(directMessagesNew_th), new object[] { lname, smode, writeTab_msgTbox.Text });
                     dm.go();
                     execDlg_p1(new DLG_p1(dlg_updateWriteTabMsgTbox), false);
                     return;

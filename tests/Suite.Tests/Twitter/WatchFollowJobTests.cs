@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using TorveNix;
+using twitteryGirls;
+using Xunit;
+
+namespace Suite.Tests.Twitter
+{
+    /// <summary>Watch (a user's tweets into a tab), follow/unfollow, and the rules they rest on.</summary>
+    [Collection("Twitter")]
+    public class WatchFollowJobTests
+    {
+        readonly TwitterHost _h;
+        public WatchFollowJobTests(TwitterHost h) { _h = h; }
+
+        [Fact]
+        public void Watch_fetches_the_users_tweets_into_its_tab_and_lists_it_for_stopping()
+        {
+            _h.Login("alice", "pw-alice");
+            var s = _h.Server.AddStatus("carol", "watched " + Guid.NewGuid());
+            string r = _h.Form.add_watch("#watch: scr_name=\"carol\" tab=\"W_carol\" interval=600 mode=\"Tw/All\"", "alice");
+            Assert.StartsWith(KjString.OK_PREFIX, r);
+            string ev = twGirlsForm.Cmd_Watch + "alice☯carol";
+            Assert.True(twGirlsForm.timeEv3.set_nextTick_sync(ev, KjTime.Now));
+            TwitterHost.WaitFor(() => TabData.Texts(_h, "W_carol").Contains(s.Text), 40);
+
+            MethodInfo neta = typeof(twWatch).GetMethod("stopWatchDialog_netaGet", BindingFlags.Instance | BindingFlags.NonPublic);
+            object[] args = { "!carol", 0 };
+            string[] items = (string[])neta.Invoke(new twWatch(_h.Form), args);
+            Assert.Equal(ev, KjString.yinyangUnpack(items[1])[5]);
+        }
+
+        [Fact]
+        public void Follow_and_unfollow_change_the_friendship_on_the_server()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            accountSettings aset = new accountSettings(_h.Form);
+            Type t = typeof(accountSettings);
+            object none = Enum.ToObject(t.GetNestedType("MsgMode", BindingFlags.NonPublic), 0);
+            object[] args = { ac.get_oAuthTwitter(), ac, "bob", none, -1, -1 };
+            string r = (string)t.GetMethod("friendships_create", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aset, args);
+            Assert.False(r.StartsWith(KjString.NG_PREFIX), r);
+            long bob = _h.Server.FindUser("bob").Id;
+            Assert.Contains(bob, _h.Server.FindUser("alice").Friends);
+
+            object[] args2 = { ac, "bob", false, false, null };
+            r = (string)t.GetMethod("unfollow", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aset, args2);
+            Assert.False(r.StartsWith(KjString.NG_PREFIX), r);
+            Assert.DoesNotContain(bob, _h.Server.FindUser("alice").Friends);
+        }
+
+        [Fact]
+        public void Follow_NG_list_is_saved_per_account_and_read_back()
+        {
+            FollowNgUsers ng = new FollowNgUsers(_h.Form, "alice");
+            ng.Add("Spammer1");
+            ng.Add("spammer2");
+            Assert.True(ng.Remove("SPAMMER2"));
+            Assert.StartsWith(KjString.OK_PREFIX, ng.Save());
+            FollowNgUsers again = new FollowNgUsers(_h.Form, "alice");
+            Assert.True(again.Contains("spammer1"));
+            Assert.False(again.Contains("spammer2"));
+            Assert.False(new FollowNgUsers(_h.Form, "bob").Contains("spammer1"));
+        }
+
+        [Fact]
+        public void NameTable_save_and_load_round_trip()
+        {
+            string dir = System.IO.Path.Combine(_h.Home, "names_" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            NameTable nt = new NameTable(dir, null);
+            nt.add("carol", "Carol C");
+            nt.add("dave", "Dave D");
+            nt.add("carol", "Carol Renamed");
+            Assert.True(nt.save());
+            NameTable back = new NameTable(dir, null);
+            Assert.Equal("Carol Renamed", back.Name("carol"));
+            Assert.Equal("Dave D", back.Name("dave"));
+        }
+
+        [Fact]
+        public void Local_delete_by_screen_name_keeps_the_other_rows()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            _h.Server.Follow("alice", "dave");
+            var c = _h.Server.AddStatus("carol", "carol row " + Guid.NewGuid());
+            var d = _h.Server.AddStatus("dave", "dave row " + Guid.NewGuid());
+            Assert.True(twGirlsForm.timeEv.set_nextTick_sync(twGirlsForm.Cmd_Timeline + ac.ScreenName, KjTime.Now));
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(d.Text), 40);
+            _h.Ui(() => _h.Form.twDataSet.deleteTweets_byScreenName(1, "carol", null));
+            var left = TabData.Texts(_h, TwTabMngr.str_Timeline);
+            Assert.DoesNotContain(c.Text, left);
+            Assert.Contains(d.Text, left);
+        }
+    }
+}
