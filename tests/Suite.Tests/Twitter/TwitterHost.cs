@@ -32,20 +32,21 @@ namespace Suite.Tests.Twitter
 
             string root = Path.Combine(Path.GetTempPath(), "twit_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id);
             // setDir takes the first command-line argument as the data folder when there is one
-            // (the test host's is "--port"), relative to the working folder.
-            Directory.CreateDirectory(root);
-            Environment.CurrentDirectory = root;
+            // (the test host's is "--port"), made absolute against the working folder.
             string[] argv = Environment.GetCommandLineArgs();
-            Home = Path.Combine(root, argv.Length > 1 ? argv[1] : "ELVATO_HOME");
+            Home = argv.Length > 1 ? Path.GetFullPath(argv[1]) : Path.Combine(root, "ELVATO_HOME");
+            if (Directory.Exists(Home)) Directory.Delete(Home, true);
             Directory.CreateDirectory(Path.Combine(Home, "ctrl"));
             File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.reg"), "twGirlsForm.Version.executed\t" + twGirlsForm.Version + "\r\n");
-            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(root, "twitteryGirls.log") + "\r\n");
+            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(Home, "twitteryGirls.log") + "\r\n");
             File.WriteAllText(Path.Combine(Home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + Server.Port
                 + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + Server.Port + "\r\n");
-            string cfgDir = Path.Combine(root, "config", "LORROFEN", "Proserpine");
+            // ELVATO_HOME.cfg in the profile folder (XDG_CONFIG_HOME under Mono)
+            if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            string cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LORROFEN", "Proserpine");
             Directory.CreateDirectory(cfgDir);
             File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
 
             ManualResetEvent made = new ManualResetEvent(false);
             Exception err = null;
