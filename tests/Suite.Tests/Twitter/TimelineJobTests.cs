@@ -88,5 +88,26 @@ namespace Suite.Tests.Twitter
             TwitterHost.WaitFor(() => TabData.Texts(_h, "S_" + word).Any(t => t.Contains(word)), 40);
             Assert.Single(TabData.Texts(_h, "S_" + word));
         }
+        [Fact]
+        public void Common_screen_name_filter_hides_or_moves_rows()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "dave");
+            _h.Server.Follow("alice", "erin");
+            var hidden = _h.Server.AddStatus("dave", "hidden " + Guid.NewGuid());
+            var moved = _h.Server.AddStatus("erin", "moved " + Guid.NewGuid());
+            var kept = _h.Server.AddStatus("carol", "kept " + Guid.NewGuid());
+            System.Collections.Hashtable old = _h.Form.CommonSnamFilter;
+            _h.Form.CommonSnamFilter_replace(new System.Collections.Hashtable { { "dave", null }, { "erin", "Moved_erin" } });
+            try {
+                Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+                TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(kept.Text), 40);
+                TwitterHost.WaitFor(() => TabData.Texts(_h, "Moved_erin").Contains(moved.Text), 10);
+                Assert.DoesNotContain(hidden.Text, TabData.Texts(_h, TwTabMngr.str_Timeline));
+                Assert.DoesNotContain(moved.Text, TabData.Texts(_h, TwTabMngr.str_Timeline));
+            } finally {
+                _h.Form.CommonSnamFilter_replace(old);
+            }
+        }
     }
 }
