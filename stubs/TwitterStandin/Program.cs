@@ -126,6 +126,16 @@ namespace TwitterStandin
 			lock (_lock) return NewStatus(AddUserIfMissing(screenName), text, 0, 0);
 		}
 
+		/// <summary>A direct message written directly (one the client will receive).</summary>
+		public DirectMessage AddDm(string from, string to, string text)
+		{
+			lock (_lock) {
+				DirectMessage d = new DirectMessage { Id = ++_nextId, Sender = AddUserIfMissing(from).Id, Recipient = AddUserIfMissing(to).Id, Text = text };
+				Dms.Add(d);
+				return d;
+			}
+		}
+
 		public void Follow(string who, string whom)
 		{
 			lock (_lock) {

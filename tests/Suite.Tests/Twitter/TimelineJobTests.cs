@@ -109,5 +109,35 @@ namespace Suite.Tests.Twitter
                 _h.Form.CommonSnamFilter_replace(old);
             }
         }
+        [Fact]
+        public void Mentions_and_DMs_are_fetched_with_their_own_since_ids()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            var m = _h.Server.AddStatus("carol", "@alice ping " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => ac.LatestId(AccountContainer.LatestIdKey_MENTIONS) == m.Id, 40);
+
+            var d = _h.Server.AddDm("bob", "alice", "secret " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_DM + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, "DM").Contains(d.Text), 40);
+            TwitterHost.WaitFor(() => ac.LatestId(AccountContainer.LatestIdKey_DM) == d.Id, 10);
+        }
+
+        [Fact]
+        public void Exit_saves_tab_cache_latest_ids_and_window_geometry()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            var s = _h.Server.AddStatus("carol", "cached " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s.Text), 40);
+            _h.Ui(() => _h.Call("twGirlsForm_FormClosing", _h.Form, new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.UserClosing, false)));
+
+            string cache = _h.Form.twDataSet.fname_tabCache(TwTabMngr.str_Timeline).Replace('\\', '/');
+            Assert.Contains(s.Text, System.IO.File.ReadAllText(cache));
+            AccountContainer reread = new AccountContainer(_h.Form, ac.AccountFile);
+            Assert.Equal(ac.LatestId(""), reread.LatestId(""));
+            Assert.Equal(_h.Ui(() => _h.Form.Width), _h.Form.Env.Reg.get_asInt("mainForm.width", -1));
+        }
     }
 }

@@ -94,5 +94,18 @@ namespace Suite.Tests.Twitter
             Assert.DoesNotContain(c.Text, left);
             Assert.Contains(d.Text, left);
         }
+        [Fact]
+        public void Block_and_report_spam_from_the_users_accounts()
+        {
+            _h.Login("alice", "pw-alice");
+            _h.Server.AddUser("spammer", "");
+            StringUtil responses;
+            string r = new twReportSpam(_h.Form).reportSpamWrapper_cft(false, "alice", "spammer", out responses);
+            Assert.StartsWith(KjString.OK_PREFIX, r);
+            Assert.StartsWith(KjString.OK_PREFIX + "@alice:", responses.getTop(true));
+            Assert.Contains(_h.Server.FindUser("spammer").Id, _h.Server.FindUser("alice").Blocks);
+            r = new twReportSpam(_h.Form).reportSpamWrapper_cft(true, "alice", "nobody_here", out responses);
+            Assert.StartsWith(KjString.NG_PREFIX, r);
+        }
     }
 }
