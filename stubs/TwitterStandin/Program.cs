@@ -1,5 +1,6 @@
 // Stand-in for the Twitter web API and pages that 021 twitteryGirls talks to (twitter.com,
-// api.twitter.com, search.twitter.com, the profile-image host). It is an HTTP forward proxy on
+// api.twitter.com, search.twitter.com, the profile-image host, and the goo.gl and bit.ly URL
+// shorteners of its Urls box). It is an HTTP forward proxy on
 // 127.0.0.1: plain requests come with an absolute URI, https ones through CONNECT (answered with
 // TLS on a self-signed certificate). It keeps users, statuses, direct messages, follows,
 // favourites and OAuth tokens in memory, answers the XML/HTML/Atom the client parses, and checks
@@ -381,6 +382,11 @@ namespace TwitterStandin
 			string host = rq.Host ?? "", path = rq.Path;
 			if (host == "twitter.com" && path.StartsWith("/oauth/", StringComparison.Ordinal)) return OAuthPage(rq);
 			if (host == "search.twitter.com" && path == "/search.atom") return Search(rq);
+			if (host == "www.googleapis.com" && path == "/urlshortener/v1/url" && rq.Method == "POST") {
+				string longUrl = System.Text.RegularExpressions.Regex.Match(rq.Body, "\"longUrl\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+				return new Reply(200, "application/json; charset=UTF-8", "{\n \"kind\": \"urlshortener#url\",\n \"id\": \"http://goo.gl/" + Shorten(longUrl) + "\",\n \"longUrl\": \"" + longUrl + "\"\n}\n");
+			}
+			if (host == "api.bitly.com" && path == "/v3/shorten") return new Reply(200, "text/plain; charset=utf-8", "http://bit.ly/" + Shorten(Arg(rq, "longUrl") ?? "") + "\n");
 			if (host.EndsWith("twimg.com", StringComparison.Ordinal)) return new Reply(200, "image/gif", "") { Body = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7") };
 			if (host != "api.twitter.com" && host != "twitter.com") return new Reply(404, "text/plain", "unknown host " + host);
 			if (path.StartsWith("/1/", StringComparison.Ordinal)) path = path.Substring(2);
@@ -563,6 +569,15 @@ namespace TwitterStandin
 				}
 			}
 			return Error(404, rq, "Not found");
+		}
+
+		readonly Dictionary<string, string> _short = new Dictionary<string, string>();
+		/// <summary>The same short code for the same long URL (goo.gl and bit.ly stand-ins).</summary>
+		string Shorten(string longUrl)
+		{
+			string code;
+			if (!_short.TryGetValue(longUrl, out code)) _short[longUrl] = code = NewKey(6);
+			return code;
 		}
 
 		IEnumerable<Status> HomeOf(User u) { return Statuses.Where(s => s.UserId == u.Id || u.Friends.Contains(s.UserId)); }

@@ -107,5 +107,27 @@ namespace Suite.Tests.Twitter
             r = new twReportSpam(_h.Form).reportSpamWrapper_cft(true, "alice", "nobody_here", out responses);
             Assert.StartsWith(KjString.NG_PREFIX, r);
         }
+        [Fact]
+        public void Shorten_button_fills_both_short_urls()
+        {
+            string url = "http://example.org/a/long/path?x=" + Guid.NewGuid().ToString("N");
+            _h.Ui(() => {
+                _h.Field<System.Windows.Forms.TextBox>("grBoxUrls_origUrlTbox").Text = url;
+                _h.Call("grBoxUrls_srtnUrlButton_clicked", null, EventArgs.Empty);
+            });
+            TwitterHost.WaitFor(() => _h.Ui(() => _h.Field<System.Windows.Forms.TextBox>("grBoxUrls_googlTbox").Text).StartsWith("http://goo.gl/")
+                && _h.Ui(() => _h.Field<System.Windows.Forms.TextBox>("grBoxUrls_bitlyTbox").Text).StartsWith("http://bit.ly/"), 30);
+        }
+
+        [Fact]
+        public void App_suspension_check_reports_each_account()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string dir = System.IO.Path.Combine(_h.Home, "appcheck");
+            System.IO.Directory.CreateDirectory(dir);
+            new twAppSusCheck(_h.Form).suspendedAppCheckDialog(dir);
+            string f = System.IO.Path.Combine(dir, "suspendedAppCheck.txt");
+            TwitterHost.WaitFor(() => System.IO.File.Exists(f) && System.IO.File.ReadAllText(f).Contains(ac.LongName + "\tOK"), 30);
+        }
     }
 }
