@@ -17,6 +17,8 @@ namespace RenvoTix
 		protected override void OnLoad(EventArgs e)
 		{
 			base.OnLoad(e);
+			// the Bayesian filter's skip words, as the service's twin loads them (Svc_wordDB)
+			ElvaTo_wordSplit.loadSkipWords(get_cfg().getValue_ssC("Bayesian.skipWord", CtrlDir + @"\skipWord.txt"));
 			_menuAisEnable = new MenuItem("AIS 有効/無効", (s, a) => ais().enableMenuClicked());
 			_menuAisEdit = new MenuItem("AIS ダミーID", (s, a) => ais().editDummyId());
 			mainMenu1.MenuItems.Add(new MenuItem("フィルタ", new MenuItem[] {
