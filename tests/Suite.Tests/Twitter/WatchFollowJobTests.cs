@@ -129,5 +129,32 @@ namespace Suite.Tests.Twitter
             string f = System.IO.Path.Combine(dir, "suspendedAppCheck.txt");
             TwitterHost.WaitFor(() => System.IO.File.Exists(f) && System.IO.File.ReadAllText(f).Contains(ac.LongName + "\tOK"), 30);
         }
+        [Fact]
+        public void Followers_list_is_read_across_cursor_pages()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            for (int i = 0; i < 150; i++) _h.Server.Follow("fan" + i, "alice");
+            twUsersShow us = null;
+            System.Collections.Hashtable ht;
+            string r = new accountSettings(_h.Form).get_followInfo(ac.LongName, "alice", false, ref us, 0, out ht, false, -1);
+            Assert.False(r.StartsWith(KjString.NG_PREFIX), r);
+            Assert.True(ht.Count >= 150, "followers read: " + ht.Count);
+        }
+
+        [Fact]
+        public void Reply_is_posted_in_reply_to_the_chosen_status()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            var s = _h.Server.AddStatus("carol", "question " + Guid.NewGuid());
+            string text = "@carol answer " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            _h.Ui(() => {
+                _h.Field<System.Windows.Forms.ComboBox>("writeTab_accountCbox").Text = ac.LongName;
+                _h.Field<System.Windows.Forms.ComboBox>("writeTab_postmodeCbox").Text = "Tweet";
+                _h.Field<System.Windows.Forms.TextBox>("writeTab_msgTbox").Text = text;
+                _h.Field<System.Windows.Forms.TextBox>("writeTab_replyIdTbox").Text = s.Id.ToString();
+                _h.Call("button1_Click", null, EventArgs.Empty);
+            });
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == text && x.ReplyTo == s.Id), 30);
+        }
     }
 }
