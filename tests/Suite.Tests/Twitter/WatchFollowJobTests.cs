@@ -156,5 +156,23 @@ namespace Suite.Tests.Twitter
             });
             TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == text && x.ReplyTo == s.Id), 30);
         }
+        /// <summary>Needs the loopback vsftpd of .ci/run (127.0.0.1:11021, ftptest, home /tmp/suite_ftp).</summary>
+        [Fact]
+        public void Ftp_upload_puts_the_picture_and_its_page_on_the_server()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            ac.ftpServer = "127.0.0.1:11021";
+            ac.ftpUser = "ftptest";
+            ac.ftpPassw = "ftppass";
+            ac.ftpWebPath = "127.0.0.1/~ftptest";
+            ac.ftpRmtDir = "(XPWD)";
+            string img = System.IO.Path.Combine(_h.Home, "pic_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".jpg");
+            using (var bmp = new System.Drawing.Bitmap(8, 8)) bmp.Save(img, System.Drawing.Imaging.ImageFormat.Jpeg);
+            // the account-settings "FTP Key" option makes the page templates first
+            new ftpUpload_geo(_h.Form, ac, null, null).createTemplate(ftpUpload.get_webServerId(ac.ftpServer));
+            string r = new ftpUpload_geo(_h.Form, ac, img, "a picture").upload(true);
+            Assert.StartsWith("http://127.0.0.1/~ftptest/", r);
+            Assert.True(System.IO.File.Exists("/tmp/suite_ftp/" + r.Substring(r.LastIndexOf('/') + 1)), r);
+        }
     }
 }
