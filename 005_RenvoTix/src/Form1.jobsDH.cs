@@ -50,6 +50,7 @@ namespace RenvoTix
 			mainMenu1.MenuItems.Add(new MenuItem("ツール", new MenuItem[] {
 				new MenuItem("マクロ実行", (s, a) => new Form1_execMacroDialog(this, this).showDialog()),
 				new MenuItem("ID/パスワード (マクロ用)", (s, a) => new SetPassw(this, this).setPassw()),
+				new MenuItem("USBカメラ 撮影 (GTcapture)", (s, a) => { Udp.captureWakeupReq(); Udp.sendComm_capture("F1_" + KjTime.Now, 0, ""); }),
 				new MenuItem("ダウンロードマクロ状態", (s, a) => new DownloaderGui(this, this).showDownloadMacroStatus()),
 				new MenuItem("自己署名証明書 作成", (s, a) => new Form1_createSelfsignedCert(this).show_certCreateDialog()),
 				new MenuItem("pfx 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpPfxDialog()),
