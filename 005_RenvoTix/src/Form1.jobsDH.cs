@@ -110,8 +110,17 @@ namespace RenvoTix
 		private void upnp(bool open)
 		{
 			int port = get_cfg().getValue_asInt("UPnP.port", 9100);
-			bool ok = new upnpClient(Log, WorkDir).firewallPort_openClose(open, port);
-			MessageBox.Show(this, "UPnP " + (open ? "open " : "close ") + port + ": " + (ok ? "OK" : "NG"));
+			upnpClient u = new upnpClient(Log, WorkDir);
+			// UPnP.gateway names the router when it is not a gateway of this machine's NICs
+			// (stubs/upnp on 127.0.0.1); the port is mapped to this machine (UPnP.client).
+			string gw = get_cfg().getValue_ssC("UPnP.gateway", null);
+			string r;
+			if (gw == null) r = u.firewallPort_openClose(open, port) ? "OK" : "NG";
+			else {
+				string me = get_cfg().getValue_ssC("UPnP.client", "127.0.0.1");
+				r = open ? u.open_firewallPort(me, gw, port) : u.close_firewallPort(me, gw, port);
+			}
+			MessageBox.Show(this, "UPnP " + (open ? "open " : "close ") + port + ": " + r);
 		}
 	}
 }
