@@ -797,6 +797,10 @@ if(log) ayumiLog(funcName + " newBaseDir=" + newBaseDir);
 		  controllers = ServiceController.GetServices();
 		}
 		catch { 
+		  // No service manager (Mono on Linux, the service under mono-service): it counts as running
+		  // while its UDP port file, which it writes into ELVATO_HOME and deletes at exit, is there.
+		  string home = get_ELVATO_HOME(false);
+		  if(home != null) rslt = (KjUdp.UdpRecv.portInfoFile_Read(home, "SERV") > 0) ? "running" : "stopped";
 		  return null;
 		}
 		for(int i = 0;  i < controllers.Length;  i++) {
