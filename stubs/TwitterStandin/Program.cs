@@ -63,6 +63,13 @@ namespace TwitterStandin
 		public DateTime Created = DateTime.UtcNow;
 	}
 
+	public class UserList
+	{
+		public long Id, Owner;
+		public string Slug, Name, Mode = "public", Description = "";
+		public HashSet<long> Members = new HashSet<long>(), Subscribers = new HashSet<long>();
+	}
+
 	public class DirectMessage
 	{
 		public long Id, Sender, Recipient;
@@ -102,6 +109,7 @@ namespace TwitterStandin
 		public readonly List<User> Users = new List<User>();
 		public readonly List<Status> Statuses = new List<Status>();
 		public readonly List<DirectMessage> Dms = new List<DirectMessage>();
+		public readonly List<UserList> Lists = new List<UserList>();
 		long _nextId = 1000;
 		TcpListener _listener;
 		X509Certificate2 _cert;
@@ -125,6 +133,17 @@ namespace TwitterStandin
 		public Status AddStatus(string screenName, string text)
 		{
 			lock (_lock) return NewStatus(AddUserIfMissing(screenName), text, 0, 0);
+		}
+
+		/// <summary>A list made directly (owner/slug), with its members.</summary>
+		public UserList AddList(string owner, string slug, params string[] members)
+		{
+			lock (_lock) {
+				UserList l = new UserList { Id = ++_nextId, Owner = AddUserIfMissing(owner).Id, Slug = slug, Name = slug };
+				foreach (string m in members) l.Members.Add(AddUserIfMissing(m).Id);
+				Lists.Add(l);
+				return l;
+			}
 		}
 
 		/// <summary>A direct message written directly (one the client will receive).</summary>
@@ -399,6 +418,8 @@ namespace TwitterStandin
 
 			Token t = CheckSignature(rq, true);
 			User me = FindUser(t.UserId);
+			Reply lr = ListsApi(rq, me, seg);
+			if (lr != null) return lr;
 			switch (seg[0]) {
 			case "account":
 				if (seg[1] == "verify_credentials") return Xml(UserXml(me, "user"));
@@ -578,6 +599,90 @@ namespace TwitterStandin
 			string code;
 			if (!_short.TryGetValue(longUrl, out code)) _short[longUrl] = code = NewKey(6);
 			return code;
+		}
+
+		/// <summary>
+		/// User lists: &lt;scr&gt;/lists (GET, POST name/mode/description), &lt;scr&gt;/lists/subscriptions and
+		/// memberships, &lt;owner&gt;/lists/&lt;slug&gt;/statuses, lists/destroy, lists/members (GET),
+		/// lists/members/create_all, &lt;owner&gt;/&lt;slug&gt;/subscribers (POST, _method=DELETE to leave),
+		/// &lt;scr&gt;/&lt;slug|id&gt;/members with _method=DELETE&amp;id=. Null when the path is none of these.
+		/// </summary>
+		Reply ListsApi(Request rq, User me, string[] seg)
+		{
+			if (seg[0] == "lists") {
+				UserList l = FindList(Arg(rq, "list_id"), me);
+				if (l == null) return Error(404, rq, "Not found");
+				if (seg.Length == 2 && seg[1] == "destroy") {
+					if (l.Owner != me.Id) return Error(403, rq, "You may not delete this list.");
+					Lists.Remove(l);
+					return Xml(ListXml(l));
+				}
+				if (seg.Length == 2 && seg[1] == "members") {
+					List<User> all = l.Members.OrderByDescending(i => i).Select(i => FindUser(i)).ToList();
+					return Xml("<users_list>\n<users type=\"array\">\n" + string.Concat(all.Select(u => UserXml(u, "user"))) + "</users>\n<next_cursor>0</next_cursor>\n<previous_cursor>0</previous_cursor>\n</users_list>\n");
+				}
+				if (seg.Length == 3 && seg[1] == "members" && seg[2] == "create_all") {
+					if (l.Owner != me.Id) return Error(403, rq, "You may not change this list.");
+					foreach (string n in (Arg(rq, "screen_name") ?? "").Split(',')) { User u = FindUser(n.Trim()); if (u != null) l.Members.Add(u.Id); }
+					return Xml(ListXml(l));
+				}
+				return null;
+			}
+			User owner = FindUser(seg[0]);
+			if (owner == null || seg.Length < 2) return null;
+			if (seg.Length == 2 && seg[1] == "lists") {
+				if (rq.Method == "POST") {
+					if (owner.Id != me.Id) return Error(403, rq, "Forbidden");
+					string name = Arg(rq, "name") ?? "";
+					if (name.Length == 0) return Error(400, rq, "Name can't be blank");
+					UserList l = new UserList { Id = ++_nextId, Owner = me.Id, Name = name, Slug = name.ToLowerInvariant().Replace(' ', '-'), Mode = Arg(rq, "mode") ?? "public", Description = Arg(rq, "description") ?? "" };
+					Lists.Add(l);
+					return Xml(ListXml(l));
+				}
+				return ListsXml(Lists.Where(l => l.Owner == owner.Id));
+			}
+			if (seg.Length == 3 && seg[1] == "lists" && seg[2] == "subscriptions") return ListsXml(Lists.Where(l => l.Subscribers.Contains(owner.Id)));
+			if (seg.Length == 3 && seg[1] == "lists" && seg[2] == "memberships") return ListsXml(Lists.Where(l => l.Members.Contains(owner.Id)));
+			if (seg.Length == 4 && seg[1] == "lists" && seg[3] == "statuses") {
+				UserList l = Lists.FirstOrDefault(x => x.Owner == owner.Id && x.Slug == seg[2]);
+				if (l == null) return Error(404, rq, "Not found");
+				return Timeline(rq, me, Statuses.Where(s => l.Members.Contains(s.UserId)));
+			}
+			if (seg.Length == 3 && seg[2] == "subscribers") {
+				UserList l = Lists.FirstOrDefault(x => x.Owner == owner.Id && x.Slug == seg[1]);
+				if (l == null) return Error(404, rq, "Not found");
+				if (Arg(rq, "_method") == "DELETE") l.Subscribers.Remove(me.Id); else l.Subscribers.Add(me.Id);
+				return Xml(ListXml(l));
+			}
+			if (seg.Length == 3 && seg[2] == "members" && Arg(rq, "_method") == "DELETE") {
+				UserList l = Lists.FirstOrDefault(x => x.Owner == owner.Id && (x.Slug == seg[1] || x.Id.ToString() == seg[1]));
+				if (l == null) return Error(404, rq, "Not found");
+				string id = Arg(rq, "id") ?? "";
+				User u = FindUser(id) ?? Users.FirstOrDefault(x => x.Id.ToString() == id);
+				if (u != null) l.Members.Remove(u.Id);
+				return Xml(ListXml(l));
+			}
+			return null;
+		}
+
+		UserList FindList(string id, User me)
+		{
+			if (id == null) return null;
+			return Lists.FirstOrDefault(l => l.Id.ToString() == id || (l.Owner == me.Id && l.Slug == id));
+		}
+
+		Reply ListsXml(IEnumerable<UserList> ls)
+		{
+			return Xml("<lists_list>\n<lists type=\"array\">\n" + string.Concat(ls.Select(ListXml)) + "</lists>\n<next_cursor>0</next_cursor>\n<previous_cursor>0</previous_cursor>\n</lists_list>\n");
+		}
+
+		string ListXml(UserList l)
+		{
+			User o = FindUser(l.Owner);
+			return "<list>\n  <id>" + l.Id + "</id>\n  <name>" + X(l.Name) + "</name>\n  <full_name>@" + X(o.ScreenName) + "/" + X(l.Slug) + "</full_name>\n"
+				+ "  <slug>" + X(l.Slug) + "</slug>\n  <description>" + X(l.Description) + "</description>\n  <subscriber_count>" + l.Subscribers.Count + "</subscriber_count>\n"
+				+ "  <member_count>" + l.Members.Count + "</member_count>\n  <uri>/" + X(o.ScreenName) + "/" + X(l.Slug) + "</uri>\n  <mode>" + X(l.Mode) + "</mode>\n"
+				+ UserXml(o, "user") + "</list>\n";
 		}
 
 		IEnumerable<Status> HomeOf(User u) { return Statuses.Where(s => s.UserId == u.Id || u.Friends.Contains(s.UserId)); }

@@ -174,5 +174,18 @@ namespace Suite.Tests.Twitter
             Assert.StartsWith("http://127.0.0.1/~ftptest/", r);
             Assert.True(System.IO.File.Exists("/tmp/suite_ftp/" + r.Substring(r.LastIndexOf('/') + 1)), r);
         }
+        [Fact]
+        public void List_collection_reads_the_members_tweets_into_its_tab()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.AddList("alice", "friends", "carol");
+            var s = _h.Server.AddStatus("carol", "list member says " + Guid.NewGuid());
+            var other = _h.Server.AddStatus("bob", "not a member " + Guid.NewGuid());
+            string ev = twGirlsForm.Cmd_uList + KjString.yinyangPack(new[] { "alice/friends", ac.LongName });
+            _h.Form.targetTab_reg(ev, "L_friends");
+            twGirlsForm.timeEv.regEvent_sync(ev, 0, 600);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, "L_friends").Contains(s.Text), 40);
+            Assert.DoesNotContain(other.Text, TabData.Texts(_h, "L_friends"));
+        }
     }
 }
