@@ -508,7 +508,7 @@ namespace RenvoTix
 				// with the packed value in hex. Lines that do not parse, and repeated words, are
 				// silently ignored.
 				if (kjs.StartsWith("-Count:")) {
-					SSSutil sss = kjs.get_elementValue();
+					SSSutil sss = kjs.get_elementValue(false, false);
 					nBad = sss.getV1int_nM("nBad", 0);
 					nGood = sss.getV1int_nM("nGood", 0);
 				}else if (kjs.Divide(":")) {
