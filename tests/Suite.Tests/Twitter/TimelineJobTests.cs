@@ -139,5 +139,19 @@ namespace Suite.Tests.Twitter
             Assert.Equal(ac.LatestId(""), reread.LatestId(""));
             Assert.Equal(_h.Ui(() => _h.Form.Width), _h.Form.Env.Reg.get_asInt("mainForm.width", -1));
         }
+        [Fact]
+        public void AutoPost_bot_posts_the_source_lines_in_turn()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string mid = "bot" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string dir = System.IO.Path.Combine(_h.Form.AccountDir.Replace('\\', '/'), "PostBot");
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, mid + ".src.txt"), "UTF-8\r\n1: " + mid + " first\r\n2: " + mid + " second\r\n");
+            string ev = twGirlsForm.Cmd_PostBot + KjString.yinyangPack(new[] { ac.ScreenName, mid });
+            twGirlsForm.timeEv.regEvent_sync(ev, 0, 3600);
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == mid + " first"), 40);
+            Poll(ev, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == mid + " second"), 40);
+        }
     }
 }
