@@ -171,7 +171,7 @@ namespace RenvoTix
     {
         public webMailCk_mixi(webMailManager mother, string id, string user, string passw) : base(mother, id, user, passw) { }
         protected override int Type { get { return 4; } }
-        protected override string LoginUrl { get { return "https://mixi.jp/login.pl"; } }
+        protected override string LoginUrl { get { return "http://mixi.jp/login.pl"; } }
         protected override string InboxUrl { get { return "http://mixi.jp/list_message.pl"; } }
         protected override string[] Fields { get { return new string[] { "email", "password" }; } }
         protected override string ListClass { get { return "messageList"; } }
@@ -182,7 +182,7 @@ namespace RenvoTix
     {
         public webMailCk_hotm(webMailManager mother, string id, string user, string passw) : base(mother, id, user, passw) { }
         protected override int Type { get { return 5; } }
-        protected override string LoginUrl { get { return "https://login.live.com/login.srf"; } }
+        protected override string LoginUrl { get { return "http://login.live.com/login.srf"; } }
         protected override string InboxUrl { get { return "http://mail.live.com/mail/InboxLight.aspx"; } }
         protected override string[] Fields { get { return new string[] { "login", "passwd" }; } }
         protected override string ListClass { get { return "InboxTable"; } }

@@ -1,0 +1,69 @@
+#!/usr/bin/env python3
+# Stand-in for the webmail sites that 005 RenvoTix's mixi and Hotmail checkers read (their pages
+# can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points RenvoTix at it)
+# answering mixi.jp and login.live.com/mail.live.com with a login form, a session cookie for the
+# accounts of the data file, and the inbox list table built from that file's messages (read again
+# on every request, so a line added there is a new mail).
+# Usage: webmail_standin.py <port> <data file>; data lines: "account SITE USER PASSWORD" and
+# "mail SITE USER FROM SUBJECT..." with SITE mixi or hotmail.
+import html, secrets, sys, urllib.parse
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+PORT, DATA = int(sys.argv[1]), sys.argv[2]
+SITES = {  # host -> site, login path, inbox path, user field, password field, list class
+    "mixi.jp": ("mixi", "/login.pl", "/list_message.pl", "email", "password", "messageList"),
+    "login.live.com": ("hotmail", "/login.srf", None, "login", "passwd", None),
+    "mail.live.com": ("hotmail", None, "/mail/InboxLight.aspx", None, None, "InboxTable"),
+}
+INBOX = {"mixi": "http://mixi.jp/list_message.pl", "hotmail": "http://mail.live.com/mail/InboxLight.aspx"}
+sessions = {}  # cookie value -> (site, user)
+
+def data():
+    acc, mails = {}, []
+    for line in open(DATA, encoding="utf-8"):
+        w = line.split()
+        if len(w) >= 4 and w[0] == "account": acc[(w[1], w[2])] = w[3]
+        elif len(w) >= 5 and w[0] == "mail": mails.append((w[1], w[2], w[3], " ".join(w[4:])))
+    return acc, mails
+
+class Proxy(BaseHTTPRequestHandler):
+    def send(self, code, body="", headers=()):
+        b = body.encode("utf-8")
+        self.send_response(code)
+        for k, v in headers: self.send_header(k, v)
+        self.send_header("Content-Type", "text/html; charset=UTF-8")
+        self.send_header("Content-Length", str(len(b)))
+        self.end_headers()
+        self.wfile.write(b)
+
+    def route(self, body):
+        u = urllib.parse.urlsplit(self.path)
+        host = u.hostname or self.headers.get("Host", "").split(":")[0]
+        if host not in SITES: return self.send(404, "no such site")
+        site, login, inbox, uf, pf, cls = SITES[host]
+        cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
+        who = sessions.get(cookie.get("wmsess"))
+        if u.path == login and body is None:
+            return self.send(200, "<html><body><form method=\"post\" action=\"" + login + "\"><input type=\"text\" name=\"" + uf
+                             + "\"><input type=\"password\" name=\"" + pf + "\"><input type=\"submit\"></form></body></html>")
+        if u.path == login:
+            f = urllib.parse.parse_qs(body)
+            user, pw = f.get(uf, [""])[0], f.get(pf, [""])[0]
+            if data()[0].get((site, user)) != pw: return self.send(200, "<html><body>login failed</body></html>")
+            s = secrets.token_hex(8)
+            sessions[s] = (site, user)
+            return self.send(302, "", [("Location", INBOX[site]), ("Set-Cookie", "wmsess=" + s + "; path=/; domain=" + (".live.com" if site == "hotmail" else host))])
+        if u.path == inbox:
+            if who is None or who[0] != site:
+                return self.send(302, "", [("Location", "http://" + ("mixi.jp/login.pl" if site == "mixi" else "login.live.com/login.srf"))])
+            rows = "".join("<tr><td>" + html.escape(m[2]) + "</td><td><a href=\"/view?" + str(i) + "\">" + html.escape(m[3]) + "</a></td></tr>"
+                           for i, m in reversed(list(enumerate(data()[1]))) if m[0] == site and m[1] == who[1])
+            return self.send(200, "<html><body><table class=\"" + cls + "\">" + rows + "</table></body></html>")
+        self.send(404, "not found")
+
+    def do_GET(self): self.route(None)
+    def do_POST(self): self.route(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode())
+
+srv = ThreadingHTTPServer(("127.0.0.1", PORT), Proxy)
+print("webmail stand-in on 127.0.0.1:" + str(PORT), flush=True)
+srv.serve_forever()
