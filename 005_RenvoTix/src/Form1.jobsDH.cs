@@ -56,7 +56,7 @@ namespace RenvoTix
 				new MenuItem("pfx 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpPfxDialog()),
 				new MenuItem("証明書 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpCertDialog()),
 				new MenuItem("証明書 検証", (s, a) => new VerifyCertUI(this).doCheck()),
-				new MenuItem("証明書 ストアから削除", (s, a) => new DelCertFromStore(this, false).doDelete()),
+				new MenuItem("証明書 ストアから削除", (s, a) => new DelCertFromStore(this, ElvaToSetup.isElevatedPrivileges).doDelete()),
 				new MenuItem("Keyed-MD5", (s, a) => new Form1_keyedMd5Tool(this).show_toolDialog()),
 				new MenuItem("Ping", (s, a) => new execIcmpPing(this, this).ping(get_cfg().getValue_ssC("Ping.host", "127.0.0.1"), 2000)),
 				new MenuItem("UPnP ポート開放", (s, a) => upnp(true)),
