@@ -153,5 +153,33 @@ namespace Suite.Tests.Twitter
             Poll(ev, twGirlsForm.timeEv);
             TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == mid + " second"), 40);
         }
+        [Fact]
+        public void Merge_joins_accounts_of_known_ids_and_adds_new_rows_once()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            var s = _h.Server.AddStatus("carol", "to merge " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s.Text), 40);
+            System.Data.DataSet tl = _h.Form.TwTabManager.get_TwDataSet(1), part;
+            lock (_h.Form.TwTabManager.getLocker(1)) {
+                part = tl.Clone();
+                System.Data.DataRow known = tl.Tables[0].Rows.Cast<System.Data.DataRow>().First(r => (string)r["id"] == s.Id.ToString());
+                part.Tables[0].ImportRow(known);
+                System.Data.DataRow fresh = part.Tables[0].NewRow();
+                fresh.ItemArray = known.ItemArray;
+                fresh["Num"] = 999999;
+                part.Tables[0].Rows.Add(fresh);
+            }
+            part.Tables[0].Rows[0]["account"] = "other";
+            part.Tables[0].Rows[1]["id"] = "987654321";
+            part.Tables[0].Rows[1]["text"] = "merged new " + s.Id;
+            Assert.StartsWith(KjString.OK_PREFIX, _h.Form.twDataSet.merge_dataSet(1, part));
+            Assert.StartsWith(KjString.OK_PREFIX, _h.Form.twDataSet.merge_dataSet(1, part));
+            Assert.Single(TabData.Texts(_h, TwTabMngr.str_Timeline).Where(t => t == "merged new " + s.Id));
+            string acc = _h.Form.twDataSet.searchString_by_writeId(1, s.Id.ToString(), "account");
+            Assert.Contains("other", acc);
+            Assert.Contains(ac.ScreenName, acc);
+        }
     }
 }
