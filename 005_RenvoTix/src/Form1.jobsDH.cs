@@ -50,6 +50,11 @@ namespace RenvoTix
 				new MenuItem("Webメール 表示", (s, a) => WebMail.showEntry()) }));
 			mainMenu1.MenuItems.Add(new MenuItem("ツール", new MenuItem[] {
 				new MenuItem("マクロ実行", (s, a) => new Form1_execMacroDialog(this, this).showDialog()),
+				new MenuItem("JPEGカプセルのマクロ実行...", (s, a) => {
+					OpenFileDialog d = new OpenFileDialog();
+					d.Filter = "JPEG|*.jpg;*.jpeg";
+					if (d.ShowDialog(this) == DialogResult.OK) new Form1_jpegCapsule(this, this).exec_fromMain(d.FileName, true);
+				}),
 				new MenuItem("ID/パスワード (マクロ用)", (s, a) => new SetPassw(this, this).setPassw()),
 				new MenuItem("USBカメラ 撮影 (GTcapture)", (s, a) => { Udp.captureWakeupReq(); Udp.sendComm_capture("F1_" + KjTime.Now, 0, ""); }),
 				new MenuItem("ダウンロードマクロ状態", (s, a) => new DownloaderGui(this, this).showDownloadMacroStatus()),
