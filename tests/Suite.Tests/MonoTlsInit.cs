@@ -15,7 +15,7 @@ namespace Suite.Tests
 		[ModuleInitializer]
 		internal static void Init()
 		{
-			new SslStream(Stream.Null).Dispose();
+			new SslStream(new MemoryStream()).Dispose();
 		}
 	}
 }
