@@ -9,7 +9,7 @@ namespace oAuthTwit
     /// <summary>
     /// OAuth 1.0a signing (HMAC-SHA1): nonce, timestamp, the normalized request and its signature.
     /// The query of the Uri passed to GenerateSignature holds the request parameters, already
-    /// URL-encoded; they are used as they are.
+    /// URL-encoded; each value is decoded and encoded again by UrlEncode, as OAuth normalizes them.
     /// </summary>
     public class OAuthBase
     {
@@ -70,7 +70,7 @@ namespace oAuthTwit
                 if (pair.Length == 0 || pair.StartsWith("oauth_")) continue;
                 int eq = pair.IndexOf('=');
                 if (eq < 0) prms.Add(new KeyValuePair<string, string>(pair, ""));
-                else prms.Add(new KeyValuePair<string, string>(pair.Substring(0, eq), pair.Substring(eq + 1)));
+                else prms.Add(new KeyValuePair<string, string>(pair.Substring(0, eq), UrlEncode(Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')))));
             }
             prms.Add(new KeyValuePair<string, string>(OAuthVersionKey, OAuthVersion));
             prms.Add(new KeyValuePair<string, string>(OAuthNonceKey, nonce));

@@ -1,0 +1,58 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using KjFormClassNs;
+using TorveNix;
+using twitteryGirls;
+using Xunit;
+
+namespace Suite.Tests.Twitter
+{
+    /// <summary>The account-settings dialog's profile options and the list management dialogs, from their end events on.</summary>
+    [Collection("Twitter")]
+    public class SettingsListJobTests
+    {
+        readonly TwitterHost _h;
+        public SettingsListJobTests(TwitterHost h) { _h = h; }
+
+        static void End(object target, string handler, object ev)
+        {
+            target.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new[] { null, ev });
+        }
+
+        [Fact]
+        public void Change_Name_updates_the_profile_and_renames_the_account()
+        {
+            AccountContainer ac = _h.Login("bob", "pw-bob");
+            string name = "Bob" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            InputEndEventArgs ev = new InputEndEventArgs(true, name, "Osaka", "http://example.org/bob");
+            ev.set_user_values0(0, ac.LongName);
+            End(new accountSettings(_h.Form), "changeNameDialogEv", ev);
+            TwitterHost.WaitFor(() => _h.Server.FindUser("bob").Name == name && ac.LongName == name + "(bob)", 30);
+            Assert.Equal("Osaka", _h.Server.FindUser("bob").Location);
+        }
+
+        [Fact]
+        public void User_list_is_created_given_members_and_deleted()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            twUserLists ul = _h.Field<twUserLists>("uList");
+            string name = "club" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            InputEndEventArgs ev = new InputEndEventArgs(true, ac.LongName, name, "my club");
+            ev.check1 = 1;
+            End(ul, "createUserlistDialogEv", ev);
+            TwitterHost.WaitFor(() => _h.Server.Lists.ToArray().Any(l => l.Name == name), 30);
+            var list = _h.Server.Lists.ToArray().First(l => l.Name == name);
+            Assert.Equal(_h.Server.FindUser("alice").Id, list.Owner);
+
+            InputEndEventArgs add = new InputEndEventArgs(true, "@carol, bob", null, null);
+            add.set_user_values(new[] { "alice", list.Id.ToString(), null });
+            End(ul, "addsMultipleMembersSelectTargetDialogEv", add);
+            TwitterHost.WaitFor(() => list.Members.Count == 2, 30);
+            Assert.Contains(_h.Server.FindUser("carol").Id, list.Members);
+
+            End(ul, "deleteMyUserListDialogEv", new SelectOkEventArgs(list.Id + "/" + name, list.Id + "/" + name, "", null, "\t", null));
+            TwitterHost.WaitFor(() => !_h.Server.Lists.ToArray().Any(l => l.Name == name), 30);
+        }
+    }
+}
