@@ -158,6 +158,8 @@ namespace RenvoTix
 			_PGPusers = new RenvoTix_pgp(this);
 			AutoSend = new ElvaTo_autoSend(this);
 			_SendId = new ElvaTo_DispoNotif(this);
+			// terminate.txt is the stop signal ElvaTo_SMTP leaves at exit; a new session starts without it
+			KjFile.Delete(WorkDir + @"\terminate.txt");
 			_SMTP = new ElvaTo_SMTP(this);
 			_TtlLoop = new ElvaTo_titleLoop(this);
 

@@ -172,7 +172,7 @@ namespace RenvoTix
 			string f = getConfig_mailList(suffix);
 			if (f == null) return 0;
 			KjLog kl = new KjLog(f, true);
-			kl.writeText_openAppend("UTF-8", false);
+			kl.writeText_openAppend("UTF-8", true);
 			int n = kl.writeText_one(line);
 			kl.Close();
 			return n;
@@ -200,31 +200,20 @@ namespace RenvoTix
 		}
 
 		/// <summary>
-		/// Flag on or off: the service reads the ".flags" file, where a line at index 0 clears the
-		/// flag and a later one sets it.
+		/// Flag on or off: the service reads the ".flags" file as "number,source" lines
+		/// (StringUtil.writeToFile_withIndex), number 0 clearing the flag and 1 setting it.
 		/// </summary>
 		public void Pop3Flags_regIt(string src, bool flagOn)
 		{
 			string f = getConfig_mailList(".flags");
 			if (f == null || src == null) return;
 			src = src.ToLower();
+			string old = KjFile.Exists(f, false) ? KjLog.readFile2(f, "UTF-8", "\n", true) : null;
 			KjLog kl = new KjLog(f, false);
-			StringUtil su = KjFile.Exists(f, false) ? kl.readFile_flags(KjLog.rMode.removeCR, 0) : null;
-			if (su == null) su = new StringUtil(null);
-			int idx;
-			while ((idx = su.getIndex(src)) != su.NullIndex) su.delete(idx);
-			StringUtil outSu = new StringUtil(null);
-			if (flagOn) {
-				outSu.put("");
-				for (int i = 0; i < su.Length; i++) if (su.getString(i) != null) outSu.put(su.getString(i));
-				outSu.put(src);
-			} else {
-				outSu.put(src);
-				for (int i = 0; i < su.Length; i++) if (KjString.notNOZLS(su.getString(i))) outSu.put(su.getString(i));
-			}
-			kl = new KjLog(f, false);
-			kl.writeText_openAfresh("UTF-8", false);
-			kl.writeStringUtil(outSu);
+			kl.writeText_openAfresh("UTF-8", true);
+			foreach (string l in (old ?? "").Split('\n'))
+				if (l.Length > 0 && !l.EndsWith("," + src, StringComparison.Ordinal)) kl.writeText_one(l);
+			kl.writeText_one((flagOn ? "1," : "0,") + src);
 			kl.Close();
 		}
 
@@ -238,7 +227,8 @@ namespace RenvoTix
 					dtSet.set_contents(0, r, "reFwd", mailFlags.get_reFwdColumnString(v));
 				}
 			}
-			append_sideFile(".reFwd", mailFile.StartsWith(",::;") ? mailFile : mailFile.ToLower());
+			// "bits,source" lines, as the service and Imap4util.get_reFwdList read them
+			append_sideFile(".reFwd", flags.asInt + "," + (mailFile.StartsWith(",::;") ? mailFile : mailFile.ToLower()));
 		}
 
 		/// <summary>The mails of a folder as a list file for a macro ("OK:file" or "NG:...").</summary>

@@ -78,7 +78,7 @@ namespace RenvoTix
 		public void set_displayText(string text, string title, OpenOptions opt)
 		{
 			if (text == null && _editFile != null && KjFile.Exists(_editFile, false))
-				text = KjLog.readFile2(_editFile, _editEnc, null, false);
+				text = KjLog.readFile2(_editFile, _editEnc, "\r\n", false);
 			textBox1.Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n");
 			if (title != null) Text = title;
 			textBox1.WordWrap = (opt & OpenOptions.MainTextbox_Nowrap) == 0;

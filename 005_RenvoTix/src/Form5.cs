@@ -111,7 +111,7 @@ namespace RenvoTix
 			if (_f1.tBox1Font != null) textBox_body.Font = _f1.tBox1Font;
 			Controls.AddRange(new Control[] { checkBox_dispoNotif, button_send, textBox_body });
 
-			_servers = _f1._SMTP.get_smtpServerListInfo(false, true);
+			_servers = _f1._SMTP.get_smtpServerListInfo(true, true);
 			int[] idxs = null;
 			int idx;
 			object[] o;

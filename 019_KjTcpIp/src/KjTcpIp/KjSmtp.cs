@@ -276,8 +276,10 @@ namespace KjTcpIp
 			foreach (string h in heads) write(all, encodeHeader(h, hdrEnc) + "\r\n");
 			write(all, "\r\n");
 			body.WriteTo(all);
-			textFname = Path.Combine(Path.GetDirectoryName(src), prefix + "_" + Path.GetFileName(src));
+			// x.mail.txt becomes x.mail.<prefix> (the sender's pattern); the source is consumed
+			textFname = KjFile.createFilename_swapExtension(src, prefix);
 			try { File.WriteAllBytes(textFname, all.ToArray()); } catch { return -1; }
+			KjFile.Delete(src);
 			return 0;
 		}
 

@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using RenvoTix;
+using Xunit;
+
+namespace Suite.Tests.RenvoTix
+{
+	/// <summary>
+	/// One RenvoTix main window started as Program.Main starts it (its own UI thread), with a data
+	/// folder made as the README says: a POP3 account mail1 (its list is the service's), and the
+	/// exim/dovecot of .ci/run as SMTP server 1 (CRAM-MD5, POP-before-SMTP). The service is a small
+	/// UDP answerer on the ElvaTo.Recv.port that replies to "mailList" as 004 does.
+	/// </summary>
+	public class RenvoTixHost : IDisposable
+	{
+		public readonly string Home;
+		public readonly int ServPort = FreeUdpPort(), ViewPort = FreeUdpPort();
+		public readonly KjUdp.UdpRecv Serv;
+		public string ListFileToAnswer;
+		public Form1 Form;
+		volatile bool _closing;
+
+		// the program's own encoding (KjTcpIp.Rossa.encode) of smtpuser, smtppass and testpass
+		const string EncSmtpUser = "☯☤:92bae7VdIrR7FEWwLwIOpr8nGRMO2ARLUwYnS0O4ZSw=";
+		const string EncSmtpPass = "☯☤:HQjV/Lwq2x0tipkO069wLsjEmHi15VtHEIFGemgVAQA=";
+		const string EncPopPass = "☯☤:p180JZZc0izK0rxTAhyC5Y67OZo/LGrBQgNyjEHOVeQ=";
+
+		public RenvoTixHost()
+		{
+			string root = Path.Combine(Path.GetTempPath(), "renvo_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+			Home = Path.Combine(root, "home");
+			string ctrl = Path.Combine(Home, "ctrl");
+			Directory.CreateDirectory(ctrl);
+			Directory.CreateDirectory(Path.Combine(Home, "mail1", "fileDir"));
+			Directory.CreateDirectory(Path.Combine(Home, "smtp1"));
+			File.WriteAllText(Path.Combine(ctrl, "ElvaTo.cfg"),
+				"ElvaTo.Recv.port: " + ServPort + "\nRenvoTix.Recv.port: " + ViewPort + "\n"
+				+ "RenvoTix.debug.log: \"" + Home + "/work/RenvoTix_debug.log\"\n"
+				+ "pop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n"
+				+ "smtp.dir: " + Home + "/smtp1 ; server=\"127.0.0.1\" id=1 port=11025 ehlo=\"renvo.test\" smtp-auth=\"CRAM-MD5\" authinf0=\"" + EncSmtpUser
+				+ "\" authinf1=\"" + EncSmtpPass + "\" pbs=\"svcuser;;;" + EncPopPass + ";;;127.0.0.1;;;11110\"\n"
+				+ "my.address:renvo@x.test name=\"Renvo Test\" smtp=\"1\"\n");
+			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"), "# schedule (first line skipped)\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
+			File.WriteAllText(Path.Combine(Home, "mail1", "pop3.cfg"),
+				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: svcuser\npop3.pass: testpass\n"
+				+ "pop3.fileDir: \"" + Home + "/mail1/fileDir\"\npop3.mailList: \"" + Home + "/mail1/mailList.xml\"\n");
+			// ELVATO_HOME.cfg in the profile folder (XDG_CONFIG_HOME under Mono)
+			if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
+				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+			string cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine");
+			Directory.CreateDirectory(cfgDir);
+			File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");
+
+			Serv = new KjUdp.UdpRecv("SERV", ServPort, 1, null);
+			new Thread(() => { while (!_closing && Serv.recvAndDecode() >= 0) { } }) { IsBackground = true }.Start();
+			new Thread(ServeMailList) { IsBackground = true }.Start();
+
+			ManualResetEvent made = new ManualResetEvent(false);
+			Exception err = null;
+			Thread ui = new Thread(() => {
+				try { Form = new Form1(); } catch (Exception ex) { err = ex; }
+				made.Set();
+				if (Form != null) Application.Run(Form);
+			});
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.IsBackground = true;
+			ui.Start();
+			made.WaitOne(60000);
+			if (err != null) throw err;
+			WaitFor(() => Form.IsHandleCreated && Form.Udp != null && Form.shortCut != null, 60);
+		}
+
+		/// <summary>"mailList+++key+++" is answered "@mailList+++OK+++key+++file+++0+++", as 004 answers.</summary>
+		void ServeMailList()
+		{
+			while (!_closing) {
+				Serv.sendMan(4);
+				Thread.Sleep(100);
+				global::TorveNix.StringUtil m = Serv.getMessage(true, true);
+				string msg = m == null ? null : m.getString(2);
+				if (msg == null || !msg.StartsWith("mailList+++", StringComparison.Ordinal)) continue;
+				string key = msg.Split(new[] { "+++" }, StringSplitOptions.None)[1];
+				Serv.putMessage("@mailList+++OK+++" + key + "+++" + ListFileToAnswer + "+++0+++", 4, "127.0.0.1", ViewPort);
+			}
+		}
+
+		public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
+
+		public static int FreeUdpPort()
+		{
+			using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		public static void WaitFor(Func<bool> cond, int seconds)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!cond()) {
+				if (DateTime.Now > end) throw new TimeoutException("condition not met in " + seconds + "s");
+				Thread.Sleep(200);
+			}
+		}
+
+		public void Dispose()
+		{
+			_closing = true;
+			try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => Form.Close())); } catch { }
+			try { Serv.close("test"); } catch { }
+		}
+	}
+
+	[CollectionDefinition("RenvoTix")]
+	public class RenvoTixCollection : ICollectionFixture<RenvoTixHost> { }
+}
