@@ -1,6 +1,6 @@
 // Stand-in for the Twitter web API and pages that 021 twitteryGirls talks to (twitter.com,
-// api.twitter.com, search.twitter.com, the profile-image host, and the goo.gl and bit.ly URL
-// shorteners of its Urls box). It is an HTTP forward proxy on
+// api.twitter.com, search.twitter.com, the profile-image host, the goo.gl and bit.ly URL
+// shorteners of its Urls box, and the twitpic/yfrog uploads and picture pages). It is an HTTP forward proxy on
 // 127.0.0.1: plain requests come with an absolute URI, https ones through CONNECT (answered with
 // TLS on a self-signed certificate). It keeps users, statuses, direct messages, follows,
 // favourites and OAuth tokens in memory, answers the XML/HTML/Atom the client parses, and checks
@@ -86,7 +86,8 @@ namespace TwitterStandin
 
 	class Request
 	{
-		public string Method, Scheme, Host, Path, Query = "", Body = "", ContentType = "", Authorization;
+		public string Method, Scheme, Host, Path, Query = "", Body = "", ContentType = "", Authorization, EchoAuth, EchoProvider;
+		public byte[] Raw;
 		public int Port;
 		public Dictionary<string, string> Args = new Dictionary<string, string>(StringComparer.Ordinal);
 	}
@@ -110,6 +111,7 @@ namespace TwitterStandin
 		public readonly List<Status> Statuses = new List<Status>();
 		public readonly List<DirectMessage> Dms = new List<DirectMessage>();
 		public readonly List<UserList> Lists = new List<UserList>();
+		public readonly Dictionary<string, byte[]> Media = new Dictionary<string, byte[]>();	// twitpic/yfrog code -> picture
 		long _nextId = 1000;
 		TcpListener _listener;
 		X509Certificate2 _cert;
@@ -294,6 +296,8 @@ namespace TwitterStandin
 				if (name == "content-length") len = int.Parse(val);
 				else if (name == "content-type") rq.ContentType = val;
 				else if (name == "authorization") rq.Authorization = val;
+				else if (name == "x-verify-credentials-authorization") rq.EchoAuth = val;
+				else if (name == "x-auth-service-provider") rq.EchoProvider = val;
 				else if (name == "host" && rq.Host == null) rq.Host = val.Split(':')[0].ToLowerInvariant();
 			}
 			byte[] body = new byte[len];
@@ -311,6 +315,7 @@ namespace TwitterStandin
 			int q = target.IndexOf('?');
 			rq.Path = q < 0 ? target : target.Substring(0, q);
 			rq.Query = q < 0 ? "" : target.Substring(q + 1);
+			rq.Raw = body;
 			if (!rq.ContentType.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase)) rq.Body = Encoding.UTF8.GetString(body);
 			foreach (string part in (rq.Query + "&" + rq.Body).Split('&')) {
 				if (part.Length == 0) continue;
@@ -318,14 +323,70 @@ namespace TwitterStandin
 				string k = Unesc(e < 0 ? part : part.Substring(0, e)), v = e < 0 ? "" : Unesc(part.Substring(e + 1));
 				rq.Args[k] = v;
 			}
-			if (rq.Authorization != null && rq.Authorization.StartsWith("OAuth ", StringComparison.Ordinal)) {
-				foreach (string part in rq.Authorization.Substring(6).Split(',')) {
-					int e = part.IndexOf('=');
-					if (e < 0) continue;
-					rq.Args[Unesc(part.Substring(0, e).Trim())] = Unesc(part.Substring(e + 1).Trim().Trim('"'));
-				}
-			}
+			OAuthArgs(rq, rq.Authorization);
 			return rq;
+		}
+
+		static void OAuthArgs(Request rq, string header)
+		{
+			if (header == null || !header.StartsWith("OAuth ", StringComparison.Ordinal)) return;
+			foreach (string part in header.Substring(6).Split(',')) {
+				int e = part.IndexOf('=');
+				if (e < 0) continue;
+				rq.Args[Unesc(part.Substring(0, e).Trim())] = Unesc(part.Substring(e + 1).Trim().Trim('"'));
+			}
+		}
+
+		/// <summary>The bytes of a multipart/form-data field.</summary>
+		static byte[] Part(Request rq, string name)
+		{
+			int b = rq.ContentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+			if (b < 0 || rq.Raw == null) return null;
+			Encoding latin1 = Encoding.GetEncoding(28591);
+			string boundary = "--" + rq.ContentType.Substring(b + 9).Split(';')[0].Trim('"');
+			foreach (string part in latin1.GetString(rq.Raw).Split(new[] { boundary }, StringSplitOptions.None)) {
+				int h = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+				if (h < 0 || part.Substring(0, h).IndexOf("name=\"" + name + "\"", StringComparison.Ordinal) < 0) continue;
+				string data = part.Substring(h + 4);
+				return latin1.GetBytes(data.EndsWith("\r\n", StringComparison.Ordinal) ? data.Substring(0, data.Length - 2) : data);
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// twitpic (api.twitpic.com/2/upload.xml) and yfrog (yfrog.com/api/xauth_upload) uploads by
+		/// OAuth Echo: the X-Verify-Credentials-Authorization header must sign a GET of the
+		/// X-Auth-Service-Provider URL for an access token; the "media" field is kept.
+		/// </summary>
+		Reply MediaUpload(Request rq, bool yfrog)
+		{
+			if (rq.EchoAuth == null || rq.EchoProvider == null) throw new OAuthError("Could not authenticate you (header rejected by twitter).");
+			Uri pu = new Uri(rq.EchoProvider);
+			Request echo = new Request { Method = "GET", Scheme = pu.Scheme, Host = pu.Host, Port = pu.Port, Path = pu.AbsolutePath };
+			OAuthArgs(echo, rq.EchoAuth);
+			User me = FindUser(CheckSignature(echo, true).UserId);
+			byte[] media = Part(rq, "media");
+			if (media == null || media.Length == 0) return Error(400, rq, "No media uploaded");
+			string code = NewKey(6);
+			Media[code] = media;
+			if (yfrog) return Xml("<rsp stat=\"ok\">\n <mediaid>" + code + "</mediaid>\n <mediaurl>http://yfrog.com/" + code + "</mediaurl>\n</rsp>\n");
+			byte[] msg = Part(rq, "message");
+			return Xml("<image>\n  <id>" + code + "</id>\n  <text>" + X(msg == null ? "" : Encoding.UTF8.GetString(msg)) + "</text>\n  <url>http://twitpic.com/" + code
+				+ "</url>\n  <user>\n    <id>" + me.Id + "</id>\n    <screen_name>" + X(me.ScreenName) + "</screen_name>\n  </user>\n</image>\n");
+		}
+
+		/// <summary>The picture pages and files of twitpic.com and yfrog.com, for the uploaded pictures.</summary>
+		Reply MediaPage(string host, string path)
+		{
+			string code = path.Trim('/').Split('/').Last(), page = path.Trim('/').Split('/')[0];
+			if (page == "img" || page == "full") {
+				byte[] b;
+				if (!Media.TryGetValue(code, out b)) return new Reply(404, "text/html", "<html><body>This image no longer exists</body></html>");
+				return new Reply(200, "image/jpeg", "") { Body = b };
+			}
+			if (!Media.ContainsKey(page)) return new Reply(404, "text/html", "<html><body>This image no longer exists</body></html>");
+			if (host == "twitpic.com") return new Reply(200, "text/html; charset=utf-8", "<html><body><img class=\"photo-large\" src=\"http://twitpic.com/img/" + page + "\" alt=\"\"></body></html>");
+			return new Reply(200, "text/html; charset=utf-8", "<html><head><meta property=\"og:image\" content=\"http://yfrog.com/full/" + page + "\"></head><body></body></html>");
 		}
 
 		static string Unesc(string s) { return Uri.UnescapeDataString(s.Replace('+', ' ')); }
@@ -406,6 +467,8 @@ namespace TwitterStandin
 				return new Reply(200, "application/json; charset=UTF-8", "{\n \"kind\": \"urlshortener#url\",\n \"id\": \"http://goo.gl/" + Shorten(longUrl) + "\",\n \"longUrl\": \"" + longUrl + "\"\n}\n");
 			}
 			if (host == "api.bitly.com" && path == "/v3/shorten") return new Reply(200, "text/plain; charset=utf-8", "http://bit.ly/" + Shorten(Arg(rq, "longUrl") ?? "") + "\n");
+			if ((host == "api.twitpic.com" && path == "/2/upload.xml") || (host == "yfrog.com" && path == "/api/xauth_upload")) return MediaUpload(rq, host == "yfrog.com");
+			if (host == "twitpic.com" || host == "yfrog.com") return MediaPage(host, path);
 			if (host.EndsWith("twimg.com", StringComparison.Ordinal)) return new Reply(200, "image/gif", "") { Body = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7") };
 			if (host != "api.twitter.com" && host != "twitter.com") return new Reply(404, "text/plain", "unknown host " + host);
 			if (path.StartsWith("/1/", StringComparison.Ordinal)) path = path.Substring(2);

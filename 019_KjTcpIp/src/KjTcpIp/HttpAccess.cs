@@ -305,6 +305,7 @@ namespace KjTcpIp
 		{
 			if (ReceivedBinary == null) return -1;
 			try {
+				KjFile.createDirectoryOfFile(fname);
 				File.WriteAllBytes(fname, ReceivedBinary);
 			} catch (Exception ex) {
 				wLog("[get_recvBinary][!] " + ex.Message);
