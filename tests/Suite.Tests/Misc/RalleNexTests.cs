@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Suite.Tests.Misc
 {
+    [Collection("RenvoTix")]   // WhoIs keeps its server list in statics, which the RenvoTix window also sets at start
     public class RalleNexTests
     {
         [Fact]
