@@ -1,6 +1,7 @@
 // Stand-in for the Twitter web API and pages that 021 twitteryGirls talks to (twitter.com,
 // api.twitter.com, search.twitter.com, the profile-image host, the goo.gl and bit.ly URL
-// shorteners of its Urls box, and the twitpic/yfrog uploads and picture pages). It is an HTTP forward proxy on
+// shorteners of its Urls box, the twitpic/yfrog uploads and picture pages, and the tweetsearch and
+// Google tweet searches). It is an HTTP forward proxy on
 // 127.0.0.1: plain requests come with an absolute URI, https ones through CONNECT (answered with
 // TLS on a self-signed certificate). It keeps users, statuses, direct messages, follows,
 // favourites and OAuth tokens in memory, answers the XML/HTML/Atom the client parses, and checks
@@ -461,7 +462,9 @@ namespace TwitterStandin
 		{
 			string host = rq.Host ?? "", path = rq.Path;
 			if (host == "twitter.com" && path.StartsWith("/oauth/", StringComparison.Ordinal)) return OAuthPage(rq);
-			if (host == "search.twitter.com" && path == "/search.atom") return Search(rq);
+			if (host == "search.twitter.com" && path == "/search.atom") return Search(rq, false);
+			if (host == "tweetsearch.example" && path == "/search/search") return Search(rq, true);
+			if (host == "www.google.co.jp" && path == "/search") return GoogleSearch(rq);
 			if (host == "www.googleapis.com" && path == "/urlshortener/v1/url" && rq.Method == "POST") {
 				string longUrl = System.Text.RegularExpressions.Regex.Match(rq.Body, "\"longUrl\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
 				return new Reply(200, "application/json; charset=UTF-8", "{\n \"kind\": \"urlshortener#url\",\n \"id\": \"http://goo.gl/" + Shorten(longUrl) + "\",\n \"longUrl\": \"" + longUrl + "\"\n}\n");
@@ -826,16 +829,49 @@ namespace TwitterStandin
 		}
 
 		/// <summary>search.atom: the statuses containing every word of q, newest first.</summary>
-		Reply Search(Request rq)
+		IEnumerable<Status> Hits(string q)
 		{
-			string[] words = (Arg(rq, "q") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			IEnumerable<Status> hits = Statuses.Where(s => words.Length > 0 && words.All(w => s.Text.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0
+			string[] words = (q ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			return Statuses.Where(s => words.Length > 0 && words.All(w => s.Text.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0
 				|| (w.StartsWith("from:", StringComparison.OrdinalIgnoreCase) && string.Equals(FindUser(s.UserId).ScreenName, w.Substring(5), StringComparison.OrdinalIgnoreCase))));
+		}
+
+		/// <summary>
+		/// Google's result page for a tweets search (tbs=mbl:1): one "g s" item per status, newest
+		/// first, with the author's link and icon, the text, the status link and its age in seconds.
+		/// </summary>
+		Reply GoogleSearch(Request rq)
+		{
+			StringBuilder sb = new StringBuilder("<html><head><title>").Append(X(Arg(rq, "q"))).Append(" - Google</title></head><body><ol>\n");
+			foreach (Status s in Hits(Arg(rq, "q")).OrderByDescending(x => x.Id).Take(100)) {
+				User u = FindUser(s.UserId);
+				sb.Append("<li class=\"g s\"><table class=ts><tr><td><a href=\"http://twitter.com/").Append(X(u.ScreenName)).Append("\"><img src=\"http://a0.twimg.com/profile_images/")
+					.Append(u.Id).Append("/").Append(X(u.ScreenName)).Append("_normal.gif\"></a></td><td><div><a href=\"http://twitter.com/").Append(X(u.ScreenName)).Append("\">")
+					.Append(X(u.ScreenName)).Append("</a>: ").Append(X(s.Text)).Append("</div><div><a href=\"/url?q=http://twitter.com/").Append(X(u.ScreenName)).Append("/statuses/")
+					.Append(s.Id).Append("&amp;sa=U\">twitter.com</a> <span class=\"rtdelta\">").Append((long)(DateTime.UtcNow - s.Created).TotalSeconds)
+					.Append("</span></div></td></tr></table></li>\n");
+			}
+			return new Reply(200, "text/html; charset=UTF-8", sb.Append("</ol></body></html>\n").ToString());
+		}
+
+		/// <summary>
+		/// search.twitter.com's search.atom (q), or with pcod the tweetsearch service's feed (query;
+		/// entry ids are status URLs, the author name the bare screen name, the text in summary).
+		/// </summary>
+		Reply Search(Request rq, bool pcod)
+		{
+			if (pcod) rq.Args["q"] = Arg(rq, "query") ?? "";
+			IEnumerable<Status> hits = Hits(Arg(rq, "q"));
 			StringBuilder sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<feed xmlns=\"http://www.w3.org/2005/Atom\" xmlns:twitter=\"http://api.twitter.com/\">\n");
 			sb.Append("  <id>tag:search.twitter.com,2005:search/").Append(X(Arg(rq, "q"))).Append("</id>\n  <title>").Append(X(Arg(rq, "q"))).Append(" - Twitter Search</title>\n");
 			foreach (Status s in Page(rq, hits, x => x.Id)) {
 				User u = FindUser(s.UserId);
 				string at = s.Created.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+				if (pcod) {
+					sb.Append("  <entry>\n    <id>http://twitter.com/").Append(X(u.ScreenName)).Append("/statuses/").Append(s.Id).Append("</id>\n    <published>").Append(at)
+						.Append("</published>\n    <summary>").Append(X(s.Text)).Append("</summary>\n    <author>\n      <name>").Append(X(u.ScreenName)).Append("</name>\n    </author>\n  </entry>\n");
+					continue;
+				}
 				sb.Append("  <entry>\n    <id>tag:search.twitter.com,2005:").Append(s.Id).Append("</id>\n    <published>").Append(at).Append("</published>\n")
 					.Append("    <link type=\"text/html\" href=\"http://twitter.com/").Append(X(u.ScreenName)).Append("/statuses/").Append(s.Id).Append("\" rel=\"alternate\"/>\n")
 					.Append("    <title>").Append(X(s.Text)).Append("</title>\n    <content type=\"html\">").Append(X(X(s.Text))).Append("</content>\n")
