@@ -29,6 +29,7 @@ namespace RenvoTix
 			this.dataGridView1 = new System.Windows.Forms.DataGridView();
 			this.tBox1 = new System.Windows.Forms.TextBox();
 			this.timer1 = new System.Windows.Forms.Timer(this.components);
+			this.timer2 = new System.Windows.Forms.Timer(this.components);
 			this.menu_exitOption_changeDir = mi("データフォルダを移動 (次回起動時)", new System.EventHandler(this.menu_exitOption_Click));
 			this.menu_exitOption_createDir = mi("データフォルダを新規作成 (次回起動時)", new System.EventHandler(this.menu_exitOption_Click));
 			this.menuItem_autoSend = mi("自動送信の解除", new System.EventHandler(this.menu143_autoSend_Click));
@@ -112,6 +113,8 @@ namespace RenvoTix
 			//
 			this.timer1.Interval = 200;
 			this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+			this.timer2.Interval = 10000;
+			this.timer2.Tick += new System.EventHandler(this.timer2_Tick);
 			//
 			// Form1
 			//
@@ -139,6 +142,7 @@ namespace RenvoTix
 		internal System.Windows.Forms.DataGridView dataGridView1;
 		internal System.Windows.Forms.TextBox tBox1;
 		private System.Windows.Forms.Timer timer1;
+		private System.Windows.Forms.Timer timer2;
 		public System.Windows.Forms.MenuItem menu_exitOption_changeDir;
 		public System.Windows.Forms.MenuItem menu_exitOption_createDir;
 		public System.Windows.Forms.MenuItem menuItem_autoSend;

@@ -91,6 +91,9 @@ namespace RenvoTix
 		internal webMailManager WebMail;
 		public ContentsFilter ContFilter;
 		private GtServer _gtServer;
+		private Update_AntiAdList _updAntiAdList;
+		private Update_ctrlMacro _updCtrlMacro;
+		private Update_downloadMacro _updDownloadMacro;
 		private Form13 _f13;
 		private int _btnClickTime;
 		private string _mailListFile;
@@ -191,13 +194,18 @@ namespace RenvoTix
 			else Henrietta.add_wM("PROSERPINE(プロセルピナ) version " + const_Version + "\r\n[ベースポジション] ELVATO_HOME=\"" + BaseDir + "\"\r\n");
 			Setup.urlStart(true, true);
 			fill_accountCombo();
+			_updAntiAdList = new Update_AntiAdList(this);
+			_updCtrlMacro = new Update_ctrlMacro(this);
+			_updDownloadMacro = new Update_downloadMacro(this);
 			timer1.Start();
+			timer2.Start();
 		}
 
 		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			AYUMI = false;
 			timer1.Stop();
+			timer2.Stop();
 			if (_SMTP != null) _SMTP.set_terminate();
 			if (Udp != null) Udp.UdpRecv_th_Exit();
 			_trasher.Dispose();
@@ -242,6 +250,15 @@ namespace RenvoTix
 				s = null;
 			}
 			if (_btnClickTime > 0) _btnClickTime--;
+		}
+
+		/// <summary>Webmail checks and the list/macro updates; each keeps its own interval.</summary>
+		private void timer2_Tick(object sender, EventArgs e)
+		{
+			WebMail.checkAccess();
+			_updAntiAdList.execute();
+			_updCtrlMacro.execute();
+			_updDownloadMacro.execute();
 		}
 
 		public void set_btnClickTime(int sec) { _btnClickTime = sec * 5; }
