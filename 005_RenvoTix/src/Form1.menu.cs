@@ -264,8 +264,10 @@ namespace RenvoTix
 
 		private void menu_pgp_Click(object sender, EventArgs e)
 		{
-			string user = MyAddressInf == null ? null : _cfg.getValue_ssC("mail.pgp.user", null);
-			_PGPusers.check_pgpPassw(user ?? "default", this, null);
+			// the PGP user is the first of my addresses (my.address: lines)
+			string[] me = MyAddressInf.Length > 0 ? MyAddressInf[0] : null;
+			if (me == null) { Henrietta.add_wM("[!] my.address がありません\r\n"); return; }
+			_PGPusers.check_pgpPassw(me[0], this, null);
 		}
 
 		public void menu113_printMail()
