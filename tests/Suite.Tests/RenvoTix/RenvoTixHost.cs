@@ -21,6 +21,7 @@ namespace Suite.Tests.RenvoTix
 		public readonly int ServPort = FreeUdpPort(), ViewPort = FreeUdpPort();
 		public readonly KjUdp.UdpRecv Serv;
 		public string ListFileToAnswer;
+		public volatile bool StartupSeen;
 		public Form1 Form;
 		volatile bool _closing;
 
@@ -82,6 +83,7 @@ namespace Suite.Tests.RenvoTix
 				Thread.Sleep(100);
 				global::TorveNix.StringUtil m = Serv.getMessage(true, true);
 				string msg = m == null ? null : m.getString(2);
+				if (msg != null && msg.StartsWith("STARTUP+++UDP_PORT_VIEW=" + ViewPort, StringComparison.Ordinal)) StartupSeen = true;
 				if (msg == null || !msg.StartsWith("mailList+++", StringComparison.Ordinal)) continue;
 				string key = msg.Split(new[] { "+++" }, StringSplitOptions.None)[1];
 				Serv.putMessage("@mailList+++OK+++" + key + "+++" + ListFileToAnswer + "+++0+++", 4, "127.0.0.1", ViewPort);

@@ -35,6 +35,17 @@ namespace Suite.Tests.RenvoTix
 			return f;
 		}
 
+		/// <summary>Job A: the data folder comes from ELVATO_HOME.cfg, and the window tells the service its UDP port (STARTUP).</summary>
+		[Fact]
+		public void Start_takes_the_data_folder_and_announces_itself_to_the_service()
+		{
+			Assert.Equal(_h.Home, _h.Form.BaseDir);
+			Assert.Equal(_h.Home + @"\ctrl", _h.Form.CtrlDir);
+			RenvoTixHost.WaitFor(() => _h.Form.messageAreaText.Contains("ELVATO_HOME=\"" + _h.Home + "\""), 10);
+			RenvoTixHost.WaitFor(() => _h.StartupSeen, 30);
+			Assert.Equal(_h.ViewPort, KjUdp.UdpRecv.portInfoFile_Read(_h.Home, "VIEW"));
+		}
+
 		/// <summary>Job B7: the list is asked of the service over UDP and its reply file is shown, unread mails counted.</summary>
 		[Fact]
 		public void MailList_from_the_service_is_shown_with_the_unread_count()
