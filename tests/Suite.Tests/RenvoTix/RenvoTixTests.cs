@@ -122,5 +122,19 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("> body of r1", got);
 			Assert.False(File.Exists(r.Substring(3).Replace('\\', '/')));
 		}
+
+		/// <summary>SMTP queue rule: a mail.txt that can't be converted (its attachment is missing) is set aside as .sendError with the cause on top, not retried.</summary>
+		[Fact]
+		public void Unconvertible_mail_txt_is_set_aside_with_its_error()
+		{
+			string f = Path.Combine(_h.Home, "smtp1", "bad_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".mail.txt");
+			File.WriteAllText(f, "##ElvaTo.CMD##MULTIPART-MIXED\r\nSubject: bad\r\nFrom: renvo@x.test\r\nTo: bob@x.test\r\n\r\n##ElvaTo.CMD##BOUNDARY\r\n"
+				+ "##ElvaTo.CMD##INC as=\"application/octet-stream\" file=\"/nonexistent/x.bin\" filename=\"x.bin\"\r\n##ElvaTo.CMD##BOUNDARY--\r\n");
+			_h.Form._SMTP.SMTP_SEND.add(1);
+			string err = Path.ChangeExtension(f, "sendError");
+			RenvoTixHost.WaitFor(() => File.Exists(err), 40);
+			Assert.False(File.Exists(f));
+			Assert.StartsWith("// Error:", File.ReadAllLines(err)[1]);
+		}
 	}
 }
