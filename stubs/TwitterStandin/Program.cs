@@ -54,6 +54,7 @@ namespace TwitterStandin
 		public long Id;
 		public string ScreenName, Name, Password, Description = "", Location = "", Url = "";
 		public DateTime Created = DateTime.UtcNow;
+		public byte[] Image;	// the profile image uploaded last
 		public HashSet<long> Friends = new HashSet<long>(), Followers = new HashSet<long>(), Favs = new HashSet<long>(), Blocks = new HashSet<long>();
 	}
 
@@ -496,7 +497,12 @@ namespace TwitterStandin
 					if (Arg(rq, "url") != null) me.Url = Arg(rq, "url");
 					return Xml(UserXml(me, "user"));
 				}
-				if (seg[1] == "update_profile_image") return Xml(UserXml(me, "user"));
+				if (seg[1] == "update_profile_image") {
+					byte[] img = Part(rq, "image");
+					if (img == null || img.Length == 0) return Error(400, rq, "There was a problem with your picture. Probably too big.");
+					me.Image = img;
+					return Xml(UserXml(me, "user"));
+				}
 				break;
 			case "users":
 				if (seg[1] == "show") return UserShow(rq, seg.Length > 2 ? seg[2] : Arg(rq, "screen_name"));

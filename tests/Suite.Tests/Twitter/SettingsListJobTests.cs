@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Suite.Tests.Twitter
 {
-    /// <summary>The account-settings dialog's profile options and the list management dialogs, from their end events on.</summary>
+    /// <summary>The account-settings dialog's profile options (Change Name, Prof Image) and the list management dialogs, from their end events on.</summary>
     [Collection("Twitter")]
     public class SettingsListJobTests
     {
@@ -30,6 +30,19 @@ namespace Suite.Tests.Twitter
             End(new accountSettings(_h.Form), "changeNameDialogEv", ev);
             TwitterHost.WaitFor(() => _h.Server.FindUser("bob").Name == name && ac.LongName == name + "(bob)", 30);
             Assert.Equal("Osaka", _h.Server.FindUser("bob").Location);
+        }
+
+        [Fact]
+        public void Prof_Image_uploads_the_picture_to_the_profile()
+        {
+            AccountContainer ac = _h.Login("bob", "pw-bob");
+            string img = System.IO.Path.Combine(_h.Home, "prof_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".png");
+            using (var bmp = new System.Drawing.Bitmap(4, 4)) bmp.Save(img, System.Drawing.Imaging.ImageFormat.Png);
+            InputEndEventArgs ev = new InputEndEventArgs(true, img, null, null);
+            ev.set_user_values0(0, ac.LongName);
+            End(new accountSettings(_h.Form), "uploadProfileImageDialogEv", ev);
+            TwitterHost.WaitFor(() => _h.Server.FindUser("bob").Image != null, 30);
+            Assert.Equal(System.IO.File.ReadAllBytes(img), _h.Server.FindUser("bob").Image);
         }
 
         [Fact]
