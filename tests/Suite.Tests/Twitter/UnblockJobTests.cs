@@ -41,8 +41,9 @@ namespace Suite.Tests.Twitter
         {
             AccountContainer ac = _h.Login("alice", "pw-alice");
             string fan = "fanlist" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            _h.Server.Follow(fan, "alice");
-            InputEndEventArgs ev = new InputEndEventArgs(true, ac.LongName, null, "alice");
+            string star = "star" + Guid.NewGuid().ToString("N").Substring(0, 6);   // no cached follower table (alice's is reused within the allowed difference)
+            _h.Server.Follow(fan, star);
+            InputEndEventArgs ev = new InputEndEventArgs(true, ac.LongName, null, star);
             typeof(accountSettings).GetMethod("createFollowersListTextfile_th", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new accountSettings(_h.Form), new object[] { new object[] { ev, false } });
             string work = _h.Form.Env.WorkDir.Replace('\\', '/');
             Assert.Contains(System.IO.Directory.GetFiles(work, "*", System.IO.SearchOption.AllDirectories), f => System.IO.File.ReadAllText(f).Contains(fan));
