@@ -47,8 +47,9 @@ namespace BelvaVel {
 
 		private string _CMD_Laddr = null;
 
-		private TorveNix.TimeEvent _tEVENTpop3 = null;
-		private TorveNix.TimeEvent _tEVENTimap4 = null;
+		// スケジュールが無くても mailList / changeInterval が空の予定を引けるように
+		private TorveNix.TimeEvent _tEVENTpop3 = new TorveNix.TimeEvent(true);
+		private TorveNix.TimeEvent _tEVENTimap4 = new TorveNix.TimeEvent(true);
 
 		private ElvaTo_MLS _MLS = null;
 		private ElvaTo_init Init = null;

@@ -2258,6 +2258,8 @@ codePage=-1;
     twoColumns=NS, BLOCK_U=NS, removeCR=NS, IntCommaString=NS, AsTrimmed=NS|TrimSpaces,
     wMutex=useAutoMutex, asList_wM=useAutoMutex, useGlobalAndRelease=useAutoMutex,
     AutoClose=autoRelease, AllowEmpty=DummyIfEmpty,
+    /// The top line names the encoding (as writeText_open writes it), so it is not data.
+    ANALYZE=removeTop,
     /// <summary>
     /// Names that ask for nothing beyond the plain read: ReadLine already drops CR and LF, the
     /// encoding is always taken from the top line, and the read never waits unless useMutex.
@@ -2265,7 +2267,7 @@ codePage=-1;
     Default=None, Void=None, doNothing=None, Text=None, FILE_TEXT=None, Lines=None, line=None,
     ConfigOrDataFile=None, AutoEncode=None, AutoRMode=None, Auto_all=None, SORT_OFF=None,
     NOWAIT=None, KeepCRLF=None, ONLY_USE_LF=None, toLF=None, rmLFtail=None,
-    PERMIT_FLCR=None, RM_LINECOMMENT_OFF=None, CNVTEXT=None, ANALYZE=None, SILENT_FAIL=None,
+    PERMIT_FLCR=None, RM_LINECOMMENT_OFF=None, CNVTEXT=None, SILENT_FAIL=None,
     BLOCK=None, KeepIndexNum=None, AsTwoElem=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
     RETURN_ORIGINAL=None, showMsg=None, WITEST=None, UTF8N=None, IntoUTF8OrEXT=None,
     throwExceptionIfBrokenEncoding=None, EnvVAR_OFF=None, IdPrior=None, PREFER_LEFT=None,

@@ -23,6 +23,9 @@ namespace Suite.Tests.Service
 		public readonly string Home = Path.Combine(Path.GetTempPath(), "elvato_" + Guid.NewGuid().ToString("N"));
 		public readonly KjUdp.UdpRecv View;
 		public int WebHits;
+		public string LastReferer;
+		/// <summary>Pages of the loopback web server by path: content type and body; other paths get "hello from PATH".</summary>
+		public readonly System.Collections.Generic.Dictionary<string, string[]> Pages = new System.Collections.Generic.Dictionary<string, string[]>();
 		volatile bool _closing;
 		readonly Svc _svc = new Svc();
 		readonly HttpListener _web = new HttpListener();
@@ -35,9 +38,16 @@ namespace Suite.Tests.Service
 			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ELVATO_HOME.cfg"), Home);
 			File.WriteAllText(Path.Combine(ctrl, "ElvaTo.cfg"),
 				"ElvaTo.Recv.port: 19300\nProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + HttpsPort
-				+ "\nElvaTo.pfx.file: \"" + ctrl + "/ElvaTo.pfx\"\npop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n");
+				+ "\nElvaTo.pfx.file: \"" + ctrl + "/ElvaTo.pfx\"\npop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n"
+				+ "ElvaTo.ProxyServer.ContentsFilter: true\nhttp.access.file: \"" + ctrl + "/http_access.txt\"\n");
 			File.WriteAllText(Path.Combine(ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
-			File.WriteAllText(Path.Combine(ctrl, "antiAd.txt"), "* /ads/ +\n");
+			File.WriteAllText(Path.Combine(ctrl, "antiAd.txt"), "* /ads/ +\nRefSw 127.0.0.1 /ref/ http://swapped.example{{PATH}}\n"
+				+ "!DIV 127.0.0.1 adbox\n!JS-DOCW 127.0.0.1 /js/,,,ad.example\n");
+			File.WriteAllText(Path.Combine(ctrl, "wordDB.txt"), "-Count: nBad=1 nGood=1\r\nweather:00020000\r\n");
+			File.WriteAllText(Path.Combine(ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\n//---\n"
+				+ "rss1.info: url=http://127.0.0.1:" + WebPort + "/feed.xml; saveheaderas=" + Home + "/rss1.hdr; savebodyas=" + Home
+				+ "/rss1.xml; noticeinfo=CheckUpdate; notice=true\n");
+			Pages["/feed.xml"] = new[] { "text/xml", "<rss><item>one</item></rss>" };
 			File.WriteAllBytes(Path.Combine(ctrl, "antiAd.gif"), Gif);
 			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageTop._html"), "<html><body>");
 			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageBottom._html"), "</body></html>");
@@ -85,8 +95,12 @@ namespace Suite.Tests.Service
 				{
 					HttpListenerContext c = _web.GetContext();
 					Interlocked.Increment(ref WebHits);
-					byte[] b = Encoding.ASCII.GetBytes("hello from " + c.Request.Url.AbsolutePath);
-					c.Response.ContentType = "text/plain";
+					LastReferer = c.Request.Headers["Referer"];
+					string[] page;
+					if (!Pages.TryGetValue(c.Request.Url.AbsolutePath, out page))
+						page = new[] { "text/plain", "hello from " + c.Request.Url.AbsolutePath };
+					byte[] b = Encoding.ASCII.GetBytes(page[1]);
+					c.Response.ContentType = page[0];
 					c.Response.ContentLength64 = b.Length;
 					c.Response.OutputStream.Write(b, 0, b.Length);
 					c.Response.Close();
@@ -126,6 +140,23 @@ namespace Suite.Tests.Service
 					len = hEnd + 4 + int.Parse(text.Substring(cl + 17, text.IndexOf('\r', cl + 2) - cl - 17).Trim());
 			}
 			return ms.ToArray();
+		}
+
+		/// <summary>Sends a command as the GUI does (null sends nothing) and returns the first message starting with replyPrefix.</summary>
+		public string Command(string command, string replyPrefix)
+		{
+			if (command != null)
+				Assert.True(View.putMessage(command, 3, "127.0.0.1", KjUdp.UdpRecv.portInfoFile_Read(Home, "SERV")));
+			for (int i = 0; i < 200; i++)
+			{
+				View.sendMan(4);
+				Thread.Sleep(100);
+				global::TorveNix.StringUtil m;
+				while ((m = View.getMessage(true, true)) != null)
+					if (m.getString(2) != null && m.getString(2).StartsWith(replyPrefix, StringComparison.Ordinal))
+						return m.getString(2);
+			}
+			return null;
 		}
 
 		public void Dispose()
@@ -234,18 +265,7 @@ namespace Suite.Tests.Service
 		public void MailListRequestIsAnsweredWithTheListXml()
 		{
 			Assert.NotNull(WaitForFetchedMail());
-			int serv = KjUdp.UdpRecv.portInfoFile_Read(_f.Home, "SERV");
-			Assert.True(_f.View.putMessage("mailList+++mail1+++", 3, "127.0.0.1", serv));
-			string xml = null;
-			for (int i = 0; i < 150 && xml == null; i++)
-			{
-				_f.View.sendMan(4);
-				Thread.Sleep(100);
-				global::TorveNix.StringUtil m = _f.View.getMessage(true, true);
-				string msg = m == null ? null : m.getString(2);
-				if (msg != null && msg.StartsWith("@mailList+++", StringComparison.Ordinal))
-					xml = msg;
-			}
+			string xml = _f.Command("mailList+++mail1+++", "@mailList+++");
 			Assert.NotNull(xml);
 			string[] p = xml.Split(new[] { "+++" }, StringSplitOptions.None);
 			Assert.Equal("OK", p[1]);
@@ -253,6 +273,65 @@ namespace Suite.Tests.Service
 			string list = File.ReadAllText(p[3].Replace('\\', '/'));
 			Assert.Contains("<mail>", list);
 			Assert.Contains("<subject>svc-test</subject>", list);
+		}
+
+		string Proxied(string path, string referer = null)
+		{
+			string req = Get("http://127.0.0.1:" + ElvaToFixture.WebPort + path);
+			if (referer != null)
+				req = req.Replace("\r\n\r\n", "\r\nReferer: " + referer + "\r\n\r\n");
+			return Encoding.ASCII.GetString(ElvaToFixture.Request(ElvaToFixture.HttpPort, req));
+		}
+
+		[Fact]
+		public void RefererIsSwappedUnderTheListedPath()
+		{
+			Proxied("/index.html");	// the lists load on the first request
+			Proxied("/ref/a.txt", "http://orig.example/x");
+			Assert.Equal("http://swapped.example/ref/a.txt", _f.LastReferer);
+			Proxied("/b.txt", "http://orig.example/x");
+			Assert.Equal("http://orig.example/x", _f.LastReferer);
+		}
+
+		[Fact]
+		public void ListedDivsAndDocumentWritesAreCutOut()
+		{
+			_f.Pages["/cut.html"] = new[] { "text/html", "<html><body><div class=\"adbox\">AD</div><p>kept</p></body></html>" };
+			_f.Pages["/js/a.js"] = new[] { "application/x-javascript", "var x=1;document.write('<img src=\"http://ad.example/a.gif\">');var y=2;" };
+			Proxied("/index.html");
+			Assert.EndsWith("\r\n\r\n<html><body><p>kept</p></body></html>", Proxied("/cut.html"));
+			Assert.EndsWith("\r\n\r\nvar x=1;;var y=2;", Proxied("/js/a.js"));
+		}
+
+		[Fact]
+		public void ContentFilterLearnsAPageOverUdpAndThenCutsIt()
+		{
+			string spam = "casino jackpot casino jackpot casino jackpot casino jackpot casino jackpot";
+			_f.Pages["/spam.html"] = new[] { "text/html", "<html><body>" + spam + "</body></html>" };
+			Assert.Contains(spam, Proxied("/spam.html"));
+			string learn = Path.Combine(_f.Home, "learn.txt");
+			File.WriteAllText(learn, "UTF-8\r\n" + spam + "\r\n");	// the GUI's file: its first line is skipped
+			Assert.StartsWith("@contentsFilter+++ok+++L:ng+++", _f.Command("contentsFilter+++L:ng+++1+++" + learn + "+++", "@contentsFilter+++"));
+			Assert.Contains("0611 Restricted", Proxied("/spam.html"));
+			Assert.StartsWith("@contentsFilter+++ok+++save+++OK:", _f.Command("contentsFilter+++save+++", "@contentsFilter+++"));
+			Assert.Contains("casino:00000005", File.ReadAllText(Path.Combine(_f.Home, "ctrl", "wordDB_web.txt")));
+		}
+
+		[Fact]
+		public void WebUpdateCheckReportsChangedPagesToTheGui()
+		{
+			string upd = Path.Combine(_f.Home, "rss", "rssUpdate.txt");	// the page is fetched at start
+			for (int i = 0; i < 150 && !(File.Exists(upd) && File.ReadAllText(upd).Contains("rss1")); i++)
+				Thread.Sleep(100);
+			string[] p = _f.Command("fileUpdateInfo+++", "@fileUpdateInfo+++").Split(new[] { "+++" }, StringSplitOptions.None);
+			Assert.Equal(new[] { "Yes", "rss1" }, new[] { p[1], p[3] });
+			Assert.Equal("<rss><item>one</item></rss>", File.ReadAllText(p[5].Replace('\\', '/')));
+
+			_f.Pages["/feed.xml"] = new[] { "text/xml", "<rss><item>two</item></rss>" };
+			File.Delete(Path.Combine(_f.Home, "rss1.hdr"));	// else the last fetch counts as recent
+			string got = _f.Command("restartRSS+++", "httpReceived+++");
+			Assert.StartsWith("httpReceived+++CheckUpdate+++", got);
+			Assert.Equal("<rss><item>two</item></rss>", File.ReadAllText(got.Split(new[] { "+++" }, StringSplitOptions.None)[2].Replace('\\', '/')));
 		}
 	}
 }
