@@ -2255,7 +2255,7 @@ codePage=-1;
     unique=Unique, uniqueLine=Unique, ignCase=IgnoreCase,
     SORT_ON=Sort, SORT_DESCEND_IGC=Sort|SortDescend|IgnoreCase,
     /// Lines "number,text" (as StringUtil.writeToFile_withIndex writes them) keep their numbers.
-    twoColumns=NS, BLOCK_U=NS, removeCR=NS, IntCommaString=NS, AsTrimmed=NS|TrimSpaces,
+    twoColumns=NS, BLOCK_U=NS, removeCR=NS, IntCommaString=NS, AsTrimmed=NS|TrimSpaces, KeepIndexNum=NS,
     wMutex=useAutoMutex, asList_wM=useAutoMutex, useGlobalAndRelease=useAutoMutex,
     AutoClose=autoRelease, AllowEmpty=DummyIfEmpty,
     /// The top line names the encoding (as writeText_open writes it), so it is not data.
@@ -2268,7 +2268,7 @@ codePage=-1;
     ConfigOrDataFile=None, AutoEncode=None, AutoRMode=None, Auto_all=None, SORT_OFF=None,
     NOWAIT=None, KeepCRLF=None, ONLY_USE_LF=None, toLF=None, rmLFtail=None,
     PERMIT_FLCR=None, RM_LINECOMMENT_OFF=None, CNVTEXT=None, SILENT_FAIL=None,
-    BLOCK=None, KeepIndexNum=None, AsTwoElem=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
+    BLOCK=None, AsTwoElem=None, CUTMETHOD_A=None, ADDNLCHARTOEMPTYLINE=None, RM_SS_RETAIN=None,
     RETURN_ORIGINAL=None, showMsg=None, WITEST=None, UTF8N=None, IntoUTF8OrEXT=None,
     throwExceptionIfBrokenEncoding=None, EnvVAR_OFF=None, IdPrior=None, PREFER_LEFT=None,
     READ_00=None, TO_EOF=None, BY_RECORD=None, VALUE=None, UsePerLine=None, finderDelBox=None,

@@ -44,6 +44,7 @@ namespace Suite.Tests.Service
 			File.WriteAllText(Path.Combine(ctrl, "antiAd.txt"), "* /ads/ +\nRefSw 127.0.0.1 /ref/ http://swapped.example{{PATH}}\n"
 				+ "!DIV 127.0.0.1 adbox\n!JS-DOCW 127.0.0.1 /js/,,,ad.example\n");
 			File.WriteAllText(Path.Combine(ctrl, "wordDB.txt"), "-Count: nBad=1 nGood=1\r\nweather:00020000\r\n");
+			File.WriteAllText(Path.Combine(ctrl, "contentsFilter_hosts_userDef.txt"), "UTF-8\r\n1,bad1.example\r\n1,bad2.example\r\n");
 			File.WriteAllText(Path.Combine(ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\n//---\n"
 				+ "rss1.info: url=http://127.0.0.1:" + WebPort + "/feed.xml; saveheaderas=" + Home + "/rss1.hdr; savebodyas=" + Home
 				+ "/rss1.xml; noticeinfo=CheckUpdate; notice=true\n");
@@ -315,6 +316,14 @@ namespace Suite.Tests.Service
 			Assert.Contains("0611 Restricted", Proxied("/spam.html"));
 			Assert.StartsWith("@contentsFilter+++ok+++save+++OK:", _f.Command("contentsFilter+++save+++", "@contentsFilter+++"));
 			Assert.Contains("casino:00000005", File.ReadAllText(Path.Combine(_f.Home, "ctrl", "wordDB_web.txt")));
+		}
+
+		[Fact]
+		public void HostsListedForTheContentFilterGetTheBlockPage()
+		{
+			foreach (string host in new[] { "bad1.example", "bad2.example" })
+				Assert.Contains("Host: " + host + "<br />", Encoding.UTF8.GetString(
+					ElvaToFixture.Request(ElvaToFixture.HttpPort, Get("http://" + host + "/x.html"))));
 		}
 
 		[Fact]
