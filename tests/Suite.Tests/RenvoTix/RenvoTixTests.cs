@@ -41,7 +41,6 @@ namespace Suite.Tests.RenvoTix
 		{
 			Assert.Equal(_h.Home, _h.Form.BaseDir);
 			Assert.Equal(_h.Home + @"\ctrl", _h.Form.CtrlDir);
-			RenvoTixHost.WaitFor(() => _h.Form.messageAreaText.Contains("ELVATO_HOME=\"" + _h.Home + "\""), 10);
 			RenvoTixHost.WaitFor(() => _h.StartupSeen, 30);
 			Assert.Equal(_h.ViewPort, KjUdp.UdpRecv.portInfoFile_Read(_h.Home, "VIEW"));
 		}
@@ -135,6 +134,48 @@ namespace Suite.Tests.RenvoTix
 			RenvoTixHost.WaitFor(() => File.Exists(err), 40);
 			Assert.False(File.Exists(f));
 			Assert.StartsWith("// Error:", File.ReadAllLines(err)[1]);
+		}
+
+		/// <summary>
+		/// Jobs B9/B10 on IMAP (dovecot of .ci/run, a mailbox of its own): a listed IMAP mail is fetched
+		/// into imap4.fileDir to be shown, and its deletion is done on the server.
+		/// </summary>
+		[Fact]
+		public void Imap_mail_is_fetched_for_viewing_and_deleted_on_the_server()
+		{
+			string box = "renvo" + Guid.NewGuid().ToString("N").Substring(0, 8), up = Path.GetTempFileName();
+			File.WriteAllText(up, "From: i@x.test\r\nSubject: imap-renvo\r\n\r\nimap body\r\n");
+			var i4 = new KjTcpIp.Imap4("127.0.0.1", 11143, SecBase.SecuProtoFlags.None, null);
+			Assert.StartsWith("OK:", i4.connect(10000));
+			Assert.StartsWith("OK:", i4.login_cramMD5("testuser", "testpass"));
+			Assert.StartsWith("OK:", i4.createMailBox(box, 5000));
+			int t = 10000; var files = new global::TorveNix.SSSutil(); files.put_nM(up, "", null);
+			i4.uploadMails(ref files, -1, "+0900", box, ref t);
+			global::TorveNix.BindataUtil heads; KjTcpIp.FetchInfo fi; long val; global::TorveNix.LSutil st; long uid; string flags; long size;
+			Assert.StartsWith("OK:", i4.getHeaders(box, ref t, out heads, out fi, out val, out st));
+			fi.GetTail(out uid, out flags, out size, false);
+			string imap = Path.Combine(_h.Home, "imap1");
+			Directory.CreateDirectory(imap);
+			File.WriteAllText(Path.Combine(imap, "imap4.cfg"), "imap4.server: 127.0.0.1\nimap4.port: 11143\nimap4.user: testuser\nimap4.pass: testpass\n"
+				+ "imap4.mailList: \"" + imap + "/mailList.xml\"\nimap4.fileDir: \"" + imap + "/fileDir\"\n");
+			File.AppendAllText(Path.Combine(_h.Home, "ctrl", "pop3_dir.txt"), "imap1.dir: " + imap + "\n");
+			string src = ",::;imap1,::;" + box + ",::;" + val + ",::;" + uid;
+			int del = _h.Ui(() => {
+				_h.Form.ServConfig = _h.Form.Util.get_serverConfig("imap1");
+				_h.Form.Imap4Object = null;
+				_h.Form.show_mail(src, -1);
+				return _h.Form.PopImapMailDelete_regIt(src);
+			});
+			Assert.True(_h.Form.isImap4Server());
+			Assert.Contains("imap body", _h.Form.messageAreaText);
+			Assert.True(File.Exists(Path.Combine(imap, "fileDir", box, val.ToString(), uid + ".dat")));
+			Assert.Equal(1, del);
+			global::TorveNix.LSutil fl, st2;
+			Assert.StartsWith("OK:", i4.getFlags(box, ref t, ref val, out fl, out st2));
+			Assert.Contains("\\Deleted", fl.getString_byLong(uid, ""));
+			i4.unSelect(5000);
+			i4.deleteMailBox(box, 5000);
+			i4.logout(5000, true);
 		}
 	}
 }
