@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Suite.Tests.Twitter
 {
-    /// <summary>The account-settings dialog's profile options (Change Name, Prof Image) and the list management dialogs, from their end events on.</summary>
+    /// <summary>The account-settings dialog's profile options (Change Name, Prof Image, My Tweets) and the list management dialogs, from their end events on.</summary>
     [Collection("Twitter")]
     public class SettingsListJobTests
     {
@@ -43,6 +43,23 @@ namespace Suite.Tests.Twitter
             End(new accountSettings(_h.Form), "uploadProfileImageDialogEv", ev);
             TwitterHost.WaitFor(() => _h.Server.FindUser("bob").Image != null, 30);
             Assert.Equal(System.IO.File.ReadAllBytes(img), _h.Server.FindUser("bob").Image);
+        }
+
+        [Theory]
+        [InlineData("Fav: Favorites")]
+        [InlineData("Mnt: Mentions")]
+        [InlineData("DM: DM")]
+        public void My_Tweets_gets_favourites_mentions_or_DMs_into_a_tab(string kind)
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string text = kind.Substring(0, 3) + " mine " + Guid.NewGuid().ToString("N").Substring(0, 8), tab = "My_" + text.Substring(9);
+            if (kind.StartsWith("DM")) _h.Server.AddDm("bob", "alice", text);
+            else if (kind.StartsWith("Mnt")) _h.Server.AddStatus("carol", "@alice " + text);
+            else _h.Server.FindUser("alice").Favs.Add(_h.Server.AddStatus("carol", text).Id);
+            InputEndEventArgs ev = new InputEndEventArgs(true, tab, "alice", kind);
+            ev.set_user_values0(0, ac.LongName);
+            typeof(accountSettings).GetMethod("getMyTweetsDialogEnd_th", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new accountSettings(_h.Form), new object[] { new object[] { ev } });
+            TwitterHost.WaitFor(() => TabData.Texts(_h, tab).Any(t => t.Contains(text)), 40);
         }
 
         [Fact]

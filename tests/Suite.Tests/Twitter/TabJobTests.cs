@@ -23,6 +23,7 @@ namespace Suite.Tests.Twitter
             TwitterHost.WaitFor(() => TabData.Texts(_h, tab).Contains(s.Text), 40);
 
             int pageId = _h.Form.TwTabManager.get_pageId(tab);
+            TwitterHost.WaitFor(() => !twitteryGirls.twRecvInfo.BindingNow(pageId), 30);	// a tab still binding is refused with a message box
             _h.Ui(() => _h.Form.closeTabpage(pageId));
             Assert.Null(_h.Form.TwTabManager.get_TwDataSet(tab));
             Assert.DoesNotContain(_h.Field<System.Windows.Forms.TabControl>("tabControl1").TabPages.Cast<System.Windows.Forms.TabPage>(), p => p.Text.Contains(tab));
