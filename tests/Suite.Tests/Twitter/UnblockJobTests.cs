@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Suite.Tests.Twitter
 {
-    /// <summary>The account-settings Un-block option: the blocked users are read from the server and the chosen ones unblocked.</summary>
+    /// <summary>Account-settings options on the server's user lists: Un-block, Follower List.</summary>
     [Collection("Twitter")]
     public class UnblockJobTests
     {
@@ -34,6 +34,19 @@ namespace Suite.Tests.Twitter
             typeof(accountSettings).GetMethod("unblockDialog_th", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new accountSettings(_h.Form), new object[] { new object[] { ev } });
             Assert.DoesNotContain(blocky, _h.Server.FindUser("alice").Blocks);
             Assert.Contains(other, _h.Server.FindUser("alice").Blocks);
+        }
+
+        [Fact]
+        public void Follower_List_writes_the_followers_into_a_text_file()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string fan = "fanlist" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string star = "star" + Guid.NewGuid().ToString("N").Substring(0, 6);   // no cached follower table (alice's is reused within the allowed difference)
+            _h.Server.Follow(fan, star);
+            InputEndEventArgs ev = new InputEndEventArgs(true, ac.LongName, null, star);
+            typeof(accountSettings).GetMethod("createFollowersListTextfile_th", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new accountSettings(_h.Form), new object[] { new object[] { ev, false } });
+            string work = _h.Form.Env.WorkDir.Replace('\\', '/');
+            Assert.Contains(System.IO.Directory.GetFiles(work, "*", System.IO.SearchOption.AllDirectories), f => System.IO.File.ReadAllText(f).Contains(fan));
         }
     }
 }
