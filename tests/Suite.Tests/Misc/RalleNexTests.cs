@@ -102,12 +102,13 @@ namespace Suite.Tests.Misc
         [Fact]
         public void WhoisAnswersFromTheStandInAreParsed()
         {
+            int port = MiscRepo.FreePort();
             using (var t = new TorveNixTestDir())
-            using (var stub = MiscRepo.StartWhois(4343))
+            using (var stub = MiscRepo.StartWhois(port))
             {
                 try
                 {
-                    string db = Path.Combine(MiscRepo.Root(), "stubs", "whois", "tcpClient.inf");
+                    string db = t.Write("tcpClient.inf", File.ReadAllText(Path.Combine(MiscRepo.Root(), "stubs", "whois", "tcpClient.inf")).Replace(":4343", ":" + port));
                     t.Write("ccTld.txt", "192.0.2.0 192.0.2.255 jp");
                     WhoIs.init_whoIsDb(null, db, t.Dir + "\\admin.txt", t.Dir + "\\admin2.txt", t.Dir + "\\ccTld.txt", t.Dir + "\\ccTldName.txt");
                     Assert.Equal("jp", WhoIs.ccTLD.get_ccTLD("192.0.2.7"));

@@ -37,7 +37,7 @@ namespace Suite.Tests.Service
 			Directory.CreateDirectory(Path.Combine(Home, "mail1"));
 			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ELVATO_HOME.cfg"), Home);
 			File.WriteAllText(Path.Combine(ctrl, "ElvaTo.cfg"),
-				"ElvaTo.Recv.port: 19300\nProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + HttpsPort
+				"ElvaTo.Recv.port: " + Suite.Tests.RenvoTix.RenvoTixHost.FreeUdpPort() + "\nProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + HttpsPort
 				+ "\nElvaTo.pfx.file: \"" + ctrl + "/ElvaTo.pfx\"\npop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n"
 				+ "ElvaTo.ProxyServer.ContentsFilter: true\nhttp.access.file: \"" + ctrl + "/http_access.txt\"\n");
 			File.WriteAllText(Path.Combine(ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
@@ -66,7 +66,7 @@ namespace Suite.Tests.Service
 				File.WriteAllText(maildir + Guid.NewGuid().ToString("N") + ".svc", "From: s@example.com\r\nTo: svcuser@example.com\r\nSubject: svc-test\r\n\r\nbody\r\n");
 
 			// the GUI's end of the UDP channel: the service reads its port from UDP_COMMAND_PORT_VIEW.txt
-			View = new KjUdp.UdpRecv("VIEW", 19400, 50, null);
+			View = new KjUdp.UdpRecv("VIEW", Suite.Tests.RenvoTix.RenvoTixHost.FreeUdpPort(), 50, null);
 			View.portInfoFile_Create(Home);
 			new Thread(() => { while (!_closing && View.recvAndDecode() >= 0) { } }) { IsBackground = true }.Start();
 
