@@ -92,10 +92,7 @@ namespace RenvoTix
 		{
 			if (_MAIL == null) return "NG: no mail";
 			lock (Locker) {
-				// the table as writeDB keeps it (ElvaTo_wordSplit.wordDB reads that format)
-				Hashtable h = ElvaTo_wordSplit.wordDB(CtrlDir + @"\wordDB.txt", out wordDB_nBad, out wordDB_nGood);
-				wordDB.Clear();
-				foreach (DictionaryEntry de in h) wordDB[de.Key] = de.Value;
+				load_wordDB();
 				new ElvaTo_wordSplit(this, messageAreaText, okNg).feedBack(wordDB);
 				if (okNg == ElvaTo_wordSplit.culcMode.Ng) wordDB_nBad++; else wordDB_nGood++;
 				return ElvaTo_wordSplit.writeDB(wordDB, wordDB_nBad, wordDB_nGood, CtrlDir + @"\wordDB.txt");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.Windows.Forms;
 
@@ -254,23 +255,13 @@ namespace RenvoTix
 			return _SMTP.get_smtpServerInfoA(idx, fromFileYes);
 		}
 
-		/// <summary>The word table of the Bayesian filter (ctrl\wordDB.txt: "word count" lines, nBad/nGood first).</summary>
+		/// <summary>The word table of the Bayesian filter (ctrl\wordDB.txt, as ElvaTo_wordSplit.writeDB keeps it).</summary>
 		public void load_wordDB()
 		{
 			lock (Locker) {
+				Hashtable h = ElvaTo_wordSplit.wordDB(CtrlDir + @"\wordDB.txt", out wordDB_nBad, out wordDB_nGood);
 				wordDB.Clear();
-				KjLog kl = new KjLog(CtrlDir + @"\wordDB.txt", false);
-				StringUtil su = KjFile.Exists(kl.FileName, false) ? kl.readFile_flags(KjLog.rMode.removeCR, 0) : null;
-				wordDB_nBad = wordDB_nGood = 0;
-				for (int i = 0; su != null && i < su.Length; i++) {
-					string[] w = (su.getString(i) ?? "").Split(' ');
-					if (w.Length < 2) continue;
-					uint v;
-					if (!uint.TryParse(w[1], out v)) continue;
-					if (w[0] == "@nBad") wordDB_nBad = (int)v;
-					else if (w[0] == "@nGood") wordDB_nGood = (int)v;
-					else wordDB[w[0]] = v;
-				}
+				foreach (DictionaryEntry de in h) wordDB[de.Key] = de.Value;
 			}
 		}
 
