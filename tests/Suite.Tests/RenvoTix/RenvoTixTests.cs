@@ -131,8 +131,7 @@ namespace Suite.Tests.RenvoTix
 				+ "##ElvaTo.CMD##INC as=\"application/octet-stream\" file=\"/nonexistent/x.bin\" filename=\"x.bin\"\r\n##ElvaTo.CMD##BOUNDARY--\r\n");
 			_h.Form._SMTP.SMTP_SEND.add(1);
 			string err = Path.ChangeExtension(f, "sendError");
-			RenvoTixHost.WaitFor(() => File.Exists(err), 40);
-			Assert.False(File.Exists(f));
+			RenvoTixHost.WaitFor(() => File.Exists(err) && !File.Exists(f), 40);	// the error file is written first, then mail.txt deleted
 			Assert.StartsWith("// Error:", File.ReadAllLines(err)[1]);
 		}
 
