@@ -415,7 +415,7 @@ namespace RenvoTix
 			// An empty source returns 2 and leaves O:text untouched rather than storing an empty
 			// string.
 			if (KjString.isNOZLS(src)) return(2);
-			src = clearHtmlTags(src);
+			src = KjMacroExNs.KjMacroEx.clearHtmlTags(src);
 			
 			if ((valueName = tags.get2ndString_igC("O:text")) != null) {
 				KjMacro.varType o_text_mask = unchecked((KjMacro.varType)int.MinValue);

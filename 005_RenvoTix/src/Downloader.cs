@@ -406,7 +406,7 @@ namespace RenvoTix
 
             if (comms.StartsWith_igC("HttpHeader.Default:"))
             {
-                return comm_httpHeaderDefault(mother, comms);
+                return exPlugIn(mother, command);
             }
             if (comms.StartsWith_igC("CreateFormData:"))
             {
@@ -624,7 +624,7 @@ namespace RenvoTix
             //ftpクライアント機能
             if (comms.StartsWith_igC("Ftp.Upload:") || comms.StartsWith_igC("Ftp.Delete:") || comms.StartsWith_igC("Ftp.NLST:"))
             {
-                return comm_ftpUpload(mother, comms);
+                return exPlugIn(mother, command);
             }
 
             //ftpサーバからのファイル一覧取得処理
@@ -635,7 +635,7 @@ namespace RenvoTix
 
             if (comms.StartsWith_igC("ShowRss:"))
             {
-                return comm_showRss(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 
@@ -673,7 +673,7 @@ namespace RenvoTix
 
             if (comms.StartsWith_igC("Zip:"))
             {
-                return comm_zip(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 
@@ -697,7 +697,7 @@ namespace RenvoTix
             //受信メール解析
             if (comms.StartsWith_igC("Mail.Analyze:"))
             {
-                return comm_mailAnalyze(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 
@@ -942,14 +942,14 @@ namespace RenvoTix
 
             if (comms.StartsWith_igC("FileSystemWatcher:"))
             {
-                return comm_fileSystemWatcher(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 
 
             if (comms.StartsWith_igC("IsIpv4AddressNumeric:"))
             {
-                return comm_isIpv4Address(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 

@@ -9,8 +9,8 @@ namespace RenvoTix
 {
     partial class Downloader
     {
-        private static TorveNix.MonitoredInt	Id = new TorveNix.MonitoredInt(0);
-        private static Hashtable Ids = new Hashtable();
+        private static TorveNix.MonitoredInt	Id = KjMacroExNs.KjMacroEx.Id;
+        private static Hashtable Ids = KjMacroExNs.KjMacroEx.Ids;
 
         public delegate void DLG_p1(object p1);
         private delegate void DLG_p2(object p1, object p2);

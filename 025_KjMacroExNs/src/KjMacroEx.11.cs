@@ -11,6 +11,17 @@ namespace KjMacroExNs {
 		private delegate void DLG_p1(object p1);
 
 		/// <summary>
+		/// 005 RenvoTix Downloader (the twin) hands over the commands that the two share: they run on
+		/// its macro, form and debug mode, and the job table (Ids, Id) is one for both.
+		/// </summary>
+		public int plugIn(KjMacro mac,KjMacro mother,string command,System.Windows.Forms.Form form,bool debugNow) {
+			_mac=mac;
+			_form=form;
+			DebugNow=debugNow;
+			return macroPlugin(mother,command);
+		}
+
+		/// <summary>
 		/// Ex:ShowRss:(src:&lt;rss file&gt;, keys:&lt;titles filter&gt;, sec:&lt;seconds shown&gt;, O:result)
 		/// Shows the item titles of an RSS file in a popup and returns them in O:result.
 		/// </summary>

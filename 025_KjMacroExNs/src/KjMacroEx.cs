@@ -49,8 +49,8 @@ namespace KjMacroExNs {
 		private StringUtil _output;
 		private KjMacro _mother;
 		public MonitoredString Notice;
-		private static MonitoredInt Id=new MonitoredInt(0);
-		private static Hashtable Ids=new Hashtable();
+		public static MonitoredInt Id=new MonitoredInt(0);
+		public static Hashtable Ids=new Hashtable();
 		private SSSutil _tagFindInfo;
 		private MailAnalyze _mail;
 		private FileSystemWatcher _fileWatcher;

@@ -232,6 +232,20 @@ namespace Suite.Tests.RenvoTix2
 		readonly System.Threading.ManualResetEvent _macroDone = new System.Threading.ManualResetEvent(false);
 		void MacroEnd(string macroFile, StringUtil output, int endCode) { _macroOut = output == null ? null : output.get_connectedValue("|"); _macroDone.Set(); }
 
+		/// <summary>Runs a macro by the Downloader plug-in, as the run-macro dialog runs it; returns its output.</summary>
+		string RunMacro(string mac, StringUtil param)
+		{
+			// Downloader is internal to RenvoTix: built and started as Form1_execMacroDialog does, by reflection
+			Type dt = typeof(Form1).Assembly.GetType("RenvoTix.Downloader");
+			object dl = Activator.CreateInstance(dt, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+				null, new object[] { param, mac, _h.Form.Colors, _h.Form.PROXY, _h.Form.Log }, null);
+			dt.GetField("mDLG_endNotice").SetValue(dl, Delegate.CreateDelegate(dt.GetNestedType("DLG_endNotice"), this, "MacroEnd"));
+			_h.Ui(() => dt.GetMethod("exec", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+				.Invoke(dl, new object[] { Dir("downLoad"), _h.Form, _h.Form }));
+			Assert.True(_macroDone.WaitOne(60000));
+			return _macroOut;
+		}
+
 		/// <summary>
 		/// Jobs F45/F48: a macro run by the Downloader plug-in (as the run-macro dialog runs it) takes
 		/// the macro carried in a JPEG capsule out to a file.
@@ -253,16 +267,26 @@ namespace Suite.Tests.RenvoTix2
 			StringUtil param = new StringUtil();
 			param.add(Path.Combine(d, "capsule.jpg"));
 			param.add(out1);
-			// Downloader is internal to RenvoTix: built and started as Form1_execMacroDialog does, by reflection
-			Type dt = typeof(Form1).Assembly.GetType("RenvoTix.Downloader");
-			object dl = Activator.CreateInstance(dt, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
-				null, new object[] { param, mac, _h.Form.Colors, _h.Form.PROXY, _h.Form.Log }, null);
-			dt.GetField("mDLG_endNotice").SetValue(dl, Delegate.CreateDelegate(dt.GetNestedType("DLG_endNotice"), this, "MacroEnd"));
-			_h.Ui(() => dt.GetMethod("exec", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
-				.Invoke(dl, new object[] { Dir("downLoad"), _h.Form, _h.Form }));
-			Assert.True(_macroDone.WaitOne(60000));
-			Assert.Contains("OK:", _macroOut);
+			Assert.Contains("OK:", RunMacro(mac, param));
 			Assert.Equal(File.ReadAllText(Path.Combine(d, "inner.macro")), File.ReadAllText(Path.Combine(out1, "inner.macro")));
+		}
+
+		/// <summary>
+		/// Job F45, Ex:Ftp.Upload: run for the Downloader by its twin KjMacroEx, on the Downloader's job
+		/// table; the file reaches the loopback vsftpd of .ci/run (127.0.0.1:11021, home /tmp/suite_ftp).
+		/// </summary>
+		[Fact]
+		public void Macro_uploads_a_file_by_ftp()
+		{
+			string d = Dir("ftpMacro");
+			string name = "up_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt";
+			File.WriteAllText(Path.Combine(d, name), "sent by a macro");
+			string mac = Path.Combine(d, "ftp.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " Ex:Ftp.Upload: server=input[0] user=input[1] passw=input[2] dir=input[3] file=input[4] o:result=str[1];", " put: value=str[1];", " end:", " }" });
+			StringUtil param = new StringUtil();
+			foreach (string v in new[] { "127.0.0.1:11021", "ftptest", "ftppass", d, name }) param.add(v);
+			Assert.Contains("(Upload 1, Skipped 0, Error 0 files)", RunMacro(mac, param));
+			Assert.Equal("sent by a macro", File.ReadAllText("/tmp/suite_ftp/" + name));
 		}
 
 		/// <summary>
