@@ -21,13 +21,15 @@ namespace RenvoTix
 		private KjMacroExNs.KjMacroEx _ex;
 
 		/// <summary>
-		/// Ftp.Upload/Delete/NLST, ShowRss, Zip, Mail.Analyze, HttpHeader.Default, FileSystemWatcher and
-		/// IsIpv4AddressNumeric: run by KjMacroEx on this job's macro, form, log and job table.
+		/// Ftp.Upload/Delete/NLST, ShowRss, Zip, Mail.Analyze, HttpHeader.Default, FileSystemWatcher,
+		/// IsIpv4AddressNumeric and SelectForm: run by KjMacroEx on this job's macro, form, log, job table
+		/// and dialog wait table.
 		/// </summary>
 		private int exPlugIn(KjMacro mother, string command)
 		{
 			if (_ex == null) _ex = new KjMacroExNs.KjMacroEx(_input, _macro, null, _env, null, _pxy, _log);
-			return _ex.plugIn(_mac, mother, command, _form, _f1 != null && _f1.DebugNow);
+			return _ex.plugIn(_mac, mother, command, _form, _f1 != null && _f1.DebugNow,
+				_inpWaitLocker, _inpWaitId, _inpWaitTicks, _inpWaitRslt);
 		}
 
 		/// <summary>

@@ -806,7 +806,7 @@ namespace RenvoTix
             //SelectForm,Dialog
             if (comms.StartsWith_igC("SelectForm:"))
             {
-                return comm_selectForm(mother, comms);
+                return exPlugIn(mother, command);
             }
 
 

@@ -12,12 +12,18 @@ namespace KjMacroExNs {
 
 		/// <summary>
 		/// 005 RenvoTix Downloader (the twin) hands over the commands that the two share: they run on
-		/// its macro, form and debug mode, and the job table (Ids, Id) is one for both.
+		/// its macro, form, debug mode and dialog wait table (which its InputForm.Wait reads), and the
+		/// job table (Ids, Id) is one for both.
 		/// </summary>
-		public int plugIn(KjMacro mac,KjMacro mother,string command,System.Windows.Forms.Form form,bool debugNow) {
+		public int plugIn(KjMacro mac,KjMacro mother,string command,System.Windows.Forms.Form form,bool debugNow,
+				object inpWaitLocker,StringUtil inpWaitId,LongUtil inpWaitTicks,StringUtil inpWaitRslt) {
 			_mac=mac;
 			_form=form;
 			DebugNow=debugNow;
+			_inpWaitLocker=inpWaitLocker;
+			_inpWaitId=inpWaitId;
+			_inpWaitTicks=inpWaitTicks;
+			_inpWaitRslt=inpWaitRslt;
 			return macroPlugin(mother,command);
 		}
 

@@ -272,6 +272,20 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
+		/// Job F45, Ex:SelectForm: run for the Downloader by KjMacroEx on the Downloader's wait table; the
+		/// form closes itself by its timer and the Downloader's own InputForm.Wait reads the cancel.
+		/// </summary>
+		[Fact]
+		public void Macro_select_form_is_waited_for()
+		{
+			string mac = Path.Combine(Dir("selectMacro"), "select.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
+				" Ex:SelectForm: prefix=str[5] count=1 waitSec=3 title=T o:waitId=str[1] o:result=str[2];",
+				" Ex:InputForm.Wait: waitId=str[1] o:result=str[3];", " put: value=str[3];", " end:", " }" });
+			Assert.StartsWith("CCL:", RunMacro(mac, new StringUtil()));
+		}
+
+		/// <summary>
 		/// Job F45, Ex:Ftp.Upload: run for the Downloader by its twin KjMacroEx, on the Downloader's job
 		/// table; the file reaches the loopback vsftpd of .ci/run (127.0.0.1:11021, home /tmp/suite_ftp).
 		/// </summary>
