@@ -1,9 +1,6 @@
 using System;
 using System.Data;
-using System.Drawing;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 using TorveNix;
 using KjFormClassNs;

@@ -8,7 +8,9 @@ using KjTcpIp;
 
 namespace KjMacroExNs {
 	public partial class KjMacroEx {
-	// The members below are those of 005 RenvoTix Downloader (its twin), used here by the same commands.
+	// The members below are those of 005 RenvoTix Downloader (its twin), used here by the same commands;
+	// Downloader hands FileSystemWatcher, HttpHeader.Default, SelectForm, IsIpv4AddressNumeric, Mail.Analyze
+	// and Zip over to them (plugIn), and reaches clearHtmlTags here.
 		/// <summary>
 		/// ダイアログの入力完了結果の待機の起点設定。
 		/// </summary>
