@@ -976,7 +976,8 @@ namespace KjFormClassNs
 		private void KjInputForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			if (_locationKey != null) _locations[_locationKey] = this.Location;
-			if (!_ended) endDialog(makeArgs(false));
+			// Mono closes a modal dialog as soon as OK sets DialogResult, before buttonOK_Click ends it
+			if (!_ended) endDialog(makeArgs(this.DialogResult == DialogResult.OK));
 		}
 
 		void endDialog(InputEndEventArgs ev)

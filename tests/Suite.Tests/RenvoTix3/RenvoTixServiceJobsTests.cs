@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using KjFormClassNs;
+using RenvoTix;
+using Suite.Tests.RenvoTix;
+using Xunit;
+
+namespace Suite.Tests.RenvoTix3
+{
+	/// <summary>Jobs E of RenvoTix, each from the window's menu handler, against the real ElvaTo service.</summary>
+	[Collection("RenvoTix")]
+	public class RenvoTixServiceJobsTests : IClassFixture<RealService>
+	{
+		readonly RenvoTixHost _h;
+		readonly RealService _s;
+		public RenvoTixServiceJobsTests(RenvoTixHost h, RealService s) { _h = h; _s = s; s.Start(h); }
+
+		bool Blocked(string path) { return !_s.Proxied(path).Contains("hello from " + path); }
+
+		/// <summary>
+		/// Job E34: AntiAd stop/start (its dialog), an exception host added and removed, the response
+		/// capture started, reset; each answered by the service and seen in what the proxy does.
+		/// </summary>
+		[Fact]
+		public void AntiAd_menus_drive_the_service()
+		{
+			Assert.True(Blocked("/ads/a.gif"));
+			Ui.Menu(_h, "プロキシ", "AntiAd 開始/停止");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("AntiAd")), "Disable:", "Disable:");
+			Ui.Popup(_h, "AntiAdを一時的に無効です");
+			Assert.False(Blocked("/ads/a.gif"));
+			Ui.Menu(_h, "プロキシ", "AntiAd 開始/停止");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("AntiAd")), "Enable:", "Enable:");
+			Ui.Popup(_h, "AntiAdは有効です");
+			Assert.True(Blocked("/ads/a.gif"));
+
+			Ui.Menu(_h, "プロキシ", "AntiAd 対象外ホスト");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Exceptional")), "Add:", "127.0.0.1", "Strict:");
+			Ui.Popup(_h, "AntiAd対象外として登録されました");
+			Assert.False(Blocked("/ads/b.gif"));
+			Ui.Menu(_h, "プロキシ", "AntiAd 対象外ホスト");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Exceptional")), "Remove:", "127.0.0.1");
+			Ui.Popup(_h, "AntiAdの対象になりました");
+			Assert.True(Blocked("/ads/b.gif"));
+
+			Ui.Menu(_h, "プロキシ", "AntiAd 応答キャプチャ開始/停止");
+			KjMessageBox mb = Ui.WaitForm<KjMessageBox>(_h, f => f.Text.Contains("Reply Capture"));
+			_h.Ui(() => { Ui.Field<Button>(mb, "button1").PerformClick(); return 0; });
+			Ui.Popup(_h, "応答キャプチャを開始しました");
+			_s.Proxied("/captured.txt");
+			Assert.True(File.Exists(Path.Combine(_h.Home, "proxyDump", "dumpFiles.log")));
+			Assert.Contains("ProxyDump.Enable: \"True\"", File.ReadAllText(Path.Combine(_s.Ctrl, "ElvaTo.cfg")));
+			Ui.Menu(_h, "プロキシ", "AntiAd 応答キャプチャ クリア");
+			Ui.Popup(_h, "応答キャプチャはクリアされました");
+
+			Ui.Menu(_h, "プロキシ", "AntiAd リセット");
+			Ui.Popup(_h, "ロードされていたAntiAdフィルタはクリアされました");
+		}
+	}
+}
