@@ -20,6 +20,7 @@ namespace RenvoTix
 			base.OnLoad(e);
 			// the Bayesian filter's skip words, as the service's twin loads them (Svc_wordDB)
 			ElvaTo_wordSplit.loadSkipWords(get_cfg().getValue_ssC("Bayesian.skipWord", CtrlDir + @"\skipWord.txt"));
+			menuItem_contentsFilterSave.Click += (s, a) => ContFilter.menu_conFilter_save();
 			_menuAisEnable = new MenuItem("AIS 有効/無効", (s, a) => ais().enableMenuClicked());
 			_menuAisEdit = new MenuItem("AIS ダミーID", (s, a) => ais().editDummyId());
 			mainMenu1.MenuItems.Add(new MenuItem("フィルタ", new MenuItem[] {
@@ -41,6 +42,7 @@ namespace RenvoTix
 				new MenuItem("ContentsFilter 開始/停止", (s, a) => ContFilter.menu_conFilter_startStop()),
 				new MenuItem("ContentsFilter OK学習", (s, a) => ContFilter.menu_conFilter_learnAsOk()),
 				new MenuItem("ContentsFilter NG学習", (s, a) => ContFilter.menu_conFilter_learnAsNg()),
+				menuItem_contentsFilterSave,
 				new MenuItem("ContentsFilter ダイエット", (s, a) => ContFilter.menu_conFilter_diet()),
 				_menuAisEnable, _menuAisEdit,
 				new MenuItem("AIS 状態", (s, a) => ais().AisSendStatusComm()),

@@ -72,6 +72,7 @@ namespace Suite.Tests.RenvoTix3
 			_proc.BeginOutputReadLine();
 			_proc.BeginErrorReadLine();
 			// the service writes its port file, then announces itself to the window (STARTUP)
+			RenvoTixHost.WaitFor(() => { try { new TcpClient("127.0.0.1", HttpPort).Close(); return true; } catch (SocketException) { return false; } }, 60);
 			RenvoTixHost.WaitFor(() => KjUdp.UdpRecv.portInfoFile_Read(h.Home, "SERV") > 0 && ServPortOfWindow() == KjUdp.UdpRecv.portInfoFile_Read(h.Home, "SERV"), 60);
 		}
 

@@ -49,13 +49,47 @@ namespace Suite.Tests.RenvoTix3
 			_h.Ui(() => { Ui.Field<Button>(mb, "button1").PerformClick(); return 0; });
 			Ui.Popup(_h, "応答キャプチャを開始しました");
 			_s.Proxied("/captured.txt");
-			Assert.True(File.Exists(Path.Combine(_h.Home, "proxyDump", "dumpFiles.log")));
+			RenvoTixHost.WaitFor(() => Directory.Exists(Path.Combine(_h.Home, "proxyDump")) && Directory.GetFiles(Path.Combine(_h.Home, "proxyDump"), "*.dump").Length > 0, 20);
 			Assert.Contains("ProxyDump.Enable: \"True\"", File.ReadAllText(Path.Combine(_s.Ctrl, "ElvaTo.cfg")));
 			Ui.Menu(_h, "プロキシ", "AntiAd 応答キャプチャ クリア");
 			Ui.Popup(_h, "応答キャプチャはクリアされました");
 
 			Ui.Menu(_h, "プロキシ", "AntiAd リセット");
 			Ui.Popup(_h, "ロードされていたAntiAdフィルタはクリアされました");
+		}
+
+		/// <summary>
+		/// Jobs E35/E39: the content filter paused and enabled again, a page's source learned as
+		/// bad (the service then blocks the page and sends its caution, shown by the window),
+		/// the dictionary saved and thinned.
+		/// </summary>
+		[Fact]
+		public void ContentsFilter_menus_pause_learn_save_and_diet()
+		{
+			Ui.Menu(_h, "プロキシ", "ContentsFilter 開始/停止");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Enable Now")), "Disable:");
+			Ui.Popup(_h, "コンテンツフィルタを「無効」にしました");
+			Ui.Menu(_h, "プロキシ", "ContentsFilter 開始/停止");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Disable Now")), "Enable:");
+			Ui.Popup(_h, "コンテンツフィルタを「有効」にしました");
+
+			string spam = "roulette jackpot roulette jackpot roulette jackpot roulette jackpot roulette jackpot roulette jackpot";
+			lock (_s.Pages) _s.Pages["/spam.html"] = "<html><body>" + spam + "</body></html>";
+			Assert.Contains(spam, _s.Proxied("/spam.html"));
+			Ui.Menu(_h, "プロキシ", "ContentsFilter NG学習");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Learn Web Page As Bad")), null, "SOURCE MODE:");
+			Form3 src = Ui.WaitForm<Form3>(_h, f => f.Text.Contains("Input Source"));
+			_h.Ui(() => { Ui.Field<TextBox>(src, "textBox1").Text = "<html>\r\n" + spam + "\r\n</html>"; Ui.Field<Button>(src, "button_ok").PerformClick(); return 0; });
+			Ui.Popup(_h, "OK: SOURCE MODE");
+			Assert.Contains("0611 Restricted", _s.Proxied("/spam.html"));
+			Ui.Popup(_h, "コンテンツフィルタにより、アクセスはブロックされました");
+
+			Ui.Menu(_h, "プロキシ", "ContentsFilter 保存");
+			Ui.Popup(_h, "Contents Filterの辞書を保存しました");
+			Assert.Contains("jackpot:00000006", File.ReadAllText(Path.Combine(_s.Ctrl, "wordDB_web.txt")));
+			Ui.Menu(_h, "プロキシ", "ContentsFilter ダイエット");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Reduce")), "Replace:");
+			Ui.Popup(_h, "(mode=Replace)");
 		}
 	}
 }
