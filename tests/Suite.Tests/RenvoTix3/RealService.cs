@@ -24,7 +24,14 @@ namespace Suite.Tests.RenvoTix3
 		public readonly int HttpPort = FreeTcpPort(), WebPort = FreeTcpPort();
 		public readonly Dictionary<string, string> Pages = new Dictionary<string, string>();
 		public RenvoTixHost H;
-		public string Ctrl;
+		public string Ctrl, FtpFile;
+
+		public static string Rss(string title)
+		{
+			return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<rss version=\"2.0\"><channel><title>feed</title><link>http://127.0.0.1/</link><description>d</description>"
+				+ "<item><title>" + title + "</title><link>http://127.0.0.1/" + title.Replace(' ', '_') + "</link><description>" + title + " text</description>"
+				+ "<pubDate>" + DateTime.UtcNow.ToString("r") + "</pubDate></item></channel></rss>";
+		}
 		Process _proc;
 		readonly HttpListener _web = new HttpListener();
 
@@ -52,7 +59,13 @@ namespace Suite.Tests.RenvoTix3
 			File.WriteAllText(Path.Combine(Ctrl, "proxyLocalReply_pageTop._html"), "<html><body>");
 			File.WriteAllText(Path.Combine(Ctrl, "proxyLocalReply_pageBottom._html"), "</body></html>");
 			if (!File.Exists(Path.Combine(Ctrl, "wordDB.txt"))) File.WriteAllText(Path.Combine(Ctrl, "wordDB.txt"), "-Count: nBad=1 nGood=1\r\nweather:00020000\r\n");
-			if (!File.Exists(Path.Combine(Ctrl, "http_access.txt"))) File.WriteAllText(Path.Combine(Ctrl, "http_access.txt"), "# web update check\n//HTTP \n//---\n");
+			// a feed fetched at the service's start (and on restartRSS), its news put on the loopback vsftpd
+			Pages["/rss.xml"] = Rss("First news");
+			FtpFile = "renvo_rss_" + Guid.NewGuid().ToString("N") + ".html";
+			File.WriteAllText(Path.Combine(Ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\n//---\n"
+				+ "rss1.info: url=http://127.0.0.1:" + WebPort + "/rss.xml; saveheaderas=" + h.Home + "/rss1.hdr; savebodyas=" + h.Home
+				+ "/rss1.xml; noticeinfo=RSStitleLoop; notice=true; ftpserver=127.0.0.1:11021; ftpuser=" + KjTcpIp.Rossa.encode("ftptest")
+				+ "; ftppassw=" + KjTcpIp.Rossa.encode("ftppass") + "; ftpfile=" + FtpFile + "\n");
 
 			_web.Prefixes.Add("http://127.0.0.1:" + WebPort + "/");
 			_web.Start();
@@ -89,7 +102,7 @@ namespace Suite.Tests.RenvoTix3
 					string page;
 					lock (Pages) if (!Pages.TryGetValue(c.Request.Url.AbsolutePath, out page)) page = "hello from " + c.Request.Url.AbsolutePath;
 					byte[] b = Encoding.UTF8.GetBytes(page);
-					c.Response.ContentType = page.StartsWith("<", StringComparison.Ordinal) ? "text/html" : "text/plain";
+					c.Response.ContentType = page.StartsWith("<?xml", StringComparison.Ordinal) ? "text/xml" : page.StartsWith("<", StringComparison.Ordinal) ? "text/html" : "text/plain";
 					c.Response.ContentLength64 = b.Length;
 					c.Response.OutputStream.Write(b, 0, b.Length);
 					c.Response.Close();
@@ -138,13 +151,19 @@ namespace Suite.Tests.RenvoTix3
 		/// <summary>Clicks the window's menu item top → item (as a user does; dialogs it opens stay open).</summary>
 		public static void Menu(RenvoTixHost h, string top, string item)
 		{
+			MenuItem mi = Item(h, top, item);
+			h.Form.BeginInvoke(new Action(mi.PerformClick));
+		}
+
+		public static MenuItem Item(RenvoTixHost h, string top, string item)
+		{
 			MenuItem mi = h.Ui(() => {
 				foreach (MenuItem t in h.Form.Menu.MenuItems)
 					if (t.Text == top) foreach (MenuItem i in t.MenuItems) if (i.Text == item) return i;
 				return null;
 			});
 			Assert.NotNull(mi);
-			h.Form.BeginInvoke(new Action(mi.PerformClick));
+			return mi;
 		}
 
 		/// <summary>All the text a form shows (its controls, recursively).</summary>

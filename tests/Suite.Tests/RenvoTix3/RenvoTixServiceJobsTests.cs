@@ -91,5 +91,52 @@ namespace Suite.Tests.RenvoTix3
 			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Reduce")), "Replace:");
 			Ui.Popup(_h, "(mode=Replace)");
 		}
+	
+		/// <summary>
+		/// Job E36: AIS stays behind the registration check: the toggle (unregistered) sends
+		/// nothing and disables both AIS menus; the status the service answers keeps them disabled.
+		/// </summary>
+		[Fact]
+		public void Ais_is_refused_to_an_unregistered_user()
+		{
+			MenuItem enable = Ui.Item(_h, "プロキシ", "AIS 有効/無効"), edit = Ui.Item(_h, "プロキシ", "AIS ダミーID");
+			Ui.Menu(_h, "プロキシ", "AIS 有効/無効");
+			RenvoTixHost.WaitFor(() => !_h.Ui(() => enable.Enabled || edit.Enabled), 10);
+			Assert.DoesNotContain("AIS.Enable", File.ReadAllText(Path.Combine(_s.Ctrl, "ElvaTo.cfg")));
+			Ui.Menu(_h, "プロキシ", "AIS 状態");
+			RenvoTixHost.WaitFor(() => _h.Ui(() => enable.Checked), 20);	// the service's AIS is on
+			Assert.False(_h.Ui(() => enable.Enabled || edit.Enabled));
+		}
+
+		/// <summary>Job E37: the hosts the service connected to are listed by the host-name menu.</summary>
+		[Fact]
+		public void Host_names_menu_lists_the_hosts_the_proxy_reached()
+		{
+			Assert.Contains("hello from /host.txt", _s.Proxied("/host.txt"));
+			Form3 f = null;
+			RenvoTixHost.WaitFor(() => {
+				Ui.Menu(_h, "プロキシ", "ホスト名表示");
+				try { f = Ui.WaitForm<Form3>(_h, x => x.Text.Contains("HTTP Host Access List"), 2); } catch (TimeoutException) { }
+				return f != null;
+			}, 30);
+			Assert.Contains("127.0.0.1", Ui.Text(_h, f));
+			_h.Ui(() => { f.Close(); return 0; });
+		}
+
+		/// <summary>
+		/// Job E38: the feed the service fetched is turned into a news page and put on the FTP server
+		/// (vsftpd); after the feed changes, the service's re-fetch (restartRSS) puts the new news there.
+		/// </summary>
+		[Fact]
+		public void Rss_news_is_uploaded_by_ftp_and_renewed_when_the_feed_changes()
+		{
+			string up = Path.Combine("/tmp/suite_ftp", _s.FtpFile);
+			RenvoTixHost.WaitFor(() => File.Exists(up) && File.ReadAllText(up).Contains("First news"), 60);
+			lock (_s.Pages) _s.Pages["/rss.xml"] = RealService.Rss("Second news");
+			File.Delete(Path.Combine(_h.Home, "rss1.hdr"));	// else the last fetch counts as recent
+			Assert.True(_h.Form.Udp.restartRSS_Req(""));
+			RenvoTixHost.WaitFor(() => File.ReadAllText(up).Contains("Second news"), 60);
+			File.Delete(up);
+		}
 	}
 }
