@@ -141,7 +141,8 @@ namespace Suite.Tests.RenvoTix3
 	
 		/// <summary>
 		/// Job D31: the whois admin of each relay in the shown mail's Received headers, asked of the
-		/// whois stand-in from the filter menu, is written to the message area.
+		/// whois stand-in from the filter menu, is written to the message area. (A block no other test
+		/// asks: the ranges whois answered are kept for the process with the server that answered.)
 		/// </summary>
 		[Fact]
 		public void Whois_admin_of_the_shown_mails_relays()
@@ -152,16 +153,16 @@ namespace Suite.Tests.RenvoTix3
 					string t = Path.Combine(_h.Home, "whois3");
 					Directory.CreateDirectory(t);
 					File.WriteAllText(Path.Combine(t, "tcpClient.inf"), File.ReadAllText(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "whois", "tcpClient.inf")).Replace(":4343", ":" + port));
-					File.WriteAllText(Path.Combine(t, "ccTld.txt"), "192.0.2.0 192.0.2.255 jp");
+					File.WriteAllText(Path.Combine(t, "ccTld.txt"), "198.51.100.0 198.51.100.255 us");
 					RalleNex.WhoIs.init_whoIsDb(null, t + "\\tcpClient.inf", t + "\\admin.txt", t + "\\admin2.txt", t + "\\ccTld.txt", t + "\\ccTldName.txt");
 					RalleNex.SpamChecker_gTLD.SpamChecker_gTLD_init(t + "\\gtld.dat", t + "\\gtld2.dat", t + "\\gtld", t, null, null, null, null, null);
 					string mail = Path.Combine(t, "relayed.txt");
-					File.WriteAllText(mail, "Received: from mx.example.jp (mx.example.jp [192.0.2.7]) by in.x.test; Fri, 18 Dec 2026 10:00:00 +0900\r\n"
+					File.WriteAllText(mail, "Received: from mx.example.jp (mx.example.jp [198.51.100.9]) by in.x.test; Fri, 18 Dec 2026 10:00:00 +0900\r\n"
 						+ "From: a@example.jp\r\nTo: renvo@x.test\r\nSubject: relayed\r\n\r\nbody\r\n");
 					_h.Ui(() => { _h.Form.show_mail(mail, -1); return 0; });
 					Ui.Menu(_h, "フィルタ", "Whois (管理者)");
-					RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.messageAreaText).Contains("[Whois] 192.0.2.7: "), 90);
-					Assert.Contains("[Whois] 192.0.2.7: nic-hdl:      TN1-JP", _h.Ui(() => _h.Form.messageAreaText));
+					RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.messageAreaText).Contains("[Whois] 198.51.100.9: "), 90);
+					Assert.Contains("[Whois] 198.51.100.9: nic-hdl:      TN2-US", _h.Ui(() => _h.Form.messageAreaText));
 				}
 				finally { stub.Kill(); }
 			}
