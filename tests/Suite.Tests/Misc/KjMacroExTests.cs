@@ -86,13 +86,12 @@ namespace Suite.Tests.Misc
             }
         }
 
-        /// <summary>A message box that closes itself, waited for by InputForm.Wait (under Xvfb).</summary>
-        [Fact]
-        public void MessageBoxShowsAndItsResultIsWaitedFor()
+        /// <summary>The window the dialogs open on, run on its own UI thread.</summary>
+        static Form UiForm(out Thread ui)
         {
             Form form = null;
             var ready = new ManualResetEvent(false);
-            var ui = new Thread(() =>
+            ui = new Thread(() =>
             {
                 form = new Form();
                 form.Load += (s, e) => ready.Set();
@@ -101,6 +100,15 @@ namespace Suite.Tests.Misc
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Assert.True(ready.WaitOne(20000));
+            return form;
+        }
+
+        /// <summary>A message box that closes itself, waited for by InputForm.Wait (under Xvfb).</summary>
+        [Fact]
+        public void MessageBoxShowsAndItsResultIsWaitedFor()
+        {
+            Thread ui;
+            Form form = UiForm(out ui);
             try
             {
                 using (var t = new TorveNixTestDir())
@@ -110,6 +118,53 @@ namespace Suite.Tests.Misc
                         " Ex:InputForm.Wait: waitId=str[1] o:result=str[2];",
                         " put: value=str[2];");
                     Assert.Equal("CCL:0:", o.getString(0));   // closed by its timer: cancel, box unchecked
+                }
+            }
+            finally { form.Invoke((MethodInvoker)form.Close); ui.Join(5000); }
+        }
+
+        /// <summary>
+        /// InputForm as 021's macros open it: the macro's title is the caption, its message the guide,
+        /// inp1 the row's label; the value typed in comes back through InputForm.Wait's outfile (under Xvfb).
+        /// </summary>
+        [Fact]
+        public void InputFormShowsTheMacrosTextsAndHandsBackTheValue()
+        {
+            Thread ui;
+            Form form = UiForm(out ui);
+            string shown = null;
+            var user = new Thread(() => { try {
+                KjInputForm f = null;
+                for (int i = 0; i < 200 && f == null; i++)
+                {
+                    Thread.Sleep(100);
+                    f = (KjInputForm)form.Invoke((Func<KjInputForm>)(() =>
+                    {
+                        foreach (Form o in Application.OpenForms) if (o is KjInputForm && o.Visible) return (KjInputForm)o;
+                        return null;
+                    }));
+                }
+                if (f != null) form.Invoke((MethodInvoker)(() =>
+                {
+                    shown = f.Text + "|" + Forms.DialogTests.Field<Label>(f, "labelGuide").Text + "|" + Forms.DialogTests.Field<Label[]>(f, "labels")[1].Text;
+                    Forms.DialogTests.Field<ComboBox[]>(f, "combos")[1].Text = "typed";
+                    Forms.DialogTests.Field<Button>(f, "buttonOK").PerformClick();
+                }));
+            } catch (InvalidOperationException) { } });   // the window closed first: the asserts report it
+            user.Start();
+            try
+            {
+                using (var t = new TorveNixTestDir())
+                {
+                    StringUtil o = Run(t, form, Input(t.Dir + "\\inp.txt"),
+                        " Ex:InputForm: waitId=w1 title=Ttl message=Msg inp1=Name outfile=input[0] result.prefix=r;",
+                        " Ex:InputForm.Wait: waitId=w1 outfile=input[0] waitSec=30 o:result=str[2];",
+                        " put: value=str[2];",
+                        " put: value=str[\"r.inp1\"];");
+                    user.Join(20000);
+                    Assert.Equal("Ttl|Msg|Name", shown);
+                    Assert.StartsWith(KjString.OK_PREFIX, o.getString(0));
+                    Assert.Equal("typed", o.getString(1));
                 }
             }
             finally { form.Invoke((MethodInvoker)form.Close); ui.Join(5000); }
