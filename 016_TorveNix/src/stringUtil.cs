@@ -5092,8 +5092,11 @@ public partial class StringUtil
 		NOTHING_WHEN_ZLS = 1024 ,
 		NOT_BJ         = 2048 ,
 		// 別名
-		Equals = equals, EE = equals, ALL = equals, all = equals, equal = equals, exactMatch = equals,
+		EE = equals, ALL = equals, all = equals, equal = equals, exactMatch = equals,
 		strictMatch = equals,
+		// 021 removes a "key:" line with it (AccountContainer) and finds "/profile_images/" and
+		// "/logout" at the start of a src or action value (webLogin)
+		Equals = startsWith,
 		StartsWith = startsWith, startWith = startsWith, start = startsWith, SE = startsWith,
 		MatchTop = startsWith, cmpStart = startsWith, CP_HEAD = startsWith, BEFORE = startsWith,
 		FORWARD = startsWith, MatchFormer = startsWith, Prefix = startsWith, pre = startsWith,

@@ -5,9 +5,12 @@
 // 127.0.0.1: plain requests come with an absolute URI, https ones through CONNECT (answered with
 // TLS on a self-signed certificate). It keeps users, statuses, direct messages, follows,
 // favourites and OAuth tokens in memory, answers the XML/HTML/Atom the client parses, and checks
-// every OAuth HMAC-SHA1 signature against the application keys and tokens it issued.
+// every OAuth HMAC-SHA1 signature against the application keys and tokens it issued. A protected
+// user's followers come through follow requests (friendships/incoming, accept, deny); the web
+// login (twitter.com/login, sessions) gives a cookie, and the profile, profile-image and
+// suspended pages are made from the users it keeps.
 //
-//   mono TwitterStandin.exe [--port 18080] [--app KEY:SECRET]... [--user NAME:PASSWORD]... [--pfx FILE:PASSWORD]
+//   mono TwitterStandin.exe [--port 18080] [--app KEY:SECRET]... [--user NAME:PASSWORD[:protected]]... [--pfx FILE:PASSWORD]
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -37,7 +40,7 @@ namespace TwitterStandin
 				switch (args[i]) {
 				case "--port": port = int.Parse(args[i + 1]); break;
 				case "--app": st.AddApp(kv[0], kv.Length > 1 ? kv[1] : ""); break;
-				case "--user": st.AddUser(kv[0], kv.Length > 1 ? kv[1] : ""); break;
+				case "--user": { string[] u = args[i + 1].Split(new[] { ':' }, 3); st.AddUser(u[0], u.Length > 1 ? u[1] : "").Protected = u.Length > 2 && u[2] == "protected"; break; }
 				case "--pfx": pfx = kv[0]; pfxPass = kv.Length > 1 ? kv[1] : ""; break;
 				default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
 				}
@@ -55,7 +58,9 @@ namespace TwitterStandin
 		public string ScreenName, Name, Password, Description = "", Location = "", Url = "";
 		public DateTime Created = DateTime.UtcNow;
 		public byte[] Image;	// the profile image uploaded last
+		public bool Protected, Suspended;	// Suspended: its profile page leads to the suspended page
 		public HashSet<long> Friends = new HashSet<long>(), Followers = new HashSet<long>(), Favs = new HashSet<long>(), Blocks = new HashSet<long>();
+		public HashSet<long> Incoming = new HashSet<long>();	// follow requests to a protected user
 	}
 
 	public class Status
@@ -88,7 +93,7 @@ namespace TwitterStandin
 
 	class Request
 	{
-		public string Method, Scheme, Host, Path, Query = "", Body = "", ContentType = "", Authorization, EchoAuth, EchoProvider;
+		public string Method, Scheme, Host, Path, Query = "", Body = "", ContentType = "", Authorization, EchoAuth, EchoProvider, Cookie = "";
 		public byte[] Raw;
 		public int Port;
 		public Dictionary<string, string> Args = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -99,7 +104,7 @@ namespace TwitterStandin
 		public int Code = 200;
 		public string Type = "application/xml; charset=utf-8";
 		public byte[] Body;
-		public string Location;
+		public string Location, Cookie;
 		public Reply(int code, string type, string body) { Code = code; Type = type; Body = Encoding.UTF8.GetBytes(body); }
 	}
 
@@ -109,6 +114,7 @@ namespace TwitterStandin
 		readonly Dictionary<string, string> _apps = new Dictionary<string, string>();
 		readonly Dictionary<string, Token> _tokens = new Dictionary<string, Token>();
 		readonly Dictionary<string, string> _formTokens = new Dictionary<string, string>();	// authenticity_token -> request token
+		readonly Dictionary<string, long> _sessions = new Dictionary<string, long>();	// auth_token cookie -> user id
 		public readonly List<User> Users = new List<User>();
 		public readonly List<Status> Statuses = new List<Status>();
 		public readonly List<DirectMessage> Dms = new List<DirectMessage>();
@@ -253,6 +259,7 @@ namespace TwitterStandin
 					h.Append("Content-Type: ").Append(r.Type).Append("\r\n");
 					h.Append("Content-Length: ").Append(r.Body.Length).Append("\r\n");
 					if (r.Location != null) h.Append("Location: ").Append(r.Location).Append("\r\n");
+					if (r.Cookie != null) h.Append("Set-Cookie: ").Append(r.Cookie).Append("\r\n");
 					h.Append("Connection: close\r\n\r\n");
 					Write(s, h.ToString());
 					s.Write(r.Body, 0, r.Body.Length);
@@ -298,6 +305,7 @@ namespace TwitterStandin
 				if (name == "content-length") len = int.Parse(val);
 				else if (name == "content-type") rq.ContentType = val;
 				else if (name == "authorization") rq.Authorization = val;
+				else if (name == "cookie") rq.Cookie = val;
 				else if (name == "x-verify-credentials-authorization") rq.EchoAuth = val;
 				else if (name == "x-auth-service-provider") rq.EchoProvider = val;
 				else if (name == "host" && rq.Host == null) rq.Host = val.Split(':')[0].ToLowerInvariant();
@@ -475,6 +483,7 @@ namespace TwitterStandin
 			if (host == "twitpic.com" || host == "yfrog.com") return MediaPage(host, path);
 			if (host.EndsWith("twimg.com", StringComparison.Ordinal)) return new Reply(200, "image/gif", "") { Body = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7") };
 			if (host != "api.twitter.com" && host != "twitter.com") return new Reply(404, "text/plain", "unknown host " + host);
+			if (host == "twitter.com" && !path.EndsWith(".xml", StringComparison.Ordinal)) return WebPage(rq);
 			if (path.StartsWith("/1/", StringComparison.Ordinal)) path = path.Substring(2);
 			if (!path.EndsWith(".xml", StringComparison.Ordinal)) return new Reply(404, "text/html", "<html><body>Sorry, that page doesn't exist!</body></html>");
 			path = path.Substring(0, path.Length - 4);
@@ -556,7 +565,8 @@ namespace TwitterStandin
 					if (seg[1] == "create") {
 						if (u.Id == me.Id) return Error(403, rq, "You can't follow yourself.");
 						if (me.Friends.Contains(u.Id)) return Error(403, rq, "Could not follow user: " + u.ScreenName + " is already on your list.");
-						me.Friends.Add(u.Id); u.Followers.Add(me.Id);
+						if (u.Protected) u.Incoming.Add(me.Id);
+						else { me.Friends.Add(u.Id); u.Followers.Add(me.Id); }
 					} else {
 						if (!me.Friends.Contains(u.Id)) return Error(403, rq, "You are not friends with the specified user.");
 						me.Friends.Remove(u.Id); u.Followers.Remove(me.Id);
@@ -567,7 +577,16 @@ namespace TwitterStandin
 					User a = FindUser(Arg(rq, "user_a") ?? ""), b = FindUser(Arg(rq, "user_b") ?? "");
 					return Xml("<friends>" + (a != null && b != null && a.Friends.Contains(b.Id) ? "true" : "false") + "</friends>\n");
 				}
-				if (seg[1] == "incoming" || seg[1] == "outgoing") return Xml("<id_list>\n<ids>\n</ids>\n<next_cursor>0</next_cursor>\n<previous_cursor>0</previous_cursor>\n</id_list>\n");
+				if (seg[1] == "incoming" || seg[1] == "outgoing") {
+					IEnumerable<long> ids = seg[1] == "incoming" ? me.Incoming : Users.Where(u => u.Incoming.Contains(me.Id)).Select(u => u.Id);
+					return Xml("<id_list>\n<ids>\n" + string.Concat(ids.Select(i => "<id>" + i + "</id>\n")) + "</ids>\n<next_cursor>0</next_cursor>\n<previous_cursor>0</previous_cursor>\n</id_list>\n");
+				}
+				if (seg[1] == "accept" || seg[1] == "deny") {
+					User u = FindUser(ArgLong(rq, "user_id", 0));
+					if (u == null || !me.Incoming.Remove(u.Id)) return Error(403, rq, "There is no pending follow request from that user.");
+					if (seg[1] == "accept") { u.Friends.Add(me.Id); me.Followers.Add(u.Id); }
+					return Xml(UserXml(u, "user"));
+				}
 				break;
 			case "blocks":
 				if (seg.Length > 2 && seg[1] == "create") {
@@ -804,7 +823,7 @@ namespace TwitterStandin
 			return "<" + tag + ">\n  <id>" + u.Id + "</id>\n  <name>" + X(u.Name) + "</name>\n  <screen_name>" + X(u.ScreenName) + "</screen_name>\n"
 				+ "  <location>" + X(u.Location) + "</location>\n  <description>" + X(u.Description) + "</description>\n"
 				+ "  <profile_image_url>http://a0.twimg.com/profile_images/" + u.Id + "/" + X(u.ScreenName) + "_normal.gif</profile_image_url>\n"
-				+ "  <url>" + X(u.Url) + "</url>\n  <protected>false</protected>\n  <followers_count>" + u.Followers.Count + "</followers_count>\n"
+				+ "  <url>" + X(u.Url) + "</url>\n  <protected>" + (u.Protected ? "true" : "false") + "</protected>\n  <followers_count>" + u.Followers.Count + "</followers_count>\n"
 				+ "  <friends_count>" + u.Friends.Count + "</friends_count>\n  <created_at>" + Time(u.Created) + "</created_at>\n"
 				+ "  <favourites_count>" + u.Favs.Count + "</favourites_count>\n  <utc_offset>32400</utc_offset>\n  <time_zone>Tokyo</time_zone>\n"
 				+ "  <statuses_count>" + statuses + "</statuses_count>\n  <lang>ja</lang>\n</" + tag + ">\n";
@@ -887,6 +906,64 @@ namespace TwitterStandin
 			}
 			sb.Append("</feed>\n");
 			return new Reply(200, "application/atom+xml; charset=utf-8", sb.ToString());
+		}
+
+		static Reply Html(string body) { return new Reply(200, "text/html; charset=utf-8", "<html><body>\n" + body + "</body></html>\n"); }
+		static Reply Redirect(string to) { return new Reply(302, "text/html", "") { Location = to }; }
+
+		/// <summary>
+		/// twitter.com's web pages: the sign-in form (/login), its POST (/sessions, giving the
+		/// auth_token cookie), the home page (signed in by that cookie), a user's page with the
+		/// latest status, /account/profile_image/{scr} and the picture it names, the suspended page.
+		/// </summary>
+		Reply WebPage(Request rq)
+		{
+			string[] seg = rq.Path.Trim('/').Split('/');
+			if (rq.Path == "/login" || (rq.Path == "/" && SessionUser(rq) == null)) {
+				string at = NewKey(20);
+				_formTokens[at] = "session";
+				return Html("<form action=\"https://twitter.com/sessions\" class=\"signin\" method=\"post\">\n  <input name=\"authenticity_token\" type=\"hidden\" value=\"" + at + "\" />\n"
+					+ "  <input name=\"session[username_or_email]\" type=\"text\" value=\"\" />\n  <input name=\"session[password]\" type=\"password\" value=\"\" />\n"
+					+ "  <input type=\"submit\" value=\"Sign in\" />\n</form>\n");
+			}
+			if (rq.Path == "/sessions" && rq.Method == "POST") {
+				string at = Arg(rq, "authenticity_token"), kind;
+				User u = FindUser(Arg(rq, "session[username_or_email]") ?? "");
+				if (at == null || !_formTokens.TryGetValue(at, out kind) || kind != "session") return new Reply(403, "text/html; charset=utf-8", "<html><body><h2>Something is technically wrong.</h2></body></html>");
+				_formTokens.Remove(at);
+				if (u == null || string.IsNullOrEmpty(u.Password) || u.Password != Arg(rq, "session[password]")) return Redirect("https://twitter.com/login");
+				string tk = NewKey(32);
+				_sessions[tk] = u.Id;
+				return new Reply(302, "text/html", "") { Location = "http://twitter.com/", Cookie = "auth_token=" + tk + "; Domain=.twitter.com; Path=/" };
+			}
+			if (rq.Path == "/") {
+				User me = SessionUser(rq);
+				return Html("<div class=\"main-content\"><h2>@" + X(me.ScreenName) + "</h2>\n<form action=\"/logout\" method=\"post\"><input type=\"submit\" value=\"Sign out\" /></form></div>\n");
+			}
+			if (rq.Path == "/account/suspended") return Html("<h2>Account suspended</h2>\n<p>Sorry, that account has been suspended.</p>\n");
+			User who = null;
+			if (seg.Length == 3 && seg[0] == "account" && seg[1] == "profile_image") who = FindUser(seg[2]);
+			else if (seg.Length == 3 && seg[0] == "profile_images") who = Users.FirstOrDefault(x => x.Id.ToString() == seg[1]);
+			else if (seg.Length == 1) who = FindUser(seg[0]);
+			if (who == null) return new Reply(404, "text/html", "<html><body>Sorry, that page doesn't exist!</body></html>");
+			if (who.Suspended) return Redirect("http://twitter.com/account/suspended");
+			byte[] img = who.Image ?? Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
+			string ext = img[0] == 0x89 ? "png" : img[0] == 0xFF ? "jpeg" : "gif";
+			if (seg[0] == "profile_images") return new Reply(200, "image/" + ext, "") { Body = img };
+			if (seg[0] == "account") return Html("<div class=\"section\"><img alt=\"" + X(who.Name) + "\" src=\"/profile_images/" + who.Id + "/" + X(who.ScreenName) + "." + ext + "\" /></div>\n");
+			Status last = Statuses.Where(s => s.UserId == who.Id).OrderByDescending(s => s.Id).FirstOrDefault();
+			return Html("<h2>@" + X(who.ScreenName) + "</h2>\n<div class=\"section\"><ol class=\"statuses\">\n"
+				+ (last == null ? "" : "<li class=\"latest-status\" id=\"status_" + last.Id + "\">" + X(last.Text) + "</li>\n") + "</ol></div>\n");
+		}
+
+		User SessionUser(Request rq)
+		{
+			foreach (string c in rq.Cookie.Split(';')) {
+				string[] kv = c.Trim().Split(new[] { '=' }, 2);
+				long id;
+				if (kv.Length == 2 && kv[0] == "auth_token" && _sessions.TryGetValue(kv[1], out id)) return FindUser(id);
+			}
+			return null;
 		}
 
 		/// <summary>request_token, the authorize page and its login form, access_token.</summary>

@@ -25,9 +25,9 @@ namespace Suite.Tests.TorveNix
             files.deleteALL_if(@"\followNgUsers bob.bin", StringUtil.cmpMode.FILENAME | StringUtil.cmpMode.NOT_BJ);
             Assert.Equal(1, files.Length);
 
-            StringUtil hosts = List("ads.example", "ads.example.net");
-            hosts.deleteALL_if("ads.example", StringUtil.cmpMode.Equals);
-            Assert.Equal(new[] { "ads.example.net" }, hosts.asStringArray);
+            StringUtil config = List("read_interval: 60", "read_interval.DM: 150");
+            config.deleteALL_if("read_interval:", StringUtil.cmpMode.Equals);
+            Assert.Equal(new[] { "read_interval.DM: 150" }, config.asStringArray);
 
             StringUtil header = List("From: a", "x-quasi-content-type: text/plain");
             string line = null;

@@ -44,6 +44,10 @@ namespace Suite.Tests.Twitter
             // ELVATO_HOME.cfg in the profile folder (XDG_CONFIG_HOME under Mono)
             if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            // the desktop (Mono reads XDG_DESKTOP_DIR), where the account list and the checkers write
+            if (Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR") == null)
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(root, "Desktop"));
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             string cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LORROFEN", "Proserpine");
             Directory.CreateDirectory(cfgDir);
             File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");
