@@ -72,6 +72,8 @@ namespace RenvoTix
 				new MenuItem("TCP/UDP ポート一覧", (s, a) => new Form16_tcpUdpInfo(Left + 10, Top + 10, Log).Show()),
 				new MenuItem("時報・チャイム", (s, a) => new Form1_optionsSound(this).show_chimeSettingDialog()),
 				new MenuItem("ポップアップヘルプ", (s, a) => new Form1_showPpopupHelp(this, this).show_yesNoDialog(Form1_showPpopupHelp.HelpType.MailFiltering)) }));
+			// the bookmark menu from ctrl\bookmark.txt (Form1_Bookmark's entry point; it rebuilds it after add/edit)
+			menu346_createFromFile();
 		}
 
 		private Form1_AIS ais()

@@ -23,6 +23,8 @@ namespace Suite.Tests.RenvoTix3
 	{
 		public readonly int HttpPort = FreeTcpPort(), WebPort = FreeTcpPort();
 		public readonly Dictionary<string, string> Pages = new Dictionary<string, string>();
+		/// <summary>The request lines (path and query) the web server got.</summary>
+		public readonly List<string> Hits = new List<string>();
 		public RenvoTixHost H;
 		public string Ctrl, FtpFile;
 
@@ -54,6 +56,7 @@ namespace Suite.Tests.RenvoTix3
 				+ "\nElvaTo.debug.log: \"" + h.Home + "/work/ElvaTo_debug.log\"\nElvaTo.ProxyServer.ContentsFilter: true\n"
 				+ "http.access.file: \"" + Ctrl + "/http_access.txt\"\n");
 			File.WriteAllText(Path.Combine(Ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
+			File.WriteAllText(Path.Combine(Ctrl, "allowLink.txt"), "UTF-8\r\n# links AntiLink keeps\r\n");	// the window's AntiLink list
 			File.WriteAllText(Path.Combine(Ctrl, "antiAd.txt"), "* /ads/ +\n");
 			File.WriteAllBytes(Path.Combine(Ctrl, "antiAd.gif"), Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"));
 			File.WriteAllText(Path.Combine(Ctrl, "proxyLocalReply_pageTop._html"), "<html><body>");
@@ -100,6 +103,7 @@ namespace Suite.Tests.RenvoTix3
 				try {
 					HttpListenerContext c = _web.GetContext();
 					string page;
+					lock (Hits) Hits.Add(c.Request.RawUrl);
 					lock (Pages) if (!Pages.TryGetValue(c.Request.Url.AbsolutePath, out page)) page = "hello from " + c.Request.Url.AbsolutePath;
 					byte[] b = Encoding.UTF8.GetBytes(page);
 					c.Response.ContentType = page.StartsWith("<?xml", StringComparison.Ordinal) ? "text/xml" : page.StartsWith("<", StringComparison.Ordinal) ? "text/html" : "text/plain";

@@ -167,5 +167,89 @@ namespace Suite.Tests.RenvoTix3
 				finally { stub.Kill(); }
 			}
 		}
+	
+		bool Hit(string rawUrl) { lock (_s.Hits) return _s.Hits.Contains(rawUrl); }
+
+		/// <summary>Selects text in the mail area and clicks its context-menu item (Form1_shortCut's numbering).</summary>
+		void ContextMenu(string text, int item)
+		{
+			TextBox t = Ui.Field<TextBox>(_h.Form, "tBox1");
+			_h.Ui(() => { t.Text = text; t.SelectAll(); t.ContextMenu.MenuItems[item].PerformClick(); return 0; });
+		}
+
+		/// <summary>A file written under the work folder since the test began, holding the words.</summary>
+		bool WorkFileWith(DateTime since, string words)
+		{
+			foreach (string f in Directory.GetFiles(_h.Form.WorkDir, "*", SearchOption.AllDirectories))
+				if (!f.EndsWith(".log", StringComparison.Ordinal) && File.GetLastWriteTime(f) >= since && File.ReadAllText(f).Contains(words)) return true;
+			return false;
+		}
+
+		/// <summary>
+		/// Job E40: AntiLink from the mail text's context menu fetches the page (through the
+		/// service's proxy) into a local file for the browser.
+		/// </summary>
+		[Fact]
+		public void AntiLink_fetches_the_page_through_the_proxy()
+		{
+			DateTime since = DateTime.Now.AddSeconds(-1);
+			lock (_s.Pages) _s.Pages["/al.html"] = "<html><body><p>antilink page</p><a href=\"http://127.0.0.1:" + _s.WebPort + "/next.html\">next</a></body></html>";
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			try {
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", _s.HttpPort, "127.0.0.1", _s.HttpPort, null);
+				ContextMenu("http://127.0.0.1:" + _s.WebPort + "/al.html", 18);
+				RenvoTixHost.WaitFor(() => Hit("/al.html") && WorkFileWith(since, "antilink page"), 60);
+			}
+			finally { _h.Form.PROXY = keep; }
+		}
+
+		/// <summary>Job E42: the custom web search runs its entry (a search macro) with the selected words.</summary>
+		[Fact]
+		public void Custom_web_search_runs_its_entry_with_the_selected_words()
+		{
+			string mac = Path.Combine(_h.Home, "search.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " set: str[1] = \"http://127.0.0.1:" + _s.WebPort + "/search?q=\" input[0]",
+				" Ex:Http-Get: url=str[1] o:text=str[2];", " end:", " }" });
+			lock (_h.Form.Config.SyncRoot) _h.Form.Config.add("RenvoTix.MovieSearch.URL: \"loopback☤" + mac + "\"");
+			ContextMenu("renvoword", 20);
+			RenvoTixHost.WaitFor(() => Hit("/search?q=renvoword"), 60);
+		}
+
+		/// <summary>
+		/// Job E43: bookmarks written with the bookmark menu's editor make the menu; an http bookmark
+		/// opens by AntiLink, an ftp:// bookmark lists the FTP server's folder (Form1_ftpMenu) and
+		/// fetches the file chosen.
+		/// </summary>
+		[Fact]
+		public void Bookmarks_open_http_and_ftp_pages()
+		{
+			DateTime since = DateTime.Now.AddSeconds(-1);
+			string ftpName = "bm_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".txt";
+			File.WriteAllText(Path.Combine("/tmp/suite_ftp", ftpName), "bookmarked ftp file");
+			_h.Form.Reg.setString("ftp.loginInfo." + global::TorveNix.EncDec.convToBase64str_fromStr("ftptest", "UTF-8"), KjTcpIp.Rossa.encode("ftppass", "ENCRYPTION_KEY_PLACEHOLDER"));
+			lock (_s.Pages) _s.Pages["/bm.html"] = "<html><body>bookmarked page</body></html>";
+			try {
+				Ui.Menu(_h, "ブックマーク", "■ Edit Bookmarks (ブックマーク編集) ...");
+				Form3 ed = Ui.WaitForm<Form3>(_h, f => f.Text.Contains("Edit Bookmarks"));
+				_h.Ui(() => {
+					Ui.Field<TextBox>(ed, "textBox1").Text = "bmpage http://127.0.0.1:" + _s.WebPort + "/bm.html (AntiLink)\r\nftpbm ftp://127.0.0.1:11021/tmp/suite_ftp/ (ftptest)\r\n";
+					Ui.Field<Button>(ed, "button_ok").PerformClick();
+					return 0;
+				});
+				Ui.Menu(_h, "ブックマーク", "[AntiLink] bmpage");
+				RenvoTixHost.WaitFor(() => Hit("/bm.html") && WorkFileWith(since, "bookmarked page"), 60);
+
+				Ui.Menu(_h, "ブックマーク", "[Ftp] ftpbm");
+				KjSelectForm sel = Ui.WaitForm<KjSelectForm>(_h, f => f.Text.Contains("ftp://127.0.0.1:11021/tmp/suite_ftp"));
+				_h.Ui(() => {
+					ListBox l = Ui.Field<ListBox>(sel, "listBox1");
+					l.SelectedIndex = l.Items.IndexOf(ftpName);
+					Ui.Field<Button>(sel, "buttonOK").PerformClick();
+					return 0;
+				});
+				RenvoTixHost.WaitFor(() => WorkFileWith(since, "bookmarked ftp file"), 60);
+			}
+			finally { File.Delete(Path.Combine("/tmp/suite_ftp", ftpName)); }
+		}
 	}
 }
