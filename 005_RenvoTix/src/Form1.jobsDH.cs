@@ -47,6 +47,7 @@ namespace RenvoTix
 				_menuAisEnable, _menuAisEdit,
 				new MenuItem("AIS 状態", (s, a) => ais().AisSendStatusComm()),
 				new MenuItem("ホスト名表示", (s, a) => Udp.disp_hostName(true)),
+				new MenuItem("受信間隔 変更", (s, a) => changeInterval()),
 				new MenuItem("Webメール チェック", (s, a) => WebMail.checkAccess()),
 				new MenuItem("Webメール 追加", (s, a) => WebMail.addEntry()),
 				new MenuItem("Webメール 表示", (s, a) => WebMail.showEntry()) }));
@@ -80,6 +81,27 @@ namespace RenvoTix
 		{
 			if (_ais == null) _ais = new Form1_AIS(this, _menuAisEnable, _menuAisEdit);
 			return _ais;
+		}
+
+		/// <summary>Sends the service a new polling interval for the account in the account box.</summary>
+		private void changeInterval()
+		{
+			string acc = get_selectedAccount();
+			if (acc == null) return;
+			bool imap = isImap4Server();
+			KjFormClassNs.KjInputForm f = new KjFormClassNs.KjInputForm(Left + 10, Top + 10, acc + " の受信間隔を変更します", "Change Interval: " + acc, Colors);
+			StringUtil v = new StringUtil(null, 0);
+			v.add("10"); v.add("30"); v.add("60");
+			f.set_selectList(1, ref v, "Interval", false);
+			StringUtil u = new StringUtil(null, 0);
+			u.add("min"); u.add("hour"); u.add("day"); u.add("sec");
+			f.set_selectList(2, ref u, "Unit", true);
+			f.Obligatory = 3;
+			f.addEv_OnInputEnd((o, e) => {
+				int n;
+				if (e.result && int.TryParse(e.Select1, out n)) Udp.sendComm_changeInterval(acc, n, e.Select2, imap ? "4" : "3");
+			});
+			f.ShowDialog(this);
 		}
 
 		/// <summary>Sorts the mails of the list on screen by the rules of ctrl\furiwake.conf.</summary>

@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
-# Stand-in for the webmail sites that 005 RenvoTix's mixi and Hotmail checkers read (their pages
-# can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points RenvoTix at it)
-# answering mixi.jp and login.live.com/mail.live.com with a login form, a session cookie for the
+# Stand-in for the webmail sites that 005 RenvoTix's mixi, Hotmail and Gmail checkers read (their
+# pages can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points RenvoTix at
+# it) answering mixi.jp, login.live.com/mail.live.com and mail.google.com/www.google.com (HTTPS by
+# CONNECT, TLS 1.0 on a certificate made with openssl) with a login form, a session cookie for the
 # accounts of the data file, and the inbox list table built from that file's messages (read again
-# on every request, so a line added there is a new mail).
+# on every request, so a line added there is a new mail); Gmail also shows a message's page.
 # Usage: webmail_standin.py <port> <data file>; data lines: "account SITE USER PASSWORD" and
-# "mail SITE USER FROM SUBJECT..." with SITE mixi or hotmail.
-import html, secrets, sys, urllib.parse
+# "mail SITE USER FROM SUBJECT..." with SITE mixi, hotmail or gmail.
+import html, os, secrets, ssl, subprocess, sys, tempfile, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PORT, DATA = int(sys.argv[1]), sys.argv[2]
@@ -16,6 +17,7 @@ SITES = {  # host -> site, login path, inbox path, user field, password field, l
     "mail.live.com": ("hotmail", None, "/mail/InboxLight.aspx", None, None, "InboxTable"),
 }
 INBOX = {"mixi": "http://mixi.jp/list_message.pl", "hotmail": "http://mail.live.com/mail/InboxLight.aspx"}
+GMAIL_BASE = "http://mail.google.com/mail/h/1/"
 sessions = {}  # cookie value -> (site, user)
 
 def data():
@@ -39,6 +41,7 @@ class Proxy(BaseHTTPRequestHandler):
     def route(self, body):
         u = urllib.parse.urlsplit(self.path)
         host = u.hostname or self.headers.get("Host", "").split(":")[0]
+        if host in ("mail.google.com", "www.google.com"): return self.gmail(u, body)
         if host not in SITES: return self.send(404, "no such site")
         site, login, inbox, uf, pf, cls = SITES[host]
         cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
@@ -61,9 +64,57 @@ class Proxy(BaseHTTPRequestHandler):
             return self.send(200, "<html><body><table class=\"" + cls + "\">" + rows + "</table></body></html>")
         self.send(404, "not found")
 
+    def gmail(self, u, body):
+        cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
+        who = sessions.get(cookie.get("wmsess"))
+        if u.path == "/mail" and u.query == "view=page&name=browser":
+            return self.send(200, "<html><body><form id=\"gaia_loginform\" method=\"post\" action=\"https://www.google.com/accounts/ServiceLoginAuth\">"
+                             "<input type=\"hidden\" name=\"continue\" value=\"http://mail.google.com/mail/?ui=html&amp;zy=n\">"
+                             "<input type=\"text\" name=\"Email\"><input type=\"password\" name=\"Passwd\"></form></body></html>")
+        if u.path == "/accounts/ServiceLoginAuth" and body is not None:
+            f = urllib.parse.parse_qs(body)
+            user, pw = f.get("Email", [""])[0], f.get("Passwd", [""])[0]
+            if data()[0].get(("gmail", user)) != pw: return self.send(200, "<html><body>login failed</body></html>")
+            s = secrets.token_hex(8)
+            sessions[s] = ("gmail", user)
+            return self.send(302, "", [("Location", f.get("continue", ["http://mail.google.com/mail/"])[0]), ("Set-Cookie", "wmsess=" + s + "; path=/; domain=.google.com")])
+        if not u.path.startswith("/mail"): return self.send(200, "<html><body>Gmail</body></html>")
+        if who is None or who[0] != "gmail":
+            return self.send(302, "", [("Location", "https://mail.google.com/mail?view=page&name=browser")])
+        head = "<html><head><base href=\"" + GMAIL_BASE + "\"></head><body>"
+        mails = [(i, m) for i, m in enumerate(data()[1]) if m[0] == "gmail" and m[1] == who[1]]
+        q = urllib.parse.parse_qs(u.query)
+        if u.path == "/mail/h/1/" and q.get("v") == ["c"]:
+            m = [m for i, m in mails if str(i) == q.get("th", [""])[0]]
+            return self.send(200, head + ("<div class=\"msg\">From: " + html.escape(m[0][2]) + "<br>" + html.escape(m[0][3]) + "</div>" if m else "") + "</body></html>")
+        if u.path == "/mail/h/1/":
+            rows = "".join("<tr><td>" + html.escape(m[2]) + "</td><td><a href=\"?v=c&th=" + str(i) + "\">" + html.escape(m[3]) + "</a></td></tr>"
+                           for i, m in reversed(mails))
+            return self.send(200, head + "<table class=\"th\">" + rows + "</table></body></html>")
+        return self.send(200, head + "Gmail</body></html>")
+
+    def do_CONNECT(self):
+        self.send_response(200)
+        self.end_headers()
+        self.wfile.flush()
+        tls = CTX.wrap_socket(self.connection, server_side=True)
+        self.rfile, self.wfile = tls.makefile("rb"), tls.makefile("wb")
+        while True:
+            self.close_connection = True
+            self.handle_one_request()
+            if self.close_connection: break
+
     def do_GET(self): self.route(None)
     def do_POST(self): self.route(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode())
 
+# the HTTPS side: TLS 1.0 with AES-CBC-SHA (what RenvoTix's own TLS client speaks), a certificate made here
+tmp = tempfile.mkdtemp()
+subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", tmp + "/k.pem", "-out", tmp + "/c.pem",
+                "-days", "30", "-subj", "/CN=webmail-standin"], check=True, capture_output=True)
+CTX = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+CTX.minimum_version = ssl.TLSVersion.TLSv1
+CTX.set_ciphers("AES128-SHA:AES256-SHA:@SECLEVEL=0")
+CTX.load_cert_chain(tmp + "/c.pem", tmp + "/k.pem")
 srv = ThreadingHTTPServer(("127.0.0.1", PORT), Proxy)
 print("webmail stand-in on 127.0.0.1:" + str(PORT), flush=True)
 srv.serve_forever()

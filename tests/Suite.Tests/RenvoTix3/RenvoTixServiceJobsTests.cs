@@ -124,6 +124,22 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
+		/// Job E37: a shorter polling interval for the account sent to the service makes it fetch the
+		/// account's mail (dovecot) at once instead of at the hour its schedule named.
+		/// </summary>
+		[Fact]
+		public void Interval_change_makes_the_service_poll_the_account()
+		{
+			string subj = "renvo-interval-" + Guid.NewGuid().ToString("N");
+			File.WriteAllText("/tmp/suite_dovecot/home/svcuser/Maildir/new/" + Guid.NewGuid().ToString("N") + ".rv",
+				"From: s@example.com\r\nTo: svcuser@example.com\r\nSubject: " + subj + "\r\n\r\nbody\r\n");
+			Ui.Menu(_h, "プロキシ", "受信間隔 変更");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Change Interval: mail1")), "10", "min");
+			string dir = Path.Combine(_h.Home, "mail1", "fileDir");
+			RenvoTixHost.WaitFor(() => Directory.Exists(dir) && Array.Exists(Directory.GetFiles(dir, "pop3_*.txt", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains(subj)), 60);
+		}
+
+		/// <summary>
 		/// Job E38: the feed the service fetched is turned into a news page and put on the FTP server
 		/// (vsftpd); after the feed changes, the service's re-fetch (restartRSS) puts the new news there.
 		/// </summary>
@@ -250,6 +266,40 @@ namespace Suite.Tests.RenvoTix3
 				RenvoTixHost.WaitFor(() => WorkFileWith(since, "bookmarked ftp file"), 60);
 			}
 			finally { File.Delete(Path.Combine("/tmp/suite_ftp", ftpName)); }
+		}
+	
+		/// <summary>
+		/// Job E44: the Gmail checker logs in through the login form (HTTPS through the stand-in),
+		/// reads the inbox table and the newest message, and writes a notice page only for a new one.
+		/// </summary>
+		[Fact]
+		public void Gmail_checker_notices_only_a_new_latest_mail()
+		{
+			int port = Suite.Tests.Misc.MiscRepo.FreePort();
+			string dataFile = Path.Combine(_h.Home, "gmail_data.txt");
+			File.WriteAllText(dataFile, "account gmail hana pw3\nmail gmail hana bob hello from gmail\n");
+			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
+				{ UseShellExecute = false, RedirectStandardOutput = true });
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			try {
+				p.StandardOutput.ReadLine();
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
+				object mgr = typeof(Form1).GetField("WebMail", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(_h.Form);
+				Type ct = typeof(Form1).Assembly.GetType("RenvoTix.webMailCk_gmail");
+				object ck = Activator.CreateInstance(ct, mgr, "webMailCk_gmail", "hana", "pw3");
+				System.Reflection.MethodInfo exec = ct.GetMethod("exec");
+				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { 6, "hana" });
+				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));
+				Assert.Contains("hello from gmail", File.ReadAllText(inf));
+				File.WriteAllText(inf, "seen");
+				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));	// the same newest mail: no new page
+				Assert.Equal("seen", File.ReadAllText(inf));
+				File.AppendAllText(dataFile, "mail gmail hana carol second gmail\n");
+				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));
+				Assert.Contains("second gmail", File.ReadAllText(inf));
+			}
+			finally { _h.Form.PROXY = keep; p.Kill(); }
 		}
 	}
 }
