@@ -86,6 +86,22 @@ namespace Suite.Tests.Twitter
         }
 
         [Fact]
+        public void AutoMaintenance_run_refollows_the_followers()
+        {
+            var gina = _h.Server.AddUser("gina", "pw-gina");
+            AccountContainer ac = _h.Login("gina", "pw-gina");
+            _h.Server.Follow("gina_fan", "gina");
+            ac.AutoMaintenance = -1;
+            StringUtil su = new StringUtil();
+            su.add(ac.LongName);
+            System.Text.StringBuilder log = null;
+            string r = new accountSettings(_h.Form).autoMaintenance_cft(su, ref log);
+            Assert.True(r.StartsWith(KjString.OK_PREFIX), r + log);
+            Assert.Contains(_h.Server.FindUser("gina_fan").Id, gina.Friends);
+            Assert.Contains("refollowed count: 1", log.ToString());
+        }
+
+        [Fact]
         public void Edit_Desc_updates_the_profile_description()
         {
             AccountContainer ac = _h.Login("bob", "pw-bob");
