@@ -104,13 +104,25 @@ namespace RenvoTix
 			f.ShowDialog(this);
 		}
 
-		/// <summary>Sorts the mails of the list on screen by the rules of ctrl\furiwake.conf.</summary>
-		public int exec_furiwake()
+		/// <summary>
+		/// Sorts the mails of the list on screen by the rules of ctrl\furiwake.conf on a thread of
+		/// its own, while Form13 shows the progress (its rules' input dialogs open over Form13, and
+		/// Cancel stops after the current mail); the list is shown again at the end.
+		/// </summary>
+		public void exec_furiwake()
 		{
 			StringUtil su;
 			string r = ElvaToFuriwake.readFilteringFile(CtrlDir + @"\furiwake.conf", 0, out su);
-			if (su == null || MailDataSet == null) { Henrietta.add_wM("[振り分け] " + r + "\r\n"); return 0; }
-			return new ElvaToFuriwake(this).furiwake(MailDataSet, su);
+			DataSet ds = MailDataSet;
+			if (su == null || ds == null || _f13 != null) { Henrietta.add_wM("[振り分け] " + r + "\r\n"); return; }
+			ElvaToFuriwake fw = new ElvaToFuriwake(this);
+			dataGridView1.DataSource = null;
+			_f13 = new Form13(Left + 10, Top + 10);
+			_f13.Show(this);
+			new System.Threading.Thread(() => {
+				try { fw.furiwake(ds, su); } catch (Exception ex) { log("[exec_furiwake] " + ex); }
+				BeginInvoke(new Action(() => { _f13.Close(); _f13 = null; dlg_showMailList(ds); }));
+			}) { IsBackground = true, Name = "furiwake" }.Start();
 		}
 
 		/// <summary>Learns the mail on screen as spam (Ng) or not (Ok) into ctrl\wordDB.txt.</summary>

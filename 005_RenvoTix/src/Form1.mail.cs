@@ -39,6 +39,8 @@ namespace RenvoTix
 				}
 				for (int i = 0; i < tb.Rows.Count; i++) tb.Rows[i]["Num"] = i;
 			}
+			// Num is the key by which the list's rows are found (KjDataSet.removeRow_byKey: sorting)
+			tb.PrimaryKey = new DataColumn[] { tb.Columns["Num"] };
 			dSet = ds;
 		}
 

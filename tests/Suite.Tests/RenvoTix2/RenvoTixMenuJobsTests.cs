@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using KjFormClassNs;
+using RenvoTix;
+using TorveNix;
+using Xunit;
+using Suite.Tests.RenvoTix;
+using static Suite.Tests.Forms.DialogTests;
+
+namespace Suite.Tests.RenvoTix2
+{
+	/// <summary>Jobs D-H started from the RenvoTix window's menus (Form1.jobsDH.cs), answered through their dialogs.</summary>
+	[Collection("RenvoTix")]
+	public class RenvoTixMenuJobsTests
+	{
+		readonly RenvoTixHost _h;
+		public RenvoTixMenuJobsTests(RenvoTixHost h) { _h = h; }
+
+		string Dir(string name)
+		{
+			string d = Path.Combine(_h.Home, name);
+			Directory.CreateDirectory(d);
+			return d;
+		}
+
+		/// <summary>Clicks a menu item of the main window (queued: the handler may open a modal dialog).</summary>
+		void Menu(string top, string item)
+		{
+			MenuItem m = _h.Ui(() => _h.Form.Menu.MenuItems.Cast<MenuItem>().First(t => t.Text == top).MenuItems.Cast<MenuItem>().First(i => i.Text == item));
+			_h.Form.BeginInvoke(new Action(() => m.PerformClick()));
+		}
+
+		Form Open(Func<Form, bool> match, int seconds = 30)
+		{
+			Form f = null;
+			RenvoTixHost.WaitFor(() => (f = _h.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(match))) != null, seconds);
+			return f;
+		}
+
+		/// <summary>Fills the rows of a KjInputForm and presses OK.</summary>
+		void Answer(Form f, params string[] rows)
+		{
+			_h.Ui(() => {
+				ComboBox[] c = Field<ComboBox[]>(f, "combos");
+				for (int i = 0; i < rows.Length; i++) if (rows[i] != null) c[i + 1].Text = rows[i];
+				Field<Button>(f, "buttonOK").PerformClick();
+				return 0;
+			});
+		}
+
+		/// <summary>
+		/// Job D26/D27: 振り分け実行 sorts on its own thread under Form13: the rules' input dialog opens
+		/// while the sorting waits for it, then the Bayesian rule moves the mail that the learned
+		/// words score as spam, and the list comes back without it.
+		/// </summary>
+		[Fact]
+		public void Sorting_entry_waits_for_its_input_under_Form13_and_Bayesian_rule_moves_spam()
+		{
+			Form1 f = _h.Form;
+			File.WriteAllText(f.CtrlDir + "/skipWord.txt", "# skip words\r\nthe,and,of,for\r\n");
+			ElvaTo_wordSplit.loadSkipWords(f.CtrlDir + @"\skipWord.txt");
+			lock (f.Locker) {
+				f.wordDB.Clear(); f.wordDB_nBad = f.wordDB_nGood = 0;
+				foreach (string s in new[] { "buy cheap pills casino bonus", "casino bonus win cheap pills", "cheap pills casino bonus offer",
+					"cheap casino pills bonus now", "bonus pills casino cheap deal" }) { new ElvaTo_wordSplit(f, s, ElvaTo_wordSplit.culcMode.Ng).feedBack(f.wordDB); f.wordDB_nBad++; }
+				foreach (string s in new[] { "meeting agenda for the project review", "project review and meeting agenda", "agenda of the project meeting review" })
+					{ new ElvaTo_wordSplit(f, s, ElvaTo_wordSplit.culcMode.Ok).feedBack(f.wordDB); f.wordDB_nGood++; }
+				ElvaTo_wordSplit.writeDB(f.wordDB, f.wordDB_nBad, f.wordDB_nGood, f.CtrlDir + @"\wordDB.txt");
+			}
+			string inbox = Dir("bayin"), spam = Dir("bayspam");
+			StringBuilder xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<mailList>\r\n");
+			string[] body = { "cheap casino pills bonus", "project meeting agenda review" };
+			for (int i = 0; i < 2; i++) {
+				string src = Path.Combine(inbox, "b" + i + ".dat");
+				File.WriteAllText(src, "From: a@x.test\r\nTo: renvo@x.test\r\nSubject: s" + i + "\r\nContent-Type: text/plain\r\n\r\n" + body[i] + "\r\n");
+				xml.Append("<mail><Num>" + (i + 1) + "</Num><subject>s" + i + "</subject><from-addr>a@x.test</from-addr><from-name>A</from-name><source>" + src
+					+ "</source><content-type>text/plain</content-type><to-addr>renvo@x.test</to-addr><size>90</size><flag></flag><reFwd></reFwd><recvIpList></recvIpList></mail>\r\n");
+			}
+			File.WriteAllText(Path.Combine(inbox, "mailList.xml"), xml + "</mailList>\r\n");
+			_h.ListFileToAnswer = Path.Combine(inbox, "mailList.xml");
+			_h.Ui(() => { f.MailDataSet = null; f.request_mailList(); return 0; });
+			RenvoTixHost.WaitFor(() => f.MailDataSet != null, 30);
+			File.WriteAllText(f.CtrlDir + "/furiwake.conf", "UTF-8\r\ninitially {\r\ninput UserString.(\"Sorting\") message=\"go on?\" $1=\"Note\"\r\n"
+				+ "input Wait.(60)\r\n}\r\nif Bayesian dir=\"" + spam + "\"\r\n");
+
+			Menu("フィルタ", "振り分け実行");
+			Form input = Open(x => x is KjInputForm && x.Text.Contains("Sorting"));
+			Assert.True(_h.Ui(() => Application.OpenForms.OfType<Form13>().Any()));
+			Answer(input, "ok");
+			Form done = Open(x => x.Text.Contains("Filtering done"));
+			_h.Ui(() => { done.Close(); return 0; });
+			RenvoTixHost.WaitFor(() => _h.Ui(() => !Application.OpenForms.OfType<Form13>().Any()), 30);
+			Assert.True(File.Exists(Path.Combine(spam, "b0.dat")));
+			Assert.True(File.Exists(Path.Combine(inbox, "b1.dat")));
+			Assert.Equal(1, f.MailDataSet.Tables[0].Rows.Count);
+		}
+	}
+}
