@@ -949,8 +949,10 @@ namespace KjFormClassNs
 			}
 			InputEndEventArgs ev = makeArgs(true);
 			if (!writeResultFile(ev)) return;
-			this.DialogResult = DialogResult.OK;
+			// ended first: Mono closes a modal form as soon as DialogResult is set, and its
+			// FormClosing would end the dialog as cancelled
 			endDialog(ev);
+			this.DialogResult = DialogResult.OK;
 		}
 
 		/// <summary>検査の結果を案内ラベルに出します(ダイアログは開いたまま).</summary>

@@ -36,19 +36,20 @@ namespace Suite.Tests.RenvoTix2
 		Form Open(Func<Form, bool> match, int seconds = 30)
 		{
 			Form f = null;
-			RenvoTixHost.WaitFor(() => (f = _h.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(match))) != null, seconds);
+			try { RenvoTixHost.WaitFor(() => (f = _h.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(match))) != null, seconds); }
+			catch (Exception) { throw new Exception("DBG " + _h.Ui(() => string.Join("|", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + ":" + x.Text + ":" + x.Visible)))); }
 			return f;
 		}
 
-		/// <summary>Fills the rows of a KjInputForm and presses OK.</summary>
+		/// <summary>Fills the rows of a KjInputForm and presses OK (queued: its handler may open the next dialog).</summary>
 		void Answer(Form f, params string[] rows)
 		{
 			_h.Ui(() => {
 				ComboBox[] c = Field<ComboBox[]>(f, "combos");
 				for (int i = 0; i < rows.Length; i++) if (rows[i] != null) c[i + 1].Text = rows[i];
-				Field<Button>(f, "buttonOK").PerformClick();
 				return 0;
 			});
+			_h.Form.BeginInvoke(new Action(() => Field<Button>(f, "buttonOK").PerformClick()));
 		}
 
 		/// <summary>
@@ -96,6 +97,21 @@ namespace Suite.Tests.RenvoTix2
 			Assert.True(File.Exists(Path.Combine(spam, "b0.dat")));
 			Assert.True(File.Exists(Path.Combine(inbox, "b1.dat")));
 			Assert.Equal(1, f.MailDataSet.Tables[0].Rows.Count);
+		}
+
+		/// <summary>
+		/// Job G56: Keyed-MD5 takes an SMTP "334" challenge and a user, asks the password in a second
+		/// dialog and shows the CRAM-MD5 answer (RFC 2195's example) in a third.
+		/// </summary>
+		[Fact]
+		public void KeyedMd5_tool_answers_a_cram_md5_challenge()
+		{
+			Menu("ツール", "Keyed-MD5");
+			Answer(Open(x => x.Text.Contains("KEYED-MD5")), "334 PDE4OTYuNjk3MTcwOTUyQHBvc3RvZmZpY2UucmVzdG9uLm1jaS5uZXQ+", "tim");
+			Answer(Open(x => x.Text.Contains("Input password for userID \"tim\"")), "tanstaaftanstaaf");
+			Form r = Open(x => x.Text.Contains("Converted userID \"tim\""));
+			Assert.Equal("dGltIGI5MTNhNjAyYzdlZGE3YTQ5NWI0ZTZlNzMzNGQzODkw", _h.Ui(() => Field<ComboBox[]>(r, "combos")[1].Text));
+			_h.Ui(() => { Field<Button>(r, "buttonCancel").PerformClick(); return 0; });
 		}
 	}
 }
