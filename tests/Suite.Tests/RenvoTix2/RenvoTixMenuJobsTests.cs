@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
 using KjFormClassNs;
@@ -112,6 +113,35 @@ namespace Suite.Tests.RenvoTix2
 			Form r = Open(x => x.Text.Contains("Converted userID \"tim\""));
 			Assert.Equal("dGltIGI5MTNhNjAyYzdlZGE3YTQ5NWI0ZTZlNzMzNGQzODkw", _h.Ui(() => Field<ComboBox[]>(r, "combos")[1].Text));
 			_h.Ui(() => { Field<Button>(r, "buttonCancel").PerformClick(); return 0; });
+		}
+
+		/// <summary>
+		/// Job G55: a certificate that 自己署名証明書 作成's code put into Mono's LocalMachine "My" store
+		/// is chosen in 証明書 ストアから削除's dialogs (store, location, the picker) and is gone.
+		/// </summary>
+		[Fact]
+		public void Certificate_put_into_the_store_is_deleted_from_it()
+		{
+			string pfx = Path.Combine(Dir("delcert"), "del.pfx");
+			StringBuilder msg;
+			Assert.StartsWith("OK:", new ElvaTo_createCertif(_h.Form, null, "CN=RenvoTix delete test", null).createPfxFile("p1", pfx, out msg, "p2"));
+			string thumb = new X509Certificate2(pfx, "p1").Thumbprint;
+			Func<bool> inStore = () => {
+				X509Store st = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+				st.Open(OpenFlags.ReadOnly);
+				try { return st.Certificates.Find(X509FindType.FindByThumbprint, thumb, false).Count > 0; } finally { st.Close(); }
+			};
+			Assert.True(inStore());
+			Menu("ツール", "証明書 ストアから削除");
+			Answer(Open(x => x.Text.Contains("Verify X.509 certificate")), "My : (個人)", null, "LocalMachine: PC共通");
+			Form pick = Open(x => x.Text == "Select an X509 Certificate");
+			_h.Ui(() => {
+				ListBox lb = pick.Controls.OfType<ListBox>().First();
+				lb.SelectedIndex = lb.Items.Cast<string>().ToList().FindIndex(t => t.Contains(thumb));
+				return 0;
+			});
+			_h.Form.BeginInvoke(new Action(() => ((Button)pick.AcceptButton).PerformClick()));
+			RenvoTixHost.WaitFor(() => !inStore(), 30);
 		}
 	}
 }
