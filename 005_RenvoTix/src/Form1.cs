@@ -116,6 +116,9 @@ namespace RenvoTix
 		{
 			_cfg = new StringUtil(null);
 			_cfg.put("ELVATO_HOME: \"" + BaseDir + "\"");
+			// {{ELVATO_HOME}} in the files' paths (macro bookmarks, config values), as the service registers it
+			KjLog.set_convKeys("ELVATO_HOME", BaseDir);
+			KjLog.set_convKeys("SYSTEM_DIR", Environment.SystemDirectory);
 			KjLog cfgLog = new KjLog(false, CtrlDir, "ElvaTo", "cfg");
 			StringUtil cfg3 = cfgLog.readFile_flags(KjLog.rMode.skipNumCmt | KjLog.rMode.skipComment, 0);
 			if (cfg3 != null && cfg3.Length > 0) _cfg.moveFrom(cfg3);

@@ -75,6 +75,8 @@ namespace RenvoTix
 				new MenuItem("ポップアップヘルプ", (s, a) => new Form1_showPpopupHelp(this, this).show_yesNoDialog(Form1_showPpopupHelp.HelpType.MailFiltering)) }));
 			// the bookmark menu from ctrl\bookmark.txt (Form1_Bookmark's entry point; it rebuilds it after add/edit)
 			menu346_createFromFile();
+			// the macro bookmarks' menu (ctrl\macroBookmarks.txt, with its add and edit items)
+			new Form1_macroBookmark(this, this).createBookmarkMenu_fromFile();
 		}
 
 		private Form1_AIS ais()

@@ -17,7 +17,7 @@ namespace RenvoTix
 		}
 
 		/// <param name="code">the script</param>
-		/// <param name="entry">the function called (no arguments); null or empty: the script's own value</param>
+		/// <param name="entry">the call evaluated after the script, as written (the macro's default "Main()"); null or empty: the script's own value</param>
 		/// <param name="importSys">the script may reach the framework's System classes (importNamespace)</param>
 		/// <param name="response">the value, as a string</param>
 		/// <returns>"OK:" or "NG: ..."</returns>
@@ -27,8 +27,8 @@ namespace RenvoTix
 			{
 				Engine eng = new Engine(o => { if (importSys) o.AllowClr(typeof(Uri).Assembly); });
 				eng.Execute(code);
-				Jint.Native.JsValue v = KjString.isNOZLS(entry) ? eng.GetCompletionValue() : eng.Invoke(entry);
-				response = v.ToString();
+				if (KjString.notNOZLS(entry)) eng.Execute(entry);
+				response = eng.GetCompletionValue().ToString();
 				return KjString.OK_PREFIX;
 			}
 			catch (Exception ex)

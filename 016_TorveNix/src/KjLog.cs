@@ -2260,6 +2260,8 @@ codePage=-1;
     AutoClose=autoRelease, AllowEmpty=DummyIfEmpty,
     /// The top line names the encoding (as writeText_open writes it), so it is not data.
     ANALYZE=removeTop,
+    /// A file appended to line by line (writeText_openAppend writes the encoding line first).
+    f_extPostscript_AddLine=removeTop,
     /// <summary>
     /// Names that ask for nothing beyond the plain read: ReadLine already drops CR and LF, the
     /// encoding is always taken from the top line, and the read never waits unless useMutex.
@@ -2274,7 +2276,7 @@ codePage=-1;
     READ_00=None, TO_EOF=None, BY_RECORD=None, VALUE=None, UsePerLine=None, finderDelBox=None,
     ignore_dat=None, line_filtered=None, DoNotUseTab=None, FixedWord=None,
     NoField=None, doubleQuot=None, forceClear=None, SplitEnable=None, Strip_SynchroStr=None,
-    Keiro=None, f_extPostscript_AddLine=None, flag_ignoreThisTime=None,
+    Keiro=None, flag_ignoreThisTime=None,
   }
 }//end of class
 }//end of namespace

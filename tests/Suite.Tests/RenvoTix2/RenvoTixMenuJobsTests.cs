@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows.Forms;
@@ -38,7 +41,7 @@ namespace Suite.Tests.RenvoTix2
 		{
 			Form f = null;
 			try { RenvoTixHost.WaitFor(() => (f = _h.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(match))) != null, seconds); }
-			catch (Exception) { throw new Exception("DBG " + _h.Ui(() => string.Join("|", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + ":" + x.Text + ":" + x.Visible)))); }
+			catch (Exception) { throw new TimeoutException("no such window; open: " + _h.Ui(() => string.Join("|", Application.OpenForms.Cast<Form>().Select(x => x.GetType().Name + ":" + x.Text + ":" + x.Visible)))); }
 			return f;
 		}
 
@@ -142,6 +145,100 @@ namespace Suite.Tests.RenvoTix2
 			});
 			_h.Form.BeginInvoke(new Action(() => ((Button)pick.AcceptButton).PerformClick()));
 			RenvoTixHost.WaitFor(() => !inStore(), 30);
+		}
+
+		/// <summary>Job F47 with ScriptGlobals: Form3's マクロ実行 runs a macro on the shown text, here JScriptEvaluate on it.</summary>
+		[Fact]
+		public void Macro_on_Form3_text_evaluates_it_as_script()
+		{
+			string mac = Path.Combine(Dir("f3macro"), "eval.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " Ex:JScriptEvaluate: src=input[0] o:result=str[1] o:out=str[2];", " put: value=str[2];", " end:", " }" });
+			Form3 f3 = _h.Ui(() => {
+				Form3 x = new Form3(_h.Form.Left + 10, _h.Form.Top + 10, _h.Form, true, false);
+				x.set_displayText("function Main() { return 6 * 7; }", "script", false);
+				x.Show(_h.Form);
+				return x;
+			});
+			_h.Form.BeginInvoke(new Action(() => Field<MenuItem>(f3, "menu_jScript").PerformClick()));
+			Answer(Open(x => x.Text.Contains("Choose the Macro")), mac, "Body: 本文すべて");
+			Form r = Open(x => x is Form3 && x.Text.Contains("Macro Executed"));
+			Assert.Contains("42", _h.Ui(() => Field<TextBox>(r, "textBox1").Text));
+			_h.Ui(() => { r.Close(); f3.Close(); return 0; });
+		}
+
+		/// <summary>Job F46: a macro bookmark added from the マクロ menu (kept in ctrl/macroBookmarks.txt) becomes an item that runs its macro with its parameter.</summary>
+		[Fact]
+		public void Macro_bookmark_added_from_the_menu_runs_with_its_parameter()
+		{
+			string mac = Path.Combine(Dir("bookmark"), "bm.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " put: value=input[0];", " end:", " }" });
+			Menu("マクロ", "追加 (&Add the Bookmark) ...");
+			Answer(Open(x => x.Text.Contains("Add Macro")), "bm test", mac, "anonymous");
+			RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.Menu.MenuItems.Cast<MenuItem>().First(t => t.Text == "マクロ").MenuItems.Cast<MenuItem>().Any(i => i.Text == "bm test")), 30);
+			Menu("マクロ", "bm test");
+			Form r = Open(x => x is Form3 && x.Text.Contains("bm.macro"));
+			Assert.Contains("anonymous", _h.Ui(() => Field<TextBox>(r, "textBox1").Text));
+			_h.Ui(() => { r.Close(); return 0; });
+		}
+
+		/// <summary>Pages by absolute URL, as a forward HTTP proxy on loopback answers them; the URLs asked for are kept.</summary>
+		static TcpListener Proxy(System.Collections.Generic.Dictionary<string, byte[]> pages, System.Collections.Concurrent.ConcurrentQueue<string> asked)
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			new Thread(() => {
+				for (;;) {
+					TcpClient c;
+					try { c = l.AcceptTcpClient(); } catch { return; }
+					using (c) {
+						NetworkStream s = c.GetStream();
+						StreamReader rd = new StreamReader(s, Encoding.ASCII);
+						string url = rd.ReadLine().Split(' ')[1];
+						while (!string.IsNullOrEmpty(rd.ReadLine())) { }
+						asked.Enqueue(url);
+						byte[] b;
+						bool ok = pages.TryGetValue(url, out b);
+						byte[] head = Encoding.ASCII.GetBytes((ok ? "HTTP/1.0 200 OK" : "HTTP/1.0 404 Not Found") + "\r\nContent-Type: " + (url.EndsWith(".zip") ? "application/zip" : "text/plain") + "\r\nContent-Length: " + (ok ? b.Length : 0) + "\r\nConnection: close\r\n\r\n");
+						s.Write(head, 0, head.Length);
+						if (ok) s.Write(b, 0, b.Length);
+					}
+				}
+			}) { IsBackground = true }.Start();
+			return l;
+		}
+
+		bool Shown(string text)
+		{
+			Func<Control, bool> has = null;
+			has = c => (c.Text ?? "").Contains(text) || c.Controls.Cast<Control>().Any(has);
+			return _h.Ui(() => Application.OpenForms.Cast<Form>().Any(has));
+		}
+
+		/// <summary>
+		/// Job F51: the AntiAd list update reads the info page of each AntiAd.list URL; the newer
+		/// filter that the maker's site offers is refused to an unregistered user (a popup says so,
+		/// nothing is fetched), one from another site is downloaded.
+		/// </summary>
+		[Fact]
+		public void List_update_refuses_the_makers_file_to_an_unregistered_user()
+		{
+			Assert.False(_h.Form.Util.RegularUser);
+			var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			TcpListener px = Proxy(new System.Collections.Generic.Dictionary<string, byte[]> {
+				{ "http://www.lorrofen.test/antiAd/info.txt", Encoding.ASCII.GetBytes("File:latest:http://www.lorrofen.test/antiAd/f1.zip\r\n") },
+				{ "http://lists.example.test/info.txt", Encoding.ASCII.GetBytes("File:latest:http://lists.example.test/f2.zip\r\n") },
+				{ "http://lists.example.test/f2.zip", new byte[] { 0x50, 0x4b, 5, 6, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 } } }, asked);
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			try {
+				int port = ((IPEndPoint)px.LocalEndpoint).Port;
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
+				_h.Form.Config.put("AntiAd.list: \"http://www.lorrofen.test/antiAd/info.txt;http://lists.example.test/info.txt\"");
+				Assert.True(new Update_AntiAdList(_h.Form).execute());
+				RenvoTixHost.WaitFor(() => asked.Contains("http://lists.example.test/f2.zip"), 60);
+				RenvoTixHost.WaitFor(() => Shown("正規ユーザ"), 30);
+				Assert.DoesNotContain("http://www.lorrofen.test/antiAd/f1.zip", asked);
+			}
+			finally { _h.Form.PROXY = keep; px.Stop(); }
 		}
 	}
 }
