@@ -85,9 +85,7 @@ namespace Suite.Tests.RenvoTix2
 					+ "</source><content-type>text/plain</content-type><to-addr>renvo@x.test</to-addr><size>90</size><flag></flag><reFwd></reFwd><recvIpList></recvIpList></mail>\r\n");
 			}
 			File.WriteAllText(Path.Combine(inbox, "mailList.xml"), xml + "</mailList>\r\n");
-			_h.ListFileToAnswer = Path.Combine(inbox, "mailList.xml");
-			_h.Ui(() => { f.MailDataSet = null; f.request_mailList(); return 0; });
-			RenvoTixHost.WaitFor(() => f.MailDataSet != null, 30);
+			_h.Ui(() => f.set_mailListReply(Path.Combine(inbox, "mailList.xml"), 0));	// the list as the service's reply shows it
 			File.WriteAllText(f.CtrlDir + "/furiwake.conf", "UTF-8\r\ninitially {\r\ninput UserString.(\"Sorting\") message=\"go on?\" $1=\"Note\"\r\n"
 				+ "input Wait.(60)\r\n}\r\nif Bayesian dir=\"" + spam + "\"\r\n");
 
