@@ -173,6 +173,8 @@ namespace Suite.Tests.RenvoTix2
 			Menu("マクロ", "追加 (&Add the Bookmark) ...");
 			Answer(Open(x => x.Text.Contains("Add Macro")), "bm test", mac, "anonymous");
 			RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.Menu.MenuItems.Cast<MenuItem>().First(t => t.Text == "マクロ").MenuItems.Cast<MenuItem>().Any(i => i.Text == "bm test")), 30);
+			// {{ELVATO_HOME}} as the window registered it at its start (twitteryGirls' tests in this process register theirs)
+			KjLog.set_convKeys("ELVATO_HOME", _h.Form.BaseDir);
 			Menu("マクロ", "bm test");
 			Form r = Open(x => x is Form3 && x.Text.Contains("bm.macro"));
 			Assert.Contains("anonymous", _h.Ui(() => Field<TextBox>(r, "textBox1").Text));
@@ -237,6 +239,37 @@ namespace Suite.Tests.RenvoTix2
 				Assert.DoesNotContain("http://www.lorrofen.test/antiAd/f1.zip", asked);
 			}
 			finally { _h.Form.PROXY = keep; px.Stop(); }
+		}
+
+		/// <summary>Job H60 (sound): Wave 音量 sets the wave volume (the winmm stand-in keeps it) as the track bar moves; Cancel puts the old volume back.</summary>
+		[Fact]
+		public void Wave_volume_follows_the_track_bar_and_cancel_restores_it()
+		{
+			uint v0, v;
+			KjSoundNs.KjSound.waveOutSetVolume(IntPtr.Zero, 0x80008000);
+			KjSoundNs.KjSound.waveOutGetVolume(IntPtr.Zero, out v0);
+			Menu("ツール", "Wave 音量");
+			Form d = Open(x => x.Text.Contains("Volume Control: Wave"));
+			Assert.Equal(50, _h.Ui(() => Field<TrackBar>(d, "trackBar1").Value));
+			_h.Ui(() => { Field<TrackBar>(d, "trackBar1").Value = 30; return 0; });
+			KjSoundNs.KjSound.waveOutGetVolume(IntPtr.Zero, out v);
+			Assert.Equal(30u * 65535 / 100 * 0x10001, v);
+			_h.Form.BeginInvoke(new Action(() => Field<Button>(d, "buttonCancel").PerformClick()));
+			RenvoTixHost.WaitFor(() => { KjSoundNs.KjSound.waveOutGetVolume(IntPtr.Zero, out v); return v == v0; }, 30);
+		}
+
+		/// <summary>Job H60 (popup help): ポップアップヘルプ asks with the texts of help/helpDialog_mailFiltering.txt; "don't show again" is kept in the registry file.</summary>
+		[Fact]
+		public void Popup_help_asks_and_keeps_dont_show_again()
+		{
+			Directory.CreateDirectory(_h.Form.HelpDir);
+			File.WriteAllText(Path.Combine(_h.Form.HelpDir, "helpDialog_mailFiltering.txt"), "UTF-8\r\nFiltering help\r\nSort your mail by rules\r\nDetails\r\nRules go to furiwake.conf<br />one per line\r\n");
+			Menu("ツール", "ポップアップヘルプ");
+			Form b = Open(x => x is KjMessageBox && x.Text.Contains("Filtering help"));
+			Assert.True(Shown("one per line"));
+			_h.Ui(() => { Field<CheckBox>(b, "checkBox1").Checked = true; Field<Button>(b, "button2").PerformClick(); return 0; });
+			bool show = true;
+			RenvoTixHost.WaitFor(() => _h.Form.Reg.get_flag(Form14.RegKey_popupHelp_atMailDatasetBind, ref show) && !show, 30);
 		}
 	}
 }
