@@ -271,5 +271,41 @@ namespace Suite.Tests.RenvoTix2
 			bool show = true;
 			RenvoTixHost.WaitFor(() => _h.Form.Reg.get_flag(Form14.RegKey_popupHelp_atMailDatasetBind, ref show) && !show, 30);
 		}
+
+		/// <summary>
+		/// Job F (Form3_collectImageUrl): a macro run on Form3's text with CollectImageDialog saves the
+		/// images the text links to into the folder chosen (offered: the last one, kept in the registry file).
+		/// </summary>
+		[Fact]
+		public void Macro_collects_the_images_a_text_links_to()
+		{
+			string dir = Dir("collected"), mac = Path.Combine(Dir("collect"), "collect.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " Ex:CollectImageDialog: src=input[0] o:result=str[1];", " end:", " }" });
+			byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+			var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
+			TcpListener px = Proxy(new System.Collections.Generic.Dictionary<string, byte[]> { { "http://img.example.test/pic/a.png", png } }, asked);
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			try {
+				int port = ((IPEndPoint)px.LocalEndpoint).Port;
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
+				_h.Form.Reg.setString("dir.save.images.hrefLinked", dir);
+				Form3 f3 = _h.Ui(() => {
+					Form3 x = new Form3(_h.Form.Left + 10, _h.Form.Top + 10, _h.Form, true, false);
+					x.set_displayText("<html><body><img src=\"http://img.example.test/pic/a.png\"></body></html>", "page", false);
+					x.Show(_h.Form);
+					return x;
+				});
+				_h.Form.BeginInvoke(new Action(() => Field<MenuItem>(f3, "menu_jScript").PerformClick()));
+				Answer(Open(x => x.Text.Contains("Choose the Macro")), mac, "Body: 本文すべて");
+				Form fb = Open(x => x.GetType().Name.Contains("Dialog") && x != _h.Form && !(x is KjInputForm));
+				Func<Control, Button> ok = null;
+				ok = c => c.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "OK") ?? c.Controls.Cast<Control>().Select(ok).FirstOrDefault(b => b != null);
+				_h.Form.BeginInvoke(new Action(() => ok(fb).PerformClick()));
+				RenvoTixHost.WaitFor(() => Directory.GetFiles(dir).Length > 0, 60);
+				Assert.Equal(png, File.ReadAllBytes(Directory.GetFiles(dir)[0]));
+				_h.Ui(() => { f3.Close(); return 0; });
+			}
+			finally { _h.Form.PROXY = keep; px.Stop(); }
+		}
 	}
 }
