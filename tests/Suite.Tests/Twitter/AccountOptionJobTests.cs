@@ -86,19 +86,26 @@ namespace Suite.Tests.Twitter
         }
 
         [Fact]
-        public void AutoMaintenance_run_refollows_the_followers()
+        public void AutoMaintenance_run_removes_one_way_follows_and_follows_back()
         {
-            var gina = _h.Server.AddUser("gina", "pw-gina");
-            AccountContainer ac = _h.Login("gina", "pw-gina");
-            _h.Server.Follow("gina_fan", "gina");
-            ac.AutoMaintenance = -1;
+            var hank = _h.Server.AddUser("hank", "pw-hank");
+            long idol = _h.Server.AddUser("hank_idol", "").Id;
+            AccountContainer ac = _h.Login("hank", "pw-hank");
+            _h.Server.Follow("hank_fan", "hank");
+            accountSettings aset = new accountSettings(_h.Form);
+            Type t = typeof(accountSettings);
+            object none = Enum.ToObject(t.GetNestedType("MsgMode", BindingFlags.NonPublic), 0);
+            // followed through the client, which keeps the follow's time
+            t.GetMethod("friendships_create_wrapper", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aset, new object[] { ac, "hank_idol", 0, null, null, 0, 0, 0, none, null });
+            Assert.Contains(idol, hank.Friends);
+            ac.AutoMaintenance = 0;
             StringUtil su = new StringUtil();
             su.add(ac.LongName);
             System.Text.StringBuilder log = null;
-            string r = new accountSettings(_h.Form).autoMaintenance_cft(su, ref log);
+            string r = aset.autoMaintenance_cft(su, ref log);
             Assert.True(r.StartsWith(KjString.OK_PREFIX), r + log);
-            Assert.Contains(_h.Server.FindUser("gina_fan").Id, gina.Friends);
-            Assert.Contains("refollowed count: 1", log.ToString());
+            Assert.False(hank.Friends.Contains(idol), log.ToString());
+            Assert.Contains(_h.Server.FindUser("hank_fan").Id, hank.Friends);
         }
 
         [Fact]
