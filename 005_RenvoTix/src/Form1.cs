@@ -144,6 +144,12 @@ namespace RenvoTix
 			Colors.WorkDir = WorkDir;
 			Colors.HelpDir = HelpDir;
 			Colors.Reg = Reg;
+			// the chimes and the mute that the sound options write (Form1_optionsSound)
+			Colors.ChimeCopy = _cfg.getValue_ssC("RenvoTix.wav.onCopy", Colors.ChimeCopy);
+			Colors.ChimeDel = _cfg.getValue_ssC("RenvoTix.wav.onTrash", Colors.ChimeDel);
+			bool mute = false;
+			Reg.get_flag("setting.autoSound.stop", ref mute);
+			Colors.Mute = mute;
 			string pxF = _cfg.getValue_ssC("RenvoTix.proxySettings.config", CtrlDir + @"\proxySettings.txt");
 			PROXY = KjFile.Exists(pxF, false) ? new ProxySet(pxF) : new ProxySet();
 			AddressBook = new DataSet("addressBook");
@@ -202,6 +208,7 @@ namespace RenvoTix
 			_updDownloadMacro = new Update_downloadMacro(this);
 			timer1.Start();
 			timer2.Start();
+			Colors.playWave(_cfg.getValue_ssC("RenvoTix.wav.onStart", "stop"), true);
 		}
 
 		private void Form1_FormClosing(object sender, FormClosingEventArgs e)

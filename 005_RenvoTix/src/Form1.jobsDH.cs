@@ -75,7 +75,7 @@ namespace RenvoTix
 				new MenuItem("時報", (s, a) => new Form1_optionsSound(this).show_setHourlyClockChimeDialog()),
 				new MenuItem("マスター音量", (s, a) => new Form1_optionsSound(this).show_masterVolumeControlDialog()),
 				new MenuItem("Wave 音量", (s, a) => new Form1_optionsSound(this).show_waveVolumeControlDialog()),
-				new MenuItem("自動サウンド停止", (s, a) => new Form1_optionsSound(this).set_autoplaySettings((MenuItem)s)),
+				new MenuItem("自動サウンド停止", (s, a) => new Form1_optionsSound(this).set_autoplaySettings((MenuItem)s)) { Checked = Colors.Mute },
 				new MenuItem("ポップアップヘルプ", (s, a) => new Form1_showPpopupHelp(this, this).show_yesNoDialog(Form1_showPpopupHelp.HelpType.MailFiltering)) }));
 			// the bookmark menu from ctrl\bookmark.txt (Form1_Bookmark's entry point; it rebuilds it after add/edit)
 			menu346_createFromFile();
