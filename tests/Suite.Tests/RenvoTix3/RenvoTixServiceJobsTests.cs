@@ -20,7 +20,8 @@ namespace Suite.Tests.RenvoTix3
 
 		/// <summary>
 		/// Job E34: AntiAd stop/start (its dialog), an exception host added and removed, the response
-		/// capture started, reset; each answered by the service and seen in what the proxy does.
+		/// capture started and cleared, the common filter edited, reset; each answered by the service
+		/// and seen in what the proxy does.
 		/// </summary>
 		[Fact]
 		public void AntiAd_menus_drive_the_service()
@@ -53,6 +54,11 @@ namespace Suite.Tests.RenvoTix3
 			Assert.Contains("ProxyDump.Enable: \"True\"", File.ReadAllText(Path.Combine(_s.Ctrl, "ElvaTo.cfg")));
 			Ui.Menu(_h, "プロキシ", "AntiAd 応答キャプチャ クリア");
 			Ui.Popup(_h, "応答キャプチャはクリアされました");
+
+			Ui.Menu(_h, "プロキシ", "AntiAd 共通フィルタ編集");
+			Form3 ed = Ui.WaitForm<Form3>(_h, f => f.Text.Contains("AntiAd Common Filter"));
+			_h.Ui(() => { Ui.Field<TextBox>(ed, "textBox1").Text = "* /ads/ +\r\n* /banner/ +\r\n"; Ui.Field<Button>(ed, "button_ok").PerformClick(); return 0; });
+			RenvoTixHost.WaitFor(() => Blocked("/banner/c.gif"), 20);	// saved, and the service reset to load it
 
 			Ui.Menu(_h, "プロキシ", "AntiAd リセット");
 			Ui.Popup(_h, "ロードされていたAntiAdフィルタはクリアされました");
