@@ -273,13 +273,18 @@ namespace RenvoTix
 
 		public void set_btnClickTime(int sec) { _btnClickTime = sec * 5; }
 
-		public void set_textBox8(string str) { textBox8.Text = str; }
+		/// <summary>The ticker line; the title-loop and SMTP threads call it, so it is set on the window's thread.</summary>
+		public void set_textBox8(string str)
+		{
+			if (InvokeRequired) { if (IsHandleCreated) BeginInvoke(new Action<string>(set_textBox8), str); return; }
+			textBox8.Text = str;
+		}
 
 		/// <summary>Ticker text while idle; false when the mail list is being loaded.</summary>
 		public bool set_onIdle(int mode, string str)
 		{
 			if (_btnClickTime > 0) return false;
-			textBox8.Text = str;
+			set_textBox8(str);
 			return true;
 		}
 

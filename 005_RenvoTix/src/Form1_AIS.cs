@@ -98,6 +98,8 @@ namespace RenvoTix
 
 		private void ckBox8_aisRespEv (object s, CommandReplyEventArgs e)
 		{
+			// the reply comes on the UDP thread; the menus are changed on the window's thread
+			if (_form1.InvokeRequired) { _form1.BeginInvoke(new RenvoTix_udp.AisRespEventHandler(ckBox8_aisRespEv), s, e); return; }
 			try {
 				if (_form1.Util.RegularUser) {
 					enableMenu.Enabled = true;
