@@ -56,7 +56,9 @@ namespace Suite.Tests.RenvoTix3
 				+ "\nElvaTo.debug.log: \"" + h.Home + "/work/ElvaTo_debug.log\"\nElvaTo.ProxyServer.ContentsFilter: true\n"
 				+ "http.access.file: \"" + Ctrl + "/http_access.txt\"\n");
 			File.WriteAllText(Path.Combine(Ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
-			File.AppendAllText(Path.Combine(h.Home, "mail1", "pop3.cfg"), "pop3.deleteMail: no\n");	// the mailbox is the service tests' too
+			// the account's own mailbox (the window's other tests name svcuser, whose messages others delete), left on the server
+			string pop3cfg = Path.Combine(h.Home, "mail1", "pop3.cfg");
+			File.WriteAllText(pop3cfg, File.ReadAllText(pop3cfg).Replace("pop3.user: svcuser", "pop3.user: renvouser") + "pop3.deleteMail: no\n");
 			File.WriteAllText(Path.Combine(Ctrl, "allowLink.txt"), "UTF-8\r\n# links AntiLink keeps\r\n");	// the window's AntiLink list
 			File.WriteAllText(Path.Combine(Ctrl, "antiAd.txt"), "* /ads/ +\n");
 			File.WriteAllBytes(Path.Combine(Ctrl, "antiAd.gif"), Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"));

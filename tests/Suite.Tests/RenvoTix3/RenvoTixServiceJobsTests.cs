@@ -137,8 +137,8 @@ namespace Suite.Tests.RenvoTix3
 		public void Interval_change_makes_the_service_poll_the_account()
 		{
 			string subj = "renvo-interval-" + Guid.NewGuid().ToString("N");
-			File.WriteAllText("/tmp/suite_dovecot/home/svcuser/Maildir/new/" + Guid.NewGuid().ToString("N") + ".rv",
-				"From: s@example.com\r\nTo: svcuser@example.com\r\nSubject: " + subj + "\r\n\r\nbody\r\n");
+			File.WriteAllText("/tmp/suite_dovecot/home/renvouser/Maildir/new/" + Guid.NewGuid().ToString("N") + ".rv",
+				"From: s@example.com\r\nTo: renvouser@example.com\r\nSubject: " + subj + "\r\n\r\nbody\r\n");
 			Ui.Menu(_h, "プロキシ", "受信間隔 変更");
 			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("Change Interval: mail1")), "10", "min");
 			string dir = Path.Combine(_h.Home, "mail1", "fileDir");
