@@ -497,9 +497,10 @@ namespace RenvoTix
 
 			// The trailing "\" stops a sibling folder such as C:\dir2 from matching the root
 			// C:\dir. An empty baseDir means the current directory.
-			string	root	= System.IO.Path.GetFullPath(baseDir.Length == 0 ? "." : baseDir)
-									.TrimEnd('\\') + "\\";
-			string	full	= System.IO.Path.GetFullPath(System.IO.Path.Combine(root, entryName));
+			// Both are compared with '\' separators (the full paths have '/' on Linux).
+			string	root	= System.IO.Path.GetFullPath(baseDir.Length == 0 ? "." : baseDir);
+			string	full	= System.IO.Path.GetFullPath(System.IO.Path.Combine(root, entryName)).Replace('/', '\\');
+			root			= root.Replace('/', '\\').TrimEnd('\\') + "\\";
 
 			return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
 		}

@@ -153,6 +153,9 @@ namespace RenvoTix
 			string pxF = _cfg.getValue_ssC("RenvoTix.proxySettings.config", CtrlDir + @"\proxySettings.txt");
 			PROXY = KjFile.Exists(pxF, false) ? new ProxySet(pxF) : new ProxySet();
 			AddressBook = new DataSet("addressBook");
+			// the address book: rows of addr, name, opt (ConfReadingTo, ElvaTo_SMTP's autosend, furiwake)
+			string abF = _cfg.getValue_ssC("RenvoTix.addressBook", CtrlDir + @"\addressBook.xml");
+			if (KjFile.Exists(abF, false)) using (System.IO.StreamReader r = new System.IO.StreamReader(abF)) AddressBook.ReadXml(r);
 		}
 
 		/// <summary>
@@ -217,6 +220,8 @@ namespace RenvoTix
 			timer1.Stop();
 			timer2.Stop();
 			if (_SMTP != null) _SMTP.set_terminate();
+			if (AutoSend != null) AutoSend.Close();
+			if (_SendId != null) _SendId.save_sendIdInfo();
 			if (Udp != null) Udp.UdpRecv_th_Exit();
 			_trasher.Dispose();
 		}

@@ -52,6 +52,9 @@ namespace RenvoTix
 			if (!ma.analyze()) return false;
 			_MAIL = ma;
 			_mailFileOnScreen = file;
+			// a reply to a mail sent from here (its Message-ID is in sendId) accepting an autosend request
+			bool yellow;
+			if (ElvaTo_autoSend.isAutosendAccept(MyAddressInf.get_ToCcBccString(ma, null, null, out yellow), ma.get_subject(""))) AutoSend.inquireAutosend_byThread(ma);
 			string[] from = ma.get_From(false, "", "");
 			tBox1.Text = "From: " + from[1] + " <" + from[0] + ">\r\nTo: " + ma.get_toAddress("") + "\r\nSubject: "
 				+ ma.get_subject("") + "\r\nDate: " + ma.get_headerStr("date", null, false) + "\r\n\r\n"
@@ -116,13 +119,18 @@ namespace RenvoTix
 			Henrietta.add_wM("未読メール: " + (MailDataSet == null ? 0 : Util.count_midokuMails(MailDataSet)) + "\r\n");
 		}
 
+		/// <summary>The shown mail's zip attachment (as MailAnalyze decoded it), else a zip file chosen.</summary>
 		private void menu_unzip_Click(object sender, EventArgs e)
 		{
-			OpenFileDialog od = new OpenFileDialog();
-			od.Filter = "zip|*.zip";
-			od.InitialDirectory = WorkDir;
-			if (od.ShowDialog(this) != DialogResult.OK) return;
-			new Form1_unzipDialog(this, this).unzip_byThread(od.FileName, null, true);
+			string zip = (_MAIL == null) ? null : _MAIL.get_1stBlockFilename("application/zip");
+			if (zip == null) {
+				OpenFileDialog od = new OpenFileDialog();
+				od.Filter = "zip|*.zip";
+				od.InitialDirectory = WorkDir;
+				if (od.ShowDialog(this) != DialogResult.OK) return;
+				zip = od.FileName;
+			}
+			new Form1_unzipDialog(this, this).unzip_byThread(zip, null, true);
 		}
 
 		private void menu_bunKatsu_Click(object sender, EventArgs e)
@@ -131,6 +139,13 @@ namespace RenvoTix
 			ConstructBunKatsu cb = new ConstructBunKatsu(WorkDir, _mailFileOnScreen);
 			cb.set_log(Log);
 			int n = cb.analyze();
+			// the other parts: the list's message/partial mails (append keeps those with the same id)
+			for (int i = 0; n > 0 && MailDataSet != null && i < MailDataSet.Tables[0].Rows.Count; i++) {
+				KjDataSet k = new KjDataSet(MailDataSet);
+				if (!k.get_contentsStr(0, i, "content-type", "").StartsWith("message/partial", StringComparison.OrdinalIgnoreCase)) continue;
+				string f = getMailFile_imap4(k.get_contentsStr(0, i, "source", null), 1L);
+				if (f != null && f != _mailFileOnScreen) cb.append(f);
+			}
 			string[] fi = KjFile.get_fInfStrings(_mailFileOnScreen);
 			string r = (n > 0) ? cb.writeOut(fi[0], fi[1] + "_joined", "dat") : "NG: analyze " + n;
 			Henrietta.add_wM("[分割メール結合] " + r + "\r\n");
@@ -151,7 +166,8 @@ namespace RenvoTix
 				string ct = _MAIL.get_cType(i, null);
 				if (ct == null) break;
 				if (ct.IndexOf("pkcs7", StringComparison.OrdinalIgnoreCase) < 0 && ct.IndexOf("x509", StringComparison.OrdinalIgnoreCase) < 0) continue;
-				byte[] b = _MAIL.get_mBody(i);
+				string df = _MAIL.getFilename_decodedData(i);	// the block decoded (get_mBody is still in its transfer encoding)
+				byte[] b = (df == null) ? _MAIL.get_mBody(i) : System.IO.File.ReadAllBytes(df);
 				if (b == null) continue;
 				if (bu == null) bu = new BindataUtil();
 				if (ct.IndexOf("x509", StringComparison.OrdinalIgnoreCase) >= 0) { bu.putDirect(b); continue; }

@@ -160,6 +160,7 @@ namespace RenvoTix
 				if (KjString.notNOZLS(mid)) sb.Append("In-Reply-To: " + mid + "\r\nReferences: " + mid + "\r\n");
 			}
 			sb.Append("X-Mailer: " + _f1.const_X_Mailer + "\r\n");
+			for (int i = 0; _xmfHeaders != null && i < _xmfHeaders.Length; i++) sb.Append(_xmfHeaders.getString(i) + "\r\n");
 			sb.Append("\r\n");
 			sb.Append(textBox_body.Text.Replace("\r\n", "\n").Replace("\n", "\r\n"));
 			KjLog lg = new KjLog(dir, "Form5_[YYYYMMDD]_[HHMMSS]", 0, "mail.txt");

@@ -218,6 +218,9 @@ namespace RenvoTix
 				 * サービスに起動通知する
 				 */
 				Thread.Sleep(0);
+				// A message without a number makes the service forget the numbers it has seen from
+				// this port (UdpRecv.getMessage_messID), as this session's numbers start at 0 again.
+				_UDPr.send("<,:;STARTUP+++", _UdpCmd_SERV_ADDR, _UdpCmd_SERV_PORT);
 				_UDPr.sendStartUp(false, _UdpCmd_SERV_ADDR, _UdpCmd_SERV_PORT);
 				_UDPr.sendStartUp(false, _UdpCmd_CAPT_ADDR, _UdpCmd_CAPT_PORT);
 			}

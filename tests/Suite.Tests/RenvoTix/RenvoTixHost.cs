@@ -22,6 +22,7 @@ namespace Suite.Tests.RenvoTix
 		public readonly KjUdp.UdpRecv Serv;
 		public string ListFileToAnswer;
 		public volatile bool StartupSeen;
+		public volatile string StartupId;	// the message number of the last STARTUP accepted ("<0": the session's first)
 		public Form1 Form;
 		volatile bool _closing;
 
@@ -45,6 +46,8 @@ namespace Suite.Tests.RenvoTix
 				+ "smtp.dir: " + Home + "/smtp1 ; server=\"127.0.0.1\" id=1 port=11025 ehlo=\"renvo.test\" smtp-auth=\"CRAM-MD5\" authinf0=\"" + EncSmtpUser
 				+ "\" authinf1=\"" + EncSmtpPass + "\" pbs=\"svcuser;;;" + EncPopPass + ";;;127.0.0.1;;;11110\"\n"
 				+ "my.address:renvo@x.test name=\"Renvo Test\" smtp=\"1\"\n");
+			File.WriteAllText(Path.Combine(ctrl, "addressBook.xml"), "<addressBook><address><addr>hana@x.test</addr><name>Hana</name><opt /></address>"
+				+ "<address><addr>bob@x.test</addr><name>Bob</name><opt /></address></addressBook>");
 			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"), "# schedule (first line skipped)\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
 			File.WriteAllText(Path.Combine(Home, "mail1", "pop3.cfg"),
 				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: svcuser\npop3.pass: testpass\n"
@@ -59,7 +62,12 @@ namespace Suite.Tests.RenvoTix
 			Serv = new KjUdp.UdpRecv("SERV", ServPort, 1, null);
 			new Thread(() => { while (!_closing && Serv.recvAndDecode() >= 0) { } }) { IsBackground = true }.Start();
 			new Thread(ServeMailList) { IsBackground = true }.Start();
+			StartForm();
+		}
 
+		/// <summary>A new main window on its own UI thread, as Program.Main makes it.</summary>
+		void StartForm()
+		{
 			ManualResetEvent made = new ManualResetEvent(false);
 			Exception err = null;
 			Thread ui = new Thread(() => {
@@ -83,7 +91,11 @@ namespace Suite.Tests.RenvoTix
 				Thread.Sleep(100);
 				global::TorveNix.StringUtil m = Serv.getMessage(true, true);
 				string msg = m == null ? null : m.getString(2);
-				if (msg != null && msg.StartsWith("STARTUP+++UDP_PORT_VIEW=" + ViewPort, StringComparison.Ordinal)) StartupSeen = true;
+				if (msg != null && msg.StartsWith("STARTUP+++UDP_PORT_VIEW=" + ViewPort, StringComparison.Ordinal)) {
+					StartupId = m.getString(1);
+					StartupSeen = true;
+					Serv.sendStartUp(true, "127.0.0.1", ViewPort);	// answered as 004 answers it
+				}
 				if (msg == null || !msg.StartsWith("mailList+++", StringComparison.Ordinal)) continue;
 				string key = msg.Split(new[] { "+++" }, StringSplitOptions.None)[1];
 				Serv.putMessage("@mailList+++OK+++" + key + "+++" + ListFileToAnswer + "+++0+++", 4, "127.0.0.1", ViewPort);
@@ -91,6 +103,18 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
+
+		/// <summary>The window closed and started again (its UDP port free again first), as a user restarts it.</summary>
+		public void Restart()
+		{
+			Form.Invoke(new Action(() => {
+				foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form) o.Close();	// dialogs left open
+				Form.Close();
+			}));
+			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
+			StartupId = null;
+			StartForm();
+		}
 
 		public static int FreeUdpPort()
 		{

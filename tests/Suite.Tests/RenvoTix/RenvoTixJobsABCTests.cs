@@ -1,0 +1,333 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using KjFormClassNs;
+using RenvoTix;
+using Xunit;
+
+namespace Suite.Tests.RenvoTix
+{
+	/// <summary>Jobs A-C started from the main window's menu handlers, with their dialogs answered as a user does.</summary>
+	[Collection("RenvoTix")]
+	public class RenvoTixJobsABCTests
+	{
+		readonly RenvoTixHost _h;
+		public RenvoTixJobsABCTests(RenvoTixHost h) { _h = h; }
+
+		static string Tag() { return Guid.NewGuid().ToString("N").Substring(0, 8); }
+
+		static object Field(object o, string name)
+		{
+			for (Type t = o.GetType(); t != null; t = t.BaseType) {
+				FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if (f != null) return f.GetValue(o);
+			}
+			return null;
+		}
+
+		/// <summary>A menu item's handler, posted to the window's thread as a click is (its dialogs may be modal).</summary>
+		void Menu(string handler)
+		{
+			MethodInfo m = typeof(Form1).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+			_menuError = null;
+			// from a timer tick, as a click comes as a message (a modal dialog inside an Invoke'd call holds up later Invokes under Mono)
+			_h.Ui(() => {
+				System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 1 };
+				t.Tick += delegate {
+					t.Stop();
+					try { m.Invoke(_h.Form, new object[] { null, EventArgs.Empty }); } catch (TargetInvocationException e) { _menuError = e.InnerException; }
+				};
+				t.Start();
+				return 0;
+			});
+		}
+		volatile Exception _menuError;
+
+		/// <summary>The first visible window of type T (that match accepts) within 30 s.</summary>
+		T Dialog<T>(Func<T, bool> match = null) where T : Form
+		{
+			T found = null;
+			try { RenvoTixHost.WaitFor(() => {
+				if (_menuError != null) throw new Exception("menu handler", _menuError);
+				// read from here: under Mono a window's Invoke waits while a modal box runs inside an earlier Invoke'd call
+				Form[] open;
+				try { open = Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return false; }
+				return (found = open.OfType<T>().FirstOrDefault(f => f.Visible && (match == null || match(f)))) != null;
+			}, 30); } catch (TimeoutException) { throw new Exception(_h.Ui(() => string.Join("; ", Application.OpenForms.OfType<Form>().Select(f => f.GetType().FullName + " " + f.Visible + " [" + string.Join("|", AllText(f)) + "]")) + " / " + _h.Form.messageAreaText)); }
+			return found;
+		}
+
+		/// <summary>A click posted to the dialog's thread (what it starts may open a modal box in turn).</summary>
+		static void Click(Form f, string buttonField) { f.BeginInvoke(new Action(() => ((Button)Field(f, buttonField)).PerformClick())); }
+
+		/// <summary>A mail that the loopback exim delivered with this text in it, within the given seconds.</summary>
+		static string Exim(string text, int seconds)
+		{
+			string got = null;
+			RenvoTixHost.WaitFor(() => (got = (Directory.Exists("/tmp/suite_exim/mail/new") ? Directory.GetFiles("/tmp/suite_exim/mail/new") : new string[0])
+				.Select(File.ReadAllText).FirstOrDefault(s => s.Contains(text))) != null, seconds);
+			return got;
+		}
+
+		string MailFile(string name, string text)
+		{
+			string f = Path.Combine(_h.Home, "mail1", "fileDir", name + ".dat");
+			File.WriteAllText(f, text);
+			return f;
+		}
+
+		/// <summary>
+		/// The fault of a quick restart: the window's UDP numbers start at 0 again, and the service
+		/// drops numbers it saw from that port within 80 s. The window first sends the protocol's
+		/// reset (a message with no number), so even its first STARTUP is heard.
+		/// </summary>
+		[Fact]
+		public void Restarted_window_is_heard_by_the_service_at_once()
+		{
+			for (int i = 0; i < 2; i++) {	// the second start comes seconds after the first one's "<0"
+				_h.Restart();
+				RenvoTixHost.WaitFor(() => _h.StartupId != null, 30);
+				Assert.Equal("<0", _h.StartupId);
+			}
+		}
+
+		/// <summary>
+		/// Jobs C20/C22: a request mail is sent and its Message-ID kept (disposition IDs); the
+		/// address-book contact's reply "accept autosend request" to it, when shown, asks to put him
+		/// on the autosend list; then a file dropped into a folder of the server's AutosendList.txt
+		/// goes to him by the template on the SMTP thread's own round.
+		/// </summary>
+		[Fact]
+		public void Accepted_autosend_address_gets_the_watched_files()
+		{
+			Form1 f = _h.Form;
+			string tag = Tag();
+			string r = _h.Ui(() => {
+				Form5 f5 = new Form5(f, Form5.Mode.New, null);
+				((TextBox)Field(f5, "textBox_to")).Text = "bob@x.test";
+				((TextBox)Field(f5, "textBox_subject")).Text = "autosend request " + tag;
+				return f5.write_mailTxt();
+			});
+			Assert.StartsWith("OK:", r);
+			string sent = Exim("autosend request " + tag, 60);
+			string mid = sent.Split('\n').First(l => l.StartsWith("Message-ID:", StringComparison.OrdinalIgnoreCase)).Substring(11).Trim();
+			Assert.NotNull(f._SendId.isExists(mid));
+
+			string reply = MailFile("as_" + tag, "From: Bob <bob@x.test>\r\nTo: renvo@x.test\r\nSubject: Re: accept autosend request\r\nIn-Reply-To: " + mid + "\r\n\r\nok\r\n");
+			_h.Ui(() => f.show_mail(reply, -1));
+			Click(Dialog<KjMessageBox>(m => AllText(m).Any(t => t.Contains("utosend"))), "button1");
+			RenvoTixHost.WaitFor(() => f.AutoSend.isListed("bob@x.test"), 10);
+
+			string watch = Path.Combine(_h.Home, "autosend_" + tag), tmpl = Path.Combine(_h.Home, "autosend_" + tag + ".txt"), list = Path.Combine(_h.Home, "smtp1", "AutosendList.txt");
+			Directory.CreateDirectory(watch);
+			File.WriteAllText(tmpl, "From: renvo@x.test\r\nTo: bob@x.test\r\nSubject: autosend {{FILENAME}} " + tag + "\r\n##ElvaTo.CMD##ID\r\n##ElvaTo.CMD##MULTIPART-MIXED\r\n\r\n"
+				+ "##ElvaTo.CMD##BOUNDARY\r\n##ElvaTo.CMD##INC as=\"application/pdf\" file=\"{{LOCAL_FILE}}\" filename=\"{{FILENAME}}\"\r\n##ElvaTo.CMD##BOUNDARY--\r\n");
+			File.WriteAllText(Path.Combine(watch, "report.pdf"), "%PDF-1.1 " + tag);
+			File.WriteAllText(list, "*.pdf;" + tmpl + ";" + watch + "\r\n");
+			try {
+				string got = Exim("autosend report.pdf " + tag, 60);
+				Assert.Contains("To: <bob@x.test>", got);
+				Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.1 " + tag)), got.Replace("\r\n", "").Replace("\n", ""));
+				Assert.True(File.Exists(Path.Combine(watch, "report.pdf.send")));
+			} finally {
+				File.Delete(list);
+			}
+		}
+
+		/// <summary>Job C21: a read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
+		[Fact]
+		public void Read_receipt_goes_out_through_the_server_chosen_in_Form6()
+		{
+			string tag = Tag();
+			string src = MailFile("rr_" + tag, "From: Hana <hana@x.test>\r\nTo: renvo@x.test\r\nSubject: please confirm " + tag
+				+ "\r\nMessage-ID: <rr" + tag + "@x.test>\r\nDisposition-Notification-To: hana@x.test\r\n\r\nread me\r\n");
+			_h.Ui(() => _h.Form.show_mail(src, -1));
+			Menu("menu_confReading_Click");
+			Click(Dialog<KjMessageBox>(m => AllText(m).Contains("Return receipt info")), "button1");
+			Form6 f6 = Dialog<Form6>();
+			Assert.StartsWith("1: 127.0.0.1:", (string)f6.Invoke(new Func<string>(() => ((ListBox)Field(f6, "listBox1")).SelectedItem as string)));
+			Click(f6, "button_ok");
+			string got = Exim("please confirm " + tag, 60);
+			Assert.Contains("Return Receipt (displayed) - please confirm " + tag, got);
+			Assert.Contains("Original-Message-ID: <rr" + tag + "@x.test>", got);
+			Assert.Contains("Final-Recipient: rfc822;renvo@x.test", got);
+		}
+
+		/// <summary>Job C19: an XMF template opens the compose window (as a macro hands it over), which sends its To, subject, body and x-headers.</summary>
+		[Fact]
+		public void Xmf_template_is_composed_and_sent()
+		{
+			string tag = Tag(), xmf = Path.Combine(_h.Home, "t_" + tag + ".xmf");
+			File.WriteAllText(xmf, "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<xmf><mailformat><mail><subject>order " + tag + "</subject>"
+				+ "<to><to-item><address>bob@x.test</address><name>Bob</name></to-item></to>"
+				+ "<x-header><key>X-Client</key><value>C{{ClientNumber}}</value></x-header><body>please send " + tag + "</body></mail></mailformat></xmf>");
+			ElvaTo_XMF gx = new ElvaTo_XMF(_h.Form, xmf);
+			Assert.Equal("OK:", gx.analyze());
+			Assert.StartsWith("OK:", _h.Form.execDlg_p1(new Form1.DLG_p1(_h.Form.dlg_goForm5_byXmf), gx));
+			Form5 f5 = Dialog<Form5>(f => ((TextBox)Field(f, "textBox_subject")).Text == "order " + tag);
+			Assert.StartsWith("OK:", _h.Ui(() => f5.write_mailTxt()));
+			_h.Ui(() => { f5.Close(); return 0; });
+			string got = Exim("order " + tag, 60);
+			Assert.Contains("To: bob@x.test", got);
+			Assert.Contains("X-Client: C" + _h.Form.Util.ClientNumber, got);
+			Assert.Contains("please send " + tag, got);
+		}
+
+		/// <summary>Job B15: the parts of a message/partial mail in the list are joined into the whole mail.</summary>
+		[Fact]
+		public void Split_mail_parts_in_the_list_are_joined()
+		{
+			string tag = Tag();
+			string inner = "From: shop@x.test\r\nSubject: big order " + tag + "\r\nContent-Type: text/plain\r\n\r\nline one\r\nline two\r\nline three\r\n";
+			string[] cut = { inner.Substring(0, 40), inner.Substring(40, 40), inner.Substring(80) };
+			DataSet ds = null;
+			_h.Form.read_xml_dSet(null, 2, ref ds);
+			string first = null;
+			foreach (int n in new[] { 2, 1, 3 }) {
+				string f = MailFile("part" + n + "_" + tag, "From: shop@x.test\r\nTo: renvo@x.test\r\nSubject: big order " + tag + " (" + n + "/3)\r\n"
+					+ "Content-Type: message/partial; id=\"" + tag + "@x.test\"; number=" + n + "; total=3\r\n\r\n" + cut[n - 1]);
+				DataRow row = ds.Tables[0].NewRow();
+				row["source"] = f;
+				row["content-type"] = "message/partial";
+				ds.Tables[0].Rows.Add(row);
+				if (n == 1) first = f;
+			}
+			_h.Ui(() => { _h.Form.MailDataSet = ds; return _h.Form.show_mail(first, -1); });
+			Menu("menu_bunKatsu_Click");
+			string dir = Path.GetDirectoryName(first);
+			string joined = null;
+			RenvoTixHost.WaitFor(() => (joined = Directory.GetFiles(dir, "part1_" + tag + "_joined*").FirstOrDefault()) != null, 20);
+			string all = File.ReadAllText(joined);
+			Assert.Contains("Subject: big order " + tag + "\r\n", all);
+			Assert.Contains("line one\r\nline two\r\nline three", all);
+		}
+
+		/// <summary>Job B16: an encrypted block in the text area is decrypted with the key XML its Key: URL serves, after the user confirms.</summary>
+		[Fact]
+		public void Encrypted_block_is_decrypted_with_the_key_from_its_url()
+		{
+			string tag = Tag();
+			byte[] key = new byte[16], iv = new byte[16];
+			new Random().NextBytes(key); new Random().NextBytes(iv);
+			byte[] enc = new KjCrypt.RijndaelUtil(key, iv).encrypt(Encoding.UTF8.GetBytes("secret meeting " + tag));
+			int port = Suite.Tests.Ssl.SslCerts.FreePort();
+			HttpListener hl = new HttpListener();
+			hl.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			hl.Start();
+			new Thread(() => {
+				try {
+					HttpListenerContext c = hl.GetContext();
+					byte[] b = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><keyInfo><key>" + Convert.ToBase64String(key) + "</key></keyInfo>");
+					c.Response.ContentType = "application/xml";
+					c.Response.OutputStream.Write(b, 0, b.Length);
+					c.Response.Close();
+				} catch { }
+			}) { IsBackground = true }.Start();
+			try {
+				string text = "Dear user,\r\n---\r\nEncryption: Rijndael\r\nKey: http://127.0.0.1:" + port + "/k" + tag + ".xml\r\nIV: " + Convert.ToBase64String(iv)
+					+ "\r\n\r\n" + Convert.ToBase64String(enc) + "\r\n---\r\nbye\r\n";
+				_h.Ui(() => { ((TextBox)Field(_h.Form, "tBox1")).Text = text; return 0; });
+				Menu("menu_decRijn_Click");
+				Click(Dialog<KjMessageBox>(m => m.Text.Contains("Decrypted")), "button1");
+				RenvoTixHost.WaitFor(() => _h.Form.messageAreaText.Contains("secret meeting " + tag), 10);
+				Assert.StartsWith("Dear user,\r\n", _h.Form.messageAreaText);
+				Assert.DoesNotContain("Encryption:", _h.Form.messageAreaText);
+			} finally {
+				hl.Close();
+			}
+		}
+
+		/// <summary>Job B17: the certificates of an S/MIME-signed mail are saved, named by serial number, into the folder chosen.</summary>
+		[Fact]
+		public void Certificates_of_a_signed_mail_are_saved()
+		{
+			var certs = new Suite.Tests.Ssl.SslCerts();
+			string tag = Tag(), body = Path.Combine(certs.Dir, "body.txt"), signedF = Path.Combine(certs.Dir, "signed.eml");
+			File.WriteAllText(body, "signed text " + tag + "\r\n");
+			Suite.Tests.Ssl.SslCerts.Run("smime -sign -in " + body + " -signer " + certs.Cert + " -inkey " + certs.Key
+				+ " -from hana@x.test -to renvo@x.test -subject signed" + tag + " -out " + signedF).WaitForExit();
+			string src = MailFile("sig_" + tag, File.ReadAllText(signedF)); File.Copy(src, "/tmp/h10probe/t.eml", true);
+			string to = Path.Combine(_h.Home, "certs_" + tag);
+			Directory.CreateDirectory(to);
+			_h.Ui(() => _h.Form.show_mail(src, -1));
+			Menu("menu_saveCerts_Click");
+			KjInputForm inp = Dialog<KjInputForm>();
+			inp.Invoke(new Action(() => ((ComboBox[])Field(inp, "combos"))[1].Text = to));
+			Click(inp, "buttonOK");
+			KjMessageBox done = Dialog<KjMessageBox>(m => m.Text.Contains("Certificates Saved"));
+			done.BeginInvoke(new Action(done.Close));
+			string serial = new System.Security.Cryptography.X509Certificates.X509Certificate2(certs.Cert).SerialNumber;
+			Assert.True(File.Exists(Path.Combine(to, serial + ".cer")));
+		}
+
+		/// <summary>Job B14: a mail's zip attachment is unzipped into the folder chosen, after the list of its entries is confirmed.</summary>
+		[Fact]
+		public void Zip_attachment_is_unzipped_into_the_folder_chosen()
+		{
+			string tag = Tag(), zipF = Path.Combine(_h.Home, "z_" + tag + ".zip"), to = Path.Combine(_h.Home, "unz_" + tag);
+			using (var z = new Ionic.Zip.ZipFile()) { z.AddEntry("note.txt", "zipped " + tag); z.Save(zipF); }
+			Directory.CreateDirectory(to);
+			string b = "----b" + tag;
+			string src = MailFile("zip_" + tag, "From: hana@x.test\r\nTo: renvo@x.test\r\nSubject: files\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"" + b + "\"\r\n\r\n"
+				+ "--" + b + "\r\nContent-Type: text/plain\r\n\r\nsee the zip\r\n--" + b + "\r\nContent-Type: application/zip; name=\"files.zip\"\r\n"
+				+ "Content-Transfer-Encoding: base64\r\nContent-Disposition: attachment; filename=\"files.zip\"\r\n\r\n"
+				+ Convert.ToBase64String(File.ReadAllBytes(zipF), Base64FormattingOptions.InsertLineBreaks) + "\r\n--" + b + "--\r\n");
+			_h.Ui(() => _h.Form.show_mail(src, -1));
+			Menu("menu_unzip_Click");
+			Form ask = Dialog<Form>(f => !(f is KjMessageBox) && Buttons(f).Any(x => x.Text == "Yes"));	// MessageBox.Show's
+			ask.Invoke(new Action(() => Buttons(ask).First(x => x.Text == "Yes").PerformClick()));
+			Click(Dialog<KjMessageBox>(m => m.Text.Contains(".zip")), "button1");
+			KjInputForm inp = Dialog<KjInputForm>();
+			inp.Invoke(new Action(() => ((ComboBox[])Field(inp, "combos"))[1].Text = to));
+			Click(inp, "buttonOK");
+			KjMessageBox end = Dialog<KjMessageBox>(m => AllText(m).Contains("展開したファイルの一覧"));
+			string endText = (string)end.Invoke(new Func<string>(() => { string t = string.Join("|", AllText(end)); end.Close(); return t; }));
+			Assert.True(File.Exists(Path.Combine(to, "note.txt")), endText);
+			Assert.Equal("zipped " + tag, File.ReadAllText(Path.Combine(to, "note.txt")));
+		}
+
+		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
+		[Fact]
+		public void Mail_panel_shows_the_mail_in_a_tab()
+		{
+			string tag = Tag();
+			string src = MailFile("mp_" + tag, "From: hana@x.test\r\nTo: renvo@x.test\r\nSubject: panel " + tag + "\r\n\r\npanel body " + tag + "\r\n");
+			_h.Ui(() => _h.Form.show_mail(src, -1));
+			Menu("menu_mailPanel_Click");
+			Form18_mailPanel p = Dialog<Form18_mailPanel>();
+			string shown = _h.Ui(() => string.Join("|", AllText(p)));
+			_h.Ui(() => { p.Close(); return 0; });
+			Assert.Contains("panel " + tag, shown);
+			Assert.Contains("panel body " + tag, shown);
+		}
+
+		static System.Collections.Generic.IEnumerable<Button> Buttons(Control c)
+		{
+			if (c is Button) yield return (Button)c;
+			foreach (Control x in c.Controls) foreach (Button b in Buttons(x)) yield return b;
+		}
+
+		static System.Collections.Generic.IEnumerable<string> AllText(Control c)
+		{
+			yield return c.Text;
+			foreach (Control x in c.Controls) foreach (string s in AllText(x)) yield return s;
+		}
+
+		/// <summary>Job B11, print: the shown mail goes to a PrintDocument; with no printer under Mono the error is reported in the text area.</summary>
+		[Fact]
+		public void Print_reports_what_the_printing_system_answers()
+		{
+			string tag = Tag();
+			string src = MailFile("pr_" + tag, "From: hana@x.test\r\nTo: renvo@x.test\r\nSubject: print " + tag + "\r\n\r\nprint me\r\n");
+			_h.Ui(() => _h.Form.show_mail(src, -1));
+			_h.Ui(() => { _h.Form.menu113_printMail(); return 0; });
+			RenvoTixHost.WaitFor(() => _h.Form.messageAreaText.Contains("[!] print:"), 10);
+		}
+	}
+}
