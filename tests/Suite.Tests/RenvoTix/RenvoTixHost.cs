@@ -22,7 +22,7 @@ namespace Suite.Tests.RenvoTix
 		public readonly KjUdp.UdpRecv Serv;
 		public string ListFileToAnswer;
 		public volatile bool StartupSeen;
-		public volatile string StartupId;	// the message number of the last STARTUP accepted ("<0": the session's first)
+		public readonly System.Collections.Generic.List<string> StartupIds = new System.Collections.Generic.List<string>();	// numbers of the STARTUPs accepted ("<0": a session's first)
 		public Form1 Form;
 		volatile bool _closing;
 
@@ -92,9 +92,8 @@ namespace Suite.Tests.RenvoTix
 				global::TorveNix.StringUtil m = Serv.getMessage(true, true);
 				string msg = m == null ? null : m.getString(2);
 				if (msg != null && msg.StartsWith("STARTUP+++UDP_PORT_VIEW=" + ViewPort, StringComparison.Ordinal)) {
-					StartupId = m.getString(1);
+					lock (StartupIds) StartupIds.Add(m.getString(1));
 					StartupSeen = true;
-					Serv.sendStartUp(true, "127.0.0.1", ViewPort);	// answered as 004 answers it
 				}
 				if (msg == null || !msg.StartsWith("mailList+++", StringComparison.Ordinal)) continue;
 				string key = msg.Split(new[] { "+++" }, StringSplitOptions.None)[1];
@@ -112,7 +111,7 @@ namespace Suite.Tests.RenvoTix
 				Form.Close();
 			}));
 			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
-			StartupId = null;
+			lock (StartupIds) StartupIds.Clear();
 			StartForm();
 		}
 

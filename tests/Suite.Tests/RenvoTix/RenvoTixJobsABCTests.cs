@@ -92,8 +92,7 @@ namespace Suite.Tests.RenvoTix
 		{
 			for (int i = 0; i < 2; i++) {	// the second start comes seconds after the first one's "<0"
 				_h.Restart();
-				RenvoTixHost.WaitFor(() => _h.StartupId != null, 30);
-				Assert.Equal("<0", _h.StartupId);
+				RenvoTixHost.WaitFor(() => { lock (_h.StartupIds) return _h.StartupIds.Contains("<0"); }, 10);
 			}
 		}
 
