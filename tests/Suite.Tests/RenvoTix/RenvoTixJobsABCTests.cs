@@ -192,6 +192,7 @@ namespace Suite.Tests.RenvoTix
 				string f = MailFile("part" + n + "_" + tag, "From: shop@x.test\r\nTo: renvo@x.test\r\nSubject: big order " + tag + " (" + n + "/3)\r\n"
 					+ "Content-Type: message/partial; id=\"" + tag + "@x.test\"; number=" + n + "; total=3\r\n\r\n" + cut[n - 1]);
 				DataRow row = ds.Tables[0].NewRow();
+				row["Num"] = n;
 				row["source"] = f;
 				row["content-type"] = "message/partial";
 				ds.Tables[0].Rows.Add(row);
