@@ -131,6 +131,7 @@ namespace KjFormClassNs
 		string[] _defaultSel = new string[4];
 		StringUtil.cmpMode[] _defaultMode = new StringUtil.cmpMode[4];
 		List<string>[] _items = new List<string>[4];
+		List<int>[] _itemNums = new List<int>[4];	// 各項目の StringUtil 上の番号 (get_selectNindex が返す)
 		List<string>[] _itemsHidden = new List<string>[4];
 		DLG_selectorUserFunc[] _userFunc = new DLG_selectorUserFunc[4];
 		DLG_actionOnPaste[] _onPaste = new DLG_actionOnPaste[4];
@@ -212,6 +213,7 @@ namespace KjFormClassNs
 				this.Controls.Add(browseButtons[i]);
 				this.Controls.Add(userButtons[i]);
 				_items[i] = new List<string>();
+				_itemNums[i] = new List<int>();
 				_itemsHidden[i] = new List<string>();
 				_rangeMin[i] = int.MinValue;
 				_rangeMax[i] = int.MaxValue;
@@ -269,10 +271,11 @@ namespace KjFormClassNs
 			_used[idx] = true;
 			labels[idx].Text = label;
 			_items[idx].Clear();
+			_itemNums[idx].Clear();
 			combos[idx].Items.Clear();
 			if (items != null)
 			{
-				foreach (string s in toList(items))
+				foreach (string s in toList(items, _itemNums[idx]))
 				{
 					_items[idx].Add(s);
 					combos[idx].Items.Add(s ?? "");
@@ -927,9 +930,9 @@ namespace KjFormClassNs
 
 		int indexOf(int i, string v)
 		{
-			if (combos[i].SelectedIndex >= 0 && combos[i].Text == combos[i].Items[combos[i].SelectedIndex].ToString())
-				return _items[i].IndexOf(combos[i].Text);
-			return _items[i].IndexOf(v);
+			int k = combos[i].SelectedIndex >= 0 && combos[i].Text == combos[i].Items[combos[i].SelectedIndex].ToString()
+				? _items[i].IndexOf(combos[i].Text) : _items[i].IndexOf(v);
+			return k < 0 ? -1 : _itemNums[i][k];
 		}
 
 		/// <summary>OK ボタン. 検査に通らなければ閉じません.</summary>
@@ -1042,7 +1045,7 @@ namespace KjFormClassNs
 			if (_env != null) _env.execWebApp(page);
 		}
 
-		static List<string> toList(StringUtil su)
+		static List<string> toList(StringUtil su, List<int> nums = null)
 		{
 			List<string> list = new List<string>();
 			StringUtil cur = su;
@@ -1051,10 +1054,11 @@ namespace KjFormClassNs
 			while (cur != null)
 			{
 				StringUtil chk = null;
-				cur.fetchNext(ref li, ref s, ref chk);
+				int n = cur.fetchNext(ref li, ref s, ref chk);
 				if (chk == null) break;
 				cur = chk;
 				list.Add(s);
+				if (nums != null) nums.Add(n);
 			}
 			return list;
 		}

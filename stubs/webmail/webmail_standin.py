@@ -1,12 +1,15 @@
 #!/usr/bin/env python3
-# Stand-in for the webmail sites that 005 RenvoTix's mixi, Hotmail and Gmail checkers read (their
-# pages can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points RenvoTix at
-# it) answering mixi.jp, login.live.com/mail.live.com and mail.google.com/www.google.com (HTTPS by
-# CONNECT, TLS 1.0 on a certificate made with openssl) with a login form, a session cookie for the
-# accounts of the data file, and the inbox list table built from that file's messages (read again
-# on every request, so a line added there is a new mail); Gmail also shows a message's page.
+# Stand-in for the webmail sites that 005 RenvoTix's mixi, Hotmail, Gmail and Yahoo! checkers read
+# (their pages can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points
+# RenvoTix at it) answering mixi.jp, login.live.com/mail.live.com, mail.google.com/www.google.com and
+# login/mail/www.yahoo.co.jp (HTTPS by CONNECT, TLS 1.0 on a certificate made with openssl) with a
+# login form, a session cookie for the accounts of the data file, and the inbox list table built from
+# that file's messages (read again on every request, so a line added there is a new mail); Gmail and
+# Yahoo! also show a message's page. Yahoo!'s login form takes the .albatross token its page's
+# script sets; its top page has the "メールの確認" form only while the inbox holds mail, and its list
+# links the newest mail as "showMessage?" (the message page without a mid shows the newest).
 # Usage: webmail_standin.py <port> <data file>; data lines: "account SITE USER PASSWORD" and
-# "mail SITE USER FROM SUBJECT..." with SITE mixi, hotmail or gmail.
+# "mail SITE USER FROM SUBJECT..." with SITE mixi, hotmail, gmail or yahoo.
 import html, os, secrets, ssl, subprocess, sys, tempfile, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -19,6 +22,7 @@ SITES = {  # host -> site, login path, inbox path, user field, password field, l
 INBOX = {"mixi": "http://mixi.jp/list_message.pl", "hotmail": "http://mail.live.com/mail/InboxLight.aspx"}
 GMAIL_BASE = "http://mail.google.com/mail/h/1/"
 sessions = {}  # cookie value -> (site, user)
+albatross = set()  # tokens the Yahoo! login pages handed out
 
 def data():
     acc, mails = {}, []
@@ -42,6 +46,7 @@ class Proxy(BaseHTTPRequestHandler):
         u = urllib.parse.urlsplit(self.path)
         host = u.hostname or self.headers.get("Host", "").split(":")[0]
         if host in ("mail.google.com", "www.google.com"): return self.gmail(u, body)
+        if host in ("login.yahoo.co.jp", "mail.yahoo.co.jp", "www.yahoo.co.jp"): return self.yahoo(host, u, body)
         if host not in SITES: return self.send(404, "no such site")
         site, login, inbox, uf, pf, cls = SITES[host]
         cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
@@ -92,6 +97,44 @@ class Proxy(BaseHTTPRequestHandler):
                            for i, m in reversed(mails))
             return self.send(200, head + "<table class=\"th\">" + rows + "</table></body></html>")
         return self.send(200, head + "Gmail</body></html>")
+
+    def yahoo(self, host, u, body):
+        cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
+        who = sessions.get(cookie.get("wmsess"))
+        if host == "login.yahoo.co.jp" and u.path == "/config/login" and body is not None:
+            f = urllib.parse.parse_qs(body)
+            user, pw, tok = f.get("login", [""])[0], f.get("passwd", [""])[0], f.get(".albatross", [""])[0]
+            if tok in albatross and data()[0].get(("yahoo", user)) == pw:
+                albatross.discard(tok)
+                s = secrets.token_hex(8)
+                sessions[s] = ("yahoo", user)
+                return self.send(302, "", [("Location", f.get(".done", ["http://mail.yahoo.co.jp/"])[0]), ("Set-Cookie", "wmsess=" + s + "; path=/; domain=.yahoo.co.jp")])
+        if host == "login.yahoo.co.jp":
+            tok = secrets.token_hex(8)
+            albatross.add(tok)
+            return self.send(200, "<html><head><title>Yahoo! JAPAN - ログイン</title></head><body><form name=\"login_form\" method=\"post\" action=\"https://login.yahoo.co.jp/config/login?\">"
+                             "<input type=\"hidden\" name=\".src\" value=\"\"><input type=\"hidden\" name=\".done\" value=\"\"><input type=\"hidden\" name=\".albatross\" value=\"\">"
+                             "<input type=\"hidden\" name=\".nojs\" value=\"1\"><input type=\"text\" name=\"login\"><input type=\"password\" name=\"passwd\"></form>"
+                             "<script>document.getElementsByName(\".albatross\")[0].value = \"" + tok + "\";</script></body></html>")
+        if host == "www.yahoo.co.jp":
+            if u.path == "/r/ma": return self.send(302, "", [("Location", "http://mail.yahoo.co.jp/")])
+            return self.send(200, "<html><head><title>Yahoo! JAPAN</title></head><body>Yahoo! JAPAN</body></html>")
+        if who is None or who[0] != "yahoo":
+            return self.send(302, "", [("Location", "https://login.yahoo.co.jp/config/login_verify2?.src=ym")])
+        mails = [(i, m) for i, m in enumerate(data()[1]) if m[0] == "yahoo" and m[1] == who[1]]
+        q = urllib.parse.parse_qs(u.query)
+        if u.path in ("", "/"):
+            button = "<input type=\"submit\" value=\"メールの確認\">" if mails else "<button type=\"submit\">メールの確認</button>"
+            return self.send(200, "<html><body><form method=\"get\" action=\"/ym/ShowFolder\"><input type=\"hidden\" name=\"fid\" value=\"Inbox\">" + button + "</form></body></html>")
+        if u.path == "/ym/ShowFolder":
+            rows = "".join("<tr><td><input type=\"checkbox\" name=\"mid\" value=\"" + str(i) + "\"></td><td>" + html.escape(m[2]) + "</td><td><div><h2><a href=\"showMessage?"
+                           + ("" if k == 0 else "mid=" + str(i)) + "\">" + html.escape(m[3]) + "</a></h2></div></td></tr>" for k, (i, m) in enumerate(reversed(mails)))
+            inner = ("<input type=\"submit\" value=\"選択したメールを移動\"><table class=\"tbldata\">" + rows + "</table>") if mails else "<p>受信箱フォルダにメールはありません。</p>"
+            return self.send(200, "<html><body><div id=\"yui-main\"><div id=\"container\"><form method=\"post\" action=\"/ym/MoveMessages\">" + inner + "</form></div></div></body></html>")
+        if u.path == "/ym/showMessage":
+            m = [m for i, m in mails if str(i) == q.get("mid", [""])[0]] or [m for i, m in mails[-1:]]
+            return self.send(200, "<html><body>" + ("<div class=\"plainMail\">From: " + html.escape(m[0][2]) + "<br>" + html.escape(m[0][3]) + "</div>" if m else "") + "</body></html>")
+        self.send(404, "not found")
 
     def do_CONNECT(self):
         self.send_response(200)

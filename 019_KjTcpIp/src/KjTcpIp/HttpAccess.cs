@@ -425,12 +425,12 @@ namespace KjTcpIp
 			}
 		}
 
-		// maxAgeSec より古いものは読まない(maxAgeSec&lt;=0 は全部)。ファイルが無ければ空の jar
+		// maxAgeSec より古いものは読まない(maxAgeSec&lt;=0 は全部)。ファイルが無いか読めるものが無ければ null
 		public static TripleStr loadCookie(string fname, int maxAgeSec)
 		{
 			TripleStr jar = new TripleStr(0);
 			try {
-				if (!File.Exists(fname)) return jar;
+				if (!File.Exists(fname)) return null;
 				foreach (string line in File.ReadAllLines(fname)) {
 					string[] f = line.Split('\t');
 					long t;
@@ -440,7 +440,7 @@ namespace KjTcpIp
 				}
 			} catch {
 			}
-			return jar;
+			return jar.Length > 0 ? jar : null;	// null: nothing stored that is young enough (005's Yahoo! checker logs in again)
 		}
 		#endregion
 

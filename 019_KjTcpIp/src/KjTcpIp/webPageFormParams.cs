@@ -287,16 +287,13 @@ namespace KjTcpIp
 			return html.Substring(sPos, ePos - sPos);
 		}
 
-		/// <summary>合うタグを 1 つ(終了タグがあればその中身ごと)消した html。無ければ null。</summary>
+		/// <summary>合う開始タグを 1 つ消した html (中身と終了タグは残る: 005 の Yahoo! 一覧はその "&lt;/a&gt;&lt;/h2&gt;" の前に挿入する)。無ければ null。</summary>
 		public static string deleteTag(string html, int pos, string tag, string attrName, string val, StringUtil.cmpMode mode)
 		{
 			SSSutil a;
 			int s = findTagByAttribute(html, pos, tag, attrName, val, mode, out a);
 			if (s < 0) return null;
-			int gt = html.IndexOf('>', s);
-			int e = findEndTag(html, s, tag);
-			int end = e >= 0 && html[gt - 1] != '/' ? html.IndexOf('>', e) + 1 : gt + 1;
-			return html.Substring(0, s) + html.Substring(end);
+			return html.Substring(0, s) + html.Substring(html.IndexOf('>', s) + 1);
 		}
 		#endregion
 	}

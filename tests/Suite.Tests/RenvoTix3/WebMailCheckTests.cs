@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Reflection;
+using KjFormClassNs;
+using RenvoTix;
+using Suite.Tests.RenvoTix;
+using Xunit;
+
+namespace Suite.Tests.RenvoTix3
+{
+	/// <summary>Job E44: the webmail checks, from the window's menu, against the webmail stand-in.</summary>
+	[Collection("RenvoTix")]
+	public class WebMailCheckTests
+	{
+		readonly RenvoTixHost _h;
+		public WebMailCheckTests(RenvoTixHost h) { _h = h; }
+
+		/// <summary>
+		/// A Yahoo! entry added from the menu is checked by "Webメール チェック": the checker logs in
+		/// (HTTPS, the page's .albatross token), follows "メールの確認" to the inbox list and writes a
+		/// notice page with the newest mail's text; the same newest mail gives no notice, a new one does.
+		/// </summary>
+		[Fact]
+		public void Yahoo_entry_from_the_menu_notices_only_a_new_latest_mail()
+		{
+			int port = Suite.Tests.Misc.MiscRepo.FreePort();
+			string dataFile = Path.Combine(_h.Home, "yahoo_data.txt");
+			File.WriteAllText(dataFile, "account yahoo taro pw5\nmail yahoo taro bob hello from yahoo\n");
+			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
+				{ UseShellExecute = false, RedirectStandardOutput = true });
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			object mgr = typeof(Form1).GetField("WebMail", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(_h.Form);
+			try {
+				p.StandardOutput.ReadLine();
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
+				Ui.Menu(_h, "プロキシ", "Webメール 追加");
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), "yahoo1", "Y-Type", "taro");
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("(taro)")), "pw5", "10", "OFF");
+				KjMessageBox mb = Ui.WaitForm<KjMessageBox>(_h, f => f.Text.Contains("Add Entry"));
+				_h.Ui(() => { mb.Close(); return 0; });
+
+				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { 3, "taro" });
+				System.Threading.Thread.Sleep(1500);	// the new entry is due from the next second on
+				Ui.Menu(_h, "プロキシ", "Webメール チェック");
+				RenvoTixHost.WaitFor(() => File.Exists(inf) && File.ReadAllText(inf).Contains("hello from yahoo"), 60);
+				Assert.Contains("bob", File.ReadAllText(inf));
+
+				Type ct = typeof(Form1).Assembly.GetType("RenvoTix.webMailCk_yah");
+				object ck = Activator.CreateInstance(ct, mgr, "yahoo1", "taro", "pw5");
+				MethodInfo exec = ct.GetMethod("exec");
+				File.WriteAllText(inf, "seen");
+				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));	// the same newest mail: no new page
+				Assert.Equal("seen", File.ReadAllText(inf));
+				File.AppendAllText(dataFile, "mail yahoo taro carol second yahoo\n");
+				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));
+				Assert.Contains("second yahoo", File.ReadAllText(inf));
+			}
+			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { 3, "taro" }); _h.Form.PROXY = keep; p.Kill(); }
+		}
+	}
+}
