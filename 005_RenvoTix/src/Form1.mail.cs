@@ -15,6 +15,18 @@ namespace RenvoTix
 			"content-type", "recv-ymd", "recv-hms", "recv-ticks", "to-addr", "size", "mark1", "flag",
 			"reFwd", "recvIpList" };
 
+		/// <summary>The receipt's Message-ID kept with the sent mail its Original-Message-ID names (ElvaTo_DispoNotif).</summary>
+		private bool record_dispoNotif(MailAnalyze ma)
+		{
+			string s = ma.get_1stBlockContents("message/disposition-notification", true);
+			int i = s == null ? -1 : s.IndexOf("Original-Message-ID:", StringComparison.OrdinalIgnoreCase);
+			if (i < 0) return false;
+			string id = s.Substring(i + 20).Split('\r', '\n')[0].Trim();
+			bool ok = _SendId.setDispoNotif(id, ma.MessageId);
+			log("[record_dispoNotif] " + id + " <- " + ma.MessageId + " " + ok);
+			return ok;
+		}
+
 		/// <summary>
 		/// mode 2: an empty mail list (the columns the list files hold); mode 1: the list file
 		/// read into it, rows numbered in file order.

@@ -55,6 +55,8 @@ namespace RenvoTix
 			// a reply to a mail sent from here (its Message-ID is in sendId) accepting an autosend request
 			bool yellow;
 			if (ElvaTo_autoSend.isAutosendAccept(MyAddressInf.get_ToCcBccString(ma, null, null, out yellow), ma.get_subject(""))) AutoSend.inquireAutosend_byThread(ma);
+			// a read receipt (disposition notification) of a mail sent from here: recorded against its Message-ID
+			if (ma.get_headerStr("Content-Type", "report-type", true) == "disposition-notification") record_dispoNotif(ma);
 			string[] from = ma.get_From(false, "", "");
 			tBox1.Text = "From: " + from[1] + " <" + from[0] + ">\r\nTo: " + ma.get_toAddress("") + "\r\nSubject: "
 				+ ma.get_subject("") + "\r\nDate: " + ma.get_headerStr("date", null, false) + "\r\n\r\n"

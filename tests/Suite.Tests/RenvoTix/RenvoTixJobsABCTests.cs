@@ -139,6 +139,32 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
+		/// <summary>Job C22: a read receipt that comes back for a mail sent from here is kept, when shown, with that mail's Message-ID.</summary>
+		[Fact]
+		public void Returned_read_receipt_is_recorded_against_the_sent_id()
+		{
+			Form1 f = _h.Form;
+			string tag = Tag();
+			Assert.StartsWith("OK:", _h.Ui(() => {
+				Form5 f5 = new Form5(f, Form5.Mode.New, null);
+				((TextBox)Field(f5, "textBox_to")).Text = "hana@x.test";
+				((TextBox)Field(f5, "textBox_subject")).Text = "confirm me " + tag;
+				return f5.write_mailTxt();
+			}));
+			string sent = Exim("confirm me " + tag, 60);
+			string mid = sent.Split('\n').First(l => l.StartsWith("Message-ID:", StringComparison.OrdinalIgnoreCase)).Substring(11).Trim();
+			string b = "----r" + tag;
+			string rcpt = MailFile("mdn_" + tag, "From: hana@x.test\r\nTo: renvo@x.test\r\nSubject: Return Receipt (displayed) - confirm me " + tag
+				+ "\r\nMessage-ID: <mdn" + tag + "@x.test>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/report; report-type=disposition-notification; boundary=\"" + b + "\"\r\n\r\n"
+				+ "--" + b + "\r\nContent-Type: text/plain\r\n\r\nThe mail was displayed.\r\n--" + b + "\r\nContent-Type: message/disposition-notification\r\n\r\n"
+				+ "Final-Recipient: rfc822;hana@x.test\r\nOriginal-Message-ID: " + mid + "\r\nDisposition: manual-action/MDN-sent-manually; displayed\r\n--" + b + "--\r\n");
+			Assert.True(_h.Ui(() => f.show_mail(rcpt, -1)));
+			object[] ar = null;
+			var info = (global::TorveNix.TripleStr)Field(f._SendId, "_info");
+			Assert.NotEqual(info.NullIndex, info.getIndexAndMembers_byTypeA(mid, ref ar));
+			Assert.Equal("<mdn" + tag + "@x.test>", ar[2]);
+		}
+
 		/// <summary>Job C21: a read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
 		[Fact]
 		public void Read_receipt_goes_out_through_the_server_chosen_in_Form6()
@@ -252,7 +278,7 @@ namespace Suite.Tests.RenvoTix
 			File.WriteAllText(body, "signed text " + tag + "\r\n");
 			Suite.Tests.Ssl.SslCerts.Run("smime -sign -in " + body + " -signer " + certs.Cert + " -inkey " + certs.Key
 				+ " -from hana@x.test -to renvo@x.test -subject signed" + tag + " -out " + signedF).WaitForExit();
-			string src = MailFile("sig_" + tag, File.ReadAllText(signedF)); File.Copy(src, "/tmp/h10probe/t.eml", true);
+			string src = MailFile("sig_" + tag, File.ReadAllText(signedF));
 			string to = Path.Combine(_h.Home, "certs_" + tag);
 			Directory.CreateDirectory(to);
 			_h.Ui(() => _h.Form.show_mail(src, -1));
