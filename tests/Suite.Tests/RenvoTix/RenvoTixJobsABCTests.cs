@@ -165,6 +165,30 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal("<mdn" + tag + "@x.test>", ar[2]);
 		}
 
+		/// <summary>Job C22, 自動送信の解除: the address the user moves up in the KjMultiSelectForm leaves the autosend list, the other stays.</summary>
+		[Fact]
+		public void Autosend_address_moved_up_leaves_the_list()
+		{
+			string tag = Tag(), gone = "a" + tag + "@x.test", kept = "b" + tag + "@x.test";
+			FieldInfo fl = typeof(ElvaTo_autoSend).GetField("_list", BindingFlags.Instance | BindingFlags.NonPublic);
+			_h.Ui(() => {
+				if (fl.GetValue(_h.Form.AutoSend) == null) fl.SetValue(_h.Form.AutoSend, new global::TorveNix.StringUtil());
+				var l = (global::TorveNix.StringUtil)fl.GetValue(_h.Form.AutoSend);
+				l.add_wM(gone); l.add_wM(kept);
+				return 0;
+			});
+			Menu("menu143_autoSend_Click");
+			KjFormMultiSelectNs.KjMultiSelectForm ms = Dialog<KjFormMultiSelectNs.KjMultiSelectForm>();
+			ms.Invoke(new Action(() => {
+				ListBox lower = (ListBox)Field(ms, "listLower");
+				lower.SelectedIndex = lower.Items.IndexOf(gone);
+				((Button)Field(ms, "button2")).PerformClick();
+			}));
+			Click(ms, "buttonOK");
+			RenvoTixHost.WaitFor(() => !_h.Form.AutoSend.isListed(gone), 10);
+			Assert.True(_h.Form.AutoSend.isListed(kept));
+		}
+
 		/// <summary>Job C21: a read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
 		[Fact]
 		public void Read_receipt_goes_out_through_the_server_chosen_in_Form6()
