@@ -189,6 +189,22 @@ namespace Suite.Tests.RenvoTix
 			Assert.True(_h.Form.AutoSend.isListed(kept));
 		}
 
+		/// <summary>Job C22, PGP パスフレーズ: the passphrase of the first my.address is asked once, kept for the time chosen, and handed on again from the cache without asking.</summary>
+		[Fact]
+		public void Pgp_passphrase_is_asked_once_and_reused_from_the_cache()
+		{
+			string user = "renvo@x.test", pass = "pp " + Tag();
+			RenvoTix_pgp pgp = _h.Form._PGPusers;
+			Menu("menu_pgp_Click");
+			KjInputForm inp = Dialog<KjInputForm>();
+			inp.Invoke(new Action(() => { ComboBox[] c = (ComboBox[])Field(inp, "combos"); c[1].Text = pass; c[2].SelectedIndex = 2; }));	// 5 minutes
+			Click(inp, "buttonOK");
+			RenvoTixHost.WaitFor(() => pgp.use_passw(user) == pass, 10);
+			Assert.InRange(pgp.getLifetime(user), 2, 300);
+			Menu("menu_pgp_Click");	// no dialog now: the cached passphrase is queued again
+			RenvoTixHost.WaitFor(() => pgp.use_passw(user) == pass, 10);
+		}
+
 		/// <summary>Job C21: a read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
 		[Fact]
 		public void Read_receipt_goes_out_through_the_server_chosen_in_Form6()
