@@ -531,12 +531,12 @@ namespace RenvoTix
                 return;
             }
 
-            if (sample.Divide("(base=http://", null))
+            if (sample.Divide("(base=//", null))
             {
                 String      former  = sample.DivFormer;
                 sample.useLatter();
                 sample.Trim(null, new char[] { ' ', '\t', ')', '\u3000' });
-                this.hdt_cmAnLnkX2(former, sample.String, directPush);
+                this.hdt_cmAnLnkX2(former, "http://" + sample.String, directPush);
                 return;
             }
 

@@ -27,6 +27,8 @@ namespace Suite.Tests.RenvoTix3
 		public readonly List<string> Hits = new List<string>();
 		public RenvoTixHost H;
 		public string Ctrl, FtpFile;
+		/// <summary>A fetched mail whose subject holds it is copied by the account's pop3.copyDirect rules (a folder that is missing, then HOME/copied with HOME/caution.macro).</summary>
+		public readonly string CautionKey = "renvo-caution-" + Guid.NewGuid().ToString("N");
 
 		public static string Rss(string title)
 		{
@@ -58,7 +60,8 @@ namespace Suite.Tests.RenvoTix3
 			File.WriteAllText(Path.Combine(Ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
 			// the account's own mailbox (the window's other tests name svcuser, whose messages others delete), left on the server
 			string pop3cfg = Path.Combine(h.Home, "mail1", "pop3.cfg");
-			File.WriteAllText(pop3cfg, File.ReadAllText(pop3cfg).Replace("pop3.user: svcuser", "pop3.user: renvouser") + "pop3.deleteMail: no\n");
+			File.WriteAllText(pop3cfg, File.ReadAllText(pop3cfg).Replace("pop3.user: svcuser", "pop3.user: renvouser") + "pop3.deleteMail: no\n"
+				+ "pop3.copyDirect: <i>" + CautionKey + "☯*s☯" + h.Home + "/no/such/dir☯None</i><i>" + CautionKey + "☯*s☯" + h.Home + "/copied☯" + h.Home + "/caution.macro</i>\n");
 			File.WriteAllText(Path.Combine(Ctrl, "allowLink.txt"), "UTF-8\r\n# links AntiLink keeps\r\n");	// the window's AntiLink list
 			File.WriteAllText(Path.Combine(Ctrl, "antiAd.txt"), "* /ads/ +\n");
 			File.WriteAllBytes(Path.Combine(Ctrl, "antiAd.gif"), Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"));

@@ -10,7 +10,7 @@ namespace Suite.Tests.RenvoTix3
 {
 	/// <summary>Jobs E of RenvoTix, each from the window's menu handler, against the real ElvaTo service.</summary>
 	[Collection("RenvoTix")]
-	public class RenvoTixServiceJobsTests : IClassFixture<RealService>
+	public partial class RenvoTixServiceJobsTests : IClassFixture<RealService>
 	{
 		readonly RenvoTixHost _h;
 		readonly RealService _s;
