@@ -981,8 +981,7 @@ namespace KjFormClassNs
 		private void KjInputForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			if (_locationKey != null) _locations[_locationKey] = this.Location;
-			// Mono closes a modal dialog as soon as OK sets DialogResult, before buttonOK_Click ends it
-			if (!_ended) endDialog(makeArgs(this.DialogResult == DialogResult.OK));
+			if (!_ended) endDialog(makeArgs(false));
 		}
 
 		void endDialog(InputEndEventArgs ev)
