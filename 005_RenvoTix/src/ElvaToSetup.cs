@@ -885,7 +885,7 @@ if(log) ayumiLog(funcName + " newBaseDir=" + newBaseDir);
 
 		  //watcher起動
 		  _urlDirWatcher = new System.IO.FileSystemWatcher();
-		  _urlDirWatcher.Path = _urlDirWatcher_dir; 
+		  _urlDirWatcher.Path = _urlDirWatcher_dir.Replace('\\', '/');	// the watcher takes no \ separators under Mono
 		  _urlDirWatcher.NotifyFilter = 
 				System.IO.NotifyFilters.FileName
 				|System.IO.NotifyFilters.DirectoryName

@@ -329,7 +329,7 @@ namespace RenvoTix
 
 		public void launch_internetShortcut(string file, bool deleteAfter, bool background)
 		{
-			string url = new WindowsUrlFile(file).get_value(WindowsUrlFile.InternetShortcut, "URL");
+			string url = new WindowsUrlFile(file).URL();
 			if (url != null) shortCut.hdt_urlBrowserPush(!background, url);
 			if (deleteAfter) KjFile.Delete(file);
 		}

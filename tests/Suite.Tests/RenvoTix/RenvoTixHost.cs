@@ -55,6 +55,8 @@ namespace Suite.Tests.RenvoTix
 			// ELVATO_HOME.cfg in the profile folder (XDG_CONFIG_HOME under Mono)
 			if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
 				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+			if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") == null)	// the folder of .url files it watches, its own
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
 			string cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine");
 			Directory.CreateDirectory(cfgDir);
 			File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");

@@ -358,6 +358,27 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal("zipped " + tag, File.ReadAllText(Path.Combine(to, "note.txt")));
 		}
 
+		/// <summary>Job A4: an Internet shortcut dropped into the url folder while the window runs is opened (AntiLink fetches it) and removed.</summary>
+		[Fact]
+		public void Url_file_dropped_into_the_url_folder_is_opened()
+		{
+			string tag = Tag(), f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LORROFEN", "Proserpine", "url", tag + ".url");
+			int port = Suite.Tests.Ssl.SslCerts.FreePort();
+			HttpListener hl = new HttpListener();
+			hl.Prefixes.Add("http://127.0.0.1:" + port + "/");
+			hl.Start();
+			File.WriteAllText(Path.Combine(_h.Home, "ctrl", "allowLink.txt"), "UTF-8\r\n");	// AntiLink's list (README)
+			try {
+				IAsyncResult got = hl.BeginGetContext(null, null);
+				File.WriteAllText(f, "[InternetShortcut]\r\nURL=http://127.0.0.1:" + port + "/u" + tag + ".html\r\n");
+				Assert.True(got.AsyncWaitHandle.WaitOne(30000), _h.Form.messageAreaText);
+				Assert.Equal("/u" + tag + ".html", hl.EndGetContext(got).Request.RawUrl);
+				RenvoTixHost.WaitFor(() => !File.Exists(f), 10);
+			} finally {
+				hl.Close();
+			}
+		}
+
 		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
 		[Fact]
 		public void Mail_panel_shows_the_mail_in_a_tab()
