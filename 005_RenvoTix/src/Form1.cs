@@ -222,8 +222,24 @@ namespace RenvoTix
 			if (_SMTP != null) _SMTP.set_terminate();
 			if (AutoSend != null) AutoSend.Close();
 			if (_SendId != null) _SendId.save_sendIdInfo();
+			if (menu_exitOption_changeDir.Checked || menu_exitOption_createDir.Checked) exitOption_baseDir();
 			if (Udp != null) Udp.UdpRecv_th_Exit();
 			_trasher.Dispose();
+		}
+
+		/// <summary>
+		/// The exit options of ファイル→データフォルダを移動/新規作成 (Form1_exitOption): ELVATO_HOME.cfg is
+		/// put aside as .bak, so the next start asks for the data folder (ElvaToSetup.get_ELVATO_HOME);
+		/// with ExitOption_prepareZip the setting zips unpacked before (*.zip.bak) are put back, and the
+		/// next start unpacks them into that folder (unzipProserpineFiles).
+		/// </summary>
+		private void exitOption_baseDir()
+		{
+			string cfg = ViewUtil.UserAppDataDir + @"\ELVATO_HOME.cfg";
+			KjFile.Rename(cfg, cfg + ".bak", true);
+			if (!ExitOption_prepareZip) return;
+			StringUtil zips = KjDir.get_fileList(ViewUtil.UserAppDataDir, "*.zip.bak", -1);
+			for (string z; (z = zips.getTop(true)) != null; ) KjFile.Rename(z, z.Substring(0, z.Length - 4), true);
 		}
 
 		public string execDlg_p1(DLG_p1 mDLG, object p1)

@@ -105,14 +105,15 @@ namespace Suite.Tests.RenvoTix
 
 		public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
 
-		/// <summary>The window closed and started again (its UDP port free again first), as a user restarts it.</summary>
-		public void Restart()
+		/// <summary>The window closed and started again (its UDP port free again first, then whileClosed run), as a user restarts it.</summary>
+		public void Restart(Action whileClosed = null)
 		{
 			Form.Invoke(new Action(() => {
 				foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form) o.Close();	// dialogs left open
 				Form.Close();
 			}));
 			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
+			if (whileClosed != null) whileClosed();
 			lock (StartupIds) StartupIds.Clear();
 			StartForm();
 		}

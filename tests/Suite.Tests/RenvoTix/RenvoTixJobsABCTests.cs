@@ -379,6 +379,25 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
+		/// <summary>Job A5: データフォルダを新規作成 shows its help; at exit ELVATO_HOME.cfg is put aside (the next start asks for the folder) and the setting zips are put back to be unpacked there.</summary>
+		[Fact]
+		public void New_data_folder_option_is_carried_out_at_exit()
+		{
+			string prof = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine"), cfg = Path.Combine(prof, "ELVATO_HOME.cfg");
+			Directory.CreateDirectory(Path.Combine(_h.Home, "help"));
+			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "help", "elvato_home_createBase.txt"), Path.Combine(_h.Home, "help", "elvato_home_createBase.txt"), true);
+			File.WriteAllText(Path.Combine(prof, "config.zip.bak"), "unpacked before");
+			Menu("menu_exitOption_Click");	// no sender: the 新規作成 item
+			PopupMessage help = Dialog<PopupMessage>(p => AllText(p).Any(t => t.Contains("ELVATO_HOME.cfg")));
+			help.BeginInvoke(new Action(help.Close));
+			_h.Restart(() => {
+				Assert.False(File.Exists(cfg));
+				Assert.True(File.Exists(Path.Combine(prof, "config.zip")));
+				File.Delete(Path.Combine(prof, "config.zip"));
+				File.Move(cfg + ".bak", cfg);
+			});
+		}
+
 		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
 		[Fact]
 		public void Mail_panel_shows_the_mail_in_a_tab()
