@@ -1473,11 +1473,6 @@ namespace RenvoTix
 					string f = kdt.get_contentsStr( 0, num, "reFwd", "" );
 					long   size = kdt.get_contentsLong( 0,num, "size", 0 );
 
-					// Local paths are lowercased so that comparisons with lowercased paths
-					// elsewhere match. IMAP4 ids, which start with ",::;", keep their case.
-					if( s.StartsWith( ",::;" ) == false )
-						s = s.ToLower();
-
 					sources.putNS_nM( key, s, f, size.ToString() );
 					cnt ++;
 				}else{
@@ -1695,7 +1690,7 @@ namespace RenvoTix
 					// Source and destination are the same. Only a trash move does anything here:
 					// the row is removed, and the file is deleted when PopImapMailDelete_regIt
 					// returns -3.
-					if( lower.Equals( src ) ){
+					if( lower.Equals( src.ToLower() ) ){
 						if( trashMode ){
 							int poppo = _form1.PopImapMailDelete_regIt( src );
 							if( poppo == -3 )

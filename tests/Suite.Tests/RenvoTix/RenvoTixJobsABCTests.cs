@@ -398,6 +398,42 @@ namespace Suite.Tests.RenvoTix
 			});
 		}
 
+		/// <summary>A mail file in mail1's fileDir (a path with capitals), shown alone in the window's list, its row current.</summary>
+		string ListedMail(string name)
+		{
+			string src = MailFile(name, "From: hana@x.test\r\nSubject: " + name + "\r\n\r\nx\r\n"), list = Path.Combine(_h.Home, name + ".xml");
+			File.WriteAllText(list, "<mailList><mail><subject>" + name + "</subject><source>" + src + "</source><size>10</size></mail></mailList>");
+			_h.Ui(() => {
+				_h.Form.ServConfig = _h.Form.Util.get_serverConfig("mail1");
+				DataSet ds = null;
+				_h.Form.read_xml_dSet(list, 1, ref ds);
+				return typeof(Form1).GetMethod("dlg_showMailList", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_h.Form, new object[] { ds });
+			});
+			return src;
+		}
+
+		/// <summary>Job B10, メール → 削除: the selected mail's file is deleted.</summary>
+		[Fact]
+		public void Deleted_mail_leaves_its_folder()
+		{
+			string src = ListedMail("Del_" + Tag());
+			Menu("menu_delete_Click");
+			RenvoTixHost.WaitFor(() => !File.Exists(src), 10);
+		}
+
+		/// <summary>Job B10, メール → 移動: the selected mail's file goes to the folder chosen in the folder dialog.</summary>
+		[Fact]
+		public void Moved_mail_goes_to_the_folder_chosen()
+		{
+			string src = ListedMail("Mov_" + Tag()), to = Path.Combine(_h.Home, "Moved_" + Tag());
+			Directory.CreateDirectory(to);
+			Menu("menu_move_Click");
+			Form fd = Dialog<Form>(f => Field(f, "owner") is FolderBrowserDialog);	// Mono's dialog form
+			fd.Invoke(new Action(() => { var d = (FolderBrowserDialog)Field(fd, "owner"); d.SelectedPath = to; ((Button)Field(d, "okButton")).PerformClick(); }));
+			RenvoTixHost.WaitFor(() => File.Exists(Path.Combine(to, Path.GetFileName(src))), 10);
+			Assert.False(File.Exists(src));
+		}
+
 		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
 		[Fact]
 		public void Mail_panel_shows_the_mail_in_a_tab()
