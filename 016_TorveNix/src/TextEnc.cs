@@ -17,15 +17,21 @@ public static class TextEnc{
     Style_KJS=1,
   }
 
-  /// Charsets offered for choice (IANA names).
+  /// Charsets offered for choice, as KjSelectForm reads its rows: label, value (IANA name), comment.
   public static readonly string[] IANAcharSetTable={
-    "UTF-8", "Shift_JIS", "EUC-JP", "ISO-2022-JP", "US-ASCII", "ISO-8859-1",
+    "UTF-8", "UTF-8", "Unicode",  "Shift_JIS", "Shift_JIS", "日本語",
+    "EUC-JP", "EUC-JP", "日本語 (UNIX)",  "ISO-2022-JP", "ISO-2022-JP", "日本語 (JIS)",
+    "US-ASCII", "US-ASCII", "英数字",  "ISO-8859-1", "ISO-8859-1", "西欧 (Latin-1)",
   };
-  /// IANAcharSetTable, and the less common ones.
+  /// IANAcharSetTable, and the less common ones (the same rows).
   public static readonly string[] IANAcharSetTableEx={
-    "UTF-8", "Shift_JIS", "EUC-JP", "ISO-2022-JP", "US-ASCII", "ISO-8859-1",
-    "UTF-16", "UTF-16BE", "UTF-16LE", "UTF-7", "windows-1252", "ISO-8859-15",
-    "Big5", "GB2312", "EUC-KR", "ISO-2022-KR", "KOI8-R", "windows-1251",
+    "UTF-8", "UTF-8", "Unicode",  "Shift_JIS", "Shift_JIS", "日本語",
+    "EUC-JP", "EUC-JP", "日本語 (UNIX)",  "ISO-2022-JP", "ISO-2022-JP", "日本語 (JIS)",
+    "US-ASCII", "US-ASCII", "英数字",  "ISO-8859-1", "ISO-8859-1", "西欧 (Latin-1)",
+    "UTF-16", "UTF-16", "Unicode",  "UTF-16BE", "UTF-16BE", "Unicode",  "UTF-16LE", "UTF-16LE", "Unicode",
+    "UTF-7", "UTF-7", "Unicode",  "windows-1252", "windows-1252", "西欧 (Windows)",  "ISO-8859-15", "ISO-8859-15", "西欧 (Latin-9)",
+    "Big5", "Big5", "中国語 (繁体字)",  "GB2312", "GB2312", "中国語 (簡体字)",  "EUC-KR", "EUC-KR", "韓国語",
+    "ISO-2022-KR", "ISO-2022-KR", "韓国語 (メール)",  "KOI8-R", "KOI8-R", "ロシア語",  "windows-1251", "windows-1251", "キリル文字 (Windows)",
   };
 
   /// alias (lower case) -> {name, code page}

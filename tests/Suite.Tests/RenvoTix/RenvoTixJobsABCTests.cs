@@ -434,6 +434,27 @@ namespace Suite.Tests.RenvoTix
 			Assert.False(File.Exists(src));
 		}
 
+		/// <summary>Job B11, the text area's B/Q decode: Base64 that is no encoded word is decoded in the charset chosen (UTF-8).</summary>
+		[Fact]
+		public void Base64_text_is_decoded_in_the_charset_chosen()
+		{
+			string word = "こんにちは " + Tag();
+			TextBox t = (TextBox)Field(_h.Form, "tBox1");
+			_h.Ui(() => {
+				t.Text = Convert.ToBase64String(Encoding.UTF8.GetBytes(word));
+				t.SelectAll();
+				System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer { Interval = 1 };	// posted, as a click comes: the dialogs are modal
+				tm.Tick += delegate { tm.Stop(); t.ContextMenu.MenuItems[9].PerformClick(); };
+				tm.Start();
+				return 0;
+			});
+			Click(Dialog<KjSelectForm>(), "buttonOK");	// the first charset offered, UTF-8
+			KjMessageBox m = Dialog<KjMessageBox>(x => x.Text.StartsWith("From base64", StringComparison.Ordinal));
+			string shown = (string)m.Invoke(new Func<string>(() => { string s = m.Text + "|" + string.Join("|", AllText(m)); m.Close(); return s; }));
+			Assert.Contains("UTF-8", shown);
+			Assert.Contains(word, shown);
+		}
+
 		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
 		[Fact]
 		public void Mail_panel_shows_the_mail_in_a_tab()
