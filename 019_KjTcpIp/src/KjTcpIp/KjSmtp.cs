@@ -101,10 +101,13 @@ namespace KjTcpIp
 			}
 		}
 
+		/// <summary>reply: the lines joined by tabs (the callers look for a keyword such as "CRAM-MD5" with a blank or tab on each side)</summary>
 		public bool commandSmtp_EHLO(string domain, bool dummy, out string reply)
 		{
 			reply = null;
-			return send_and_Check("EHLO " + domain, 250, ref reply) > 0;
+			bool ok = send_and_Check("EHLO " + domain, 250, ref reply) > 0;
+			if (reply != null) reply = reply.Replace("\r\n", "\t");
+			return ok;
 		}
 
 		public bool commandSmtp_HELO(string domain, bool dummy, out string reply)

@@ -139,6 +139,23 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
+		/// <summary>Job C20: with smtp-auth="CRAM-MD5" a mail from the compose window logs in by CRAM-MD5, which exim offers in its EHLO reply (its log names the authenticator).</summary>
+		[Fact]
+		public void Mail_goes_by_cram_md5_that_the_server_offers()
+		{
+			string tag = Tag();
+			Assert.StartsWith("OK:", _h.Ui(() => {
+				Form5 f5 = new Form5(_h.Form, Form5.Mode.New, null);
+				((TextBox)Field(f5, "textBox_to")).Text = "bob@x.test";
+				((TextBox)Field(f5, "textBox_subject")).Text = "cram " + tag;
+				return f5.write_mailTxt();
+			}));
+			string sent = Exim("cram " + tag, 60);
+			string id = sent.Split('\n').First(l => l.StartsWith("Message-ID:", StringComparison.OrdinalIgnoreCase)).Substring(11).Trim().Trim('<', '>');
+			RenvoTixHost.WaitFor(() => File.ReadAllLines("/tmp/suite_exim/mainlog").Any(l => l.Contains("id=" + id)), 10);
+			Assert.Contains("A=cram:smtpuser", File.ReadAllLines("/tmp/suite_exim/mainlog").First(l => l.Contains("id=" + id)));
+		}
+
 		/// <summary>Job C22: a read receipt that comes back for a mail sent from here is kept, when shown, with that mail's Message-ID.</summary>
 		[Fact]
 		public void Returned_read_receipt_is_recorded_against_the_sent_id()
