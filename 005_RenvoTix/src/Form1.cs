@@ -24,8 +24,8 @@ namespace RenvoTix
 
 		public readonly string const_Version       = "2.63";
 		public readonly string const_UserAgentName = "RenvoTix";
-		public readonly string const_X_Mailer      = "RenvoTix 2.63";
-		public readonly string const_User_Agent    = "Mozilla/4.0 (compatible; RenvoTix 2.63)";
+		public readonly string const_X_Mailer      = "X-Mailer: RenvoTix 2.63";
+		public readonly string const_User_Agent    = "User-Agent: Mozilla/4.0 (compatible; RenvoTix 2.63)";
 
 		// folders and settings
 		public string BaseDir;

@@ -145,8 +145,7 @@ namespace RenvoTix
 			if (sv == null) return "NG: no SMTP server";
 			string dir = sv[1];
 			StringBuilder sb = new StringBuilder();
-			sb.Append("##ElvaTo.CMD##DATE " + DateTime.Now.ToString("ddd, dd MMM yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture)
-				+ DateTime.Now.ToString("zzz").Replace(":", "") + "\r\n");
+			sb.Append("##ElvaTo.CMD##DATE " + _f1.Util.LocalTime + "\r\n");
 			sb.Append("##ElvaTo.CMD##ID\r\n");
 			sb.Append("MIME-Version: 1.0\r\n");
 			sb.Append("Subject: " + textBox_subject.Text + "\r\n");
@@ -159,7 +158,7 @@ namespace RenvoTix
 				string mid = _org.get_headerStr("message-id", null, false);
 				if (KjString.notNOZLS(mid)) sb.Append("In-Reply-To: " + mid + "\r\nReferences: " + mid + "\r\n");
 			}
-			sb.Append("X-Mailer: " + _f1.const_X_Mailer + "\r\n");
+			sb.Append(_f1.const_X_Mailer + "\r\n");
 			for (int i = 0; _xmfHeaders != null && i < _xmfHeaders.Length; i++) sb.Append(_xmfHeaders.getString(i) + "\r\n");
 			sb.Append("\r\n");
 			sb.Append(textBox_body.Text.Replace("\r\n", "\n").Replace("\n", "\r\n"));

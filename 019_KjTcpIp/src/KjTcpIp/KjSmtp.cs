@@ -199,7 +199,7 @@ namespace KjTcpIp
 				string l = lines[n];
 				if (l.StartsWith("##ElvaTo.CMD##")) {
 					string c = l.Substring(14);
-					if (c.StartsWith("DATE ")) heads.Add("Date: " + c.Substring(5).Trim());
+					if (c.StartsWith("DATE ")) { int off; string tz = KjTime.convTime_tZone(c.Substring(5).Trim(), "+0000", out off); heads.Add("Date: " + DateTime.UtcNow.AddMinutes(off).ToString("ddd, dd MMM yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + tz); }
 					else if (c.StartsWith("ID")) {
 						MessageID = "<" + DateTime.Now.ToString("yyyyMMddHHmmss") + "." + Guid.NewGuid().ToString("N").Substring(0, 12) + "@" + Environment.MachineName + ">";
 						heads.Add("Message-ID: " + MessageID);

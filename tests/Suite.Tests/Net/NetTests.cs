@@ -290,7 +290,7 @@ namespace Suite.Tests.Net
 			File.WriteAllBytes(att, new byte[] { 1, 2, 3, 250 });
 			var k = new KjLog(dir, "a", 0, "mail.txt");
 			k.writeText_open("UTF-8", true, "\r\n", true);
-			foreach (string l in new[] { "##ElvaTo.CMD##DATE Fri, 18 Dec 2026 10:00:00 +0900", "##ElvaTo.CMD##ID", "##ElvaTo.CMD##MULTIPART-MIXED",
+			foreach (string l in new[] { "##ElvaTo.CMD##DATE +0900", "##ElvaTo.CMD##ID", "##ElvaTo.CMD##MULTIPART-MIXED",
 				"MIME-Version: 1.0", "Subject: 更新通知", "X-Subject-encoding: iso-2022-jp", "From: a@x.test", "To: bob@x.test, nosuchuser@x.test", "",
 				"##ElvaTo.CMD##BOUNDARY", ".ElvaTo.encodeThis: send-charset=ISO-2022-JP send-ctEnc=7bit", "本文です", ".dot", ".ElvaTo.encodeEnd:",
 				"##ElvaTo.CMD##BOUNDARY", "##ElvaTo.CMD##INC as=\"application/octet-stream\" file=\"" + att + "\" filename=\"data.bin\"",

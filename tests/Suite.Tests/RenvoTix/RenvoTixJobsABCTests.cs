@@ -235,8 +235,10 @@ namespace Suite.Tests.RenvoTix
 			Form6 f6 = Dialog<Form6>();
 			Assert.StartsWith("1: 127.0.0.1:", (string)f6.Invoke(new Func<string>(() => ((ListBox)Field(f6, "listBox1")).SelectedItem as string)));
 			Click(f6, "button_ok");
-			string got = Exim("please confirm " + tag, 60);
-			Assert.Contains("Return Receipt (displayed) - please confirm " + tag, got);
+			string got = Exim("please confirm " + tag, 60), head = got.Substring(0, got.IndexOf("\n\n", StringComparison.Ordinal) + 1);
+			Assert.Contains("\nSubject: Return Receipt (displayed) - please confirm " + tag + "\n", head);	// X-Mailer, User-Agent: header lines
+			Assert.Contains("\nUser-Agent: Mozilla/4.0", head);
+			Assert.Matches(@"\nDate: \w{3}, \d\d \w{3} \d{4} \d\d:\d\d:\d\d [+-]\d{4}\n", head);	// from the offset passed
 			Assert.Contains("Original-Message-ID: <rr" + tag + "@x.test>", got);
 			Assert.Contains("Final-Recipient: rfc822;renvo@x.test", got);
 		}
