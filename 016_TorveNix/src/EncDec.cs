@@ -959,8 +959,8 @@ namespace TorveNix
             }
             else
             {
-                des.Key = System.Text.Encoding.ASCII.GetBytes(sKey_8chars);
-                des.IV = System.Text.Encoding.ASCII.GetBytes(sKey_8chars);
+                des.Key = System.Text.Encoding.ASCII.GetBytes(sKey_8chars.Substring(0, 8));
+                des.IV = System.Text.Encoding.ASCII.GetBytes(sKey_8chars.Substring(0, 8));
             }
 
             try
@@ -1011,8 +1011,8 @@ namespace TorveNix
                 }
                 else
                 {
-                    des.Key = System.Text.Encoding.ASCII.GetBytes(sKey_8chars);
-                    des.IV = System.Text.Encoding.ASCII.GetBytes(sKey_8chars);
+                    des.Key = System.Text.Encoding.ASCII.GetBytes(sKey_8chars.Substring(0, 8));
+                    des.IV = System.Text.Encoding.ASCII.GetBytes(sKey_8chars.Substring(0, 8));
                 }
 
                 fsRead = new FileStream(sInputFilename, FileMode.Open,FileAccess.Read);

@@ -99,7 +99,7 @@ namespace Suite.Tests.RenvoTix
 		/// <summary>
 		/// Jobs C20/C22: a request mail is sent and its Message-ID kept (disposition IDs); the
 		/// address-book contact's reply "accept autosend request" to it, when shown, asks to put him
-		/// on the autosend list; then a file dropped into a folder of the server's AutosendList.txt
+		/// on the autosend list, which a restart keeps; then a file dropped into a folder of the server's AutosendList.txt
 		/// goes to him by the template on the SMTP thread's own round.
 		/// </summary>
 		[Fact]
@@ -122,6 +122,9 @@ namespace Suite.Tests.RenvoTix
 			_h.Ui(() => f.show_mail(reply, -1));
 			Click(Dialog<KjMessageBox>(m => AllText(m).Any(t => t.Contains("utosend"))), "button1");
 			RenvoTixHost.WaitFor(() => f.AutoSend.isListed("bob@x.test"), 10);
+			_h.Restart();	// the list is saved encrypted at exit and read at start
+			Assert.True(_h.Form.AutoSend.isListed("bob@x.test"));
+			Assert.False(File.Exists(Path.Combine(_h.Home, "ctrl", "TsilDnesotua.tmp")));
 
 			string watch = Path.Combine(_h.Home, "autosend_" + tag), tmpl = Path.Combine(_h.Home, "autosend_" + tag + ".txt"), list = Path.Combine(_h.Home, "smtp1", "AutosendList.txt");
 			Directory.CreateDirectory(watch);
