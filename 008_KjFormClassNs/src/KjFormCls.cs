@@ -649,7 +649,7 @@ namespace KjFormClassNs
             }
             try
             {
-                ori = new Bitmap(fname);
+                ori = new Bitmap(new MemoryStream(File.ReadAllBytes(fname)));
             }
             catch (Exception ex)
             {

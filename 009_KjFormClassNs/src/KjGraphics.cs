@@ -2107,7 +2107,7 @@ namespace KjFormClassNs
             }
             try
             {
-                Bitmap bmap = new Bitmap(fname);
+                Bitmap bmap = new Bitmap(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(fname)));
                 if (bmap == null)
                 {
                     return null;

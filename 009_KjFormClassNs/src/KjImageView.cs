@@ -959,7 +959,7 @@ public class KjImageView : System.Windows.Forms.Form
 			}
 			wLog( where + " Let's draw \""+ this._imageFile + "\"..." );
 			KjGraphics g = new KjGraphics();
-			Bitmap	bmp = new Bitmap( _imageFile );
+			Bitmap	bmp = new Bitmap( new MemoryStream( File.ReadAllBytes( _imageFile ) ) );
 			if( bmp == null ){
 				eLog( where + " CANNOT create Bitmap!", null );
 				return false; 

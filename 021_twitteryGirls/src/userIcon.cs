@@ -227,7 +227,7 @@ namespace twitteryGirls
                 Bitmap bitm = null;
                 try
                 {
-                    bitm = new Bitmap(fname);
+                    bitm = new Bitmap(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(fname)));
                 }
                 catch { }
                 if (bitm == null)

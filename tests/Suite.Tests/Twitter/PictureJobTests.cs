@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using KjFormClassNs;
+using twitteryGirls;
+using Xunit;
+
+namespace Suite.Tests.Twitter
+{
+    /// <summary>The pictures of a selected tweet: the user's icon, the picture preview and the full-size profile picture.</summary>
+    [Collection("Twitter")]
+    public class PictureJobTests
+    {
+        readonly TwitterHost _h;
+        public PictureJobTests(TwitterHost h) { _h = h; }
+
+        /// <summary>carol's tweet with a yfrog picture, polled into alice's timeline and selected in its grid.</summary>
+        int SelectPictureTweet()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            string img = Path.Combine(_h.Home, "pv_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".jpg");
+            using (var bmp = new System.Drawing.Bitmap(8, 8)) bmp.Save(img, System.Drawing.Imaging.ImageFormat.Jpeg);
+            string url = (string)_h.Call("mediaUpload_yfrog_cft", ac.LongName, img);
+            var s = _h.Server.AddStatus("carol", "pic " + url.Substring(3));
+            Assert.True(twGirlsForm.timeEv.set_nextTick_sync(twGirlsForm.Cmd_Timeline + ac.ScreenName, global::TorveNix.KjTime.Now));
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s.Text), 40);
+            int pageId = _h.Form.TwTabManager.get_pageId(TwTabMngr.str_Timeline);
+            TwitterHost.WaitFor(() => _h.Ui(() => {
+                DataGridView g = _h.Form.TwTabManager.get_dGridview(pageId);
+                DataGridViewRow row = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Cells["clm_text"].Value as string) == s.Text);
+                if (row == null) return false;
+                g.CurrentCell = row.Cells["clm_text"];
+                return true;
+            }), 20);
+            return pageId;
+        }
+
+        [Fact]
+        public void Selecting_a_tweet_shows_the_users_icon_and_the_picture_preview()
+        {
+            int pageId = SelectPictureTweet();
+            PictureBox icon = _h.Form.TwTabManager.get_iconPicbox(pageId), preview = _h.Field<PictureBox>("pictureBox2");
+            TwitterHost.WaitFor(() => _h.Ui(() => icon.Visible && icon.Image != null && preview.Visible && preview.Image != null), 30);
+        }
+    }
+}
