@@ -44,5 +44,16 @@ namespace Suite.Tests.Twitter
             PictureBox icon = _h.Form.TwTabManager.get_iconPicbox(pageId), preview = _h.Field<PictureBox>("pictureBox2");
             TwitterHost.WaitFor(() => _h.Ui(() => icon.Visible && icon.Image != null && preview.Visible && preview.Image != null), 30);
         }
+
+        [Fact]
+        public void Clicking_the_icon_opens_the_full_size_profile_picture_in_the_viewer()
+        {
+            int pageId = SelectPictureTweet();
+            PictureBox icon = _h.Form.TwTabManager.get_iconPicbox(pageId);
+            _h.Ui(() => _h.Form.pictureBox1_Click(icon, EventArgs.Empty));
+            KjImageView v = null;
+            TwitterHost.WaitFor(() => (v = _h.Ui(() => Application.OpenForms.OfType<KjImageView>().FirstOrDefault(x => x.Visible))) != null, 30);
+            _h.Ui(() => v.Close());
+        }
     }
 }
