@@ -273,16 +273,19 @@ namespace KjFormClassNs
 			_items[idx].Clear();
 			_itemNums[idx].Clear();
 			combos[idx].Items.Clear();
+			int sel = 0;	// the entry marked "$$SELECTED:" (the mark taken off) is preselected
 			if (items != null)
 			{
-				foreach (string s in toList(items, _itemNums[idx]))
+				foreach (string s0 in toList(items, _itemNums[idx]))
 				{
+					string s = s0;
+					if (s != null && s.StartsWith("$$SELECTED:", StringComparison.Ordinal)) { s = s.Substring(11); sel = _items[idx].Count; }
 					_items[idx].Add(s);
 					combos[idx].Items.Add(s ?? "");
 				}
 			}
 			combos[idx].DropDownStyle = selectOnly ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown;
-			if (combos[idx].Items.Count > 0) combos[idx].SelectedIndex = 0;
+			if (combos[idx].Items.Count > 0) combos[idx].SelectedIndex = sel;
 		}
 		public void set_selectList(int idx, ref StringUtil items, string label, SelectorType type)
 		{
