@@ -829,7 +829,7 @@ namespace KjFormClassNs
 		{
 			string s = combos[i].Text ?? "";
 			if (!String.IsNullOrEmpty(P_TrimChars[i])) s = s.Trim(P_TrimChars[i].ToCharArray());
-			if (!String.IsNullOrEmpty(P_TailChars[i])) s = s.TrimEnd(P_TailChars[i].ToCharArray());
+			if (!String.IsNullOrEmpty(P_TailChars[i]) && s.IndexOfAny(P_TailChars[i].ToCharArray()) >= 0) s = s.Substring(0, s.IndexOfAny(P_TailChars[i].ToCharArray()));	// "300  (5分)" -> "300"
 			if (P_FilenameCharConv[i] != 0) s = KjString.FilenameCharsConvert(s, P_FilenameCharConv[i]);
 			return s;
 		}
