@@ -1183,10 +1183,10 @@ namespace twitteryGirls
 			catch {}
 		}
 		/// <summary>
-		/// Second page for a selected list. The value is split at '/' twice: the first part is the
-		/// numeric id, the second is kept as scr_name, and the rest is unpacked into the accounts
-		/// offered. A value with fewer than two '/' ends here without a message, and an empty
-		/// unpack shows an "unknown account" box.
+		/// Second page for a selected list. The value's numeric id is replaced by the list's cached
+		/// owner/slug uri, which is then split at '/' twice: owner, slug, and the rest is unpacked
+		/// into the accounts offered. An id not in the cache ends here without a message, and an
+		/// empty unpack shows an "unknown account" box.
 		/// </summary>
 		private void dlg_showUlistDialogPage2(Object o_prms){
 			string mth = "[dlg_showUlistDialogPage2]";
@@ -1196,7 +1196,7 @@ namespace twitteryGirls
 				object[] prms = o_prms as object[];
 				SelectOkEventArgs ev1 = prms[0] as SelectOkEventArgs;
 
-				KjString ks = new KjString(ev1.selectedValue);
+				KjString ks = new KjString(uListNum_getUri(ev1.selectedValue.Split('/')[0]) + ev1.selectedValue.Substring(ev1.selectedValue.IndexOf('/')));
 				if(!ks.Divide("/", null)) return;
 				string listId_num = ks.DivFormer;
 				ks.useLatter();
@@ -1291,7 +1291,7 @@ namespace twitteryGirls
 		}
 		/// <summary>
 		/// Starts periodic collection. The event key is Cmd_uList plus the packed pair
-		/// {"id/scr_name", chosen account}. showUlistDialogPage3_th builds the same key to stop it,
+		/// {"owner/slug", chosen account}. showUlistDialogPage3_th builds the same key to stop it,
 		/// so both must stay in step.
 		/// </summary>
 		private void showUlistDialogPage2_th(object[] prms)
@@ -1305,7 +1305,7 @@ namespace twitteryGirls
 				InputEndEventArgs ev2 = prms[0] as InputEndEventArgs;
 
 				SelectOkEventArgs ev1 = ev2.UserObj as SelectOkEventArgs;
-				KjString ks = new KjString(ev1.selectedValue);
+				KjString ks = new KjString(uListNum_getUri(ev1.selectedValue.Split('/')[0]) + ev1.selectedValue.Substring(ev1.selectedValue.IndexOf('/')));
 				if(!ks.Divide("/", null)) return;
 				string listId_num = ks.DivFormer;
 				ks.useLatter();
@@ -1373,7 +1373,7 @@ namespace twitteryGirls
 				InputEndEventArgs ev2 = prms[0] as InputEndEventArgs;
 
 				SelectOkEventArgs ev1 = ev2.UserObj as SelectOkEventArgs;
-				KjString ks = new KjString(ev1.selectedValue);
+				KjString ks = new KjString(uListNum_getUri(ev1.selectedValue.Split('/')[0]) + ev1.selectedValue.Substring(ev1.selectedValue.IndexOf('/')));
 				if(!ks.Divide("/", null)) return;
 				string listId_num = ks.DivFormer;
 				ks.useLatter();
