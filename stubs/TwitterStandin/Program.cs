@@ -914,7 +914,8 @@ namespace TwitterStandin
 		/// <summary>
 		/// twitter.com's web pages: the sign-in form (/login), its POST (/sessions, giving the
 		/// auth_token cookie), the home page (signed in by that cookie), a user's page with the
-		/// latest status, /account/profile_image/{scr} and the picture it names, the suspended page.
+		/// profile (name, bio, following/follower/listed counts) and latest status, /account/profile_image/{scr}
+		/// and the picture it names, the suspended page.
 		/// </summary>
 		Reply WebPage(Request rq)
 		{
@@ -952,7 +953,10 @@ namespace TwitterStandin
 			if (seg[0] == "profile_images") return new Reply(200, "image/" + ext, "") { Body = img };
 			if (seg[0] == "account") return Html("<div class=\"section\"><img alt=\"" + X(who.Name) + "\" src=\"/profile_images/" + who.Id + "/" + X(who.ScreenName) + "." + ext + "\" /></div>\n");
 			Status last = Statuses.Where(s => s.UserId == who.Id).OrderByDescending(s => s.Id).FirstOrDefault();
-			return Html("<h2>@" + X(who.ScreenName) + "</h2>\n<div class=\"section\"><ol class=\"statuses\">\n"
+			return Html("<h2>@" + X(who.ScreenName) + "</h2>\n<div class=\"vcard\"><span class=\"fn\">" + X(who.Name) + "</span>\n<span class=\"bio\">" + X(who.Description) + "</span></div>\n"
+				+ "<ul class=\"stats\"><li><span id=\"following_count\">" + who.Friends.Count + "</span> following</li><li><span id=\"follower_count\">" + who.Followers.Count
+				+ "</span> followers</li><li><span id=\"lists_count\">" + Lists.Count(l => l.Members.Contains(who.Id)) + "</span> listed</li></ul>\n"
+				+ "<div class=\"section\"><ol class=\"statuses\">\n"
 				+ (last == null ? "" : "<li class=\"latest-status\" id=\"status_" + last.Id + "\">" + X(last.Text) + "</li>\n") + "</ol></div>\n");
 		}
 
