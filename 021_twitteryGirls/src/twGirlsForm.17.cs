@@ -944,7 +944,7 @@ namespace twitteryGirls
                 // inserting anything.
                 su.add("");
                 KjLog rlog = new KjLog(fpath, false);
-                StringUtil su1 = rlog.readFile_flags(KjLog.rMode.IgnoreEmptyLine, 0);
+                StringUtil su1 = rlog.readFile_flags(KjLog.rMode.IgnoreEmptyLine | KjLog.rMode.removeTop, 0);
                 if (su1 != null) su.moveFrom(su1);
                 #endregion
                 #region 登録する
