@@ -8,7 +8,8 @@
 // every OAuth HMAC-SHA1 signature against the application keys and tokens it issued. A protected
 // user's followers come through follow requests (friendships/incoming, accept, deny); the web
 // login (twitter.com/login, sessions) gives a cookie, and the profile, profile-image and
-// suspended pages are made from the users it keeps.
+// suspended pages are made from the users it keeps. keys.example/tw_key.txt gives the client's
+// application key and secret (KeysApp: the first --app) as the client's UpdateKeys reads them.
 //
 //   mono TwitterStandin.exe [--port 18080] [--app KEY:SECRET]... [--user NAME:PASSWORD[:protected]]... [--pfx FILE:PASSWORD]
 using System;
@@ -120,13 +121,14 @@ namespace TwitterStandin
 		public readonly List<DirectMessage> Dms = new List<DirectMessage>();
 		public readonly List<UserList> Lists = new List<UserList>();
 		public readonly Dictionary<string, byte[]> Media = new Dictionary<string, byte[]>();	// twitpic/yfrog code -> picture
-		long _nextId = 1000;
+		long _nextId = 1000000000;	// ids of ten digits, as status URLs carry them
+		public string KeysApp;	// the application whose key and secret keys.example/tw_key.txt offers
 		TcpListener _listener;
 		X509Certificate2 _cert;
 		readonly Random _rnd = new Random();
 		public int Port { get; private set; }
 
-		public void AddApp(string key, string secret) { lock (_lock) _apps[key] = secret; }
+		public void AddApp(string key, string secret) { lock (_lock) { _apps[key] = secret; if (KeysApp == null) KeysApp = key; } }
 
 		public User AddUser(string screenName, string password)
 		{
@@ -482,6 +484,7 @@ namespace TwitterStandin
 			if ((host == "api.twitpic.com" && path == "/2/upload.xml") || (host == "yfrog.com" && path == "/api/xauth_upload")) return MediaUpload(rq, host == "yfrog.com");
 			if (host == "twitpic.com" || host == "yfrog.com") return MediaPage(host, path);
 			if (host.EndsWith("twimg.com", StringComparison.Ordinal)) return new Reply(200, "image/gif", "") { Body = Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7") };
+			if (host == "keys.example" && path == "/tw_key.txt") return new Reply(200, "text/plain; charset=utf-8", KjTcpIp.Rossa.encode(KeysApp + " / " + _apps[KeysApp], "ONLINE_KEY_PLACEHOLDER"));	// the key UpdateKeys decodes with
 			if (host != "api.twitter.com" && host != "twitter.com") return new Reply(404, "text/plain", "unknown host " + host);
 			if (host == "twitter.com" && !path.EndsWith(".xml", StringComparison.Ordinal)) return WebPage(rq);
 			if (path.StartsWith("/1/", StringComparison.Ordinal)) path = path.Substring(2);
@@ -946,6 +949,10 @@ namespace TwitterStandin
 			if (seg.Length == 3 && seg[0] == "account" && seg[1] == "profile_image") who = FindUser(seg[2]);
 			else if (seg.Length == 3 && seg[0] == "profile_images") who = Users.FirstOrDefault(x => x.Id.ToString() == seg[1]);
 			else if (seg.Length == 1) who = FindUser(seg[0]);
+			else if (seg.Length == 3 && seg[1] == "status") {
+				Status st = Statuses.FirstOrDefault(x => x.Id.ToString() == seg[2] && FindUser(x.UserId).ScreenName.Equals(seg[0], StringComparison.OrdinalIgnoreCase));
+				if (st != null) return Html("<h2>@" + X(seg[0]) + "</h2>\n<span class=\"entry-content\">" + X(st.Text) + "</span>\n");
+			}
 			if (who == null) return new Reply(404, "text/html", "<html><body>Sorry, that page doesn't exist!</body></html>");
 			if (who.Suspended) return Redirect("http://twitter.com/account/suspended");
 			byte[] img = who.Image ?? Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7");
