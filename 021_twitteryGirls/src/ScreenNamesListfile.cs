@@ -344,7 +344,7 @@ namespace twitteryGirls
             try {
                 // Opens the save folder in Explorer with the /n switch; if the start fails,
                 // nothing is shown.
-                Process.Start("EXPLORER.EXE", "/n, " + SaveDir);
+                Process.Start("EXPLORER.EXE", "/n, \"" + SaveDir + "\"");
             }
             catch {
             }

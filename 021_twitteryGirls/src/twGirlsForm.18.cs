@@ -795,7 +795,7 @@ namespace twitteryGirls
         {
             try {
                 // The "/n," switch makes Explorer open a new window at the program's base folder.
-                System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, " + this.TwitDir );
+                System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, \"" + this.TwitDir + "\"" );
             } catch {
             }
         }
