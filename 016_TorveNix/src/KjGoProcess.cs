@@ -6,8 +6,8 @@ using System.Threading;
 namespace TorveNix
 {
   /// <summary>
-  /// Starts programs and documents through System.Diagnostics.Process. On Mono a document or URL
-  /// opened with the shell goes to the desktop's default application (xdg-open).
+  /// Starts programs and documents through System.Diagnostics.Process. On Mono, whose shell start
+  /// opens no document or URL, these go to the desktop's default application (xdg-open).
   /// </summary>
 public class KjGoProcess{
   public DbgLog Log;
@@ -22,7 +22,11 @@ public class KjGoProcess{
       ProcessStartInfo psi=new ProcessStartInfo(target);
       psi.UseShellExecute=true;
       if(! KjString.isNOZLS(verb)){ psi.Verb=verb; }
-      Process.Start(psi);
+      try{ Process.Start(psi); }
+      catch(System.ComponentModel.Win32Exception) when(Environment.OSVersion.Platform==PlatformID.Unix){
+        if(System.IO.File.Exists(target) || System.IO.Directory.Exists(target)){ target=target.Replace('\\','/'); }
+        Process.Start(new ProcessStartInfo("xdg-open", "\""+target.Replace("\\","\\\\").Replace("\"","\\\"")+"\""){ UseShellExecute=false });
+      }
       log("[goWithVerb] "+target+" verb="+verb);
       return true;
     }catch(Exception ex){
