@@ -35,12 +35,7 @@ namespace Suite.Tests.Twitter
             // (the test host's is "--port"), made absolute against the working folder.
             string[] argv = Environment.GetCommandLineArgs();
             Home = argv.Length > 1 ? Path.GetFullPath(argv[1]) : Path.Combine(root, "ELVATO_HOME");
-            if (Directory.Exists(Home)) Directory.Delete(Home, true);
-            Directory.CreateDirectory(Path.Combine(Home, "ctrl"));
-            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.reg"), "twGirlsForm.Version.executed\t" + twGirlsForm.Version + "\r\n");
-            File.WriteAllText(Path.Combine(Home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(Home, "twitteryGirls.log") + "\r\n");
-            File.WriteAllText(Path.Combine(Home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + Server.Port
-                + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + Server.Port + "\r\n");
+            MakeHome(Home, Server.Port);
             // ELVATO_HOME.cfg in the profile folder (XDG_CONFIG_HOME under Mono)
             if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
@@ -65,6 +60,20 @@ namespace Suite.Tests.Twitter
             made.WaitOne(60000);
             if (err != null) throw err;
             WaitFor(() => Form.IsHandleCreated && Form.MyAccounts != null, 30);
+        }
+
+        /// <summary>A data folder made as the README says, its proxy the stand-in on port.</summary>
+        public static void MakeHome(string home, int port)
+        {
+            if (Directory.Exists(home)) Directory.Delete(home, true);
+            Directory.CreateDirectory(Path.Combine(home, "ctrl"));
+            File.WriteAllText(Path.Combine(home, "ctrl", "twitteryGirls.reg"), "twGirlsForm.Version.executed\t" + twGirlsForm.Version + "\r\n");
+            File.WriteAllText(Path.Combine(home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(home, "twitteryGirls.log") + "\r\n");
+            File.WriteAllText(Path.Combine(home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + port
+                + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + port + "\r\n");
+            string help = Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "021_twitteryGirls", "Help");	// the help pages (cp -r 021_twitteryGirls/Help $H/)
+            Directory.CreateDirectory(Path.Combine(home, "Help"));
+            foreach (string f in Directory.GetFiles(help)) File.Copy(f, Path.Combine(home, "Help", Path.GetFileName(f)));
         }
 
         public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
