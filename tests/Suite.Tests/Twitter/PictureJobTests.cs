@@ -29,6 +29,8 @@ namespace Suite.Tests.Twitter
             int pageId = _h.Form.TwTabManager.get_pageId(TwTabMngr.str_Timeline);
             TwitterHost.WaitFor(() => _h.Ui(() => {
                 DataGridView g = _h.Form.TwTabManager.get_dGridview(pageId);
+                TabControl tabs = _h.Field<TabControl>("tabControl1");
+                tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(p => p.Contains(g));     // the preview is drawn for the shown tab
                 DataGridViewRow row = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Cells["clm_text"].Value as string) == s.Text);
                 if (row == null) return false;
                 g.CurrentCell = row.Cells["clm_text"];
