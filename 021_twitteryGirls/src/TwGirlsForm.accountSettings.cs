@@ -636,7 +636,7 @@ public partial class accountSettings
                 try {
                     // Both endings open the icon folder in a new Explorer window, and a failure
                     // there is ignored.
-                    System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, " + powerRetweet.get_IconDir(_f1) );
+                    System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, \"" + powerRetweet.get_IconDir(_f1) + "\"" );
                 } catch {}
                 return;
             }
@@ -649,7 +649,7 @@ public partial class accountSettings
                   + "Icon: \"" + signinHtml + "\""
                 ), (ac.LongName + ": This account is moved to Sub-Account"), false, signinHtml, null, null);
                 try {
-                    System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, " + powerRetweet.get_IconDir(_f1) );
+                    System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, \"" + powerRetweet.get_IconDir(_f1) + "\"" );
                 } catch {}
             }
             if (twGirlsForm.DebugNow) { log( e_Mth + KjString.str_End); }

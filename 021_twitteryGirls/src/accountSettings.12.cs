@@ -1073,7 +1073,7 @@ namespace twitteryGirls
                 {
                     // Opens the folder in a new Explorer window. A failure here is ignored, so the
                     // help page and message still follow.
-                    Process.Start("EXPLORER.EXE", "/n, " + ftpFolder);
+                    Process.Start("EXPLORER.EXE", "/n, \"" + ftpFolder + "\"");
                 }
                 catch { }
 

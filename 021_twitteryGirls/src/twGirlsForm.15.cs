@@ -329,7 +329,7 @@ namespace twitteryGirls {
      ) {
       try {
         // Opens PostbotDir in a new Explorer window; failures are ignored.
-        Process.Start("EXPLORER.EXE", "/n, " + PostbotDir);
+        Process.Start("EXPLORER.EXE", "/n, \"" + PostbotDir + "\"");
       }
       catch {
       }

@@ -186,7 +186,7 @@ namespace twitteryGirls
 
 					try {
 						// エクスプローラー起動
-						Process.Start("EXPLORER.EXE", "/n, " + this.PostbotDir);
+						Process.Start("EXPLORER.EXE", "/n, \"" + this.PostbotDir + "\"");
 					}
 					catch {
 					}

@@ -782,9 +782,9 @@ namespace twitteryGirls
                 // file's lines follow it in order.
                 su.add("");
                 KjLog rlog = new KjLog(fpath, false);
-                // Empty lines in the file are skipped; a null result from the read leaves only the
+                // The encoding line and empty lines are skipped; a null result from the read leaves only the
                 // blank item.
-                StringUtil su1 = rlog.readFile_flags(KjLog.rMode.IgnoreEmptyLine, 0);
+                StringUtil su1 = rlog.readFile_flags(KjLog.rMode.IgnoreEmptyLine | KjLog.rMode.removeTop, 0);
                 if (su1 != null) su.moveFrom(su1);
                 #endregion
                 #region 登録する

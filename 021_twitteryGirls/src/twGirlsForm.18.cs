@@ -805,7 +805,7 @@ namespace twitteryGirls
             try {
                 // Opens the icon folder. Files dropped from there can select the posting account
                 // through their "icon " comment.
-                System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, " + powerRetweet.get_IconDir( this ) );
+                System.Diagnostics.Process.Start( "EXPLORER.EXE", "/n, \"" + powerRetweet.get_IconDir( this ) + "\"" );
             } catch {
             }
         }
