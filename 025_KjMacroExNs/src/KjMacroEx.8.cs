@@ -510,8 +510,8 @@ namespace KjMacroExNs
 					}
 
 					// 格納OKリスト
-					mother.setValue_fromLong(ok_cnt, ok_count_hashkey, ok_countVarType);
 					mother.set_prefixedValue(ok_idx_var, ok_prefix, ref ok_cnt, null, null, ok_KnownType, (System.Object)targFullpath);
+					mother.setValue_fromLong(ok_cnt, ok_count_hashkey, ok_countVarType);
 					okCount++;
 				}
 

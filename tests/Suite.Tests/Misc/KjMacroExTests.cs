@@ -86,6 +86,23 @@ namespace Suite.Tests.Misc
             }
         }
 
+        /// <summary>Ftp.Upload of one file to the loopback vsftpd of .ci/run (127.0.0.1:11021): O:okfiles.Count counts it.</summary>
+        [Fact]
+        public void FtpUploadOfOneFileCountsIt()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                string name = "ex_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt";
+                t.Write(name, "one file");
+                StringUtil o = Run(t, null, Input("127.0.0.1:11021", "ftptest", "ftppass", t.Dir, name),
+                    " Ex:Ftp.Upload: server=input[0] user=input[1] passw=input[2] dir=input[3] file=input[4] okfiles.prefix=str[5] o:okfiles.Count=str[2] o:result=str[1];",
+                    " put: value=str[1];",
+                    " put: value=str[2];");
+                Assert.Contains("(Upload 1,", o.getString(0));
+                Assert.Equal("1", o.getString(1));
+            }
+        }
+
         /// <summary>The window the dialogs open on, run on its own UI thread.</summary>
         static Form UiForm(out Thread ui)
         {
