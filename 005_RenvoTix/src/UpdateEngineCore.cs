@@ -185,7 +185,7 @@ namespace RenvoTix {
 		}
 
 		private static bool isUnderDir(string baseDir, string path) {
-			string b = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd('\\') + "\\";
+			string b = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string p = Path.GetFullPath(path);
 			return p.StartsWith(b, StringComparison.OrdinalIgnoreCase);
 		}

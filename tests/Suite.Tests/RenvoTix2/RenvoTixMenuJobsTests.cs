@@ -217,17 +217,19 @@ namespace Suite.Tests.RenvoTix2
 		/// <summary>
 		/// Job F51: the AntiAd list update reads the info page of each AntiAd.list URL; the newer
 		/// filter that the maker's site offers is refused to an unregistered user (a popup says so,
-		/// nothing is fetched), one from another site is downloaded.
+		/// nothing is fetched), one from another site is downloaded and unpacked into ctrl/antiAdList.
 		/// </summary>
 		[Fact]
 		public void List_update_refuses_the_makers_file_to_an_unregistered_user()
 		{
 			Assert.False(_h.Form.Util.RegularUser);
+			var zip = new MemoryStream();
+			using (var z = new Ionic.Zip.ZipFile()) { z.AddEntry("listed.txt", "ads.example.test"); z.Save(zip); }
 			var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
 			TcpListener px = Proxy(new System.Collections.Generic.Dictionary<string, byte[]> {
 				{ "http://www.lorrofen.test/antiAd/info.txt", Encoding.ASCII.GetBytes("File:latest:http://www.lorrofen.test/antiAd/f1.zip\r\n") },
 				{ "http://lists.example.test/info.txt", Encoding.ASCII.GetBytes("File:latest:http://lists.example.test/f2.zip\r\n") },
-				{ "http://lists.example.test/f2.zip", new byte[] { 0x50, 0x4b, 5, 6, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 } } }, asked);
+				{ "http://lists.example.test/f2.zip", zip.ToArray() } }, asked);
 			KjTcpIp.ProxySet keep = _h.Form.PROXY;
 			try {
 				int port = ((IPEndPoint)px.LocalEndpoint).Port;
@@ -237,6 +239,7 @@ namespace Suite.Tests.RenvoTix2
 				RenvoTixHost.WaitFor(() => asked.Contains("http://lists.example.test/f2.zip"), 60);
 				RenvoTixHost.WaitFor(() => Shown("正規ユーザ"), 30);
 				Assert.DoesNotContain("http://www.lorrofen.test/antiAd/f1.zip", asked);
+				RenvoTixHost.WaitFor(() => File.Exists(Path.Combine(_h.Form.CtrlDir, "antiAdList", "listed.txt")), 30);
 			}
 			finally { _h.Form.PROXY = keep; px.Stop(); }
 		}
