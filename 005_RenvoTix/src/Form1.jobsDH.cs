@@ -61,6 +61,7 @@ namespace RenvoTix
 				new MenuItem("ID/パスワード (マクロ用)", (s, a) => new SetPassw(this, this).setPassw()),
 				new MenuItem("USBカメラ 撮影 (GTcapture)", (s, a) => { Udp.captureWakeupReq(); Udp.sendComm_capture("F1_" + KjTime.Now, 0, ""); }),
 				new MenuItem("ダウンロードマクロ状態", (s, a) => new DownloaderGui(this, this).showDownloadMacroStatus()),
+				new MenuItem("ダウンロードマクロ中断", (s, a) => new DownloaderGui(this, this).cancelDownloadMacro()),
 				new MenuItem("自己署名証明書 作成", (s, a) => new Form1_createSelfsignedCert(this).show_certCreateDialog()),
 				new MenuItem("pfx 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpPfxDialog()),
 				new MenuItem("証明書 表示", (s, a) => new Form1_createSelfsignedCert(this).show_dumpCertDialog()),

@@ -168,9 +168,7 @@ namespace RenvoTix
 			if (TimeoutMsec > 0 && KjTime.getDiff_tik2msec(_openTicks) > TimeoutMsec) { Close(); return; }
 			if (mDLG_updateText == null || _pipe == null) return;
 			if (!mDLG_updateText(_pipe, UserObj)) return;
-			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			for (int i = 0; i < _pipe.Length; i++) if (_pipe.getString(i) != null) sb.Append(_pipe.getString(i));
-			textBox1.Text = sb.ToString();
+			textBox1.Text = _pipe.get_connectedValue("");
 		}
 
 		private void raise_close(bool canceled)

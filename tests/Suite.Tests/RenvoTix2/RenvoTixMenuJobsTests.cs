@@ -182,6 +182,31 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>Pages by absolute URL, as a forward HTTP proxy on loopback answers them; the URLs asked for are kept.</summary>
+		/// <summary>
+		/// Job F50: while a macro run from マクロ実行 waits in its form, ツール → ダウンロードマクロ状態 lists
+		/// it, and ダウンロードマクロ中断 (the entry chosen, OK) cancels it: the status then lists none.
+		/// </summary>
+		[Fact]
+		public void Download_macro_status_lists_the_run_and_cancel_ends_it()
+		{
+			string mac = Path.Combine(Dir("dlStatus"), "waiting.macro");
+			File.WriteAllLines(mac, new[] { ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
+				" Ex:SelectForm: prefix=str[5] count=1 waitSec=60 title=Waiting o:waitId=str[1] o:result=str[2];",
+				" Ex:InputForm.Wait: waitId=str[1] o:result=str[3];", " end:", " }" });
+			Menu("ツール", "マクロ実行");
+			Answer(Open(x => x.Text.Contains("Execute Macro")), mac);
+			Form waiting = Open(x => x is KjSelectForm && x.Text == "Waiting");
+			Menu("ツール", "ダウンロードマクロ状態");
+			Form st = Open(x => x is Form3 && x.Text.Contains("ダウンロードマクロ実行状況"));
+			Func<string> status = () => _h.Ui(() => Field<TextBox>(st, "textBox1").Text);
+			RenvoTixHost.WaitFor(() => status().Contains("waiting"), 30);
+			Menu("ツール", "ダウンロードマクロ中断");
+			Form cancel = Open(x => x is KjSelectForm && x.Text.Contains("中断"));
+			_h.Form.BeginInvoke(new Action(() => Field<Button>(cancel, "buttonOK").PerformClick()));
+			RenvoTixHost.WaitFor(() => status().Contains("実行中のダウンロードマクロはありません"), 30);
+			_h.Ui(() => { st.Close(); if (!waiting.IsDisposed) waiting.Close(); return 0; });
+		}
+
 		static TcpListener Proxy(System.Collections.Generic.Dictionary<string, byte[]> pages, System.Collections.Concurrent.ConcurrentQueue<string> asked)
 		{
 			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
