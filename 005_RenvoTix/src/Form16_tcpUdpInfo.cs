@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using TorveNix;
 
@@ -9,7 +12,9 @@ namespace RenvoTix
 {
 	/// <summary>
 	/// The table of local TCP/UDP ports in use. Read through the framework's IPGlobalProperties
-	/// (on Linux Mono reads /proc/net), which names no owning process: pid 0, procPath "".
+	/// (on Linux Mono reads /proc/net); the owning process, which it does not name, is found as
+	/// the Windows table gives it: by the socket's inode in /proc/net and /proc/PID/fd (pid 0,
+	/// procPath "" where the system shows none, e.g. another user's process when not root).
 	/// </summary>
 	public class Form16_tcpUdpInfo : Form
 	{
@@ -46,19 +51,67 @@ namespace RenvoTix
 			dt.Columns.Add("procPath", typeof(string));
 			try {
 				IPGlobalProperties gp = IPGlobalProperties.GetIPGlobalProperties();
+				Dictionary<string, uint> owners = SocketOwners();
 				foreach (TcpConnectionInformation c in gp.GetActiveTcpConnections())
-					dt.Rows.Add("TCP", c.LocalEndPoint.Address.ToString(), (uint)c.LocalEndPoint.Port,
-						c.RemoteEndPoint.Address.ToString(), (uint)c.RemoteEndPoint.Port, c.State.ToString(), 0u, "");
+					AddRow(dt, owners, "TCP", c.LocalEndPoint, c.RemoteEndPoint.Address.ToString(), (uint)c.RemoteEndPoint.Port, c.State.ToString());
 				foreach (IPEndPoint ep in gp.GetActiveTcpListeners())
-					dt.Rows.Add("TCP", ep.Address.ToString(), (uint)ep.Port, "", 0u, "Listen", 0u, "");
+					AddRow(dt, owners, "TCP", ep, "", 0u, "Listen");
 				if (withUdp) {
 					foreach (IPEndPoint ep in gp.GetActiveUdpListeners())
-						dt.Rows.Add("UDP", ep.Address.ToString(), (uint)ep.Port, "", 0u, "", 0u, "");
+						AddRow(dt, owners, "UDP", ep, "", 0u, "");
 				}
 			} catch (Exception e) {
 				if (log != null) log.wLog("[!][CollectTcpUdpStatus] " + e.Message);
 			}
 			return ds;
+		}
+
+		static void AddRow(DataTable dt, Dictionary<string, uint> owners, string proto, IPEndPoint l, string rAddr, uint rPort, string state)
+		{
+			uint pid;
+			owners.TryGetValue(proto + " " + l.Port + " " + rPort, out pid);
+			dt.Rows.Add(proto, l.Address.ToString(), (uint)l.Port, rAddr, rPort, state, pid, pid == 0 ? "" : Link("/proc/" + pid + "/exe"));
+		}
+
+		/// <summary>"PROTO localPort remotePort" → pid: each socket of /proc/net/{tcp,tcp6,udp,udp6}
+		/// by its inode, held by the process whose /proc/PID/fd has a link "socket:[inode]".</summary>
+		static Dictionary<string, uint> SocketOwners()
+		{
+			Dictionary<string, uint> pidOf = new Dictionary<string, uint>(), owners = new Dictionary<string, uint>();
+			try {
+				foreach (string d in Directory.GetDirectories("/proc")) {
+					uint pid;
+					if (!uint.TryParse(Path.GetFileName(d), out pid)) continue;
+					try {
+						foreach (string fd in Directory.GetFiles(d + "/fd")) {
+							string t = Link(fd);
+							if (t.StartsWith("socket:[", StringComparison.Ordinal)) pidOf[t.Substring(8, t.Length - 9)] = pid;
+						}
+					} catch { }	// gone, or not ours to read
+				}
+				foreach (string f in new[] { "tcp", "tcp6", "udp", "udp6" }) {
+					if (!File.Exists("/proc/net/" + f)) continue;
+					foreach (string line in File.ReadAllLines("/proc/net/" + f)) {
+						// sl local_address rem_address st tx:rx tr:when retrnsmt uid timeout inode ...
+						string[] w = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+						uint pid;
+						if (w.Length > 9 && w[1].Contains(":") && pidOf.TryGetValue(w[9], out pid))
+							owners[f.Substring(0, 3).ToUpperInvariant() + " " + Convert.ToUInt32(w[1].Substring(w[1].LastIndexOf(':') + 1), 16)
+								+ " " + Convert.ToUInt32(w[2].Substring(w[2].LastIndexOf(':') + 1), 16)] = pid;
+					}
+				}
+			} catch { }	// no /proc: no owners
+			return owners;
+		}
+
+		[DllImport("libc", SetLastError = true)]
+		static extern int readlink(string path, byte[] buf, int size);
+
+		static string Link(string path)
+		{
+			byte[] b = new byte[4096];
+			int n = readlink(path, b, b.Length);
+			return n > 0 ? System.Text.Encoding.UTF8.GetString(b, 0, n) : "";
 		}
 	}
 }

@@ -207,6 +207,24 @@ namespace Suite.Tests.RenvoTix2
 			_h.Ui(() => { st.Close(); if (!waiting.IsDisposed) waiting.Close(); return 0; });
 		}
 
+		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program.</summary>
+		[Fact]
+		public void Port_table_names_the_owning_process()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			try {
+				int port = ((IPEndPoint)l.LocalEndpoint).Port;
+				Menu("ツール", "TCP/UDP ポート一覧");
+				Form f = Open(x => x is Form16_tcpUdpInfo);
+				System.Data.DataRow r = _h.Ui(() => ((System.Data.DataTable)Field<DataGridView>(f, "_grid").DataSource).Select("localPort = " + port)[0]);
+				_h.Ui(() => { f.Close(); return 0; });
+				Assert.Equal((uint)System.Diagnostics.Process.GetCurrentProcess().Id, (uint)r["pid"]);
+				Assert.True(File.Exists((string)r["procPath"]) && ((string)r["procPath"]).Contains("mono"), (string)r["procPath"]);
+			}
+			finally { l.Stop(); }
+		}
+
 		static TcpListener Proxy(System.Collections.Generic.Dictionary<string, byte[]> pages, System.Collections.Concurrent.ConcurrentQueue<string> asked)
 		{
 			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
