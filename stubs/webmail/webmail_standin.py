@@ -1,15 +1,19 @@
 #!/usr/bin/env python3
-# Stand-in for the webmail sites that 005 RenvoTix's mixi, Hotmail, Gmail and Yahoo! checkers read
-# (their pages can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points
-# RenvoTix at it) answering mixi.jp, login.live.com/mail.live.com, mail.google.com/www.google.com and
-# login/mail/www.yahoo.co.jp (HTTPS by CONNECT, TLS 1.0 on a certificate made with openssl) with a
+# Stand-in for the webmail sites that 005 RenvoTix's mixi, Hotmail, Gmail, LiveDoor and Yahoo! checkers
+# read (their pages can't be had): an HTTP forward proxy on 127.0.0.1 (ctrl/proxySettings.txt points
+# RenvoTix at it) answering mixi.jp, login.live.com/mail.live.com, mail.google.com/www.google.com,
+# member.livedoor.com and login/mail/www.yahoo.co.jp (HTTPS by CONNECT, TLS 1.0 on a certificate made with openssl) with a
 # login form, a session cookie for the accounts of the data file, and the inbox list table built from
 # that file's messages (read again on every request, so a line added there is a new mail); Gmail and
 # Yahoo! also show a message's page. Yahoo!'s login form takes the .albatross token its page's
 # script sets; its top page has the "メールの確認" form only while the inbox holds mail, and its list
 # links the newest mail as "showMessage?" (the message page without a mid shows the newest).
+# LiveDoor's Gmail (mail.google.com/a/livedoor.com) signs in at livedoor: its entry sends to
+# member.livedoor.com's loginForm (livedoor_id, password), whose answer is the acsForm carrying a
+# one-time SAMLResponse to www.google.com/a/livedoor.com/acs; that sets the session and leads to
+# the inbox (/a/livedoor.com/h/), served as Gmail's.
 # Usage: webmail_standin.py <port> <data file>; data lines: "account SITE USER PASSWORD" and
-# "mail SITE USER FROM SUBJECT..." with SITE mixi, hotmail, gmail or yahoo.
+# "mail SITE USER FROM SUBJECT..." with SITE mixi, hotmail, gmail, livedoor (USER: the livedoor_id) or yahoo.
 import html, os, secrets, ssl, subprocess, sys, tempfile, urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -21,8 +25,10 @@ SITES = {  # host -> site, login path, inbox path, user field, password field, l
 }
 INBOX = {"mixi": "http://mixi.jp/list_message.pl", "hotmail": "http://mail.live.com/mail/InboxLight.aspx"}
 GMAIL_BASE = "http://mail.google.com/mail/h/1/"
+LIVEDOOR_BASE = "http://mail.google.com/a/livedoor.com/h/"
 sessions = {}  # cookie value -> (site, user)
 albatross = set()  # tokens the Yahoo! login pages handed out
+saml = {}  # SAMLResponse token -> livedoor_id, handed out by the livedoor login
 
 def data():
     acc, mails = {}, []
@@ -46,6 +52,7 @@ class Proxy(BaseHTTPRequestHandler):
         u = urllib.parse.urlsplit(self.path)
         host = u.hostname or self.headers.get("Host", "").split(":")[0]
         if host in ("mail.google.com", "www.google.com"): return self.gmail(u, body)
+        if host == "member.livedoor.com": return self.livedoor_login(u, body)
         if host in ("login.yahoo.co.jp", "mail.yahoo.co.jp", "www.yahoo.co.jp"): return self.yahoo(host, u, body)
         if host not in SITES: return self.send(404, "no such site")
         site, login, inbox, uf, pf, cls = SITES[host]
@@ -72,6 +79,7 @@ class Proxy(BaseHTTPRequestHandler):
     def gmail(self, u, body):
         cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)
         who = sessions.get(cookie.get("wmsess"))
+        if u.path.startswith("/a/livedoor.com"): return self.livedoor(u, body, who)
         if u.path == "/mail" and u.query == "view=page&name=browser":
             return self.send(200, "<html><body><form id=\"gaia_loginform\" method=\"post\" action=\"https://www.google.com/accounts/ServiceLoginAuth\">"
                              "<input type=\"hidden\" name=\"continue\" value=\"http://mail.google.com/mail/?ui=html&amp;zy=n\">"
@@ -86,17 +94,45 @@ class Proxy(BaseHTTPRequestHandler):
         if not u.path.startswith("/mail"): return self.send(200, "<html><body>Gmail</body></html>")
         if who is None or who[0] != "gmail":
             return self.send(302, "", [("Location", "https://mail.google.com/mail?view=page&name=browser")])
-        head = "<html><head><base href=\"" + GMAIL_BASE + "\"></head><body>"
-        mails = [(i, m) for i, m in enumerate(data()[1]) if m[0] == "gmail" and m[1] == who[1]]
+        return self.mailbox(u, who, GMAIL_BASE)
+
+    def mailbox(self, u, who, base):  # the inbox list at base, a message at base?v=c&th=N
+        head = "<html><head><base href=\"" + base + "\"></head><body>"
+        mails = [(i, m) for i, m in enumerate(data()[1]) if m[0] == who[0] and m[1] == who[1]]
         q = urllib.parse.parse_qs(u.query)
-        if u.path == "/mail/h/1/" and q.get("v") == ["c"]:
+        if u.path == urllib.parse.urlsplit(base).path and q.get("v") == ["c"]:
             m = [m for i, m in mails if str(i) == q.get("th", [""])[0]]
             return self.send(200, head + ("<div class=\"msg\">From: " + html.escape(m[0][2]) + "<br>" + html.escape(m[0][3]) + "</div>" if m else "") + "</body></html>")
-        if u.path == "/mail/h/1/":
+        if u.path == urllib.parse.urlsplit(base).path:
             rows = "".join("<tr><td>" + html.escape(m[2]) + "</td><td><a href=\"?v=c&th=" + str(i) + "\">" + html.escape(m[3]) + "</a></td></tr>"
                            for i, m in reversed(mails))
             return self.send(200, head + "<table class=\"th\">" + rows + "</table></body></html>")
         return self.send(200, head + "Gmail</body></html>")
+
+    def livedoor(self, u, body, who):
+        if u.path == "/a/livedoor.com/acs" and body is not None:
+            f = urllib.parse.parse_qs(body)
+            user = saml.pop(f.get("SAMLResponse", [""])[0], None)
+            if user is None: return self.send(403, "<html><body>bad SAMLResponse</body></html>")
+            s = secrets.token_hex(8)
+            sessions[s] = ("livedoor", user)
+            return self.send(302, "", [("Location", f.get("RelayState", [LIVEDOOR_BASE])[0]), ("Set-Cookie", "wmsess=" + s + "; path=/; domain=.google.com")])
+        if who is None or who[0] != "livedoor" or u.path.rstrip("/") == "/a/livedoor.com":  # the domain's entry signs in at livedoor
+            return self.send(302, "", [("Location", "https://member.livedoor.com/login/?.next=gmail")])
+        return self.mailbox(u, who, LIVEDOOR_BASE)
+
+    def livedoor_login(self, u, body):
+        if u.path == "/login/index" and body is not None:
+            f = urllib.parse.parse_qs(body)
+            user, pw = f.get("livedoor_id", [""])[0], f.get("password", [""])[0]
+            if data()[0].get(("livedoor", user)) != pw: return self.send(200, "<html><body>login failed</body></html>")
+            tok = secrets.token_hex(8)
+            saml[tok] = user
+            return self.send(200, "<html><body><form id=\"acsForm\" method=\"post\" action=\"https://www.google.com/a/livedoor.com/acs\">"
+                             "<input type=\"hidden\" name=\"SAMLResponse\" value=\"" + tok + "\"><input type=\"hidden\" name=\"RelayState\" value=\"" + LIVEDOOR_BASE + "\">"
+                             "</form></body></html>")
+        return self.send(200, "<html><body><form name=\"loginForm\" method=\"post\" action=\"https://member.livedoor.com/login/index\">"
+                         "<input type=\"text\" name=\"livedoor_id\"><input type=\"password\" name=\"password\"></form></body></html>")
 
     def yahoo(self, host, u, body):
         cookie = dict(c.strip().split("=", 1) for c in self.headers.get("Cookie", "").split(";") if "=" in c)

@@ -58,5 +58,39 @@ namespace Suite.Tests.RenvoTix3
 			}
 			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { 3, "taro" }); _h.Form.PROXY = keep; p.Kill(); }
 		}
+
+		/// <summary>
+		/// A LiveDoor entry (LD-Type) added from the menu is checked by "Webメール チェック": the checker
+		/// signs in at livedoor (loginForm, then the acsForm to Google's acs), reads the inbox list and
+		/// writes a notice page with the newest mail's text.
+		/// </summary>
+		[Fact]
+		public void LiveDoor_entry_from_the_menu_notices_the_latest_mail()
+		{
+			int port = Suite.Tests.Misc.MiscRepo.FreePort();
+			string dataFile = Path.Combine(_h.Home, "livedoor_data.txt");
+			File.WriteAllText(dataFile, "account livedoor hanako pw8\nmail livedoor hanako bob first one\nmail livedoor hanako carol newest from livedoor\n");
+			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
+				{ UseShellExecute = false, RedirectStandardOutput = true });
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			object mgr = typeof(Form1).GetField("WebMail", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(_h.Form);
+			try {
+				p.StandardOutput.ReadLine();
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
+				Ui.Menu(_h, "プロキシ", "Webメール 追加");
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), "livedoor1", "LD-Type", "hanako");
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("(hanako)")), "pw8", "10", "OFF");
+				KjMessageBox mb = Ui.WaitForm<KjMessageBox>(_h, f => f.Text.Contains("Add Entry"));
+				_h.Ui(() => { mb.Close(); return 0; });
+
+				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { 8, "hanako" });
+				System.Threading.Thread.Sleep(1500);	// the new entry is due from the next second on
+				Ui.Menu(_h, "プロキシ", "Webメール チェック");
+				RenvoTixHost.WaitFor(() => File.Exists(inf) && File.ReadAllText(inf).Contains("newest from livedoor"), 60);
+				Assert.Contains("carol", File.ReadAllText(inf));
+			}
+			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { 8, "hanako" }); _h.Form.PROXY = keep; p.Kill(); }
+		}
 	}
 }
