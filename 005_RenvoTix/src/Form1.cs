@@ -176,6 +176,7 @@ namespace RenvoTix
 			// terminate.txt is the stop signal ElvaTo_SMTP leaves at exit; a new session starts without it
 			KjFile.Delete(WorkDir + @"\terminate.txt");
 			_SMTP = new ElvaTo_SMTP(this);
+			_SMTP.get_smtpServerList(true);	// the SMTP server list, read by callers that ask without reloading (update notice, read receipt, furiwake)
 			_TtlLoop = new ElvaTo_titleLoop(this);
 
 			_DSBL = new SpamChecker(Log,

@@ -43,6 +43,7 @@ namespace Suite.Tests.RenvoTix
 				"ElvaTo.Recv.port: " + ServPort + "\nRenvoTix.Recv.port: " + ViewPort + "\n"
 				+ "RenvoTix.debug.log: \"" + Home + "/work/RenvoTix_debug.log\"\n"
 				+ "pop3.access.file: \"" + ctrl + "/pop3_dir.txt\"\n"
+				+ "http.access.file: \"" + ctrl + "/http_access.txt\"\n"	// the service's web checks (RealService writes it)
 				+ "smtp.dir: " + Home + "/smtp1 ; server=\"127.0.0.1\" id=1 port=11025 ehlo=\"renvo.test\" smtp-auth=\"CRAM-MD5\" authinf0=\"" + EncSmtpUser
 				+ "\" authinf1=\"" + EncSmtpPass + "\" pbs=\"svcuser;;;" + EncPopPass + ";;;127.0.0.1;;;11110\"\n"
 				+ "my.address:renvo@x.test name=\"Renvo Test\" smtp=\"1\"\n");

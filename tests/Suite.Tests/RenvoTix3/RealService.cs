@@ -29,6 +29,8 @@ namespace Suite.Tests.RenvoTix3
 		public string Ctrl, FtpFile;
 		/// <summary>A fetched mail whose subject holds it is copied by the account's pop3.copyDirect rules (a folder that is missing, then HOME/copied with HOME/caution.macro).</summary>
 		public readonly string CautionKey = "renvo-caution-" + Guid.NewGuid().ToString("N");
+		/// <summary>The From of the update notices that the changes of page2 (noticeinfo=CheckUpdate; its first fetch counts) make the window mail (updateNotice.mail.*).</summary>
+		public readonly string NoticeFrom = "notice-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@x.test";
 
 		public static string Rss(string title)
 		{
@@ -55,8 +57,7 @@ namespace Suite.Tests.RenvoTix3
 			Ctrl = Path.Combine(h.Home, "ctrl");
 			Directory.CreateDirectory(Path.Combine(Ctrl, "antiAdList"));
 			File.AppendAllText(Path.Combine(Ctrl, "ElvaTo.cfg"), "ProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + FreeTcpPort()
-				+ "\nElvaTo.debug.log: \"" + h.Home + "/work/ElvaTo_debug.log\"\nElvaTo.ProxyServer.ContentsFilter: true\n"
-				+ "http.access.file: \"" + Ctrl + "/http_access.txt\"\n");
+				+ "\nElvaTo.debug.log: \"" + h.Home + "/work/ElvaTo_debug.log\"\nElvaTo.ProxyServer.ContentsFilter: true\n");
 			File.WriteAllText(Path.Combine(Ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
 			// the account's own mailbox (the window's other tests name svcuser, whose messages others delete), left on the server
 			string pop3cfg = Path.Combine(h.Home, "mail1", "pop3.cfg");
@@ -71,10 +72,12 @@ namespace Suite.Tests.RenvoTix3
 			// a feed fetched at the service's start (and on restartRSS), its news put on the loopback vsftpd
 			Pages["/rss.xml"] = Rss("First news");
 			FtpFile = "renvo_rss_" + Guid.NewGuid().ToString("N") + ".html";
-			File.WriteAllText(Path.Combine(Ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\n//---\n"
+			File.WriteAllText(Path.Combine(Ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\npage2, NOW(+1hour)\n//---\n"
 				+ "rss1.info: url=http://127.0.0.1:" + WebPort + "/rss.xml; saveheaderas=" + h.Home + "/rss1.hdr; savebodyas=" + h.Home
 				+ "/rss1.xml; noticeinfo=RSStitleLoop; notice=true; ftpserver=127.0.0.1:11021; ftpuser=" + KjTcpIp.Rossa.encode("ftptest")
-				+ "; ftppassw=" + KjTcpIp.Rossa.encode("ftppass") + "; ftpfile=" + FtpFile + "\n");
+				+ "; ftppassw=" + KjTcpIp.Rossa.encode("ftppass") + "; ftpfile=" + FtpFile + "\n"
+				+ "page2.info: url=http://127.0.0.1:" + WebPort + "/page2.html; saveheaderas=" + h.Home + "/page2.hdr; savebodyas=" + h.Home + "/page2.html; noticeinfo=CheckUpdate\n"
+				+ "updateNotice.mail: true\nupdateNotice.mail.SMTP-ID: 1\nupdateNotice.mail.From: " + NoticeFrom + "\nupdateNotice.mail.To: hana@x.test\n");
 
 			_web.Prefixes.Add("http://127.0.0.1:" + WebPort + "/");
 			_web.Start();

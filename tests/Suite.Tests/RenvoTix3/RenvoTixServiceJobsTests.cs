@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using KjFormClassNs;
 using RenvoTix;
@@ -160,7 +161,14 @@ namespace Suite.Tests.RenvoTix3
 			RenvoTixHost.WaitFor(() => File.ReadAllText(up).Contains("Second news"), 60);
 			File.Delete(up);
 		}
-	
+
+		/// <summary>Job C25: a change of the page that the service checks (page2, CheckUpdate), reported at the window's fileUpdateInfo poll, is mailed as its update notice through SMTP server 1.</summary>
+		[Fact]
+		public void Update_notice_is_mailed_when_the_page_changes()
+		{
+			RenvoTixHost.WaitFor(() => Directory.GetFiles("/tmp/suite_exim/mail/new").Any(f => File.ReadAllText(f).Contains("From: " + _s.NoticeFrom)), 90);
+		}
+
 		/// <summary>
 		/// Job D31: the whois admin of each relay in the shown mail's Received headers, asked of the
 		/// whois stand-in from the filter menu, is written to the message area. (A block no other test
