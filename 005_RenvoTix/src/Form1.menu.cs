@@ -59,7 +59,7 @@ namespace RenvoTix
 			if (ma.get_headerStr("Content-Type", "report-type", true) == "disposition-notification") record_dispoNotif(ma);
 			string[] from = ma.get_From(false, "", "");
 			tBox1.Text = "From: " + from[1] + " <" + from[0] + ">\r\nTo: " + ma.get_toAddress("") + "\r\nSubject: "
-				+ ma.get_subject("") + "\r\nDate: " + ma.get_headerStr("date", null, false) + "\r\n\r\n"
+				+ ma.get_subject("") + "\r\n" + (ma.get_headerStr("date") ?? "Date: ") + "\r\n\r\n"
 				+ (ma.get_mailMainContents("\r\n", 2500000) ?? "");
 			if (row >= 0 && Util.update_gridList(MailDataSet, row)) label1.Text = "未読 " + Util.count_midokuMails(MailDataSet);
 			if (row >= 0 && row < dataGridView1.Rows.Count) {

@@ -45,6 +45,17 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal(_h.ViewPort, KjUdp.UdpRecv.portInfoFile_Read(_h.Home, "VIEW"));
 		}
 
+		/// <summary>Job B9: the mail shown in the text area (as a double-click in the list shows it) has its whole Date line.</summary>
+		[Fact]
+		public void Shown_mail_has_its_whole_date_line()
+		{
+			string src;
+			MailEntry("d_" + Guid.NewGuid().ToString("N"), "dated", "", out src);
+			Assert.True(_h.Ui(() => _h.Form.show_mail(src, -1)));
+			string text = _h.Form.messageAreaText;
+			Assert.EndsWith("\r\nDate: Fri, 18 Dec 2026 10:00:00 +0900", text.Substring(0, text.IndexOf("\r\n\r\n", StringComparison.Ordinal)));	// the summary above the mail
+		}
+
 		/// <summary>Job B7: the list is asked of the service over UDP and its reply file is shown, unread mails counted.</summary>
 		[Fact]
 		public void MailList_from_the_service_is_shown_with_the_unread_count()
