@@ -911,7 +911,7 @@ namespace RenvoTix
 		/// <param name="subject">件名</param>
 		/// <param name="toAddr">宛先アドレス</param>
 		/// <param name="fromAddr">差出人</param>
-		private void create_autosend_memo(String mailtxt_fname, String subject, String toAddr,
+		public void create_autosend_memo(String mailtxt_fname, String subject, String toAddr,
 				String fromAddr)
 		{
 			String pwho = "[create_autosend_memo]";

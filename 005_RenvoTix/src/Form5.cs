@@ -166,6 +166,7 @@ namespace RenvoTix
 			if (!lg.writeText_openAfresh("UTF-8", false)) return "NG: cannot write in " + dir;
 			lg.writeText_noCRLF(sb.ToString());
 			lg.Close();
+			_f1._SMTP.create_autosend_memo(lg.FileName, textBox_subject.Text, textBox_to.Text, textBox_from.Text);	// the sent-mail list (ctrl\mailCreateList.txt)
 			_f1._SMTP.SMTP_SEND.add(1);
 			return "OK:" + lg.FileName;
 		}

@@ -159,6 +159,22 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("A=cram:smtpuser", File.ReadAllLines("/tmp/suite_exim/mainlog").First(l => l.Contains("id=" + id)));
 		}
 
+		/// <summary>Job B11, 送信済みメール一覧: a mail sent from Form5 is a row of the sent-mail list.</summary>
+		[Fact]
+		public void Mail_sent_from_Form5_is_in_the_sent_mail_list()
+		{
+			string tag = Tag();
+			Assert.StartsWith("OK:", _h.Ui(() => {
+				Form5 f5 = new Form5(_h.Form, Form5.Mode.New, null);
+				((TextBox)Field(f5, "textBox_to")).Text = "hana@x.test";
+				((TextBox)Field(f5, "textBox_subject")).Text = "sent list " + tag;
+				return f5.write_mailTxt();
+			}));
+			Exim("sent list " + tag, 60);
+			Menu("menu_sentList_Click");
+			RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.MailDataSet != null && _h.Form.MailDataSet.Tables[0].Select("subject = 'sent list " + tag + "'").Length == 1), 10);
+		}
+
 		/// <summary>Job C22: a read receipt that comes back for a mail sent from here is kept, when shown, with that mail's Message-ID.</summary>
 		[Fact]
 		public void Returned_read_receipt_is_recorded_against_the_sent_id()
