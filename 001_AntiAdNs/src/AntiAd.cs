@@ -376,6 +376,7 @@ public class AntiAd
 		load_antiAd_inside( su, "def" );
 
 		kjlog = new TorveNix.KjLog(false, _ctrlDir, "antiAd", "gif");
+		this._image = null;	// readBinData appends to the data it is given
 		kjlog.readBinData( -1, ref this._image, out this._imageSz );
 		kjlog.Close();
 

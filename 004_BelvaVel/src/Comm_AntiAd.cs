@@ -49,6 +49,8 @@ internal class Comm_AntiAd {
 			if(command.isEquals(2, "cuc=enable"))	_main.AntiAd.CUC_Enable = true;
 			else	_main.AntiAd.CUC_Enable = false;
 			rply = "Disable";
+			if(_main.AntiAd.CUC_Enable)		xname = "cuc=enable";
+			else	xname = "cuc=disable";
 			ElvaTo.bannedLog_write(ElvaTo.LogType.Stop, "AntiAdは一時的に停止されました");
 			
 		} else if(command.isEquals(1, "start")) {

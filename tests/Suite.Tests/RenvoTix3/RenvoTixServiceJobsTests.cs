@@ -29,8 +29,8 @@ namespace Suite.Tests.RenvoTix3
 		{
 			Assert.True(Blocked("/ads/a.gif"));
 			Ui.Menu(_h, "プロキシ", "AntiAd 開始/停止");
-			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("AntiAd")), "Disable:", "Disable:");
-			Ui.Popup(_h, "AntiAdを一時的に無効です");
+			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("AntiAd")), "Disable:", "Enable:");
+			Ui.Popup(_h, "AntiAdを一時的に無効です。CUCは有効です");
 			Assert.False(Blocked("/ads/a.gif"));
 			Ui.Menu(_h, "プロキシ", "AntiAd 開始/停止");
 			Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("AntiAd")), "Enable:", "Enable:");
@@ -63,6 +63,7 @@ namespace Suite.Tests.RenvoTix3
 
 			Ui.Menu(_h, "プロキシ", "AntiAd リセット");
 			Ui.Popup(_h, "ロードされていたAntiAdフィルタはクリアされました");
+			Assert.Contains("Content-Length: " + new FileInfo(Path.Combine(_s.Ctrl, "antiAd.gif")).Length + "\r\n", _s.Proxied("/ads/d.gif"));	// the image read once again, not appended
 		}
 
 		/// <summary>
