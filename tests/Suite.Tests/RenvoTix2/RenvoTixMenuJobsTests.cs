@@ -304,15 +304,15 @@ namespace Suite.Tests.RenvoTix2
 			RenvoTixHost.WaitFor(() => { KjSoundNs.KjSound.waveOutGetVolume(IntPtr.Zero, out v); return v == v0; }, 30);
 		}
 
-		/// <summary>Job H60 (popup help): ポップアップヘルプ asks with the texts of help/helpDialog_mailFiltering.txt; "don't show again" is kept in the registry file.</summary>
+		/// <summary>Job H60 (popup help): ポップアップヘルプ asks with the texts of the shipped help/helpDialog_mailFiltering.txt; "don't show again" is kept in the registry file.</summary>
 		[Fact]
 		public void Popup_help_asks_and_keeps_dont_show_again()
 		{
 			Directory.CreateDirectory(_h.Form.HelpDir);
-			File.WriteAllText(Path.Combine(_h.Form.HelpDir, "helpDialog_mailFiltering.txt"), "UTF-8\r\nFiltering help\r\nSort your mail by rules\r\nDetails\r\nRules go to furiwake.conf<br />one per line\r\n");
+			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "help", "helpDialog_mailFiltering.txt"), Path.Combine(_h.Form.HelpDir, "helpDialog_mailFiltering.txt"), true);
 			Menu("ツール", "ポップアップヘルプ");
-			Form b = Open(x => x is KjMessageBox && x.Text.Contains("Filtering help"));
-			Assert.True(Shown("one per line"));
+			Form b = Open(x => x is KjMessageBox && x.Text.Contains("メール振り分け"));
+			Assert.True(Shown("furiwake.conf"));
 			_h.Ui(() => { Field<CheckBox>(b, "checkBox1").Checked = true; Field<Button>(b, "button2").PerformClick(); return 0; });
 			bool show = true;
 			RenvoTixHost.WaitFor(() => _h.Form.Reg.get_flag(Form14.RegKey_popupHelp_atMailDatasetBind, ref show) && !show, 30);

@@ -22,6 +22,17 @@ namespace Suite.Tests.RenvoTix3
 			foreach (string f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
 		}
 
+		/// <summary>Job E34, 応答キャプチャ ログ: the log page is built from the shipped ctrl/replyCaptureLog_pageTop._html and _pageBottom._html.</summary>
+		[Fact]
+		public void Reply_capture_log_page_has_the_shipped_top_and_bottom()
+		{
+			foreach (string f in Directory.GetFiles(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "ctrl"), "replyCaptureLog_page*"))
+				File.Copy(f, Path.Combine(_s.Ctrl, Path.GetFileName(f)), true);
+			DateTime since = DateTime.Now.AddSeconds(-1);
+			// (asked again while a late reply of another command takes the handler: any @antiAd reply ends them all)
+			RenvoTixHost.WaitFor(() => { Ui.Menu(_h, "プロキシ", "AntiAd 応答キャプチャ ログ"); System.Threading.Thread.Sleep(2000); return WorkFileWith(since, "</table></body></html>"); }, 30);
+		}
+
 		/// <summary>
 		/// Job E35, URL MODE: OK learning of a page's URL runs contentsFilterGetPage.txt, which fetches
 		/// the page through the service's proxy and hands the source to the service's learning.
