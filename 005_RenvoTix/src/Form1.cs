@@ -127,7 +127,7 @@ namespace RenvoTix
 			HelpDir  = BaseDir + @"\help";
 			TrashDir = _cfg.getValue_ssC("dir.trash", BaseDir + @"\trash");
 			KjDir.createDir(WorkDir);
-			gtServerDir = new KjString(_cfg.getValue_ssC("RenvoTix.GtServer.dir", BaseDir + @"\gtServer"));
+			gtServerDir = new KjString(_cfg.getValue_ssC("RenvoTix.GtServer.dir", BaseDir + @"\gtServer\"));
 
 			string lgF = _cfg.getValue_ssC("RenvoTix.debug.log", null);
 			if (lgF != null) {

@@ -179,13 +179,14 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job H59: the GT file server answers public/ with its index.html, a file listed in
-		/// index.info, and a private folder only to the user whose keyed MD5 comes in From:.
+		/// Job H59: the GT file server that the window starts (RenvoTix.GtServer.port, its default
+		/// folder) answers public/ with its index.html, a file listed in index.info, and a private
+		/// folder only to the user whose keyed MD5 comes in From:.
 		/// </summary>
 		[Fact]
 		public void Gt_server_replies_public_listed_and_keyed_user_files()
 		{
-			string root = Dir("gt");
+			string root = Dir("gtServer"), cfg = Path.Combine(_h.Home, "ctrl", "ElvaTo.cfg"), keep = File.ReadAllText(cfg);
 			Directory.CreateDirectory(Path.Combine(root, "public"));
 			Directory.CreateDirectory(Path.Combine(root, "priv"));
 			File.WriteAllText(Path.Combine(root, "public", "index.html"), "<html>public top</html>");
@@ -195,9 +196,10 @@ namespace Suite.Tests.RenvoTix2
 			File.WriteAllText(Path.Combine(root, "public", "allow.info"), "key:\r\n");
 			File.WriteAllText(Path.Combine(root, "priv", "index.html"), "<html>private</html>");
 			File.WriteAllText(Path.Combine(root, "priv", "allow.info"), "key: gtkey\r\nuser: hana\r\n");
-			_h.Form.gtServerDir = new KjString(root + "\\");
 			int port = RenvoTixHost.FreeUdpPort();
-			GtServer gt = new GtServer(port, _h.Form);
+			File.AppendAllText(cfg, "RenvoTix.GtServer.port: " + port + "\n");
+			_h.Restart();
+			File.WriteAllText(cfg, keep);
 			try {
 				Assert.Contains("public top", GtAsk(port, "GET /public/ HTTP/1.0\r\nHost: localhost\r\n\r\n"));
 				Assert.Contains("listed file", GtAsk(port, "GET /public/data.txt HTTP/1.0\r\nHost: localhost\r\nFrom: x\r\n\r\n"));
@@ -206,7 +208,7 @@ namespace Suite.Tests.RenvoTix2
 				string user = ByteConv.toStr_X2(new KeyedMD5(Encoding.UTF8.GetBytes("gtkey")).ComputeHash(Encoding.UTF8.GetBytes("hana")));
 				Assert.Contains("private", GtAsk(port, "GET /priv/ HTTP/1.0\r\nHost: localhost\r\nFrom: " + user + "\r\n\r\n"));
 			}
-			finally { gt.Close(); }
+			finally { ((GtServer)typeof(Form1).GetField("_gtServer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(_h.Form)).Close(); }
 		}
 
 		/// <summary>Job F52: GTcapture (the stand-in) answers the wake-up and writes the picture asked for.</summary>
