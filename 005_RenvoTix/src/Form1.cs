@@ -191,6 +191,8 @@ namespace RenvoTix
 				string z = zones.getString(i);
 				if (z != null && z.Trim().Length > 0) _DSBL.add_DnsblServer(z.Trim());
 			}
+			// a DNSBL hit counts once whois gives its range, asked by the IP's country (gTLD_Man)
+			_DSBL.gTLDman._mDLG_get_ccTLD = ip => WhoIs.ccTLD.get_ccTLD(ip);
 			WhoIs.init_whoIsDb(Log, _cfg.getValue_ssC("WhoisDb.file", CtrlDir + @"\tcpClient.inf"),
 				WorkDir + @"\whoisAdmin.cache", WorkDir + @"\whoisAdmin2.cache",
 				WorkDir + @"\ipCcTld.cache", _cfg.getValue_ssC("ccTLD.file", CtrlDir + @"\ccTLD.txt"));

@@ -55,11 +55,14 @@ public class KjGoProcess{
   /// Runs exe with args in workDir (null: the current one), without a window when hide.
   /// timeoutMsec -999 starts it and returns "OK:" at once. Otherwise it waits up to timeoutMsec
   /// and returns what the program wrote (standard output, then standard error); "NG:..." when it
-  /// could not start or did not end in time (it is then killed).
+  /// could not start or did not end in time (it is then killed). An exe path written with '\' (as
+  /// KjLog.convert_Keywords writes a configured one) is started on Linux with '/', which
+  /// MONO_IOMAP does not map for Process.Start.
   /// </summary>
   public static string Run2(string exe, string args, bool hide, string workDir, int timeoutMsec){
     Process p=null;
     try{
+      if(System.IO.Path.DirectorySeparatorChar=='/'){ exe=exe.Replace('\\', '/'); }
       ProcessStartInfo psi=new ProcessStartInfo(exe, args==null ? "" : args);
       psi.UseShellExecute=false;
       psi.CreateNoWindow=hide;

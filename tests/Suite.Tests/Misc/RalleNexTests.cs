@@ -85,7 +85,7 @@ namespace Suite.Tests.Misc
         }
 
         /// <summary>
-        /// .ci/run maps 99.2.0.192.bl.test to 127.0.0.2 in /etc/hosts (a DNSBL answer); the
+        /// The dnsmasq of .ci/run answers 99.2.0.192.bl.test with 127.0.0.2 (a DNSBL answer); the
         /// reversed name of 192.0.2.98 resolves to nothing.
         /// </summary>
         [Fact]

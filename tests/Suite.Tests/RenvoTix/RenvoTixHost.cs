@@ -46,7 +46,8 @@ namespace Suite.Tests.RenvoTix
 				+ "http.access.file: \"" + ctrl + "/http_access.txt\"\n"	// the service's web checks (RealService writes it)
 				+ "smtp.dir: " + Home + "/smtp1 ; server=\"127.0.0.1\" id=1 port=11025 ehlo=\"renvo.test\" smtp-auth=\"CRAM-MD5\" authinf0=\"" + EncSmtpUser
 				+ "\" authinf1=\"" + EncSmtpPass + "\" pbs=\"svcuser;;;" + EncPopPass + ";;;127.0.0.1;;;11110\"\n"
-				+ "my.address:renvo@x.test name=\"Renvo Test\" smtp=\"1\"\n");
+				+ "my.address:renvo@x.test name=\"Renvo Test\" smtp=\"1\"\n"
+				+ "DNSBL.servers: bl.test\nDNSBL.nslookup: /usr/bin/nslookup\n");
 			File.WriteAllText(Path.Combine(ctrl, "addressBook.xml"), "<addressBook><address><addr>hana@x.test</addr><name>Hana</name><opt /></address>"
 				+ "<address><addr>bob@x.test</addr><name>Bob</name><opt /></address></addressBook>");
 			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"), "# schedule (first line skipped)\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
