@@ -104,7 +104,7 @@ namespace Suite.Tests.RenvoTix2
 		/// <summary>
 		/// Job D28: フィルタ → DNSBL チェック finds the zone bl.test usable (its SOA through nslookup, from the
 		/// dnsmasq of .ci/run), reports the mail's relay listed there (its range from the whois stand-in),
-		/// and an `if DNSBL` rule sorts that mail.
+		/// and an `if DNSBL` rule sorts that mail. (A block no other test asks: the process keeps whois ranges.)
 		/// </summary>
 		[Fact]
 		public void Dnsbl_check_reports_the_listed_relay_and_its_rule_sorts_it()
@@ -114,21 +114,21 @@ namespace Suite.Tests.RenvoTix2
 			using (var stub = Suite.Tests.Misc.MiscRepo.StartWhois(port)) {
 				try {
 					File.WriteAllText(Path.Combine(t, "tcpClient.inf"), File.ReadAllText(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "whois", "tcpClient.inf")).Replace(":4343", ":" + port));
-					File.WriteAllText(Path.Combine(t, "ccTld.txt"), "198.51.100.0 198.51.100.255 us");
+					File.WriteAllText(Path.Combine(t, "ccTld.txt"), "203.0.113.0 203.0.113.255 us");
 					RalleNex.WhoIs.init_whoIsDb(null, t + "\\tcpClient.inf", t + "\\admin.txt", t + "\\admin2.txt", t + "\\ccTld.txt", t + "\\ccTldName.txt");
-					File.WriteAllText(src, "Received: from relay.example.test (relay.example.test [198.51.100.99]) by in.x.test; Fri, 18 Dec 2026 10:00:00 +0900\r\n"
+					File.WriteAllText(src, "Received: from relay.example.test (relay.example.test [203.0.113.199]) by in.x.test; Fri, 18 Dec 2026 10:00:00 +0900\r\n"
 						+ "From: a@x.test\r\nTo: renvo@x.test\r\nSubject: relayed\r\n\r\nbody\r\n");
 					_h.Ui(() => _h.Form.show_mail(src, -1));
 					Menu("フィルタ", "DNSBL チェック");
 					string text = null;
 					RenvoTixHost.WaitFor(() => (text = _h.Ui(() => _h.Form.messageAreaText)).Contains("[DNSBL] "), 30);
-					Assert.StartsWith("[DNSBL] SPAM 1 198.51.100.99 bl.test 127.0.0.2", text.Substring(text.IndexOf("[DNSBL] ")));
+					Assert.StartsWith("[DNSBL] SPAM 1 203.0.113.199 bl.test 127.0.0.2", text.Substring(text.IndexOf("[DNSBL] ")));
 				}
 				finally { stub.Kill(); }
 			}
 			File.WriteAllText(Path.Combine(inbox, "mailList.xml"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n<mailList>\r\n<mail><Num>1</Num><subject>relayed</subject>"
 				+ "<from-addr>a@x.test</from-addr><from-name>A</from-name><source>" + src + "</source><content-type>text/plain</content-type><to-addr>renvo@x.test</to-addr>"
-				+ "<size>90</size><flag></flag><reFwd></reFwd><recvIpList>198.51.100.99</recvIpList></mail>\r\n</mailList>\r\n");
+				+ "<size>90</size><flag></flag><reFwd></reFwd><recvIpList>203.0.113.199</recvIpList></mail>\r\n</mailList>\r\n");
 			System.Data.DataSet ds = new System.Data.DataSet();
 			ds.ReadXml(Path.Combine(inbox, "mailList.xml"));
 			StringUtil rules = new StringUtil();
