@@ -410,7 +410,12 @@ namespace Suite.Tests.RenvoTix
 				IAsyncResult got = hl.BeginGetContext(null, null);
 				File.WriteAllText(f, "[InternetShortcut]\r\nURL=http://127.0.0.1:" + port + "/u" + tag + ".html\r\n");
 				Assert.True(got.AsyncWaitHandle.WaitOne(30000), _h.Form.messageAreaText);
-				Assert.Equal("/u" + tag + ".html", hl.EndGetContext(got).Request.RawUrl);
+				HttpListenerContext c = hl.EndGetContext(got);
+				Assert.Equal("/u" + tag + ".html", c.Request.RawUrl);
+				byte[] b = Encoding.UTF8.GetBytes("<html><body>shortcut page</body></html>");
+				c.Response.ContentType = "text/html";
+				c.Response.OutputStream.Write(b, 0, b.Length);
+				c.Response.Close();
 				RenvoTixHost.WaitFor(() => !File.Exists(f), 10);
 			} finally {
 				hl.Close();
