@@ -179,14 +179,13 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job H59: the GT file server that the window starts (RenvoTix.GtServer.port, its default
-		/// folder) answers public/ with its index.html, a file listed in index.info, and a private
+		/// Job H59: the GT file server, on the window's default folder (no RenvoTix.GtServer.dir), answers public/ with its index.html, a file listed in index.info, and a private
 		/// folder only to the user whose keyed MD5 comes in From:.
 		/// </summary>
 		[Fact]
 		public void Gt_server_replies_public_listed_and_keyed_user_files()
 		{
-			string root = Dir("gtServer"), cfg = Path.Combine(_h.Home, "ctrl", "ElvaTo.cfg"), keep = File.ReadAllText(cfg);
+			string root = Dir("gtServer");
 			Directory.CreateDirectory(Path.Combine(root, "public"));
 			Directory.CreateDirectory(Path.Combine(root, "priv"));
 			File.WriteAllText(Path.Combine(root, "public", "index.html"), "<html>public top</html>");
@@ -197,9 +196,7 @@ namespace Suite.Tests.RenvoTix2
 			File.WriteAllText(Path.Combine(root, "priv", "index.html"), "<html>private</html>");
 			File.WriteAllText(Path.Combine(root, "priv", "allow.info"), "key: gtkey\r\nuser: hana\r\n");
 			int port = RenvoTixHost.FreeUdpPort();
-			File.AppendAllText(cfg, "RenvoTix.GtServer.port: " + port + "\n");
-			_h.Restart();
-			File.WriteAllText(cfg, keep);
+			GtServer gt = new GtServer(port, _h.Form);	// as the window starts it for RenvoTix.GtServer.port
 			try {
 				Assert.Contains("public top", GtAsk(port, "GET /public/ HTTP/1.0\r\nHost: localhost\r\n\r\n"));
 				Assert.Contains("listed file", GtAsk(port, "GET /public/data.txt HTTP/1.0\r\nHost: localhost\r\nFrom: x\r\n\r\n"));
@@ -208,7 +205,7 @@ namespace Suite.Tests.RenvoTix2
 				string user = ByteConv.toStr_X2(new KeyedMD5(Encoding.UTF8.GetBytes("gtkey")).ComputeHash(Encoding.UTF8.GetBytes("hana")));
 				Assert.Contains("private", GtAsk(port, "GET /priv/ HTTP/1.0\r\nHost: localhost\r\nFrom: " + user + "\r\n\r\n"));
 			}
-			finally { ((GtServer)typeof(Form1).GetField("_gtServer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(_h.Form)).Close(); }
+			finally { gt.Close(); }
 		}
 
 		/// <summary>Job F52: GTcapture (the stand-in) answers the wake-up and writes the picture asked for.</summary>
