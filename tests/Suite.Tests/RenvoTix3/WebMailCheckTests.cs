@@ -23,29 +23,7 @@ namespace Suite.Tests.RenvoTix3
 		[Fact]
 		public void Yahoo_entry_from_the_menu_notices_only_a_new_latest_mail()
 		{
-			int port = Suite.Tests.Misc.MiscRepo.FreePort();
-			string dataFile = Path.Combine(_h.Home, "yahoo_data.txt");
-			File.WriteAllText(dataFile, "account yahoo taro pw5\nmail yahoo taro bob hello from yahoo\n");
-			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
-				{ UseShellExecute = false, RedirectStandardOutput = true });
-			KjTcpIp.ProxySet keep = _h.Form.PROXY;
-			object mgr = typeof(Form1).GetField("WebMail", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(_h.Form);
-			try {
-				p.StandardOutput.ReadLine();
-				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
-				Ui.Menu(_h, "プロキシ", "Webメール 追加");
-				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), "yahoo1", "Y-Type", "taro");
-				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("(taro)")), "pw5", "10", "OFF");
-				KjMessageBox mb = Ui.WaitForm<KjMessageBox>(_h, f => f.Text.Contains("Add Entry"));
-				_h.Ui(() => { mb.Close(); return 0; });
-
-				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { 3, "taro" });
-				System.Threading.Thread.Sleep(1500);	// the new entry is due from the next second on
-				Ui.Menu(_h, "プロキシ", "Webメール チェック");
-				RenvoTixHost.WaitFor(() => File.Exists(inf) && File.ReadAllText(inf).Contains("hello from yahoo"), 60);
-				Assert.Contains("bob", File.ReadAllText(inf));
-
+			CheckedFromTheMenu("account yahoo taro pw5\nmail yahoo taro bob hello from yahoo\n", "yahoo1", "Y-Type", 3, "taro", "pw5", "hello from yahoo", "bob", (mgr, dataFile, inf) => {
 				Type ct = typeof(Form1).Assembly.GetType("RenvoTix.webMailCk_yah");
 				object ck = Activator.CreateInstance(ct, mgr, "yahoo1", "taro", "pw5");
 				MethodInfo exec = ct.GetMethod("exec");
@@ -55,8 +33,7 @@ namespace Suite.Tests.RenvoTix3
 				File.AppendAllText(dataFile, "mail yahoo taro carol second yahoo\n");
 				Assert.Equal(1, exec.Invoke(ck, new object[] { false }));
 				Assert.Contains("second yahoo", File.ReadAllText(inf));
-			}
-			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { 3, "taro" }); _h.Form.PROXY = keep; p.Kill(); }
+			});
 		}
 
 		/// <summary>
@@ -67,9 +44,20 @@ namespace Suite.Tests.RenvoTix3
 		[Fact]
 		public void LiveDoor_entry_from_the_menu_notices_the_latest_mail()
 		{
+			CheckedFromTheMenu("account livedoor hanako pw8\nmail livedoor hanako bob first one\nmail livedoor hanako carol newest from livedoor\n",
+				"livedoor1", "LD-Type", 8, "hanako", "pw8", "newest from livedoor", "carol", null);
+		}
+
+		/// <summary>
+		/// With the webmail stand-in serving the data file as the proxy, an entry is added from the menu
+		/// (Webメール 追加) and checked (Webメール チェック): its notice page shows the newest mail's text
+		/// and sender; then more(manager, data file, notice page).
+		/// </summary>
+		void CheckedFromTheMenu(string data, string entry, string typeName, int type, string user, string pw, string newest, string from, Action<object, string, string> more)
+		{
 			int port = Suite.Tests.Misc.MiscRepo.FreePort();
-			string dataFile = Path.Combine(_h.Home, "livedoor_data.txt");
-			File.WriteAllText(dataFile, "account livedoor hanako pw8\nmail livedoor hanako bob first one\nmail livedoor hanako carol newest from livedoor\n");
+			string dataFile = Path.Combine(_h.Home, entry + "_data.txt");
+			File.WriteAllText(dataFile, data);
 			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
 				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
 				{ UseShellExecute = false, RedirectStandardOutput = true });
@@ -79,18 +67,19 @@ namespace Suite.Tests.RenvoTix3
 				p.StandardOutput.ReadLine();
 				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
 				Ui.Menu(_h, "プロキシ", "Webメール 追加");
-				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), "livedoor1", "LD-Type", "hanako");
-				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("(hanako)")), "pw8", "10", "OFF");
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), entry, typeName, user);
+				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.Contains("(" + user + ")")), pw, "10", "OFF");
 				KjMessageBox mb = Ui.WaitForm<KjMessageBox>(_h, f => f.Text.Contains("Add Entry"));
 				_h.Ui(() => { mb.Close(); return 0; });
 
-				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { 8, "hanako" });
+				string inf = (string)mgr.GetType().GetMethod("InfFile").Invoke(mgr, new object[] { type, user });
 				System.Threading.Thread.Sleep(1500);	// the new entry is due from the next second on
 				Ui.Menu(_h, "プロキシ", "Webメール チェック");
-				RenvoTixHost.WaitFor(() => File.Exists(inf) && File.ReadAllText(inf).Contains("newest from livedoor"), 60);
-				Assert.Contains("carol", File.ReadAllText(inf));
+				RenvoTixHost.WaitFor(() => File.Exists(inf) && File.ReadAllText(inf).Contains(newest), 60);
+				Assert.Contains(from, File.ReadAllText(inf));
+				if (more != null) more(mgr, dataFile, inf);
 			}
-			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { 8, "hanako" }); _h.Form.PROXY = keep; p.Kill(); }
+			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { type, user }); _h.Form.PROXY = keep; p.Kill(); }
 		}
 	}
 }
