@@ -704,8 +704,8 @@ namespace BelvaVel {
 						if (st.isEquals(0, "STOP-SERV")) {
 							_onStop(myName);
 							Dispose(true);
-							// サービスのプロセスを終了 (mono-service は ServiceBase.Stop() では終わらない)
-							Environment.Exit(0);
+							// サービスのプロセスを終了 (mono-service は ServiceBase.Stop() では終わらない); only the ElvaTo that Main runs: a host running a derived service keeps its process
+							if (GetType() == typeof(ElvaTo)) Environment.Exit(0);
 							return;
 						}
 						if (_log != null) {

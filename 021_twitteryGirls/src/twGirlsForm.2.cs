@@ -325,7 +325,7 @@ namespace twitteryGirls
                 }
                 if (null == ExecCheckerMutex)
                 {
-                    Application.Exit();
+                    Application.ExitThread();
                 }
                 // A zero timeout tests ownership without blocking: true means this process now
                 // owns the mutex, and false means another copy holds it.
@@ -368,9 +368,11 @@ namespace twitteryGirls
                 {
                     try
                     {
-                        // Exit is requested but the constructor still returns normally, leaving a
-                        // form with no controls because twGirlsForm_inside never ran.
-                        Application.Exit();
+                        // Exit of this thread's windows is requested (Application.Exit closed every
+                        // window of the process, on its own threads too); the constructor still
+                        // returns normally, leaving a form with no controls because
+                        // twGirlsForm_inside never ran.
+                        Application.ExitThread();
                     }
                     catch { }
                     return;

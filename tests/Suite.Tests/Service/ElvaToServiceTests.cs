@@ -343,4 +343,19 @@ namespace Suite.Tests.Service
 			Assert.Equal("<rss><item>two</item></rss>", File.ReadAllText(got.Split(new[] { "+++" }, StringSplitOptions.None)[2].Replace('\\', '/')));
 		}
 	}
+
+	/// <summary>STOP-SERV (as RenvoTix's stop request sends it) in a service of its own: it stops and says so in STOP-SERV.txt.</summary>
+	public class ElvaToStopTests : IClassFixture<ElvaToFixture>
+	{
+		readonly ElvaToFixture _f;
+		public ElvaToStopTests(ElvaToFixture f) { _f = f; }
+
+		[Fact]
+		public void Stop_request_stops_the_service_and_leaves_its_host_process_running()
+		{
+			Assert.True(_f.View.putMessage("STOP-SERV+++", 1, "127.0.0.1", KjUdp.UdpRecv.portInfoFile_Read(_f.Home, "SERV")));
+			Suite.Tests.RenvoTix.RenvoTixHost.WaitFor(() => { _f.View.sendMan(4); return File.Exists(Path.Combine(_f.Home, "STOP-SERV.txt")); }, 30);
+			Thread.Sleep(1000);	// the process would have ended right after the marker
+		}
+	}
 }
