@@ -111,7 +111,7 @@ namespace Suite.Tests.RenvoTix
 		public void Restart(Action whileClosed = null)
 		{
 			Form.Invoke(new Action(() => {
-				foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form) o.Close();	// dialogs left open
+				CloseOwnForms();	// dialogs left open
 				Form.Close();
 			}));
 			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
@@ -134,10 +134,20 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
+		/// <summary>
+		/// Closes the forms of this (the window's) thread other than the window. Forms of other UI
+		/// threads in the test process (the Twitter host's) are left alone: closing or touching them
+		/// from here is a cross-thread call, which corrupts Mono's native heap now and then.
+		/// </summary>
+		public void CloseOwnForms()
+		{
+			foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
+		}
+
 		public void Dispose()
 		{
 			_closing = true;
-			try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => Form.Close())); } catch { }
+			try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => { CloseOwnForms(); Form.Close(); })); } catch { }
 			try { Serv.close("test"); } catch { }
 		}
 	}

@@ -109,7 +109,12 @@ namespace Suite.Tests.Twitter
 
         public void Dispose()
         {
-            try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => Form.Close())); } catch { }
+            // the window's own dialogs and popups too: left open after its thread ends, they are still in
+            // Application.OpenForms, where the RenvoTix window's dialogs reach them from another thread
+            try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => {
+                foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
+                Form.Close();
+            })); } catch { }
             Server.Stop();
         }
     }
