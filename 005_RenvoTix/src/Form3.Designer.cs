@@ -6,7 +6,10 @@ namespace RenvoTix
 
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && (components != null)) components.Dispose();
+			// Not from the finalizer: Mono's Form.Dispose(false) sets Owner there, an X11 call on the
+			// finalizer thread that crashed the process (a viewer closed after ShowDialog is not disposed)
+			if (!disposing) return;
+			if (components != null) components.Dispose();
 			base.Dispose(disposing);
 		}
 
