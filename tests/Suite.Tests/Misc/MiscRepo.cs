@@ -34,5 +34,20 @@ namespace Suite.Tests.Misc
             p.StandardOutput.ReadLine();   // "whois stand-in on ..." once it listens
             return p;
         }
+
+        /// <summary>
+        /// Starts stubs/webmail/webmail_standin.py on 127.0.0.1:port with its data file, its request log
+        /// read and dropped: left on the test host's stderr it filled the few KB of it that the test run
+        /// shows when the host ends, and hid the host's own last words.
+        /// </summary>
+        public static Process StartWebmail(int port, string dataFile)
+        {
+            var p = Process.Start(new ProcessStartInfo("python3", Path.Combine(Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            p.ErrorDataReceived += (s, e) => { };
+            p.BeginErrorReadLine();
+            p.StandardOutput.ReadLine();   // once it listens
+            return p;
+        }
     }
 }

@@ -312,12 +312,9 @@ namespace Suite.Tests.RenvoTix2
 			int port = Suite.Tests.Misc.MiscRepo.FreePort();
 			string d = Dir("wmstandin"), dataFile = Path.Combine(d, "webmail_data.txt");
 			File.WriteAllText(dataFile, "account mixi hana pw1\naccount hotmail taro pw2\nmail mixi hana bob hello from bob\nmail hotmail taro ann meeting at noon\n");
-			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
-				{ UseShellExecute = false, RedirectStandardOutput = true });
+			var p = Suite.Tests.Misc.MiscRepo.StartWebmail(port, dataFile);
 			ProxySet keep = _h.Form.PROXY;
 			try {
-				p.StandardOutput.ReadLine();
 				_h.Form.PROXY = new ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
 				foreach (string[] c in new[] { new[] { "webMailCk_mixi", "hana", "pw1", "hello from bob", "mail mixi hana carol second mail", "second mail" },
 					new[] { "webMailCk_hotm", "taro", "pw2", "meeting at noon", "mail hotmail taro dan lunch moved", "lunch moved" } }) {

@@ -293,12 +293,9 @@ namespace Suite.Tests.RenvoTix3
 			int port = Suite.Tests.Misc.MiscRepo.FreePort();
 			string dataFile = Path.Combine(_h.Home, "gmail_data.txt");
 			File.WriteAllText(dataFile, "account gmail hana pw3\nmail gmail hana bob hello from gmail\n");
-			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
-				{ UseShellExecute = false, RedirectStandardOutput = true });
+			var p = Suite.Tests.Misc.MiscRepo.StartWebmail(port, dataFile);
 			KjTcpIp.ProxySet keep = _h.Form.PROXY;
 			try {
-				p.StandardOutput.ReadLine();
 				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
 				object mgr = typeof(Form1).GetField("WebMail", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(_h.Form);
 				Type ct = typeof(Form1).Assembly.GetType("RenvoTix.webMailCk_gmail");

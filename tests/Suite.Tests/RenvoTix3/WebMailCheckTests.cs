@@ -58,13 +58,10 @@ namespace Suite.Tests.RenvoTix3
 			int port = Suite.Tests.Misc.MiscRepo.FreePort();
 			string dataFile = Path.Combine(_h.Home, entry + "_data.txt");
 			File.WriteAllText(dataFile, data);
-			var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
-				Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "stubs", "webmail", "webmail_standin.py") + " " + port + " " + dataFile)
-				{ UseShellExecute = false, RedirectStandardOutput = true });
+			var p = Suite.Tests.Misc.MiscRepo.StartWebmail(port, dataFile);
 			KjTcpIp.ProxySet keep = _h.Form.PROXY;
 			object mgr = typeof(Form1).GetField("WebMail", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(_h.Form);
 			try {
-				p.StandardOutput.ReadLine();
 				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", port, "127.0.0.1", port, null);
 				Ui.Menu(_h, "プロキシ", "Webメール 追加");
 				Ui.InputOk(_h, Ui.WaitForm<KjInputForm>(_h, f => f.Text.StartsWith("Add a entry")), entry, typeName, user);
