@@ -120,6 +120,18 @@ namespace Suite.Tests.RenvoTix
 			StartForm();
 		}
 
+		/// <summary>
+		/// Closes the form that matches once it shows, as its user would: a result the job leaves open
+		/// (a modal one keeps the window's thread in its loop, and Mono's ShowDialog of the next one
+		/// disables the forms of every thread, other hosts' too).
+		/// </summary>
+		public void CloseWhenShown(Func<Form, bool> match, int seconds = 30)
+		{
+			Form f = null;
+			WaitFor(() => (f = Ui(() => { foreach (Form o in Application.OpenForms) if (o.Visible && match(o)) return o; return null; })) != null, seconds);
+			Ui(() => { f.Close(); return 0; });
+		}
+
 		public static int FreeUdpPort()
 		{
 			using (UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port;

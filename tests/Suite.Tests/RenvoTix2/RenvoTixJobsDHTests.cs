@@ -52,10 +52,12 @@ namespace Suite.Tests.RenvoTix2
 			try { new ElvaToFuriwake(_h.Form).furiwake(ds, rules.duplicate_wL()); }
 			finally { _h.Form.FuriwakeTestMode = false; }
 			Assert.True(File.Exists(Path.Combine(inbox, "m0.dat")));
+			_h.CloseWhenShown(f => f.Text.Contains("TESTMODE"));
 
 			ds = new DataSet();
 			ds.ReadXml(list);
 			Assert.Equal(1, new ElvaToFuriwake(_h.Form).furiwake(ds, rules));
+			_h.CloseWhenShown(f => f.Text.Contains("Filtering done"));
 			Assert.False(File.Exists(Path.Combine(inbox, "m0.dat")));
 			Assert.True(File.Exists(Path.Combine(inbox, "m1.dat")));
 			Assert.Single(Directory.GetFiles(box, "*.dat"));

@@ -134,6 +134,7 @@ namespace Suite.Tests.RenvoTix2
 			StringUtil rules = new StringUtil();
 			rules.add("if DNSBL.Listed(\"bl.test\") dir=\"" + box + "\"");
 			Assert.Equal(1, new ElvaToFuriwake(_h.Form).furiwake(ds, rules));
+			_h.CloseWhenShown(f => f.Text.Contains("Filtering done"));
 			Assert.True(File.Exists(Path.Combine(box, "r.dat")));
 		}
 

@@ -115,6 +115,9 @@ namespace Suite.Tests.Twitter
                 foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
                 Form.Close();
             })); } catch { }
+            // the window's reader threads (background threads, which end with the program's process)
+            // end as at the program's exit, instead of polling on into the tests that follow
+            try { typeof(twGirlsForm).GetField("read_ths_active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, false); } catch { }
             Server.Stop();
         }
     }
