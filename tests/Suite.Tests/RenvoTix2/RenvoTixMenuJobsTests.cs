@@ -93,8 +93,7 @@ namespace Suite.Tests.RenvoTix2
 			Form input = Open(x => x is KjInputForm && x.Text.Contains("Sorting"));
 			Assert.True(_h.Ui(() => Application.OpenForms.OfType<Form13>().Any()));
 			Answer(input, "ok");
-			Form done = Open(x => x.Text.Contains("Filtering done"));
-			_h.Ui(() => { done.Close(); return 0; });
+			_h.CloseWhenShown(x => x.Text.Contains("Filtering done"));
 			RenvoTixHost.WaitFor(() => _h.Ui(() => !Application.OpenForms.OfType<Form13>().Any()), 30);
 			Assert.True(File.Exists(Path.Combine(spam, "b0.dat")));
 			Assert.True(File.Exists(Path.Combine(inbox, "b1.dat")));
