@@ -32,7 +32,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>A menu item's handler, posted to the window's thread as a click is (its dialogs may be modal).</summary>
-		void Menu(string handler)
+		void Menu(string handler, Action first = null)
 		{
 			MethodInfo m = typeof(Form1).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
 			_menuError = null;
@@ -41,7 +41,7 @@ namespace Suite.Tests.RenvoTix
 				System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 1 };
 				t.Tick += delegate {
 					t.Stop();
-					try { m.Invoke(_h.Form, new object[] { null, EventArgs.Empty }); } catch (TargetInvocationException e) { _menuError = e.InnerException; }
+					try { if (first != null) first(); m.Invoke(_h.Form, new object[] { null, EventArgs.Empty }); } catch (TargetInvocationException e) { _menuError = e.InnerException; }
 				};
 				t.Start();
 				return 0;
@@ -302,8 +302,9 @@ namespace Suite.Tests.RenvoTix
 				ds.Tables[0].Rows.Add(row);
 				if (n == 1) first = f;
 			}
-			_h.Ui(() => { _h.Form.MailDataSet = ds; return _h.Form.show_mail(first, -1); });
-			Menu("menu_bunKatsu_Click");
+			// the list and the mail on screen are set in the same turn of the window's thread as the click: a mail list
+			// that the service sends for an earlier test in between would otherwise replace the list
+			Menu("menu_bunKatsu_Click", () => { _h.Form.MailDataSet = ds; _h.Form.show_mail(first, -1); });
 			string dir = Path.GetDirectoryName(first);
 			string joined = null;
 			RenvoTixHost.WaitFor(() => (joined = Directory.GetFiles(dir, "part1_" + tag + "_joined*").FirstOrDefault()) != null, 20);
