@@ -69,12 +69,14 @@ namespace Suite.Tests.RenvoTix
 			StartForm();
 		}
 
+		Thread _ui;
+
 		/// <summary>A new main window on its own UI thread, as Program.Main makes it.</summary>
 		void StartForm()
 		{
 			ManualResetEvent made = new ManualResetEvent(false);
 			Exception err = null;
-			Thread ui = new Thread(() => {
+			Thread ui = _ui = new Thread(() => {
 				try { Form = new Form1(); } catch (Exception ex) { err = ex; }
 				made.Set();
 				if (Form != null) Application.Run(Form);
@@ -110,10 +112,8 @@ namespace Suite.Tests.RenvoTix
 		/// <summary>The window closed and started again (its UDP port free again first, then whileClosed run), as a user restarts it.</summary>
 		public void Restart(Action whileClosed = null)
 		{
-			Form.Invoke(new Action(() => {
-				CloseOwnForms();	// dialogs left open
-				Form.Close();
-			}));
+			CloseWindow();
+			if (!_ui.Join(30000)) throw new TimeoutException("the closed window's thread did not end");
 			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
 			if (whileClosed != null) whileClosed();
 			lock (StartupIds) StartupIds.Clear();
@@ -156,10 +156,24 @@ namespace Suite.Tests.RenvoTix
 			foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
 		}
 
+		/// <summary>
+		/// The dialogs left open are closed first, then the window, each in a message of its own, as a
+		/// user closes them. Closed in one message, a dialog's modal loop still running took the quit
+		/// message of the window's close, so the window's thread ran on without forms, reading the X
+		/// events of the next window's thread (in a thread dump a list box of the next window then
+		/// waited forever for the X event of its scroll, and the test run hung).
+		/// </summary>
+		void CloseWindow()
+		{
+			Form.Invoke(new Action(CloseOwnForms));
+			Form.Invoke(new Action(Form.Close));
+		}
+
 		public void Dispose()
 		{
 			_closing = true;
-			try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => { CloseOwnForms(); Form.Close(); })); } catch { }
+			try { if (Form != null && Form.IsHandleCreated) CloseWindow(); } catch { }
+			if (_ui != null) _ui.Join(30000);
 			try { Serv.close("test"); } catch { }
 		}
 	}

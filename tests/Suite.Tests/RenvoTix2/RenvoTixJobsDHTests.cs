@@ -53,6 +53,7 @@ namespace Suite.Tests.RenvoTix2
 			finally { _h.Form.FuriwakeTestMode = false; }
 			Assert.True(File.Exists(Path.Combine(inbox, "m0.dat")));
 			_h.CloseWhenShown(f => f.Text.Contains("TESTMODE"));
+			_h.CloseWhenShown(f => f.Text.Contains("Filtering done"));	// a test run ends with its result too
 
 			ds = new DataSet();
 			ds.ReadXml(list);

@@ -110,11 +110,16 @@ namespace Suite.Tests.Twitter
         public void Dispose()
         {
             // the window's own dialogs and popups too: left open after its thread ends, they are still in
-            // Application.OpenForms, where the RenvoTix window's dialogs reach them from another thread
-            try { if (Form != null && Form.IsHandleCreated) Form.Invoke(new Action(() => {
-                foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
-                Form.Close();
-            })); } catch { }
+            // Application.OpenForms, where the RenvoTix window's dialogs reach them from another thread;
+            // they and the window are closed each in a message of its own (see RenvoTixHost.CloseWindow),
+            // so that the window's thread ends
+            try { if (Form != null && Form.IsHandleCreated) {
+                Form.Invoke(new Action(() => {
+                    foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
+                }));
+                Form.Invoke(new Action(Form.Close));
+            } } catch { }
+            _ui.Join(30000);
             // the window's reader threads (background threads, which end with the program's process)
             // end as at the program's exit, instead of polling on into the tests that follow
             try { typeof(twGirlsForm).GetField("read_ths_active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, false); } catch { }
