@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using RenvoTix;
@@ -70,6 +71,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		Thread _ui;
+		Control _pump;	// a window-less control of the window's thread, to reach the thread once the window is gone
 
 		/// <summary>A new main window on its own UI thread, as Program.Main makes it.</summary>
 		void StartForm()
@@ -77,7 +79,7 @@ namespace Suite.Tests.RenvoTix
 			ManualResetEvent made = new ManualResetEvent(false);
 			Exception err = null;
 			Thread ui = _ui = new Thread(() => {
-				try { Form = new Form1(); } catch (Exception ex) { err = ex; }
+				try { Form = new Form1(); _pump = new Control(); _pump.CreateControl(); } catch (Exception ex) { err = ex; }
 				made.Set();
 				if (Form != null) Application.Run(Form);
 			});
@@ -113,7 +115,7 @@ namespace Suite.Tests.RenvoTix
 		public void Restart(Action whileClosed = null)
 		{
 			CloseWindow();
-			if (!_ui.Join(30000)) throw new TimeoutException("the closed window's thread did not end");
+			if (_ui.IsAlive) throw new TimeoutException("the closed window's thread did not end");
 			WaitFor(() => { try { new UdpClient(new IPEndPoint(IPAddress.Loopback, ViewPort)).Close(); return true; } catch (SocketException) { return false; } }, 30);
 			if (whileClosed != null) whileClosed();
 			lock (StartupIds) StartupIds.Clear();
@@ -156,24 +158,37 @@ namespace Suite.Tests.RenvoTix
 			foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
 		}
 
-		/// <summary>
-		/// The dialogs left open are closed first, then the window, each in a message of its own, as a
-		/// user closes them. Closed in one message, a dialog's modal loop still running took the quit
-		/// message of the window's close, so the window's thread ran on without forms, reading the X
-		/// events of the next window's thread (in a thread dump a list box of the next window then
-		/// waited forever for the X event of its scroll, and the test run hung).
-		/// </summary>
+		/// <summary>The dialogs left open are closed first, then the window, each in a message of its own, as a user closes them; then its thread ends.</summary>
 		void CloseWindow()
 		{
 			Form.Invoke(new Action(CloseOwnForms));
 			Form.Invoke(new Action(Form.Close));
+			EndThread(_ui, _pump);
+			// its url folder watcher, which the program's exit ends with the process: left running, it took the
+			// .url files dropped for the next window and opened them on the closed one
+			FileSystemWatcher w = (FileSystemWatcher)typeof(ElvaToSetup).GetField("_urlDirWatcher", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form.Setup);
+			if (w != null) w.Dispose();
+		}
+
+		/// <summary>
+		/// Waits for a closed window's UI thread to end. Mono posts the thread's quit message to the main
+		/// window: taken by a dialog's modal loop still running, or posted when the window is already
+		/// gone, it is lost, and the thread's loop ran on without forms, reading the X events of the next
+		/// window's thread (in a thread dump of a hung run the next window's list box waited forever for
+		/// the X event of its scroll). The quit message is then posted again, to a window-less control of
+		/// the thread (pump), until the thread has ended.
+		/// </summary>
+		public static void EndThread(Thread ui, Control pump)
+		{
+			Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI"), msg = xplat.Assembly.GetType("System.Windows.Forms.Msg");
+			MethodInfo post = xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+			for (int i = 0; i < 15 && !ui.Join(2000); i++) post.Invoke(null, new object[] { pump.Handle, Enum.ToObject(msg, 0x12), IntPtr.Zero, IntPtr.Zero });	// WM_QUIT
 		}
 
 		public void Dispose()
 		{
 			_closing = true;
 			try { if (Form != null && Form.IsHandleCreated) CloseWindow(); } catch { }
-			if (_ui != null) _ui.Join(30000);
 			try { Serv.close("test"); } catch { }
 		}
 	}

@@ -409,7 +409,10 @@ namespace Suite.Tests.RenvoTix
 			File.WriteAllText(Path.Combine(_h.Home, "ctrl", "allowLink.txt"), "UTF-8\r\n");	// AntiLink's list (README)
 			try {
 				IAsyncResult got = hl.BeginGetContext(null, null);
-				File.WriteAllText(f, "[InternetShortcut]\r\nURL=http://127.0.0.1:" + port + "/u" + tag + ".html\r\n");
+				// dropped in whole, as the desktop moves a file (written in place, its watcher can read it while it is still empty)
+				string made = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(f)), tag + ".url");
+				File.WriteAllText(made, "[InternetShortcut]\r\nURL=http://127.0.0.1:" + port + "/u" + tag + ".html\r\n");
+				File.Move(made, f);
 				Assert.True(got.AsyncWaitHandle.WaitOne(30000), _h.Form.messageAreaText);
 				HttpListenerContext c = hl.EndGetContext(got);
 				Assert.Equal("/u" + tag + ".html", c.Request.RawUrl);

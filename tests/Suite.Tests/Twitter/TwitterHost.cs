@@ -21,6 +21,7 @@ namespace Suite.Tests.Twitter
         public readonly string Home;
         public twGirlsForm Form;
         readonly Thread _ui;
+        Control _pump;  // see RenvoTixHost.EndThread
 
         public TwitterHost()
         {
@@ -50,7 +51,7 @@ namespace Suite.Tests.Twitter
             ManualResetEvent made = new ManualResetEvent(false);
             Exception err = null;
             _ui = new Thread(() => {
-                try { Form = new twGirlsForm(); } catch (Exception ex) { err = ex; }
+                try { Form = new twGirlsForm(); _pump = new Control(); _pump.CreateControl(); } catch (Exception ex) { err = ex; }
                 made.Set();
                 if (Form != null) Application.Run(Form);
             });
@@ -111,15 +112,15 @@ namespace Suite.Tests.Twitter
         {
             // the window's own dialogs and popups too: left open after its thread ends, they are still in
             // Application.OpenForms, where the RenvoTix window's dialogs reach them from another thread;
-            // they and the window are closed each in a message of its own (see RenvoTixHost.CloseWindow),
-            // so that the window's thread ends
+            // they and the window are closed each in a message of its own, and the window's thread ends
+            // (see RenvoTixHost.CloseWindow)
             try { if (Form != null && Form.IsHandleCreated) {
                 Form.Invoke(new Action(() => {
                     foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
                 }));
                 Form.Invoke(new Action(Form.Close));
+                Suite.Tests.RenvoTix.RenvoTixHost.EndThread(_ui, _pump);
             } } catch { }
-            _ui.Join(30000);
             // the window's reader threads (background threads, which end with the program's process)
             // end as at the program's exit, instead of polling on into the tests that follow
             try { typeof(twGirlsForm).GetField("read_ths_active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, false); } catch { }
