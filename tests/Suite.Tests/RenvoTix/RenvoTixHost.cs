@@ -158,16 +158,21 @@ namespace Suite.Tests.RenvoTix
 			foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
 		}
 
-		/// <summary>The dialogs left open are closed first, then the window, each in a message of its own, as a user closes them; then its thread ends.</summary>
 		void CloseWindow()
 		{
-			Form.Invoke(new Action(CloseOwnForms));
-			Form.Invoke(new Action(Form.Close));
-			EndThread(_ui, _pump);
+			CloseWindow(Form, _ui, _pump);
 			// its url folder watcher, which the program's exit ends with the process: left running, it took the
 			// .url files dropped for the next window and opened them on the closed one
 			FileSystemWatcher w = (FileSystemWatcher)typeof(ElvaToSetup).GetField("_urlDirWatcher", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form.Setup);
 			if (w != null) w.Dispose();
+		}
+
+		/// <summary>The dialogs of a window's thread left open are closed first, then the window, each in a message of its own, as a user closes them; then its thread ends.</summary>
+		public static void CloseWindow(Form window, Thread ui, Control pump)
+		{
+			window.Invoke(new Action(() => { foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != window && !o.InvokeRequired) o.Close(); }));
+			window.Invoke(new Action(window.Close));
+			EndThread(ui, pump);
 		}
 
 		/// <summary>

@@ -114,13 +114,7 @@ namespace Suite.Tests.Twitter
             // Application.OpenForms, where the RenvoTix window's dialogs reach them from another thread;
             // they and the window are closed each in a message of its own, and the window's thread ends
             // (see RenvoTixHost.CloseWindow)
-            try { if (Form != null && Form.IsHandleCreated) {
-                Form.Invoke(new Action(() => {
-                    foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
-                }));
-                Form.Invoke(new Action(Form.Close));
-                Suite.Tests.RenvoTix.RenvoTixHost.EndThread(_ui, _pump);
-            } } catch { }
+            try { if (Form != null && Form.IsHandleCreated) Suite.Tests.RenvoTix.RenvoTixHost.CloseWindow(Form, _ui, _pump); } catch { }
             // the window's reader threads (background threads, which end with the program's process)
             // end as at the program's exit, instead of polling on into the tests that follow
             try { typeof(twGirlsForm).GetField("read_ths_active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Form, false); } catch { }
