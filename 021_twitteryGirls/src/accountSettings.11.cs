@@ -381,9 +381,11 @@ namespace twitteryGirls {
 				string cSec=ev.Select2;
 				oAuthTwit.oAuthTwitter xoauth;
 				NameValueCollection aa;
-				// Tests the new keys with an application login for the account. The token and then
-				// the keys are stored only when the result lacks NG_PREFIX and both oauth_token
+				// Tests the new keys with an application login for the account. The keys and then
+				// the token are stored only when the result lacks NG_PREFIX and both oauth_token
 				// and oauth_token_secret are non-empty. Otherwise the account keeps its old keys.
+				// (The token drops the cached client: one that another thread built in between
+				// would otherwise keep the old keys with the new token, refused until a restart.)
 				rr=_f1.getToken_appLogin_cft(ac.UserId,ac.Wssap,cKey,cSec,out xoauth,out aa);
 				log(myName+" getToken_appLogin_cft() returned "+rr);
 				if(rr.StartsWith(KjString.NG_PREFIX,System.StringComparison.Ordinal)) {
@@ -396,8 +398,8 @@ namespace twitteryGirls {
 					_f1.showUserMessage_cft("!oAuth token の取得でエラーです",ac.LongName+": oAuth token error",false);
 					return;
 				}
-				ac.oAuthToken_set(oauth_token,oauth_token_secret);
 				ac.set_cKeys(cKey,cSec,false);
+				ac.oAuthToken_set(oauth_token,oauth_token_secret);
 				_f1.showUserMessage_cft("アカウント「"+ac.LongName+"」のアプリケーションキーを変更しました。",ac.LongName+": Application keys are changed. (cKey="+cKey+", cSec="+cSec+")",false);
 				log(myName+KjString.str_End);
 			} catch { }
