@@ -148,16 +148,6 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
-		/// <summary>
-		/// Closes the forms of this (the window's) thread other than the window. Forms of other UI
-		/// threads in the test process (the Twitter host's) are left alone: closing or touching them
-		/// from here is a cross-thread call, which corrupts Mono's native heap now and then.
-		/// </summary>
-		public void CloseOwnForms()
-		{
-			foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != Form && !o.InvokeRequired) o.Close();
-		}
-
 		void CloseWindow()
 		{
 			CloseWindow(Form, _ui, _pump);
@@ -167,7 +157,11 @@ namespace Suite.Tests.RenvoTix
 			if (w != null) w.Dispose();
 		}
 
-		/// <summary>The dialogs of a window's thread left open are closed first, then the window, each in a message of its own, as a user closes them; then its thread ends.</summary>
+		/// <summary>
+		/// The dialogs of a window's thread left open are closed first, then the window, each in a message of its own,
+		/// as a user closes them; then its thread ends. Forms of other UI threads in the test process are left alone:
+		/// closing or touching them from here is a cross-thread call, which corrupts Mono's native heap now and then.
+		/// </summary>
 		public static void CloseWindow(Form window, Thread ui, Control pump)
 		{
 			window.Invoke(new Action(() => { foreach (Form o in new System.Collections.ArrayList(Application.OpenForms)) if (o != window && !o.InvokeRequired) o.Close(); }));
