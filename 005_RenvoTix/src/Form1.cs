@@ -355,8 +355,7 @@ namespace RenvoTix
 
 		public void exec_browser_Ev(object sender, GetEndEventArgs e)
 		{
-			if (e.result) Colors.execWebApp(e.outputFile());
-			else Henrietta.add_wM("[!] " + e.initialURL + "\r\n");
+			new Form1_antiLink_collectImages(this, this).start_thread(e);
 		}
 
 		public void saveImagesCollectEndEv(object sender, KjTcpIp.CollectEndEventArgs e)

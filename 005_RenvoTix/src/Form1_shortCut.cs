@@ -558,8 +558,8 @@ namespace RenvoTix
                 workHdt = new ElvaTo_antiLinkGet.GetEndEventHandler(hdt_cmAnLnkX2_Ev);
                 workThr.addEv_OnGetEnd(workHdt);
 
-                // Form1's browser handler is attached as a second end listener only when image
-                // collection is not disabled in the registry setting.
+                // Form1's image-collection handler is attached as a second end listener only when
+                // image collection is not disabled in the registry setting.
                 if (_f1.Reg.get_asBool("f3.antiLink.ImageCollect.Disable", false) == false)
                 {
                     workHdt = new ElvaTo_antiLinkGet.GetEndEventHandler(_f1.exec_browser_Ev);

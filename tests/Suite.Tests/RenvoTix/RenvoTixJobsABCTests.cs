@@ -397,11 +397,21 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal("zipped " + tag, File.ReadAllText(Path.Combine(to, "note.txt")));
 		}
 
-		/// <summary>Job A4: an Internet shortcut dropped into the url folder while the window runs is opened (AntiLink fetches it) and removed.</summary>
+		/// <summary>
+		/// Jobs A4, E40, E41: an Internet shortcut dropped into the url folder while the window runs is fetched by AntiLink,
+		/// opened once in the browser (a recording xdg-open first on PATH) and removed; the image the page shows is saved into the folder chosen.
+		/// </summary>
 		[Fact]
 		public void Url_file_dropped_into_the_url_folder_is_opened()
 		{
 			string tag = Tag(), f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LORROFEN", "Proserpine", "url", tag + ".url");
+			string bin = Path.Combine(_h.Home, "bin_" + tag), to = Path.Combine(_h.Home, "Images_" + tag), path = Environment.GetEnvironmentVariable("PATH");
+			Directory.CreateDirectory(bin);
+			Directory.CreateDirectory(to);
+			File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> " + bin + "/opened\n");
+			System.Diagnostics.Process.Start("chmod", "+x " + bin + "/xdg-open").WaitForExit();
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+			byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
 			int port = Suite.Tests.Ssl.SslCerts.FreePort();
 			HttpListener hl = new HttpListener();
 			hl.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -416,13 +426,27 @@ namespace Suite.Tests.RenvoTix
 				Assert.True(got.AsyncWaitHandle.WaitOne(30000), _h.Form.messageAreaText);
 				HttpListenerContext c = hl.EndGetContext(got);
 				Assert.Equal("/u" + tag + ".html", c.Request.RawUrl);
-				byte[] b = Encoding.UTF8.GetBytes("<html><body>shortcut page</body></html>");
+				byte[] b = Encoding.UTF8.GetBytes("<html><body>shortcut page <img src=\"i" + tag + ".png\"></body></html>");
 				c.Response.ContentType = "text/html";
 				c.Response.OutputStream.Write(b, 0, b.Length);
 				c.Response.Close();
 				RenvoTixHost.WaitFor(() => !File.Exists(f), 10);
+				Click(Dialog<KjMessageBox>(m => m.Text.Contains("Save image files")), "button1");	// Yes
+				Form fd = Dialog<Form>(x => Field(x, "owner") is FolderBrowserDialog);
+				fd.Invoke(new Action(() => { var d = (FolderBrowserDialog)Field(fd, "owner"); d.SelectedPath = to; ((Button)Field(d, "okButton")).PerformClick(); }));
+				got = hl.BeginGetContext(null, null);
+				Assert.True(got.AsyncWaitHandle.WaitOne(30000), _h.Form.messageAreaText);
+				c = hl.EndGetContext(got);
+				Assert.Equal("/i" + tag + ".png", c.Request.RawUrl);
+				c.Response.ContentType = "image/png";
+				c.Response.OutputStream.Write(png, 0, png.Length);
+				c.Response.Close();
+				RenvoTixHost.WaitFor(() => Directory.GetFiles(to).Length > 0, 30);
+				Assert.Equal(png, File.ReadAllBytes(Directory.GetFiles(to)[0]));
+				Assert.Single(File.ReadAllLines(Path.Combine(bin, "opened")));
 			} finally {
 				hl.Close();
+				Environment.SetEnvironmentVariable("PATH", path);
 			}
 		}
 
