@@ -53,7 +53,8 @@ namespace RenvoTix
 				IPGlobalProperties gp = IPGlobalProperties.GetIPGlobalProperties();
 				Dictionary<string, uint> owners = SocketOwners();
 				foreach (TcpConnectionInformation c in gp.GetActiveTcpConnections())
-					AddRow(dt, owners, "TCP", c.LocalEndPoint, c.RemoteEndPoint.Address.ToString(), (uint)c.RemoteEndPoint.Port, c.State.ToString());
+					if (c.State != TcpState.Listen)	// Mono's list holds the listeners too; Windows gives them only below
+						AddRow(dt, owners, "TCP", c.LocalEndPoint, c.RemoteEndPoint.Address.ToString(), (uint)c.RemoteEndPoint.Port, c.State.ToString());
 				foreach (IPEndPoint ep in gp.GetActiveTcpListeners())
 					AddRow(dt, owners, "TCP", ep, "", 0u, "Listen");
 				if (withUdp) {

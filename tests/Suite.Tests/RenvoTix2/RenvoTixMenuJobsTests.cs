@@ -243,7 +243,7 @@ namespace Suite.Tests.RenvoTix2
 			_h.Ui(() => { st.Close(); if (!waiting.IsDisposed) waiting.Close(); return 0; });
 		}
 
-		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program.</summary>
+		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program, in one row.</summary>
 		[Fact]
 		public void Port_table_names_the_owning_process()
 		{
@@ -253,8 +253,9 @@ namespace Suite.Tests.RenvoTix2
 				int port = ((IPEndPoint)l.LocalEndpoint).Port;
 				Menu("ツール", "TCP/UDP ポート一覧");
 				Form f = Open(x => x is Form16_tcpUdpInfo);
-				System.Data.DataRow r = _h.Ui(() => ((System.Data.DataTable)Field<DataGridView>(f, "_grid").DataSource).Select("localPort = " + port)[0]);
+				System.Data.DataRow[] rows = _h.Ui(() => ((System.Data.DataTable)Field<DataGridView>(f, "_grid").DataSource).Select("localPort = " + port));
 				_h.Ui(() => { f.Close(); return 0; });
+				System.Data.DataRow r = Assert.Single(rows);
 				Assert.Equal((uint)System.Diagnostics.Process.GetCurrentProcess().Id, (uint)r["pid"]);
 				Assert.True(File.Exists((string)r["procPath"]) && ((string)r["procPath"]).Contains("mono"), (string)r["procPath"]);
 			}
