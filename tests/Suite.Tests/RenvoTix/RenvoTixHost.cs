@@ -60,6 +60,8 @@ namespace Suite.Tests.RenvoTix
 				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
 			if (Environment.GetEnvironmentVariable("XDG_DATA_HOME") == null)	// the folder of .url files it watches, its own
 				Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+			if (Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR") == null)	// the desktop (Mono reads XDG_DESKTOP_DIR), where a first start puts its shortcuts
+				Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(root, "Desktop"));
 			string cfgDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine");
 			Directory.CreateDirectory(cfgDir);
 			File.WriteAllText(Path.Combine(cfgDir, "ELVATO_HOME.cfg"), "UTF-8\n" + Home + "\n");

@@ -469,6 +469,26 @@ namespace Suite.Tests.RenvoTix
 			});
 		}
 
+		/// <summary>Job A1: a new folder chosen at the first start gets the shipped config.zip unpacked into its ctrl, and the window opens with no accounts.</summary>
+		[Fact]
+		public void New_folder_at_first_start_opens_with_no_accounts()
+		{
+			string prof = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine"), cfg = Path.Combine(prof, "ELVATO_HOME.cfg");
+			string to = Path.Combine(_h.Home, "New_" + Tag());
+			Directory.CreateDirectory(to);
+			_h.Restart(() => {
+				File.Move(cfg, cfg + ".first");
+				new Thread(() => {
+					Form fd = Dialog<Form>(f => Field(f, "owner") is FolderBrowserDialog);	// the first start's folder dialog
+					fd.Invoke(new Action(() => { var d = (FolderBrowserDialog)Field(fd, "owner"); d.SelectedPath = to; ((Button)Field(d, "okButton")).PerformClick(); }));
+				}) { IsBackground = true }.Start();
+			});
+			Assert.Equal(to, _h.Form.BaseDir);
+			Assert.True(File.Exists(Path.Combine(to, "ctrl", "ElvaTo.cfg")));
+			Assert.Equal(0, _h.Ui(() => ((ComboBox)Field(_h.Form, "comboBox1")).Items.Count));
+			_h.Restart(() => { File.Delete(cfg); File.Move(cfg + ".first", cfg); File.Delete(Path.Combine(prof, "config.zip.bak")); });
+		}
+
 		/// <summary>A mail file in mail1's fileDir (a path with capitals), shown alone in the window's list, its row current.</summary>
 		string ListedMail(string name)
 		{
