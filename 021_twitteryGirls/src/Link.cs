@@ -1,7 +1,8 @@
 /*
  * Link: the desktop shortcut that setup.createShortcut adds or removes. Under Mono on Linux it is
- * a freedesktop launcher (<name>.desktop); on Windows an Internet-shortcut style <name>.url file
- * pointing at the executable.
+ * a freedesktop launcher (<name>.desktop): an .exe runs under mono, any other file (a help page) is
+ * opened by the desktop's xdg-open, its path with '/'; on Windows an Internet-shortcut style
+ * <name>.url file pointing at the file.
  */
 using System;
 using System.IO;
@@ -22,7 +23,7 @@ namespace twitteryGirls
 			}
 			Directory.CreateDirectory(dir);
 			if (unix)
-				File.WriteAllText(file, "[Desktop Entry]\nType=Application\nName=" + name + "\nExec=env MONO_IOMAP=all mono \"" + exePath + "\"\n");
+				File.WriteAllText(file, "[Desktop Entry]\nType=Application\nName=" + name + "\nExec=" + (exePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? "env MONO_IOMAP=all mono \"" + exePath : "xdg-open \"" + exePath.Replace('\\', '/')) + "\"\n");
 			else
 				File.WriteAllText(file, "[InternetShortcut]\r\nURL=file:///" + exePath.Replace('\\', '/') + "\r\n");
 		}

@@ -489,6 +489,17 @@ namespace Suite.Tests.RenvoTix
 			_h.Restart(() => { File.Delete(cfg); File.Move(cfg + ".first", cfg); File.Delete(Path.Combine(prof, "config.zip.bak")); });
 		}
 
+		/// <summary>Job A3: the desktop shortcut to the help page (the first start makes it) opens the page shipped beside RenvoTix.exe with the desktop's opener.</summary>
+		[Fact]
+		public void Help_page_shortcut_opens_the_page_beside_the_exe()
+		{
+			const string page = "ネットにつながらない場合は…(Help).html";
+			Assert.True(ElvaToSetup.createShortcut(true));
+			string exec = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ネットにつながらない場合は…(Help).desktop")).Single(l => l.StartsWith("Exec=", StringComparison.Ordinal));
+			Assert.Equal("Exec=xdg-open \"" + Path.GetDirectoryName(Application.ExecutablePath) + "/" + page + "\"", exec);
+			Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(Form1).Assembly.Location), page)));
+		}
+
 		/// <summary>A mail file in mail1's fileDir (a path with capitals), shown alone in the window's list, its row current.</summary>
 		string ListedMail(string name)
 		{
