@@ -1353,11 +1353,11 @@ namespace twitteryGirls
             this.button8.Text = "Clear";
             this.writeTab_geoGroupBox.Controls.Add(this.button8);
             this.button8.Click += this.writeTab_geoBox_Clear_clicked;
-            this.writeTab_GeoOnButton.Location = new System.Drawing.Point(244, 15);
+            this.writeTab_GeoOnButton.Location = new System.Drawing.Point(614, 183);
             this.writeTab_GeoOnButton.Size = new System.Drawing.Size(35, 23);
             this.writeTab_GeoOnButton.Name = "writeTab_GeoOnButton";
             this.writeTab_GeoOnButton.Text = "On";
-            this.writeTab_geoGroupBox.Controls.Add(this.writeTab_GeoOnButton);
+            this.tabPage2.Controls.Add(this.writeTab_GeoOnButton);
             this.writeTab_GeoOnButton.Click += this.writeTab_geoBox_Enable_clicked;
             this.writeTab_GeoOffButton.Location = new System.Drawing.Point(281, 15);
             this.writeTab_GeoOffButton.Size = new System.Drawing.Size(35, 23);

@@ -68,6 +68,25 @@ namespace Suite.Tests.Twitter
             TwitterHost.WaitFor(() => _h.Ui(() => _h.Form.writeTab_srcTbox.Text).Contains("> " + s.Text), 30);
         }
 
+        /// <summary>Job 24: the location box turned Off on the Write tab comes back through its On button.</summary>
+        [Fact]
+        public void Location_box_turned_off_comes_back_with_On()
+        {
+            string seen = _h.Ui(() => {
+                TabControl tabs = _h.Field<TabControl>("tabControl1");
+                TabPage shown = tabs.SelectedTab;
+                tabs.SelectedTab = _h.Field<TabPage>("tabPage2");
+                _h.Field<Button>("writeTab_GeoOffButton").PerformClick();
+                Button on = _h.Field<Button>("writeTab_GeoOnButton");
+                string r = on.Visible + " ";
+                on.PerformClick();
+                r += _h.Field<GroupBox>("writeTab_geoGroupBox").Visible;
+                tabs.SelectedTab = shown;
+                return r;
+            });
+            Assert.Equal("True True", seen);
+        }
+
         /// <summary>The greetings box offers the greetings of its file, not the file's encoding line.</summary>
         [Fact]
         public void Greeting_is_put_in_the_write_box()
