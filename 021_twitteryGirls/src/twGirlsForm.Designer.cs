@@ -1104,11 +1104,12 @@ namespace twitteryGirls
             this.tabPage_CLR_button.Text = "CLR";
             this.tabPage1.Controls.Add(this.tabPage_CLR_button);
             this.tabPage_CLR_button.Click += this.tabPage_CLR_clicked;
-            this.pictureBox2.Location = new System.Drawing.Point(0, 170);
+            this.pictureBox2.Location = new System.Drawing.Point(0, 360);
             this.pictureBox2.Size = new System.Drawing.Size(147, 147);
             this.pictureBox2.Name = "pictureBox2";
             this.pictureBox2.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
-            this.tabPage1.Controls.Add(this.pictureBox2);
+            this.pictureBox2.Anchor = (System.Windows.Forms.AnchorStyles)(System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left);
+            this.Controls.Add(this.pictureBox2);
             this.pictureBox2.Click += this.pictureBox2_Click;
             this.tabPage_Help_link.Location = new System.Drawing.Point(0, 325);
             this.tabPage_Help_link.Size = new System.Drawing.Size(60, 12);

@@ -15,27 +15,33 @@ namespace Suite.Tests.Twitter
         readonly TwitterHost _h;
         public PictureJobTests(TwitterHost h) { _h = h; }
 
-        /// <summary>carol's tweet with a yfrog picture, polled into alice's timeline and selected in its grid.</summary>
-        int SelectPictureTweet()
+        /// <summary>carol's tweet with a yfrog picture, polled into alice's timeline (or fetched into a search tab of its word) and selected in its grid.</summary>
+        int SelectPictureTweet(bool search = false)
         {
             AccountContainer ac = _h.Login("alice", "pw-alice");
             _h.Server.Follow("alice", "carol");
             string img = Path.Combine(_h.Home, "pv_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".jpg");
             using (var bmp = new System.Drawing.Bitmap(8, 8)) bmp.Save(img, System.Drawing.Imaging.ImageFormat.Jpeg);
             string url = (string)_h.Call("mediaUpload_yfrog_cft", ac.LongName, img);
-            var s = _h.Server.AddStatus("carol", "pic " + url.Substring(3));
-            Assert.True(twGirlsForm.timeEv.set_nextTick_sync(twGirlsForm.Cmd_Timeline + ac.ScreenName, global::TorveNix.KjTime.Now));
-            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s.Text), 40);
-            int pageId = _h.Form.TwTabManager.get_pageId(TwTabMngr.str_Timeline);
+            string word = "quince" + Guid.NewGuid().ToString("N").Substring(0, 6), tab = search ? "S_" + word : TwTabMngr.str_Timeline;
+            _h.Server.AddStatus("carol", "no pic " + word);
+            var s = _h.Server.AddStatus("carol", "pic " + word + " " + url.Substring(3));
+            if (search) Assert.StartsWith(global::TorveNix.KjString.OK_PREFIX, (string)_h.Call("add_search", "#search: key=\"" + word + "\" tab=\"" + tab + "\" interval=3600"));
+            else Assert.True(twGirlsForm.timeEv.set_nextTick_sync(twGirlsForm.Cmd_Timeline + ac.ScreenName, global::TorveNix.KjTime.Now));
+            TwitterHost.WaitFor(() => TabData.Texts(_h, tab).Contains(s.Text), 40);
+            int pageId = _h.Form.TwTabManager.get_pageId(tab);
+            DataGridView g = _h.Form.TwTabManager.get_dGridview(pageId);
+            DataGridViewRow row = null;
             TwitterHost.WaitFor(() => _h.Ui(() => {
-                DataGridView g = _h.Form.TwTabManager.get_dGridview(pageId);
                 TabControl tabs = _h.Field<TabControl>("tabControl1");
                 tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(p => p.Contains(g));     // the preview is drawn for the shown tab
-                DataGridViewRow row = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Cells["clm_text"].Value as string) == s.Text);
-                if (row == null) return false;
-                g.CurrentCell = row.Cells["clm_text"];
-                return true;
+                row = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Cells["clm_text"].Value as string) == s.Text);
+                DataGridViewRow other = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r != row);
+                if (other != null) g.CurrentCell = other.Cells["clm_text"];    // the tweet is chosen there coming from another one
+                return row != null;
             }), 20);
+            System.Threading.Thread.Sleep(500);    // the preview takes the last tweet chosen in each of its 50 ms polls
+            _h.Ui(() => g.CurrentCell = row.Cells["clm_text"]);
             return pageId;
         }
 
@@ -45,6 +51,15 @@ namespace Suite.Tests.Twitter
             int pageId = SelectPictureTweet();
             PictureBox icon = _h.Form.TwTabManager.get_iconPicbox(pageId), preview = _h.Field<PictureBox>("pictureBox2");
             TwitterHost.WaitFor(() => _h.Ui(() => icon.Visible && icon.Image != null && preview.Visible && preview.Image != null), 30);
+        }
+
+        /// <summary>The one preview box shows the picture of a tweet chosen on any timeline tab, here a search tab.</summary>
+        [Fact]
+        public void Picture_preview_shows_on_a_search_tab()
+        {
+            SelectPictureTweet(true);
+            PictureBox preview = _h.Field<PictureBox>("pictureBox2");
+            TwitterHost.WaitFor(() => _h.Ui(() => preview.Visible && preview.Image != null), 30);
         }
 
         [Fact]
