@@ -139,7 +139,7 @@ namespace RenvoTix {
 				}
 			}
 			KjLog log = new KjLog(tempPath, false);
-			_list = log.readFile_flags(KjLog.rMode.asList_wM, 0);
+			_list = log.readFile_flags(KjLog.rMode.asList_wM | KjLog.rMode.removeTop, 0);
 			if (!_f1.DebugNow) {
 				KjFile.Delete(tempPath);
 			}

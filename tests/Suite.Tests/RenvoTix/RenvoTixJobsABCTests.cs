@@ -124,6 +124,7 @@ namespace Suite.Tests.RenvoTix
 			RenvoTixHost.WaitFor(() => f.AutoSend.isListed("bob@x.test"), 10);
 			_h.Restart();	// the list is saved encrypted at exit and read at start
 			Assert.True(_h.Form.AutoSend.isListed("bob@x.test"));
+			Assert.False(_h.Form.AutoSend.isListed("UTF-8"));	// the file's encoding line is no address
 			Assert.False(File.Exists(Path.Combine(_h.Home, "ctrl", "TsilDnesotua.tmp")));
 
 			string watch = Path.Combine(_h.Home, "autosend_" + tag), tmpl = Path.Combine(_h.Home, "autosend_" + tag + ".txt"), list = Path.Combine(_h.Home, "smtp1", "AutosendList.txt");
