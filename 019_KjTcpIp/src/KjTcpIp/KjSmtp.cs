@@ -176,7 +176,7 @@ namespace KjTcpIp
 		/// <summary>
 		/// 作成ファイル(*.mail.txt)を送信用のメールファイル(prefix_元の名前)に変換する。ret: 0 成功、負はエラー。
 		/// 指示行: ##ElvaTo.CMD##DATE/ID/MULTIPART-MIXED/BOUNDARY/BOUNDARY--、##ElvaTo.CMD##INC と Attachment(ファイルを
-		/// base64 の部分に)、.ElvaTo.encodeThis: ～ .ElvaTo.encodeEnd:(その間を send-charset で)、.ElvaTo.include:(テキスト
+		/// base64 の部分に)、.ElvaTo.encodeThis: ～ .ElvaTo.encodeEnd:(その間を send-charset で)、.ElvaTo.include:(Content-* 行と空行の付いたテキスト
 		/// ファイルを)、.ElvaTo.includeDirect:(ファイルをそのまま)。X-Subject-encoding はヘッダの符号化に使い、送らない。
 		/// </summary>
 		public int createMail_txREAL(string src, string prefix, out string textFname, out string attFname, ref MonitoredInt terminate)
@@ -244,7 +244,9 @@ namespace KjTcpIp
 					string prm = l.Substring(16);
 					string t;
 					try { t = File.ReadAllText(param(prm, "file"), enc(param(prm, "src-charset") ?? "UTF-8")); } catch { return -6; }
-					writeTextPart(body, multipart ? null : heads, prm, textBytes(t, param(prm, "send-charset") ?? "UTF-8"), "text/plain");
+					// the file is a ready part: its own Content-* lines, a blank line, then the text
+					int e = t.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+					writeTextPart(body, multipart ? null : heads, prm, textBytes(t.Substring(e + 4), param(prm, "send-charset") ?? "UTF-8"), null, t.Substring(0, e).Split(new[] { "\r\n" }, StringSplitOptions.None));
 					continue;
 				}
 				if (l.StartsWith(".ElvaTo.includeDirect:")) {
@@ -312,7 +314,7 @@ namespace KjTcpIp
 		}
 
 		// テキストの部分。heads があれば(単一部分のメール)Content-* はメールのヘッダに入れる
-		private static void writeTextPart(Stream body, List<string> heads, string prm, byte[] dat, string ctype)
+		private static void writeTextPart(Stream body, List<string> heads, string prm, byte[] dat, string ctype, string[] own = null)
 		{
 			string cte = param(prm, "send-ctEnc") ?? "8bit";
 			string cset = param(prm, "send-charset") ?? "UTF-8";
@@ -320,6 +322,7 @@ namespace KjTcpIp
 			h.Add("Content-Type: " + ctype + "; charset=" + cset + (param(prm, "name") != null ? "; name=\"" + param(prm, "name") + "\"" : ""));
 			h.Add("Content-Transfer-Encoding: " + cte);
 			if (param(prm, "cDisposition") != null) h.Add("Content-Disposition: " + param(prm, "cDisposition") + (param(prm, "name") != null ? "; filename=\"" + param(prm, "name") + "\"" : ""));
+			if (own != null) h = new List<string>(own);
 			if (heads != null) heads.AddRange(h); else foreach (string l in h) write(body, l + "\r\n");
 			if (heads == null) write(body, "\r\n");
 			if (cte.Equals("base64", StringComparison.OrdinalIgnoreCase)) write(body, Convert.ToBase64String(dat, Base64FormattingOptions.InsertLineBreaks) + "\r\n");

@@ -67,7 +67,7 @@ namespace Suite.Tests.RenvoTix
 		static void Click(Form f, string buttonField) { f.BeginInvoke(new Action(() => ((Button)Field(f, buttonField)).PerformClick())); }
 
 		/// <summary>A mail that the loopback exim delivered with this text in it, within the given seconds.</summary>
-		static string Exim(string text, int seconds)
+		internal static string Exim(string text, int seconds)
 		{
 			string got = null;
 			RenvoTixHost.WaitFor(() => (got = (Directory.Exists("/tmp/suite_exim/mail/new") ? Directory.GetFiles("/tmp/suite_exim/mail/new") : new string[0])

@@ -163,11 +163,12 @@ namespace Suite.Tests.RenvoTix3
 			File.Delete(up);
 		}
 
-		/// <summary>Job C25: a change of the page that the service checks (page2, CheckUpdate), reported at the window's fileUpdateInfo poll, is mailed as its update notice through SMTP server 1.</summary>
+		/// <summary>Job C25: a change of the page that the service checks (page2, CheckUpdate), reported at the window's fileUpdateInfo poll, is mailed as its update notice through SMTP server 1, the page attached as the part the window writes (its own Content-* lines).</summary>
 		[Fact]
 		public void Update_notice_is_mailed_when_the_page_changes()
 		{
-			RenvoTixHost.WaitFor(() => Directory.GetFiles("/tmp/suite_exim/mail/new").Any(f => File.ReadAllText(f).Contains("From: " + _s.NoticeFrom)), 90);
+			string mail = RenvoTixJobsABCTests.Exim("From: " + _s.NoticeFrom, 90);
+			Assert.Matches("\n--.+\nContent-Type: text/plain; charset=\"UTF-8\"\nContent-Transfer-Encoding: 8bit\n\nhello from /page2.html\n", mail);
 		}
 
 		/// <summary>
