@@ -30,7 +30,7 @@ namespace twitteryGirls {
     public string postBot_postTweet_cft(AccountContainer ac,
       string tweet_str,
       bool tab_update,
-      int popup_flags, string replyto) {
+      int popup_flags, string replyto, string[] geo_s = null) {
 
       //
       // 戻り値:
@@ -150,6 +150,9 @@ namespace twitteryGirls {
 
           req += "&in_reply_to_status_id=" + aa.String;
           break;
+        }
+        if (geo_s != null) {
+          req += "&lat=" + geo_s[0] + "&long=" + geo_s[1];
         }
 
         int runtime_count = 0;

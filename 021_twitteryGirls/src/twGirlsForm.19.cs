@@ -134,8 +134,8 @@ namespace twitteryGirls
 
         /// <summary>
         /// Send button of the Write tab: "DM" mode sends "@name text" as a direct message, any
-        /// other mode posts the text (with the chosen #tag, and as a reply when a reply id is set)
-        /// from the chosen account.
+        /// other mode posts the text (with the chosen #tag, as a reply when a reply id is set, and
+        /// with the location box's lat and long while the box is on) from the chosen account.
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
         {
@@ -157,7 +157,8 @@ namespace twitteryGirls
                 string tag = writeTab_tagCombox.Text.Trim(KjString.SpCrLfChars);
                 if (tag.StartsWith("#", StringComparison.Ordinal) && text.IndexOf(tag, StringComparison.Ordinal) < 0) text = text.TrimEnd(KjString.SpCrLfChars) + " " + tag;
                 string replyto = writeTab_replyIdTbox.Text;
-                Threader th = new Threader(new Threader.X(postTweet_th), new object[] { lname, text, replyto, tag, smode });
+                string[] geo_s = writeTab_geoGroupBox.Visible ? get_userGeoInfo(null) : null;
+                Threader th = new Threader(new Threader.X(postTweet_th), new object[] { lname, text, replyto, tag, smode, geo_s });
                 th.go();
             } catch (Exception ex) {
                 eLog(mn + ex.ToString());
@@ -173,7 +174,7 @@ namespace twitteryGirls
                     showUserMessage_cft("不明なアカウント「" + lname + "」", "Unknown account " + lname, false);
                     return;
                 }
-                string rc = postBot_postTweet_cft(ac, prm[1] as string, true, 1, prm[2] as string);
+                string rc = postBot_postTweet_cft(ac, prm[1] as string, true, 1, prm[2] as string, prm[5] as string[]);
                 log(mn + " postBot_postTweet_cft() returned " + rc);
                 if (rc.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal)) return;
                 tagInfo_add(ac.ScreenName, prm[3] as string);

@@ -68,6 +68,7 @@ namespace TwitterStandin
 	{
 		public long Id, UserId, ReplyTo, RetweetOf;
 		public string Text, Source = "web";
+		public string Lat, Long;	// the location update.xml carried (lat, long), null when none
 		public DateTime Created = DateTime.UtcNow;
 	}
 
@@ -646,7 +647,10 @@ namespace TwitterStandin
 					if (Statuses.Any(s => s.UserId == me.Id && s.Text == text)) return Error(403, rq, "Status is a duplicate.");
 					long reply = ArgLong(rq, "in_reply_to_status_id", 0);
 					if (reply != 0 && !Statuses.Any(s => s.Id == reply)) reply = 0;
-					return Xml(StatusXml(NewStatus(me, text, reply, 0), me, "status"));
+					Status st = NewStatus(me, text, reply, 0);
+					st.Lat = Arg(rq, "lat");
+					st.Long = Arg(rq, "long");
+					return Xml(StatusXml(st, me, "status"));
 				}
 			case "retweet": {
 					Status s = seg.Length > 2 ? Statuses.FirstOrDefault(x => x.Id.ToString() == seg[2]) : null;

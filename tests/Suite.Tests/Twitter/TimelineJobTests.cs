@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using TorveNix;
 using twitteryGirls;
 using Xunit;
@@ -57,6 +58,25 @@ namespace Suite.Tests.Twitter
             });
             TwitterHost.WaitFor(() => _h.Server.Dms.ToArray().Any(d => d.Text == dm && d.Recipient == _h.Server.FindUser("bob").Id), 30);
             _h.Ui(() => _h.Field<System.Windows.Forms.ComboBox>("writeTab_postmodeCbox").Text = "Tweet");
+        }
+
+        [Fact]
+        public void Send_button_posts_the_location_box_while_it_is_on()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string text = "here " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            _h.Ui(() => {
+                TabControl tabs = _h.Field<TabControl>("tabControl1");
+                tabs.SelectedTab = _h.Field<TabPage>("tabPage2");
+                _h.Field<Button>("writeTab_GeoOnButton").PerformClick();
+                _h.Field<ComboBox>("writeTab_geoBoxCombox").Text = "35.68091150,139.76600000 (Tokyo)";
+                _h.Field<ComboBox>("writeTab_accountCbox").Text = ac.LongName;
+                _h.Field<ComboBox>("writeTab_postmodeCbox").Text = "Tweet";
+                _h.Field<TextBox>("writeTab_msgTbox").Text = text;
+                _h.Field<Button>("button1").PerformClick();
+            });
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(s => s.Text == text && s.Lat == "35.68091150" && s.Long == "139.76600000"), 30);
+            _h.Ui(() => _h.Field<ComboBox>("writeTab_geoBoxCombox").Text = "");
         }
 
         [Fact]
