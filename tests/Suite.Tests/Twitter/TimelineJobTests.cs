@@ -80,6 +80,37 @@ namespace Suite.Tests.Twitter
         }
 
         [Fact]
+        public void AutoQuote_keys_edit_the_settings_and_post_the_quote()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            _h.Server.Follow("alice", "carol");
+            var s = _h.Server.AddStatus("carol", "quotable " + Guid.NewGuid());
+            Poll(twGirlsForm.Cmd_Timeline + ac.ScreenName, twGirlsForm.timeEv);
+            TwitterHost.WaitFor(() => TabData.Texts(_h, TwTabMngr.str_Timeline).Contains(s.Text), 40);
+            int pageId = _h.Form.TwTabManager.get_pageId(TwTabMngr.str_Timeline);
+            DataGridView g = _h.Form.TwTabManager.get_dGridview(pageId);
+            TwitterHost.WaitFor(() => {     // carol's tweet selected in the shown timeline: the quote's source
+                _h.Ui(() => {
+                    TabControl tabs = _h.Field<TabControl>("tabControl1");
+                    tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(p => p.Contains(g));
+                    DataGridViewRow row = g.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Cells["clm_text"].Value as string) == s.Text);
+                    if (row != null) g.CurrentCell = row.Cells["clm_text"];
+                });
+                return (_h.Form.TwTabManager.get_TwInfoSelected(pageId) ?? new string[5])[4] == s.Text;
+            }, 20);
+            string file = ((string)_h.Call("autoQuote_getFilename", TwTabMngr.str_Timeline, 6)).Replace('\\', '/');
+            if (System.IO.File.Exists(file)) System.IO.File.Delete(file);
+            // a key down (WM_KEYDOWN) as the window's key handling gets it
+            Func<Keys, bool> press = k => _h.Ui(() => (bool)_h.Call("ProcessCmdKey", Message.Create(_h.Form.Handle, 0x100, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero), k));
+            Assert.True(press(Keys.Shift | Keys.F6));     // the first edit writes the tab's F6 settings file
+            Assert.True(System.IO.File.Exists(file));
+            System.IO.File.Delete(file);     // written anew: the program leaves its stream to the finalizer
+            System.IO.File.WriteAllText(file, "UTF-8\r\nmy_scrname: alice\r\ncomment: \"so true\"\r\n");
+            Assert.True(press(Keys.F6));
+            TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == "so true QT @carol: " + s.Text && x.UserId == _h.Server.FindUser("alice").Id), 30);
+        }
+
+        [Fact]
         public void Retweet_favourite_and_delete_reach_the_server()
         {
             AccountContainer ac = _h.Login("alice", "pw-alice");
