@@ -206,6 +206,7 @@ namespace twitteryGirls
                     log.writeText_one("//geo: \"35.68091150,139.76600000 (東京駅・東京ステーションホテル)\"");
                 else
                     log.writeText_one("geo: \"" + geo + "\"");
+                log.Close();
                 return log.FileName;
             } catch { }
             return null;

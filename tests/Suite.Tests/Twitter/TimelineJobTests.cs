@@ -103,9 +103,8 @@ namespace Suite.Tests.Twitter
             // a key down (WM_KEYDOWN) as the window's key handling gets it
             Func<Keys, bool> press = k => _h.Ui(() => (bool)_h.Call("ProcessCmdKey", Message.Create(_h.Form.Handle, 0x100, (IntPtr)(int)(k & Keys.KeyCode), IntPtr.Zero), k));
             Assert.True(press(Keys.Shift | Keys.F6));     // the first edit writes the tab's F6 settings file
-            Assert.True(System.IO.File.Exists(file));
-            System.IO.File.Delete(file);     // written anew: the program leaves its stream to the finalizer
-            System.IO.File.WriteAllText(file, "UTF-8\r\nmy_scrname: alice\r\ncomment: \"so true\"\r\n");
+            Assert.Contains("my_scrname: ", System.IO.File.ReadAllText(file));
+            System.IO.File.WriteAllText(file, "UTF-8\r\nmy_scrname: alice\r\ncomment: \"so true\"\r\n");     // as the user edits it
             Assert.True(press(Keys.F6));
             TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == "so true QT @carol: " + s.Text && x.UserId == _h.Server.FindUser("alice").Id), 30);
         }
