@@ -360,12 +360,12 @@ namespace RenvoTix
 
 		public void saveImagesCollectEndEv(object sender, KjTcpIp.CollectEndEventArgs e)
 		{
-			Henrietta.add_wM("[images] " + e.ToString() + "\r\n");
+			Henrietta.add_wM("[images] " + (e.result ? "OK" : "NG") + " " + e.totalNum + " URL(s) -> " + e.saveDir + "\r\n");
 		}
 
 		public void saveImagesCollectEndEvXXX(object sender, DownloadEndEventArgs e)
 		{
-			Henrietta.add_wM("[images] " + e.ToString() + "\r\n");
+			Henrietta.add_wM("[images] " + (e.result ? "OK" : "NG") + " " + e.url + " -> " + e.localFile + "\r\n");
 		}
 
 		public void F13_Label1Message(string str)

@@ -52,11 +52,12 @@ namespace RenvoTix
 			try {
 				IPGlobalProperties gp = IPGlobalProperties.GetIPGlobalProperties();
 				Dictionary<string, uint> owners = SocketOwners();
+				// Mono's list holds every TCP socket, the listeners with their state (its GetActiveTcpListeners gives every socket's local end)
 				foreach (TcpConnectionInformation c in gp.GetActiveTcpConnections())
-					if (c.State != TcpState.Listen)	// Mono's list holds the listeners too; Windows gives them only below
+					if (c.State == TcpState.Listen)
+						AddRow(dt, owners, "TCP", c.LocalEndPoint, "", 0u, "Listen");
+					else
 						AddRow(dt, owners, "TCP", c.LocalEndPoint, c.RemoteEndPoint.Address.ToString(), (uint)c.RemoteEndPoint.Port, c.State.ToString());
-				foreach (IPEndPoint ep in gp.GetActiveTcpListeners())
-					AddRow(dt, owners, "TCP", ep, "", 0u, "Listen");
 				if (withUdp) {
 					foreach (IPEndPoint ep in gp.GetActiveUdpListeners())
 						AddRow(dt, owners, "UDP", ep, "", 0u, "");

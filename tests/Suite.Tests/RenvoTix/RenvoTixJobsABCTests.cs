@@ -444,6 +444,8 @@ namespace Suite.Tests.RenvoTix
 				c.Response.Close();
 				RenvoTixHost.WaitFor(() => Directory.GetFiles(to).Length > 0, 30);
 				Assert.Equal(png, File.ReadAllBytes(Directory.GetFiles(to)[0]));
+				RenvoTixHost.WaitFor(() => _h.Form.messageAreaText.Contains("[images] OK 1 URL(s) -> " + to), 30);
+				Assert.Matches("\\[images\\] OK http://127.0.0.1:" + port + "/i" + tag + "\\.png -> .*" + Path.GetFileName(Directory.GetFiles(to)[0]), _h.Form.messageAreaText);
 				Assert.Single(File.ReadAllLines(Path.Combine(bin, "opened")));
 			} finally {
 				hl.Close();

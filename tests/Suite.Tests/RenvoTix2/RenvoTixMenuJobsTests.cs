@@ -243,7 +243,7 @@ namespace Suite.Tests.RenvoTix2
 			_h.Ui(() => { st.Close(); if (!waiting.IsDisposed) waiting.Close(); return 0; });
 		}
 
-		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program, in one row.</summary>
+		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program, in one Listen row, though it has just had connections (their sockets in TIME_WAIT, each once with its own state).</summary>
 		[Fact]
 		public void Port_table_names_the_owning_process()
 		{
@@ -251,11 +251,18 @@ namespace Suite.Tests.RenvoTix2
 			l.Start();
 			try {
 				int port = ((IPEndPoint)l.LocalEndpoint).Port;
+				for (int i = 0; i < 3; i++)
+					using (TcpClient c = new TcpClient("127.0.0.1", port))
+					using (TcpClient a = l.AcceptTcpClient()) {
+						a.Close();	// the listener's side closes first, so its socket stays in TIME_WAIT
+						c.GetStream().Read(new byte[1], 0, 1);
+					}
 				Menu("ツール", "TCP/UDP ポート一覧");
 				Form f = Open(x => x is Form16_tcpUdpInfo);
 				System.Data.DataRow[] rows = _h.Ui(() => ((System.Data.DataTable)Field<DataGridView>(f, "_grid").DataSource).Select("localPort = " + port));
 				_h.Ui(() => { f.Close(); return 0; });
-				System.Data.DataRow r = Assert.Single(rows);
+				Assert.Equal(3, rows.Count(x => (string)x["state"] == "TimeWait"));
+				System.Data.DataRow r = Assert.Single(rows, x => (string)x["state"] == "Listen");
 				Assert.Equal((uint)System.Diagnostics.Process.GetCurrentProcess().Id, (uint)r["pid"]);
 				Assert.True(File.Exists((string)r["procPath"]) && ((string)r["procPath"]).Contains("mono"), (string)r["procPath"]);
 			}
