@@ -6,6 +6,10 @@
  * and a worker thread of the program measuring text at once corrupt the heap ("malloc(): invalid size",
  * "double free or corruption"). Each pango function that libgdiplus calls, and g_object_unref, by which
  * it frees its layouts and contexts, runs here under one lock and goes on to the real one.
+ * Pango's font map also matches and sorts fonts in threads of its own, and such a thread, when it ends,
+ * lets go of its share of the font map's pattern entry (g_atomic_rc_box_release_full); the last share
+ * takes the entry out of the font map's table, which the drawing threads read at the same time: that
+ * release runs under the lock too.
  * Every one of them takes at most six integer or pointer arguments, passed in registers, so one
  * form of wrapper forwards them all.
  */
@@ -39,6 +43,7 @@ long name(long a, long b, long c, long d, long e, long f) \
 	return r; \
 }
 
+WRAP(g_atomic_rc_box_release_full)
 WRAP(g_object_unref)
 WRAP(pango_attr_fallback_new)
 WRAP(pango_attr_list_insert)
