@@ -112,6 +112,7 @@ namespace AntiAdNs {
 				//Find longest matched path
 				int selectedIndex = to.NullIndex;
 				int selectedLen = -1;
+				lock(to) {
 				to.mLock();
 				try {
 					TripleObj node = to,prev=null;
@@ -174,6 +175,7 @@ namespace AntiAdNs {
 				// The entry is rewritten with the current time so that later calls within the wait
 				// are suppressed.
 				to.replace_wM(selectedIndex, datas);
+				}
 
 				if (AntiAd.DebugNow) {
 					log(LogId_getCallbackInfo + " End (要通知、targetInfo=" + selectedTarget);
