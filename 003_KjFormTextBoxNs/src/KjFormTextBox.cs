@@ -815,6 +815,7 @@ namespace KjFormTextBoxNs
             {
                 if (mDlg_saveOverwrite != null)
                 {
+                    _saveOvw_text = textBox1.Text;
                     System.Threading.Thread th = new System.Threading.Thread(new System.Threading.ThreadStart(saveOvw_th));
                     th.IsBackground = true;
                     th.Priority = System.Threading.ThreadPriority.Normal;
@@ -863,7 +864,7 @@ namespace KjFormTextBoxNs
 
 
         /// <summary>
-        /// Runs off the UI thread and reads textBox1.Text there. The caller-supplied delegate does
+        /// Runs off the UI thread and uses the text captured on the UI thread. The caller-supplied delegate does
         /// the writing and reports any error through str_emsg; a non-empty message is shown.
         /// </summary>
         private void saveOvw_th()
@@ -876,7 +877,7 @@ namespace KjFormTextBoxNs
                     return;
                 }
 
-                KjString wrText = new KjString(textBox1.Text);
+                KjString wrText = new KjString(_saveOvw_text);
                 if (SaveOvw_trimChars != null)
                 {
                     wrText.Trim("", SaveOvw_trimChars);
@@ -892,13 +893,14 @@ namespace KjFormTextBoxNs
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, ex.ToString());
+                MessageBox.Show(ex.ToString());
             }
         }
 
 
 
         private DLG_saveOverwrite mDlg_saveOverwrite;
+        private string _saveOvw_text = null;
 
 
         /// <summary>
