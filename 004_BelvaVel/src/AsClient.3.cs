@@ -197,17 +197,17 @@ namespace BelvaVel
 					requestedUrl.ReplaceAll_igC("%2F" , "/");
 					requestedUrl.ReplaceAll_igC("%3D" , "=");
 					
-					html = new KjByte("<html>AntiAd <B><A href=\"" + requestedUrl.String + "\">Jump</A></B></html>");
+					html = new KjByte("<html>AntiAd <B><A href=\"" + System.Security.SecurityElement.Escape(requestedUrl.String) + "\">Jump</A></B></html>");
 				}
 				else if(requestedUrl.StartsWith("http://"))
 				{ // Google.comのようなURLはここ
-					html = new KjByte("<html>AntiAd <B><A href=\"" + requestedUrl.String + "\">Jump</A></B></html>");
+					html = new KjByte("<html>AntiAd <B><A href=\"" + System.Security.SecurityElement.Escape(requestedUrl.String) + "\">Jump</A></B></html>");
 					
 				}
 				else
 				{
 					requestedUrl.UrlDecode("us-ascii" , '%' , 16 , true);
-					html = new KjByte("<html>AntiAd <B><A href=\"" + requestedUrl.String + "\">Jump</A></B></html>");
+					html = new KjByte("<html>AntiAd <B><A href=\"" + System.Security.SecurityElement.Escape(requestedUrl.String) + "\">Jump</A></B></html>");
 				}
 			}
 			insInf.netInfo.contentLength = html.Length;
