@@ -689,11 +689,10 @@ namespace BelvaVel
 		private void LetsBeginReceiveNetside_th(object _insInf)
 		{
 			string WH = "[LetsBeginReceiveNetside_th]";
+			AsClient.InsideInfo insInf = _insInf as AsClient.InsideInfo;
 
 			try
 			{
-				AsClient.InsideInfo insInf = _insInf as AsClient.InsideInfo;
-
 				lock (insInf.netInfo.syncSocket_netside)
 				{
 					((KjSocket)(insInf.netInfo._socke2_s)).BeginReceive(insInf.netInfo.asyncRecvBuffer, 0, insInf.netInfo.asyncRecvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback_Netside), (object)insInf);
@@ -702,6 +701,21 @@ namespace BelvaVel
 			catch (Exception ex)
 			{
 				eLog(WH + ex.ToString());
+
+				// 呼び出し元は既にOKを返しているので、ここでネット側を閉じて完了させる
+				try
+				{
+					if (insInf != null)
+					{
+						insInf.netInfo.closeRemote(NetsideInfo.NetsideCompletionStatus.ErrorEnd_suddenDeath);
+
+						sendToInside(insInf, CallerId.NetsideRecvCallback, true);
+					}
+				}
+				catch (Exception ex2)
+				{
+					eLog(WH + ex2.ToString());
+				}
 			}
 		}
 
