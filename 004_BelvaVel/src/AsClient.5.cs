@@ -103,11 +103,11 @@ namespace BelvaVel
                         {
                             int startPos = kjb.lastIndexOf_igC(openTag, keyPos);
                             // Skips longer tag names that share the prefix, so "<tr" does not stop
-                            // at "<track" and only a space, tab or '>' counts.
+                            // at "<track" and only a space, tab, CR, LF or '>' counts.
                             while (startPos >= 0)
                             {
                                 byte next = kjb[startPos + openTag.Length];
-                                if (next == ' ' || next == '\t' || next == '>')
+                                if (next == ' ' || next == '\t' || next == '>' || next == '\r' || next == '\n')
                                     break;
                                 startPos = kjb.lastIndexOf_igC(openTag, startPos - 1);
                             }
@@ -130,7 +130,7 @@ namespace BelvaVel
                                     while (startPos >= 0)
                                     {
                                         byte next = kjb[startPos + openTag.Length];
-                                        if (next == ' ' || next == '\t' || next == '>')
+                                        if (next == ' ' || next == '\t' || next == '>' || next == '\r' || next == '\n')
                                             break;
                                         startPos = kjb.lastIndexOf_igC(openTag, startPos - 1);
                                     }
@@ -319,6 +319,7 @@ namespace BelvaVel
 
                 openTag = "<" + tagName;
                 closeTag = "</" + tagName + ">";
+                nextMode = false;
                 byte[] binKey = null;
                 string replStr = null;
                 byte[] replBin = null;
