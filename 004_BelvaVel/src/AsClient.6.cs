@@ -452,8 +452,8 @@ namespace BelvaVel
 										{
 											int num13 = num9 - 1 + tagName.Length;
 											// A nested opening tag raises the depth only when its
-											// name is followed by space, tab or '>'.
-											if (kjb[num13] == 32 || kjb[num13] == 9 || kjb[num13] == 62)
+											// name is followed by space, tab, CR, LF or '>'.
+											if (kjb[num13] == 32 || kjb[num13] == 9 || kjb[num13] == 13 || kjb[num13] == 10 || kjb[num13] == 62)
 											{
 												num7++;
 												i = kjb.indexOf(num13, (byte)'>');
@@ -660,17 +660,22 @@ namespace BelvaVel
 		{
 			string text = null;
 			KjString kjString = new KjString(src);
+			string rest = kjString.String;
 			// The name is searched case-insensitively. An occurrence not followed by '=' (after
-			// spaces or tabs) is passed over and the next one is tried.
+			// spaces or tabs), or one that ends a longer attribute name, is passed over and the
+			// next one is tried.
 			while (kjString.DivideKey_igC(elementName))
 			{
 				kjString.useLatter();
+				int at = rest.Length - kjString.String.Length - elementName.Length;
+				bool bounded = at < 1 || at > rest.Length || char.IsWhiteSpace(rest[at - 1]) || rest[at - 1] == '"' || rest[at - 1] == '\'';
 				kjString.TrimStart(new char[]
 				{
 					' ',
 					'\t'
 				});
-				if (kjString[0] == '=')
+				rest = kjString.String;
+				if (bounded && kjString[0] == '=')
 				{
 					// A double-quoted value is tried first, then a single-quoted one.
 					string word = kjString.get_oneWord(1, " \t", "\"");
