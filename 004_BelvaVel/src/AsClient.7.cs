@@ -388,11 +388,13 @@ namespace BelvaVel {
 							KjString kos = new KjString(str1+" ");
 							if (!kos.Divide("】", "")) break;
 							kstrs = kos.DivFormer.Split(new char[] {'，'}, 1024, StringSplitOptions.RemoveEmptyEntries);
-							str1 = kos.DivLatter;
+							// The space added above is dropped again; an empty key matches nothing.
+							str1 = kos.DivLatter.Substring(0, kos.DivLatter.Length - 1);
+							bKey1 = (str1.Length > 0) ? convToBinKey(str1) : null;
 							break;
 						}
 
-						int spos2 = 0;
+						int spos2 = (bKey1 != null) ? 0 : -1;
 						while(spos2>=0) { // while-loop
 							spos2 = kjb.indexOf_igC("<script", spos2);
 							if (spos2<0) break;

@@ -42,7 +42,7 @@ namespace Suite.Tests.Service
 				+ "ElvaTo.ProxyServer.ContentsFilter: true\nhttp.access.file: \"" + ctrl + "/http_access.txt\"\n");
 			File.WriteAllText(Path.Combine(ctrl, "proxySettings_SVC.txt"), "useProxy: false\n");
 			File.WriteAllText(Path.Combine(ctrl, "antiAd.txt"), "* /ads/ +\nRefSw 127.0.0.1 /ref/ http://swapped.example{{PATH}}\n"
-				+ "!DIV 127.0.0.1 next:nxkey\n!DIV 127.0.0.1 adbox\n!JS-DOCW 127.0.0.1 /js/,,,ad.example\n");
+				+ "!DIV 127.0.0.1 next:nxkey\n!DIV 127.0.0.1 adbox\n!JS-DOCW 127.0.0.1 /js/,,,ad.example\n!SCR 127.0.0.1 【^other.example】trackme\n");
 			File.WriteAllText(Path.Combine(ctrl, "wordDB.txt"), "-Count: nBad=1 nGood=1\r\nweather:00020000\r\n");
 			File.WriteAllText(Path.Combine(ctrl, "contentsFilter_hosts_userDef.txt"), "UTF-8\r\n1,bad1.example\r\n1,bad2.example\r\n");
 			File.WriteAllText(Path.Combine(ctrl, "http_access.txt"), "# web update check\n//HTTP \nrss1, NOW(+1hour)\n//---\n"
@@ -310,6 +310,14 @@ namespace Suite.Tests.Service
 			_f.Pages["/next.html"] = new[] { "text/html", "<html><body><b>nxkey</b><div>promo</div><div class=\"adbox\">AD</div><p>kept</p></body></html>" };
 			Proxied("/index.html");
 			Assert.EndsWith("\r\n\r\n<html><body><b>nxkey</b><p>kept</p></body></html>", Proxied("/next.html"));
+		}
+
+		[Fact]
+		public void ScriptRuleWithAHostListCutsTheScriptOnOtherHosts()
+		{
+			_f.Pages["/scr.html"] = new[] { "text/html", "<html><body><script>var t='trackme';</script><p>kept</p></body></html>" };
+			Proxied("/index.html");
+			Assert.EndsWith("\r\n\r\n<html><body><p>kept</p></body></html>", Proxied("/scr.html"));
 		}
 
 		[Fact]
