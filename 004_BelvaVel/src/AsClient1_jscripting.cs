@@ -235,7 +235,7 @@ namespace BelvaVel{
               // p01 is the ')' that closes the call. The edit spans from the 'd' of document.write
               // through that ')'.
               int p01 = this.getIndex_endmark0x29(ref kjb, p00);
-              if(p01 < 0){
+              if(p01 < p0){
                 if(ElvaTo.DebugNow){
                   log(mn+" "+s3+" 'docw' getIndex_endmark0x41() returned "+p01+", p2="+p00+", p0="+p0);
                 }
@@ -318,6 +318,14 @@ namespace BelvaVel{
           int p1 = kjb.indexOf((byte)0x2B, ptr0, kjb.Length-1);
           int p2 = kjb.indexOf((byte)0x29, ptr0, kjb.Length-1);
           if(p2<0)return -3;
+          // A '(' before both is a nested call, which is skipped through its matching ')'.
+          int p3 = kjb.indexOf((byte)0x28, ptr0, kjb.Length-1);
+          if(p3>=0 && p3<p2 && (p1<0 || p3<p1)) {
+            int p4 = getIndex_endmark0x29(ref kjb, p3+1);
+            if(p4<0)return p4;
+            ptr0 = p4 + 1;
+            continue;
+          }
           if(p1<0 || p2<p1) {
             return p2;
           }

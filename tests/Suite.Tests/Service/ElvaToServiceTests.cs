@@ -313,6 +313,14 @@ namespace Suite.Tests.Service
 		}
 
 		[Fact]
+		public void DocumentWriteCutSparesOtherCallsAndTakesNestedCallsWhole()
+		{
+			_f.Pages["/js/b.js"] = new[] { "application/x-javascript", "document.write('top');var u='ad.example';document.write(unescape('%3Cimg src=ad.example%3E'));var z=3;" };
+			Proxied("/index.html");
+			Assert.EndsWith("\r\n\r\ndocument.write('top');var u='ad.example';;var z=3;", Proxied("/js/b.js"));
+		}
+
+		[Fact]
 		public void ScriptRuleWithAHostListCutsTheScriptOnOtherHosts()
 		{
 			_f.Pages["/scr.html"] = new[] { "text/html", "<html><body><script>var t='trackme';</script><p>kept</p></body></html>" };
