@@ -147,6 +147,7 @@ namespace BelvaVel{
           if(sl<1)break;
           if(sl > 10000)sl = 10000; // slice, 10000[byte]
           string errmsg = null;
+          sendo = 0;
           syncSocket_inside.Set(2,true,10000);
           try{
             if(_secure){
@@ -156,8 +157,15 @@ namespace BelvaVel{
             }
           }
           catch(Exception e){
-            errmsg = e.ToString();
-            eLog(mn+" Send() Error, "+errmsg);
+            System.Net.Sockets.SocketException se = e as System.Net.Sockets.SocketException;
+            if(se != null && se.NativeErrorCode == 10035 && retry > 0){
+              retry--;
+              sendo = 0;
+              Thread.Sleep(50);
+            } else{
+              errmsg = e.ToString();
+              eLog(mn+" Send() Error, "+errmsg);
+            }
           }
           syncSocket_inside.Free();
           if(insInf.dumpInfo != null){
