@@ -111,7 +111,14 @@ namespace BelvaVel
 				}
 				else
 				{
-					proxyLocalReply( ref tImg, 2, argUrl.String );
+					if( !proxyLocalReply( ref tImg, 2, argUrl.String ))
+					{
+						tImg = new TorveNix.KjByte( "Localfile Read Error: " + argUrl.String );
+						head = new TorveNix.KjByte( "HTTP/1.1 200 OK\r\nAccept-Ranges: bytes\r\nContent-Length: " );
+						head.append( tImg.Length.ToString() );
+						head.append( "\r\nConnection: close\r\nContent-Type: text/html\r\n\r\n" );
+						return 25;
+					}
 					string contentType = null;
 					if( argUrl.LastDivide( "." ))
 					{
@@ -159,6 +166,8 @@ namespace BelvaVel
 
 			string httpHeaderString;
 			AsClient.HttpHeaderLog.mLock();
+			try
+			{
 
 			if( options_split.Contains( "clear" ))
 			{
@@ -248,7 +257,11 @@ namespace BelvaVel
 
 				temp1 = temp2;
 			}
-			AsClient.HttpHeaderLog.mUnlock();
+			}
+			finally
+			{
+				AsClient.HttpHeaderLog.mUnlock();
+			}
 
 			proxyLocalReply( ref tImg, 1, "HTTP Access Log" );
 
