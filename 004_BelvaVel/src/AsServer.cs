@@ -201,6 +201,8 @@ namespace BelvaVel
 			catch( Exception ex )
 			{
 				eLog(src + ex.ToString());
+				try { a_Sock.Close(); }
+				catch { }
 			}
 		}
 

@@ -384,7 +384,16 @@ namespace BelvaVel
 			{
 				acceptCallback_inside( a_Sock, thCount );
 			}
-			catch {}
+			catch (Exception ex)
+			{
+				eLog(src + " At acceptCallback_inside() " + ex.ToString() );
+
+				if (a_Sock != null)
+				{
+					try { a_Sock.Close(src, 0); }
+					catch { }
+				}
+			}
 
 			//---
 			if (ElvaTo.DebugNow)
