@@ -728,6 +728,8 @@ internal class RedirectHosts {
 			return true;
 		}
 		string fullBase = System.IO.Path.GetFullPath(baseDir);
+		if(fullBase.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)==false)
+			fullBase += System.IO.Path.DirectorySeparatorChar;
 		string fullPath = System.IO.Path.GetFullPath(path);
 		return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
 	}
