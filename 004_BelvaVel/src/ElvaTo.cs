@@ -458,8 +458,12 @@ namespace BelvaVel {
 					}
 				}
 
-				bannedLog_flush();
-				proxyDumpLog_flush();
+				lock(_bannedUrlLogLocker) {
+					bannedLog_flush();
+				}
+				lock(_proxyDumpLogLocker) {
+					proxyDumpLog_flush();
+				}
 
 				CsetRemover.Close();
 				UA_Repl.Close();
@@ -1144,7 +1148,17 @@ namespace BelvaVel {
 			catch {
 			}
 
-			set_portSetting();
+			mes = set_portSetting();
+			if (! mes.StartsWith(KjString.OK_PREFIX, StringComparison.Ordinal)) {
+				mes = myName + " 起動できません! " + mes;
+				eLog(mes, null);
+				try {
+					EventLog.WriteEntry(mes);
+				}
+				catch {
+				}
+				return;
+			}
 
 			_MLS = new ElvaTo_MLS(this);
 
