@@ -94,6 +94,7 @@ namespace BelvaVel
 			log("[MLS] Enter Loop...");
 			try{
 			while(thread_trd1_valid){
+				try{
 				int stat = -1, lport;
 				// Takes one queued request at a time. xdr[0] holds the "+++"-joined argument
 				// string, xdr[1] the reply host, xdr[2] the reply port and xdr[3] the protocol.
@@ -170,6 +171,7 @@ namespace BelvaVel
 						break;
 					}
 				}
+				}catch(Exception ex){ eLog("[MLS][Thread_exec] Exception in request!", ex); }
 				// A 150 ms pause between polls keeps the idle loop from spinning.
 				Thread.Sleep(150);
 			}// サービス永遠ループ
@@ -487,9 +489,9 @@ namespace BelvaVel
 					log("[renew_stopFile] No file \""+ stLm.getString(i)
 						+"\" ");
 					KjFile.Delete(stLm.get_Item(i));
-					// Deleting at index i while the loop index keeps advancing skips the item that
-					// moves into slot i.
-					stLm.delete(i);
+					// After deleting at index i, the loop index and count step back so the item that
+					// moves into slot i is checked next.
+					stLm.delete(i); i--; j--;
 				}
 			}
 			
@@ -808,7 +810,7 @@ namespace BelvaVel
 				, out reFwd_uid, out resend_uid, out returnLater_uid
 				, out reFwd_msgi_u8, out resend_msgi_u8, out returnLater_msgi_u8 );
 			KjFile.Delete(erm); log(logH +" File \""+ erm +"\" is DELETED");
-			loFm1.ReleaseMutex(); loFm1 = null;
+			if(loFm1 != null){ loFm1.ReleaseMutex(); } loFm1 = null;
 
 			// 【IMAP4 対応】　既読flags読み込む
 			erm = ip4u.get_dotUseFilename(mailbox_u8, ".flags", cfg, imapDir);
@@ -863,9 +865,9 @@ namespace BelvaVel
 						if((j = delF_msgi_u8.getIndex_igC(fw)) == delF_msgi_u8.NullIndex){ break; }
 
 						log(logH+" Delete from apF, del2F has "+ fw);
-						// Deleting at index i shifts the later items while i still advances, so
-						// the item that moves into slot i is not checked in this pass.
-						apF3.delete(i);
+						// After deleting at index i, the index and count step back so the item
+						// that moves into slot i is checked in this pass.
+						apF3.delete(i); i--; k--;
 						delF_msgi_u8.delete(j);
 						fw = null;	// "apF"から取得したメールだけど、この取得残り処理をやめさせたいので、",::;"情報未取得扱い
 						break;
@@ -1241,6 +1243,7 @@ namespace BelvaVel
 				flstL.writeText_open("utf-8", true, "\r\n", false);
 				flstL.writeText_XmlHeader();
 				flstL.writeXml_sTag("mailList", null);
+					flstL.writeText_rev( apF3, null );
 					flstL.writeStringUtil(lineUp);
 				flstL.writeXml_eTag("mailList");
 				flstL.Close();
