@@ -193,6 +193,7 @@ bool _getter_thread_GET(string ev)
 
 	///
 	url_string = sss.getV1_nMssC("saveheaderas", null);
+	if(url_string != null) url_string = KjLog.convert_Keywords(url_string);
 	// The header file's last write time stands for the last fetch. For example, if it was written
 	// 100 s ago with a 300 s interval, the event is pushed back to that write time plus 300 s,
 	// which is 200 s from now, and nothing is fetched.
@@ -297,7 +298,7 @@ bool _getter_thread_GET(string ev)
 	///
 	ks = new KjString(sss.getV1_nMssC("savebodyas", null));
 	// The body file's extension is replaced with one derived from the response Content-Type.
-	if(ext != null){
+	if(ext != null && ks.not_NOZLS){
 		ks.useFormer('.');
 		ks.append("." +ext);
 	}
@@ -377,7 +378,9 @@ bool update_rssUpdateTxt(string ev, string fnameHead, string fnameBody)
 	// RSSupdateFile works as a lock on rssUpdate.txt. It is taken by changing 0 to 1 and released
 	// by setting it back to 0.
 	RSSupdateFile.setAifB_waiting(1, 0, 3000, 5, true);	// wait until zero.
-	KjLog kl = new KjLog(true, ElvaTo.BaseDir + @"\rss", "rssUpdate", "txt");
+	KjLog kl = null;
+	try {
+	kl = new KjLog(true, ElvaTo.BaseDir + @"\rss", "rssUpdate", "txt");
 	kl.writeText_open("UTF-8", false, "\r\n", true);
 
 	string v;
@@ -394,9 +397,15 @@ bool update_rssUpdateTxt(string ev, string fnameHead, string fnameBody)
 	v = "" +now +",,," +ev +",,," + fnameHead + ",,," + fnameBody +",,,";
 	kl.writeText_one(v);
 	kl.Close();
-
-	//
-	RSSupdateFile.Value = 0;
+	kl = null;
+	}
+	finally {
+		if(kl != null){
+			try {  kl.Close();  } catch { }
+		}
+		//
+		RSSupdateFile.Value = 0;
+	}
 	return(true);
 }
 
@@ -409,11 +418,11 @@ public StringUtil rssUpdateFile_collectByEvent(string ev, bool deleteYes)
 	///
 	KjLog kl = new KjLog(false, ElvaTo.BaseDir + @"\rss", "rssUpdate", "txt");
 	StringUtil su = kl.readFile_flags(KjLog.rMode.ANALYZE | KjLog.rMode.SILENT_FAIL, 0);
-	// The lock is released during matching and taken again before the rewrite, so a line appended
-	// in between can be overwritten.
+	// The lock is released during matching and taken again before the rewrite, and lines appended
+	// in between are read again and kept.
 	RSSupdateFile.Value = 0;	// Now can be added.
 	if(su == null) return(ret_su);
-	int c, line_max = su.Length;
+	int c, line_max = su.Length, read_max = su.Length;
 	if(line_max < 1) return(ret_su);
 
 	//
@@ -437,12 +446,21 @@ public StringUtil rssUpdateFile_collectByEvent(string ev, bool deleteYes)
 		ss.swap_str("&amp;", "&");	// event以外。
 		if(ss.isEquals(1, ev)){
 			ret_su.put(su.get_Item(c));
-			// Deleting at index c while c keeps advancing shifts the later lines by one place.
-			if(deleteYes) su.delete(c);
+			// Deleting at index c shifts the later lines by one place, so c and line_max step back.
+			if(deleteYes){
+				su.delete(c);
+				c --;
+				line_max --;
+			}
 		}
 	}
 	if(deleteYes){
 		RSSupdateFile.setAifB_waiting(1, 0, 3000, 5, true);	// wait until zero.
+		kl = new KjLog(false, ElvaTo.BaseDir + @"\rss", "rssUpdate", "txt");
+		StringUtil su_now = kl.readFile_flags(KjLog.rMode.ANALYZE | KjLog.rMode.SILENT_FAIL, 0);
+		if(su_now != null){
+			for(c = read_max; c < su_now.Length; c ++) su.put(su_now.get_Item(c));
+		}
 		kl = new KjLog(false, ElvaTo.BaseDir + @"\rss", "rssUpdate", "txt");
 		kl.writeText_open("UTF-8", true, "\r\n", true);
 		kl.writeStringUtil(su, null);
@@ -545,7 +563,7 @@ bool load_accessTiming()
 				if(!ks.useLatter(':')) continue;
 				SSSutil sss = ks.get_elementValue(true, false);
 				if(sss == null) continue;
-				string hdFile = sss.getV1_nMssC("saveheaderas");
+				string hdFile = KjLog.convert_Keywords(sss.getV1_nMssC("saveheaderas"));
 				long accessTime = KjTime.getTicks_fileLastWrite(hdFile);
 				if(accessTime < 0){ eLog(pre +" NotFound; hdFile=" +hdFile, null); continue; }
 				seeklist.put_nM(accessTime, column[0]);
