@@ -376,7 +376,7 @@ namespace BelvaVel {
 		}//*  refresh_listFile()
 		/// <summary>
 		/// Merges the side files (.deleted, .notFound, .reFwd, .flags, .yonda) into the ".use"
-		/// list, then appends ".apd" and deletes all side files, whether or not the merge ran.
+		/// list, then appends ".apd" and deletes the side files it read, whether or not the merge ran.
 		/// </summary>
 		public static	void	refresh_listFile(StringUtil pop3Conf, StringBuilder dLog) {
 			string	pop_fun	= "[refresh_listFile]";
@@ -404,7 +404,8 @@ namespace BelvaVel {
 			if (KjFile.Exists(ff_not)) {
 				tmp	= new KjLog(ff_not);
 				su_not	= tmp.readFile_flags(readMode_2, 20000);
-				if (su_not.Length > 0)	existF	= true;
+				if (su_not == null)	ff_not	= null;	// unread, so kept for the next pass
+				else if (su_not.Length > 0)	existF	= true;
 			}
 			// Missing side files are replaced by empty lists so the lookups below need no null
 			// checks.
@@ -413,7 +414,8 @@ namespace BelvaVel {
 			if (KjFile.Exists(ff_reF)) {
 				tmp	= new KjLog(ff_reF);
 				su_reF	= tmp.readFile_flags(readMode_1, 20000);
-				if (su_reF.Length > 0)	existF	= true;
+				if (su_reF == null)	ff_reF	= null;	// unread, so kept for the next pass
+				else if (su_reF.Length > 0)	existF	= true;
 			}
 			if (su_reF == null)	su_reF	= new StringUtil(null);
 
@@ -421,7 +423,8 @@ namespace BelvaVel {
 			if (KjFile.Exists(ff_fwdF)) {
 				tmp	= new KjLog(ff_fwdF);
 				su_fwdF	= tmp.readFile_flags(readMode_1, 20000);
-				if (su_fwdF.Length > 0)	existF	= true;
+				if (su_fwdF == null)	ff_fwdF	= null;	// unread, so kept for the next pass
+				else if (su_fwdF.Length > 0)	existF	= true;
 			}
 			if (su_fwdF == null)	su_fwdF	= new StringUtil(null);
 
@@ -429,7 +432,8 @@ namespace BelvaVel {
 			if (KjFile.Exists(ff_yon)) {
 				tmp	= new KjLog(ff_yon);
 				su_yonF	= tmp.readFile_flags(readMode_2, 20000);
-				if (su_yonF.Length > 0)	existF	= true;
+				if (su_yonF == null)	ff_yon	= null;	// unread, so kept for the next pass
+				else if (su_yonF.Length > 0)	existF	= true;
 			}
 			if (su_yonF == null)	su_yonF	= new StringUtil(null);
 
@@ -440,7 +444,8 @@ namespace BelvaVel {
 				if (dLog != null) dLog.Append(pop_fun + " File \"" + f_del + "\" LOCKED for read." + "\r\n");
 				su_delF	= tmp.readFile_flags(readMode_2, 20000);
 				if (dLog != null) dLog.Append(pop_fun + " File \"" + f_del + "\" UNLOCKED." + "\r\n");
-				if (su_delF.Length > 0)	existF	= true;
+				if (su_delF == null)	f_del	= null;	// unread, so kept for the next pass
+				else if (su_delF.Length > 0)	existF	= true;
 			}
 			if (su_delF == null)	su_delF	= new StringUtil(null);
 
@@ -576,14 +581,14 @@ namespace BelvaVel {
 					wURLog.Close();
 					wURLog.UnsetMutex();
 					wURLog	= null;
+					KjFile.Delete(mL_fname + ".apd");
 				}
 			}
-			KjFile.Delete(mL_fname + ".notFound");
-			KjFile.Delete(mL_fname + ".reFwd");
-			KjFile.Delete(mL_fname + ".flags");
-			KjFile.Delete(mL_fname + ".yonda");
-			KjFile.Delete(mL_fname + ".deleted");
-			KjFile.Delete(mL_fname + ".apd");
+			if (ff_not != null)	KjFile.Delete(ff_not);
+			if (ff_reF != null)	KjFile.Delete(ff_reF);
+			if (ff_fwdF != null)	KjFile.Delete(ff_fwdF);
+			if (ff_yon != null)	KjFile.Delete(ff_yon);
+			if (f_del != null)	KjFile.Delete(f_del);
 			if (dLog != null) {
 				dLog.Append(pop_fun + " End." + "\r\n");
 			}
