@@ -66,6 +66,10 @@ namespace BelvaVel
                         bf = new BinaryFormatter();
                         fs = new FileStream(p, FileMode.Create);
                         bf.Serialize(fs, _hosts);
+                        fs.Close();
+                        // Cleared only after a successful write, so a failed save is tried again at the
+                        // next saveTable.
+                        _hosts_saveAtClose = false;
                     }
                     catch (Exception ex)
                     {
@@ -75,12 +79,9 @@ namespace BelvaVel
                     }
                 }
                 try { fs.Close(); } catch { }
-                // Cleared only after a successful write, so a failed save is tried again at the
-                // next saveTable.
-                _hosts_saveAtClose = false;
                 log(hdr + KjString.str_End);
             }
-            catch { }
+            catch (Exception e) { eLog("[saveTable]" + e.ToString()); }
         }
 
         public Hashtable loadTable()
