@@ -37,10 +37,10 @@ public class ProjectInstaller : Installer
 	/// </summary>
 	public override void Install(IDictionary stateServer)
 	{
-		// Any failure here, including one from base.Install, is written to the console and not
-		// rethrown.
+		// A failure of base.Install propagates; any failure in the registry step is written to
+		// the console and not rethrown.
+		base.Install(stateServer);
 		try {
-			base.Install(stateServer);
 			Microsoft.Win32.RegistryKey sky, ccs, srv, sub;
 			sky = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System");
 			ccs = sky.OpenSubKey("CurrentControlSet");
@@ -48,11 +48,12 @@ public class ProjectInstaller : Installer
 			sub = srv.OpenSubKey(serviceInstaller.ServiceName, true);
 			sub.SetValue("Description"
 			, "「プロセルピナ」サービス部(メール受信、Private Proxy)。");
-			sub.CreateSubKey("Parameters");
+			sub.CreateSubKey("Parameters").Close();
+			sub.Close(); srv.Close(); ccs.Close(); sky.Close();
 		}
 		catch(Exception ex)
 			// We may have to supply additional information here, considering
-			// we don't even know whether the Service was properly installed!
+			// we don't even know whether the registry settings were properly written!
 			{ Console.WriteLine("An exception was thrown during service installation:\n" + ex.ToString()); }
 	}
 	/// <summary>
@@ -69,6 +70,8 @@ public class ProjectInstaller : Installer
 			ccs = sky.OpenSubKey("CurrentControlSet");
 			srv = ccs.OpenSubKey("Services");
 			sub = srv.OpenSubKey(serviceInstaller.ServiceName, true);
+			if (sub != null) sub.Close();
+			srv.Close(); ccs.Close(); sky.Close();
 		}
 		catch(Exception ex) {
 			Console.WriteLine("Exception encountered while uninstalling service:\n" + ex.ToString());
