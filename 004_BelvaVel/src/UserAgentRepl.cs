@@ -129,6 +129,9 @@ namespace BelvaVel
 						formatter=new BinaryFormatter();
 						fs=new FileStream(fname,System.IO.FileMode.Create);
 						formatter.Serialize(fs,_hosts);
+						// The flag is cleared only after a successful write, so a failed save is
+						// tried again at the next call.
+						_hosts_saveAtClose=false;
 					}
 					catch(Exception ex)
 					{
@@ -138,9 +141,6 @@ namespace BelvaVel
 					}
 				}//lock
 				try{fs.Close();}catch{}
-				// The flag is cleared only after a successful write, so a failed save is tried
-				// again at the next call.
-				_hosts_saveAtClose=false;
 					log(dbstg+KjString.str_End);
 			}
 			catch{}
@@ -209,9 +209,10 @@ namespace BelvaVel
 				//それが見つからないなら".back.jp"で探す
 				//それが見つからないなら".jp"で探す
 				lock(_hosts_Locker){if(_hosts.Contains(key))return _hosts[key] as string;}
+				lock(_hosts_Locker){if(_hosts.Contains("."+key))return _hosts["."+key] as string;}
 				KjString ks=new KjString(key);
 				// Parent-domain entries are stored with a leading dot. A key "back.jp" matches
-				// only that exact host, while ".back.jp" matches any host under it.
+				// only that exact host, while ".back.jp" matches that host and any host under it.
 				while(ks.Divide(".")==true)
 				{
 					ks.useLatter();
