@@ -59,14 +59,20 @@ namespace RenvoTix
 			// AIS.Enable: "True".
 			fb.put(key + " \"" + str + "\"");  
 			// The previous file is kept as .bak before the new one is written afresh.
-			KjFile.Rename(f, f + ".bak", true);
+			KjLog po = null;
+			try {
+				KjFile.Rename(f, f + ".bak", true);
 
-			KjLog po = new KjLog(f, true);
-			po.writeText_openAfresh("UTF-8", true);
+				po = new KjLog(f, true);
+				po.writeText_openAfresh("UTF-8", true);
 
-			po.writeStringUtil(fb);
-			po.Close();
-			glog.UnsetMutex();
+				po.writeStringUtil(fb);
+			} finally {
+				if (po != null) {
+					po.Close();
+				}
+				glog.UnsetMutex();
+			}
 			// The in-memory copy is updated under its SyncRoot with the same delete-then-add rule,
 			// so it matches the file line.
 			if (onMemory) {
