@@ -232,6 +232,7 @@ namespace RenvoTix{
 			this._NewHeader = NewHeader.duplicate();
 			KjLog log1 = new KjLog(pathName, fname, 0, exName);
 			log1.writeBin_open(true);
+			try{
 			for(;;){
 				string q = NewHeader.getTop(true);
 				if (q == null){
@@ -242,7 +243,9 @@ namespace RenvoTix{
 			// This blank line separates the header from the body.
 			log1.writeBin_asASCII("\r\n");
 			log1.writeBin_one(bd3, len3);
+			}finally{
 			log1.Close();
+			}
 			return log1.FileName;
 			#endregion
 		}
