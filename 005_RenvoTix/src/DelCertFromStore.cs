@@ -165,6 +165,8 @@ namespace RenvoTix
                 }
                 catch (Exception ex)
                 {
+                    try { store.Close(); }
+                    catch { }
                     eLog(FUNC + ex.ToString());
                     return;
                 }
