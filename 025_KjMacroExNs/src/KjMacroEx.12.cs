@@ -279,10 +279,10 @@ int inpWaitSetResult(string waitId,string rslt)
 				// alone flags. dlg_inputForm strips them with the same mask. Example: waitSec 10
 				// with dialog and topmost gives 0x00C0000A.
 				wSec &= 0x000fffff;  //1048575sec以下に制限
-				// Window flags are packed only when auto-close is active (3 s or more). Below that
-				// the window flags given in the command are dropped. The seconds must be masked
+				// Window flags are packed whatever the wait time, since the form reads them apart
+				// from the seconds. The seconds must be masked
 				// before the flags are ORed in, or a large waitSec would spill into the flag bits.
-				if (wSec >= 3) {//boolの前でやらないと死ぬので注意してね
+				{//boolの前でやらないと死ぬので注意してね
 					if (mother.isFlagged(inp, "dialog")) wSec |= 0x00800000;
 					if (mother.isFlagged(inp, "topmost")) wSec |= 0x00400000;
 					if (mother.isFlagged(inp, "toplevel")) wSec |= 0x00200000;
