@@ -355,7 +355,7 @@ namespace RenvoTix
 				log( eMark+" Save "+fontfile+" ..."  );
 
 				if( !fontfile.EndsWith(".font") ) fontfile+=".font";
-				string colorfile=fontfile.Replace(".font",".color");
+				string colorfile=fontfile.Substring(0,fontfile.Length-".font".Length)+".color";
 
 				// 終わった後事なので、強制的に上書きする。
 				KjFile.Delete(fontfile);
@@ -444,8 +444,11 @@ namespace RenvoTix
 
 				return 0;
 			}
-			catch{}
-			return 0;
+			catch( Exception ex )
+			{
+				eLog(eMark+ex.ToString());
+			}
+			return 2;
 		}
 
 
@@ -591,12 +594,14 @@ namespace RenvoTix
 				DataColumn[] dtClmPK = new DataColumn[1];
 				DataTable dtTable = ds.Tables.Add(tableName);
 
-				foreach (object keyx in colmanTable.Keys)
+				string keyx;
+				while ((keyx = colmanOrder.getTop(true)) != null)
 				{
 					while (true)
 					{
 						string clmName = keyx as string;
 						if (KjString.isNOZLS(clmName)) break;
+						if (dtTable.Columns.Contains(clmName)) break;
 						Type dataType = null;
 						try
 						{
@@ -917,6 +922,7 @@ namespace RenvoTix
 					ds = bf2.Deserialize(fs2) as DataSet;
 					if (ds == null)
 					{
+						try{ fs2.Close(); }catch{}
 						string eMsg = "NG: Not DataSet, fname=" + inputFile;
 						mother.uLogError(eMark + eMsg);
 						mother.setValue_fromString(eMsg, hkeyResult, varResult);

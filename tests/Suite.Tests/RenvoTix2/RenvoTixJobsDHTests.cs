@@ -248,6 +248,34 @@ namespace Suite.Tests.RenvoTix2
 			return _macroOut;
 		}
 
+		/// <summary>The DataSet a macro left in the Downloader, saved by its Ex:DataSet.Save to the given folder and read back.</summary>
+		static DataSet SavedDataSet(string dir)
+		{
+			using (FileStream fs = File.OpenRead(Path.Combine(dir, "ds.bin")))
+				return (DataSet)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(fs);
+		}
+
+		/// <summary>Job F45, Ex:DataSet.Create: the table's columns come in the order of the column definition file, the first one the key.</summary>
+		[Fact]
+		public void Macro_dataset_columns_follow_the_definition_file()
+		{
+			string d = Dir("dsOrder");
+			string[] cols = { "zeta", "alpha", "mike", "bravo", "yankee", "charlie", "xray", "delta" };
+			File.WriteAllText(Path.Combine(d, "cols.txt"), "UTF-8\r\nSystem.String " + string.Join("\r\nSystem.String ", cols) + "\r\n");
+			string mac = Path.Combine(d, "create.macro");
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:DataSet.Create: columns.data=input[0] o:result=str[1];", " put: value=str[1];",
+				" Ex:DataSet.Save: dir=input[1] file=\"ds.bin\" o:result=str[2];", " put: value=str[2];", " end:", " }" });
+			StringUtil param = new StringUtil();
+			param.add(Path.Combine(d, "cols.txt"));
+			param.add(d);
+			Assert.Equal("OK:|OK:", RunMacro(mac, param));
+			DataTable t = SavedDataSet(d).Tables["Table"];
+			string[] got = new string[t.Columns.Count];
+			for (int i = 0; i < got.Length; i++) got[i] = t.Columns[i].ColumnName;
+			Assert.Equal(cols, got);
+			Assert.Equal("zeta", Assert.Single(t.PrimaryKey).ColumnName);
+		}
+
 		/// <summary>
 		/// Jobs F45/F48: a macro run by the Downloader plug-in (as the run-macro dialog runs it) takes
 		/// the macro carried in a JPEG capsule out to a file.
