@@ -459,6 +459,7 @@ namespace RenvoTix {
 
         //表示
         f.ShowDialog(this._form);
+        f.Dispose();
         return;
 
       } catch (Exception ex) {
