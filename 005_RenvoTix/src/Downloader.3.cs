@@ -773,7 +773,7 @@ namespace RenvoTix
               
          if ((query = q.get2ndString_igC ("O:bin")) != null) {
             object vt = mother.get_varHashkey (query, out KjMacro.varType typeOut);
-            if (j>=0) {
+            if (vt != null) {
                if ((typeOut & KjMacro.TYPE_BINARY) == KjMacro.TYPE_BINARY) {
                   mother.setValue_fromBinary (typeOut, vt, h.ReceivedBinary);
                }
