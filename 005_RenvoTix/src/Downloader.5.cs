@@ -734,34 +734,31 @@ namespace RenvoTix
 				
 				mother.uLog(prefix + " BaseImage is w=" + wid_sum + ", h=" + hei_sum);
 				
-				System.Drawing.Bitmap bimg = new System.Drawing.Bitmap(wid_sum, hei_sum);
-				System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bimg);
-				int wid_xx=0, hei_xx = 0;
-				for (int i=0; i < files.Length; i++) {
-					System.Drawing.Bitmap img = new System.Drawing.Bitmap(files[i]);
-					wh = kjg.get_imageSize(files[i]);
-					// Each image is drawn at its own size at the running offset. Narrower images
-					// leave transparent or blank space in the cross direction.
-					System.Drawing.Rectangle rect = new System.Drawing.Rectangle(wid_xx, hei_xx, wh[0], wh[1]);
-					try {
-						g.DrawImage(img, rect, 0, 0, wh[0], wh[1], System.Drawing.GraphicsUnit.Pixel);
-					} catch {}
-					try {
-						img.Dispose();
-					} catch {}
-					if (sideMode) {
-						wid_xx += wh[0];
-					} else {
-						hei_xx += wh[1];
+				using (System.Drawing.Bitmap bimg = new System.Drawing.Bitmap(wid_sum, hei_sum)) {
+					using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bimg)) {
+						int wid_xx=0, hei_xx = 0;
+						for (int i=0; i < files.Length; i++) {
+							using (System.Drawing.Bitmap img = new System.Drawing.Bitmap(files[i])) {
+								wh = kjg.get_imageSize(files[i]);
+								// Each image is drawn at its own size at the running offset. Narrower images
+								// leave transparent or blank space in the cross direction.
+								System.Drawing.Rectangle rect = new System.Drawing.Rectangle(wid_xx, hei_xx, wh[0], wh[1]);
+								try {
+									g.DrawImage(img, rect, 0, 0, wh[0], wh[1], System.Drawing.GraphicsUnit.Pixel);
+								} catch {}
+							}
+							if (sideMode) {
+								wid_xx += wh[0];
+							} else {
+								hei_xx += wh[1];
+							}
+						}
 					}
+					
+					string joint_img = KjFormCls.saveImage(bimg, save[0], save[1], save[2], qty);
+					mother.setValue_fromString("OK: " + joint_img, hkey_rslt, mask_rslt);
+					return(0);
 				}
-				
-				string joint_img = KjFormCls.saveImage(bimg, save[0], save[1], save[2], qty);
-				try {
-					bimg.Dispose();
-				} catch {}
-				mother.setValue_fromString("OK: " + joint_img, hkey_rslt, mask_rslt);
-				return(0);
 				
 			} catch (Exception eee) {
 				mother.uLogError(prefix + eee.ToString());
