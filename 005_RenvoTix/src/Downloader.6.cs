@@ -108,9 +108,9 @@ namespace RenvoTix {
 			if (width < 1) { width = -1; }
 			tmpks = ts.get2ndString_igC("height");
 			if (!mother.getLongValue(tmpks, ref height)) {
-				height = 0;
+				height = -1;
 			}
-			if (height < 0) { height = -1; }
+			if (height < 1) { height = -1; }
 			long new_width = -1, new_height = -1;
 			tmpks = ts.get2ndString_igC("new_width");
 			if (!mother.getLongValue(tmpks, ref new_width)) {
@@ -322,7 +322,7 @@ namespace RenvoTix {
 						bf = null;
 						bf = new BinaryFormatter();
 						bf.Binder = new DrawingTypeBinder();
-						fs = new FileStream(str, FileMode.Open);
+						fs = new FileStream(str, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 						ret = (Color)bf.Deserialize(fs);
 					} catch {
 					}
@@ -606,11 +606,11 @@ namespace RenvoTix {
 			tmpks = mother.getStrValue(ts, "w.Color");
 			if (!KjString.isNOZLS(tmpks)) {
 				// A gradient text brush spans the canvas size. If that is unset it spans the
-				// layout rectangle, whose size is 0 when it is empty.
+				// layout rectangle, when one is set.
 				int dw = (int)src_w;
-				if (dw < 0) { dw = wrect.Width; }
+				if (dw < 0 && wrect.Width > 0) { dw = wrect.Width; }
 				int dh = (int)src_h;
-				if (dh < 0) { dh = wrect.Height; }
+				if (dh < 0 && wrect.Height > 0) { dh = wrect.Height; }
 				fontBrush = this.Brush_fromString(tmpks, dw, dh, src);
 			}
 			if (fontBrush == null) {
@@ -653,6 +653,11 @@ namespace RenvoTix {
 			ignX = 0; ignY = 0; ignW = 0;
 			string newf;
 			newf = gr.writeFuchidori(src, w, wfont, wrect, (int)wxpos, (int)wypos, sf, ignX, ignY, ignW, fontBrush, pn, (int)src_w, (int)src_h, srcbackBrush, fn[0], fn[1], fn[2], quality);
+			sf.Dispose();
+			if (pn != null) { pn.Dispose(); }
+			if ((object)fontBrush != (object)Brushes.DarkGray && (object)fontBrush != (object)Brushes.WhiteSmoke) { fontBrush.Dispose(); }
+			if (srcbackBrush != null && (object)srcbackBrush != (object)Brushes.WhiteSmoke) { srcbackBrush.Dispose(); }
+			if (!wfont.IsSystemFont) { wfont.Dispose(); }
 			mother.setValue_fromString(newf, ovarKey, t0varType);
 			mother.uLog(fF + KjString.str_End + ", newf=" + newf);
 			return 0;
@@ -677,10 +682,13 @@ namespace RenvoTix {
 				bf.Binder = new DrawingTypeBinder();
 				fs = new FileStream(fname, FileMode.Open);
 				Font fo;
-				fo = (Font)bf.Deserialize(fs);
 				try {
-					fs.Close();
-				} catch {
+					fo = (Font)bf.Deserialize(fs);
+				} finally {
+					try {
+						fs.Close();
+					} catch {
+					}
 				}
 				if (fo == null) {
 					if (returnDefIfError) {
@@ -714,10 +722,13 @@ namespace RenvoTix {
 				bf.Binder = new DrawingTypeBinder();
 				fs = new FileStream(fname, FileMode.Open);
 				Color co;
-				co = (Color)bf.Deserialize(fs);
 				try {
-					fs.Close();
-				} catch {
+					co = (Color)bf.Deserialize(fs);
+				} finally {
+					try {
+						fs.Close();
+					} catch {
+					}
 				}
 				return co;
 			} catch (Exception ex) {
@@ -806,9 +817,9 @@ namespace RenvoTix {
 				}
 			}
 			mother.uLog(fF + " src=" + src + " x_tpos=" + x_tpos + " y_tpos=" + y_tpos + " flg_copyOnly=" + flg_copyOnly + " trcx=" + tpcolx.ToString());
-			// Copy mode needs all three bits: an image was named, it had no transparent pixel, and
-			// no colour text was given.
-			if (flg_copyOnly.Equals(0x7)) {
+			// Copy mode applies when neither an image pixel nor colour text gave a transparent
+			// colour.
+			if ((flg_copyOnly & 0x4) != 0) {
 				KjFile.copyFileAtoB(src, dest, true);
 				mother.setValue_fromString(KjString.OK_PREFIX + "COPY:", ovarKey, t0varType);
 				mother.uLog(fF + KjString.str_End + ", CopyMode, dest=" + dest);
