@@ -88,6 +88,12 @@ namespace RenvoTix
                     return 0;
                 }
             }
+            if (typeG == null) {
+                buff = "NG: " + msgHdr + " ? type";
+                mother.setValue_fromString(buff, dst_hkObj, dst_hkType);
+                mother.uLogError(buff);
+                return 0;
+            }
 
             // ARGB
             long a, r, g, b;
@@ -154,8 +160,8 @@ namespace RenvoTix
             bool flg;
             PellaLin.KjMacro.varKind rslt;
 
-            // typeG is still null here when no type= value was given, so this Equals throws; only
-            // the Color and Font values accepted above keep this call safe.
+            // typeG is never null here; only the Color and Font values accepted above reach this
+            // call.
             if (typeG.Equals("Font", StringComparison.OrdinalIgnoreCase)) {
                 if (!mother.getStringValue(
                     ts.get2ndString_igC("family"), ref buff))
@@ -730,12 +736,13 @@ namespace RenvoTix
                         mother.setValue_fromString(waitId, v_h, v_t);
                     }
                     
-                    // One handler field is shared. A second call before the first reply overwrites
-                    // it, and the earlier subscription can then no longer be removed through the
-                    // field.
-                    _commAntiAdHdr = new RenvoTix_udp.AntiAdRespEventHandler(
-                      comm_antiAd_accLogRespEv);
-                    this._f1.Udp.addEv_OnAntiAdResp(_commAntiAdHdr);
+                    // One handler serves every wait id of the job, so a second call before the
+                    // first reply subscribes nothing more; exec_th removes it when the job ends.
+                    if (_commAntiAdHdr == null) {
+                        _commAntiAdHdr = new RenvoTix_udp.AntiAdRespEventHandler(
+                          comm_antiAd_accLogRespEv);
+                        this._f1.Udp.addEv_OnAntiAdResp(_commAntiAdHdr);
+                    }
 
                     idx = inpWaitSetStart(waitId);
                 }
@@ -835,11 +842,6 @@ namespace RenvoTix
                     _mother.uLog(msgHdr + " Other");
                     return;
                 }
-
-                // The handler unsubscribes itself on the first matching reply, so each wait id
-                // gets at most one result.
-                _f1.Udp.remEv_OnAntiAdResp(_commAntiAdHdr);
-                _commAntiAdHdr = null;
 
                 // e.Resp is read by position: [1] OK/NG, [2] mode, [3] wait id, [4] result text.
                 if (!e.Resp[1].Equals("OK", StringComparison.OrdinalIgnoreCase)) {

@@ -361,6 +361,12 @@ namespace RenvoTix
                     mDLG_endNotice(_macro, stt, endRet);
                 }
 
+                // The antiAd reply handler that the job's commands subscribed ends with the job.
+                if (_commAntiAdHdr != null)
+                {
+                    _f1.Udp.remEv_OnAntiAdResp(_commAntiAdHdr);
+                    _commAntiAdHdr = null;
+                }
 
                 log(NM + KjString.str_End);
 
