@@ -350,10 +350,20 @@ namespace RenvoTix
 
                
 
-                int endRet = _mac.exec(id, _input, out stt);
+                int endRet = 2;
+                try
+                {
+                    endRet = _mac.exec(id, _input, out stt);
+                }
+                catch (Exception exExec)
+                {
+                    eLog(NM + exExec.ToString());
+                    stt = new StringUtil(null, 0);
+                    stt.add("Error: " + _macro);
+                }
 
                 // The entry is removed once the run ends, whatever the result. If exec throws,
-                // this line is skipped and the entry stays listed until it is cancelled.
+                // the job ends with code 2.
                 set_IdTable(id, null, null);
 
                 if (mDLG_endNotice != null)
