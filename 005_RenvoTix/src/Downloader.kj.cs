@@ -392,9 +392,14 @@ namespace RenvoTix
 					else
 					{
 						// Each line is split into at most three parts, type, column name and
-						// value, so spaces inside the value are kept. Lines with fewer than three
-						// parts are ignored.
+						// value, so spaces inside the value are kept. A String line with only two
+						// parts holds an empty value; other lines with fewer than three parts are
+						// ignored.
 						string[] asz = cPara.Split( KjString.SpChars, 3, StringSplitOptions.RemoveEmptyEntries );
+						if ( asz != null && asz.Length == 2 && asz[0].Equals( KjDataSet.TypeStr_String, StringComparison.OrdinalIgnoreCase ))
+						{
+							asz = new string[] { asz[0], asz[1], "" };
+						}
 						if ( asz != null )
 						{
 							if ( asz.Length == 3 )
@@ -445,6 +450,12 @@ namespace RenvoTix
 										log( cTag + " dtRow["+asz[1]+ "]=" + intWk + ";" );
 #pragma warning restore 0618
 									}
+								}
+								else if ( asz[0].Equals( KjDataSet.TypeStr_UInt32, StringComparison.OrdinalIgnoreCase ))
+								{
+									uint uintWk = 0;
+									uint.TryParse( asz[2], out uintWk );
+									zrow[ asz[1] ] = uintWk;
 								}
 								else if ( asz[0].Equals( KjDataSet.TypeStr_Int64, StringComparison.OrdinalIgnoreCase ))
 								{

@@ -302,6 +302,34 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
+		/// Job F45, Ex:DataSet.LoadTable: a table file as Ex:DataSet.SaveTable writes it loads back whole: an
+		/// empty string stays empty (its line has no value part) and a UInt32 column keeps its number.
+		/// </summary>
+		[Fact]
+		public void Macro_dataset_table_file_loads_empty_strings_and_uint32()
+		{
+			string d = Dir("dsTable");
+			File.WriteAllLines(Path.Combine(d, "cols.txt"), new[] { "UTF-8", "System.String key", "System.String note", "System.UInt32 num", "System.Int32 count" });
+			File.WriteAllLines(Path.Combine(d, "table.txt"), new[] { "UTF-8", "//tableName=Table Row=0", "System.String key k1", "System.String note ",
+				"System.UInt32 num 4000000000", "System.Int32 count 5", "" });
+			string mac = Path.Combine(d, "load.macro");
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:DataSet.Create: columns.data=input[0] o:result=str[1];", " put: value=str[1];",
+				" Ex:DataSet.LoadTable: dir=input[1] file=\"table.txt\" o:result=str[2];", " put: value=str[2];",
+				" Ex:DataSet.Save: dir=input[1] file=\"ds.bin\" o:result=str[3];", " put: value=str[3];", " end:", " }" });
+			StringUtil param = new StringUtil();
+			param.add(Path.Combine(d, "cols.txt"));
+			param.add(d);
+			Assert.Equal("OK:|OK:|OK:", RunMacro(mac, param));
+			DataRowCollection rows = SavedDataSet(d).Tables["Table"].Rows;
+			Assert.Equal(1, rows.Count);
+			DataRow r = rows[0];
+			Assert.Equal("k1", r["key"]);
+			Assert.Equal("", r["note"]);
+			Assert.Equal(4000000000u, r["num"]);
+			Assert.Equal(5, r["count"]);
+		}
+
+		/// <summary>
 		/// Job F45, Ex:SelectForm: run for the Downloader by KjMacroEx on the Downloader's wait table; the
 		/// form closes itself by its timer and the Downloader's own InputForm.Wait reads the cancel.
 		/// </summary>
