@@ -24,7 +24,6 @@ internal class DownloaderGui {
 	private Form1 _f1;
 	private Form _form;
 	private TorveNix.DbgLog _log;
-	private string _targetUrl;
 
 	//***************************************
 	//初期化
@@ -39,22 +38,21 @@ internal class DownloaderGui {
 	//ガード付きでdownload macro を起動する
 	public void executeDownloadMacro(string targetUrl){
 	 try {
-		_targetUrl = targetUrl;
 		// Starts a low-priority background thread, which only hands the URL back to Form1 to build
-		// the dialog. _targetUrl is shared, so two quick calls can both see the later URL.
-		Thread th = new Thread(new ThreadStart(executeDownloadMacro_th));
+		// the dialog. Each thread carries the URL it was started with.
+		Thread th = new Thread(new ParameterizedThreadStart(executeDownloadMacro_th));
 		if(th != null){
 			th.IsBackground = true;
 			th.Priority = ThreadPriority.Lowest;
-			th.Start();
+			th.Start(targetUrl);
 		}
 	 } catch {}
 	}
 
-	private void executeDownloadMacro_th(){
+	private void executeDownloadMacro_th(object targetUrl){
 	 try {
 		Thread.Sleep(0);
-		_f1.execDlg_p1(new Form1.DLG_p1(dlg_executeDownloadMacro), _targetUrl);
+		_f1.execDlg_p1(new Form1.DLG_p1(dlg_executeDownloadMacro), targetUrl);
 	 } catch {}
 	}
 
@@ -251,7 +249,7 @@ internal class DownloaderGui {
 			macroFile = ev.Select3;
 		}else{
 			//ファイル名で macro を指定された
-			macroFile = getDownloadMacroFile(ev.Select1);
+			macroFile = getDownloadMacroFile(inputUrl);
 		}
 		if(!KjFile.Exists(macroFile,true)){
 			macroFile = DownloadMacroDir + "\\default.txt"; //デフォルトのものに切り替え
