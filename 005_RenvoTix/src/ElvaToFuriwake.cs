@@ -184,6 +184,10 @@ namespace RenvoTix
             {
                 _numUnfl++;
             }
+            else if (actionCode.Equals("Bayesian"))
+            {
+                _numBaye++;
+            }
         }
         // 
         private void set_srcF(string str, long sz)
@@ -337,6 +341,7 @@ namespace RenvoTix
                         _form1.PopImapMailDelete_regIt(_srcF);
                         delNodesArr[delNodesIdx] = _dtSet.get_contentsInt(0, i, "Num", -1);
                         delNodesIdx++;
+                        continue;
                     }
 
                     j = i + 1;
@@ -1179,7 +1184,7 @@ namespace RenvoTix
             else if (opSet.fPart.ToLower().Equals("bayesian"))
             {
                 b_is_match = furiwake_Bayesian(rowIdx);
-                countUp("Bayesian");
+                if (b_is_match) countUp("Bayesian");
             }
             else if (opSet.fPart.Equals("SPAM", StringComparison.OrdinalIgnoreCase))
             {
@@ -1937,7 +1942,11 @@ namespace RenvoTix
 
                 if (copyMode)    
 				{
-                    KjFile.copyFileAtoB(fPath, fPath2.String, true);
+                    if (KjFile.copyFileAtoB(fPath, fPath2.String, true) == null)
+                    {
+                        eLog(methodName + " copyFileAtoB() NG," + fPath2.String, null);
+                        return "NG: copyFileAtoB() " + fPath2.String;
+                    }
                     return fPath2.String;
                 }
                 string fPath3 = KjFile.Rename(fPath, fPath2.String, true);
@@ -2050,6 +2059,7 @@ namespace RenvoTix
             {
                 eLog(methodName + " ? ma.analyze()", null);
                 _mailBody = null;
+                _ma.Dispose();
                 _ma = null;
                 return null;
             }
@@ -2303,6 +2313,12 @@ namespace RenvoTix
                 return false;
             }
             operSet.set_fPart(i1.ToString(), false);
+            kjs3 = new KjString(tmpR);
+            if (!convInt(kjs3, ref i1))
+            {
+                return false;
+            }
+            operSet.intKey = i1;
 
             return true;
         }
@@ -2821,6 +2837,7 @@ namespace RenvoTix
             if (!ma.analyze_headerOnly(out contents, out hInT))
             {
                 tmps = " Mail analyze error \"" + src_org + "\"";
+                ma.Dispose();
                 eLog(methodName + tmps, null);
                 return "NG:" + tmps;
             }
@@ -2831,6 +2848,7 @@ namespace RenvoTix
             if (nameA == null)
             {
                 tmps = " Bad toAddr \"" + toAddr + "\"";
+                ma.Dispose();
                 eLog(methodName + tmps, null);
                 return "NG:" + tmps;
             }
@@ -2843,6 +2861,7 @@ namespace RenvoTix
             if (nameA == null)
             {
                 tmps = " Bad fromAddr \"" + fromAddr + "\"";
+                ma.Dispose();
                 eLog(methodName + tmps, null);
                 return "NG:" + tmps;
             }
@@ -2854,6 +2873,7 @@ namespace RenvoTix
             if (data == null)
             {
                 tmps = " serverId=" + serverId + " is NOT found in InfA";
+                ma.Dispose();
                 eLog(methodName + tmps, null);
                 return "NG:" + tmps;
             }
@@ -2862,9 +2882,10 @@ namespace RenvoTix
 
             // copy source
             string fbFileWithPath = KjFile.copyFileAtoB_Ar(src_org, data[1], null, "(", 2u, ")", null);
-            if (fbFileWithPath == null)
+            if (fbFileWithPath == null || fbFileWithPath.StartsWith("NG:"))
             {
                 tmps = " Cannot copy \"" + src_org + "\" to \"" + data[1] + "\"";
+                ma.Dispose();
                 eLog(methodName + tmps, null);
                 return "NG:" + tmps;
             }
@@ -2881,6 +2902,7 @@ namespace RenvoTix
             klogm.writeText_one(_form1.const_X_Mailer);
             klogm.writeText_one(_form1.const_User_Agent);
             string subject = ma.get_subject("");
+            ma.Dispose();
             subject = subject.Trim(' ', '\t', '\u3000');
             // "Fwd: " is not added twice when the subject already starts with "Fwd:".
             if(!subject.StartsWith("Fwd:")) subject = "Fwd: " + subject;
