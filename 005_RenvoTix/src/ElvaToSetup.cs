@@ -349,7 +349,10 @@ if(log) ayumiLog(funcName + " newBaseDir=" + newBaseDir);
 		// 名称はsc_start.txt, sc_stop.txt になっているが中身はプロセルピナマクロ。
 		// exe側にあれば複写し、無ければ作成する。
 		//
-		if(KjFile.copyFileAtoB(KjDir.AssemblyDir + @"\sc_start.txt", serviceStart_ps, true) == null) {
+		if(KjFile.Exists(serviceStart_ps, false)) {
+		  _form1.Henrietta.add_wM("[3] \"" + serviceStart_ps + "\" kept.\r\n");
+		}
+		else if(KjFile.copyFileAtoB(KjDir.AssemblyDir + @"\sc_start.txt", serviceStart_ps, true) == null) {
 		  content = new StringUtil(null, 0);
 		  content.put("UTF-8\r\n:Start {");
 		  content.put(" if (input[0].isDir == \"false\") { str[1]=Dir.AppData; }");
@@ -369,7 +372,10 @@ if(log) ayumiLog(funcName + " newBaseDir=" + newBaseDir);
 		  _form1.Henrietta.add_wM("[4] \"" + serviceStart_ps + "\" copied.\r\n");
 		}
 
-		if(KjFile.copyFileAtoB(KjDir.AssemblyDir + @"\sc_stop.txt", serviceStop_ps, true) == null) {
+		if(KjFile.Exists(serviceStop_ps, false)) {
+		  _form1.Henrietta.add_wM("[4] \"" + serviceStop_ps + "\" kept.\r\n");
+		}
+		else if(KjFile.copyFileAtoB(KjDir.AssemblyDir + @"\sc_stop.txt", serviceStop_ps, true) == null) {
 		  content = new StringUtil(null, 0);
 		  content.put("UTF-8\r\n:Start {");
 		  content.put("exec: exe=\"" + sc_path_esc + "\" params=\"stop \\\"PROSERPINE Service\\\"\"");
