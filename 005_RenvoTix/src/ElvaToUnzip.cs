@@ -206,6 +206,8 @@ namespace RenvoTix
 						)
 		{
 			AyumipizzFile	zf	= null;
+			_dSet.Tables[0].Rows.Clear();
+			_Num	= 0;
 			try{
 				zf	= AyumipizzFile.ReadOpen(_zipPath, null, enc, true, null,
 										  _log);
@@ -539,6 +541,7 @@ namespace RenvoTix
 						// The name is checked before any folder is created or any file is written.
 						if(!isInsideDir(baseDir, ze.FileName.Replace('/', '\\'))){
 							logx.Append("[!] Bad entry name \"" + ze.FileName + "\"\r\n");
+							_dS.set_contents(0, rowIdx, "local", baseDir + "\\" + ze.FileName.Replace('/', '\\'));
 
 							_dS.set_contents(0, rowIdx, "result", "NG");
 							continue;
@@ -551,6 +554,7 @@ namespace RenvoTix
 						// false result marks the entry NG.
 						if(KjDir.Exists(localDir, true) == false){
 							logx.Append("[!] Bad local dir \"" + localDir + "\"\r\n");
+							_dS.set_contents(0, rowIdx, "local", localPath);
 
 							_dS.set_contents(0, rowIdx, "result", "NG");
 							continue;
