@@ -226,7 +226,7 @@ namespace RenvoTix
 				ipRange = ip;
 				if(KjString.isNOZLS(ipRange))
 					ipRange = "NG: Bad _ip";
-				chk.netName.Value = "(Unknown)";
+				netName = chk.netName.Value = "(Unknown)";
 				log(tag + " gTLD_access() returned invalid IP, use original IP. ipRange="+ipRange);
 			}
 			else
@@ -235,7 +235,7 @@ namespace RenvoTix
 				ipRange = ip;
 				if(KjString.isNOZLS(ipRange))
 					ipRange = "NG: Bad _ip";
-				chk.netName.Value = "(Unknown)";
+				netName = chk.netName.Value = "(Unknown)";
 				log(tag + " gTLD_access() returned \"NG:\", use original IP. ipRange="+ipRange);
 			}
 
@@ -613,12 +613,9 @@ namespace RenvoTix
 				log(tag + " Go gTLD_access()... loca="+locale);
 				chk.gTLD_access();
 
-				// Polls every 150 ms until the lookup thread stores a non-null range. There is no
-				// time limit here, unlike the add paths, which use waitWhileNull.
-				do
-				{
-					Thread.Sleep(150);
-				} while(chk.ipRange.Value==null);
+				// Polls every 150 ms until the lookup thread stores a non-null range, with the same
+				// time limit as the add paths, which use waitWhileNull.
+				chk.ipRange.waitWhileNull(150, 60000);
 				chk.killThread();
 				
 				string ipRange = chk.ipRange.Value;
@@ -627,6 +624,8 @@ namespace RenvoTix
 
 				chk.Dispose();
 				chk=null;
+				if(ipRange==null)
+					throw new TimeoutException("IP range lookup returned no result.");
 
 				/* 結果出力の文字列を作る */
 				StringBuilder sb = new StringBuilder(1024); /* message string */
