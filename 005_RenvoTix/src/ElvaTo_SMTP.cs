@@ -388,13 +388,13 @@ namespace RenvoTix
 					if (outXmail_mailTmpl == null) {
 						break;
 					}
-					// A template error is only shown as a popup. The "NG:" text itself still
-					// becomes the template for the files below.
+					// A template error is shown as a popup and ends processing of this line.
 					if (outXmail_mailTmpl.StartsWith("NG:")) {
 						PopupMessage.execBy_DLG(this._form1, "!Autosendでエラーです。\r\n"
 							+ outXmail_mailTmpl,
 							30, PopupMessage.DispMode.REPLACE_OR_NOTHING,
 							this._form1.Colors);
+						break;
 					}
 
 					while (true) { //目的ディレクトリのファイル繰返し
@@ -1115,6 +1115,7 @@ namespace RenvoTix
 			fname = null;
 			if (!(this.sendHello(smtp, sss, s_dir, out fname))) {
 				this.eLog(pwho + " sendHello() error: " + fname, null);
+				smtp.Disconnect();
 				return false;
 			}
 			helloReply = fname;
@@ -1288,6 +1289,7 @@ namespace RenvoTix
 				this._form1.setSignal_sending(null, 0);
 				// The caller's reference is cleared through ref after the temporary files are
 				// removed.
+				smtp.Disconnect();
 				smtp.trashTmpFiles();
 				smtp = null;
 				this.eLog(pwho + strErr1, null);
@@ -1572,6 +1574,13 @@ namespace RenvoTix
 						| KjLog.rMode.RM_SS_RETAIN
 						| KjLog.rMode.SORT_OFF, 0);
 				this._form1.ConfigEditor.Unlock(mu);
+			}
+			if (al == null) {
+				this._getSmtpDir_fromFILE = true;
+				if (this._getSmtpDir_reserve != null) {
+					return this._getSmtpDir_reserve.duplicate();
+				}
+				return new StringUtil(null, 0);
 			}
 			smtpDirs = new StringUtil(null, 0);
 			while (true) {
@@ -2029,24 +2038,15 @@ namespace RenvoTix
 			bool apop_noP = ssc.getV1bool_nM("apop", false);
 			fname = ssc.getV1_nMssC("pbs", null);
 
-			String isEnabled = "";
-			// This test reads pbs as "user/password", split on the first '/'. The send path
-			// instead splits on ";;;".
+			// This test reads pbs in the same ";;;" format as the send path.
 			while (fname != null) {
-				kt = new KjString(fname);	//"pop_acc/pop_pwd"
-				if (!kt.Divide("/", null)) {
-					break;
-				}
-				isEnabled = kt.DivFormer;
-				if ((isEnabled == null) || (isEnabled.Length < 1)) {
-					this._MessEx.add_wM("[Error] user UNKNOWN, cannot access pop3.");
-					break;
-				}
-				String isPassword = kt.DivLatter;
 				//POP before SMTP
-				this._MessEx.add_wM("[Executing] pop3 access...");
-				smtp.popBeforeSmtp(apop_noP, isEnabled, isPassword);
-				this._MessEx.add_wM("[Executing] pop3 access (user=" + isEnabled + ") DONE.\r\n\r\n");
+				this._MessEx.add_wM("[Executing] pop3 access... (apop=" + apop_noP + ")");
+				if (this.send_mails_pbs(smtp, ssc)) {
+					this._MessEx.add_wM("[Executing] pop3 access DONE.\r\n\r\n");
+				} else {
+					this._MessEx.add_wM("[Error] pbs setting is invalid, cannot access pop3.");
+				}
 				break;
 			}
 			// The test allows 180 seconds by default, longer than the 60 used for real sends.
@@ -2056,14 +2056,21 @@ namespace RenvoTix
 			long ctick1 = KjTime.Now;
 			fname = ssc.getV1_nMssC("SMTPs", "");
 			fname = fname.ToUpper();
+			bool connected;
 			if (fname.Equals("TLS1")) {
-				smtp.Connect(conn_wait, SecuProtoFlags.Type_TLS );
+				connected = smtp.Connect(conn_wait, SecuProtoFlags.Type_TLS );
 			} else if (fname.Equals("SSL3")) {
-				smtp.Connect(conn_wait, SecuProtoFlags.Type_SSL3);
+				connected = smtp.Connect(conn_wait, SecuProtoFlags.Type_SSL3);
 			} else {
-				smtp.Connect(conn_wait, SecuProtoFlags.None);
+				connected = smtp.Connect(conn_wait, SecuProtoFlags.None);
 			}
 			long ctick2 = KjTime.getDiff_tik2sec(ctick1);
+			if (!connected) {
+				this._MessEx.add_wM("[Error] Cannot connect to \"" + server + "\".  Elapsed time: " + ctick2.ToString() + "[sec]");
+				smtp.Disconnect();
+				this.sendTest.setNull();
+				return false;
+			}
 			this._MessEx.add_wM("Server Connected.  Elapsed time: " + ctick2.ToString() + "[sec]");
 			this._MessEx.add_wM("Initial Message from server is :");
 			this._MessEx.add_wM(smtp.connMess);
