@@ -108,10 +108,9 @@ namespace RenvoTix {
             for (i = 0; i < Counter_MAX; i++) {
                 whoX[i] = new ElvaTo_WhoIsX(_form1,this ,_ip.get_Item(i), 20000);
                 ThreadStart thx = new ThreadStart(whoX[i].get_Kanrinin);
-                // ThreadCounter is never reset, so the 3000 ms retry budget is shared by all
-                // addresses. Once 15 retries of 200 ms are used up, later addresses get no
-                // GoThread call at all.
-                for (; ThreadCounter < time_Limit_Msec; ThreadCounter += 200) {
+                // ThreadCounter is reset for each address, so every address gets its own
+                // 3000 ms retry budget of 15 retries of 200 ms.
+                for (ThreadCounter = 0; ThreadCounter < time_Limit_Msec; ThreadCounter += 200) {
                     int ret = this.tBind.GoThread(thx, 25000, i);
                     // A negative return means the binder did not take the thread, so wait 200 ms
                     // and retry.
