@@ -160,15 +160,21 @@ namespace RenvoTix {
 			try {
 				string tempPath = _f1.CtrlDir + @"\TsilDnesotua.tmp";
 				KjLog log = new KjLog(tempPath, true);
-				log.writeText_openAfresh("UTF-8", true);
-				log.writeStringUtil(_list, null);
-				log.Close();
+				try {
+					log.writeText_openAfresh("UTF-8", true);
+					log.writeStringUtil(_list, null);
+				} finally {
+					log.Close();
+				}
 				string encPath = _f1.CtrlDir + @"\TsilDnesotua.enc";
 				EncDec.EncryptFile(log.FileName, encPath, "<ENCRYPTION_PASSWORD>", null);
 				if (!_f1.DebugNow) {
 					KjFile.Delete(log.FileName);
 				}
 			} catch {
+				lock (this) {
+					_listChanged = true;
+				}
 				return;
 			}
 		}
