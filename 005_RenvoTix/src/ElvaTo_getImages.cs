@@ -162,9 +162,9 @@ namespace RenvoTix {
 				if( _form1.DebugNow)
 					log(th+" pageUrl="+srcPageUrl);
 				pPos = content.indexOf_igC(pPos, "<img ");
-				if( pPos<0 ) continue;			//  get <img src=...>
+				if( pPos<0 ) break;			//  get <img src=...>
 				pPos = content.indexOf_igC(pPos, " src=");
-				if( pPos<0) continue;
+				if( pPos<0) break;
 				pPos += " src=".Length;
 				if( content[pPos]=='"' ) pPos ++;
 				string snlUrl = content.substringUntil(pPos, " \t\">\r\n", null, false);
