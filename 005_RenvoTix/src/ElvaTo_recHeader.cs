@@ -258,7 +258,7 @@ namespace RenvoTix
 					sb.Append("(Name=\"" ) ;
 					sb.Append( rslt[2]) ;
 					sb.Append( "\" IP=" );
-					if( KjString.isNOZLS(rslt[2]) ){
+					if( KjString.isNOZLS(rslt[1]) ){
 						sb.Append( "?" ) ;
 					} else {
 						sb.Append( rslt[1]) ;
