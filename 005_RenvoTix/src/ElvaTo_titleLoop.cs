@@ -428,7 +428,7 @@ namespace RenvoTix
 				}
 				SSSutil		inf;
 				string		hashKey = tData[0] + ".info:";
-				tmp = contents.get_startsWith(hashKey, false);
+				tmp = (contents != null) ? contents.get_startsWith(hashKey, false) : null;
 
 				// The inner while runs at most once per task. Each break is an early exit, so a
 				// task without a parsable "<task>.info:" line gets no row.
