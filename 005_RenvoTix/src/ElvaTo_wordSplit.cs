@@ -254,7 +254,7 @@ namespace RenvoTix
 						_dupli = true;
 					}else{
 						// スキップワードは登録しない
-						if (tmp.Length > 1) {
+						if (tmp.Length > 1 && skipWord != null) {
 							string lower = tmp.ToLower();
 							if (skipWord.Contains(lower))
 								continue;
@@ -352,6 +352,10 @@ namespace RenvoTix
 				// A negative type or type 4 acts as a separator: the character is dropped, and the
 				// next character always starts a new run.
 				if (mode2 < 0 || mode2 == 4) {
+					if (sb.Length > 0) {
+						su.putNS(mode1, sb.ToString());
+						sb = new StringBuilder(256);
+					}
 					mode1 = mode2;					// 区切り文字 -> 強制に文字種の切換
 					continue;
 				}
@@ -856,7 +860,7 @@ namespace RenvoTix
 
 				// For example, ok=3, ng=6, nBad=10, nGood=20 gives v1=0.6 and v2=0.3, so f2 =
 				// 0.6/0.9 = 0.667 before clamping.
-				double v1 = ng / (double)nBad;
+				double v1 = (nBad > 0) ? ng / (double)nBad : 0.0;
 				double v2 = 2 * ok / (double)nGood;	// より強い値を出力するため
 				double f2 = v1 / (v2 + v1);
 				// Clamping keeps every probability strictly between 0 and 1, so the product in
