@@ -626,6 +626,7 @@ namespace RenvoTix
 			this.button1.TabIndex = 21;
 			this.button1.Text = "CLOSE";
 			this.button1.UseVisualStyleBackColor = true;
+			this.button1.Click += new System.EventHandler(this.button2_Click);
 			// 
 			// button2
 			// 

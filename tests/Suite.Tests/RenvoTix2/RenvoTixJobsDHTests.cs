@@ -395,5 +395,31 @@ namespace Suite.Tests.RenvoTix2
 			}
 			finally { _h.Form.PROXY = keep; p.Kill(); }
 		}
+
+		/// <summary>Job F45, Ex:DataSet.Show: the table view of a DataSet closes by its CLOSE button.</summary>
+		[Fact]
+		public void Macro_dataset_view_closes_by_its_close_button()
+		{
+			string d = Dir("dsShow");
+			File.WriteAllText(Path.Combine(d, "cols.txt"), "UTF-8\r\nSystem.String name\r\n");
+			string mac = Path.Combine(d, "show.macro");
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:DataSet.Create: columns.data=input[0] o:result=str[1];", " put: value=str[1];",
+				" Ex:DataSet.Show: columns.data=input[0] o:result=str[2];", " put: value=str[2];", " end:", " }" });
+			StringUtil param = new StringUtil();
+			param.add(Path.Combine(d, "cols.txt"));
+			Assert.Equal("OK:|OK:", RunMacro(mac, param));
+			Type vt = typeof(Form1).Assembly.GetType("RenvoTix.Form17_dataSetView");
+			System.Windows.Forms.Form view = null;
+			RenvoTixHost.WaitFor(() => (view = _h.Ui(() => {
+				foreach (System.Windows.Forms.Form o in System.Windows.Forms.Application.OpenForms) if (vt.IsInstanceOfType(o) && o.Visible) return o;
+				return null; })) != null, 30);
+			try {
+				System.Windows.Forms.Button close = (System.Windows.Forms.Button)vt.GetField("button1", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(view);
+				Assert.Equal("CLOSE", close.Text);
+				view.BeginInvoke(new Action(close.PerformClick));
+				RenvoTixHost.WaitFor(() => _h.Ui(() => view.IsDisposed || !view.Visible), 10);
+			}
+			finally { _h.Ui(() => { if (!view.IsDisposed) view.Close(); return 0; }); }
+		}
 	}
 }
