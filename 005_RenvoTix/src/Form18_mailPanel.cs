@@ -278,7 +278,9 @@ namespace RenvoTix
 			{
 				// With no tabs left, SelectedIndex is -1 and RemoveAt throws; that is swallowed,
 				// so clicking again does nothing.
+				TabPage closedTab = tabControl1.SelectedTab;
 				tabControl1.TabPages.RemoveAt(tabControl1.SelectedIndex);
+				closedTab.Dispose();
 				int tabCount = tabControl1.TabCount;
 			}
 			catch { }
