@@ -203,14 +203,19 @@ namespace RenvoTix
 								//  http://～            (Direct)ダイレクト
 								//  http://～ (AntiLink) A-Hrefリンクを使わないファイルを作成
 								string repProto="http";
-								// LastDivideKey splits at the last occurrence, so the part after
-								// the scheme is the host and path plus any "(option)" suffix.
-								if(!fullUrl.LastDivideKey_igC("http://")){
-										if(fullUrl.LastDivideKey_igC("https://"))
+								// The first "://" marks the bookmarked URL: the word just before
+								// it is the scheme, and the part after is the host and path plus
+								// any "(option)" suffix.
+								KjString head=new KjString(fullUrl.String);
+								bool hasKey=head.Divide("://",null);
+								if(hasKey)
+										head.useFormer();
+								if(!(hasKey && head.EndsWith_igC("http"))){
+										if(hasKey && head.EndsWith_igC("https"))
 												repProto="https";
 										else
 										{
-												if(fullUrl.LastDivideKey_igC("ftp://")){
+												if(hasKey && head.EndsWith_igC("ftp")){
 														// FTP entries go to the FTP dialog with the whole
 														// menu item, whose Tag carries the line including
 														// any "(user)".
@@ -222,6 +227,7 @@ namespace RenvoTix
 												return;
 										}
 								}
+								fullUrl.Divide("://",null);
 								fullUrl.useLatter();
 								fullUrl.TrimEnd(KjString.SpChars);
 
