@@ -159,7 +159,9 @@ namespace RenvoTix
 				// written.
 				KjFile.Rename(antiAdReplace_filename,antiAdReplace_filename+".bak",true);
 				KjLog w=new KjLog(antiAdReplace_filename,false);
-				w.writeText_openAfresh(null,true);
+				// KjLog reports a failed open only by its return value.
+				if (!w.writeText_openAfresh(null,true))
+					throw new System.IO.IOException("\""+antiAdReplace_filename+"\"");
 				w.writeStringUtil(du,null);				
 				w.Close();
 
@@ -175,7 +177,11 @@ namespace RenvoTix
 				_f1.AntiAd.clear_AntiAdList(true);
 				_f1.Udp.sendComm_antiAd("reset");
 			}
-			catch{}
+			catch(System.Exception ex)
+			{
+				eLog("[antiAd_editCommonFilter_Ev]",ex);
+				try { PopupMessage.execBy_DLG(_f1,"!共通AntiAdフィルタを保存できませんでした。\r\n"+ex.Message,15,PopupMessage.DispMode.Error,_f1.Colors); }catch{}
+			}
 		}		
 		#endregion
 
