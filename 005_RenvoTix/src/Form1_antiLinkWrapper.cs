@@ -123,7 +123,9 @@ namespace RenvoTix
 					return;
 				}
 				_f1.Colors.execWebApp(outFile);
-			} catch {}
+			} catch (Exception e) {
+				eLog("[exec_browser_Ev]" + e.ToString());
+			}
 		}
 	}
 }
