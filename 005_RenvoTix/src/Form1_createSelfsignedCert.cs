@@ -381,7 +381,7 @@ internal class Form1_createSelfsignedCert {
       ElvaTo_createCertif cc = new ElvaTo_createCertif(_f1, null, null, null);
       TripleStr re_triple=cc.dumpPfxfile(ev.Select1, ev.Select2, out re_string);
       if (re_triple==null) {
-        System.Windows.Forms.MessageBox.Show(_f1, re_string);
+        _f1.execDlg_p1(new Form1.DLG_p1(dlg_showMessage), re_string);
         return;
       }
       System.Text.StringBuilder sb = new System.Text.StringBuilder(256);
@@ -407,6 +407,10 @@ internal class Form1_createSelfsignedCert {
     } catch {
     }
     System.Threading.Thread.CurrentThread.Abort();
+  }
+
+  private void dlg_showMessage(object message){
+    System.Windows.Forms.MessageBox.Show(_f1, message as string);
   }
 
   private void dlg_menu_dumpPfx(object message, object count){
@@ -478,7 +482,8 @@ internal class Form1_createSelfsignedCert {
 
       string[] dirfile =KjFile.get_fInfStrings(ev.Select1);
       _f1.Reg.setString("x509cert.dir", dirfile[0]);
-    } catch {
+    } catch(Exception ex) {
+      System.Windows.Forms.MessageBox.Show(_f1, ex.Message);
     }
   }
 }}
