@@ -203,7 +203,7 @@ namespace RenvoTix
                         encStr = tmp.UrlEncodeX(encodeType, false, null, false, null);
                         log(ME+" encoded="+tmp.String+" encType="+encodeType);
                     }
-                    int matchEnd = dmy.indexOf(")__");
+                    int matchEnd = dmy.String.IndexOf(")__", encTypePos, StringComparison.Ordinal);
                     // Without a closing ")__", only "__SEARCH_KEY(" is replaced, so the loop still
                     // progresses.
                     if (matchEnd < 0) matchEnd = encTypePos;
@@ -238,7 +238,8 @@ namespace RenvoTix
                 }
             }
         }
-        catch {
+        catch (Exception e) {
+            eLog("[launchWebSeach_th]", e);
         }
         }
 
@@ -428,7 +429,8 @@ namespace RenvoTix
 				_f1.ConfigEditor.replaceOneLine(MovieSearchKey, sb.ToString(), true);
 				_f1.ConfigEditor.replaceOneLine(MovieSearchKey_notUse, sb2.ToString(), true);
 			}
-			catch {
+			catch (Exception e) {
+				eLog("[chooseEntryDialogEv]", e);
 			}
 		}
 #endregion
