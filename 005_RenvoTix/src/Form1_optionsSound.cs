@@ -158,7 +158,10 @@ namespace RenvoTix
 
 				f.ShowDialog(this._f1);
 			}
-			catch{}
+			catch(Exception e)
+			{
+				this.eLog("[show_chimeSettingDialog]" + e.ToString());
+			}
 		}
 
 		/// <summary>
@@ -276,7 +279,10 @@ namespace RenvoTix
 
 				f.ShowDialog(_f1);
 			}
-			catch{}
+			catch(Exception e)
+			{
+				this.eLog("[show_setHourlyClockChimeDialog]" + e.ToString());
+			}
 		}
 
 
