@@ -395,6 +395,7 @@ namespace RenvoTix
 	            KjMessageBox    popup = new KjMessageBox(_f1.Left+10, _f1.Top+10, _f1.Colors, "ok", "From base64 to "+ ev.selectedValue, "Decoded as \""+ ev.selectedValue +"\"", "デコード内容", oMsg, null);
 		        popup.TopLevel = true;
                 popup.ShowDialog(_f1);
+                popup.Dispose();
             } catch (Exception ex)
             {
                 eLog("[hdt_cm8_Ev]", ex);
