@@ -312,8 +312,9 @@ namespace RenvoTix
                 inForm.Show(_form);
                 return;
             }
-            catch
+            catch (Exception ex)
             {
+                eLog("[dlg_unzipConfirm] " + ex.ToString());
             }
 
             return;
@@ -369,7 +370,10 @@ namespace RenvoTix
                 unzip.do_extractALL(dir, ev.Select2, ev.Select3);
                 return;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                eLog("[unzipConfirm_Ev] " + ex.ToString());
+            }
         }
 
         /// <summary>
