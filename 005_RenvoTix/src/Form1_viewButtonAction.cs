@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 
@@ -124,7 +125,7 @@ namespace RenvoTix
 				}
 				_f1._trasher.trashIt(tfile.FileName, 10000);
 			}
-			catch {}
+			catch(Exception ex) { eLog("[actionMode_webBrowser]"+ex.ToString()); }
 		}
 		/// <summary>
 		/// コンテンツを表示する
@@ -160,6 +161,7 @@ namespace RenvoTix
 				String srcStr=htmlText.String;
 				replaceTagInside_igC(ref srcStr, "script", "tpircs");
 				replaceTagInside_igC(ref srcStr, "embed", "debme");
+				srcStr=neutralizeActiveContent(srcStr);
 				htmlText.String=srcStr;
 				// iframe にはスペースや改行を含む記法がある
 				for(int i=0;i<KjString.SpCrLfChars.Length;i++)
@@ -193,6 +195,12 @@ namespace RenvoTix
 				actionMode_webBrowser(htmlText.String);
 			}
 			catch {}
+		}
+		// 動的タグ名とイベント属性を無効化する
+		private static string neutralizeActiveContent(string src)
+		{	src=Regex.Replace(src, @"<(/?)(script|iframe|frame|object|embed|applet)\b", "<$1x-$2", RegexOptions.IgnoreCase);
+			src=Regex.Replace(src, @"(?<=<[^>]*[\s/""'])on(?=[a-z]+\s*=)", "x-on", RegexOptions.IgnoreCase);
+			return src;
 		}
 		/// <returns>置換した数, -1 ERR</returns>
 		public int replaceTagInside_igC(ref string src, string oldStr, string newStr)
