@@ -196,11 +196,11 @@ namespace RenvoTix
 				if(putEn == false)
 					continue;
 
-				if(i != 0)
-					sb.Append(KjString.CrLf);
 				sh = _hrefs.Su0[i];
 				if(sh == null)
 					continue;
+				if(htmls.Length != 0)
+					sb.Append(KjString.CrLf);
 				sb.Append(sh);
 				htmls.putAtLast_nM(sh, _hrefs.Su1[i], null);
 			}
