@@ -314,6 +314,22 @@ namespace RenvoTix
 			}
 		}
 
+        private void beginNextAccept(string nam)
+        {
+            try
+            {
+                lock (syncSocket)
+                {
+                    _server.BeginAccept(AcceptCallback, null);	// 非同期での接続施行
+                }
+            }
+            catch (Exception er)
+            {
+                eLog(nam + " ? BeginAccept() " + er.ToString());
+                Close();
+            }
+        }
+
         protected virtual GtServerReply createHashClient(Socket soc)
         {
             // Ids come from a counter that is read and then incremented by one, so the first
@@ -403,8 +419,12 @@ namespace RenvoTix
 			{
 				acceptCallback_inside(soc, thCount);
 			}
-			catch
+			catch (Exception er)
 			{
+				eLog(nam + " ? acceptCallback_inside() " + er.ToString());
+				try { soc.Close(); }
+				catch { }
+				beginNextAccept(nam);
 			}
 
 
@@ -445,6 +465,7 @@ namespace RenvoTix
 			{
 				eLog(nam + " OverConnect");
 				cl.Close();
+                beginNextAccept(nam);
                 return;
             }
 
@@ -456,6 +477,7 @@ namespace RenvoTix
 			if(cl.isLocalClosed)
 			{
 				cl.Close();
+				beginNextAccept(nam);
 				return;
 			}
 

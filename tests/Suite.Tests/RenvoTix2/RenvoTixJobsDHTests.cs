@@ -396,6 +396,34 @@ namespace Suite.Tests.RenvoTix2
 			finally { _h.Form.PROXY = keep; p.Kill(); }
 		}
 
+		/// <summary>
+		/// Job H59: a connection over the GT file server's client limit is closed, and the server goes on
+		/// accepting: once a place is free, the next request is answered.
+		/// </summary>
+		[Fact]
+		public void Gt_server_accepts_again_after_a_connection_over_the_limit()
+		{
+			string root = Dir("gtServer");
+			Directory.CreateDirectory(Path.Combine(root, "public"));
+			File.WriteAllText(Path.Combine(root, "public", "index.html"), "<html>public top</html>");
+			int port = RenvoTixHost.FreeUdpPort();
+			GtServer gt = new GtServer(port, _h.Form);
+			typeof(GtServer).GetField("_maxClients", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gt, 1);
+			try {
+				using (TcpClient first = new TcpClient("127.0.0.1", port)) {
+					RenvoTixHost.WaitFor(() => gt.AcceptedClients.Length == 1, 20);
+					using (TcpClient over = new TcpClient("127.0.0.1", port)) {
+						NetworkStream s = over.GetStream();
+						s.ReadTimeout = 20000;
+						try { Assert.Equal(0, s.Read(new byte[16], 0, 16)); } catch (IOException) { }	// closed by the server
+					}
+				}
+				RenvoTixHost.WaitFor(() => gt.AcceptedClients.Length == 0, 20);
+				Assert.Contains("public top", GtAsk(port, "GET /public/ HTTP/1.0\r\nHost: localhost\r\n\r\n"));
+			}
+			finally { gt.Close(); }
+		}
+
 		/// <summary>Job F45, Ex:DataSet.Show: the table view of a DataSet closes by its CLOSE button.</summary>
 		[Fact]
 		public void Macro_dataset_view_closes_by_its_close_button()
