@@ -467,10 +467,12 @@ namespace RenvoTix
             log( marker + " tg=" + path.String );
             KjByte obj = null;
             string cType = "text/plain";
+            string status = "200 OK";
             while ( KjDir.Exists( path.String, false ) ) {
                 if ( '/' != options[-1] ) options.append( "/" );
                 if (   !options.StartsWith_igC( "public/" )
                     && !allowedUser( path, urlParams ) ) {
+                    status = "403 Forbidden";
                     obj = new KjByte( "<html><head><title>Not Allowed: " + options.String + "</title></head></html>" );
                     cType = "text/html";
                     break;
@@ -478,6 +480,7 @@ namespace RenvoTix
                 if ( '\\' != path[-1] ) path.append( "\\" );
                 path.append( "index.html" );
                 if ( !KjFile.Exists( path.String, true ) ) {
+                    status = "404 Not Found";
                     obj = new KjByte( "<html><head><title>Not Found: " + options.String + "</title></head></html>" );
                     cType = "text/html";
                     break;
@@ -489,6 +492,7 @@ namespace RenvoTix
             while ( null == obj ) {
                 string[] fInfStrings = KjFile.get_fInfStrings( path.String );
                 if ( !KjFile.Exists( fInfStrings[0] + @"\index.info", true ) ) {
+                    status = "404 Not Found";
                     log( marker + " NotFound; " + fInfStrings[0] + @"\index.info" );
                     obj = new KjByte( "<html><head><title>index.info Not Found: " + options.String + "</title></head></html>" );
                     cType = "text/html";
@@ -497,6 +501,7 @@ namespace RenvoTix
 
                 KjString folder = new KjString( fInfStrings[0] );
                 if ( !allowedUser( folder, urlParams ) ) {
+                    status = "403 Forbidden";
                     obj = new KjByte( "<html><head><title>Not Allowed: " + options.String + "</title></head></html>" );
                     cType = "text/html";
                     break;
@@ -521,11 +526,12 @@ namespace RenvoTix
                 break;
             }
             if ( obj == null ) {
+                status = "404 Not Found";
                 obj = new KjByte( "<html><head><title>Not Found: " + options.String + "</title></head></html>" );
                 cType = "text/html";
                 log( marker + " NotFound: " + path.String );
             }
-            KjByte sendB = new KjByte( "HTTP/1.1 200 OK\r\nAccept-Ranges: bytes\r\nContent-Length: " );
+            KjByte sendB = new KjByte( "HTTP/1.1 " + status + "\r\nAccept-Ranges: bytes\r\nContent-Length: " );
             sendB.append( obj.Length.ToString() );
             sendB.append( "\r\nConnection: close\r\nContent-Type: " );
             sendB.append( cType );
