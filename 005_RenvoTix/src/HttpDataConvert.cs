@@ -142,11 +142,12 @@ namespace RenvoTix {
             tmp = ks.substringUntil(k, "\r\n", null, true);
 
             int k2 = -1;
-            // A charset parameter is taken from the remainder of the Content-Type line, with
+            // A charset parameter is taken from the Content-Type line up to the next ';', with
             // spaces, tabs and quotes trimmed. The 8 added next skips "charset=".
             if ((k2 = tmp.IndexOf("charset=", 0, StringComparison.OrdinalIgnoreCase)) >= 0) {
               k2 += 8;
               KjString cs = new KjString(tmp.Substring(k2));
+              cs.useFormer(';');
               cs.Trim("", ' ', '\t', '"', '\'');
               cs.ToLower();
               charset = cs.String;
@@ -236,7 +237,7 @@ namespace RenvoTix {
           rlog.readBin_open();
           int pz = 0; //to position
           while (pz < bodyPos) {
-            int sz = bodyPos;
+            int sz = bodyPos - pz;
             if (sz > tmp.Length) {sz = tmp.Length;}
             int rs = rlog.readBin_read(sz, ref tmp);
             if (rs < 1) {break;}
@@ -298,9 +299,9 @@ namespace RenvoTix {
       if (src == null) {
         maxm = 3145728;
         if (KjFile.Size(alt_srcfile) < maxm) {src = KjLog.readBinFile(alt_srcfile);}
-        // This check also fails for a file of 3 MiB or more, since src stays null in that case, so
-        // the FileStream branch is only reached when the caller passes src.
-        if (src == null || src.Length <= skip) {l.Close(); return KjString.NG_PREFIX + " ? " + alt_srcfile;}
+        // A file of 3 MiB or more leaves src null and is read through the FileStream branch, so
+        // its size is checked against skip instead.
+        if (src == null ? KjFile.Size(alt_srcfile) <= skip : src.Length <= skip) {l.Close(); return KjString.NG_PREFIX + " ? " + alt_srcfile;}
       }
 
       MemoryStream m = null;
@@ -324,11 +325,11 @@ namespace RenvoTix {
             m2.Read(tmp, 0, skip);
           } catch {}
         }
-        m2.Seek(0, SeekOrigin.Begin);
+        m2.Seek(skip, SeekOrigin.Begin);
       }
 
-      // With an unknown type the format is guessed from the first two bytes: 0x78 0x9C means zlib
-      // and a leading 0x1F means gzip. Anything else, including a read error, is treated as raw
+      // With an unknown type the format is guessed from the first two bytes: 0x78 with a valid zlib
+      // header check means zlib and a leading 0x1F means gzip. Anything else, including a read error, is treated as raw
       // deflate.
       if (cpType == CompressType.unknown) {
         //memStream/FileStreamの先頭から判定する
@@ -336,12 +337,12 @@ namespace RenvoTix {
           byte[] front2ch = new byte[2];
           // The stream is rewound after peeking so the decompressor sees the first two bytes.
           if (m  != null) {m.Read(front2ch, 0, 2);  m.Seek( 0, SeekOrigin.Begin);}
-          if (m2 != null) {m2.Read(front2ch, 0, 2); m2.Seek(0, SeekOrigin.Begin);}
+          if (m2 != null) {m2.Read(front2ch, 0, 2); m2.Seek(skip, SeekOrigin.Begin);}
           if (front2ch[0] == 0xed && front2ch[1] == 0xbd) {
             cpType = CompressType.Deflate;
             goto decideCpType;
           }
-          if (front2ch[0] == 0x78 && front2ch[1] == 0x9c) {
+          if (front2ch[0] == 0x78 && (front2ch[0] * 256 + front2ch[1]) % 31 == 0) {
             cpType = CompressType.Zlib;
             goto decideCpType;
           }
@@ -362,6 +363,7 @@ namespace RenvoTix {
         if (m != null) {s = new DecompressIS(m, dd);}
         else           {s = new DecompressIS(m2, dd);}
         byte[] bSrc = new byte[4096];
+        try {
         for (;;) {
           int rs = s.Read(bSrc, 0, 4096);
           if (rs == 0) {break;}
@@ -371,6 +373,7 @@ namespace RenvoTix {
           }
           l.writeBin_one(bSrc, rs);
         }
+        } catch { l.Close(); throw; }
     #endregion
       }
 
@@ -381,6 +384,7 @@ namespace RenvoTix {
         if (m != null) {gs = new PizgIS(m);}
         else           {gs = new PizgIS(m2);}
         byte[] bSrc = new byte[4096];
+        try {
         for (;;) {
           int rs = gs.Read(bSrc, 0, 4096);
           if (rs == 0) {break;}
@@ -390,6 +394,7 @@ namespace RenvoTix {
           }
           l.writeBin_one(bSrc, rs);
         }
+        } catch { l.Close(); throw; }
     #endregion
       }
 
