@@ -64,8 +64,6 @@ namespace KjMacroExNs
 							return s;
 					}
 					files = flist.asStringArray;
-
-    				zipMultiFiles_ayumipizz(my_zip, files, baseDir, pathInZip, zipPath);
 				}
 				else
                 {
@@ -74,7 +72,9 @@ namespace KjMacroExNs
 				}
 
 				// 追加
-				zipMultiFiles_ayumipizz(my_zip, files, baseDir, pathInZip, zipPath);
+				s = zipMultiFiles_ayumipizz(my_zip, files, baseDir, pathInZip, zipPath);
+				if (s.StartsWith("NG:"))
+					return s;
 
 				// 書庫（.zip)ファイル保存
 				if (comment == null)
