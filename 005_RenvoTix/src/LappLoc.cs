@@ -57,7 +57,9 @@ internal class LappLoc : KjMacroExNs.LappLoc {
 				return fm.unzip_byThread(tg_file, null, dialogEnable);
 		    }
 		    //text file
-			if(tg_file.EndsWith(".txt") || tg_file.EndsWith(".text")){
+			if(tg_file.EndsWith(".txt",StringComparison.OrdinalIgnoreCase)
+			  || tg_file.EndsWith(".text",StringComparison.OrdinalIgnoreCase)
+			){
 				// An empty text file is reported as not handled, and no editor window is opened.
 				if(TorveNix.KjFile.Size(tg_file)<1){
 					return false;
