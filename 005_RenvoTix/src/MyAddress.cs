@@ -190,12 +190,16 @@ namespace RenvoTix
 				return "返信  (Re: of "+irt.String+")";
 			}
 
-			int allCount = _inf.Length;
+			TripleStr infSnap;
+			lock (_infLocker) {
+				infSnap = _inf;
+			}
+			int allCount = infSnap.Length;
 			string ans2=null;
 			// An address found in To returns at once, but a Cc match is only remembered, so a To
 			// match on any later identity still wins.
 			for (int i=0; i<allCount; i++) {
-				string[] wk = _inf[i];
+				string[] wk = infSnap[i];
 				if (wk == null)
 					break;
 
