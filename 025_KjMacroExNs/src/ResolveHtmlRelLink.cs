@@ -96,8 +96,9 @@ namespace KjMacroExNs
         convLink(ref rt, "<iframe", "src", _baseUrl, rcMode);
         return rt;
       }
-      catch
+      catch (Exception ex)
       {
+        eLog("[resolve]" + ex.ToString());
       }
       // Any failure while reading or converting yields null instead of a partial result.
       return null;
@@ -184,6 +185,7 @@ namespace KjMacroExNs
                 catch { }
               }
 
+              if (ii_end < 0) continue;
               int ii_len = ii_end - ii_next;
               string prv, aft, absUrl;
               prv = tmp.Substring(0, ii_next);
@@ -222,8 +224,10 @@ namespace KjMacroExNs
         if (tmp == null) return null;
         // Tags shorter than 23 chars are taken to hold no usable href and are ignored.
         if (tmp.Length < 23) return null;
-        // The text is lowered, so the returned base URL is always lower case.
-        string tmp2 = tmp.ToLower();
+        // Only the attribute name is lowered, so the returned base URL keeps its case.
+        string tmp2 = tmp;
+        int hi = tmp.IndexOf("href", StringComparison.OrdinalIgnoreCase);
+        if (hi >= 0) tmp2 = tmp.Substring(0, hi) + "href" + tmp.Substring(hi + 4);
         KjString kst = new KjString(tmp2);
         if (!kst.Divide("href", "")) return null;
 
