@@ -79,6 +79,8 @@ namespace RenvoTix {
 						bool noStop = true;
 						try {
 							if (!this.isUpdatable(entIn.FileName)) {
+								if (_containedFiles != null)
+									_containedFiles.add(KjFile.pathCombine(updateDirTrgt, entIn.FileName.Replace('/', '\\'), true));
 								if (log != null)
 									log = log + PROC + " Outof target: " + entIn.FileName + "\r\n";
 								break;
