@@ -130,7 +130,8 @@ namespace RenvoTix
                     
                     if (sTmp.StartsWith("File:"))
                     {
-                        get_settingFile(sTmp, lorrofenFile);
+                        if (get_settingFile(sTmp, lorrofenFile) == false)
+                            _f1.Reg.unregAllKeys("AntiAdList.Info." + setting_url.Replace(':', '：'));
                     }
                 }
                 
@@ -353,8 +354,9 @@ namespace RenvoTix
                 if (KjString.notNOZLS(extra)) _f1.Henrietta.add_wM(extra);
                 log(aId + KjString.str_End);
             }
-            catch
+            catch (Exception ex)
             {
+                eLog(aId + ex.Message);
             }
         }
     }
