@@ -153,7 +153,8 @@ namespace RenvoTix
 
                     if (url.StartsWith("File:"))
                     {
-                        get_settingFile(url);
+                        if (!get_settingFile(url))
+                            _f1.Reg.setString(("ctrlMacroList.Info." + url_top).Replace(':', '：'), "");
                     }
                 }
             }
@@ -440,7 +441,10 @@ namespace RenvoTix
                 if (TorveNix.KjString.notNOZLS(outErrMsg))
                     _f1.Henrietta.add_wM(outErrMsg);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                eLog("[unzipWrite] " + srcPath + ", " + ex.Message);
+            }
             return;
         }
         #endregion
