@@ -141,6 +141,7 @@ namespace RenvoTix
                     }
 
                     log(FUNC + " Changed");
+                    bool allOk = true;
                     StringUtil strArray = new StringUtil(null, 0);
                     strArray.split_byLine(str2);
                     while (_f1.AYUMI)
@@ -149,8 +150,12 @@ namespace RenvoTix
                             break;
 
                         if (str2.StartsWith("File:"))
-                            get_settingFile(str2);
+                            if (get_settingFile(str2) == false)
+                                allOk = false;
                     }
+
+                    if (allOk == false || _f1.AYUMI == false)
+                        _f1.Reg.setString("downloadMacroList.Info." + url.Replace(':', '：'), "");
 
                     break;
                 }
@@ -326,7 +331,7 @@ namespace RenvoTix
                     KjFormClassNs.PopupMessage.DispMode.Normal, _f1.Colors);
 
                 unzipWrite(localFname);
-                return true;
+                return KjFile.Exists(localFname);
             }
 
             //Delete file
@@ -384,8 +389,10 @@ namespace RenvoTix
                 if (KjString.notNOZLS(henrietta))
                     _f1.Henrietta.add_wM(henrietta);
             }
-            catch
+            catch (Exception ex)
             {
+                eLog("[unzipWrite] " + ex.Message + ", " + srcPath);
+                KjFile.Delete(srcPath);
             }
 
             return;
