@@ -150,7 +150,7 @@ namespace RenvoTix
                     {
                         // OpenExistingOnly makes a missing store fail here instead of being
                         // created. The user then gets a message and the flow ends.
-                        x5store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
+                        x5store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
                     }
                     catch
                     {
@@ -320,7 +320,7 @@ namespace RenvoTix
                 }
                 else if (ev.Select2.StartsWith("Ignore NotTimeNested:"))
                 {
-                    uFlags |= X509VerificationFlags.IgnoreNotTimeValid;
+                    uFlags |= X509VerificationFlags.IgnoreNotTimeNested;
                 }
                 if (ev.Select3.StartsWith("NoCheck:"))
                 {
@@ -734,6 +734,10 @@ namespace RenvoTix
             }
             catch
             {
+            }
+            if (c2cian != null)
+            {
+                c2cian.Reset();
             }
             try
             {
