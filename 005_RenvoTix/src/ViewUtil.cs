@@ -145,6 +145,7 @@ namespace RenvoTix
 			if( ma.isError ){
 				eLog( log_str + " new MailAnalyze Instance error. (errorCode="
 							  + ma.getErrorNo() + ")" + " mailFile=\"" + newBornFile + "\"", null );
+				ma.Dispose();
 				return null;
 			}
 
@@ -183,6 +184,7 @@ namespace RenvoTix
 				retDR[ "content-type" ] = ma.get_headerStr("content-type",null,true);
 			}catch( Exception ex ){
 				eLog( log_str, ex );
+				ma.Dispose();
 				return null;
 			}
 
@@ -207,11 +209,12 @@ namespace RenvoTix
 				retDR[ "reFwd" ]        = "";
 				retDR[ "recvIpList"]   = ma.get_ReceivedList();
 
-				// The analyzer is disposed only on the success path. An exception returns before
-				// this line.
+				// The analyzer is disposed here on the success path. The catch below disposes it
+				// when an exception returns before this line.
 				ma.Dispose();
 			}catch( Exception ex ){
 				eLog( log_str, ex );
+				ma.Dispose();
 				return null;
 			}
 			return retDR;
@@ -1801,9 +1804,12 @@ namespace RenvoTix
 					+ "] Let's delete it. \"" + sources[i] + "\"" );
 
 				if( KjString.notNOZLS( sources[i] ) ){
-					ret_okCnt += deleteSelectedMails_imap4Pop3_sub2( dtSet,
+					int delCt = deleteSelectedMails_imap4Pop3_sub2( dtSet,
 																	 sources[i],
 																	 sourcesSSS );
+					if( delCt < 1 )
+						ret_ngCnt ++;
+					ret_okCnt += delCt;
 				}
 			}
 			if( ret_okCnt < 1 ){
@@ -1913,9 +1919,12 @@ namespace RenvoTix
 													   sources[i],
 													   sourcesSSS );
 				}else if( KjString.notNOZLS( sources[i] ) ){
-					sput.put( sources[i] );
 					deleteSelectedMails_imap4Pop3_sub2( dtSet, sources[i],
 														sourcesSSS );
+					if( KjFile.Exists( sources[i], false ) )
+						sput.put( sources[i] );
+					else
+						ret_okCnt ++;
 				}
 			}
 			if( sput.Length > 0 ){
@@ -2579,6 +2588,8 @@ namespace RenvoTix
 				int tm = 0;
 				KjString.convToInteger32( LocalTime.Substring( 3, 2 ) , ref tm );
 				tm += ts * 60;
+				if( LocalTime[0] == '-' )
+					tm = -tm;
 				return( -tm );
 			}
 		}
