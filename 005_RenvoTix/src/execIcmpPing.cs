@@ -203,7 +203,7 @@ namespace RenvoTix
 					if (!result_str.Equals("OK", StringComparison.OrdinalIgnoreCase)) {
 						string errTitle = null;
 						string errURL = null;
-						string errMsg = fb.getValue_igC("ErrorInfo", null);
+						string errMsg = fb.getValue_igC("ErrorInfo", result_str);
 						if (errMsg.StartsWith("E3:", StringComparison.Ordinal)) {	//other見ることねぇかも
 							errTitle = "[エラーコード詳細]";
 							errURL = _f1.HelpDir + @"\icmpPingErrorCode.html";
