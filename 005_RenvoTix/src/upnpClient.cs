@@ -224,6 +224,7 @@ namespace RenvoTix {
             string logTag = "[getServicesFromDevice]";
             string queryResponse = "";
             resPort = -1;
+            Socket sender = null;
             try {
                 log(logTag + TorveNix.KjString.str_Enter + ", fwIp=" + firewallIP);
                 string strQuery =
@@ -235,7 +236,7 @@ MX:3" + System.Environment.NewLine + System.Environment.NewLine + System.Environ
                 // The M-SEARCH goes as unicast to the gateway address, not the multicast group,
                 // and only the first reply is read; the socket is IPv4 only, so an IPv6 gateway
                 // address fails here and the caller sees port -1.
-                Socket sender = new Socket(
+                sender = new Socket(
                     AddressFamily.InterNetwork,
                     SocketType.Dgram,
                     ProtocolType.Udp);
@@ -264,6 +265,10 @@ MX:3" + System.Environment.NewLine + System.Environment.NewLine + System.Environ
 
             } catch (Exception e) {
                 eLog(logTag + e.ToString());
+            } finally {
+                if (sender != null) {
+                    sender.Close();
+                }
             }
             System.Net.WebClient web = null;
             try {
@@ -427,7 +432,7 @@ MX:3" + System.Environment.NewLine + System.Environment.NewLine + System.Environ
                             + "</NewExternalPort><NewProtocol>TCP</NewProtocol>" + "</u:DeletePortMapping></s:Body></s:Envelope>";
                 byte[] soapBodyBytes = Encoding.ASCII.GetBytes(soapBody);
                 //// POST!!
-                string httpUrl = "http://" + firewallIP + ":" + gatewayPort.ToString() + sub;
+                string httpUrl = KjTcpIp.HttpAccess.createURL("http://" + firewallIP + ":" + gatewayPort.ToString(), sub);
                 KjTcpIp.HttpAccess ht = new KjTcpIp.HttpAccess(null, httpUrl, null, false, _wkDir);
                 ht.log = this._log;
                 ht.addHeader("SOAPAction: \"" + serviceType + "#DeletePortMapping\"");
@@ -476,6 +481,7 @@ MX:3" + System.Environment.NewLine + System.Environment.NewLine + System.Environ
             string logTag = "[UPnP_search]";
             byte[] res1024 = null;
             location = null;
+            Socket sender = null;
 
             try {
                 log(logTag + TorveNix.KjString.str_Enter);
@@ -486,7 +492,7 @@ Man: ""ssdp:discover""
 MX: " + mx + @"
 ST: " + st_str + @"" + System.Environment.NewLine + System.Environment.NewLine + System.Environment.NewLine;
 
-                Socket sender = new Socket(
+                sender = new Socket(
                     AddressFamily.InterNetwork,
                     SocketType.Dgram,
                     ProtocolType.Udp);
@@ -512,6 +518,10 @@ ST: " + st_str + @"" + System.Environment.NewLine + System.Environment.NewLine +
             } catch (Exception e) {
                 eLog(logTag + e.ToString());
                 return null;
+            } finally {
+                if (sender != null) {
+                    sender.Close();
+                }
             }
 
             //get_location
