@@ -57,7 +57,7 @@ namespace RenvoTix
         /// <param name="popup">pop up "new mail...."</param>
         public int exec(bool popup)
         {
-            int res;
+            int res = 2;
             for (int i = 0; i < 3; i++)
             {
                 res = getWebPage(popup);
@@ -66,7 +66,7 @@ namespace RenvoTix
                 //res == 2: cookie NG. retry one time.
             }
 
-            return 1; //OK
+            return res;
         }
 
 

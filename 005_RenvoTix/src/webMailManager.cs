@@ -394,7 +394,7 @@ namespace RenvoTix
 				{
 					webMailCk_gmail ck1 = new webMailCk_gmail(this, name, user, passw);
 					int ret = ck1.exec(isDispMe);
-					if(ret<0)	execSuccess = false;
+					if(ret!=1)	execSuccess = false;
 				}
 				
 				//LiveDoor
