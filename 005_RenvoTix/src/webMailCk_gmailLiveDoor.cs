@@ -59,10 +59,10 @@ namespace RenvoTix
 				if (stat < 0)
 					return stat; //user break or error
 				if (stat == 1) // OK
-					break;
+					return 1;
 				// retry
 			}
-			return 1;
+			return 0;
 		}
 		//-----------------------------------------------
 		/// <summary>

@@ -403,7 +403,7 @@ namespace RenvoTix
 					log(tag + "[DEBUG!] Gmail-LiveDoor name=" + name + " user=" + user);
 					webMailCk_gmailLiveDoor ck1 = new webMailCk_gmailLiveDoor(this, name, user, passw);
 					int ret = ck1.exec(isDispMe);
-					if(ret<0)	execSuccess = false;
+					if(ret!=1)	execSuccess = false;
 				}
 
 				//	失敗なら、next時刻を 5[min] 後にする
