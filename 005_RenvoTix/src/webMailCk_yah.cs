@@ -98,7 +98,8 @@ namespace RenvoTix
 
 			// 2011/4/19 [mail.yahoo.co.jp/r/ma]→[13. YAHOO! JAPAN 各種設定変更のお願い]に飛ばされることがある
 			int						mTag = webPageFormParams.findFormByAttribute(htm, "id", "updateStatusForm");
-			while (mTag > 0)
+			int						consentTry = 0;
+			while (mTag > 0 && consentTry++ < 8)
 			{
 				string				refer;
 				HttpAccess			acc2;
@@ -119,9 +120,9 @@ namespace RenvoTix
 
 			if (newmailUrl.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
 			{
-				saveCookie(null);
 				if (newmailUrl.StartsWith(KjString.NG_PREFIX + "NOMAIL:", StringComparison.Ordinal))
 				{
+					saveCookie(loginCookie);
 					string		sysFile		= _mother.InfFile(3, _user);
 					string		body		= create_MailTable("メールはありません。");	// 2010/7/24 "新着メッセージはありません" では、即エラー返しとなっていていかにも変
 
@@ -142,6 +143,7 @@ namespace RenvoTix
 				}
 				else
 				{
+					saveCookie(null);
 					eLog(chk + " Bad reply at http://www.yahoo.co.jp/r/ma" + KjString.CrLf + htm);
 					return false;
 				}
@@ -971,7 +973,7 @@ namespace RenvoTix
 			if (KjFile.isSameContents(hf2.FileName, cachedFile))
 			{
 				KjFile.Rename(hf2.FileName, cachedFile, true);
-				return null;
+				return "NotChanged:";
 			}
 			return hf2.FileName;
 		}
