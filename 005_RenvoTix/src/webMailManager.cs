@@ -257,9 +257,10 @@ namespace RenvoTix
 							//次回時刻を更新
 							int mInterval = _dSet.get_contentsInt(0, i, "interval", 1200);
 							// next moves forward from its old scheduled value, not from now. After
-							// a long pause, an entry can therefore still be due on the following
-							// ticks until it catches up.
+							// a long pause, when that value is still in the past, next restarts
+							// from now.
 							next += mInterval;
+							if(next < KjTime.NowInSec) next = KjTime.NowInSec + mInterval;
 							_dSet.set_contents(0, i, "next", next);
 						}
 					}
@@ -958,9 +959,10 @@ namespace RenvoTix
 		//=======================================
 		public bool deleteRow(int type, string user)
 		{
+			_dSet.mLock();
 			try
 			{
-				// Callers reach this without holding the lock.
+				// Callers reach this without holding the lock, so it is taken here.
 				for(int r=0; r<_dSet.RowCount; r++)
 				{
 					string user2 = _dSet.get_contentsStr(0, r, "user", null);
@@ -975,6 +977,7 @@ namespace RenvoTix
 					//ユーザが等しくても、種別が異なるならこれはNewUserだ
 				}	//for(r<RowCount)
 			}catch{}
+			finally{ _dSet.mUnlock(); }
 
 			//notFound
 			return false;
@@ -1642,7 +1645,7 @@ try{
 						mActv = (bool)_dSet.DataSet.Tables[0].Rows[i]["active"];
 						}catch{}
 						if(!mActv)
-						nm[ii + 2] = " [停止中]";
+						nm[ii + 2] += " [停止中]";
 						
 						ii += 3;
 					}

@@ -78,5 +78,32 @@ namespace Suite.Tests.RenvoTix3
 			}
 			finally { mgr.GetType().GetMethod("deleteRow").Invoke(mgr, new object[] { type, user }); _h.Form.PROXY = keep; p.Kill(); }
 		}
+
+		/// <summary>
+		/// Job E44: an entry due long ago (the machine slept past its interval) is checked once and is
+		/// next due an interval from now, not again on each of the following 8-second checks.
+		/// </summary>
+		[Fact]
+		public void Entry_overdue_after_a_long_pause_is_next_due_an_interval_from_now()
+		{
+			Type mt = typeof(Form1).Assembly.GetType("RenvoTix.webMailManager");
+			object mgr = Activator.CreateInstance(mt, _h.Form);	// a table of its own, not the window's
+			System.Data.DataSet ds = new System.Data.DataSet("webMail");
+			System.Data.DataTable dt = ds.Tables.Add("account");	// the columns of webMailManager.createDataset
+			dt.PrimaryKey = new[] { dt.Columns.Add("Num", typeof(int)) };
+			dt.Columns.Add("active", typeof(bool));
+			dt.Columns.Add("name", typeof(string));
+			dt.Columns.Add("type", typeof(int));
+			dt.Columns.Add("mode", typeof(int));
+			dt.Columns.Add("user", typeof(string));
+			dt.Columns.Add("passw", typeof(string));
+			dt.Columns.Add("interval", typeof(int));
+			dt.Columns.Add("next", typeof(long));
+			long now = global::TorveNix.KjTime.NowInSec;
+			dt.Rows.Add(0, true, "slept", 99, 0, "u1", "p", 600, now - 86400);	// type 99: no site is asked
+			((global::TorveNix.KjDataSet)mt.GetField("_dSet", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(mgr)).DataSet = ds;
+			mt.GetMethod("checkAccess").Invoke(mgr, null);
+			Assert.InRange((long)dt.Rows[0]["next"], now + 600, now + 660);
+		}
 	}
 }
