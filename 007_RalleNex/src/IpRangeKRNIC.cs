@@ -115,6 +115,10 @@ namespace RalleNex
 					netname	= netname.Trim( new char[]{' ', '\t', ':', '　' } );
 				}
 				retVal[0]	= strRange;
+				if( dummyIp )
+				{
+					netname += "'";
+				}
 				retVal[1]	= netname;
 				return retVal;
 			}
