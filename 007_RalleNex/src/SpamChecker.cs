@@ -272,6 +272,7 @@ public class SpamChecker
 		KjLog logR = new KjLog(this._casheFile_AL, false);
 		if(!logR.readBinData(-1, ref allBytes, out allLen))
 		{
+			logR.Close();
 			return;
 		}
 		logR.Close();
@@ -299,6 +300,7 @@ public class SpamChecker
 		if(!logR.readBinData(-1, ref allBytes, out allLen))
 		{
 			this.eLog(title +" read error \""+ this._casheFile_BL +"\"", null);
+			logR.Close();
 			return false;
 		}
 		logR.Close();
@@ -1186,7 +1188,7 @@ public bool deleteWhiteRange_includesThis(string ip_str)
 				return true;
 			}
 			// => whiteListを見ます.
-			if(this.WhiteIpList.isExistsSameRange_wM(nearNetInfo))
+			if(this.WhiteIpList.isExistsSameRange_wM(target))
 			{
 				resultSet[0] = RSLT_WHITE;
 				resultSet[1] = ipAddress;

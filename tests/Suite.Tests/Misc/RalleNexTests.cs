@@ -97,6 +97,12 @@ namespace Suite.Tests.Misc
             Assert.Equal(new[] { "1", "192.0.2.99", "bl.test", "127.0.0.2" }, r);
             Assert.False(sc.isBlackListed("bl.test", "192.0.2.98", false, out r));
             Assert.Equal("0", r[0]);
+
+            // a whitelisted address inside a cached candidate range is answered from the cache
+            sc.IpRangeList.addNetRangeDirect_nM(new NetInfo("192.0.2.0-192.0.2.255", "SOME-NET", 2));
+            Assert.True(sc.add_whiteIp("192.0.2.99", "SOME-NET"));
+            Assert.False(sc.isBlackListed("bl.test", "192.0.2.99", true, out r));
+            Assert.Equal(new[] { "0", "192.0.2.99", "", "temporary" }, r);
         }
 
         [Fact]
