@@ -246,6 +246,7 @@ namespace RalleNex
                 if (_loadCountCache2 > 0 ) {
                     for (i=0; i< _loadCountCache2; i++)   { ipRangeCache.deleteTop(); }
                     if (log != null) { log.Append(tHeader + " Unload StaticCache "+_loadCountCache2+" items.\r\n"); }
+                    _loadCountCache2 = 0;
                 }
                 /// Limit チェック
                 if (saveLimit < ipRangeCache.Length ) {
@@ -301,6 +302,7 @@ namespace RalleNex
             if (ipRangeCache != null) { return; }
             lock ( ipRangeCacheLocker)
             {
+                if (ipRangeCache != null) { return; }
                 ipRangeCache    = new IpRangeDB(false);
                 ipRangeCache2    = new IpRangeDB(false);
                 ipRangeCacheInfo = new SSSutil();
@@ -481,7 +483,7 @@ namespace RalleNex
                     aryInfo  = ipRangeCacheInfo.get_nM(tIdx);
                     // aryInfo holds [0]=adminKey, [1]=server, [2]=port text and [3]=info file
                     // name.
-                    log(tHeader + " Got adminKey=\"" + aryInfo[0] + "\" server=\"" + aryInfo[1] +":"+ aryInfo[2] + "\"  tIdx=" + tIdx );
+                    if (aryInfo != null) { log(tHeader + " Got adminKey=\"" + aryInfo[0] + "\" server=\"" + aryInfo[1] +":"+ aryInfo[2] + "\"  tIdx=" + tIdx ); }
                 }
                 
             }
