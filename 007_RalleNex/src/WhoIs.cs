@@ -267,7 +267,10 @@ namespace RalleNex
       strFuncName += "[" + target + "]";
       log(strFuncName + KjString.str_Enter + 
         ", 指定server=\"" + server + ":" + port + "\"");
-      long serr = _faultServer.getLong_byString_nM(server, 0);
+      long serr;
+      lock( _faultServer.SyncRoot ) {
+        serr = _faultServer.getLong_byString_nM(server, 0);
+      }
       while( serr != 0 ) {  //Search_simple()
         // A server that failed within the last 300 seconds is refused without connecting; after
         // that its entry is ignored but not removed, and it is refreshed only when the server
@@ -303,6 +306,7 @@ namespace RalleNex
         if( str0 == null ) {
           nsr.Dispose();
           if( rw != 'w' )  log(strFuncName + " Not rwhois, Maybe whois");
+          _rwhois = false;
           recvStr = target;
         }else{
           var kjs = new KjString(nsr.waitFor_CRLF(3000, true));
@@ -368,6 +372,7 @@ namespace RalleNex
         //---------
         return lines;
       }catch( Exception ex ){
+        closeConnection(tcp, null);
         searchedServer = server;
         searchedPort = port;
         searchedCharset = charset;
@@ -819,6 +824,7 @@ namespace RalleNex
           return lines;
         }
       }catch( Exception ex ){
+        closeConnection(tcp, null);
         SearchError = "NG: 接続できません. server=" + server + 
           ":" + port + " (Ip=" + target + "検索NG)";
         eLog(strFuncName + SearchError, ex);
@@ -977,6 +983,7 @@ namespace RalleNex
           }else{
             recvTarget = Search_rwhoisPerson(ns, kjs, target);
           }
+          if( recvTarget == null )  recvTarget = target;
         }
         //---------
         nsr = new NsReceiver(_log, ns);
