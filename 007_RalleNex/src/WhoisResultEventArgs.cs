@@ -287,10 +287,10 @@ namespace RalleNex
 				rslt[0]="";
 				rslt[1]="";
 				rslt[2]="";
-				getNetNameCache = rslt;
+				getNetNameCache = null;
 				log(LME+" End, (ErrorRoute)");
-				// The first call with no Server returns null but caches three empty strings, so
-				// later calls return that empty array instead of null until the cache is cleared.
+				// A call with no Server returns null and caches nothing, so a later call made
+				// after Server is set parses the reply.
 				return	null;
 			}
 			//=====NETBLOCK対応終了===2006/11/02//
