@@ -232,9 +232,11 @@ namespace KjFormClassNs
                 sfD.Filter = this._dialog_fileFilter;
             }
             DialogResult dR = sfD.ShowDialog();
+            string sfName = sfD.FileName;
+            sfD.Dispose();
             if (dR != DialogResult.OK) return null;
 
-            KjString kj = new KjString(sfD.FileName);
+            KjString kj = new KjString(sfName);
             // Surrounding ASCII spaces, tabs and ideographic spaces (U+3000) are stripped. A name
             // that is blank after trimming counts as no choice.
             kj.Trim((string)null, new char[] { ' ', '\t', '\u3000' });
@@ -310,7 +312,8 @@ namespace KjFormClassNs
                                         string fname, bool multiSelect)
         {
             int i = 0;
-            OpenFileDialog openFileDialog = new OpenFileDialog();
+            using (OpenFileDialog openFileDialog = new OpenFileDialog())
+            {
             // RestoreDirectory makes the dialog put back the working directory it changes.
             openFileDialog.RestoreDirectory = true;
             openFileDialog.CheckFileExists = this.openFileDialog_checkFile;
@@ -384,6 +387,7 @@ namespace KjFormClassNs
                 if (bad_src >= names.Length) return null;
             }
             return names;
+            }
         }
 
         public void openFileDialog_checkFileAndPath(bool file, bool path)
@@ -626,7 +630,9 @@ namespace KjFormClassNs
             {
                 if (pBox.Image != null)
                 {
-                    try { pBox.Image.Dispose(); }
+                    Image oldImg = pBox.Image;
+                    pBox.Image = null;
+                    try { oldImg.Dispose(); }
                     catch { };
                 }
             }
@@ -703,6 +709,7 @@ namespace KjFormClassNs
                         }
                         else gPic.DrawImage(bmap, 0, 0,
                                            bmap.Width, bmap.Height);
+                        gPic.Dispose();
                     }
                 }
                 else
@@ -783,6 +790,7 @@ namespace KjFormClassNs
                         (int)new_w, (int)new_h), 0, 0,
                         bmap.Width, bmap.Height, GraphicsUnit.Pixel,
                         imgAttr);                    
+                    gPic.Dispose();
                 }
                 return newB;
             }
@@ -984,7 +992,7 @@ namespace KjFormClassNs
             // dimensions.
             graphic.ResetTransform();
 
-            graphic.DrawImage(src_bmp, new Point(0, 0));
+            graphic.DrawImage(src_bmp, new Rectangle(0, 0, src_bmp.Width, src_bmp.Height));
 
             graphic.Dispose();
             return KjString.OK_PREFIX;
