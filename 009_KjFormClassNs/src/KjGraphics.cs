@@ -163,7 +163,7 @@ namespace KjFormClassNs
                 {
                     bmap_back = new Bitmap(bmap.Width, bmap.Height);
                     gph = Graphics.FromImage(bmap_back);
-                    ImageAttributes imgAttr = get_imAttr(aValue);
+                    using ImageAttributes imgAttr = get_imAttr(aValue);
                     // The new bitmap starts transparent. Clearing it to white when aValue is below
                     // 1 blends the faded image onto white, so the background image comes out
                     // opaque instead of see-through.
@@ -172,6 +172,7 @@ namespace KjFormClassNs
                         gph.Clear(Color.White);
                     }
                     gph.DrawImage(bmap, new Rectangle(0, 0, bmap.Width, bmap.Height), 0, 0, bmap.Width, bmap.Height, GraphicsUnit.Pixel, imgAttr);
+                    gph.Dispose();
                     if (obj_type == 0)
                     {
                         button.BackgroundImage = bmap_back;
@@ -204,12 +205,13 @@ namespace KjFormClassNs
                     wLog("[drawButtonBackImage] zPara=" + zPara.ToString() + " w0=" + w0.ToString() + " h0=" + h0.ToString());
                     bmap_back = new Bitmap(w0, h0);
                     gph = Graphics.FromImage(bmap_back);
-                    ImageAttributes imgAttr = get_imAttr(aValue);
+                    using ImageAttributes imgAttr = get_imAttr(aValue);
                     if (aValue != 1.0f)
                     {
                         gph.Clear(Color.White);
                     }
                     gph.DrawImage(bmap, new Rectangle(0, 0, w0, h0), 0, 0, bmap.Width, bmap.Height, GraphicsUnit.Pixel, imgAttr);
+                    gph.Dispose();
                     if (obj_type == 0)
                     {
                         button.BackgroundImage = bmap_back;
@@ -361,6 +363,7 @@ namespace KjFormClassNs
                 // client area, so anything beyond it is still lost.
                 sf = new StringFormat(StringFormatFlags.NoClip);
                 gph.DrawString(str, font, sBrush, (RectangleF)pBox.ClientRectangle, sf);
+                gph.Dispose();
 
                 // The old image is disposed because the picture box takes ownership of the new
                 // bitmap. Callers must not keep using the previous pBox.Image.
@@ -528,7 +531,9 @@ namespace KjFormClassNs
                 eLog("[splitTiffImage] Error.",eee);
                 return null;
             }
-            return splitTiffImage(img, outDir, fInf[1], encVal);
+            StringUtil? sX = splitTiffImage(img, outDir, fInf[1], encVal);
+            img.Dispose();
+            return sX;
         }
         //-------------------------------
         /// <summary>
@@ -657,6 +662,7 @@ namespace KjFormClassNs
             catch
             {
             }
+            img.Dispose();
             return ss;
         }
         //-------------------------------
@@ -865,6 +871,7 @@ namespace KjFormClassNs
                 string ret = copyImagePartial(bmap, xPos, yPos, widt, heig, out bmap_n);
                 if (bmap_n == null)
                 {
+                    bmap.Dispose();
                     return KjString.NG_PREFIX + " copyImagePartial() returned " + ret + ", src=" + srcf + " x=" + xPos + " y=" + yPos + " w=" + widt + " h=" + heig;
                 }
                 // When both newWidth and newHeight are positive, the cut-out is placed at
@@ -894,6 +901,7 @@ namespace KjFormClassNs
                     Rectangle srcRect = new Rectangle(0, 0, widt, heig);
                     Rectangle destRect = new System.Drawing.Rectangle(new_xPos, new_yPos, widt, heig);
                     gra.DrawImage(bmap_n, destRect, srcRect, GraphicsUnit.Pixel);
+                    gra.Dispose();
 
                     bmap_n.Dispose();
                     bmap_n = bmap_dest;
@@ -1136,7 +1144,7 @@ namespace KjFormClassNs
                 catch
                 {
                 }
-                Graphics gp = Graphics.FromImage(dest);
+                using Graphics gp = Graphics.FromImage(dest);
                 // The image is redrawn through imgAttr, so the result has the attributes applied
                 // and carries no ImageAttributes of its own. Any failure returns null.
                 gp.DrawImage(src, new Rectangle(0, 0, dest.Width, dest.Height), 0, 0, src.Width, src.Height, GraphicsUnit.Pixel, imgAttr);
@@ -1594,6 +1602,7 @@ namespace KjFormClassNs
                 }
                 Rectangle drectw = new Rectangle(posX, posY, wriWidt, wriHeig);
                 gph.DrawImage(bmap_ovw, drectw, imgX, imgY, imgWidt, imgHeig, GraphicsUnit.Pixel);
+                gph.Dispose();
                 try
                 {
                     if (bmap_ovw_dynamic)
@@ -1665,7 +1674,7 @@ namespace KjFormClassNs
                 // The text becomes a path so it can be both filled and outlined. font.Size is used
                 // as the em size in the path's units, which are pixels here. A 12 pt font
                 // therefore gives a 12-pixel em.
-                GraphicsPath gPath = new GraphicsPath();
+                using GraphicsPath gPath = new GraphicsPath();
                 if (mess_rect == Rectangle.Empty)
                 {
                     gPath.AddString(mess, font.FontFamily, (int)font.Style, font.Size, new Point(posX, posY), sf);
@@ -1676,7 +1685,7 @@ namespace KjFormClassNs
                 }
                 if (KjFile.Exists(ref baseFname, true))
                 {
-                    bmap = new Bitmap(baseFname);
+                    bmap = new Bitmap(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(baseFname)));
                     try
                     {
                         gph = Graphics.FromImage(bmap);
@@ -1733,10 +1742,12 @@ namespace KjFormClassNs
                 {
                     gph.DrawPath(pen, gPath);
                 }
+                gph.Dispose();
                 ret = KjFormCls.saveImage(bmap, path, fnameM, ext, quality);
             }
             catch (Exception e)
             {
+                try { gph?.Dispose(); bmap?.Dispose(); } catch { }
                 return "NG:" + pre_str + " " + e.ToString();
             }
             try
@@ -1765,7 +1776,7 @@ namespace KjFormClassNs
         {
             try
             {
-                Bitmap source = new Bitmap(fname);
+                using Bitmap source = new Bitmap(fname);
                 // Integer percentage scaling with truncation. A 1000x600 source at 50 gives
                 // 500x300. The percentage must make both sides at least 1, or the Bitmap
                 // constructor throws and an NG string is returned.
