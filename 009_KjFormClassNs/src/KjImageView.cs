@@ -1565,6 +1565,12 @@ public class KjImageView : System.Windows.Forms.Form
 	}
 	private bool pd_PrintPage_init(){
 		bool	ret = false;
+		if( this.pd_PrintPage_img != null ){
+			try{
+				this.pd_PrintPage_img.Dispose();
+			}catch{
+			}
+		}
 		this.pd_PrintPage_img = null;
 		try{
 			pd_PrintPage_img = System.Drawing.Image.FromFile( _imageFile );
@@ -1612,6 +1618,8 @@ public class KjImageView : System.Windows.Forms.Form
 		//画面表示にも使用する
 		Graphics	tgx = this.pictureBox1.CreateGraphics();
 		tgx.DrawImage( v, 0, 0, v.Width, v.Height );
+		tgx.Dispose();
+		v.Dispose();
 		//
 		if( total <= nowPage+1 ){
 			//image解放
@@ -1646,6 +1654,7 @@ public class KjImageView : System.Windows.Forms.Form
 		if( ans != DialogResult.OK ){ return; }
 		ps.Dispose();
 		ps = null;
+		pd.BeginPrint += delegate { pd_PrintPage_init(); };
 		PrintPreviewDialog pd2 = new PrintPreviewDialog();
 		pd2.Left = this.Left + 15;
 		pd2.Top  = this.Top  + 15;
@@ -1769,7 +1778,8 @@ public class KjImageView : System.Windows.Forms.Form
 	{
 		try{
 			menu19_saveFile_inside();
-		}catch{
+		}catch( Exception ex ){
+			MessageBox.Show( this, ex.ToString() );
 		}
 	}
 	private void menu19_saveFile_inside(){
@@ -1909,6 +1919,8 @@ public class KjImageView : System.Windows.Forms.Form
 				// いずれかを含む
 				if( ev.Select1.StartsWith("[Only JFIF]") ){
 					switch1 = 0x01;	// JFIF
+				}else if( ev.Select1.StartsWith("[Only JFIF,Exif]") ){
+					switch1 = 0x03;	// JFIF, Exif isolated
 				}else if( ev.Select1.StartsWith("[Only Exif]") ){
 					switch1 = 0x02;	// Exif isolated
 				}else if( ev.Select1.StartsWith("[Del Exif]") ){
@@ -2181,6 +2193,7 @@ public class KjImageView : System.Windows.Forms.Form
 		Bitmap	bmpSrc, bmpnew;
 		bmpSrc = new Bitmap( _imageFile );
 		bmpnew = new Bitmap( bmpSrc, x, y );
+		bmpSrc.Dispose();
 		System.Drawing.Imaging.ImageFormat	imgF
 			= KjFormCls.get_imFormat( ev.Select3 );
 		string[]	lt = KjTime.convTicksToString( -1, null, null );
@@ -2243,6 +2256,8 @@ public class KjImageView : System.Windows.Forms.Form
 			Graphics g = Graphics.FromImage( bmp );
 			Pen	p = new Pen( Color.Gray, 2 );
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
+			p.Dispose();
+			g.Dispose();
 			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
 						true, att, true );
@@ -2327,6 +2342,8 @@ public class KjImageView : System.Windows.Forms.Form
 			Graphics g = Graphics.FromImage( bmp );
 			Pen	p = new Pen( Color.Gray, 2 );
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
+			p.Dispose();
+			g.Dispose();
 			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
 						false, att, false );
@@ -2354,6 +2371,8 @@ public class KjImageView : System.Windows.Forms.Form
 			Graphics g = Graphics.FromImage( bmp );
 			Pen	p = new Pen( Color.Gray, 2 );
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
+			p.Dispose();
+			g.Dispose();
 			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
 						false, att, false );
@@ -2476,6 +2495,8 @@ public class KjImageView : System.Windows.Forms.Form
 					-1, -1, null, resBmp, -1,-1,-1,-1,
 					this._env.WorkDir, names[1] + KjTime.Now.ToString(),
 					"bmp" /* fmt */, 100 /* quality */ );
+				inBmp.Dispose();
+				resBmp.Dispose();
 			}
 			//
 			g = new KjGraphics();
