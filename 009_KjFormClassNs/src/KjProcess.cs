@@ -102,6 +102,10 @@ pid = proc.Id;
 } catch {
 _exec_pid.Value = -2;
 return;
+} finally {
+if ( proc!=null ){
+  proc.Dispose();
+}
 }
 
 
@@ -218,8 +222,8 @@ int i;
 
 try {
 family = font.FontFamily.Name;
-// The size is stored in points while the unit is stored as is; get_Font reads both back together.
-emSize = font.SizeInPoints.ToString();
+// The size is stored in the font's own unit, which is stored alongside it; get_Font reads both back together.
+emSize = font.Size.ToString();
 style = font.Style.ToString();
 unit = font.Unit.ToString();
 i = (int)font.GdiCharSet;
