@@ -97,7 +97,7 @@ namespace KjFormClassNs
         // Going by later use, [0] is the folder, [1] the name without extension and [2] the
         // extension.
         _fInf = KjFile.get_fInfStrings(_fname);
-        if (false == KjDir.Exists(_fInf[0], false))
+        if (false == KjFile.Exists(_fname, false))
         {
           string msg="!ファイル \""+_fname+"\" にアクセスできません";
           _env.playWaveWarning();
@@ -306,7 +306,7 @@ namespace KjFormClassNs
       {
         InputEndEventArgs ev1 = o_ev as InputEndEventArgs;
         string msg = _msg + TorveNix.KjString.CrLf
-                     + "→ " + _newFnameMid + _fInf[2];
+                     + "→ " + _newFnameMid + "." + _fInf[2];
         KjInputForm inputForm = new KjInputForm(_form.Left + 13,
                                                 _form.Top + 13,
                                                 msg, _msg2 + ": "
