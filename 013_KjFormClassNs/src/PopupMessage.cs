@@ -291,6 +291,7 @@ namespace KjFormClassNs
 			else if(_icon == '!') gd.DrawIcon(SystemIcons.Warning,0,0);
 			else if(_icon == '?') gd.DrawIcon(SystemIcons.Question,0,0);
 			else gd.DrawIcon(SystemIcons.Information,0,0);
+			gd.Dispose();
 		}
 
 		public bool isDarkBackcolor
@@ -734,6 +735,7 @@ namespace KjFormClassNs
 				{
 					Image image1 = Image.FromFile(_bgImageFile);
 					_br = new TextureBrush(image1);
+					image1.Dispose();
 					_br.WrapMode = WrapMode.TileFlipXY;
 				}
 				e.Graphics.FillRectangle(_br,this.ClientRectangle);
@@ -1168,17 +1170,22 @@ namespace KjFormClassNs
 				Thread.Sleep(0);
 				if(mDlg_link2 == null)
 				{
-					linkLabel2.Visible = false;
+					this.BeginInvoke(new DLG_p0(this.dlg_hideLink2));
 					return;
 				}
 				// A false return turns this link off for good.
 				if(!mDlg_link2(link2_param))
 				{
 					mDlg_link2 = null;
-					linkLabel2.Visible = false;
+					this.BeginInvoke(new DLG_p0(this.dlg_hideLink2));
 				}
 			}
 			catch{}
+		}
+
+		private void dlg_hideLink2()
+		{
+			linkLabel2.Visible = false;
 		}
 
 		//［利用外部定義メソッド］
