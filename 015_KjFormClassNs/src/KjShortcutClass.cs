@@ -260,6 +260,7 @@ try {
 
   form.TopLevel = true;
   form.ShowDialog();
+  form.Dispose();
 } catch {
 } // try
 
@@ -528,7 +529,7 @@ try {
     // Moving the caret to the end of the selection collapses it, so Paste inserts after the
     // selected text instead of replacing it. For example, with "abcdef" and "cd" selected, pasting
     // "X" gives "abcdXef".
-    _tBox.SelectionStart = _tBox.SelectionStart + _tBox.SelectionLength;
+    _tBox.Select( _tBox.SelectionStart + _tBox.SelectionLength, 0 );
   }
 
   _tBox.Paste();
@@ -578,6 +579,7 @@ try {
     _env.playWaveCopy();
    _tBox.Paste();
   } catch {
+    _tBox.SelectedText = res;
   } // try
 
 } catch {
@@ -1126,9 +1128,11 @@ try {
   if ( str.Equals( res ) == true ) return ;
 
   try {
-    // The selection is cut before pasting, so textPaste_comBox reads the position after the cut
-    // and inserts the converted text from the clipboard.
+    // The selection is cut before pasting, and the caret is put back where the cut began, so
+    // textPaste_comBox inserts the converted text from the clipboard at that position.
+    int cutStart = _comBox.SelectionStart;
     textCut_comBox();
+    _comBox.Select( cutStart, 0 );
     Clipboard.SetDataObject( ( object )res, true );
     _env.playWaveCopy();
     textPaste_comBox();

@@ -353,7 +353,7 @@ namespace twitteryGirls
                     {
                         // Moving the start to the end of the selection collapses it, so the paste
                         // is inserted after the selected text instead of replacing it.
-                        _tBox.SelectionStart = _tBox.SelectionStart + _tBox.SelectionLength;
+                        _tBox.Select(_tBox.SelectionStart + _tBox.SelectionLength, 0);
                     }
                     _tBox.Paste();
                 }
