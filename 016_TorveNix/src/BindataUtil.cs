@@ -565,9 +565,14 @@ namespace TorveNix
 		public int AddDuplic_wM(byte[] src, int src_idx, int srcCopyLen)
 		{
 			mLock();
-			int r = AddDuplic(src,src_idx,srcCopyLen);
-			mUnlock();
-			return r;
+			try
+			{
+				return AddDuplic(src,src_idx,srcCopyLen);
+			}
+			finally
+			{
+				mUnlock();
+			}
 		}
 
 
@@ -760,9 +765,8 @@ namespace TorveNix
 				count_n = _next.count(numb);
 			}
 			// Only the first page sets its own sequence counter here. Here numb has already been
-			// moved past this page's records, so the counter lands higher than the last number
-			// handed out.
-			if (_prev == null) _regSeqNumber = count_n + count_1 + numb;
+			// moved past this page's records, so only the later pages' count is added to it.
+			if (_prev == null) _regSeqNumber = count_n + numb;
 
 			return count_n + count_1;
 		}
@@ -2093,7 +2097,7 @@ namespace TorveNix
 			int tIdx = _numb[localIdx];
 			_unregistInThisPage(mask,localIdx);
 			_registInThisPage(mask,localIdx,tIdx,dat,datLen);
-			return false;
+			return true;
 		}
 
 
@@ -2377,7 +2381,7 @@ namespace TorveNix
 			kjr.Close();
 			byte[] crlfCodeX = KjByte.get_CRLFbyteCode(redBuf,s);
 			if (log != null) 
-				log.wLog("[(static)loadBinFile][DEBUG!] crlfCode bytes="+crlfCodeX.Length);
+				log.wLog("[(static)loadBinFile][DEBUG!] crlfCode bytes="+(crlfCodeX == null ? 0 : crlfCodeX.Length));
 			if (crlfCodeX == null)
 			{
 				crlfCodeX = new byte[2];
@@ -2403,6 +2407,7 @@ namespace TorveNix
 		public static byte[] uuencode_DECODE(byte[] bDat,int bDatLen)
 		{
 			int modulus,i,j;
+			if (bDat == null || bDatLen < 1) return null;
 			if (bDat[0] == 0x60 || bDat[0] == 0x7e)
 			{// グループ獲得変化量
 				modulus = 0;
@@ -2794,8 +2799,8 @@ namespace TorveNix
 			{
 				byte[] datT = null;
 				int lenT = -1;
-				int b = bu.getTop(ref datT,ref lenT,true,-1);
-				if (b == -1) return;
+				int b = bu.getTop(ref datT,ref lenT,true,NullIndex);
+				if (b == NullIndex) return;
 				if (datT == null) 
 				{
 					log.wLog("[dumpAs:" + encType + "]["+b+"]"+
@@ -2828,8 +2833,8 @@ namespace TorveNix
 			{
 				byte[] datT = null;
 				int lenT = -1;
-				int b = bu.getTop(ref datT,ref lenT,true,-1);
-				if (b == -1) return;
+				int b = bu.getTop(ref datT,ref lenT,true,NullIndex);
+				if (b == NullIndex) return;
 				if (datT == null) 
 				{
 					log.wLog("[dumpAsAscii] ["+b+"] (null)");
@@ -3064,7 +3069,8 @@ namespace TorveNix
 					if ((_regFlag & mask) != 0
 						&& _numb[l] == tIdx)
 					{
-						System.Array.Copy(_members[l],0,dest,offset,_size[l]);
+						if (_size[l] > 0)
+							System.Array.Copy(_members[l],0,dest,offset,_size[l]);
 						offset += (uint)_size[l];
 						return _size[l];
 					}
