@@ -78,6 +78,9 @@ public class KjAsyncResult : IAsyncResult{
 					// ...Ownerでロックし直す
 					System.Threading.Monitor.Enter( _ownerLocking );
 				}
+				if (_waitHandle != null){
+					_waitHandle.Set();
+				}
 			}
 		}
 		if (_waitHandle != null){
@@ -125,7 +128,7 @@ public class KjAsyncResult : IAsyncResult{
 			return( false );
 		}
 		if( _waitHandle == null ){
-			_waitHandle = new ManualResetEvent( _completed );
+			Interlocked.CompareExchange( ref _waitHandle, new ManualResetEvent( _completed ), null );
 		}
 		Thread.Sleep( 0 );
 		if( _completed ){
@@ -138,7 +141,7 @@ public class KjAsyncResult : IAsyncResult{
 	public WaitHandle AsyncWaitHandle {
 	  get{
 		if (_waitHandle == null){
-			_waitHandle = new ManualResetEvent(_completed);
+			Interlocked.CompareExchange(ref _waitHandle, new ManualResetEvent(_completed), null);
 		}
 		if( _completed ){
 			_waitHandle.Set();
