@@ -137,6 +137,7 @@ namespace TorveNix
             {
                 //上限見切れ
                 invalidate();
+                return false;
             }
             _sPos = tp;
             return true;
@@ -216,7 +217,7 @@ namespace TorveNix
             if( insData == null ) { return true; }
             if( insData.Length < 1 ) { return true; }
             int StPos;
-            if (p0 < 0) { StPos = StartPos; }
+            if (p0 < 0) { p0 = 0; StPos = StartPos; }
             else{ StPos = StartPos + p0; }
             byte[] tmp = new byte[Length + insData.Length];
             //前を診る
@@ -261,7 +262,7 @@ namespace TorveNix
                 {
                     fixed(byte* bp = _bin)
                     {
-                        for (p = StPos; p < _len; p++)
+                        for (p = StPos; cp < _len; p++)
                         {
                             *(bp + p) = *(bp + cp);
                             cp++;
@@ -397,7 +398,7 @@ namespace TorveNix
         /// </summary>
         public int indexOf(string ascii, int cmpStartIdx, int cmpEndIdx)
         {
-            if (cmpEndIdx < 0) { cmpEndIdx = _len - 1; }
+            if (cmpEndIdx < 0) { cmpEndIdx = Length - 1; }
             if (cmpStartIdx < 0) { cmpStartIdx = 0; }
             int cmpLen = cmpEndIdx - cmpStartIdx + 1;
             if( cmpLen < 0) { return -1; }
@@ -419,7 +420,7 @@ namespace TorveNix
         }
         public int indexOf_igC(string ascii, int cmpStartIdx, int cmpEndIdx)
         {
-            if (cmpEndIdx < 0) { cmpEndIdx = _len - 1; }
+            if (cmpEndIdx < 0) { cmpEndIdx = Length - 1; }
             if (cmpStartIdx < 0) { cmpStartIdx = 0; }
             int cmpLen = cmpEndIdx - cmpStartIdx + 1;
             if (cmpLen < 0) { return -1; }
@@ -758,7 +759,7 @@ namespace TorveNix
             }
             try
             {
-                if( sPos >= len)
+                if( _sPos >= len)
                 {
                     _sPos -= len;
                     Array.Copy(bin, sPos, _bin , _sPos , len);
@@ -2209,7 +2210,7 @@ namespace TorveNix
                         writePoint = p;
                     }
                     int checkTeac = 0;
-                    for ( int x = 0; x < skip.Length;x++)
+                    for ( int x = 0; x < skip.Length && p + x < srcLen;x++)
                     {
                         if(src[p+x] == skip[x]) { checkTeac++; }
                     } 

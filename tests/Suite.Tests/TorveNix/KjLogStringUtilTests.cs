@@ -87,5 +87,20 @@ namespace Suite.Tests.TorveNix
             Assert.Equal("x &lt; y &quot; &amp;", ks.Xml_getElement_wConv("t", null));
             Assert.Equal("1", ks.Xml_getAttrValue("t", "a", 0));
         }
+
+        [Fact]
+        public void StreamedCopyDropsLineEndsAndKeepsATrailingCr()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var w = new KjLog(t.Dir + "\\b64.tmp", false);
+                Assert.True(w.writeBin_open(true));
+                byte[] src = { (byte)'Q', (byte)'U', 13, 10, (byte)'J', (byte)'D', 13 };
+                Assert.True(KjByte.copy_skipping(src, src.Length, new byte[] { 13, 10 }, w));
+                w.Close();
+                Assert.Equal(new byte[] { (byte)'Q', (byte)'U', (byte)'J', (byte)'D', 13 },
+                    System.IO.File.ReadAllBytes(System.IO.Path.Combine(t.Dir.Replace('\\', '/'), "b64.tmp")));
+            }
+        }
     }
 }
