@@ -509,7 +509,9 @@ namespace TorveNix
         _dSet.Tables[tbIdx].Rows[rowIdx][cName] = setThis ;
         _dSet.Tables[tbIdx].Rows[rowIdx].EndEdit();
         return true;
-      } catch{}
+      } catch{
+        try { _dSet.Tables[tbIdx].Rows[rowIdx].CancelEdit(); } catch{}
+      }
       return false;
     }
 
@@ -530,9 +532,11 @@ namespace TorveNix
         _dSet.Tables[tbIdx].Rows[rowIdx][cName] = rCont ; // set_contents
         _dSet.Tables[tbIdx].Rows[rowIdx].EndEdit();
         return rCont;
-      } catch{}
-      // On failure rCont may already hold the combined text even though the row was not updated.
-      // An empty result means the read failed.
+      } catch{
+        try { _dSet.Tables[tbIdx].Rows[rowIdx].CancelEdit(); } catch{}
+        rCont = "";
+      }
+      // On failure the pending edit is cancelled and an empty string is returned.
       return rCont;
     }
 
@@ -689,8 +693,8 @@ namespace TorveNix
         }
         DataRow row0 = getRow_byKey( tbIdx, key0 );
         DataRow row1 = getRow_byKey( tbIdx, key1 );
-        // Returns false only when a key is not found. Any exception still returns true, and a swap
-        // that fails partway can leave the two rows half exchanged.
+        // Returns false when a key is not found or an exception occurs. A swap that fails partway
+        // can leave the two rows half exchanged.
         if( row0 == null || row1 == null ){ return false; }
         // Column indexes line up because both rows belong to the same table.
         int rMax = row0.ItemArray.Length ;
@@ -700,7 +704,7 @@ namespace TorveNix
           row0[cIdx] = row1[cIdx];
           row1[cIdx] = work;
         }
-      } catch{}
+      } catch{ return false; }
       return true;
     }
 
@@ -1290,8 +1294,8 @@ namespace TorveNix
         oLog.writeXml_eTag( _dSet.DataSetName );
         oLog.Close();
       } catch( Exception ex ) { // writeXML fail write log
-        // The partly written file is closed and then overwritten. The failed export leaves an XML
-        // file that holds only the exception text as a comment and an empty root element.
+        // The partly written file is closed and then overwritten. With a DataSet assigned, the failed
+        // export leaves an XML file that holds only the exception text as a comment and an empty root element.
         if( oLog != null ){ oLog.Close(); } // !!
         // On exception while exception
         KjString xp = new KjString( ex.ToString() );
@@ -1299,13 +1303,14 @@ namespace TorveNix
         xp.splitBy_CRLFcode( ref spl );
         // The exception text is joined with tabs so it fits on one line of the XML comment.
         wLine = spl.get_connectedValue( "\t" ); // edit line seperator.
+        if( _dSet == null ){ return false; }
         TextEnc.getEncoding( ref encType ); // CALL
         oLog = new KjLog( fname, true ); // true == overWriteEnable
         oLog.writeText_open( encType, true, "\r\n", false );
-        // The comment is written before the XML declaration, which puts the declaration off the
-        // first line of the file.
-        oLog.writeText_one( "<!-- XML writing exception: " +wLine +" -->" );
+        // The comment is written after the XML declaration, which stays on the first line of the
+        // file.
         oLog.writeText_XmlHeader();
+        oLog.writeText_one( "<!-- XML writing exception: " +wLine +" -->" );
         oLog.writeXml_sTag( _dSet.DataSetName, null );
         oLog.writeXml_eTag( _dSet.DataSetName );
         oLog.Close();
@@ -1457,9 +1462,9 @@ namespace TorveNix
           dView.Sort = cName +" ASC"; // Specify ASC for search and sort by ascending order.
         }
         wLog( INTNAME +" Sorted by dView.Sort=\"" +dView.Sort +"\"" );
-        // rMax counts every row in the table, but the DataView lists only rows its default filter
-        // shows. Deleted rows are left out of the view, so the two counts can differ.
-        int rMax = get_rowCount( _dSet, tbIdx );
+        // rMax counts only the rows the DataView lists under its default filter. Deleted rows are
+        // left out of the view and are not copied.
+        int rMax = dView.Count;
         for( rIdx=0; rIdx<rMax; rIdx ++ ) {
           wRow = dView[rIdx].Row;
           wTable.ImportRow( wRow );
@@ -1529,16 +1534,16 @@ namespace TorveNix
       int rIdx;
       min = -1;
       max = -1;
+      bool found = false;
       int rMax = get_rowCount( _dSet, tbIdx );  // ja: Row 数取得
       if( rMax < 0 ){ return -1; } // DataSet needs init.
       for( rIdx=0; rIdx<rMax; rIdx ++ )
       {
         try {
-          // Cells that are not Int32 are skipped. If row 0 is skipped, min and max stay -1 and
-          // later rows are compared against -1. For example, values 5 and 9 after a skipped first
-          // row give min=-1, max=9.
+          // Cells that are not Int32 are skipped. The first readable cell sets min and max, and
+          // later rows are compared against it. If no cell is readable, min and max stay -1.
           int num = (int)_dSet.Tables[tbIdx].Rows[rIdx][cName];
-          if( rIdx == 0 ) { min = num; max = num; }
+          if( ! found ) { min = num; max = num; found = true; }
           else {
             if( num < min ){ min = num ; }
             if( num > max ){ max = num; }
