@@ -986,7 +986,7 @@ namespace TorveNix {
 			}
 			if( error == false) {
 				try{
-					Marshal.FreeHGlobal( ip );
+					FreeHGlobal( ip );
 				}catch{;}
 				return IntPtr.Zero;
 			}
