@@ -99,7 +99,7 @@ public class KjLog{
     // The budget drops by 20 ms per try. A waitMsec of 0 or less skips the loop, so rslt stays
     // false and null is returned.
     for(;waitMsec>0; waitMsec -= 20){
-      if(mtx.WaitOne() ){
+      if(mtx.WaitOne(0, false) ){
         rslt=true;
         break;
       }
@@ -137,7 +137,7 @@ public class KjLog{
     // Same 20 ms step budget as UseMutex. An exception from WaitOne ends the wait at once as a
     // failure.
     for(;waitMsec>0; waitMsec -= 20){
-      try{  rslt=_MUTEX.WaitOne();  }
+      try{  rslt=_MUTEX.WaitOne(0, false);  }
       catch(Exception ex){
         w_mutexLog(-1, "[SetMutex] WaitOne() Excep! "+ex.ToString() );
         rslt=false;
@@ -368,8 +368,8 @@ public class KjLog{
     KjString ks=new KjString(_fullName);
     string bufF="";
     string bufL="";
-    // Splits at the last backslash into folder and name. A name with no folder gives "\\"+name,
-    // which is a path from the drive root.
+    // Splits at the last backslash into folder and name. A name with no folder is copied into the
+    // current directory.
     if(ks.LastDivide("\\", null)){
       bufF=ks.DivFormer;
       bufL=ks.DivLatter;
@@ -377,7 +377,7 @@ public class KjLog{
       if(bufF==null){ bufF=""; }
     }
     else{
-      bufF="";
+      bufF=".";
       bufL=ks.String;
     }
     string iBuff="";
@@ -1318,7 +1318,7 @@ log.Close();
 	if(*ePos1==0x0d){
 	  if((ulong)(ePos1+1)<=(ulong)endP){
 	    if(*(ePos1+1)==0x0a){
-	      if((ulong)(ePos1+2)<=(ulong)endP){  adr=2;  }
+	      adr=2;
 	    }
 	    else
 	      {  adr=1;  }
@@ -1326,11 +1326,12 @@ log.Close();
 	}
 	else if((ulong)(ePos1+1)<=(ulong)endP){
 	  if(*(ePos1+1)==0x0d){
-	    if((ulong)(ePos1+2)<=(ulong)endP){  adr=2;  }
+	    adr=2;
 	  }
 	  else
 	    {  adr=1;  }
 	}
+	else{  adr=1;  }
       }
       if(adr>0){
         nextIndex=offset+numValid+adr;
@@ -1358,7 +1359,7 @@ log.Close();
     int readBuffSz=-1;
     try{
       long fullFileSize=KjFile.Size(_fullName);
-      fstr=new FileStream( _fullName, FileMode.Open );
+      fstr=new FileStream( _fullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite );
       System.Runtime.InteropServices.HandleRef hr=
 	new System.Runtime.InteropServices.HandleRef(fstr, fstr.Handle);
       data=new byte[fullFileSize];

@@ -1331,9 +1331,9 @@ namespace KjTcpIp
 			KjFile.Rename(reFwdFile, reFwdFile +".bak", true);
 			KjFile.Rename(deletedFile, deletedFile +".bak", true);
 			KjFile.Rename(yondaFile, yondaFile +".bak", true);
-			mutxReFwd.ReleaseMutex();
-			mutxDeleted.ReleaseMutex();
-			mutxYonda.ReleaseMutex();
+			KjLog.FreeMutex(mutxReFwd);
+			KjLog.FreeMutex(mutxDeleted);
+			KjLog.FreeMutex(mutxYonda);
 			log(message +" End LocalList deleted \""+ mailBox +"\"");
 		}
 		/// <summary>
