@@ -15,6 +15,7 @@ namespace TorveNix {
         string _autoSave;
         string _autoSaveDivkey;
         bool _rslt = true;
+        object _syncRoot;
 
         public LongUtil L { get { return _lu0; } }
         public StringUtil S { get { return _su0; } }
@@ -213,7 +214,7 @@ namespace TorveNix {
         /// must be called while holding it.
         /// </summary>
         public object SyncRoot {
-            get { return _su0.SyncRoot; }
+            get { return _syncRoot ?? (_syncRoot = _su0.SyncRoot); }
         }
 
         public int put_wM(long lv, string str) {
@@ -386,8 +387,8 @@ namespace TorveNix {
                 su.putNS(deli, ts);
             } //while
 
-            // The lists are swapped after the loop, so SyncRoot now returns the new string list's
-            // lock; callers locking on the old object are no longer serialised with later ones.
+            // The lists are swapped after the loop; SyncRoot keeps returning the lock object it
+            // first handed out, so all callers stay serialised.
             _lu0 = lu;
             _su0 = su;
 
@@ -540,6 +541,9 @@ namespace TorveNix {
                 if (_su0.getString(tIdx, out str) == false) {
                     return false;
                 }
+                if (deleteYes) {
+                    _su0.delete(tIdx);
+                }
             }
             return true;
         }
@@ -556,6 +560,9 @@ namespace TorveNix {
             if (_su0.getString(tIdx, out str) == false) {
                 return false;
             }
+            if (deleteYes) {
+                _su0.delete(tIdx);
+            }
             return true;
         }
 
@@ -568,18 +575,24 @@ namespace TorveNix {
             if (_su0.getString(idx, out str) == false) {
                 return false;
             }
+            if (deleteYes) {
+                _su0.delete(idx);
+            }
             return true;
         }
 
         /// <summary>
         /// Takes the last string first, then reads the number at the same index; with deleteYes
-        /// only the string is removed here.
+        /// both the string and the number are removed.
         /// </summary>
         public bool getTail_nM(out int idx, out long lv, out string str, bool deleteYes) {
             lv = -1;
             str = null;
             idx = -1;
             if ((_su0.getTail(deleteYes, ref str, ref idx) == true) && (_lu0.getValue(idx, ref lv) == true)) {
+                if (deleteYes) {
+                    _lu0.delete(idx, true);
+                }
                 return true;
             }
             return false;
