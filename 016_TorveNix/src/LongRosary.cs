@@ -82,7 +82,7 @@ namespace TorveNix {
                 return oldValue;
             }
             //配列をのばす
-            int new_length = index;
+            int new_length = index + 1;
             new_length <<= 1;
             if (this._logF) {
                 log("[setV] index=" + index + " _length=" + this._length + " ; Extends area.  new_length=", new_length);
