@@ -31,6 +31,7 @@ namespace TorveNix
             if (_str == null) { return; }
 
             lock (_locker) {
+                if (_str == null) { return; }
                 _str = _str.Replace(old_str, new_str);
             }
         } //Replace()
@@ -142,7 +143,7 @@ namespace TorveNix
                 return false;
             }
             lock (_locker) {
-                if (this._str.StartsWith(comp, StringComparison.Ordinal)) {
+                if (this._str != null && this._str.StartsWith(comp, StringComparison.Ordinal)) {
                     kjs = new KjString(this._str);
                 }
             }
@@ -155,7 +156,7 @@ namespace TorveNix
                 return false;
             }
             lock (_locker) {
-                if (this._str.StartsWith(comp, StringComparison.Ordinal)) {
+                if (this._str != null && this._str.StartsWith(comp, StringComparison.Ordinal)) {
                     ans = true;
                 }
             }
