@@ -474,11 +474,10 @@ public class SSSutil {
 		return idx;
 	}
 	/// <summary>
-	/// The wM overload passes false and the nM overload passes true, so the locking is the reverse
-	/// of what the names suggest.
+	/// Both overloads pass true, so each of them takes the lock.
 	/// </summary>
 	public int get_byV1_wM(string v1_str, out string[] vals){
-		return _get_byV1(v1_str, out vals, false);
+		return _get_byV1(v1_str, out vals, true);
 	}
 	public int get_byV1_nM(string v1_str, out string[] vals){
 		return _get_byV1(v1_str, out vals, true);
@@ -756,13 +755,14 @@ public class SSSutil {
 		for(;n<ln; n++){
 			int idx = -1;
 			vs = TmpSSS.getTop_nM(true, ref idx);
-			// Stops early if a row is incomplete in some column, leaving later slots of str0 null,
-			// which the Columns.Add loop then receives.
+			// Stops early if a row is incomplete in some column; only the rows read before that
+			// are exported.
 			if(idx == -1 || vs == null) break;
 			str0[n] = vs[0];
 			str1[n] = vs[1];
 			str2[n] = vs[2];
 		}
+		ln = n;
 		n = 0;
 		for(;n<ln; n++){
 			log("[get_DataSet] Add Columns \"" + str0[n] + "\" ");
@@ -779,15 +779,16 @@ public class SSSutil {
 	}
 	/// <summary>
 	/// Any exception, including from the data set build, is logged and reported as false; the
-	/// stream is not closed on that path.
+	/// stream is closed on that path as well.
 	/// </summary>
 	public bool	writeXml(string fname, bool convYes, string encType, string obj_name){
 		bool	bl = false;
 		if(convYes == true) fname = KjLog.convert_Keywords(fname);
+		System.IO.FileStream 	st = null;
 		try{
 			DataSet	ds = get_DataSet(obj_name);
 			KjFile.Delete(fname);
-			System.IO.FileStream 	st = new System.IO.FileStream(fname, System.IO.FileMode.Create);
+			st = new System.IO.FileStream(fname, System.IO.FileMode.Create);
 			System.Text.Encoding	enc = TextEnc.getEncoding(ref encType);
 			System.Xml.XmlTextWriter w = new System.Xml.XmlTextWriter(st, enc);
 			w.Formatting = Formatting.Indented;
@@ -801,6 +802,8 @@ public class SSSutil {
 			bl = true;
 		}catch(Exception e0){
 			eLog("[writeXml] Error. ", e0);
+		}finally{
+			if(st != null) st.Close();
 		}
 		return bl;
 	}
