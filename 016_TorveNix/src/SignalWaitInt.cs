@@ -26,6 +26,7 @@ namespace TorveNix
                 {
                     if ( _lockedNow == false )
                     {
+                        _lockedNow = true;
                         _value = v;
                         return true;
                     }
@@ -47,12 +48,15 @@ namespace TorveNix
                 
                 lock (_locker)
                 {
+                    if (!b) b = are.WaitOne(0);
                     // Removes the entry whether it was signalled or timed out, so a timed-out
                     // caller leaves nothing in the queue.
                     _order.delete(o);
                     // With force, the caller's value is written even when the wait timed out.
                     if ( force ) _value = v;
                 }
+
+                are.Close();
 
                 if (force) return true;
                 
