@@ -275,9 +275,9 @@ namespace TorveNix
                             paramNum = 8;
                         }
                     }
-                    for (i = 0; i < paramNum; i++)
+                    for (i = 0; i < 8; i++)
                     {
-                        _prm[index, i] = obj[i];
+                        _prm[index, i] = (i < paramNum) ? obj[i] : null;
                     }
 
                     //	管理用情報
