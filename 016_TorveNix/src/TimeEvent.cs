@@ -526,7 +526,7 @@ public class TimeEvent{
 
 
 		// At least three ':' fields are required, even for wildcard forms.
-		string[]	split_str = hhmmss.Split( new char[]{':'}, 5 );
+		string[]	split_str = ks2.String.Split( new char[]{':'}, 5 );
 		if( split_str == null || split_str.Length < 3 ){
 			eLog( head_str + " HH:MM:SS format error. \"" + hhmmss + "\"" );
 			return(-1);
@@ -901,8 +901,8 @@ public class TimeEvent{
 	/// <summary>
 	/// The next run is the previous run plus the interval. If that is still not after now,
 	/// IncrementalAdjust steps on whole intervals to keep the phase (e.g. 10:00 with 600 s at 10:25
-	/// gives 10:30); otherwise it is now plus the interval. An interval below 1 is treated as 1
-	/// second.
+	/// gives 10:30); otherwise it is now plus the interval. A cleared (0) tick counts from now. An
+	/// interval below 1 is treated as 1 second.
 	/// </summary>
 	private long update_nextTick_noSync( int index )
 	{
@@ -923,7 +923,7 @@ public class TimeEvent{
 		long	plusTicks	= KjTime.convSecToTicks( plus_sec );
 
 		// sum of every plusTIcks.
-		long	asignTicks	= speci_ptime + plusTicks;
+		long	asignTicks	= ( speci_ptime < 1 ? curTicks : speci_ptime ) + plusTicks;
 
 		if( asignTicks <= curTicks ){
 			if( IncrementalAdjust ){

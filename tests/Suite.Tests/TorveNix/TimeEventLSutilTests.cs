@@ -1,3 +1,6 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using TorveNix;
 using Xunit;
 
@@ -28,11 +31,35 @@ namespace Suite.Tests.TorveNix
                 Assert.Equal(30, te.getInterval("acc2"));
                 Assert.Equal("acc2", te.getMaturedEvent_sync(true).getTop(true));
                 Assert.True(te.changeInterval_sync("acc1", -1));
-                // acc2 may be due again too: its next tick, stepped from the cleared 0, falls on 30 s marks
+                // acc2's cleared tick was re-armed from now, 30 s ahead
                 Assert.True(te.getMaturedEvent_sync(false).Contains("acc1"));
 
                 Assert.Equal(2, te.delEventAll_sync("acc"));
                 Assert.Equal(-1, te.getInterval("acc1"));
+            }
+        }
+
+        [Fact]
+        public void TimedRulesArmAtTheirSecondAndClearedTicksFromNow()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                while (DateTime.Now.Second >= 55) Thread.Sleep(500);
+                string at = DateTime.Now.AddSeconds(3).ToString("HH:mm:ss");
+                string f = t.Write("events.txt", "UTF-8", "//POP3 accounts", "acc1," + at + "(+3600sec)", "fast,NOW(+1sec)", "//---");
+                var te = new TimeEvent(true);
+                Assert.True(te.registEvent_sync(f, "POP3", null, true) >= 0);
+                Assert.Equal(3600, te.getInterval("acc1"));
+                Assert.False(te.getMaturedEvent_sync(false).Contains("acc1"));
+
+                // a cleared tick of a 1 s event is re-armed at once, not stepped up from tick 0
+                Assert.True(te.changeInterval_sync("fast", -1));
+                var run = Task.Run(() => te.getMaturedEvent_sync(true));
+                Assert.True(run.Wait(10000));
+                Assert.True(run.Result.Contains("fast"));
+
+                Thread.Sleep(4000);
+                Assert.True(te.getMaturedEvent_sync(false).Contains("acc1"));
             }
         }
 
