@@ -84,8 +84,7 @@ namespace TorveNix
             return true;
         }
         /// <summary>
-        /// True when either stored endpoint falls in [u0,u1]; a stored range that fully covers
-        /// [u0,u1] (stored 0..100, query 10..20) returns false.
+        /// True when either stored endpoint falls in [u0,u1], or the stored range covers [u0,u1].
         /// </summary>
         protected bool dlg_isRelatingRange(
                                                    object u0, object u1
@@ -96,6 +95,7 @@ namespace TorveNix
             int B = (int)objx[lIdx, 1];
             if (A >= (int)u0 && A <= (int)u1) { return true; }
             if (B >= (int)u0 && B <= (int)u1) { return true; }
+            if (A <= (int)u0 && B >= (int)u1) { return true; }
             return false;
         }
         /// <summary>

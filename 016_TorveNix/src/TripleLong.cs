@@ -67,6 +67,7 @@ namespace TorveNix
 			long a1 = (long)objx[lIdx, 1];
 			if (a0 >= (long)u0 && a0 <= (long)u1) { return true; }
 			if (a1 >= (long)u0 && a1 <= (long)u1) { return true; }
+			if (a0 <= (long)u0 && a1 >= (long)u1) { return true; }
 			return false;
 		}//////////////////////////////
 		protected bool dlg_isIncludes(uint regFlag, object[,] objx, ref int lIdx, params object[] keys) //: isIncludes_DLG
