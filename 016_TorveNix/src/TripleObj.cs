@@ -270,8 +270,12 @@ namespace TorveNix
 				return false;
 			}
 			mLock();
-			_put( objs , idx );
-			mUnlock();
+			try{
+				_put( objs , idx );
+			}
+			finally{
+				mUnlock();
+			}
 			return true;
 		}
 		public bool putNS_nM( int idx , object[] objs )
@@ -294,8 +298,12 @@ namespace TorveNix
 		{
 			mLock();
 			int i;
-			i = put_nM( objs );
-			mUnlock();
+			try{
+				i = put_nM( objs );
+			}
+			finally{
+				mUnlock();
+			}
 			return i;
 		}
 		
@@ -361,8 +369,8 @@ namespace TorveNix
 			return i;
 		}
 		/// <summary>
-		/// Marks the slot, copies exactly _columnCount values (obj must have at least that many, or
-		/// indexing throws), and counts the row on the base page.
+		/// Copies exactly _columnCount values (obj must have at least that many, or indexing
+		/// throws), then marks the slot and counts the row on the base page.
 		/// </summary>
 		private int _put_inThisPage( int localIndex , int totalIndex , object[] obj )
 		{
@@ -370,13 +378,12 @@ namespace TorveNix
 			uint flag = 0x01;
 			flag <<= localIndex;
 
-			_regFlag |= flag;
-
 			// クラスに代入
 			for( i=0 ; i<_columnCount ; i++ ){
 				_obj[ localIndex , i ] = obj[i];
 			}
 			_numb[ localIndex ] = totalIndex;
+			_regFlag |= flag;
 			_base._length ++;
 			return _numb[ localIndex ];
 		}
@@ -666,8 +673,12 @@ namespace TorveNix
 		{
 			mLock();
 			object[] o;
-			o = getObj_byAB_nM( A , B , ref tIdx );
-			mUnlock();
+			try{
+				o = getObj_byAB_nM( A , B , ref tIdx );
+			}
+			finally{
+				mUnlock();
+			}
 			return o;
 		}
 		/// <summary>
@@ -1350,8 +1361,12 @@ namespace TorveNix
 		public void deleteALL_ifMatch_wM( object A , object B )
 		{
 			mLock();
-			deleteALL_ifMatch_nM( A , B );
-			mUnlock();
+			try{
+				deleteALL_ifMatch_nM( A , B );
+			}
+			finally{
+				mUnlock();
+			}
 		}
 		public void deleteALL_ifMatch_nM( object A , object B )
 		{
@@ -1557,8 +1572,12 @@ namespace TorveNix
 			mLock();
 			int[] prev = null;
 			int tIdx;
-			tIdx = getIndex_byAB_nM( A , B , ref prev );
-			mUnlock();
+			try{
+				tIdx = getIndex_byAB_nM( A , B , ref prev );
+			}
+			finally{
+				mUnlock();
+			}
 			return tIdx;
 		}
 		public int getIndex_byAB_nM( object A , object B )
@@ -1822,8 +1841,12 @@ namespace TorveNix
 		{
 			mLock();
 			bool result = false;
-			result = replaceOne_nM( numb , column , objX );
-			mUnlock();
+			try{
+				result = replaceOne_nM( numb , column , objX );
+			}
+			finally{
+				mUnlock();
+			}
 			return result;
 		}
 		public bool replaceOne_nM( int numb , int column , object objX )
