@@ -158,7 +158,7 @@ namespace TorveNix
             }
             if (objx[lIdx, 0] == null) return false;
 
-            if (string.Compare((string)A, (string)objx[lIdx, 0]) == 0)
+            if (string.Compare((string)A, (string)objx[lIdx, 0], StringComparison.Ordinal) == 0)
             {
                 return true;
             }
