@@ -67,10 +67,11 @@ namespace TorveNix
 			//u0-u1の範囲に該当する可能性があるか。true or false
 			uint a0 = (uint)objx[lIdx, 0];
 			uint a1 = (uint)objx[lIdx, 1];
-			// Only tests whether a stored endpoint falls inside u0..u1, so a stored row that
-			// strictly contains u0..u1 is not reported.
+			// Tests whether a stored endpoint falls inside u0..u1, or the stored row contains
+			// u0..u1.
 			if (a0 >= (uint)u0 && a0 <= (uint)u1) { return true; }
 			if (a1 >= (uint)u0 && a1 <= (uint)u1) { return true; }
+			if (a0 <= (uint)u0 && a1 >= (uint)u1) { return true; }
 			return false;
 		}//////////////////////////////
 		protected bool dlg_isIncludes(uint regFlag, object[,] objx, ref int lIdx, params object[] keys) //: isIncludes_DLG
@@ -411,12 +412,16 @@ namespace TorveNix
 			try
 			{
 				uint v0 = Convert.ToUInt32(toks[0] , 10);
+				if (v0 > 255) { throw new OverflowException(); }
 				v0 <<= 24;
 				uint v1 = Convert.ToUInt32(toks[1] , 10);
+				if (v1 > 255) { throw new OverflowException(); }
 				v1 <<= 16;
 				uint v2 = Convert.ToUInt32(toks[2] , 10);
+				if (v2 > 255) { throw new OverflowException(); }
 				v2 <<= 8;
 				uint v3 = Convert.ToUInt32(toks[3] , 10);
+				if (v3 > 255) { throw new OverflowException(); }
 				ui = v0 | v1 | v2 | v3;
 			}
 			catch
