@@ -450,10 +450,9 @@ namespace TorveNix
             }
             if (_prev == null)
             {
-                // numb has already been advanced past this page's entries, so this sum counts this
-                // page's entries twice. For example, 3 entries from numb 0 on a single page give 3
-                // + 0 + 3 = 6, not 3.
-                _regSeqNumber = retrec + ret + numb;
+                // numb has already been advanced past this page's entries, so only the following
+                // pages' entries are added to it.
+                _regSeqNumber = retrec + numb;
             }
             return retrec + ret;
         }
@@ -1164,6 +1163,7 @@ namespace TorveNix
             Uint32Util dupobj = new Uint32Util(null, 0, _def_value);
 
             copyInto(ref dupobj, false);
+            dupobj._regSeqNumber = _regSeqNumber;
             return dupobj;
         }
 
@@ -1172,6 +1172,7 @@ namespace TorveNix
             Uint32Util dupobj = new Uint32Util(null, 0, _def_value);
 
             copyInto(ref dupobj, true);
+            dupobj._regSeqNumber = _regSeqNumber;
             return dupobj;
         }
 
@@ -1226,12 +1227,12 @@ namespace TorveNix
             Uint32Util du = duplicate_nM();
 
             // It works on a copy, because getTop with delete empties that copy one entry at a
-            // time. The -1 end marker relies on the copy's null index not matching any real index.
+            // time. The end marker is this list's null index, which matches no real index.
             while (true)
             {
                 uint v = get_def_value();
-                int i = du.getTop(ref v, true, -1);
-                if (i == -1)    // Finished, when it returns -1.
+                int i = du.getTop(ref v, true, _null_index);
+                if (i == _null_index)    // Finished, when it returns the null index.
                     return;
                 log.wLog("[Uint32Util DUMP][idx=" + i + "] " + v);
             }
