@@ -99,6 +99,7 @@ public partial class StringUtil
 	private int        __length      ;
 	private StringUtil _tail         ;
 	private object     _syncRoot     ;
+	[ThreadStatic] private static StringUtil _cfgInsKeys ;
 	/// <summary>
 	/// Line count for the whole chain, held only by the root; every insert and delete on any page
 	/// updates _base.__length.
@@ -1127,9 +1128,9 @@ public partial class StringUtil
 
 		// 判定 1ページ目なら
 		if (_prev==null) {
-			// The next sequence number is set past the lines counted. The sum here adds the count
-			// to a numb already advanced past them, so it lands beyond the last number given out.
-			_regSeqNumber = rt+j+numb ;
+			// numb has already been advanced past this page's lines, so only the following pages'
+			// count is added to it.
+			_regSeqNumber = rt+numb ;
 		}
 
 		return rt+j ;
@@ -1428,9 +1429,9 @@ public partial class StringUtil
 
 		// 引数文字列の部分列ですか
 		for( i=0 ; i<_membNum ; i++,fl <<= 1 ) { // 2^i , i++
-			if ((_regFlag & fl) != 0) {
+			if ((_regFlag & fl) != 0 && _members[i] != null) {
 				if (mode == 's') {
-					// A null stored line would throw here.
+					// A null stored line is skipped.
 					if (full_str.StartsWith(_members[i],sc)) {
 						return _numb[ i ] ;
 					}
@@ -2193,6 +2194,11 @@ public partial class StringUtil
 		}
 		int rt = def ;
 		KjString.convToInteger32( str, ref rt ) ;
+		int chk = ~def ;
+		KjString.convToInteger32( str, ref chk ) ;
+		if (rt == chk && rt == def && deleteYes) {
+			getTop( true ) ;
+		}
 		
 		// 変換されたか
 		if (rt != def) {
@@ -2208,6 +2214,9 @@ public partial class StringUtil
 			return def ;
 		}
 		long rt = KjString.convToLong( str, def ) ;
+		if (rt == def && deleteYes && KjString.convToLong( str, ~def ) == def) {
+			getTop( true ) ;
+		}
 		
 		// 変換されたか
 		if (rt != def) {
@@ -2471,6 +2480,7 @@ public partial class StringUtil
 						if (count >= tIdxs.Length) {
 							return ;
 						}
+						break ;
 					}
 				}
 			}
@@ -3421,8 +3431,8 @@ public partial class StringUtil
 				}
 				break ;
 			}
-			// A null str gets here only when the null stop is off, and str.Length then throws.
-			if (str.Length < 1 && (mode & 2) == 2) {
+			// A null str gets here only when the null stop is off; it is then moved as it is.
+			if (str != null && str.Length < 1 && (mode & 2) == 2) {
 				if ((mode & 4) == 4) {
 					put( str ) ;
 					moved++ ;
@@ -3668,8 +3678,8 @@ public partial class StringUtil
 					break ;
 				}
 				if (inBlock) {
-					// An empty line throws here; the catch then returns null for the whole call.
-					if (line[0] == ' ' || line[0] == '\t') {
+					// An empty line ends the block.
+					if (line.Length > 0 && (line[0] == ' ' || line[0] == '\t')) {
 						rt.add( line ) ;
 						if (deleteYes) {
 							found.deleteByLocalIndex( lIdx, true ) ;
@@ -4096,7 +4106,7 @@ public partial class StringUtil
 		}
 		str = str.ToLower() ;
 		KjString kjs = getAsKjString( tIdx ) ;
-		if (kjs.NOZLS) {
+		if (kjs == null || kjs.NOZLS) {
 			return null ;
 		}
 		string dest = null ;
@@ -4374,6 +4384,7 @@ public partial class StringUtil
 			}
 			string dest ;
 			if (igC) {
+				tag = tag.ToLower() ;
 				dest = _members[i].ToLower() ;
 			} else {
 				dest = _members[i] ;
@@ -4515,6 +4526,14 @@ public partial class StringUtil
 		if (kjs.isIncluding( "<INS@" ) == false) {
 			return kjs.String ;
 		}
+		if (_cfgInsKeys == null) {
+			_cfgInsKeys = new StringUtil( null, 0 ) ;
+		}
+		if (_cfgInsKeys.Contains_igC( key )) {
+			return defv ;
+		}
+		_cfgInsKeys.put( key ) ;
+		try {
 		StringUtil parts = KjString.split_by_embracingString( kjs.String, "<INS@", ">" ) ;
 		int num = parts.Length ;
 		for( int i=0 ; i<num ; i++ ) {
@@ -4536,6 +4555,9 @@ public partial class StringUtil
 			parts.replaceOne( i, val ) ;
 		}
 		return parts.get_connectedValue( null ) ;
+		} finally {
+			_cfgInsKeys.deleteOne_igC( key ) ;
+		}
 	}
 	public StringUtil getConfigLines( string key, bool keyConvYes ) {
 		StringUtil rt = new StringUtil( null, 0 ) ;
@@ -4756,7 +4778,7 @@ public partial class StringUtil
 			idxNew = new int[1] ;
 			idxNew[0] = baseInt ;
 			changeIndexs( idxs, idxNew ) ;
-			_regSeqNumber = 1 ;
+			_regSeqNumber = baseInt + 1 ;
 			return idxNew.Length ;
 		}
 		idxNew = new int[idxs.Length] ;
@@ -4776,7 +4798,7 @@ public partial class StringUtil
 			}
 		} while (swapped) ;
 		changeIndexs( idxs, idxNew ) ;
-		_regSeqNumber = idxNew.Length ;
+		_regSeqNumber = baseInt + idxNew.Length ;
 		return idxNew.Length ;
 	}
 	// インデックス順に1件ずつ取得する．idxs が null なら最初から
