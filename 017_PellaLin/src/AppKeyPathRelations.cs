@@ -583,6 +583,7 @@ namespace PellaLin
                 String[] paths = key.GetValueNames();
                 if (paths == null || paths.Length < 1)
                 {
+                    key.Close();
                     return null;
                 }
                 //
