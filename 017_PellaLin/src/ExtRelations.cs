@@ -115,11 +115,15 @@ public class ExtRelations
 
 		  // 保存
 		  _appList.mLock();
-		  while(true)
+		  TripleObj p = _appList;
+		  TripleObj q = null;
+		  int n = -1;
+		  while(p != null)
 		  {
 			  object[] members = null;
-			  int index = _appList.getTop_nM(ref members, true);
-			  if(index == _appList.NullIndex) break;
+			  int index = p.fetchNext(ref n, ref members, ref q);
+			  if(index == p.NullIndex) break;
+			  p = q;
 
 			  bool hasArgs = false;
 				// "未設定" も保存する
@@ -565,7 +569,7 @@ chrome.exe : 5000
 		{
 	  		System.Diagnostics.Process[] pArray = null;
 			try{
-            pArray = System.Diagnostics.Process.GetProcessesByName(fInf[2]);
+            pArray = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(fInf[2]));
 			}catch{;}
 			// If a process with this name is already running, the start-up wait is dropped to 0.
 			if(pArray != null && pArray.Length > 0)

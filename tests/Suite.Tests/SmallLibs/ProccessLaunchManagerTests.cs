@@ -47,5 +47,25 @@ namespace Suite.Tests.SmallLibs
                 Assert.Null(pl.HstRel.get_webAppKey("http://example.org/", out args));
             }
         }
+
+        [Fact]
+        public void ASaveKeepsTheRelationsItWrites()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var pl = Open(t);
+                pl.ExtRel.changeApplicationInfo("txt", "/usr/bin/editor", "-n");
+                Assert.True(pl.ExtRel.save_appList());
+                string args;
+                Assert.Equal("/usr/bin/editor", pl.ExtRel.getApplicationPath("\\tmp\\A.TXT", null, out args));
+
+                // a later save writes them again
+                pl.ExtRel.changeApplicationInfo("doc", "/usr/bin/writer", "");
+                Assert.True(pl.ExtRel.save_appList());
+                pl = Open(t);
+                Assert.Equal("/usr/bin/editor", pl.ExtRel.getApplicationPath("\\tmp\\A.TXT", null, out args));
+                Assert.Equal("/usr/bin/writer", pl.ExtRel.getApplicationPath("\\tmp\\B.DOC", null, out args));
+            }
+        }
     }
 }
