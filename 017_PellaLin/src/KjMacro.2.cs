@@ -458,6 +458,10 @@ namespace PellaLin
             tmpKind = command_set_var(strWrite, out longWrite, out strWrite2, out binWrite2);
 
             //-書き込み-//
+            if( _fpwX == null || _fpwX[int64] == null ) {
+                uLogError(stage+" ? file is NOT opened");
+                return false;
+            }
             if( tmpKind == varKind.LONG ) {
                 if( ln )
                     _fpwX[int64].writeText_one(longWrite.ToString());
@@ -889,7 +893,7 @@ namespace PellaLin
 
                 //-暗号の復号化が失敗しても以下“処理は継続する”-//
                 //-作業ディレクトリ-//
-                string curDir = get_filenameFullpath(ts, true);
+                string curDir = get_filenameFullpath(ts, true) ?? "NG: No file";
                 if( curDir.StartsWith("NG:") ) { //Error messages follows "NG:".
                     uLogError(stage+curDir);
                     setValue_fromString(curDir, varHashkey1, varTyped1);

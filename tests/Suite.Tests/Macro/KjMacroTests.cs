@@ -158,5 +158,16 @@ namespace Suite.Tests.Macro
                 Assert.Equal(new[] { "goes on" }, r.Output);
             }
         }
+
+        [Fact]
+        public void WritingToAFileNeverOpenedIsLoggedAndTheRunGoesOn()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var r = MacroRun.Of(t, new[] { "writeln: id=3 w=\"x\"", "put: \"goes on\"" });
+                Assert.Equal(0, r.Code);
+                Assert.Equal(new[] { "goes on" }, r.Output);
+            }
+        }
     }
 }
