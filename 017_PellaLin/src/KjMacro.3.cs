@@ -454,6 +454,7 @@ namespace PellaLin
                 uLogError(funcNstep + 
                         " culc: R-value(" + RVAL.String + ") is '" +
                                                     kindv + "'");
+                return false;
             }
 
             try
@@ -1202,15 +1203,15 @@ namespace PellaLin
                         {
                             try { Directory.Delete(dest + ".backup", true); } catch { }
                         }
-                        try { Directory.Move(dest, dest + ".backup"); } catch  { } // UNC Exception or WideRang Exc
+                        Directory.Move(dest, dest + ".backup"); // UNC Exception or WideRang Exc
                     }
                 }
 
                 if (renameMode == true)
                 {
-                    // Move errors are swallowed, so rename mode reports true even if nothing
-                    // moved.
-                    try { Directory.Move(src, dest); } catch { }
+                    // Move errors reach the outer handler, so rename mode reports false when
+                    // nothing moved.
+                    Directory.Move(src, dest);
                 } 
                 else
                 {
