@@ -266,6 +266,9 @@ KjLog klog=new KjLog(src,false);
 bool isOpend=klog.readText_open(input);
 if(isOpend == false) {
 uLogError(F+" file couldnot read-open: "+src);
+if(plug_log != null) {
+plug_log.Close();
+}
 return false;
 }
 System.Text.RegularExpressions.Regex reg=null;
@@ -276,6 +279,10 @@ catch {
 }
 if(reg == null) {
 uLogError(F+" Bad RegularExpression: "+match);
+klog.Close();
+if(plug_log != null) {
+plug_log.Close();
+}
 return false;
 }
 while((input=klog.ReadLine()) != null) {
@@ -773,7 +780,7 @@ public bool set_prefixedValue(varKind prefix_kind,object prefix,ref long suffixC
 				return true;
 		}
 		else if(store_value_type == varType.intLocal) {
-				setLong_int(htab,(long)store_value);
+				setLong_intl(htab,(long)store_value);
 				suffixCounter=suffixCounter + 1;
 				return true;
 		}
