@@ -369,13 +369,14 @@ namespace PellaLin
                     // Line breaks in the exception text are replaced with markers so that each
                     // process stays on one line of the report.
                     u = ex.ToString().Replace("\r\n","[CrLf]");
-                    u = u.Replace("\n", "[Cr]");
-                    u = u.Replace("\r", "[Lf]");
+                    u = u.Replace("\n", "[Lf]");
+                    u = u.Replace("\r", "[Cr]");
                     if (c > 0) { sb.Append("\r\n"); }
                     sb.Append("NG: Id=" + pid + ", "+u);
                 }
                 // The count includes processes that failed (NG) as well as those that succeeded.
                 c++;
+                try { process.Dispose(); } catch { }
                 break;
             }
             //
@@ -405,12 +406,13 @@ namespace PellaLin
                     catch (Exception ex) {
                         eLog(fn, ex);
                         u = ex.ToString().Replace("\r\n", "[CrLf]");
-                        u = u.Replace("\n", "[Cr]");
-                        u = u.Replace("\r", "[Lf]");
+                        u = u.Replace("\n", "[Lf]");
+                        u = u.Replace("\r", "[Cr]");
                         if (c > 0) { sb.Append("\r\n"); }
                         sb.Append("NG: Id=" + id + ", " + u);
                     }
                     c++;
+                    try { p.Dispose(); } catch { }
                 }
                 break;
             }
@@ -1033,6 +1035,7 @@ namespace PellaLin
                     break;
                 }
 
+                try { regkey.Close(); } catch { }
                 this.set_strArray(tStr, "index", strList);
                 this.setValue_fromString(KjString.OK_PREFIX, hkey, t);
                 return true;
