@@ -199,7 +199,12 @@ namespace PellaLin
 				if (tg == 1) { rKey.DeleteValue(valName, false); }
 				else if (tg == 2) { rKey.DeleteSubKey(valName, false); }
 				else if (tg == 3) { rKey.DeleteSubKeyTree(valName); }
-			}catch{}
+			}catch(Exception e)
+			{
+				try { rKey.Close(); }catch{}
+				this.setValue_fromString(msg = "NG:" + whom + e.Message, objO, wantR); uLogError(msg);
+				return true;
+			}
 			try { rKey.Close(); }catch{}
 
 			this.setValue_fromString("OK:", objO, wantR);
@@ -261,11 +266,11 @@ namespace PellaLin
 			msg = this.getStrValue(tStr, "key.Regex");
 			Regex kregex = null;
 			Match kmatch = null;
-			if (KjString.notNOZLS(msg)) { try { kregex = new Regex(msg); }catch{} ;}
+			if (KjString.notNOZLS(msg)) { try { kregex = new Regex(msg); }catch(Exception e) { uLogError(whom + " key.Regex " + e.Message); return false; } ;}
 
 			msg = this.getStrValue(tStr, "value.Regex");
 			Regex vregex = null;
-			if (KjString.notNOZLS(msg)) { try { vregex = new Regex(msg); }catch{} ;}
+			if (KjString.notNOZLS(msg)) { try { vregex = new Regex(msg); }catch(Exception e) { uLogError(whom + " value.Regex " + e.Message); return false; } ;}
 
 			Hashtable tb = this.hashTable_getTable(objX, true); if (tb == null) return false;
 			Hashtable tQ = this.hashTable_getTable(objY, true); if (tQ == null) return false;
@@ -305,7 +310,7 @@ namespace PellaLin
 						if (evalFound)
 						{
 							object kkey=key;
-							if (prepend != null) { string str = key as string; str = prepend + str; kkey = str; }
+							if (prepend != null) { string str = this.toString_fromVarObj(key, null); if (str != null) kkey = prepend + str; }
 							try { tQ.Add(kkey, val); }catch{}
 						}
 					}
