@@ -137,6 +137,7 @@ namespace PellaLin
                         lin =f.ReadLine();
                         if(lin == null){
                             uLogError(_nm + " \"" + skipTo + "\" is NOT found");
+                            f.Close();
                             return false;
                         }
                         lin = lin.Trim((char[])(new char[] {' ','\t','\u3000'}));
@@ -737,6 +738,7 @@ namespace PellaLin
                 if(! endf){ break; }
                 _pos++;
             }
+            if(! endf){ return false; }
             // A non-zero level left at the end means some '{' was never closed.
             if(_nest != 0)
             {

@@ -22,11 +22,12 @@ namespace Suite.Tests.Misc
     {
         static StringUtil Run(TorveNixTestDir t, Form form, StringUtil input, params string[] body)
         {
-            string[] lines = new string[body.Length + 3];
-            lines[0] = ":Start {";
-            body.CopyTo(lines, 1);
-            lines[body.Length + 1] = " end:";
-            lines[body.Length + 2] = " }";
+            string[] lines = new string[body.Length + 4];
+            lines[0] = "UTF-8";
+            lines[1] = ":Start {";
+            body.CopyTo(lines, 2);
+            lines[body.Length + 2] = " end:";
+            lines[body.Length + 3] = " }";
             string mac = t.Write("test.macro", lines);
             var env = new ColorPack("Blue", null) { WorkDir = t.Dir, Reg = new registryFile(t.Dir + "\\reg.txt", null) };
             var ex = new KjMacroEx(input, mac, new StringUtil(null, 0), env, new KjTemporaryTable(),

@@ -292,7 +292,7 @@ namespace Suite.Tests.RenvoTix2
 			ana.writeCPKT(Path.Combine(d, "capsule.jpg"), ana.mkCPKT(ana.mkCapsule_type00("text/plain;name=\"inner.macro\"", Path.Combine(d, "inner.macro"))));
 			string out1 = Dir("capsule_out");
 			string mac = Path.Combine(d, "run.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " Ex:JpegCapsule: src=input[0] dir=input[1] o:result=str[1];", " put: value=str[1];", " end:", " }" });
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:JpegCapsule: src=input[0] dir=input[1] o:result=str[1];", " put: value=str[1];", " end:", " }" });
 
 			StringUtil param = new StringUtil();
 			param.add(Path.Combine(d, "capsule.jpg"));
@@ -337,7 +337,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Macro_select_form_is_waited_for()
 		{
 			string mac = Path.Combine(Dir("selectMacro"), "select.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
 				" Ex:SelectForm: prefix=str[5] count=1 waitSec=3 title=T o:waitId=str[1] o:result=str[2];",
 				" Ex:InputForm.Wait: waitId=str[1] o:result=str[3];", " put: value=str[3];", " end:", " }" });
 			Assert.StartsWith("CCL:", RunMacro(mac, new StringUtil()));
@@ -354,7 +354,7 @@ namespace Suite.Tests.RenvoTix2
 			string name = "up_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt";
 			File.WriteAllText(Path.Combine(d, name), "sent by a macro");
 			string mac = Path.Combine(d, "ftp.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " Ex:Ftp.Upload: server=input[0] user=input[1] passw=input[2] dir=input[3] file=input[4] o:result=str[1];", " put: value=str[1];", " end:", " }" });
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:Ftp.Upload: server=input[0] user=input[1] passw=input[2] dir=input[3] file=input[4] o:result=str[1];", " put: value=str[1];", " end:", " }" });
 			StringUtil param = new StringUtil();
 			foreach (string v in new[] { "127.0.0.1:11021", "ftptest", "ftppass", d, name }) param.add(v);
 			Assert.Contains("(Upload 1, Skipped 0, Error 0 files)", RunMacro(mac, param));

@@ -186,7 +186,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Macro_on_Form3_text_evaluates_it_as_script()
 		{
 			string mac = Path.Combine(Dir("f3macro"), "eval.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " Ex:JScriptEvaluate: src=input[0] o:result=str[1] o:out=str[2];", " put: value=str[2];", " end:", " }" });
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:JScriptEvaluate: src=input[0] o:result=str[1] o:out=str[2];", " put: value=str[2];", " end:", " }" });
 			Form3 f3 = _h.Ui(() => {
 				Form3 x = new Form3(_h.Form.Left + 10, _h.Form.Top + 10, _h.Form, true, false);
 				x.set_displayText("function Main() { return 6 * 7; }", "script", false);
@@ -205,7 +205,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Macro_bookmark_added_from_the_menu_runs_with_its_parameter()
 		{
 			string mac = Path.Combine(Dir("bookmark"), "bm.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " put: value=input[0];", " end:", " }" });
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " put: value=input[0];", " end:", " }" });
 			Menu("マクロ", "追加 (&Add the Bookmark) ...");
 			Answer(Open(x => x.Text.Contains("Add Macro")), "bm test", mac, "anonymous");
 			RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.Menu.MenuItems.Cast<MenuItem>().First(t => t.Text == "マクロ").MenuItems.Cast<MenuItem>().Any(i => i.Text == "bm test")), 30);
@@ -226,7 +226,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Download_macro_status_lists_the_run_and_cancel_ends_it()
 		{
 			string mac = Path.Combine(Dir("dlStatus"), "waiting.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " set: str[\"5.0.name\"] = \"one\";", " set: str[\"5.0.key\"] = \"k1\";", " set: str[\"5.0.value\"] = \"v1\";",
 				" Ex:SelectForm: prefix=str[5] count=1 waitSec=60 title=Waiting o:waitId=str[1] o:result=str[2];",
 				" Ex:InputForm.Wait: waitId=str[1] o:result=str[3];", " end:", " }" });
 			Menu("ツール", "マクロ実行");
@@ -370,7 +370,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Macro_collects_the_images_a_text_links_to()
 		{
 			string dir = Dir("collected"), mac = Path.Combine(Dir("collect"), "collect.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " Ex:CollectImageDialog: src=input[0] o:result=str[1];", " end:", " }" });
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:CollectImageDialog: src=input[0] o:result=str[1];", " end:", " }" });
 			byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
 			var asked = new System.Collections.Concurrent.ConcurrentQueue<string>();
 			TcpListener px = Proxy(new System.Collections.Generic.Dictionary<string, byte[]> { { "http://img.example.test/pic/a.png", png } }, asked);

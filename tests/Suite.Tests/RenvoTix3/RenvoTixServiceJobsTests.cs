@@ -240,7 +240,7 @@ namespace Suite.Tests.RenvoTix3
 		public void Custom_web_search_runs_its_entry_with_the_selected_words()
 		{
 			string mac = Path.Combine(_h.Home, "search.macro");
-			File.WriteAllLines(mac, new[] { ":Start {", " set: str[1] = \"http://127.0.0.1:" + _s.WebPort + "/search?q=\" input[0]",
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " set: str[1] = \"http://127.0.0.1:" + _s.WebPort + "/search?q=\" input[0]",
 				" Ex:Http-Get: url=str[1] o:text=str[2];", " end:", " }" });
 			lock (_h.Form.Config.SyncRoot) _h.Form.Config.add("RenvoTix.MovieSearch.URL: \"loopback☤" + mac + "\"");
 			ContextMenu("renvoword", 20);
