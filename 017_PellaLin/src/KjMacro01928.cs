@@ -199,9 +199,16 @@ namespace PellaLin {
 			if(mode == 1) {
 				// #Gosub
 				uLog(fname + " Gosub to _pos=" + tpos + ", LabelName=\"" + jabel.String + "\"");
-				// The result of pushLocalVars is not checked, so the jump to tpos happens even if
-				// the argument setup failed.
-				this.pushLocalVars(repvar.String, param);
+				// If the argument setup fails, the frame it pushed is removed and execution goes on
+				// at the following line.
+				int depth = _gosub.Count;
+				if(!this.pushLocalVars(repvar.String, param)) {
+					if(_gosub.Count > depth) {
+						_gosub.Pop();
+					}
+					this.uLogError(fname + " Gosub argument error! \"" + lin_src.String + "\"");
+					return _pos + 1;
+				}
 			} else {
 				// #jump
 				uLog(fname + " Jump to _pos=" + tpos + ", LabelName=\"" + jabel.String + "\"");
@@ -506,9 +513,8 @@ namespace PellaLin {
 						}
 						return true;
 					}
-					// When either side is empty, == gives true and != gives false, whatever the
-					// other side contains.
-					if(Lvbin.Length == 0 || Rvbin.Length == 0) {
+					// When both sides are empty, == gives true and != gives false.
+					if(Lvbin.Length == 0 && Rvbin.Length == 0) {
 						// サイズ 0 の配列同士, 長さ0の文字列同士、一個ずつのスペース同士 は
 						rslt = true;
 						return true;
@@ -527,7 +533,7 @@ namespace PellaLin {
 						}
 						return true;
 					}
-					if(Lvbin.Length == 0 || Rvbin.Length == 0) {
+					if(Lvbin.Length == 0 && Rvbin.Length == 0) {
 						// サイズ 0 の配列同士, 長さ0の文字列同士、一個ずつのスペース同士 は
 						rslt = false;   // 等しいとみなすので、falseを返す
 						return true;
@@ -594,13 +600,15 @@ namespace PellaLin {
 				int i = 0;
 				try {
 					// The unboxing cast only works for a long key. A string or binary subscript
-					// leaves i at 0, so input[0] is read instead.
+					// is an error and gives "".
 					long v = (long) key;
 					i = (int) v;
 					if(this._userDebug) {
 						uLog(fname + " Got 'idx' from 'key', idx=" + i);
 					}
 				} catch {
+					uLogError(fname + " input[] index is not a number, use ZLS");
+					return "";
 				}
 				// An index outside the bounds of _input throws here; nothing in this method
 				// catches that.

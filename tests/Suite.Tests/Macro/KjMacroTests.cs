@@ -36,6 +36,42 @@ namespace Suite.Tests.Macro
         }
 
         [Fact]
+        public void Base64TakesTheCodePageThenTheMode()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var r = MacroRun.Of(t, new[] {
+                    "set: str[\"s\"] = input[0]",
+                    "set: str[\"e\"] = str[\"s\"].toString(\"base64;UTF-8;encode\")",
+                    "set: str[\"d\"] = str[\"e\"].toString(\"base64;UTF-8;decode\")",
+                    "put: str[\"e\"] \",\" str[\"d\"]",
+                }, "héllo");
+                Assert.Equal(0, r.Code);
+                Assert.Equal(new[] { "aMOpbGxv,héllo" }, r.Output);
+            }
+        }
+
+        [Fact]
+        public void ABinaryValueEqualsAnEmptyStringOnlyWhenEmpty()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var r = MacroRun.Of(t, new[] {
+                    "set: bin[0] = input[0].toBinary(\"UTF-8\")",
+                    "if (bin[0] == \"\") {",
+                    "  put: \"equal\"",
+                    "}",
+                    "if (bin[0] != \"\") {",
+                    "  put: \"different\"",
+                    "}",
+                    "put: \"end\"",
+                }, "abc");
+                Assert.Equal(0, r.Code);
+                Assert.Equal(new[] { "different", "end" }, r.Output);
+            }
+        }
+
+        [Fact]
         public void ConditionsTakeTheirBranchOrTheElse()
         {
             using (var t = new TorveNixTestDir())
