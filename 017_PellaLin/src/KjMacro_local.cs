@@ -203,13 +203,13 @@ namespace PellaLin {
 								buk64.useLatter(';');
 								//partK.String="UTF8;encode" or "encode"
 								string cp64 = ""; string enc64 = "";
-								// With two fields, the text after the second ';' is taken as the
-								// code page and the text before it as the mode.
+								// With two fields, the text before the second ';' is taken as the
+								// code page and the text after it as the mode.
 								if (buk64.Divide(";", "")) {
 									//partK.DivFormer="UTF8"
 									//partK.DivLatter="encode"
-									cp64 = buk64.DivLatter;
-									enc64 = buk64.DivFormer.ToLower(
+									cp64 = buk64.DivFormer;
+									enc64 = buk64.DivLatter.ToLower(
 										System.Globalization.CultureInfo.InvariantCulture);
 								} else {
 									enc64 = buk64.String.ToLower(
@@ -943,8 +943,10 @@ namespace PellaLin {
 						} else if ((keyword)[0] == '*') {
 							bana *= kiwi;
 						} else if ((keyword)[0] == '/') {
+							if (kiwi == 0) return varKind.error;
 							bana /= kiwi;
 						} else if ((keyword)[0] == '%') {
+							if (kiwi == 0) return varKind.error;
 							bana %= kiwi;
 						} else if ((keyword)[0] == '|') {
 							bana |= kiwi;
@@ -1376,7 +1378,7 @@ namespace PellaLin {
 						strv = strv2;
 						return varKind.STR;
 					} else if (judge2 == varKind.BIN) {
-						if (binv2 == null) {
+						if (binv2 == null || binv2.Length < 1) {
 							return varKind.error;
 						}
 						// A single byte gets a zero high byte before it is read as a char.
