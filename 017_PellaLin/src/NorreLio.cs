@@ -392,13 +392,15 @@ namespace PellaLin
                     try
                     {
                         long hk;
-                        // The key of an input[...] target is a boxed long. If the cast fails, n
-                        // stays 0 and input line 0 is written.
+                        // The key of an input[...] target is a boxed long. If the cast fails,
+                        // nothing is written and the command returns false.
                         hk = (long)key1;
                         n = (int)hk;
                     }
                     catch
                     {
+                        uLogError(thisMn + " Bad input index, key=" + key1);
+                        return false;
                     }
                     this._input[n] = tgStr;
                 }
