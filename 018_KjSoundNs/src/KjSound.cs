@@ -525,9 +525,11 @@ namespace KjSoundNs
 			object[] prms = new object[2];
 			prms[0]       = fname;
 			prms[1]       = thi;
-			TorveNix.Threader ctl = new TorveNix.Threader(
-				new TorveNix.Threader.X(playWav_th), prms);
-			ctl.go();
+			System.Threading.Thread thd = new System.Threading.Thread(
+				delegate() { playWav_th(prms); });
+			thd.IsBackground = true;
+			_playWav_thd[thi] = thd;
+			thd.Start();
 			return true;
 		}
 		private void playWav_th(object[] prm)
@@ -701,8 +703,13 @@ namespace KjSoundNs
 				}
 				// Only 1 (mute) and 0 (unmute) act on the mute control; any other value leaves it
 				// unchanged.
-				if(set_muste == 1)_setMuteState(hmix,true);
-				else if(set_muste == 0)_setMuteState(hmix,false);
+				int mret = 0;
+				if(set_muste == 1) mret = _setMuteState(hmix,true);
+				else if(set_muste == 0) mret = _setMuteState(hmix,false);
+				if(mret != 0) {
+					try{ mixerClose(hmix); }catch{}
+					return "NG: _setMuteState() returned " + mret;
+				}
 			}catch(System.Exception ex){ 
 				try{ mixerClose(hmix); }catch{}
 				return "NG:" + ex.ToString();
