@@ -759,7 +759,7 @@ namespace KjTcpIp
             {
                 return (null) ;
             }
-            str = kjs.String ;
+            str = kjs.DivFormer ;
             temp = _isImage(ref str);
             if (temp != null)
             {
