@@ -133,6 +133,7 @@ namespace KjTcpIp {
           return false;
         }
         _thread.IsBackground = true;
+        _isTerminated = false;
         _thread.Start();
       }catch( Exception e ){ //Thread 作成失敗
         _errorMessage = e.Message;
@@ -140,7 +141,7 @@ namespace KjTcpIp {
         return false;
       }
       //---------------------------------------タイムアウトを待つ
-      for ( int i=0; i < _waitMsec+500; i++ ){
+      for ( int i=0; i < (_waitMsec+500)/50; i++ ){
         Thread.Sleep(50);
         if( isTerminated ) break;
       }
@@ -165,8 +166,8 @@ namespace KjTcpIp {
         if ( _log != null ){ isWriteLog = true; }
 
         if ( isWriteLog ){ log( funcName + KjString.str_Enter ); }
-        // Until this point _isTerminated stays true, so if ping() checks before the thread has run
-        // this far, it breaks out of its wait at once and returns true with no result.
+        // ping() already cleared _isTerminated before starting the thread, so it keeps waiting
+        // even if it checks before the thread has run this far.
         _isTerminated = false;
         int nBytes = 0;
 
