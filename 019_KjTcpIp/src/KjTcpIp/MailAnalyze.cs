@@ -1711,11 +1711,18 @@ namespace KjTcpIp
 					{
 						break;
 					}
+					if ( !Uri.IsHexDigit(exp1[i+1]) || !Uri.IsHexDigit(exp1[i+2]) )
+					{
+						ary1[ j ] = (byte)'%';
+						j++;
+						i += 1;
+						continue;
+					}
 					buf = new StringBuilder(128);
 					buf.Append(exp1[i+1]);
 					buf.Append(exp1[i+2]);
-					// A pair that is not hex makes Convert.ToInt32 throw FormatException, which is
-					// not caught here.
+					// A pair that is not hex was handled above, where the '%' is kept as a literal
+					// byte.
 					tmpi = Convert.ToInt32(buf.ToString() , 16);
 					ary1[ j ] = (byte)(tmpi & 0xff);
 					j++;
@@ -2364,8 +2371,9 @@ namespace KjTcpIp
 			{
 				m_multi = _multi[partIdx].duplicate();
 			}
-			// The parent header is copied and each of the block's lines is appended after it, so
-			// the nested message sees both sets. The looked-up parent value str is only logged.
+			// The parent header is copied and each of the block's lines is appended after it. The
+			// lookup of str also takes the parent line of the same field out (deleteYes), so the
+			// nested message sees the block's values; str is only logged.
 			while(true)
 			{
 				kjs = m_multi.getTop_asKjString( true , false) ;
@@ -3866,7 +3874,7 @@ namespace KjTcpIp
          escape_array_1[0]="，";
          // The escape table maps ',' to the full-width '，' in decoded text, so commas produced by
          // decoding do not split the list.
-         string dst_str = EncDec.decodeBase64Z(src_str , cmp_array_1 , escape_array_1 ) ;
+         string dst_str = EncDec.decodeBase64Z(kjs.String , cmp_array_1 , escape_array_1 ) ;
          StringUtil kjhtuf3 = new StringUtil();
          kjhtuf3.split_byString(dst_str, "," , false ,null);
          int n = kjhtuf3.Length;
@@ -3892,6 +3900,8 @@ namespace KjTcpIp
 					kika1.embracingReplacer_reverse(strary);
 					KjString kika2 = new KjString(ary[1]);
 					kika2.embracingReplacer_reverse(strary);
+					// A quoted name comes back undecoded from the placeholder, so it is decoded here.
+					kika2.String = EncDec.decodeBase64Z(kika2.String);
 					kika2.Trim("", new char[] { ' ', '\t', '\u3000' });
 					if(kika2.Divide("(") )
 					{
@@ -3922,6 +3932,7 @@ namespace KjTcpIp
 					kika1.embracingReplacer_reverse(strary);
 					KjString kika2 = new KjString(ary[1]);
 					kika2.embracingReplacer_reverse(strary);
+					kika2.String = EncDec.decodeBase64Z(kika2.String);
 					kika2.Trim("", new char[] { ' ', '\t', '\u3000' });
 					kika2.Trim_byPairRep('(',')',"");
 					kika2.Trim("", new char[] { ' ', '\t', '\u3000' });
@@ -4729,7 +4740,7 @@ namespace KjTcpIp
 		 , "video/flv", "flv", "", ""
 		 , "flv-application/octet-stream", "flv", "", ""
 		 , "video/mp4", "mp4", "", ""
-		 , "video/x-msvideo", "mp4", "", ""
+		 , "video/x-msvideo", "avi", "", ""
 		 , "video/x-m4v", "m4v", "mp4v", ""
 		 , "video/m4v", "m4v", "mp4v", ""
 		 , "video/quicktime", "qt", "mov", ""
