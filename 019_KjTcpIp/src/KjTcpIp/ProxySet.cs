@@ -248,10 +248,10 @@ public class ProxySet {
 			if( server==null ){ return false; }
 			var dstS = server.ToLower();
 			bool isContains = false;
-			// Unlike useProxyFor, this checks exact membership only, so leading-dot suffix entries
-			// in the list never exclude a host here.
+			// As in useProxyFor, exact entries and leading-dot suffix entries in the list both
+			// exclude a host here.
 			lock( _outOfList.SyncRoot ){
-				isContains = _outOfList.Contains( dstS );
+				isContains = _outOfList.Contains( dstS ) || !useProxyFor( dstS );
 			}
 			if( !isContains ){
 				if( secure ){
@@ -327,7 +327,7 @@ public class ProxySet {
 				// blank are not counted.
 				tk = tk.Trim( ' ','\t','　','<','>' );
 				if( tk.Length>=1 ){
-					_outOfList.put( tk );
+					_outOfList.put( tk.ToLower() );
 					rv++;
 				}
 			}
@@ -407,6 +407,7 @@ public class ProxySet {
 		
 		KjLog file1 = new KjLog( fname,true );
 		file1.writeText_open( "UTF-8",true,"\r\n",true );
+		try{
 
 		file1.writeText_one( "useProxy: " + _proxyEnable.ToString() );
 		file1.writeText_one( "header.requestLine.absoluteURI: " + AbsoluteURI );
@@ -433,7 +434,9 @@ public class ProxySet {
 				}
 			}
 		}
-		file1.Close();
+		}finally{
+			file1.Close();
+		}
 		return true;
 	}
 

@@ -164,6 +164,30 @@ namespace Suite.Tests.Net
 		}
 	}
 
+	/// <summary>The proxy choice of ProxySet: hosts on the exclusion list are reached directly.</summary>
+	public class ProxySetTests
+	{
+		[Fact]
+		public void Excluded_hosts_go_direct()
+		{
+			var list = new StringUtil(null, 0);
+			list.put(".example.com");
+			var px = new ProxySet(true, true, "proxy.test", 8080, "", -1, list);
+			string h; int p; bool sec;
+			Assert.True(px.getServer("http://www.example.com/a.html", out h, out p, out sec));
+			Assert.Equal("www.example.com", h);
+			Assert.Equal(80, p);
+			Assert.True(px.getServer("http://other.test/", out h, out p, out sec));
+			Assert.Equal("proxy.test", h);
+			Assert.Equal(8080, p);
+			var set = new StringUtil(null, 0);
+			set.put("Intra.Example.Org");
+			Assert.Equal(1, px.set_noProxyForList(set));
+			Assert.True(px.getServer("http://intra.example.org/", out h, out p, out sec));
+			Assert.Equal("intra.example.org", h);
+		}
+	}
+
 	/// <summary>POP3 and IMAP against the dovecot that .ci/run starts on 127.0.0.1:11110/11143.</summary>
 	[Collection("testuser mailbox")]
 	public class MailServerTests
