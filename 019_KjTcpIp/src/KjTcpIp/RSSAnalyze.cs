@@ -169,6 +169,7 @@ namespace KjTcpIp
             if (!retv)
             {
                 eLog("[readXmlFile_atom] Error. Not go forword.", null);
+                return false;
             }
 
             try
@@ -254,8 +255,8 @@ namespace KjTcpIp
             int startP = 0;
             while ((p1 = kb.indexOf("<image", startP)) >= 0)
             {
-                p2 = kb.indexOf("/>", startP); if (p2 < 0) p2 = int.MaxValue;
-                p3 = kb.indexOf("</image>", startP); if (p3 < 0) p3 = int.MaxValue;
+                p2 = kb.indexOf("/>", p1); if (p2 < 0) p2 = int.MaxValue;
+                p3 = kb.indexOf("</image>", p1); if (p3 < 0) p3 = int.MaxValue;
                 p4 = kb.indexOf("<![CDATA[", startP); if (p4 < 0) p4 = int.MaxValue;
                 if (p4 < p2 || p4 < p3)
                 {
@@ -264,9 +265,10 @@ namespace KjTcpIp
                     {
                         break;
                     }
-                    startP += "]]>".Length;
+                    startP = p5 + "]]>".Length;
                     continue;
                 }
+                if (p2 == int.MaxValue && p3 == int.MaxValue) break;
                 if (p2 < p3) p5 = p2 + 1;
                 else p5 = p3 + "</image>".Length - 1;
                 kb.deleteBetween(p1, p5);
@@ -887,7 +889,7 @@ namespace KjTcpIp
 
                 kl2.writeText_one("document.write('<li>');");
 
-                kl2.writeText_one("document.write('<a href=\"" + jsString(WebUtility.HtmlEncode(ds[3])) + "\" target=\"_blank\">');");
+                kl2.writeText_one("document.write('<a href=\"" + jsString(WebUtility.HtmlEncode(webLink(ds[3]))) + "\" target=\"_blank\">');");
 
                 string ss = s2.Replace('\'', '’');
                 kl2.writeText_one("document.write('" + jsString(WebUtility.HtmlEncode(ss)) + "');");
@@ -999,7 +1001,7 @@ namespace KjTcpIp
                 sb.Append("<tr><td valign=\"top\">");
                 sb.Append("[" + key + "]");
                 sb.Append("</td><td>");
-                sb.Append("<span class=\"b\"><a href=\"" + WebUtility.HtmlEncode(ds[3]) + "\">" + 
+                sb.Append("<span class=\"b\"><a href=\"" + WebUtility.HtmlEncode(webLink(ds[3])) + "\">" + 
                     WebUtility.HtmlEncode(ds[0]) + "</a></span>");
                 if (KjString.notNOZLS(ds[1])) sb.Append(" (" + WebUtility.HtmlEncode(ds[1]) + ")");
                 sb.Append("<br />");
@@ -1066,6 +1068,15 @@ namespace KjTcpIp
                     sb.Append(c);
             }
             return sb.ToString();
+        }
+
+        private static string webLink(string s)
+        {
+            Uri u;
+            if (s != null && Uri.TryCreate(s.Trim(), UriKind.Absolute, out u) &&
+                (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps))
+                return s;
+            return "#";
         }
 
         string chunker(string str, string crlf)
