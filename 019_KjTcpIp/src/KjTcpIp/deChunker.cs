@@ -361,6 +361,24 @@ namespace KjTcpIp
             }
             return okf;
         }
+        /// <summary>
+        /// Reads one line from the binary read stream of f, without its CR/LF; null at the end.
+        /// The size lines are read from the same stream as the chunk data.
+        /// </summary>
+        private static string readLine_bin(TorveNix.KjLog f)
+        {
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            byte[] b = new byte[1];
+            while (f.readBin_read(1, ref b) == 1)
+            {
+                if (b[0] == (byte)'\n')
+                {
+                    return sb.ToString().TrimEnd('\r');
+                }
+                sb.Append((char)b[0]);
+            }
+            return (sb.Length > 0) ? sb.ToString() : null;
+        }
         public string dechunkFile(string srcfile, int bodyPos, string destDir, out string dechunkedfile)
          // Decode chunked from file, and write decodeed data in another file.
          /* return info string.
@@ -390,6 +408,7 @@ namespace KjTcpIp
                 dechunkedfile   = oDest.FileName;
 
                 oSrc        = new TorveNix.KjLog(srcfile, false);
+                oSrc.readBin_open();
                 // The bodyPos bytes before the chunked body are read and skipped. On success they
                 // are not written to the output.
                 byte []     rcvBuf  = new byte[bodyPos];
@@ -401,7 +420,7 @@ namespace KjTcpIp
                     oSrc.Close();
                     return TorveNix.KjString.NG_PREFIX + " ? bodyPos";
                 }
-                while ((work = oSrc.ReadLine()) != null)
+                while ((work = readLine_bin(oSrc)) != null)
                 {   // Read chunk-size string line.
                     TorveNix.KjString    awork   = new TorveNix.KjString(work);
                     // Chunk extensions after ';' are dropped, e.g. "1a;x=y" becomes "0x1a", 26
@@ -421,6 +440,10 @@ namespace KjTcpIp
                         oDest.Close();
                         oSrc.Close();
                         return TorveNix.KjString.NG_PREFIX + " ? chunk info";
+                    }
+                    if (chunkSize == 0)
+                    {   // Last chunk.
+                        break;
                     }
                     // The buffer grows to at most 64 KiB. Larger chunks are copied in pieces by
                     // the loop below.
@@ -450,6 +473,7 @@ namespace KjTcpIp
                         oSrc.Close();
                         return TorveNix.KjString.NG_PREFIX + " ? size";
                     }
+                    readLine_bin(oSrc); // Skip CR/LF after chunk data.
                 }
                 oDest.Close();
                 oSrc.Close();

@@ -188,6 +188,23 @@ namespace Suite.Tests.Net
 		}
 	}
 
+	/// <summary>deChunker on a saved chunked reply (the dechunk step of a captured download).</summary>
+	public class DeChunkerTests
+	{
+		[Fact]
+		public void Chunked_file_is_joined()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "dc_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string head = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n";
+			string f = Path.Combine(dir, "reply.bin");
+			File.WriteAllText(f, head + "5\r\nhello\r\n7;x=y\r\n, world\r\n0\r\n\r\n");
+			string outFile;
+			Assert.StartsWith("OK", new deChunker(null).dechunkFile(f, head.Length, dir, out outFile));
+			Assert.Equal("hello, world", File.ReadAllText(outFile));
+		}
+	}
+
 	/// <summary>POP3 and IMAP against the dovecot that .ci/run starts on 127.0.0.1:11110/11143.</summary>
 	[Collection("testuser mailbox")]
 	public class MailServerTests
