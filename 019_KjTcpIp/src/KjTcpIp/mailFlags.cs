@@ -30,7 +30,7 @@ namespace KjTcpIp
             }
             set
             {
-                _flags  |= C_flagNew;
+                _flags  = value ? (_flags | C_flagNew) : (_flags & ~C_flagNew);
             }
         }
         public bool Re
@@ -45,7 +45,7 @@ namespace KjTcpIp
             }
             set
             {
-                _flags  |= C_flagRe;
+                _flags  = value ? (_flags | C_flagRe) : (_flags & ~C_flagRe);
             }
         }
         public bool Fwd
@@ -60,7 +60,7 @@ namespace KjTcpIp
             }
             set
             {
-                _flags  |= C_flagFwd;
+                _flags  = value ? (_flags | C_flagFwd) : (_flags & ~C_flagFwd);
             }
         }
         public bool Rr
@@ -75,7 +75,7 @@ namespace KjTcpIp
             }
             set
             {
-                _flags  |= C_flagRr;
+                _flags  = value ? (_flags | C_flagRr) : (_flags & ~C_flagRr);
             }
         }
         public string asString
