@@ -30,6 +30,8 @@ namespace KjTcpIp {
         private    string _encType;
         private    string _receiveFile;
         private    bool   _CANCELED;
+        private    readonly object _endLock = new object();
+        private    bool   _endRaised;
         private int _user_int0  = -1;
         private string _user_str0;
         private object _user_obj;
@@ -106,6 +108,7 @@ namespace KjTcpIp {
             if ( maxWaitSec > 5 ) {
                     _waitSec = maxWaitSec;
             }
+            _endRaised = false;
             log("[go] Let's start thread...");
             try {
                 _thread = new Thread( new ThreadStart( ftpWrap_th ) );
@@ -141,14 +144,15 @@ namespace KjTcpIp {
                 // The cancel flag is checked after the transfer returns. After cancel() has run,
                 // this thread raises no end event, so listeners do not get a second result on top
                 // of the one cancel() may send.
-                if( _CANCELED == false ) {
+                if( takeEnd() ) {
                     FtpEndEventArgs e = new FtpEndEventArgs( true , _receiveFile );
                     e.setServerAndPath(this._server, this._filepath);
                     OnFtpEnd( e );
                 }
             } catch ( Exception ex ) {
                 eLog( "[ftpWrap_th] Error while ftp!" , ex );
-                if( _CANCELED == false ) {
+                try { if( _Ftp != null ) _Ftp.Disconnect(); } catch {}
+                if( takeEnd() ) {
                     // On failure, the receiveFile slot holds "NG: " plus the exception text
                     // instead of a file name.
                     FtpEndEventArgs e = new FtpEndEventArgs( false , "NG: " + ex.ToString() );
@@ -157,10 +161,19 @@ namespace KjTcpIp {
                 }
             }
         }
+        // Only one end event is raised per run: the worker's result or cancel()'s.
+        private bool takeEnd() {
+            lock( _endLock ) {
+                if( _CANCELED || _endRaised ) return false;
+                _endRaised = true;
+                return true;
+            }
+        }
         public void cancel( bool doEndEvent ) {
             // The flag is set before anything else so the worker thread sees it and stays silent,
             // whether it is still transferring or already finishing.
-            _CANCELED = true;
+            bool endAlreadyRaised;
+            lock( _endLock ) { _CANCELED = true; endAlreadyRaised = _endRaised; }
             try {
                 _Ftp.Disconnect();
                 _Ftp = null;
@@ -169,7 +182,7 @@ namespace KjTcpIp {
                 if ( _thread!=null ) _thread.Abort();
             } catch {}
             _thread = null;
-            if ( doEndEvent == false ) return;
+            if ( doEndEvent == false || endAlreadyRaised ) return;
             try {
                 // An end event raised here carries no server or path, so listeners get null for
                 // both.
