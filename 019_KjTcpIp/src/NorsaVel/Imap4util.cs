@@ -837,7 +837,8 @@ namespace KjTcpIp
 				return "NG: Bad UID \""+ source +"\"";
 			}
 			int timeout = 5000;
-			tStr = i4.setMessageFlags_deleted(sU.get_Item(2), valid, uid, ref timeout);
+			ModUtf7 mod7i = new ModUtf7();
+			tStr = i4.setMessageFlags_deleted(mod7i.Utf8ToModUtf7(sU.get_Item(2)), valid, uid, ref timeout);
 			if(tStr.StartsWith("NG:")){
 				if(localI4){
 					i4.logout(5000, false);
@@ -1413,7 +1414,7 @@ namespace KjTcpIp
 				flgsb.Append("\\Flagged");
 			}
 			if(flgsb.Length<1)return "NG: No flags";
-			i4.setMessageFlags(
+			string tStr = i4.setMessageFlags(
 								mBox_u7, 
 								validity, 
 								sU.get_Item(3), 
@@ -1424,6 +1425,7 @@ namespace KjTcpIp
 			if(withUnsel){
 				i4.unSelect(5000);
 			}
+			if(tStr.StartsWith("NG:"))return tStr;
 			return "OK:";
 		}
 		/// <summary>
@@ -1789,7 +1791,7 @@ namespace KjTcpIp
 				tStr = i4.moveMails(mBox_u7, -1, uidList.ToString(), uTrash, ref timeout);
 				if(tStr.StartsWith("NG:")){
 					eLog(message +" moveMails() returned error, "+ tStr, null);
-					break;
+					return tStr;
 				}
 				break;
 			}
