@@ -197,20 +197,25 @@ namespace KjUdp
 				log(method_name + KjString.str_Enter);
 
 				UdpClient	w_client	= new UdpClient();
-				byte[]		w_msg		=
-					System.Text.Encoding.UTF8.GetBytes(CLOSE_THIS);
+				try
+				{
+					byte[]		w_msg		=
+						System.Text.Encoding.UTF8.GetBytes(CLOSE_THIS);
 
-				int			send_size	= w_client.Send(w_msg, w_msg.Length, "localhost", _lPort);
+					int			send_size	= w_client.Send(w_msg, w_msg.Length, "localhost", _lPort);
 
-				log(method_name
-					+ " sent " + send_size
-					+ " bytes"
-				);
+					log(method_name
+						+ " sent " + send_size
+						+ " bytes"
+					);
 
-				// Sleep(0) only yields the thread once before the temporary client is closed.
-				System.Threading.Thread.Sleep(0);
-
-				w_client.Close();
+					// Sleep(0) only yields the thread once before the temporary client is closed.
+					System.Threading.Thread.Sleep(0);
+				}
+				finally
+				{
+					w_client.Close();
+				}
 
 				log(method_name + KjString.str_End);
 			}
@@ -990,6 +995,10 @@ namespace KjUdp
 
 					if (su == null)
 					{
+						if (! deleteYes)
+						{
+							deleteMessage(tIdx);
+						}
 						continue;
 					}
 
@@ -1324,9 +1333,15 @@ namespace KjUdp
 					KjFile.Delete(pift);
 
 					KjLog	log = new KjLog(pifte, false);
-					log.writeText_openAfresh("UTF-8", true);
-					log.writeText_one_withDate(create_udpClie_error, " ");
-					log.Close();
+					try
+					{
+						log.writeText_openAfresh("UTF-8", true);
+						log.writeText_one_withDate(create_udpClie_error, " ");
+					}
+					finally
+					{
+						log.Close();
+					}
 					return KjString.NG_PREFIX + log.FileName;
 				}
 
@@ -1334,9 +1349,15 @@ namespace KjUdp
 				KjFile.Delete(pifte);
 
 				KjLog	log2 = new KjLog(pift, false);
-				log2.writeText_openAfresh("UTF-8", true);
-				log2.writeText_one(_lPort.ToString());
-				log2.Close();
+				try
+				{
+					log2.writeText_openAfresh("UTF-8", true);
+					log2.writeText_one(_lPort.ToString());
+				}
+				finally
+				{
+					log2.Close();
+				}
 
 				return KjString.OK_PREFIX + log2.FileName;
 			}
