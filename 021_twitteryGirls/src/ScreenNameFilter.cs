@@ -474,9 +474,13 @@ namespace twitteryGirls
 				}
 				//スクリーンネームのみ抽出
 				lock(info.SyncRoot){
-					// Clear rebuilds the table from ev.list alone, so any key not checked in the
-					// dialog is absent afterwards, whatever its value was.
-					info.Clear();//init
+					// Hide entries are rebuilt from ev.list alone, so any hidden name not checked
+					// in the dialog is absent afterwards. Move rules are kept.
+					ArrayList hideKeys=new ArrayList();
+					foreach(Object key in info.Keys){
+						if(string.IsNullOrEmpty(info[key] as string)) hideKeys.Add(key);
+					}
+					foreach(Object key in hideKeys) info.Remove(key);//init
 					while(ev.list!=null){
 
 						//抽出文字列取得
@@ -617,17 +621,17 @@ namespace twitteryGirls
 					}
 				}
 
+				// CR/LF pairs are removed first, then lone CR and LF, so no line break is left in
+				// the text.
+				kjs.Replace(KjString.CrLf,"",true);
+				kjs.Replace("\r","",true);
+				kjs.Replace("\n","",true);
 				//@の検索
 				int idx=kjs.cIndexOf('@');
 				// If there is no '@' there is no candidate. Only the first '@' is used.
 				if(idx<0){
 					return null;//失敗
 				}
-				// CR/LF pairs are removed first, then lone CR and LF, so no line break is left in
-				// the text.
-				kjs.Replace(KjString.CrLf,"",true);
-				kjs.Replace("\r","",true);
-				kjs.Replace("\n","",true);
 				kjs.substring(idx+1,true);
 				if(twGirlsForm.DebugNow){
 					log(errTtl + " kjs=" + kjs.String);

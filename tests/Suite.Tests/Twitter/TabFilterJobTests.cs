@@ -37,5 +37,27 @@ namespace Suite.Tests.Twitter
                 _h.Form.TwTabManager.set_tabFilterText(1, old ?? new System.Collections.Hashtable());
             }
         }
+
+        [Fact]
+        public void Tab_screen_name_hide_dialog_keeps_the_tabs_move_rules()
+        {
+            System.Collections.Hashtable old = _h.Form.TwTabManager.get_tabFilterSnam(1);
+            System.Collections.Hashtable info = new System.Collections.Hashtable();
+            info["dave_moved"] = "Sub";
+            info["erin_hidden"] = null;
+            _h.Form.TwTabManager.set_tabFilterSnam(1, info);
+            StringUtil names = new StringUtil(null, 0);
+            names.add("@frank_hidden");
+            MselectEndEventArgs ev = new MselectEndEventArgs(true, names, new StringUtil(null, 0)) { UserObject = 1 };
+            try {
+                typeof(ScreenNameFilter).GetMethod("timelineFilterScrnameEv", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(_h.Form.ScnFilter, new object[] { null, ev });
+                System.Collections.Hashtable now = _h.Form.TwTabManager.get_tabFilterSnam(1);
+                Assert.Equal("Sub", now["dave_moved"]);
+                Assert.True(now.ContainsKey("frank_hidden"));
+                Assert.False(now.ContainsKey("erin_hidden"));
+            } finally {
+                _h.Form.TwTabManager.set_tabFilterSnam(1, old ?? new System.Collections.Hashtable());
+            }
+        }
     }
 }
