@@ -148,7 +148,7 @@ namespace twitteryGirls
             try {
                 // Only used when no earlier list exists, so there is nothing to merge and merge is
                 // always false.
-                if (e.isNo)
+                if (!e.isYes)
                     return;
 
                 bool merge = false;
