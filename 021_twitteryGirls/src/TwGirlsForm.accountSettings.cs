@@ -240,6 +240,7 @@ public partial class accountSettings
             if (KjFile.Exists(fn)) return fn;
 
             lock (whoBlockedMe_Locker) {
+                if (KjFile.Exists(fn)) return fn;
                 f_Lgg = new KjLog(fn);
                 if (!(f_Lgg.writeText_openAfresh( null))) {
                     return (KjString.NG_PREFIX +" file open error, "+ fn);
