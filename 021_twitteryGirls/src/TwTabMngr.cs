@@ -971,7 +971,7 @@ namespace twitteryGirls
 		
 		/// <summary>
 		/// WriteTabId and 1 are matched first. Then an id below 1, 0 included, is replaced by the
-		/// selected tab's id and resolved only through get_TwTab.
+		/// selected tab's id; a selected Timeline gives page 1's box, other ids go through get_TwTab.
 		/// </summary>
 		public TextBox get_grBox1_messageTbox(int pageId = -1)
 		{
@@ -992,6 +992,7 @@ namespace twitteryGirls
 				
 				if(pageId < 1){
 					pageId = get_pageId_selectedTab();
+					if(pageId == 1) return _f1.GrBox1_messageTbox_p1;
 				}
 				
 				TwTab ttab = get_TwTab(pageId);
