@@ -27,6 +27,7 @@ namespace twitteryGirls {
 		/// </summary>
 		private void updateScreenNameList_th(object[] prms) {
 			string myName="[updateScreenNameList_th]";
+			KjLog lgIn=null;
 			try {
 				log(myName+KjString.str_Enter);
 				string tmp;
@@ -64,7 +65,7 @@ namespace twitteryGirls {
 					}
 				}
 				if(twGirlsForm.DebugNow) { log(myName+" ngTableLwr has "+ngTableLwr.Count+" users."); }
-				KjLog lgIn=new KjLog(snlFile,false);
+				lgIn=new KjLog(snlFile,false);
 				KjLog lgOut=new KjLog(snlFile+".new",false);
 				if(!lgIn.readText_open(null)) {
 					MessageBox.Show("Bad File: "+snlFile);
@@ -72,6 +73,7 @@ namespace twitteryGirls {
 				}
 				if(!lgOut.writeText_openAfresh(null,true)) {// null, autodel
 					MessageBox.Show("Cannot Open: "+lgOut.FileName);
+					lgIn.Close();
 					return;
 				}
 				int lvmCount=0;
@@ -111,6 +113,7 @@ namespace twitteryGirls {
 				// Both files must be closed before the renames. The original becomes ".bak" first,
 				// so the ".new" file can then take the original name.
 				lgIn.Close();
+				lgIn=null;
 				lgOut.Close();
 				KjFile.Rename(snlFile,snlFile+".bak",true);
 				KjFile.Rename(snlFile+".new",snlFile,true);
@@ -131,6 +134,7 @@ namespace twitteryGirls {
 				log(myName+KjString.str_End);
 			} catch(Exception ex) {
 				eLog(myName+ex.ToString());
+				if(lgIn!=null) { lgIn.Close(); }
 			}
 		}
 
