@@ -105,10 +105,10 @@ namespace twitteryGirls
                     log(log_pd + " sux[" + slot + "].add(" + one_su + ");");
                     distributor1++;
                 }
-                // The total is the number of slots, not the number of threads started below.
+                // The total is the number of threads started below, one per non-empty slot.
                 // dlg_UpdateFollowInfoCacheEnd compares its count against this value. The end
                 // counter starts from 0 for this run.
-                this.updateFollowInfoCache_thCount_all = suxs.Length;
+                this.updateFollowInfoCache_thCount_all = Math.Min(distributor1, suxs.Length);
                 this.updateFollowInfoCache_thCount_end.Value = 0;
 
 
