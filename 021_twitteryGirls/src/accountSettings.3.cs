@@ -142,8 +142,8 @@ namespace twitteryGirls {
 					,text );		// _description
 
 				// A response starting with `NG_PREFIX` is shown to the user together with the raw
-				// response text, and the method stops. A null response throws here, and the empty
-				// catch hides it.
+				// response text, and the method stops. A null response throws here, and the catch
+				// logs it.
 				if ( response.StartsWith( KjString.NG_PREFIX, StringComparison.Ordinal ) ) {
 					_f1.showUserMessage_cft( "【" + longname + "】 現在、変更できません。" + KjString.CrLf + KjString.CrLf + response,
 						 longname + ": update_profile error", /*warnMode*/ false );
@@ -153,7 +153,8 @@ namespace twitteryGirls {
 				// message表示 
 				_f1.showUserMessage_cft( null, longname + ": description is changed (" + KjTime.convTicksToString( -1, "" ) + ")",
 					false /*warnMode*/ );
-			} catch {
+			} catch ( Exception e5 ) {
+				eLog( "[changeDescriptionEv_th]" + e5.ToString() );
 			}
 		}
 
@@ -442,7 +443,8 @@ namespace twitteryGirls {
 
 				log( dbstr + KjString.str_End );
 			} catch ( Exception e5 ) {
-				// Exceptions are neither logged nor shown outside debug mode.
+				// Exceptions are always logged, but shown only in debug mode.
+				eLog( dbstr + e5.ToString() );
 				if ( twGirlsForm.DebugNow ) {
 					MessageBox.Show( this._f1, e5.ToString() );
 				}
@@ -533,6 +535,7 @@ namespace twitteryGirls {
 
 				log( dbstr + KjString.str_End );
 			} catch ( Exception e5 ) {
+				eLog( dbstr + e5.ToString() );
 				if ( twGirlsForm.DebugNow ) {
 					MessageBox.Show( this._f1, e5.ToString() );
 				}
@@ -788,7 +791,8 @@ namespace twitteryGirls {
 
 				log( dbstr + KjString.str_End );
 			} catch ( Exception e5 ) {
-				// As in the block and report workers, errors stay silent outside debug mode.
+				// Errors are always logged, but shown only in debug mode.
+				eLog( dbstr + e5.ToString() );
 				if ( twGirlsForm.DebugNow ) {
 					MessageBox.Show( this._f1, e5.ToString() );
 				}
