@@ -397,20 +397,9 @@ namespace RenvoTix
 			{
 				eLog(nam+" At EndAccept() "+er.ToString());
 
-                try
-                {
-                    // After a failed EndAccept the accept chain is restarted; if that also fails
-                    // the whole server and all clients are closed.
-                    lock (syncSocket)
-                    {
-                        _server.BeginAccept(AcceptCallback, null);	// 非同期での接続施行
-                    }
-                }
-                catch (Exception e)
-                {
-                    eLog(nam + " ? BeginAccept()" + e.ToString());
-                    Close();
-                }
+                // After a failed EndAccept the accept chain is restarted; if that also fails
+                // the whole server and all clients are closed.
+                beginNextAccept(nam);
 
 				return;
 			}
