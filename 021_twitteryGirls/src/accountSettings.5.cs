@@ -476,10 +476,10 @@ namespace twitteryGirls {
 
 			// 最大値を日付フォローリミットに合わせる
 			if( countMax > ac.AutoMaintenance_addLimitPerDay ) {
-				// If the followable count exceeds the daily limit, the bound becomes half the
-				// daily limit. Example: FollowableCount 500 with a daily limit of 400 gives 400>>1
-				// = 200, while a count of 300 under the same limit stays 300.
-				countMax = ac.AutoMaintenance_addLimitPerDay>>1;
+				// If the followable count exceeds the daily limit, the bound becomes the daily
+				// limit. Example: FollowableCount 500 with a daily limit of 400 gives 400, while a
+				// count of 300 under the same limit stays 300.
+				countMax = ac.AutoMaintenance_addLimitPerDay;
 			}
 
 			// デバッグ時は最大値を固定
@@ -688,12 +688,11 @@ namespace twitteryGirls {
 			// ファイルからユーザー登録
 			//---------------------------
 			KjLog			kjLog = new KjLog(fileName ,false);
-			// The list file is read as UTF-8. A failed read returns, and the first entry is taken
-			// off with getTop(true), the same call that takes each name below, so that entry is
-			// never followed.
+			// The list file is read as UTF-8. A failed read returns; getTop(false) only looks at
+			// the first entry without taking it off, so that entry is handled like the others.
 			StringUtil		lines = kjLog.readFile(null, false, "UTF-8");
 			if( lines == null ) return;
-			lines.getTop(true);
+			lines.getTop(false);
 
 			// ファイルが空ならなにもしない
 			if( lines.Length < 1 ) return;

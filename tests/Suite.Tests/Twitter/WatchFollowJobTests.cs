@@ -51,6 +51,23 @@ namespace Suite.Tests.Twitter
         }
 
         [Fact]
+        public void Follow_by_list_file_follows_every_listed_user()
+        {
+            var lister = _h.Server.AddUser("lister", "pw-lister");
+            AccountContainer ac = _h.Login("lister", "pw-lister");
+            long first = _h.Server.AddUser("lf_first", "").Id, second = _h.Server.AddUser("lf_second", "").Id;
+            string f = System.IO.Path.Combine(_h.Home, "follow_list_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt");
+            System.IO.File.WriteAllText(f, "lf_first\r\nlf_second\r\n");
+            KjFormClassNs.InputEndEventArgs ev = new KjFormClassNs.InputEndEventArgs(true, f, "10", "No: 参照しない");
+            ev.set_user_values0(0, ac.LongName);
+            ev.set_user_values(new object[] { null, null });
+            typeof(accountSettings).GetMethod("addFollowsByListfile_th", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(new accountSettings(_h.Form), new object[] { new object[] { ev } });
+            Assert.Contains(first, lister.Friends);
+            Assert.Contains(second, lister.Friends);
+        }
+
+        [Fact]
         public void Follow_NG_list_is_saved_per_account_and_read_back()
         {
             FollowNgUsers ng = new FollowNgUsers(_h.Form, "alice");
