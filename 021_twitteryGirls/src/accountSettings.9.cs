@@ -126,6 +126,7 @@ public partial class accountSettings
         }
         if(u1==null){ fileEOF=true; break; }
         try{ users.Remove(key); }catch{}
+        lastUser=u1;
         if(twGirlsForm.DebugNow)
           log(tag+" tg_scrname="+u1+" (users.Count="+users.Count+" rand_key="+key+")");
         // Drawing the lowest remaining key moves the lower bound up, so the range shrinks as the
@@ -178,6 +179,7 @@ public partial class accountSettings
           break;
         //===================================
       }//end ユーザループ
+      if(users.Count<1) fileEOF=true;
       //---------------
       //===================================
       // フォロー
@@ -208,7 +210,7 @@ public partial class accountSettings
           msg+="(※一度にfollowできる件数は "+limitAtOnce+"件 に制限しています)";
         }
         //---
-        _f1.showUserMessage_cft(null, ac.LongName+": Followed "+addCount+" users by \""+fname+"\"", false);
+        _f1.showUserMessage_cft(msg, ac.LongName+": Followed "+addCount+" users by \""+fname+"\"", false);
       }else{
         // With no follows the message lists every cause found, including list exhaustion.
         string msg="アカウント「"+ac.LongName+"」に新規追加されたフォローはありません。(合計："+FriendsCount+"件)";
@@ -435,6 +437,7 @@ public partial class accountSettings
   private void onewayFollowingNgUsersWork_th(object[] prms)
   {
     string tag="[onewayFollowingNgUsersWork_th]";
+    bool counted=false;
     try{
       StringUtil su=prms[0] as StringUtil;
       // prms holds the account list and the thread index, in the order passed at launch.
@@ -470,11 +473,13 @@ public partial class accountSettings
       // Decrements the shared counter; the thread that brings it below one reports that all checks
       // are done.
       int restCount=onewayFollowingNgUsers_checkingNow.addAndRead(-1, 0, 9999);
+      counted=true;
       if(restCount<1)
         _f1.showUserMessage_cft("片方向フォローの、フォローNGリストチェックが全て終了しました。", "One-Way following - follow NG list check is completed.", false);
       //==================================
       log(tag+KjString.str_End);
     }catch(Exception ex){
+      if(!counted) onewayFollowingNgUsers_checkingNow.addAndRead(-1, 0, 9999);
       eLog(tag+ex.ToString());
       if(twGirlsForm.DebugNow)
         System.Windows.Forms.MessageBox.Show(tag+ex.ToString());
