@@ -114,12 +114,13 @@ namespace twitteryGirls
         public void accountSettingDialog()
         {
             string str5 = "[accountSettingDialog]";
+            KjInputForm form1 = null;
             try
             {
                 this.log(str5 + KjString.str_Enter);
                 // Placed 10 pixels right of and below the main form's top-left corner, so it opens
                 // over the main form.
-                KjInputForm form1 = new KjInputForm(this._f1.Left + 10, this._f1.Top + 10, "アカウント設定 (フォローの追加/削除 など)", "Manage Settings of Your Accounts (Add/Remove follows, etc)", this._f1.Env);
+                form1 = new KjInputForm(this._f1.Left + 10, this._f1.Top + 10, "アカウント設定 (フォローの追加/削除 など)", "Manage Settings of Your Accounts (Add/Remove follows, etc)", this._f1.Env);
                 // The default help page. Each candidate below is an entry prefix concatenated
                 // directly in front of a page path, pairing that settings entry with its own page.
                 form1.HelpPage = this._f1.Env.HelpDir + @"\wt_accountSettingsForm.html";
@@ -141,6 +142,7 @@ namespace twitteryGirls
                 if (util.Length < 1)
                 {
                     MessageBox.Show(this._f1, "アカウントの登録がありません");
+                    form1.Dispose();
                     return;
                 }
                 // Selector 1 holds the accounts; Info on it shows the selected user's description
@@ -432,6 +434,10 @@ namespace twitteryGirls
                     MessageBox.Show(this._f1, str5 + exception.ToString());
                 }
                 this.eLog(str5 + exception.ToString());
+                if (form1 != null)
+                {
+                    form1.Dispose();
+                }
             }
         }
 
