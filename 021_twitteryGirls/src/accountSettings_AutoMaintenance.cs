@@ -392,8 +392,8 @@ namespace twitteryGirls
 					+ ", ing_info=" + ing_info.Count + "件"
 					+ ", ers_info=" + ers_info.Count + "件");
 
-				// Same check for the follower table. The refetch also replaces ing_info, which was
-				// not re-verified after this fetch.
+				// Same check for the follower table. The refetch also replaces ing_info, so the
+				// following table is checked again after this fetch.
 				if (isAllowableDifference(false, myInf, ers_info) == false)
 				{
 					Thread.Sleep(10000);
@@ -409,6 +409,13 @@ namespace twitteryGirls
 						res = KjString.NG_PREFIX
 							+ "UnMatch: FollowersCount=" + myInf.xml_FollowersCount
 							+ " DataCount=" + ers_info.Count;
+						return res;
+					}
+					if (isAllowableDifference(true, myInf, ing_info) == false)
+					{
+						res = KjString.NG_PREFIX
+							+ "UnMatch: FriendsCount=" + myInf.xml_FriendsCount
+							+ " DataCount=" + ing_info.Count;
 						return res;
 					}
 				}
@@ -750,8 +757,8 @@ namespace twitteryGirls
 		/// Follows back every follower missing from ing_info. followCandidate returns how many
 		/// there were. friends starts at the profile count plus fing_count_adj, and
 		/// friendships_create_wrapper receives friends and followedCount by ref. Returns "ok:AF:"
-		/// when there is nobody to refollow, "ok:MAX:" when the follow limit stopped the loop, else
-		/// the plain OK prefix.
+		/// when there is nobody to refollow, "ok:MAX:" when the follow limit stopped the loop, the
+		/// NG prefix plus "401:" when a request was refused, else the plain OK prefix.
 		/// </summary>
 		private string autoMaintenance_refollow(AccountContainer ac, twUsersShow myInf, int fing_count_adj,
 				Hashtable ers_info, Hashtable ing_info,
@@ -847,6 +854,8 @@ namespace twitteryGirls
 				string resClone = KjString.OK_PREFIX;
 				if (aFailOver == true)
 					resClone += "MAX:";
+				if (aReqeustErr == true)
+					resClone = KjString.NG_PREFIX + "401:" + lastTargetScrname;
 				log(cmn + KjString.str_End + ", " + resClone);
 				return resClone;
 
