@@ -172,11 +172,11 @@ namespace twitteryGirls
 
             rv_str = rv_str.Trim(KjString.SpCrLfChars);
 
-            // A body that contains the screen name (case-sensitive search) counts as a normal
+            // A body that contains the screen name (ignoring case) counts as a normal
             // profile; otherwise the body is matched against suspension and server-error markers.
             // For example, a page containing "has been suspended" in any letter case sets is_susp,
             // and suspension outranks both error flags.
-            if (rv_str.IndexOf(my_scrname) < 0)
+            if (rv_str.IndexOf(my_scrname, StringComparison.OrdinalIgnoreCase) < 0)
             {
               bool is_susp = false;
               bool is_er1 = false;
