@@ -2,8 +2,8 @@
  * Copies or moves rows of one tab's message table into another tab, picking them by author name,
  * receiving account, message ID or text keyword. All four modes follow the same three steps. A
  * public dialog method opens an input form and stores the source tab and the move flag in the
- * form's user fields. The form's end event saves its arguments in a field for that mode and starts
- * a background thread. The thread checks those arguments and calls a worker, which collects
+ * form's user fields. The form's end event starts a background thread, which, holding that mode's
+ * lock, saves the arguments in a field for the mode, checks them and calls a worker, which collects
  * matching rows, merges them into the destination table and, when moving, deletes them from the
  * source. The saved-arguments field is the only link between event and thread, and every exit path
  * of the thread sets it back to null.
@@ -79,6 +79,7 @@ namespace twitteryGirls
 #region copyTweetsByScrname
 
 		private KjFormClassNs.InputEndEventArgs _ev_copyTweetsByScrnameDialog = null;
+		private readonly object _lock_copyTweetsByScrnameDialog = new object();
 
 		//--------------------
 		public void copyTweetsByScrnameDialog(bool moveMode)
@@ -185,8 +186,8 @@ namespace twitteryGirls
 		private void copyTweetsByScrnameDialogEv(object s, InputEndEventArgs ev)
 		{
 			// Runs when the form ends. A false result returns here and nothing is stored.
-			// Otherwise the args are parked in _ev_copyTweetsByScrnameDialog for the thread,
-			// because a ThreadStart delegate takes no arguments.
+			// Otherwise the thread parks the args in _ev_copyTweetsByScrnameDialog under its lock,
+			// because copyTweetsByScrnameDialog_th takes no arguments.
 			string fun_name = "[copyTweetsByScrnameDialogEv]";
 			try
 			{
@@ -195,10 +196,15 @@ namespace twitteryGirls
 				//-------------
 				if(!ev.result) return;
 
-				_ev_copyTweetsByScrnameDialog = ev;
-
 				System.Threading.Thread thr =
-				new System.Threading.Thread(new System.Threading.ThreadStart(copyTweetsByScrnameDialog_th));
+				new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
+				{
+					lock(_lock_copyTweetsByScrnameDialog)
+					{
+						_ev_copyTweetsByScrnameDialog = ev;
+						copyTweetsByScrnameDialog_th();
+					}
+				}));
 				// A background thread does not keep the process alive, so closing the application
 				// ends a copy still in progress.
 				thr.IsBackground = true;
@@ -417,7 +423,7 @@ namespace twitteryGirls
 
 
 				// The destination grid is unbound before merge_dataSet changes its table. It is
-				// bound again only after a status without NG_PREFIX, labelled with the bind
+				// bound again after the merge, whatever its status, labelled with the bind
 				// message such as (Copy).
 				_f1.dGridView_unBind(pageId_dst);
 
@@ -431,6 +437,7 @@ namespace twitteryGirls
 				// deletes nothing from the source.
 				if (sts.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal) )
 				{
+					_f1.dGridView_Bind(pageId_dst, "(" + bindMsg + ")");
 					KjFormClassNs.PopupMessage.execBy_DLG( _f1
 						, " Data Merge Error\r\n" + sts,
 						10, PopupMessage.DispMode.Default, _f1.Env);  // 10/DLG
@@ -498,6 +505,7 @@ namespace twitteryGirls
 		/// confirmed account across dialogs.
 		/// </summary>
 		private KjFormClassNs.InputEndEventArgs _ev_copyTweetsByAccountDialog = null;
+		private readonly object _lock_copyTweetsByAccountDialog = new object();
 
 		//--------------------
 		public void copyTweetsByAccountDialog(bool moveMode)
@@ -616,13 +624,18 @@ namespace twitteryGirls
 				//-------------
 				if(!ev.result) return;
 
-				_ev_copyTweetsByAccountDialog = ev;
-
 				_selected_account = ev.Select1;
 
 				//-----------------
 				System.Threading.Thread thr =
-				new System.Threading.Thread(new System.Threading.ThreadStart(copyTweetsByAccountDialog_th));
+				new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
+				{
+					lock(_lock_copyTweetsByAccountDialog)
+					{
+						_ev_copyTweetsByAccountDialog = ev;
+						copyTweetsByAccountDialog_th();
+					}
+				}));
 				thr.IsBackground = true;
 				thr.Start();
 
@@ -831,6 +844,7 @@ namespace twitteryGirls
 
 				if (sts.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal) )
 				{
+					_f1.dGridView_Bind(pageId_dst, "(" + bindMsg + ")");
 					KjFormClassNs.PopupMessage.execBy_DLG( _f1
 						, " Data Merge Error\r\n" + sts,
 						10, PopupMessage.DispMode.Default, _f1.Env);  // 10/DLG
@@ -874,6 +888,7 @@ namespace twitteryGirls
 #region copyTweetsByWriteid
 
 		private KjFormClassNs.InputEndEventArgs _ev_copyTweetsByWriteidDialog = null;
+		private readonly object _lock_copyTweetsByWriteidDialog = new object();
 
 		//--------------------
 		public void copyTweetsByWriteidDialog(bool moveMode)
@@ -994,10 +1009,15 @@ namespace twitteryGirls
 				//-------------
 				if(!ev.result) return;
 
-				_ev_copyTweetsByWriteidDialog = ev;
-
 				System.Threading.Thread thr =
-				new System.Threading.Thread(new System.Threading.ThreadStart(copyTweetsByWriteidDialog_th));
+				new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
+				{
+					lock(_lock_copyTweetsByWriteidDialog)
+					{
+						_ev_copyTweetsByWriteidDialog = ev;
+						copyTweetsByWriteidDialog_th();
+					}
+				}));
 				thr.IsBackground = true;
 				thr.Start();
 
@@ -1193,6 +1213,7 @@ namespace twitteryGirls
 
 				if (sts.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal) )
 				{
+					_f1.dGridView_Bind(pageId_dst, "(" + bindMsg + ")");
 					KjFormClassNs.PopupMessage.execBy_DLG( _f1
 						, " Data Merge Error\r\n" + sts,
 						10, PopupMessage.DispMode.Default, _f1.Env);  // 10/DLG
@@ -1243,6 +1264,7 @@ namespace twitteryGirls
 #region copyTweetsByKeyword
 
 		private KjFormClassNs.InputEndEventArgs _ev_copyTweetsByKeywordDialog = null;
+		private readonly object _lock_copyTweetsByKeywordDialog = new object();
 
 		//--------------------
 		public void copyTweetsByKeywordDialog(bool moveMode)
@@ -1369,10 +1391,15 @@ namespace twitteryGirls
 				//-------------
 				if(!ev.result) return;
 
-				_ev_copyTweetsByKeywordDialog = ev;
-
 				System.Threading.Thread thr =
-				new System.Threading.Thread(new System.Threading.ThreadStart(copyTweetsByKeywordDialog_th));
+				new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
+				{
+					lock(_lock_copyTweetsByKeywordDialog)
+					{
+						_ev_copyTweetsByKeywordDialog = ev;
+						copyTweetsByKeywordDialog_th();
+					}
+				}));
 				thr.IsBackground = true;
 				thr.Start();
 
@@ -1581,6 +1608,7 @@ namespace twitteryGirls
 
 				if (sts.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal) )
 				{
+					_f1.dGridView_Bind(pageId_dst, "(" + bindMsg + ")");
 					KjFormClassNs.PopupMessage.execBy_DLG( _f1
 						, " Data Merge Error\r\n" + sts,
 						10, PopupMessage.DispMode.Default, _f1.Env);  // 10/DLG
