@@ -201,6 +201,7 @@ namespace twitteryGirls
                 }
                 if(string.IsNullOrEmpty(xpwd_loginDir))
                 {
+                    _ftp.Disconnect();
                     res = KjString.NG_PREFIX +
                         "XPWD: サーバ「" +
                         _server + "」から、XPWDコマンドが正しく応答されません。" +
