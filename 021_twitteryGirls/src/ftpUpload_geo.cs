@@ -344,7 +344,10 @@ namespace twitteryGirls
                 log(ec + " _ftp.upload() returned " + rslt);
                 string imgUrl = get_webAccessUrl(rslt, rsltInfo, false, _imgfile_copy);
                 if (imgUrl.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
-                { return imgUrl; }
+                {
+                    try { _ftp.Disconnect(); } catch { }
+                    return imgUrl;
+                }
 
                 string[] prevInfo = null;
                 // If the template is empty because the folder is missing, page stays empty and the
@@ -388,7 +391,10 @@ namespace twitteryGirls
                 string pageUrl = get_webAccessUrl(rslt, rsltInfo, true, pageLog.FileName);
                 if (twGirlsForm.DebugNow) { log(ec + " url2=" + pageUrl); }
                 if (pageUrl.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal))
-                { return pageUrl; }
+                {
+                    try { _ftp.Disconnect(); } catch { }
+                    return pageUrl;
+                }
 
                 // prevInfo[2] is the previous page's local file. Its marker is replaced with a
                 // thumbnail link to this page, the old text is kept as a .bak file, and the
@@ -506,6 +512,7 @@ namespace twitteryGirls
             catch (Exception e)
             {
                 eLog(ec + e.ToString());
+                try { if (_ftp != null) { _ftp.Disconnect(); } } catch { }
                 return KjString.NGEX_PREFIX + e.ToString();
             }
         }
