@@ -74,8 +74,8 @@ namespace twitteryGirls
 				const int			RELOC_MAX	= 3;	// HTTPリダイレクト上限回数
 
 				cntRelo = RELOC_MAX;
-				// Each pass sends one request; the loop ends when a response is not a redirect, or
-				// after 16 passes.
+				// Each pass sends one request; the loop ends when a response is not a redirect, and
+				// a redirect on the 16th pass ends the call with NG.
 				for (int i = 0; i < 16; i++)
 				{
 					// httpUrl can be replaced by a redirect target, so it is checked again on
@@ -127,6 +127,12 @@ namespace twitteryGirls
 					if ((retMess = acc.isRelocated(cntRelo)) == null)
 					{
 						break;	// リダイレクトじゃない＝目的のページを受信できている
+					}
+					if (i == 15)
+					{
+						retMess = " ? redirect limit exceeded, httpUrl=" + httpUrl;
+						eLog(regName + retMess);
+						return KjString.NG_PREFIX + retMess;
 					}
 					if (retMess.Length > 0) { httpUrl = retMess; }
 					if (twGirlsForm.DebugNow)
@@ -318,7 +324,8 @@ namespace twitteryGirls
 					// ツイート本文
 					w = kjsTok.indexOf(kjsUrl.String + "</a>", w);
 					if (w < 0) { continue; }
-					int end_of_title = kjsTok.indexOf("</div>");
+					int end_of_title = kjsTok.indexOf("</div>", w);
+					if (end_of_title < 0) { continue; }
 					s = kjsTok.substring(w, end_of_title - w);
 					if (string.IsNullOrEmpty(s)) { continue; }
 					string	text_str	= tweetText(s);
