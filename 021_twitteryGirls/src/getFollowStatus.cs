@@ -274,12 +274,13 @@ namespace twitteryGirls
 					if (twGirlsForm.DebugNow) { log(routine+" tmp="+rt); }
 					KjString ks_tmp = new KjString(users_lookup(ac, null, rt));
 					if (twGirlsForm.DebugNow) { log(routine+" users_lookup() returned "+ks_tmp.String); }
-					// A failed lookup stops the loop; entries from earlier batches stay in the
-					// tables.
+					// A failed lookup ends the call with an NG result; entries from earlier
+					// batches stay in the tables.
 					if (ks_tmp.StartsWith(KjString.NG_PREFIX))
 					{
 						rt = ks_tmp.String;
-						break;
+						log(routine+KjString.str_End+" (isOK=false)");
+						return rt;
 					}
 
 					int node1 = 0;
