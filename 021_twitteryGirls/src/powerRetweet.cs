@@ -266,7 +266,7 @@ namespace twitteryGirls
 			// cut off, then the text after the first and second "_" is kept, and the part before
 			// "." is compared to the screen name, ignoring case. For example, tw_123__bob.enc
 			// gives "_bob".
-			for(int t=0; t<files.Length; t++){
+			for(int t=0, n=files.Length; t<n; t++){
 				string path = files.getTop(true);
 				if(path == null) return null;
 				KjString tmp = new KjString(path);

@@ -39,5 +39,18 @@ namespace Suite.Tests.Twitter
             Assert.StartsWith(KjString.OK_PREFIX, r);
             Assert.Contains(_h.Server.Statuses.ToArray(), x => x.RetweetOf == s.Id && x.UserId == _h.Server.FindUser("subby").Id);
         }
+
+        [Fact]
+        public void Sub_account_is_found_beside_a_longer_name_ending_alike()
+        {
+            _h.Login("alice", "pw-alice");
+            string dir = Path.Combine(_h.Form.AccountDir.Replace('\\', '/'), "RT");
+            Directory.CreateDirectory(dir);
+            string own = Directory.GetFiles(_h.Form.AccountDir.Replace('\\', '/'), "tw_*_alice.enc").First();
+            string other = Path.Combine(dir, "tw_0_x_alice.enc"), sub = Path.Combine(dir, Path.GetFileName(own));
+            File.Copy(own, other); File.Copy(own, sub);     // sub-accounts x_alice (listed first) and alice
+            try { Assert.NotNull(powerRetweet.getAccount(_h.Form, "alice")); }
+            finally { File.Delete(other); File.Delete(sub); }
+        }
     }
 }
