@@ -4569,7 +4569,13 @@ namespace twitteryGirls
                     string[] infx = imgCache_getInfo_byFname(fn);
                     if (infx != null)
                     {
-                        TorveNix.KjFile.Delete(infx[1]);
+                        for (int i1 = 0 ; i1 < infx.Length ; i1 ++)
+                        {
+                            if (string.IsNullOrEmpty(infx[i1])) { continue; }
+                            if (! infx[i1].StartsWith("img", StringComparison.Ordinal)) { continue; }
+                            string[] rec = TorveNix.KjString.yinyangUnpack(infx[i1]);
+                            TorveNix.KjFile.Delete(rec[3]);
+                        }
                     }
                     TorveNix.KjFile.Delete(fn);
                 }
