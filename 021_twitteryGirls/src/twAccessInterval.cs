@@ -55,6 +55,7 @@ namespace twitteryGirls
         /// clears it if the form cannot be built.
         /// </summary>
         TorveNix.MonitoredInt editDialogNow = new TorveNix.MonitoredInt(false);
+        private readonly object editWorkerLock = new object();
 
         public twAccessInterval(twGirlsForm f1)
         {
@@ -197,6 +198,7 @@ namespace twitteryGirls
                 //-- (2)
                 int dlgCount = 0;
                 string w;
+                lock (editWorkerLock)
                 while ((w = sul.getTop(true)) != null)
                 {
                     string[] sabun = KjString.yinyangUnpack(w);
