@@ -2,8 +2,8 @@
  * Removes posts from a tab's local cache and, for posts the signed-in user wrote, from the server
  * too. Every operation follows the same pattern: resolve the tab's page id, unbind its
  * DataGridView with dGridView_unBind, change the twDataSet rows, then rebind with a status
- * caption. Deleting a single post goes through delete, which stores its arguments in the _del_
- * fields for a background thread that runs delete_cft. delete_cft picks the account, drops the
+ * caption. Deleting a single post goes through delete, which hands its arguments to a background
+ * thread that runs delete_cft. delete_cft picks the account, drops the
  * favourite mark when the tab is the favourites tab, and calls statuses_destroy_cft for posts
  * written by that account. The bulk operations open a KjInputForm whose end event passes the
  * chosen values and the page id kept in UserInt0 to a Threader worker, and sortTweets reuses the
@@ -31,9 +31,8 @@ public class twDeleteTweet {
     /// </summary>
     private DbgLog _log;
     /// <summary>
-    /// _del_writeId, _del_myAccount, _del_tgScrname, _del_local and _del_pageId carry the arguments
-    /// of delete to the background thread it starts, which reads them back in delete_th; they
-    /// always hold the values of the most recent call.
+    /// _del_writeId, _del_myAccount, _del_tgScrname, _del_local and _del_pageId hold the arguments
+    /// of delete, which delete_th reads back; they always hold the values of the most recent call.
     /// </summary>
     private string _del_writeId;
     private string _del_myAccount;
@@ -85,15 +84,16 @@ public class twDeleteTweet {
         string lcm = "[delete][" + my_account + "]";
         try {
             log(lcm + KjString.str_Enter + ", writeId=" + writeId);
-            // The arguments are stored before the thread starts because delete_th takes no
-            // parameters and reads them back from these fields.
+            // The arguments are stored in these fields, and the thread gets its own copy of
+            // them so a later call cannot change what it deletes.
             _del_pageId = pageId;
             _del_writeId = writeId;
             _del_myAccount = my_account;
             _del_tgScrname = tg_scrname;
             _del_local = del_local;
             System.Threading.Thread th0 = new System.Threading.Thread(
-                                new System.Threading.ThreadStart(delete_th));
+                                new System.Threading.ThreadStart(
+                                    () => delete_cft(pageId, writeId, my_account, tg_scrname, del_local)));
             // A background thread does not keep the process alive once the form closes.
             th0.IsBackground = true;
             th0.Start();
