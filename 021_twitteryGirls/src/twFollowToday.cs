@@ -3,7 +3,8 @@
  * account was followed. One Hashtable per kind is held in memory for a single day key at a time.
  * Add and the ReadCount methods compare the requested day key with the loaded one under the
  * matching lock. On a mismatch the loaded table is saved, which also unloads it, and the other day
- * is loaded from its binary file or started empty. Save writes only when the dirty flag is set and
+ * is loaded from its binary file or started empty; when that save fails, the old day stays loaded
+ * and they return 0. Save writes only when the dirty flag is set and
  * keeps the previous file as .bak. The dump methods reload a day and write it out as text lines.
  */
 using System;
@@ -202,8 +203,8 @@ namespace twitteryGirls
 			// There are three outcomes. With no key, the table is dropped and false is returned. A
 			// clean table is dropped with its key and true is returned without writing. A dirty
 			// table is written with a backup and unloaded only when the write succeeds. The flag
-			// is cleared before the write, so after a failed write the table stays loaded with the
-			// flag false.
+			// is cleared before the write and set again when it fails, so after a failed write the
+			// table stays loaded and marked dirty.
 			try
 			{
 				if (string.IsNullOrEmpty(followTargetKey))
@@ -236,7 +237,7 @@ namespace twitteryGirls
 				if (already_locked)
 				{
 					f_ret = save_hashTable(fName, true, followTarget, true);
-					if (!f_ret) { return false; }
+					if (!f_ret) { NotSaved_followTargetTable.setTrue(); return false; }
 					followTarget = null;
 					followTargetKey = null;
 				}
@@ -245,7 +246,7 @@ namespace twitteryGirls
 					lock (followTargetLocker)
 					{
 						f_ret = save_hashTable(fName, true, followTarget, true);
-						if (!f_ret) { return false; }
+						if (!f_ret) { NotSaved_followTargetTable.setTrue(); return false; }
 
 						followTarget = null;
 						followTargetKey = null;
@@ -266,13 +267,14 @@ namespace twitteryGirls
 		/// <returns>true ならば読み見込まれました</returns>
 		public bool Load_followTargetTable(ref string key, bool already_locked)
 		{
-			// Saves or drops whatever day is loaded, then loads key's file. An empty key becomes
-			// today's key and is passed back through ref. A missing file gives an empty table, and
+			// Saves or drops whatever day is loaded, then loads key's file; a failed save keeps the
+			// loaded day and returns false. An empty key becomes today's key and is passed back
+			// through ref. A missing file gives an empty table, and
 			// the dirty flag is cleared last because the fresh table matches what is on disk.
 			try
 			{
 				// 未セーブなら退避させる。
-				Save_followTargetTable(already_locked);
+				if (!Save_followTargetTable(already_locked) && !string.IsNullOrEmpty(followTargetKey)) { return false; }
 
 				if (string.IsNullOrEmpty(key))
 				{
@@ -342,7 +344,7 @@ namespace twitteryGirls
 				if (already_locked)
 				{
 					f_ret = save_hashTable(fName, true, followToday, true);
-					if (!f_ret) { return false; }
+					if (!f_ret) { NotSaved_followTodayTable.setTrue(); return false; }
 					followToday = null;
 					followTodayKey = null;
 				}
@@ -351,7 +353,7 @@ namespace twitteryGirls
 					lock (followTodayLocker)
 					{
 						f_ret = save_hashTable(fName, true, followToday, true);
-						if (!f_ret) { return false; }
+						if (!f_ret) { NotSaved_followTodayTable.setTrue(); return false; }
 						followToday = null;
 						followTodayKey = null;
 					}
@@ -376,7 +378,7 @@ namespace twitteryGirls
 			try
 			{
 				// 未セーブなら退避させる。
-				Save_followTodayTable(already_locked);
+				if (!Save_followTodayTable(already_locked) && !string.IsNullOrEmpty(followTodayKey)) { return false; }
 
 				if (string.IsNullOrEmpty(key))
 				{
@@ -440,6 +442,7 @@ namespace twitteryGirls
 						// next line loads B.
 						while (followTodayKey != null) { if (followTodayKey.Equals(key, StringComparison.Ordinal)) { break; } Save_followTodayTable(true); break; }
 						if (followToday == null || followTodayKey == null) { Load_followTodayTable(ref key, true); }
+						if (!key.Equals(followTodayKey, StringComparison.Ordinal)) { break; }
 
 						// Counting example: with "alice" stored as 2, Add("Alice", …) lowercases
 						// the name, reads 2 and stores 3. A name not yet present starts at 1.
@@ -455,9 +458,9 @@ namespace twitteryGirls
 							ret = 1;
 							followToday[my_scrname] = 1;
 						}
+						// Marked dirty before the lock is released, so the next Save writes the change.
+						NotSaved_followTodayTable.setTrue();
 					}
-					// Marked dirty after the lock is released, so the next Save writes the change.
-					NotSaved_followTodayTable.setTrue();
 					break;
 				}
 				// Clears the own-account count so that only the target count is returned.
@@ -470,6 +473,7 @@ namespace twitteryGirls
 					{
 						while (followTargetKey != null) { if (followTargetKey.Equals(key, StringComparison.Ordinal)) { break; } Save_followTargetTable(true); break; }
 						if (followTarget == null || followTargetKey == null) { Load_followTargetTable(ref key, true); }
+						if (!key.Equals(followTargetKey, StringComparison.Ordinal)) { return 0; }
 
 						if (followTarget.Contains(tg_scrname))
 						{
@@ -483,8 +487,8 @@ namespace twitteryGirls
 							ret = 1;
 							followTarget[tg_scrname] = ret;
 						}
+						NotSaved_followTargetTable.setTrue();
 					}
-					NotSaved_followTargetTable.setTrue();
 					break;
 				}
 				return ret;
@@ -521,6 +525,7 @@ namespace twitteryGirls
 				{
 					while (followTargetKey != null) { if (followTargetKey.Equals(key, StringComparison.Ordinal)) { break; } Save_followTargetTable(true); break; }
 					if (followTarget == null || followTargetKey == null) { Load_followTargetTable(ref key, true); }
+					if (!key.Equals(followTargetKey, StringComparison.Ordinal)) { return 0; }
 
 					if (followTarget.Contains(tg_scrname)) { ret = (int)(followTarget[tg_scrname]); }
 				}
@@ -554,6 +559,7 @@ namespace twitteryGirls
 				{
 					while (followTodayKey != null) { if (followTodayKey.Equals(key, StringComparison.Ordinal)) { break; } Save_followTodayTable(true); break; }
 					if (followToday == null || followTodayKey == null) { Load_followTodayTable(ref key, true); }
+					if (!key.Equals(followTodayKey, StringComparison.Ordinal)) { return 0; }
 
 					if (followToday.Contains(my_scrname)) { ret = (int)(followToday[my_scrname]); }
 				}
