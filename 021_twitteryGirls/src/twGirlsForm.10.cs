@@ -864,7 +864,7 @@ namespace twitteryGirls
 				ks.swap_chars(KjString.CrLf, " ", true);
 				StringUtil su = new StringUtil();
 				// su[0] is the text before the first "RT @". Each later entry is one quoted level.
-				su.split_byString(str, "RT @");
+				su.split_byString(ks.String, "RT @");
 
 				for (int m1 = 1; m1 < su.Length; m1++)
 				{
