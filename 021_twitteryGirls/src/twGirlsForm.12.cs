@@ -320,7 +320,7 @@ namespace twitteryGirls
             is_url = true;
             break;
           }
-          if(str.StartsWith("ttp://"))
+          if(str.StartsWith("ttp://") || str.StartsWith("ttps://"))
           {
             is_url = true;
             break;
