@@ -869,11 +869,12 @@ bool			newtab;
 	dGridView_unBind(xId);
 	
 	// The grid is unbound while the rows merge into the tab's table, then bound again to show the
-	// result. If the merge fails, the method returns before rebinding.
+	// result. If the merge fails, the grid is bound again before the method returns.
 	rc = twDataSet.merge_dataSet(xId, dsXX);
 	if(DebugNow){ this.log(ep +" merge_dataSet() returned "+ rc +" for pageId="+ xId); }
 	if(rc.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal)){
 		PopupMessage.execBy_DLG(this, " Data Merge Error\r\n"+ rc, 10, PopupMessage.DispMode.Default, Env);
+		dGridView_Bind(xId, "(PickUp)");
 		return -1;
 	}
 	
