@@ -747,7 +747,7 @@ namespace twitteryGirls
 
                 // When the previous line was the first line, the untrimmed second line is
                 // returned. With no second line, the first line repeats only if its text starts
-                // with "Img.Random:"; otherwise an NG string is returned.
+                // with "Img.Random:"; otherwise null is returned.
                 if (preLine.StartsWith(kjString.String, StringComparison.Ordinal)) {
                     retBuf = logFile.ReadLine();
                     if (DebugNow) log(f_cap + " Got 2nd line: " + retBuf);
@@ -765,7 +765,7 @@ namespace twitteryGirls
                         }
                         retBuf = "NG: No Contents. " + KjTime.convTicksToString(-1, KjString.NG_PREFIX);
                         if (DebugNow) log(f_cap + KjString.str_End + ", " + retBuf);
-                        return retBuf;
+                        return null;
                     }
                     if (DebugNow) log(f_cap + KjString.str_End + ", " + retBuf);
                     return retBuf;

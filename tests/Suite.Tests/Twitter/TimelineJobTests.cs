@@ -204,6 +204,21 @@ namespace Suite.Tests.Twitter
             TwitterHost.WaitFor(() => _h.Server.Statuses.ToArray().Any(x => x.Text == mid + " second"), 40);
         }
         [Fact]
+        public void AutoPost_bot_with_one_source_line_posts_no_error_text()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            string mid = "bot" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string dir = System.IO.Path.Combine(_h.Form.AccountDir.Replace('\\', '/'), "PostBot");
+            System.IO.Directory.CreateDirectory(dir);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, mid + ".src.txt"), "UTF-8\r\n1: " + mid + " only\r\n");
+            string ev = twGirlsForm.Cmd_PostBot + KjString.yinyangPack(new[] { ac.ScreenName, mid });
+            _h.Call("read_th_postBot", ev);
+            long alice = _h.Server.FindUser("alice").Id;
+            long last = _h.Server.Statuses.ToArray().Single(x => x.Text == mid + " only").Id;
+            _h.Call("read_th_postBot", ev);     // the line after the only one: nothing to post
+            Assert.DoesNotContain(_h.Server.Statuses.ToArray(), x => x.UserId == alice && x.Id > last && x.Text.Contains("No Contents"));
+        }
+        [Fact]
         public void Merge_joins_accounts_of_known_ids_and_adds_new_rows_once()
         {
             AccountContainer ac = _h.Login("alice", "pw-alice");
