@@ -405,10 +405,11 @@ namespace twitteryGirls {
           string scrname;
           long interval_sec = 60 * 60;
 
-          // Only an NGEX result skips the job at this point; scrname and interval_sec come from
+          // An NG or NGEX result skips the job at this point; scrname and interval_sec come from
           // the settings file.
           mainsrc = postBot_readSettings(spc, out scrname, out interval_sec);
-          if (mainsrc.StartsWith(KjString.NGEX_PREFIX, StringComparison.Ordinal)) {
+          if (mainsrc.StartsWith(KjString.NG_PREFIX, StringComparison.Ordinal) ||
+              mainsrc.StartsWith(KjString.NGEX_PREFIX, StringComparison.Ordinal)) {
             showUserMessage_cft(mainsrc, mainsrc);
             continue;
           }
