@@ -762,8 +762,9 @@ namespace twitteryGirls
 				string emsg;
 				KjString s1;
 				string id;
-				// Makes up to five attempts, five seconds apart after the first. Any NG result
-				// from httpPost_v2 returns at once, including the RC=2 case. An attempt ends the
+				// Makes up to five attempts, five seconds apart after the first. An NG result
+				// from httpPost_v2 returns at once only for the RC=2 case or on the last attempt;
+				// other NG results retry. An attempt ends the
 				// loop only when the reply has a non-empty <id> element; otherwise the body is
 				// logged and the next attempt runs. After five tries the last reply is still
 				// checked below.
@@ -782,6 +783,9 @@ namespace twitteryGirls
 						if (emsg.StartsWith(KjString.NG_PREFIX + "RC=2:", StringComparison.Ordinal)) {
 							// ファイルが見つからない系__リトライすべからず
 							return emsg;
+						}
+						if (i < 4) {
+							continue;
 						}
 						return emsg;
 					}
