@@ -53,7 +53,7 @@ namespace twitteryGirls
                 }
                 if (KjFile.Exists(img_name, true) == false)
                 {
-                    MessageBox.Show(this, "No File: " + img_name);
+                    showUserMessage_cft("!No File: " + img_name, "No File: " + img_name, false);
                     return;
                 }
                 #endregion
@@ -343,7 +343,7 @@ namespace twitteryGirls
                 }
                 if (KjFile.Exists(img_name, true) == false)
                 {
-                    MessageBox.Show(this, "No File: " + img_name);
+                    showUserMessage_cft("!No File: " + img_name, "No File: " + img_name, false);
                     return;
                 }
                 #endregion
@@ -878,13 +878,9 @@ namespace twitteryGirls
                     scrname = writeTab_accountCbox.Text;
                 }
                 if (string.IsNullOrEmpty(scrname)) return -1;
-                // A leading '@' is removed before searching, so "@abc" looks for "abc"; any other
+                // A name with a leading '@' is searched as it is, so "@abc" looks for "@abc"; any other
                 // name is converted with ScreenNameFilter and searched with '@' in front of it.
-                if (scrname[0] == '@')
-                {
-                    scrname = scrname.Substring(1);
-                }
-                else
+                if (scrname[0] != '@')
                 {
                     scrname = "@" + ScreenNameFilter.convToScrname(scrname);
                 }
