@@ -3,7 +3,7 @@
  * compose box, the drag handlers sort the dropped data by format. Image files are queued and
  * passed to a background thread, which uploads them for the account named in the account combo
  * box. A dropped file whose stored comment begins with "icon " is not uploaded; it selects that
- * account, and that happens before the upload thread reads the combo box. The remaining handlers
+ * account, and that happens before the combo box is read for the upload. The remaining handlers
  * open list and account-check dialogs, edit the time zone and pick box fonts saved in the
  * registry. Others open help pages, folders in Explorer and other dialogs.
  */
@@ -401,7 +401,7 @@ namespace twitteryGirls
             try {
                 if( fnames==null || fnames.Length<1 )
                     return ;
-                Threader th = new Threader( new Threader.X( _writeTab_msgTbox_DragDrop_uploadThis_th ), new object[] { fnames } );
+                Threader th = new Threader( new Threader.X( _writeTab_msgTbox_DragDrop_uploadThis_th ), new object[] { fnames, writeTab_accountCbox.Text, useTwitpicOnDragDrop_tsmi.Checked } );
                 th.priority = -2;
                 th.go();
             } catch {
@@ -409,7 +409,7 @@ namespace twitteryGirls
         }
 
         /// <summary>
-        /// The account is resolved from the combo box text when the thread starts. That text can
+        /// The account is resolved from the combo box text read before the thread starts. That text can
         /// reflect an account just chosen by an icon file in the same drop. If no account resolves,
         /// the user is told and nothing is uploaded.
         /// </summary>
@@ -418,14 +418,14 @@ namespace twitteryGirls
             try {
                 StringUtil fnames = prms[0] as StringUtil;
 
-                string acName = writeTab_accountCbox.Text;
+                string acName = prms[1] as string;
                 if( acName!=null )  acName = acName.Trim( KjString.SpCrLfLrmChars );
                 AccountContainer ac = null;
                 if( !string.IsNullOrEmpty(acName) ){
                     ac = MyAccounts.get_AccountContainer_alt( acName, false );
                 }
                 if( ac == null ){
-                    MessageBox.Show( this, "アカウントが選択されていません" );
+                    MessageBox.Show( "アカウントが選択されていません" );
                     return ;
                 }
                 for( int i=0;; i++ )
@@ -442,7 +442,7 @@ namespace twitteryGirls
                         if( 0 < i ){
                             Thread.Sleep( 1000 );       //interval next uploading.
                         }
-                        showUserMessage_direct( null, acName + ": ftp Uploading ... " + st, false );
+                        showUserMessage_cft( null, acName + ": ftp Uploading ... " + st, false );
                         string comment = get_FtpUploadComment( this, ac, st );
                         ftpUpload_geo ftpU = new ftpUpload_geo( this, ac, st, comment );
                         ftpU.upload(false);
@@ -456,28 +456,28 @@ namespace twitteryGirls
                         // yfrog is used.
                         if( ac.defUploader == AccountContainer.defaultUploader.twitpic )
                         {
-                            showUserMessage_direct( null, acName + ": twitpic Uploading ... " + st, false );
+                            showUserMessage_cft( null, acName + ": twitpic Uploading ... " + st, false );
                             Threader mediaUpTh = new Threader( new Threader.X( this.mediaUpload_twitpic_th ), new object[] { acName,st } );
                             mediaUpTh.priority = -1;
                             mediaUpTh.go();
                         }
                         else if( ac.defUploader == AccountContainer.defaultUploader.yfrog )
                         {
-                            showUserMessage_direct( null, acName + ": yfrog Uploading ... " + st, false );
+                            showUserMessage_cft( null, acName + ": yfrog Uploading ... " + st, false );
                             Threader mediaUpTh = new Threader( new Threader.X( this.mediaUpload_yfrog_th ), new object[] { acName,st } );
                             mediaUpTh.priority = -1;
                             mediaUpTh.go();
                         }
-                        else if( useTwitpicOnDragDrop_tsmi.Checked )
+                        else if( (bool)prms[2] )
                         {
-                            showUserMessage_direct( null, acName + ": twitpic Uploading ... " + st, false );
+                            showUserMessage_cft( null, acName + ": twitpic Uploading ... " + st, false );
                             Threader mediaUpTh = new Threader( new Threader.X( this.mediaUpload_twitpic_th ), new object[] { acName,st } );
                             mediaUpTh.priority = -1;
                             mediaUpTh.go();
                         }
                         else
                         {
-                            showUserMessage_direct( null, acName + ": yfrog Uploading ... " + st, false );
+                            showUserMessage_cft( null, acName + ": yfrog Uploading ... " + st, false );
                             Threader mediaUpTh = new Threader( new Threader.X( this.mediaUpload_yfrog_th ), new object[] { acName,st } );
                             mediaUpTh.priority = -1;
                             mediaUpTh.go();
@@ -941,7 +941,7 @@ namespace twitteryGirls
         {
             try {
                 ToolStripMenuItem tsmi = sender as ToolStripMenuItem;
-                // Flips the check mark by hand. The upload thread reads this flag only when an
+                // Flips the check mark by hand. The upload uses this flag only when an
                 // account's default uploader is neither twitpic nor yfrog.
                 if( tsmi.Checked ){
                     tsmi.Checked = false;
