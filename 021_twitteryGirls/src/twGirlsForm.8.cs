@@ -299,7 +299,7 @@ namespace twitteryGirls
                 KjString ks1 = new KjString( xml );
                 xml = ks1.Xml_getElement( "direct_message", null );
                 if( string.IsNullOrEmpty( xml ) ) {
-                    eLog( mn + " direct_message tag NotFound in reply:" + KjString.CrLf + xml );
+                    eLog( mn + " direct_message tag NotFound in reply:" + KjString.CrLf + ks1.String );
                 }
                 else {
                     ks1.String = xml;
@@ -324,7 +324,7 @@ namespace twitteryGirls
                     // blank line.
                     if( smode ) disp0 = xml + KjString.CrLf + KjString.CrLf + sMsg;
 
-                    showUserMessage_cft( true, disp0, xml,
+                    if( sendOk ) showUserMessage_cft( true, disp0, xml,
                         false, null,
                         null, null );
 
