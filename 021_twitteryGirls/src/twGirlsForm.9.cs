@@ -115,7 +115,7 @@ namespace twitteryGirls
                 // A null or empty name means the tab id was empty, the file could not be opened,
                 // or the write threw.
                 if (string.IsNullOrEmpty(fname)) {
-                    MessageBox.Show(this, mn + " File Write Error");
+                    this.Invoke((MethodInvoker)delegate { MessageBox.Show(this, mn + " File Write Error"); });
                 } else {
                     string popup_msg = "タブ「" + pageId_str + "」の F" + settingId + " AutoQuote設定を「" + fname + "」に保存しました。";
                     string bottom_msg = pageId_str + ": Saved [F" + settingId + "] AutoQuote settings.";
