@@ -611,6 +611,9 @@ namespace twitteryGirls {
                     return;
 
                 closeTabpage(pageId);
+                // A tab that is still open (close refused) gets its button back.
+                if (TwTabManager.get_dGridview(pageId) != null)
+                    clickedBtn.Enabled = true;
                 log(p + KjString.str_End);
             } catch { }
         }
