@@ -851,6 +851,9 @@ namespace twitteryGirls
 					textBox1.Text = ymMsg;
 					textBox4.AppendText( ymMsg + KjString.CrLf );
 					MessageBox.Show( this, "DataGridView Bind Error, " + KjString.CrLf + id );
+					if ( clsBtn != null ) {
+						clsBtn.Enabled = true;
+					}
 					return;
 				}
 
