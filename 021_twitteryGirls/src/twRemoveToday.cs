@@ -38,7 +38,7 @@ namespace twitteryGirls
         }
         /// <summary>
         /// Used as a modified flag: Add sets it, Load clears it, and Save tests and clears it in
-        /// one call.
+        /// one call, setting it again when the write fails.
         /// </summary>
         private MonitoredInt NotSaved = new MonitoredInt(false);
 
@@ -191,7 +191,7 @@ namespace twitteryGirls
                 {
                     rc = save_hashTable(iFileName, true, removeInfo, true);
                     // On a failed write the table and key stay in memory.
-                    if (rc == false) { return (false); }
+                    if (rc == false) { NotSaved.setTrue(); return (false); }
                     removeInfo = null;
                     removeInfoKey = null;
                 }
@@ -200,7 +200,7 @@ namespace twitteryGirls
                     lock (removeInfoLocker)
                     {
                         rc = save_hashTable(iFileName, true, removeInfo, true);
-                        if (rc == false) { return (false); }
+                        if (rc == false) { NotSaved.setTrue(); return (false); }
                         removeInfo = null;
                         removeInfoKey = null;
                     }
@@ -273,7 +273,7 @@ namespace twitteryGirls
                     {
                         if (removeInfoKey.Equals(key, StringComparison.Ordinal) == false)
                         {
-                            this.Save(true);
+                            if (this.Save(true) == false) { return (0); }
                         }
                     }
                     if (removeInfo == null || removeInfoKey == null)
@@ -294,9 +294,9 @@ namespace twitteryGirls
                         count = 1;
                         removeInfo[scrname] = count;
                     }
+                    // The table is marked modified only after a successful update.
+                    this.NotSaved.setTrue();
                 }
-                // The table is marked modified only after a successful update.
-                this.NotSaved.setTrue();
                 return (count);
             }
             catch { return (0); }
@@ -326,7 +326,7 @@ namespace twitteryGirls
                     {
                         if (removeInfoKey.Equals(key, StringComparison.Ordinal) == false)
                         {
-                            this.Save(true);
+                            if (this.Save(true) == false) { return (0); }
                         }
                     }
                     if (removeInfo == null || removeInfoKey == null)
