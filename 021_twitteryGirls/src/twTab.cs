@@ -97,6 +97,9 @@ namespace twitteryGirls {
 						// Each removal step has its own try with the exception discarded. A
 						// failure while emptying the page still lets the page be removed, and
 						// layout is resumed either way.
+						for (int i = this._newTab.Controls.Count - 1; i >= 0; i--) {
+							this._newTab.Controls[i].Dispose();
+						}
 						this._newTab.Controls.Clear();
 					} catch { }
 					try {
@@ -238,10 +241,14 @@ namespace twitteryGirls {
 				// before any TabPage is created or added.
 				ret = create_grBox1(refGbox1);
 				if (ret.StartsWith(Kj.NG_PREFIX, StringComparison.Ordinal)) {
+					this._tabCtrl.ResumeLayout(false);
+					_f1.ResumeLayout(false);
 					return ret;
 				}
 				ret = create_grBox2(refGbox2);
 				if (ret.StartsWith(Kj.NG_PREFIX, StringComparison.Ordinal)) {
+					this._tabCtrl.ResumeLayout(false);
+					_f1.ResumeLayout(false);
 					return ret;
 				}
 				//
@@ -461,6 +468,10 @@ namespace twitteryGirls {
 				//
 				return Kj.OK_PREFIX + name;
 			} catch(Exception e) {
+				try {
+					this._tabCtrl.ResumeLayout(false);
+					_f1.ResumeLayout(false);
+				} catch { }
 				return Kj.NG_PREFIX + e.ToString();
 			}
 		}
