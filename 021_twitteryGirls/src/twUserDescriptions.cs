@@ -925,7 +925,7 @@ namespace twitteryGirls
 				kjs1.Divide("<", string.Empty);
 				kjs1.useFormer();
 				int following_count = -1;
-				KjString.convertToInt32_strict(kjs1.String, ref following_count);
+				KjString.convertToInt32_strict(kjs1.String == null ? null : kjs1.String.Replace(",", ""), ref following_count);
 
 				kjs1 = new KjString(acc.PageTextBody);
 				kjs1.Divide_igC("class='user-stats-count user-stats-followers'", string.Empty);
@@ -934,7 +934,7 @@ namespace twitteryGirls
 				kjs1.useLatter();
 				kjs1.Divide("<", string.Empty);
 				kjs1.useFormer();
-				KjString.convertToInt32_strict(kjs1.String, ref follower_count);
+				KjString.convertToInt32_strict(kjs1.String == null ? null : kjs1.String.Replace(",", ""), ref follower_count);
 
 				kjs1 = new KjString(acc.PageTextBody);
 				kjs1.Divide_igC("class='user-stats-count user-stats-listed'", string.Empty);
@@ -944,7 +944,7 @@ namespace twitteryGirls
 				kjs1.Divide("<", string.Empty);
 				kjs1.useFormer();
 				int lc = -1;
-				KjString.convertToInt32_strict(kjs1.String, ref lc);
+				KjString.convertToInt32_strict(kjs1.String == null ? null : kjs1.String.Replace(",", ""), ref lc);
 				return "followers:" + follower_count.ToString().PadRight(6, ' ')
 					+ " following:" + following_count.ToString().PadRight(6, ' ')
 					+ " Name:" + screenName
@@ -963,10 +963,11 @@ namespace twitteryGirls
 		{
 			fname_report = null;
 			fname_r2     = null;
+			KjLog log1 = null;
 			try {
 				if(!KjDir.Exists(out_dir, true)) out_dir = _f1.Env.WorkDir;
 				string str;
-				KjLog log1 = new KjLog(fname, false);
+				log1 = new KjLog(fname, false);
 				if(!log1.readText_open(null)) return KjString.NG_PREFIX + " bad file, " + fname;
 
 				string[] fi = KjFile.get_fInfStrings(fname);
@@ -1032,6 +1033,7 @@ namespace twitteryGirls
 				if(rep2 != null) fname_r2 = rep2.FileName;
 				return KjString.OK_PREFIX;
 			} catch(Exception ee) { return KjString.NG_PREFIX + ee.ToString(); }
+			finally { if(log1 != null) log1.Close(); }
 		}
 		/// <summary>
 		/// Opens the input form for a list report: slot 1 is the source list, slot 2 the pick-up
