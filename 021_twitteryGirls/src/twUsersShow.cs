@@ -1930,11 +1930,15 @@ return KjString.NG_PREFIX + "EX:" + ex.ToString();
             try
             {
                 //
-                int followers = this.xml_FollowersCount + add_followersCount;
+                int followers = this.xml_FollowersCount;
+                if (followers < 0) return -1;
+                followers += add_followersCount;
                 if (followers < 0) return -1;
 
                 //
-                int friends = this.xml_FriendsCount + add_friendsCount;
+                int friends = this.xml_FriendsCount;
+                if (friends < 0) return -2;
+                friends += add_friendsCount;
                 if (friends < 0) return -2;
 
                 //
