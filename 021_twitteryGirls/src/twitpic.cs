@@ -161,6 +161,8 @@ namespace twitteryGirls
                 wp.Add_fileInput(false, "media", _fname, false, false);
 
                 int szLoaded = get_postData(wp);
+                if (szLoaded < 0)
+                    return KjString.NG_PREFIX + " get_postData() failed, fname=" + _fname;
 
                 if (twGirlsForm.DebugNow)
                     log(zName + " fname=\"" + _fname + "\" sz=" + szLoaded);
