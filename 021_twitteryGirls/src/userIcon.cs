@@ -409,7 +409,7 @@ namespace twitteryGirls
                             {
                                 if (fileNames[8].EndsWith("_reasonably_small.gif", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    string bigger_url = fileNames[8].Replace("_reasonably_small.gif", "_bigger.gif");
+                                    string bigger_url = fileNames[8].Substring(0, fileNames[8].Length - "_reasonably_small.gif".Length) + "_bigger.gif";
                                     retmess = showIcon_byOnlineAndCache(pageId, bigger_url);
                                     if (twGirlsForm.DebugNow)
                                     {
