@@ -545,15 +545,17 @@ namespace oAuthTwit
 
         public string WebResponseGet(HttpWebRequest webRequest) {
             StreamReader responseReader = null;
+            WebResponse webResponse = null;
             string returnText = "";
             try {
-                responseReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                webResponse = webRequest.GetResponse();
+                responseReader = new StreamReader(webResponse.GetResponseStream());
                 returnText = responseReader.ReadToEnd();
             } catch {
                 throw;
             } finally {
-                webRequest.GetResponse().GetResponseStream().Close();
-                responseReader.Close();
+                if (responseReader != null) responseReader.Close();
+                if (webResponse != null) webResponse.Close();
                 responseReader = null;
             }
             return returnText;
