@@ -27,8 +27,8 @@ namespace proserpineIcmp
             Threader thr = new Threader(t_start, new object[] { "" });
             thr.go();
             Thread.Sleep(50);
-            // Main only polls the flag; terminated is set only after do_work returns normally, so
-            // an exception escaping do_work leaves this loop spinning and the process never exits.
+            // Main only polls the flag; terminated is set once do_work finishes, whether it returns
+            // normally or throws.
             while (terminated.isFalse)
             {
                 Thread.Sleep(50);
@@ -37,7 +37,7 @@ namespace proserpineIcmp
 
         /// <summary>
         /// Worker entry point; prm is not read. The empty catch discards any exception from
-        /// do_work, including one thrown before terminated is set.
+        /// do_work; terminated is set either way.
         /// </summary>
         private static void thread1(object[] prm)
         {
@@ -45,10 +45,13 @@ namespace proserpineIcmp
             {
                 Thread.Sleep(50);
                 do_work();
-                terminated.setTrue();
             }
             catch
             {
+            }
+            finally
+            {
+                terminated.setTrue();
             }
         }
 
