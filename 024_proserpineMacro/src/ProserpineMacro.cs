@@ -19,8 +19,8 @@ namespace proserpineMacro {
 
 			new Threader(thread1, new object[] { "" }).go();  // 2006.11.02 add
 			System.Threading.Thread.Sleep(50);
-			// Main only polls the flag set by thread1, so if do_work throws, the flag stays false
-			// and the process never exits.
+			// Main only polls the flag set by thread1, which sets it whether or not do_work
+			// throws.
 			while( terminated.isFalse ){
 				System.Threading.Thread.Sleep(50);
 			}
@@ -32,6 +32,7 @@ namespace proserpineMacro {
 				terminated.setTrue();
 			}
 			catch( Exception ) {
+				terminated.setTrue();
 			}
 		}
 		static void do_work() {

@@ -31,5 +31,26 @@ namespace Suite.Tests.Macro
                 Assert.Equal("UTF-8\r\nOK:\r\njoined a-b\r\n", File.ReadAllText(t.Dir.Replace('\\', '/') + "/job.txt.out"));
             }
         }
+
+        /// <summary>A command that throws (a bare "exec:") must not leave the program running.</summary>
+        [Fact]
+        public void TheProgramEndsWhenAMacroCommandThrows()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                string macro = t.Write("job.txt", "UTF-8", "exec:", "put: \"x\"");
+                string exe = Path.Combine(Path.GetDirectoryName(typeof(ProserpineMacroTests).Assembly.Location), "proserpineMacro.exe");
+                var psi = new ProcessStartInfo("mono", "\"" + exe + "\" \"" + macro + "\"");
+                psi.UseShellExecute = false;
+                psi.RedirectStandardOutput = true;
+                using (var p = Process.Start(psi))
+                {
+                    p.StandardOutput.ReadToEndAsync();
+                    bool exited = p.WaitForExit(60000);
+                    if (!exited) p.Kill();
+                    Assert.True(exited);
+                }
+            }
+        }
     }
 }
