@@ -673,6 +673,17 @@ namespace KjMacroExNs
 							log(FUNC + " dtRow["+params1[1]+"]=" + vInt + ";");
 						}
 					}
+					else if(params1[0].Equals(KjDataSet.TypeStr_UInt32,
+						StringComparison.OrdinalIgnoreCase))
+					{
+						long vLong = 0L;
+						KjString.convertToInt64(params1[2], ref vLong);
+						dtRow[params1[1]] = (uint)vLong;
+						if(DebugNow)
+						{
+							log(FUNC + " dtRow["+params1[1]+"]=" + (uint)vLong + ";");
+						}
+					}
 					else if(params1[0].Equals(KjDataSet.TypeStr_Int64,
 						StringComparison.OrdinalIgnoreCase))
 					{

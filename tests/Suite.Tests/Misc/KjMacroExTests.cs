@@ -87,6 +87,26 @@ namespace Suite.Tests.Misc
             }
         }
 
+        /// <summary>A table file with a UInt32 column (as RenvoTix saves it) keeps that column through LoadTable and SaveTable.</summary>
+        [Fact]
+        public void TableLoadKeepsUInt32Columns()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                t.Write("cols.txt", "UTF-8", "System.Int32 id", "System.UInt32 n");
+                t.Write("in.txt", "UTF-8", "System.Int32 id 1", "System.UInt32 n 4000000000", "");
+                StringUtil o = Run(t, null, Input(t.Dir, t.Dir + "\\cols.txt", "in.txt", "out.txt"),
+                    " Ex:DataSet.Create: columns.data=input[1] o:result=str[1];",
+                    " Ex:DataSet.LoadTable: dir=input[0] file=input[2] o:result=str[2];",
+                    " Ex:DataSet.SaveTable: dir=input[0] file=input[3] o:result=str[3];",
+                    " put: value=str[1];",
+                    " put: value=str[2];",
+                    " put: value=str[3];");
+                Assert.Equal(new[] { "OK:", "OK:", "OK:" }, o.asStringArray);
+                Assert.Contains("System.UInt32 n 4000000000", File.ReadAllLines(Path.Combine(t.Dir.Replace('\\', '/'), "out.txt")));
+            }
+        }
+
         /// <summary>Ftp.Upload of one file to the loopback vsftpd of .ci/run (127.0.0.1:11021): O:okfiles.Count counts it.</summary>
         [Fact]
         public void FtpUploadOfOneFileCountsIt()
