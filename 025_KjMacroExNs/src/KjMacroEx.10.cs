@@ -1071,6 +1071,7 @@ namespace KjMacroExNs
 					{
 						dlg.ShowDialog(this._form);
 					}
+					dlg.Dispose();
 				}
 				else
 				{

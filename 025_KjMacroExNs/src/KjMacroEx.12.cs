@@ -1080,6 +1080,7 @@ int inpWaitSetResult(string waitId,string rslt)
 					{
 						f.ShowDialog(this._form);
 					}
+					f.Dispose();
 				}
 				else
 				{

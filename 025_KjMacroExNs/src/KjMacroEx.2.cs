@@ -357,6 +357,7 @@ namespace KjMacroExNs
 						f.ShowDialog();
 					else
 						f.ShowDialog(_form);
+					f.Dispose();
 				}else{
 					if( alone )
 						f.Show();
@@ -507,6 +508,7 @@ namespace KjMacroExNs
 
 				// 表示
 				setPasswDialFm.ShowDialog(_form);
+				setPasswDialFm.Dispose();
 			}catch(Exception e){
 				eLog( msg + e.ToString() );
 				inpWaitSetResult( waitId, KjString.NG_PREFIX + e.ToString() );

@@ -310,6 +310,7 @@ namespace KjMacroExNs
 					} else {
 						aForm.ShowDialog(_form);
 					}
+					aForm.Dispose();
 				} else {
 					if (isNoModal == true) {
 						aForm.Show();
