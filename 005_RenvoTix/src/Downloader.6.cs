@@ -168,6 +168,7 @@ namespace RenvoTix {
 			KjGraphics gr = new KjGraphics();
 			gr.log = this._log;
 			string newf = gr.saveImagePartial(src, dest, (int)xPos, (int)yPos, (int)width, (int)height, (int)new_width, (int)new_height, (int)new_x, (int)new_y, backBrush, (int)quality, bln_invert, colorMatrix);
+			if (backBrush != null && (object)backBrush != (object)Brushes.WhiteSmoke) { backBrush.Dispose(); }
 			mother.setValue_fromString(newf, ovarKey, t0varType);
 			mother.uLog(fF + " End, newf=" + newf);
 			return 0;

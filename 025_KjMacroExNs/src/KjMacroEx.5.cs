@@ -398,7 +398,9 @@ namespace KjMacroExNs
           +", h="+sum_h.ToString());
 
         Bitmap baseImg=new Bitmap( sum_w, sum_h);
+        try {
         Graphics g0=Graphics.FromImage(baseImg);
+        try {
 
         int cur_X=0;
         int cur_Y=0;
@@ -432,6 +434,9 @@ namespace KjMacroExNs
             cur_Y+=size[1];
           }
         }
+        } finally {
+          g0.Dispose();
+        }
 
         string rstr=KjFormClassNs.KjFormCls.saveImage(baseImg,
           dfInf[0],dfInf[1],dfInf[2],quality);
@@ -446,6 +451,9 @@ namespace KjMacroExNs
         mother.setValue_fromString("OK: "+rstr,vHkey,typeV);
 
         return 0;
+        } finally {
+          baseImg.Dispose();
+        }
       }
       catch (System.Exception ex) {
         mother.uLogError(head+ex.ToString());
@@ -561,9 +569,9 @@ namespace KjMacroExNs
       if (w<1) w=-1;
 
       targ = kvPars.get2ndString_igC("height");
-      // A missing height becomes 0, not -1 as for width; only a negative given value becomes -1.
+      // A missing height becomes -1 as for width; a negative given value also becomes -1.
       if  (! mother.getLongValue(targ, ref h)) {
-        h=0;
+        h=-1;
       }
       if (h<0) h=-1;
 
@@ -650,6 +658,10 @@ namespace KjMacroExNs
         (int)xPos,(int)yPos,(int)w,(int)h,
         (int)new_w,(int)new_h,(int)new_X,(int)new_Y, backBrush,
         (int)quality, cMatri_invert, strMatrix);
+
+      if (backBrush!=null && !ReferenceEquals(backBrush,Brushes.WhiteSmoke)) {
+        backBrush.Dispose();
+      }
 
       mother.setValue_fromString(nwPath,vHkey,typeV);
       mother.uLog(head+" End, newf="+nwPath);

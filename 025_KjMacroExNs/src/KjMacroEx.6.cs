@@ -324,6 +324,12 @@ namespace KjMacroExNs
 					texFormat, rtrim, btrim, ltrim,
 					writeBrush, borderPen, (int)ww, (int)wh, backBrush,
 					ss[0], ss[1], ss[2], quality);
+			if(!ReferenceEquals(writeBrush, Brushes.DarkGray) && !ReferenceEquals(writeBrush, Brushes.WhiteSmoke)) {
+				writeBrush.Dispose();
+			}
+			if(backBrush != null && !ReferenceEquals(backBrush, Brushes.WhiteSmoke)) {
+				backBrush.Dispose();
+			}
 
 			//
 
