@@ -383,7 +383,14 @@ namespace KjMacroExNs
 				formatter.Binder = new DrawingObjectBinder();
 				iput = new FileStream(fname, FileMode.Open);
 
-				Font retval = (Font)formatter.Deserialize(iput);
+				Font retval;
+				try {
+					retval = (Font)formatter.Deserialize(iput);
+				}
+				catch {
+					iput.Close();
+					throw;
+				}
 				try {
 					iput.Close();
 				}
@@ -424,7 +431,14 @@ namespace KjMacroExNs
 				formatter.Binder = new DrawingObjectBinder();
 				iput = new FileStream(fname, FileMode.Open);
 
-				Color retval = (Color)formatter.Deserialize(iput);
+				Color retval;
+				try {
+					retval = (Color)formatter.Deserialize(iput);
+				}
+				catch {
+					iput.Close();
+					throw;
+				}
 				try {
 					iput.Close();
 				}
@@ -725,7 +739,7 @@ namespace KjMacroExNs
 						ftStyle |= FontStyle.Bold;
 					}
 					else {
-						ftStyle ^= FontStyle.Bold;
+						ftStyle &= ~FontStyle.Bold;
 					}
 				}
 
@@ -735,7 +749,7 @@ namespace KjMacroExNs
 						ftStyle |= FontStyle.Italic;
 					}
 					else {
-						ftStyle ^= FontStyle.Italic;
+						ftStyle &= ~FontStyle.Italic;
 					}
 				}
 
@@ -745,7 +759,7 @@ namespace KjMacroExNs
 						ftStyle |= FontStyle.Underline;
 					}
 					else {
-						ftStyle ^= FontStyle.Underline;
+						ftStyle &= ~FontStyle.Underline;
 					}
 				}
 
@@ -755,7 +769,7 @@ namespace KjMacroExNs
 						ftStyle |= FontStyle.Strikeout;
 					}
 					else {
-						ftStyle ^= FontStyle.Strikeout;
+						ftStyle &= ~FontStyle.Strikeout;
 					}
 				}
 
