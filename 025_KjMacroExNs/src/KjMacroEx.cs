@@ -132,10 +132,14 @@ namespace KjMacroExNs {
 				// and prepared, so a macro that fails early never appears in the job table.
 				int id=Id.readAndAdd(1);//init
 				set_IdTable(id,_mac.MacroFilenameShort+": Started","Run");
-				int rslt=_mac.exec(id,_input,out _output);
-				// Passing a null url only removes the entry. After this the job no longer shows in
-				// get_idTableSelector, and cancelDownload on this id has no effect.
-				set_IdTable(id,null,null);//removeするだけ
+				int rslt;
+				try {
+					rslt=_mac.exec(id,_input,out _output);
+				} finally {
+					// Passing a null url only removes the entry. After this the job no longer shows in
+					// get_idTableSelector, and cancelDownload on this id has no effect.
+					set_IdTable(id,null,null);//removeするだけ
+				}
 				if(mDLG_endNotice!=null) mDLG_endNotice(_macro,_output,rslt);
 				if(rslt==2/*NG*/) return KjString.NG_PREFIX+"EXEC_ERROR:";
 				if(rslt==3/*Cancel*/) return KjString.NG_PREFIX+"CANCEL:";
