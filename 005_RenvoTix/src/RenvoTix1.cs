@@ -209,6 +209,7 @@ namespace RenvoTix {
                 string s_para1 = "---\r\nEncryption:" ;
                 _pos0 = _src.IndexOf(s_para1) ;
                 if (_pos0 < 0) { return false ; }
+                while (_pos0 > 0 && _src[_pos0 - 1] == '-') { _pos0-- ; }
                 string s_para2 = "---\r\n" ;
                 _pos1 = _src.IndexOf(s_para2, _pos0 + s_para1.Length) ;
                 if (_pos1 < 0) { return false ; }
@@ -397,7 +398,7 @@ namespace RenvoTix {
                     string xml_str = get_keyXml() ;
                     md5 = getKeyFromXml(xml_str) ;
                     if (md5 == null) {
-                        return "NG: Bad Key" ;
+                        error = _error ; return null ;
                     }
                     if (!decryptByKey(md5,false)) {
                         error = _decrypted_error ; return null ;
@@ -484,7 +485,12 @@ namespace RenvoTix {
                 if (!decryptByKey(md5,true)) { return ; }
                 registInCache(_decodeKeyUrl,xml) ; // key取得のためのXML を格納
             }
-            catch{}
+            catch(Exception ex) {
+                eLog("[decrypy_th]" + ex.ToString()) ;
+                KjMessageBox.execBy_DLG(_baseForm, _f1.Colors, "Error: Bad Key",
+                                        "!" + _decodeKeyUrl + "\r\n" + ex.Message,
+                                        PopupMessage.DispMode.POPUP_MSG_MODE) ;
+            }
         }
         private delegate void DLG_decrypt(object dec_mess) ;
         private void decryptEv(object s, InputEndEventArgs ev) {

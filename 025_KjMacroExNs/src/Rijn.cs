@@ -77,6 +77,7 @@ namespace KjMacroExNs
 					string pos0s="---\r\nEncryption:";
 					_pos0=_src.IndexOf(pos0s);
 					if (_pos0<0) return false;
+					while (_pos0>0 && _src[_pos0-1]=='-') _pos0--;
 
 
 					string posEnd="---\r\n";
@@ -322,7 +323,9 @@ namespace KjMacroExNs
 					key=getKeyFromXml(xml_str);
 					
 					if (key==null)
-						return "NG: Bad Key";
+					{	error=_error;
+						return null;
+					}
 
 					if (!decryptByKey(key, false))
 					{	error=_decrypted_error;
@@ -418,7 +421,10 @@ namespace KjMacroExNs
 					return;
 				registInCache(_decodeKeyUrl, xml_str);
 			}
-			catch{}
+			catch (Exception ex)
+			{	eLog("[decrypy_th]"+ex.ToString());
+				KjMessageBox.execBy_DLG(_baseForm, _Env, "Error: Bad Key", "!"+_decodeKeyUrl+"\r\n"+ex.Message, PopupMessage.DispMode.MOD_WAITinGUI);
+			}
 		}
 
 		private void decryptEv(object s, InputEndEventArgs ev)
