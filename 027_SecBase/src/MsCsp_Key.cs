@@ -84,6 +84,7 @@ namespace SecBase {
                                     _expBuff    = Marshal.AllocHGlobal(exportSize);
                 if (CryptExportKey(key, 0, SspiDeclarations.PUBLICKEYBLOB, 0, _expBuff, ref exportSize) == 0) {
                     eLog(logPrefix + "CryptExportKey() returned false. size=" + exportSize, null); 
+                    free_exportedPubKey();
                     return false;
                 }
                                     // Only the header is copied; the modulus bytes stay in
@@ -243,6 +244,10 @@ namespace SecBase {
                 _provider       = 0;
                 _keySpec        = 0;
                 return;
+            }
+            if (_privateKey != 0) {
+                try { SspiProvider.CryptDestroyKey(_privateKey); }
+                catch (Exception ex) { eLog("[free_privateKey] Excep! ", ex); }
             }
             // A provider this object does not own is cleared but left open.
             if (!_mustFreeProv) {
