@@ -678,7 +678,7 @@ protected SslHandshakeStatus ms_HelloRequest(HandshakeMessage message)
 	// _isNegotiating==trueの場合は
 	if (this.IsNegotiating())
 	{
-		return new SslHandshakeStatus(SslStatus.SSL_HANDSHAKE_OVER, null);
+		return new SslHandshakeStatus(SslStatus.SSL_CONTINUE, null);
 	}
 	// _isNegotiating==falseの場合はClientHelloを送信する
 	return new SslHandshakeStatus(SslStatus.SSL_COMPLETE, getClientHello());
