@@ -148,8 +148,10 @@ namespace SecOptions
             {
                 _d_ = OrigSocket.BeginConnect(remoteEP, callback, state);
             }
-            catch
-            {}
+            catch (Exception e)
+            {
+                eLog(fc, e);
+            }
 
             log(fc + KjString.str_End);
             return _d_;
