@@ -278,6 +278,7 @@ namespace DalteNo.Forms
             // mode the Graphics already had.
             gr.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             gr.DrawPath(pen, p);
+            pen.Dispose();
 
             if (this.Font == null)
             {
