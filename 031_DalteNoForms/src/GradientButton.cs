@@ -56,10 +56,11 @@ namespace DalteNo.Forms {
             Graphics g = pe.Graphics ;
             Rectangle r = ClientRectangle ;
             r.Inflate(-2, -2) ;
-            Brush b = new LinearGradientBrush(new Rectangle(r.X, r.Y, r.Width, r.Height), _startColor, _endColor, _angle) ;
-            g.FillRectangle(b, r) ;
+            using (Brush b = new LinearGradientBrush(new Rectangle(r.X, r.Y, r.Width, r.Height), _startColor, _endColor, _angle))
+                g.FillRectangle(b, r) ;
             // Text is centred in the inset rectangle in ForeColor.
-            g.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), r, format);
+            using (Brush tb = new SolidBrush(this.ForeColor))
+                g.DrawString(this.Text, this.Font, tb, r, format);
         }
     }
 }
