@@ -151,7 +151,7 @@ namespace DalteNo.Forms
             set { disableFtColor = value; if (IsHandleCreated && Visible) Invalidate(); }
         }
 
-        [Category("Disable"), DefaultValue(typeof(Color), "DarkMagenta"), Description("Disable LED色")]
+        [Category("Disable"), DefaultValue(typeof(Color), "64, 0, 44"), Description("Disable LED色")]
         public Color DisableLedColor
         {
             get { return disableLedColor; }
@@ -430,8 +430,9 @@ namespace DalteNo.Forms
             // Height >> 1 is half the control height, so a 40 px control with its client origin at
             // 0 puts this 2 px line at y = 20.
             Point pt1 = new Point(this._textPosX, ClientRectangle.Y + (Height >> 1));
-            Point pt2 = new Point(this._textPosY + this._textWidth, ClientRectangle.Y + (Height >> 1));
+            Point pt2 = new Point(this._textPosX + this._textWidth, ClientRectangle.Y + (Height >> 1));
             gr.DrawLine(pen, pt1, pt2);
+            pen.Dispose(); pen = null;
         }
 
 
