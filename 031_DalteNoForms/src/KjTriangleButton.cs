@@ -230,7 +230,7 @@ namespace DalteNo.Forms
         /// プロパティ setter getter
         /// Text位置のX-offset
         /// </summary>
-        [DefaultValue(typeof(int), "30")]// ちょいキビシめの位置設定
+        [DefaultValue(typeof(int), "10")]// ちょいキビシめの位置設定
         [Category("Text Offset"),
         Description("textのX-offset")]
         public int TextPosX
@@ -250,7 +250,7 @@ namespace DalteNo.Forms
         /// プロパティ setter getter
         /// Text位置のY-offset
         /// </summary>
-        [DefaultValue(typeof(int), "14")]// ちょいキビシめの位置設定
+        [DefaultValue(typeof(int), "10")]// ちょいキビシめの位置設定
         [Category("Text Offset"),
         Description("textのY-offset")]
         public int TextPosY
@@ -687,7 +687,7 @@ namespace DalteNo.Forms
         /// プロパティ setter getter
         /// ノーマルの文字色
         /// </summary>
-        [DefaultValue(typeof(System.Drawing.Color), "White")]
+        [DefaultValue(typeof(System.Drawing.Color), "Black")]
         [Category("Normal"),
         Description("NormalのFont色")]
         public System.Drawing.Color NormalFtColor
@@ -747,7 +747,7 @@ namespace DalteNo.Forms
         /// プロパティ setter getter
         /// 三角▼の色
         /// </summary>
-        [DefaultValue(typeof(System.Drawing.Color), "DarkMagenta")]
+        [DefaultValue(typeof(System.Drawing.Color), "64, 0, 44")]
         [Category("Triangle"),
         Description("Disable時の▼色")]
         public System.Drawing.Color TriangleDisableColor
