@@ -224,12 +224,10 @@ namespace KjMacroExNs
         if (tmp == null) return null;
         // Tags shorter than 23 chars are taken to hold no usable href and are ignored.
         if (tmp.Length < 23) return null;
-        // Only the attribute name is lowered, so the returned base URL keeps its case.
-        string tmp2 = tmp;
-        int hi = tmp.IndexOf("href", StringComparison.OrdinalIgnoreCase);
-        if (hi >= 0) tmp2 = tmp.Substring(0, hi) + "href" + tmp.Substring(hi + 4);
-        KjString kst = new KjString(tmp2);
-        if (!kst.Divide("href", "")) return null;
+        // The attribute name is found in any case, so the returned base URL keeps its case.
+        string tmp2;
+        KjString kst = new KjString(tmp);
+        if (!kst.Divide_igC("href", "")) return null;
 
         kst.useLatter();
         kst.Trim("", new char[] { ' ', '\t' });
