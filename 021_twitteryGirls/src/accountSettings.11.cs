@@ -73,7 +73,6 @@ namespace twitteryGirls {
 				}
 				if(!lgOut.writeText_openAfresh(null,true)) {// null, autodel
 					MessageBox.Show("Cannot Open: "+lgOut.FileName);
-					lgIn.Close();
 					return;
 				}
 				int lvmCount=0;
@@ -113,7 +112,6 @@ namespace twitteryGirls {
 				// Both files must be closed before the renames. The original becomes ".bak" first,
 				// so the ".new" file can then take the original name.
 				lgIn.Close();
-				lgIn=null;
 				lgOut.Close();
 				KjFile.Rename(snlFile,snlFile+".bak",true);
 				KjFile.Rename(snlFile+".new",snlFile,true);
@@ -134,6 +132,7 @@ namespace twitteryGirls {
 				log(myName+KjString.str_End);
 			} catch(Exception ex) {
 				eLog(myName+ex.ToString());
+			} finally {
 				if(lgIn!=null) { lgIn.Close(); }
 			}
 		}
