@@ -2193,10 +2193,8 @@ public partial class StringUtil
 			return def ;
 		}
 		int rt = def ;
-		KjString.convToInteger32( str, ref rt ) ;
-		int chk = ~def ;
-		KjString.convToInteger32( str, ref chk ) ;
-		if (rt == chk && rt == def && deleteYes) {
+		bool converted = KjString.convToInteger32( str, ref rt ) ;
+		if (converted && rt == def && deleteYes) {
 			getTop( true ) ;
 		}
 		
