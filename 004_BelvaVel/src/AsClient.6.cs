@@ -660,22 +660,18 @@ namespace BelvaVel
 		{
 			string text = null;
 			KjString kjString = new KjString(src);
-			string rest = kjString.String;
 			// The name is searched case-insensitively. An occurrence not followed by '=' (after
-			// spaces or tabs), or one that ends a longer attribute name, is passed over and the
-			// next one is tried.
+			// spaces or tabs), or one that ends a longer attribute name (DivideKey_igC takes a name
+			// only at the start or after a blank), is passed over and the next one is tried.
 			while (kjString.DivideKey_igC(elementName))
 			{
 				kjString.useLatter();
-				int at = rest.Length - kjString.String.Length - elementName.Length;
-				bool bounded = at < 1 || at > rest.Length || char.IsWhiteSpace(rest[at - 1]) || rest[at - 1] == '"' || rest[at - 1] == '\'';
 				kjString.TrimStart(new char[]
 				{
 					' ',
 					'\t'
 				});
-				rest = kjString.String;
-				if (bounded && kjString[0] == '=')
+				if (kjString[0] == '=')
 				{
 					// A double-quoted value is tried first, then a single-quoted one.
 					string word = kjString.get_oneWord(1, " \t", "\"");
