@@ -385,11 +385,11 @@ namespace BelvaVel {
 						// match the host exactly. When a listed host matches, the script is left
 						// in place. The while runs only once and uses break to leave early.
 						while (str1[0]=='【') { // >> Specifier Exist
-							KjString kos = new KjString(str1+" ");
+							KjString kos = new KjString(str1);
 							if (!kos.Divide("】", "")) break;
 							kstrs = kos.DivFormer.Split(new char[] {'，'}, 1024, StringSplitOptions.RemoveEmptyEntries);
-							// The space added above is dropped again; an empty key matches nothing.
-							str1 = kos.DivLatter.Substring(0, kos.DivLatter.Length - 1);
+							// An empty key matches nothing.
+							str1 = kos.DivLatter;
 							bKey1 = (str1.Length > 0) ? convToBinKey(str1) : null;
 							break;
 						}

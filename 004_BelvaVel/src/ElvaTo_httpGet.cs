@@ -397,12 +397,9 @@ bool update_rssUpdateTxt(string ev, string fnameHead, string fnameBody)
 	v = "" +now +",,," +ev +",,," + fnameHead + ",,," + fnameBody +",,,";
 	kl.writeText_one(v);
 	kl.Close();
-	kl = null;
 	}
 	finally {
-		if(kl != null){
-			try {  kl.Close();  } catch { }
-		}
+		if(kl != null) kl.Close();
 		//
 		RSSupdateFile.Value = 0;
 	}

@@ -287,7 +287,6 @@ namespace RalleNex
 				rslt[0]="";
 				rslt[1]="";
 				rslt[2]="";
-				getNetNameCache = null;
 				log(LME+" End, (ErrorRoute)");
 				// A call with no Server returns null and caches nothing, so a later call made
 				// after Server is set parses the reply.
