@@ -206,10 +206,8 @@ namespace RenvoTix
 								// The first "://" marks the bookmarked URL: the word just before
 								// it is the scheme, and the part after is the host and path plus
 								// any "(option)" suffix.
-								KjString head=new KjString(fullUrl.String);
-								bool hasKey=head.Divide("://",null);
-								if(hasKey)
-										head.useFormer();
+								bool hasKey=fullUrl.Divide("://",null);
+								KjString head=new KjString(hasKey?fullUrl.DivFormer:null);
 								if(!(hasKey && head.EndsWith_igC("http"))){
 										if(hasKey && head.EndsWith_igC("https"))
 												repProto="https";
@@ -227,7 +225,6 @@ namespace RenvoTix
 												return;
 										}
 								}
-								fullUrl.Divide("://",null);
 								fullUrl.useLatter();
 								fullUrl.TrimEnd(KjString.SpChars);
 
