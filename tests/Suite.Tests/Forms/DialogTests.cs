@@ -247,7 +247,7 @@ namespace Suite.Tests.Forms
             owner.Location = new System.Drawing.Point(100, 100);
             owner.Show();
             Pump();
-            // 773 = PosOutside | TopLevel | Width500 | Height400 (as accountSettings.12.cs passes it)
+            // 773 = PosOutside | TopLevel | Width500 | Height400 (as accountSettings.cacheKeysFtp.cs passes it)
             Assert.True(PopupMessage.execBy_DLG(owner, "hello", 5, (PopupMessage.DispMode)773, null));
             Pump();
             PopupMessage shown = null;
