@@ -1,6 +1,6 @@
 /*
- * KjUrlShortening: the two URL shorteners of the Urls box. LgOog asks goo.gl
- * (www.googleapis.com/urlshortener/v1/url), YlTib asks bit.ly (api.bitly.com/v3/shorten,
+ * KjUrlShortening: the two URL shorteners of the Urls box. Googl asks goo.gl
+ * (www.googleapis.com/urlshortener/v1/url), Bitly asks bit.ly (api.bitly.com/v3/shorten,
  * format=txt), through the client's proxy settings. shorten gives the short URL or NG: and the
  * reason; shorten_via_thread runs it on its own thread and hands the callback the short URL, or
  * "(" + the reason + ")" on a failure.
@@ -69,9 +69,9 @@ namespace KjUrlShortening
 	}
 
 	/// <summary>goo.gl</summary>
-	public class LgOog : UrlShortener
+	public class Googl : UrlShortener
 	{
-		public LgOog(string workDir, ProxySet proxy, DbgLog log) : base(workDir, proxy, log) { }
+		public Googl(string workDir, ProxySet proxy, DbgLog log) : base(workDir, proxy, log) { }
 
 		public override string shorten(string longUrl)
 		{
@@ -84,9 +84,9 @@ namespace KjUrlShortening
 	}
 
 	/// <summary>bit.ly</summary>
-	public class YlTib : UrlShortener
+	public class Bitly : UrlShortener
 	{
-		public YlTib(string workDir, ProxySet proxy, DbgLog log) : base(workDir, proxy, log) { }
+		public Bitly(string workDir, ProxySet proxy, DbgLog log) : base(workDir, proxy, log) { }
 
 		public override string shorten(string longUrl)
 		{

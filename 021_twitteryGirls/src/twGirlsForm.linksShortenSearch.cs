@@ -199,19 +199,19 @@ private void grBoxUrls_srtnUrlButton_clicked(object sender, System.EventArgs e)
 {
 string			ep =  "[grBoxUrls_srtnUrlButton_clicked]";
 string			rc;
-LgOog			usL1;
-YlTib			usL2;
+Googl			usL1;
+Bitly			usL2;
 
   try{
 	// Both shorteners start on their own threads and return right away. Their results arrive
 	// later, through the two dlgth_ callbacks, in whatever order they finish.
-	usL1 = new LgOog(Env.WorkDir, this.PROXY, Log);
+	usL1 = new Googl(Env.WorkDir, this.PROXY, Log);
 	rc = usL1.shorten_via_thread(grBoxUrls_origUrlTbox.Text, dlgth_urlShorteningResult);
-	log(ep +" LgOog shorten_via_thread() returned "+ rc);
+	log(ep +" Googl shorten_via_thread() returned "+ rc);
 	
-	usL2 = new YlTib(Env.WorkDir, this.PROXY, Log);
+	usL2 = new Bitly(Env.WorkDir, this.PROXY, Log);
 	rc = usL2.shorten_via_thread(grBoxUrls_origUrlTbox.Text, dlgth_bitly_urlShorteningResult);
-	log(ep +" YlTib shorten_via_thread() returned "+ rc);
+	log(ep +" Bitly shorten_via_thread() returned "+ rc);
 	
 	
   } catch(Exception ex){

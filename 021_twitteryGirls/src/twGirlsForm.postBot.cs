@@ -105,7 +105,7 @@ namespace twitteryGirls {
             mediaInfResult = ftp.upload(true);
             log(fname + " ftp.upload() returned " + mediaInfResult);
 
-            var ss = new YlTib(this.Env.WorkDir, this.PROXY, _log);
+            var ss = new Bitly(this.Env.WorkDir, this.PROXY, _log);
             var rslt = ss.shorten(mediaInfResult);
             log(fname + " bit.ly URL is: " + rslt);
             // When shortening gives an NG result, the long link from the upload is kept.
