@@ -783,13 +783,13 @@ namespace twitteryGirls
                 }
                 // SNLリストの拡張キーワード
                 StringUtil su2 = KjDir.get_fileList(dir_s, "SNL *.txt", -1);
-                if (su2 != null && su.moveFrom((StringUtil)su2) > 0)
+                if (su2 != null && su.moveFrom(su2) > 0)
                 {
                     su.add(string.Empty);
                 }
                 // FFLリストの拡張キーワード
                 su2 = KjDir.get_fileList(dir_s, "followers *.txt", -1);
-                if (su2 != null && su.moveFrom((StringUtil)su2) > 0)
+                if (su2 != null && su.moveFrom(su2) > 0)
                 {
                     su.add(string.Empty);
                 }

@@ -245,7 +245,7 @@ namespace twitteryGirls {
 				KjString sys=new KjString( ev.selectedValue );//2012-07-18
 				StringUtil sep=sys.split_byStr(ev.Separator);
 				
-				while( (object)sep!=null && (rr=sep.getTop(true))!=null ) {
+				while( sep!=null && (rr=sep.getTop(true))!=null ) {
 					if(twGirlsForm.DebugNow) log(myName+" tmp="+rr);
 					rr=unblk.unblockUser(ac,rr);
 					if(twGirlsForm.DebugNow) log(myName+" unblockUser() returned "+rr);

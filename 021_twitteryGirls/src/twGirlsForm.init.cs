@@ -462,8 +462,8 @@ namespace twitteryGirls
                 textBoxFont_init(grBox1_msgTbox, "tweetTab.msgTbox.");
                 grBox1_messageTbox_sc = new tweetTboxSc(
                     this,
-                    (Form) this,
-                    (TextBox) grBox1_msgTbox,
+                    this,
+                    grBox1_msgTbox,
                     this.Env
                 );
 

@@ -371,7 +371,7 @@ namespace twitteryGirls {
         while (true) {
           // getTop(true) takes the next path from the list, and the loop ends when it returns
           // null.
-          var spc = (string)pclist2.getTop(true);
+          var spc = pclist2.getTop(true);
           if (spc == null) break;
 
           var fi = new KjString(spc);

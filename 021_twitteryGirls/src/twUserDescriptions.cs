@@ -107,7 +107,7 @@ namespace twitteryGirls
 					long diffTiks = KjTime.getDiff_tik2tik(KjTime.getTicks_fileLastWrite(fPath));
 					long diffSec_real = KjTime.convTicksToSec(diffTiks);
 
-					long diffSec_cond = (long)timeout_min * 60L;
+					long diffSec_cond = timeout_min * 60L;
 					if(diffSec_cond <= diffSec_real) {
 						if(twGirlsForm.DebugNow) log(currentFunctionName + KjString.str_End + " (" + timeout_min + "[min] timeout)");
 						return false;
@@ -134,7 +134,7 @@ namespace twitteryGirls
 					long diffTiks = KjTime.getDiff_tik2tik(KjTime.getTicks_fileLastWrite(fPath));
 					long diffSec_real = KjTime.convTicksToSec(diffTiks);
 
-					long diffSec_cond = (long)timeout_min * 60L;
+					long diffSec_cond = timeout_min * 60L;
 					if(diffSec_cond <= diffSec_real) {
 						if(twGirlsForm.DebugNow) log(currentFunctionName + KjString.str_End + " (" + timeout_min + "[min] timeout)");
 						return null;

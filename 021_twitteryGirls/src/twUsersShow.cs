@@ -2080,9 +2080,9 @@ return KjString.NG_PREFIX + "EX:" + ex.ToString();
                 k1.String = sendResult;
                 // Parsing is narrowed to the sender block. Since sender and recipient are the same
                 // account here, the counts describe the checked user.
-                _xml_followersCcount = (int)k1.Xml_getInt32("followers_count", -1);
-                _xml_friendsCount = (int)k1.Xml_getInt32("friends_count", -1);
-                _xml_statusesCount = (int)k1.Xml_getInt32("statuses_count", -1);
+                _xml_followersCcount = k1.Xml_getInt32("followers_count", -1);
+                _xml_friendsCount = k1.Xml_getInt32("friends_count", -1);
+                _xml_statusesCount = k1.Xml_getInt32("statuses_count", -1);
 
                 //
                 _xml_createdAt = k1.Xml_getElement_wConv("created_at", "");

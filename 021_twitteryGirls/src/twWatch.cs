@@ -646,7 +646,7 @@ public partial class twWatch
 			// sent to the scheduler. When timeEv3 rejects the change the value also drops back to
 			// -1 before it reaches the watch list.
 			if( 10 <= intarval ){
-				if( !twGirlsForm.timeEv3.changeInterval_sync(event_name, (long)intarval) ){
+				if( !twGirlsForm.timeEv3.changeInterval_sync(event_name, intarval) ){
 					MessageBox.Show("timeEv3に「" + event_name + "」の登録はありません。");
 					intarval = -1;
 				}

@@ -154,7 +154,7 @@ namespace twitteryGirls
                 // files or the network.
                 if (icon_url.Equals(IconMode_ClearOnly))
                 {
-                    gra.drawPicBox_byDLG((Form)this._f1, (Bitmap)null, picBox, null, KjGraphics.drawMode.ASFULLAS);
+                    gra.drawPicBox_byDLG(this._f1, (Bitmap)null, picBox, null, KjGraphics.drawMode.ASFULLAS);
                     return (KjString.OK_PREFIX);
                 }
                 else if (icon_url.StartsWith(IconMode_Refer))
@@ -238,7 +238,7 @@ namespace twitteryGirls
                 }
 
                 // The drawing result is only logged; OK is returned whether or not it succeeded.
-                bool retv = gra.drawPicBox_byDLG((Form)this._f1, bitm, picBox, null, KjGraphics.drawMode.ASFULLAS);
+                bool retv = gra.drawPicBox_byDLG(this._f1, bitm, picBox, null, KjGraphics.drawMode.ASFULLAS);
                 if (twGirlsForm.DebugNow)
                     log(HEAD + KjString.str_End + " (retv=" + retv + ")");
 
