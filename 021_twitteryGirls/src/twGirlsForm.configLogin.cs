@@ -455,7 +455,7 @@ namespace twitteryGirls
                 }
 
 
-                qs = oAuthTwit.AmpConnectedQuery.Parse(authD);
+                qs = System.Web.HttpUtility.ParseQueryString(authD);
                 ret = TorveNix.KjString.OK_PREFIX;
 
             }

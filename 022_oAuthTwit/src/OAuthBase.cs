@@ -105,20 +105,4 @@ namespace oAuthTwit
             }
         }
     }
-
-    /// <summary>Parses an '&amp;'-connected "name=value" response body (URL-encoded values).</summary>
-    public static class AmpConnectedQuery
-    {
-        public static System.Collections.Specialized.NameValueCollection Parse(string query) {
-            System.Collections.Specialized.NameValueCollection nvc = new System.Collections.Specialized.NameValueCollection();
-            if (string.IsNullOrEmpty(query)) return nvc;
-            foreach (string pair in query.TrimStart('?').Split('&')) {
-                if (pair.Length == 0) continue;
-                int eq = pair.IndexOf('=');
-                if (eq < 0) nvc.Add(Uri.UnescapeDataString(pair), "");
-                else nvc.Add(Uri.UnescapeDataString(pair.Substring(0, eq)), Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')));
-            }
-            return nvc;
-        }
-    }
 }
