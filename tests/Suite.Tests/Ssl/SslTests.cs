@@ -83,7 +83,7 @@ namespace Suite.Tests.Ssl
 		private readonly SslCerts _certs;
 		public SslTests(SslCerts certs) { _certs = certs; }
 
-		// as 004 AsClient.3 makes its outside socket: options given, Connect runs the handshake
+		// as 004 AsClient.connect makes its outside socket: options given, Connect runs the handshake
 		private static secSocket clientSocket(SecuProtoFlags proto, CredVerifyMode mode)
 		{
 			var so = new SecurityOptions(proto);
@@ -149,7 +149,7 @@ namespace Suite.Tests.Ssl
 		[Fact]
 		public void Server_accepts_tls_client_with_pfx()
 		{
-			// as 004 AsServer_s + AsClient.2: accept plain, then upgrade as server with the PFX
+			// as 004 AsServer_s + AsClient.insideReceive: accept plain, then upgrade as server with the PFX
 			var listen = new secSocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			listen.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 			listen.Listen(5);
