@@ -22,7 +22,7 @@ namespace BelvaVel {
 			while(true) { // The-Loop
 				// Each rule yields three strings: the command, then two keys; the loop ends when
 				// the rule list runs out or a command is null.
-				object[] objAry = ((TripleObj)insInf.netInfo.antiad_dataCut).getNextObj_nM(ref outsParam);
+				object[] objAry = insInf.netInfo.antiad_dataCut.getNextObj_nM(ref outsParam);
 				if (objAry == null) break;
 				string mainStr = objAry[0] as string;
 				string str1    = objAry[1] as string;

@@ -617,7 +617,7 @@ namespace BelvaVel
 				if (ElvaTo.DebugNow) { WH += "[th=" + insInf.netInfo.Id + "]"; log(WH + " Enter (ネット側受信を再開中…)"); }
 
 				if (this._secure &&
-					 ((KjSocket)(insInf.netInfo._socke2_s)).Connected == false)
+					 insInf.netInfo._socke2_s.Connected == false)
 				{
 					err = " _socke2_s is NOT connected";
 					if (ElvaTo.DebugNow) { log(WH + " End, " + err); }
@@ -651,7 +651,7 @@ namespace BelvaVel
 				{
 					lock (insInf.netInfo.syncSocket_netside)
 					{
-						insInf.netInfo._socke2.BeginReceive(insInf.netInfo.asyncRecvBuffer, 0, insInf.netInfo.asyncRecvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback_Netside), (object)insInf);
+						insInf.netInfo._socke2.BeginReceive(insInf.netInfo.asyncRecvBuffer, 0, insInf.netInfo.asyncRecvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback_Netside), insInf);
 					}
 				}
 
@@ -695,7 +695,7 @@ namespace BelvaVel
 			{
 				lock (insInf.netInfo.syncSocket_netside)
 				{
-					((KjSocket)(insInf.netInfo._socke2_s)).BeginReceive(insInf.netInfo.asyncRecvBuffer, 0, insInf.netInfo.asyncRecvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback_Netside), (object)insInf);
+					insInf.netInfo._socke2_s.BeginReceive(insInf.netInfo.asyncRecvBuffer, 0, insInf.netInfo.asyncRecvBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveDataCallback_Netside), insInf);
 				}
 			}
 			catch (Exception ex)

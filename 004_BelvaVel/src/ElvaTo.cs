@@ -415,15 +415,15 @@ namespace BelvaVel {
 				log("\r\n\r\n\r\n");
 				log(myName + TorveNix.KjString.str_Enter);
 
-				if ((object)UDPr != null) {
+				if (UDPr != null) {
 					UDPr.close(myName);
 				}
 
 				// プロキシの待ち受けを閉じる
-				if ((object)_asServer_n != null) {
+				if (_asServer_n != null) {
 					_asServer_n.Close();
 				}
-				if ((object)_asServer_s != null) {
+				if (_asServer_s != null) {
 					_asServer_s.Close();
 				}
 
@@ -452,7 +452,7 @@ namespace BelvaVel {
 				}
 				log(myName + " Detect Thread4,5(Pop3,Imap4) is STOPPED.");
 
-				if ((object)ContentsFilter != null) {
+				if (ContentsFilter != null) {
 					if (ContentsFilter.Changed) {
 						ContentsFilter.saveDB(null, null, true);
 					}
@@ -486,10 +486,10 @@ namespace BelvaVel {
 					}
 				}
 
-				if ((object)_log != null) {
+				if (_log != null) {
 					try {
 						log(str3);
-						_log.wLog((string)null);
+						_log.wLog(null);
 						System.Threading.Thread.Sleep(100);
 						_log.Dispose();
 					}
@@ -509,7 +509,7 @@ namespace BelvaVel {
 				}
 			}
 			catch (Exception e) {
-				if ((object)_log != null) {
+				if (_log != null) {
 					eLog(myName, e);
 				}
 				try {
@@ -1365,8 +1365,8 @@ namespace BelvaVel {
 
 				// ログ出力を終わらせる
 				try {
-					if ((object)_log != null) {
-						_log.wLog((string)null);
+					if (_log != null) {
+						_log.wLog(null);
 						System.Threading.Thread.Sleep(0);
 						_log.Dispose();
 					}
@@ -1387,7 +1387,7 @@ namespace BelvaVel {
 		/// </summary>
 		/// <param name="mess"></param>
 		private void log(string mess) {
-			if ((object)_log == null) {
+			if (_log == null) {
 				return;
 			}
 			_log.wLog("[ElvaTo]" + mess);
@@ -1399,7 +1399,7 @@ namespace BelvaVel {
 		/// <param name="str"></param>
 		/// <param name="ex"></param>
 		private void eLog(string str, Exception ex) {
-			if ((object)_log == null) {
+			if (_log == null) {
 				return;
 			}
 			if (ex != null) {

@@ -334,7 +334,7 @@ namespace BelvaVel {
 				}
 			}
 			if (ElvaTo.DebugNow && _copyDirec != null) {
-				((TripleObj)_copyDirec).Log	= _log;
+				_copyDirec.Log	= _log;
 				_copyDirec.dump();
 			}
 
