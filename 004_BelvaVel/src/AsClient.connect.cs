@@ -597,10 +597,10 @@ namespace BelvaVel
 			}
 			catch(Exception e)
 			{
-				InsideInfo netInfo = ar.AsyncState as InsideInfo;
-				int ratChkIndex = -1;
-				try{ratChkIndex = netInfo.netInfo.Id;}catch{}
-				string LKEY_RDCN = LKEY_ReceiveDataCallback_Netside + "[th=" + ratChkIndex + "]";
+				InsideInfo insInf = ar.AsyncState as InsideInfo;
+				int threadId = -1;
+				try{threadId = insInf.netInfo.Id;}catch{}
+				string LKEY_RDCN = LKEY_ReceiveDataCallback_Netside + "[th=" + threadId + "]";
 				eLog(LKEY_RDCN + e.ToString());
 				Dispose();
 			}
