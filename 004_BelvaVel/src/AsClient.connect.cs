@@ -10,9 +10,6 @@ using KjTcpIp;
 using TorveNix;
 using SecOptions;
 using SecCert;
-using RegResult = System.Text.RegularExpressions.Match;
-using RegFormat = System.Text.RegularExpressions.MatchCollection;
-using RegexOption = System.Text.RegularExpressions.RegexOptions;
 
 namespace BelvaVel
 {
