@@ -7,20 +7,19 @@ namespace BelvaVel
 	{
 		private int sectionCutter(AsClient.InsideInfo insInf, string tagName, string key, string endTag, KjByte kjb, bool innerMode)
 		{
-			string text = "[sectionCutter]";
+			string logKey = "[sectionCutter]";
 			int result = 0;
 			string enc = "UTF-8";
-			bool debugNow = ElvaTo.DebugNow;
-			if (debugNow)
+			if (ElvaTo.DebugNow)
 			{
-				text += "[" + tagName + "][" + key + "]";
-				this.log(text + " Enter, key=\"" + key + "\", innerMode=" + innerMode);
+				logKey += "[" + tagName + "][" + key + "]";
+				this.log(logKey + " Enter, key=\"" + key + "\", innerMode=" + innerMode);
 			}
 			if (key == null)
 			{
 				return result;
 			}
-			string text3 = null;
+			string urlStartsWith = null;
 			// The key may carry suffixes that are stripped in a fixed order: first the URL part
 			// after "¶¶¶", then the replacement after "♐»»", then the condition after "♎♎". Each
 			// suffix runs to the end of what is left, so a full key must read
@@ -29,7 +28,7 @@ namespace BelvaVel
 			// The URL marker counts only when at least four characters come before it.
 			if (num >= 4)
 			{
-				text3 = key.Substring(num + 3);
+				urlStartsWith = key.Substring(num + 3);
 				key = key.Substring(0, num);
 				// The suffix must match UrlParts starting at its first "/". With no UrlParts, or
 				// no "/" in it, the filter applies to every page.
@@ -38,79 +37,74 @@ namespace BelvaVel
 					int num16 = insInf.netInfo.UrlParts.indexOf("/");
 					if (num16 >= 0)
 					{
-						if (!insInf.netInfo.UrlParts.StartsWith(text3, num16))
+						if (!insInf.netInfo.UrlParts.StartsWith(urlStartsWith, num16))
 						{
-							debugNow = ElvaTo.DebugNow;
-							if (debugNow)
+							if (ElvaTo.DebugNow)
 							{
-								this.log(text + " NotForThis, " + insInf.netInfo.UrlParts.String);
+								this.log(logKey + " NotForThis, " + insInf.netInfo.UrlParts.String);
 							}
 							return 0;
 						}
-						debugNow = ElvaTo.DebugNow;
-						if (debugNow)
+						if (ElvaTo.DebugNow)
 						{
 							this.log(string.Concat(new string[]
 							{
-								text,
+								logKey,
 								" UrlParts=",
 								insInf.netInfo.UrlParts.String,
 								" urlStartsWith=",
-								text3
+								urlStartsWith
 							}));
 						}
 					}
 				}
 			}
-			string text4 = null;
+			string replaceStr = null;
 			byte[] replaceKey = null;
 			num = key.IndexOf("♐»»");
-			bool debugNow2;
 			// The marker at position 0 is ignored. With no replacement text, matched sections are
 			// deleted instead of replaced.
 			if (num > 0)
 			{
-				text4 = key.Substring(num + 3);
+				replaceStr = key.Substring(num + 3);
 				key = key.Substring(0, num);
-				debugNow2 = ElvaTo.DebugNow;
-				if (debugNow2)
+				if (ElvaTo.DebugNow)
 				{
 					this.log(string.Concat(new string[]
 					{
-						text,
+						logKey,
 						" key=\"",
 						key,
 						"\" replaceStr=\"",
-						text4,
+						replaceStr,
 						"\""
 					}));
 				}
 			}
-			string text5 = null;
+			string ifContains = null;
 			byte[] binKey = null;
 			bool negMode = false;
 			num = key.IndexOf("♎♎");
 			if (num > 0)
 			{
-				text5 = key.Substring(num + 2);
+				ifContains = key.Substring(num + 2);
 				// A leading '☍' inverts the condition, so the section is cut only when the text is
 				// absent. A lone '☍' is kept as the text itself.
-				if (text5.Length > 1 && text5[0] == '☍')
+				if (ifContains.Length > 1 && ifContains[0] == '☍')
 				{
 					negMode = true;
-					text5 = text5.Substring(1);
+					ifContains = ifContains.Substring(1);
 				}
 				key = key.Substring(0, num);
-				debugNow = ElvaTo.DebugNow;
-				if (debugNow)
+				if (ElvaTo.DebugNow)
 				{
 					this.log(string.Concat(new string[]
 					{
-						text,
+						logKey,
 						" key=\"",
 						key,
 						"\" ifContains=\"",
-						text5,
+						ifContains,
 						"\""
 					}));
 				}
@@ -124,16 +118,15 @@ namespace BelvaVel
 				if (num2 >= 4)
 				{
 					enc = key.Substring(3, num2 - 3);
-					debugNow = ElvaTo.DebugNow;
-					if (debugNow)
+					if (ElvaTo.DebugNow)
 					{
-						this.log(text + " encType=\"" + enc + "\"");
+						this.log(logKey + " encType=\"" + enc + "\"");
 					}
 					key = key.Substring(num2 + 1);
 				}
 			}
-			string text7 = null;
-			int num3 = 0;
+			string clsIdName = null;
+			int kind = 0;
 			// Inner mode accepts only double-colon prefixes, giving kinds 17 to 25, each 16 above
 			// its single-colon counterpart. A single-colon key in inner mode leaves kind 0 and
 			// returns below.
@@ -141,140 +134,139 @@ namespace BelvaVel
 			{
 				if (key.StartsWith("id::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 17;
-					text7 = key.Substring(4);
+					kind = 17;
+					clsIdName = key.Substring(4);
 				}
 				else if (key.StartsWith("class::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 18;
-					text7 = key.Substring(7);
+					kind = 18;
+					clsIdName = key.Substring(7);
 				}
 				else if (key.StartsWith("summary::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 19;
-					text7 = key.Substring(9);
+					kind = 19;
+					clsIdName = key.Substring(9);
 				}
 				else if (key.StartsWith("style::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 20;
-					text7 = key.Substring(7);
+					kind = 20;
+					clsIdName = key.Substring(7);
 				}
 				else if (key.StartsWith("classid::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 21;
-					text7 = key.Substring(9);
+					kind = 21;
+					clsIdName = key.Substring(9);
 				}
 				else if (key.StartsWith("codebase::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 22;
-					text7 = key.Substring(10);
+					kind = 22;
+					clsIdName = key.Substring(10);
 				}
 				else if (key.StartsWith("name::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 23;
-					text7 = key.Substring(6);
+					kind = 23;
+					clsIdName = key.Substring(6);
 				}
 				else if (key.StartsWith("type::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 24;
-					text7 = key.Substring(6);
+					kind = 24;
+					clsIdName = key.Substring(6);
 				}
 				else if (key.StartsWith("src::", StringComparison.OrdinalIgnoreCase))
 				{
-					num3 = 25;
-					text7 = key.Substring(5);
+					kind = 25;
+					clsIdName = key.Substring(5);
 				}
 			}
 			else if (key.StartsWith("id:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 1;
-				text7 = key.Substring(3);
+				kind = 1;
+				clsIdName = key.Substring(3);
 			}
 			else if (key.StartsWith("class:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 2;
-				text7 = key.Substring(6);
+				kind = 2;
+				clsIdName = key.Substring(6);
 			}
 			else if (key.StartsWith("summary:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 3;
-				text7 = key.Substring(8);
+				kind = 3;
+				clsIdName = key.Substring(8);
 			}
 			else if (key.StartsWith("style:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 4;
-				text7 = key.Substring(6);
+				kind = 4;
+				clsIdName = key.Substring(6);
 			}
 			else if (key.StartsWith("classid:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 5;
-				text7 = key.Substring(8);
+				kind = 5;
+				clsIdName = key.Substring(8);
 			}
 			else if (key.StartsWith("codebase:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 6;
-				text7 = key.Substring(9);
+				kind = 6;
+				clsIdName = key.Substring(9);
 			}
 			else if (key.StartsWith("name:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 7;
-				text7 = key.Substring(5);
+				kind = 7;
+				clsIdName = key.Substring(5);
 			}
 			else if (key.StartsWith("type:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 8;
-				text7 = key.Substring(5);
+				kind = 8;
+				clsIdName = key.Substring(5);
 			}
 			else if (key.StartsWith("src:", StringComparison.OrdinalIgnoreCase))
 			{
-				num3 = 9;
-				text7 = key.Substring(4);
+				kind = 9;
+				clsIdName = key.Substring(4);
 			}
 			// A key with no recognised prefix cuts nothing and returns 0.
-			if (num3 < 1)
+			if (kind < 1)
 			{
 				return result;
 			}
-			int num4 = 0;
+			int mMode = 0;
 			// A single leading '^', '$' or '*' selects prefix, suffix or contains matching, all
 			// case-insensitive. Without one, the match is exact and case-sensitive. A
 			// one-character value is never treated as a marker.
-			while (text7.Length > 1)
+			while (clsIdName.Length > 1)
 			{
-				if (text7[0] == '^')
+				if (clsIdName[0] == '^')
 				{
-					num4 = 1;
-					text7 = text7.Substring(1);
+					mMode = 1;
+					clsIdName = clsIdName.Substring(1);
 					break;
 				}
-				if (text7[0] == '$')
+				if (clsIdName[0] == '$')
 				{
-					num4 = 2;
-					text7 = text7.Substring(1);
+					mMode = 2;
+					clsIdName = clsIdName.Substring(1);
 					break;
 				}
-				if (text7[0] != '*')
+				if (clsIdName[0] != '*')
 				{
 					break;
 				}
-				num4 = 3;
-				text7 = text7.Substring(1);
+				mMode = 3;
+				clsIdName = clsIdName.Substring(1);
 				break;
 			}
-			debugNow2 = ElvaTo.DebugNow;
-			if (debugNow2)
+			if (ElvaTo.DebugNow)
 			{
 				this.log(string.Concat(new object[]
 				{
-					text,
+					logKey,
 					" clsIdName=\"",
-					text7,
+					clsIdName,
 					"\", mMode=",
-					num4,
+					mMode,
 					", key=\"",
 					key,
 					"\", kind=0x",
-					num3.ToString("X")
+					kind.ToString("X")
 				}));
 			}
 			num = 0;
@@ -305,13 +297,12 @@ namespace BelvaVel
 					// names that merely begin with tagName.
 					if (b != 32 && b != 9 && b != 13 && b != 10)
 					{
-						debugNow = ElvaTo.DebugNow;
-						if (debugNow)
+						if (ElvaTo.DebugNow)
 						{
 							KjString kjString = new KjString(kjb.getAs(enc, num5, num6 - num5 + 1));
 							this.log(string.Concat(new string[]
 							{
-								text,
+								logKey,
 								" SP/HT/CR/LF以外 \"",
 								b.ToString(),
 								"\", div=",
@@ -323,75 +314,75 @@ namespace BelvaVel
 					else
 					{
 						KjString kjString2 = new KjString(kjb.getAs(enc, num5, num6 - num5 + 1));
-						string text8 = null;
-						if (num3 == 1 || num3 == 17)
+						string tagId = null;
+						if (kind == 1 || kind == 17)
 						{
 							// Kinds n and n+16 read the same attribute; only the cut range
 							// differs.
-							text8 = this.divCutter2_getId(kjString2.String, "id");
+							tagId = this.divCutter2_getId(kjString2.String, "id");
 						}
-						else if (num3 == 2 || num3 == 18)
+						else if (kind == 2 || kind == 18)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "class");
+							tagId = this.divCutter2_getId(kjString2.String, "class");
 						}
-						else if (num3 == 3 || num3 == 19)
+						else if (kind == 3 || kind == 19)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "summary");
+							tagId = this.divCutter2_getId(kjString2.String, "summary");
 						}
-						else if (num3 == 4 || num3 == 20)
+						else if (kind == 4 || kind == 20)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "style");
+							tagId = this.divCutter2_getId(kjString2.String, "style");
 						}
-						else if (num3 == 5 || num3 == 21)
+						else if (kind == 5 || kind == 21)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "classid");
+							tagId = this.divCutter2_getId(kjString2.String, "classid");
 						}
-						else if (num3 == 6 || num3 == 22)
+						else if (kind == 6 || kind == 22)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "codebase");
+							tagId = this.divCutter2_getId(kjString2.String, "codebase");
 						}
-						else if (num3 == 7 || num3 == 23)
+						else if (kind == 7 || kind == 23)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "name");
+							tagId = this.divCutter2_getId(kjString2.String, "name");
 						}
-						else if (num3 == 8 || num3 == 24)
+						else if (kind == 8 || kind == 24)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "type");
+							tagId = this.divCutter2_getId(kjString2.String, "type");
 						}
-						else if (num3 == 9 || num3 == 25)
+						else if (kind == 9 || kind == 25)
 						{
-							text8 = this.divCutter2_getId(kjString2.String, "src");
+							tagId = this.divCutter2_getId(kjString2.String, "src");
 						}
 						// A tag without the attribute is skipped.
-						if (text8 == null)
+						if (tagId == null)
 						{
 							num = num6 + 1;
 						}
 						else
 						{
 							bool flag = false;
-							if (num4 == 0)
+							if (mMode == 0)
 							{
-								if (text8.Equals(text7))
+								if (tagId.Equals(clsIdName))
 								{
 									flag = true;
 								}
 							}
-							else if (num4 == 1)
+							else if (mMode == 1)
 							{
-								if (text8.StartsWith(text7, StringComparison.OrdinalIgnoreCase))
+								if (tagId.StartsWith(clsIdName, StringComparison.OrdinalIgnoreCase))
 								{
 									flag = true;
 								}
 							}
-							else if (num4 == 2)
+							else if (mMode == 2)
 							{
-								if (text8.EndsWith(text7, StringComparison.OrdinalIgnoreCase))
+								if (tagId.EndsWith(clsIdName, StringComparison.OrdinalIgnoreCase))
 								{
 									flag = true;
 								}
 							}
-							else if (num4 == 3 && text8.IndexOf(text7, StringComparison.OrdinalIgnoreCase) >= 0)
+							else if (mMode == 3 && tagId.IndexOf(clsIdName, StringComparison.OrdinalIgnoreCase) >= 0)
 							{
 								flag = true;
 							}
@@ -401,26 +392,25 @@ namespace BelvaVel
 							}
 							else
 							{
-								debugNow2 = ElvaTo.DebugNow;
-								if (debugNow2)
+								if (ElvaTo.DebugNow)
 								{
 									this.log(string.Concat(new object[]
 									{
-										text,
+										logKey,
 										" deleting... kind=",
-										num3,
+										kind,
 										" mMode=",
-										num4,
+										mMode,
 										" tagId=",
-										text8,
+										tagId,
 										" clsIdName=",
-										text7
+										clsIdName
 									}));
 								}
-								// num7 is the nesting depth of same-named tags inside the section.
+								// depth counts the same-named tags opened inside the section.
 								// The first closing endTag seen at depth 0 ends the section.
 								int i = num6 + 1;
-								int num7 = 0;
+								int depth = 0;
 								int num8 = -1;
 								while (true)
 								{
@@ -433,14 +423,14 @@ namespace BelvaVel
 									{
 										if (kjb.isStartsWith_igC(endTag, num9 + 2))
 										{
-											if (num7 < 1)
+											if (depth < 1)
 											{
 												// num8 is the index of the last byte of endTag in
 												// the closing tag.
 												num8 = num9 + 1 + endTag.Length;
 												break;
 											}
-											num7--;
+											depth--;
 											i = num9 + 2 + endTag.Length;
 										}
 										i = num9 + 2;
@@ -455,7 +445,7 @@ namespace BelvaVel
 											// name is followed by space, tab, CR, LF or '>'.
 											if (kjb[num13] == 32 || kjb[num13] == 9 || kjb[num13] == 13 || kjb[num13] == 10 || kjb[num13] == 62)
 											{
-												num7++;
+												depth++;
 												i = kjb.indexOf(num13, (byte)'>');
 												if (i < 0)
 												{
@@ -518,22 +508,21 @@ namespace BelvaVel
 									// The condition is searched as bytes within the whole matched
 									// section. The converted key is built once and reused for
 									// later matches.
-									if (text5 != null)
+									if (ifContains != null)
 									{
 										if (binKey == null)
 										{
-											binKey = convToBinKey(text5);
+											binKey = convToBinKey(ifContains);
 										}
 										if (kjb.indexOf(binKey, num5, num8) < 0)
 										{
-											debugNow = ElvaTo.DebugNow;
-											if (debugNow)
+											if (ElvaTo.DebugNow)
 											{
 												this.log(string.Concat(new object[]
 												{
-													text,
+													logKey,
 													" NotFound ",
-													text5,
+													ifContains,
 													", negMode=",
 													negMode
 												}));
@@ -548,14 +537,13 @@ namespace BelvaVel
 										}
 										else
 										{
-											debugNow = ElvaTo.DebugNow;
-											if (debugNow)
+											if (ElvaTo.DebugNow)
 											{
 												this.log(string.Concat(new object[]
 												{
-													text,
+													logKey,
 													" Found ",
-													text5,
+													ifContains,
 													", negMode=",
 													negMode
 												}));
@@ -592,7 +580,7 @@ namespace BelvaVel
 										num5 = num10;
 										num8 = num11;
 									}
-									if (text4 == null)
+									if (replaceStr == null)
 									{
 										if (kjb.deleteBetween(num5, num8))
 										{
@@ -610,7 +598,7 @@ namespace BelvaVel
 										num = num5;
 										if (replaceKey == null)
 										{
-											replaceKey = convToBinKey(text4);
+											replaceKey = convToBinKey(replaceStr);
 										}
 										// If no replacement bytes are produced, the section is
 										// simply removed, yet still counted.
@@ -625,14 +613,13 @@ namespace BelvaVel
 										kjb.Copy(kjByte);
 										result++;
 									}
-									debugNow2 = ElvaTo.DebugNow;
-									if (debugNow2)
+									if (ElvaTo.DebugNow)
 									{
 										this.log(string.Concat(new string[]
 										{
-											text,
+											logKey,
 											" delete/replace, tagId=",
-											text8,
+											tagId,
 											", key=",
 											key
 										}));
@@ -643,10 +630,9 @@ namespace BelvaVel
 					}
 				}
 			}
-			debugNow = ElvaTo.DebugNow;
-			if (debugNow)
+			if (ElvaTo.DebugNow)
 			{
-				this.log(text + KjString.str_End);
+				this.log(logKey + KjString.str_End);
 			}
 			// The result is the number of sections deleted or replaced.
 			return result;
@@ -714,14 +700,13 @@ namespace BelvaVel
         /// </summary>
         private int sectionCutter2(string tagS, string tagE, string elemName, string elemName2, string key, KjByte kjb)
         {
-            string text = "[sectionCutter2][" + elemName + "]";
+            string logKey = "[sectionCutter2][" + elemName + "]";
             int result = 0;
-            bool debugNow = ElvaTo.DebugNow;
-            if (debugNow)
+            if (ElvaTo.DebugNow)
             {
                 this.log(string.Concat(new string[]
                 {
-                    text,
+                    logKey,
                     KjString.str_Enter,
                     ", key=\"",
                     key,
@@ -735,18 +720,17 @@ namespace BelvaVel
             // The default decoding here is US-ASCII. A ">>>enc:" prefix on key overrides it, as in
             // sectionCutter.
             string enc = "US-ASCII";
-            string text3 = tagS + elemName;
-            string text4 = elemName2 + tagE;
+            string openTag = tagS + elemName;
+            string closeTag = elemName2 + tagE;
             if (key.StartsWith(">>>"))
             {
                 int num = key.IndexOf(':', 3);
                 if (num >= 4)
                 {
                     enc = key.Substring(3, num - 3);
-                    debugNow = ElvaTo.DebugNow;
-                    if (debugNow)
+                    if (ElvaTo.DebugNow)
                     {
-                        this.log(text + " encType=\"" + enc + "\"");
+                        this.log(logKey + " encType=\"" + enc + "\"");
                     }
                     key = key.Substring(num + 1);
                 }
@@ -754,12 +738,12 @@ namespace BelvaVel
             int num2 = 0;
             for (; ; )
             {
-                int num3 = kjb.indexOf_igC(text3, num2);
+                int num3 = kjb.indexOf_igC(openTag, num2);
                 if (num3 < 0)
                 {
                     break;
                 }
-                int num4 = kjb.indexOf_igC(tagE, num3 + text3.Length);
+                int num4 = kjb.indexOf_igC(tagE, num3 + openTag.Length);
                 if (num4 < 0)
                 {
                     break;
@@ -767,11 +751,11 @@ namespace BelvaVel
                 new KjString(kjb.getAs(enc, num3, num4 - num3 + tagE.Length));
                 // An opening tag with fewer than two bytes before tagE cannot hold the key and is
                 // skipped.
-                if (num4 < num3 + text3.Length + 2)
+                if (num4 < num3 + openTag.Length + 2)
                 {
                     num2 = num4 + tagE.Length;
                 }
-                else if (kjb[num3 + text3.Length] != 32 && kjb[num3 + text3.Length] != 9)
+                else if (kjb[num3 + openTag.Length] != 32 && kjb[num3 + openTag.Length] != 9)
                 {
                     num2 = num4 + tagE.Length;
                 }
@@ -786,14 +770,13 @@ namespace BelvaVel
                     }
                     else
                     {
-                        debugNow = ElvaTo.DebugNow;
-                        if (debugNow)
+                        if (ElvaTo.DebugNow)
                         {
                             this.log(string.Concat(new string[]
                             {
-                                text,
+                                logKey,
                                 " ",
-                                text3,
+                                openTag,
                                 " deleting... key=",
                                 key
                             }));
@@ -808,19 +791,19 @@ namespace BelvaVel
                             {
                                 break;
                             }
-                            // The closing sequence is tagS followed immediately by text4.
-                            if (kjb.isStartsWith_igC(text4, num8 + tagS.Length))
+                            // The closing sequence is tagS followed immediately by closeTag.
+                            if (kjb.isStartsWith_igC(closeTag, num8 + tagS.Length))
                             {
                                 if (num6 < 1)
                                 {
                                     // num7 is the index of the last byte of that closing sequence,
                                     // so the deletion spans from the opening tagS through the
                                     // closing tagE.
-                                    num7 = num8 + tagS.Length + text4.Length - 1;
+                                    num7 = num8 + tagS.Length + closeTag.Length - 1;
                                     break;
                                 }
                                 num6--;
-                                num5 = num8 + tagS.Length + text4.Length;
+                                num5 = num8 + tagS.Length + closeTag.Length;
                             }
                             else
                             {
@@ -873,14 +856,13 @@ namespace BelvaVel
                             {
                                 result++;
                             }
-                            debugNow = ElvaTo.DebugNow;
-                            if (debugNow)
+                            if (ElvaTo.DebugNow)
                             {
                                 this.log(string.Concat(new string[]
                                 {
-                                    text,
+                                    logKey,
                                     " ",
-                                    text3,
+                                    openTag,
                                     " deleted, elemName=",
                                     elemName,
                                     ", key=",
@@ -894,7 +876,7 @@ namespace BelvaVel
                     }
                 }
             }
-            this.log(text + KjString.str_End);
+            this.log(logKey + KjString.str_End);
             return result;
         }
 
