@@ -360,33 +360,33 @@ namespace BelvaVel
 						}
 						else
 						{
-							bool flag = false;
+							bool matched = false;
 							if (mMode == 0)
 							{
 								if (tagId.Equals(clsIdName))
 								{
-									flag = true;
+									matched = true;
 								}
 							}
 							else if (mMode == 1)
 							{
 								if (tagId.StartsWith(clsIdName, StringComparison.OrdinalIgnoreCase))
 								{
-									flag = true;
+									matched = true;
 								}
 							}
 							else if (mMode == 2)
 							{
 								if (tagId.EndsWith(clsIdName, StringComparison.OrdinalIgnoreCase))
 								{
-									flag = true;
+									matched = true;
 								}
 							}
 							else if (mMode == 3 && tagId.IndexOf(clsIdName, StringComparison.OrdinalIgnoreCase) >= 0)
 							{
-								flag = true;
+								matched = true;
 							}
-							if (!flag)
+							if (!matched)
 							{
 								num = num6 + 1;
 							}
@@ -644,7 +644,7 @@ namespace BelvaVel
 		/// </summary>
 		private string divCutter2_getId(string src, string elementName)
 		{
-			string text = null;
+			string attrValue = null;
 			KjString kjString = new KjString(src);
 			// The name is searched case-insensitively. An occurrence not followed by '=' (after
 			// spaces or tabs), or one that ends a longer attribute name (DivideKey_igC takes a name
@@ -663,13 +663,13 @@ namespace BelvaVel
 					string word = kjString.get_oneWord(1, " \t", "\"");
 					if (word != null)
 					{
-						text = word;
+						attrValue = word;
 						break;
 					}
 					word = kjString.get_oneWord(1, " \t", "'");
 					if (word != null)
 					{
-						text = word;
+						attrValue = word;
 						break;
 					}
 					kjString.TrimStart(new char[]
@@ -686,11 +686,11 @@ namespace BelvaVel
 						break;
 					}
 					kjString.substring(0, num, true);
-					text = kjString.String;
+					attrValue = kjString.String;
 					break;
 				}
 			}
-			return text;
+			return attrValue;
 		}
 
         /// <summary>
