@@ -47,10 +47,10 @@ namespace RenvoTix {
 			}
 			string tmpks;
 			TripleStr ts = null;
-			if ((object)comm != null && comm.useLatter(':')) {
+			if (comm != null && comm.useLatter(':')) {
 				ts = comm.get_elementValue_bsEsc();
 			}
-			if ((object)ts == null) {
+			if (ts == null) {
 				mother.uLogError(fF + " ? " + comm.String);
 				return 2;
 			}
@@ -168,7 +168,7 @@ namespace RenvoTix {
 			KjGraphics gr = new KjGraphics();
 			gr.log = this._log;
 			string newf = gr.saveImagePartial(src, dest, (int)xPos, (int)yPos, (int)width, (int)height, (int)new_width, (int)new_height, (int)new_x, (int)new_y, backBrush, (int)quality, bln_invert, colorMatrix);
-			if (backBrush != null && (object)backBrush != (object)Brushes.WhiteSmoke) { backBrush.Dispose(); }
+			if (backBrush != null && backBrush != Brushes.WhiteSmoke) { backBrush.Dispose(); }
 			mother.setValue_fromString(newf, ovarKey, t0varType);
 			mother.uLog(fF + " End, newf=" + newf);
 			return 0;
@@ -182,10 +182,10 @@ namespace RenvoTix {
 			}
 			string tmpks;
 			TripleStr ts = null;
-			if ((object)comm != null && comm.useLatter(':')) {
+			if (comm != null && comm.useLatter(':')) {
 				ts = comm.get_elementValue_bsEsc();
 			}
-			if ((object)ts == null) {
+			if (ts == null) {
 				mother.uLogError(fF + " ? " + comm.String);
 				return 2;
 			}
@@ -447,10 +447,10 @@ namespace RenvoTix {
 			}
 			string tmpks;
 			TripleStr ts = null;
-			if ((object)comm != null && comm.useLatter(':')) {
+			if (comm != null && comm.useLatter(':')) {
 				ts = comm.get_elementValue_bsEsc();
 			}
-			if ((object)ts == null) {
+			if (ts == null) {
 				mother.uLogError(fF + " ? " + comm.String);
 				return 2;
 			}
@@ -656,8 +656,8 @@ namespace RenvoTix {
 			newf = gr.writeFuchidori(src, w, wfont, wrect, (int)wxpos, (int)wypos, sf, ignX, ignY, ignW, fontBrush, pn, (int)src_w, (int)src_h, srcbackBrush, fn[0], fn[1], fn[2], quality);
 			sf.Dispose();
 			if (pn != null) { pn.Dispose(); }
-			if ((object)fontBrush != (object)Brushes.DarkGray && (object)fontBrush != (object)Brushes.WhiteSmoke) { fontBrush.Dispose(); }
-			if (srcbackBrush != null && (object)srcbackBrush != (object)Brushes.WhiteSmoke) { srcbackBrush.Dispose(); }
+			if (fontBrush != Brushes.DarkGray && fontBrush != Brushes.WhiteSmoke) { fontBrush.Dispose(); }
+			if (srcbackBrush != null && srcbackBrush != Brushes.WhiteSmoke) { srcbackBrush.Dispose(); }
 			if (!wfont.IsSystemFont) { wfont.Dispose(); }
 			mother.setValue_fromString(newf, ovarKey, t0varType);
 			mother.uLog(fF + KjString.str_End + ", newf=" + newf);
@@ -752,10 +752,10 @@ namespace RenvoTix {
 
 			TripleStr ts;
 			ts = null;
-			if ((object)comm != null && comm.useLatter(':')) {
+			if (comm != null && comm.useLatter(':')) {
 				ts = comm.get_elementValue_bsEsc();
 			}
-			if ((object)ts == null) {
+			if (ts == null) {
 				mother.uLogError(fF + " ? " + comm.String);
 				return 2;
 			}

@@ -79,7 +79,7 @@ namespace RenvoTix
 				{
 				for (;;)
 					{
-					fName = _trash.getTop((bool)true);
+					fName = _trash.getTop(true);
 					if (fName == null) break;
 					KjFile.Delete(fName);
 					}//for loop
@@ -214,7 +214,7 @@ namespace RenvoTix
 			Threader.X xx = new Threader.X(capsuleCheck_th);
 			object[] prms = new object[2];
 			prms[0] = jpg_file;
-			prms[1] = (object)showIfNotMacro;
+			prms[1] = showIfNotMacro;
 			Threader th = new Threader(xx, prms);
 			th.go();
 			}catch{}}//method
@@ -277,9 +277,9 @@ namespace RenvoTix
 					else
 						{
 						object[] okParm = new object[3];
-						okParm[0] = (object)label;
-						okParm[1] = (object)jpg_file;
-						okParm[2] = (object)(mcrLog.FileName);
+						okParm[0] = label;
+						okParm[1] = jpg_file;
+						okParm[2] = mcrLog.FileName;
 						//showドロップダウンはスレッドから呼び出し禁止
 						DLG_p2 dd = new DLG_p2(dlg_jCapMacro_showConfirmDialog);
 						rtn = execDlg_p2(dd, okParm, "");
@@ -347,7 +347,7 @@ namespace RenvoTix
 					return;
 					}
 				_f1.execDlg_p1(new Form1.DLG_p1(dlg_showJpeg_KjImageView),
-					(object)jpg_file);				//dlg1
+					jpg_file);				//dlg1
 				log(ofname + KjString.str_End + " (plain jpeg)");
 				}
 			else
@@ -381,9 +381,9 @@ namespace RenvoTix
 						{
 						log(ofname + " isAllowed() returned " + rtn + ", file=" + mcrLog.FileName);
 						object[] okParm = new object[3];
-						okParm[0] = (object)label;
-						okParm[1] = (object)jpg_file;
-						okParm[2] = (object)(mcrLog.FileName);
+						okParm[0] = label;
+						okParm[1] = jpg_file;
+						okParm[2] = mcrLog.FileName;
 						//showドロップダウンはスレッドから呼び出し禁止
 						DLG_p2 dd = new DLG_p2(dlg_jCapMacro_showConfirmDialog);
 						rtn = execDlg_p2(dd, okParm, "");
@@ -421,7 +421,7 @@ namespace RenvoTix
 					return;
 					}
 				_f1.execDlg_p1(new Form1.DLG_p1(dlg_showJpeg_KjImageView),
-					(object)jpg_file);
+					jpg_file);
 				log(ofname + KjString.str_End + " (plain jpeg)");
 				}
 			}catch{}}//method

@@ -540,7 +540,7 @@ namespace RenvoTix
             this.sendToInside( obj.Byte, 3 );
 
             log( marker + KjString.str_End );
-            return (long)250;
+            return 250;
         }
         private bool _sendInside = false;
         ///<summary>投機的に再起ありで送信する</summary>
