@@ -599,7 +599,7 @@ namespace RenvoTix
 				{
 					while (true)
 					{
-						string clmName = keyx as string;
+						string clmName = keyx;
 						if (KjString.isNOZLS(clmName)) break;
 						if (dtTable.Columns.Contains(clmName)) break;
 						Type dataType = null;

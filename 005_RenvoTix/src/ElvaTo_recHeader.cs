@@ -230,11 +230,11 @@ namespace RenvoTix
 
 			// The row count comes from _info1, and both tables are read per row. The loop stops at
 			// the first missing row.
-			sb.Append( "Receivedヘッダ件数＝" + ((TripleObj)_info1).Length + "\r\n" ) ;
+			sb.Append( "Receivedヘッダ件数＝" + _info1.Length + "\r\n" ) ;
 
-			for( xx=0 ; xx < ((TripleObj)_info1).Length ; xx ++ ){
-				object [] v0 = ((TripleObj)_info0).getObj_nM(xx) ;
-				object [] v1 = ((TripleObj)_info1).getObj_nM(xx) ;
+			for( xx=0 ; xx < _info1.Length ; xx ++ ){
+				object [] v0 = _info0.getObj_nM(xx) ;
+				object [] v1 = _info1.getObj_nM(xx) ;
 				if( v0 == null || v1 == null )break ;
 
 				sb.Append( "\r\n[" ) ; sb.Append( xx+1) ; sb.Append( "] " ) ;

@@ -217,7 +217,7 @@ namespace RenvoTix
 														// FTP entries go to the FTP dialog with the whole
 														// menu item, whose Tag carries the line including
 														// any "(user)".
-														Form1_ftpMenu f21=new Form1_ftpMenu(_f1 as Form1,_f1 as Form1);
+														Form1_ftpMenu f21=new Form1_ftpMenu(_f1,_f1);
 														f21.show_ftpDialog(mis);
 														return;
 												}

@@ -594,19 +594,19 @@ namespace RenvoTix
 			if (endCode == 2)
 				{
 				PopupMessage.execBy_DLG(_form, "!Exec Error: " + macroFile,
-					30, (PopupMessage.DispMode)PopupMessage.DispMode.noAutoClose,
+					30, PopupMessage.DispMode.noAutoClose,
 					_f1.Colors);
 				}
 			else if (endCode == 3)
 				{
 				PopupMessage.execBy_DLG(_form, "Exec Canceled: " + macroFile,
-					8, (PopupMessage.DispMode)PopupMessage.DispMode.noAutoClose,
+					8, PopupMessage.DispMode.noAutoClose,
 					_f1.Colors);
 				}
 			else
 				{
 				PopupMessage.execBy_DLG(_form, output.get_connectedValue("\r\n"),
-					10, (PopupMessage.DispMode)PopupMessage.DispMode.noAutoClose,
+					10, PopupMessage.DispMode.noAutoClose,
 					_f1.Colors);
 				}
 			}//method

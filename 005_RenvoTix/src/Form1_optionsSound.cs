@@ -524,7 +524,7 @@ namespace RenvoTix
 
 
 				// ダイアログが表示されている間の設定値の処理
-				uint old = (uint)0;
+				uint old = 0;
 				KjSoundNs.KjSound.waveOutGetVolume(System.IntPtr.Zero, out old);
 				// waveOutGetVolume packs left volume in the low 16 bits and right in the high 16;
 				// only the left channel is kept, so the saved and displayed level follow the left
@@ -534,7 +534,7 @@ namespace RenvoTix
 
 				// Maps the 0..65535 channel level onto the 0..100 track bar, e.g. 32768 gives
 				// 100*32768/65535 = 50. The product stays below 2^32 because old is at most 65535.
-				int min_pos_x = Convert.ToInt32((uint)((uint)100 * old) / (uint)65535 );
+				int min_pos_x = Convert.ToInt32((100 * old) / 65535 );
 
 
 
@@ -579,7 +579,7 @@ namespace RenvoTix
 
 				// 1. すべてのミキサーの変更
 				uint vol = 
-					Convert.ToUInt32((uint)((uint)tb.Value * 65535) / (uint)100);
+					Convert.ToUInt32(((uint)tb.Value * 65535) / 100);
 
 				// The same level is written to both halves so left and right get equal volume; the
 				// right channel's previous balance is lost.
@@ -613,8 +613,8 @@ namespace RenvoTix
 					// ★★ Volumeを変更する
 
 					// 1. すべてのミキサーの変更
-					uint num = (uint)((uint)((uint)((uint)defaultvol & 0x0000FFFF))
-						| (uint)((uint)defaultvol << 16));
+					uint num = ((uint)defaultvol & 0x0000FFFF)
+						| ((uint)defaultvol << 16);
 
 					KjSoundNs.KjSound.waveOutSetVolume(System.IntPtr.Zero, num);
 

@@ -124,7 +124,7 @@ public class Form3_execMacro
 		d.set_browseMode(1, 'f', macroDir);
 		d.set_fileFilter(1, "マクロファイル", "txt,macro,mcr");
 		d.set_fileFilter(1, "All Files", "*");
-		d.P_CheckMode[1] = (KjInputForm.CheckFlags)(KjInputForm.CheckFlags.File_mustExist);
+		d.P_CheckMode[1] = KjInputForm.CheckFlags.File_mustExist;
 		//
 		StringUtil paramSelect = new StringUtil(null,0);
 		paramSelect.add(_paramTypePrefix[0]+" パラメータ無しで起動");

@@ -61,7 +61,7 @@ namespace RenvoTix {
 			td.Append(WebUtility.HtmlEncode(srcPageUrl));
 			td.Append("\">URL</A>");
 			try {
-				htmlDoc = subs[0] as string;
+				htmlDoc = subs[0];
 			}
 			catch {
 				htmlDoc = "Bad info[0]";

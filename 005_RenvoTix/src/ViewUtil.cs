@@ -231,7 +231,7 @@ namespace RenvoTix
 			}
 			// A loading key starting with "*dir::" means a directory view rather than the inbox,
 			// so nothing is appended to the .apd list.
-			if( ((Form1)_form1).LoadingKey.StartsWith( "*dir::" ) ){
+			if( _form1.LoadingKey.StartsWith( "*dir::" ) ){
 				log( bStr + " Not inbox" );
 				return false;
 			}
@@ -2434,7 +2434,7 @@ namespace RenvoTix
 		}
 		private void DEBUG()
 		{
-			((Form1)_form1).DEBUG();
+			_form1.DEBUG();
 		}
 		//
 		// 設定ファイルから "dir.mailBox:" の一覧を集める

@@ -254,7 +254,7 @@ MX:3" + System.Environment.NewLine + System.Environment.NewLine + System.Environ
                 byte[] sendBytes = Encoding.ASCII.GetBytes(strQuery);
                 sender.SendTo(sendBytes, sendBytes.Length, SocketFlags.None, upnp_endp);
                 IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint senderRemote = (EndPoint)remoteIpEndPoint;
+                EndPoint senderRemote = remoteIpEndPoint;
                 // Only the first 1024 bytes of the reply are kept and the rest of the datagram is
                 // lost; the unused tail of the buffer stays as zero bytes inside queryResponse.
                 byte[] res1024 = new byte[1024];
@@ -509,7 +509,7 @@ ST: " + st_str + @"" + System.Environment.NewLine + System.Environment.NewLine +
                 byte[] sendBytes = Encoding.ASCII.GetBytes(strQuery);
                 sender.SendTo(sendBytes, sendBytes.Length, SocketFlags.None, upnp_endp);
                 IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
-                EndPoint senderRemote = (EndPoint)remoteIpEndPoint;
+                EndPoint senderRemote = remoteIpEndPoint;
                 // The name says 1024 but the buffer holds 2048 bytes; a reply longer than that is
                 // cut off.
                 res1024 = new byte[2048];

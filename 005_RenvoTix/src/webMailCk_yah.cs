@@ -273,7 +273,7 @@ namespace RenvoTix
 
 			if ((compTag = srcStr.IndexOf(markAlba, StringComparison.OrdinalIgnoreCase)) < 0)
 			{
-				PopupMessage.execBy_DLG((Form)_f1, @"!Yahoo!のログインページが取得できません。(ログインできません)", 15, PopupMessage.DispMode.Error, _f1.Colors);
+				PopupMessage.execBy_DLG(_f1, @"!Yahoo!のログインページが取得できません。(ログインできません)", 15, PopupMessage.DispMode.Error, _f1.Colors);
 				return null;
 			}
 			compTag			+= markAlba.Length;
@@ -452,7 +452,7 @@ namespace RenvoTix
 				acc.get_recvBinary(_f1.Colors.WorkDir + @"\" + chk + "Yahoo!ログインで文字認証.html");
 
 				// ポップアップで通告
-				PopupMessage.execBy_DLG((Form)_f1, "!Yahoo!のログインで文字認証が必要になっています。(ログインできません)", 15, PopupMessage.DispMode.Error, _f1.Colors);
+				PopupMessage.execBy_DLG(_f1, "!Yahoo!のログインで文字認証が必要になっています。(ログインできません)", 15, PopupMessage.DispMode.Error, _f1.Colors);
 				return null;
 			}
 
