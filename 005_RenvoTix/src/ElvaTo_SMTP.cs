@@ -1811,8 +1811,7 @@ namespace RenvoTix
 				if (fromFileYes) {
 					this.get_smtpServerList(true);
 				}
-				String[] rtn = this._smtpServerListInfA.get_wM(idx);
-				return rtn;
+				return this._smtpServerListInfA.get_wM(idx);
 			} catch {
 			}
 			return null;
@@ -1822,24 +1821,21 @@ namespace RenvoTix
 			if (fromFileYes) {
 				this.get_smtpServerList(true);
 			}
-			SSSutil rtn = this._smtpServerListInfA.duplicate();
-			return rtn;
+			return this._smtpServerListInfA.duplicate();
 		}
 		public SSSutil get_smtpServerListInfB(bool fromFileYes)
 		{
 			if (fromFileYes) {
 				this.get_smtpServerList(true);
 			}
-			SSSutil rtn = this._smtpServerListInfB.duplicate();
-			return rtn;
+			return this._smtpServerListInfB.duplicate();
 		}
 		public SSSutil get_smtpServerListInfC(bool fromFileYes)
 		{
 			if (fromFileYes) {
 				this.get_smtpServerList(true);
 			}
-			SSSutil rtn = this._smtpServerListInfC.duplicate();
-			return rtn;
+			return this._smtpServerListInfC.duplicate();
 		}
 		public int RegCount
 		{

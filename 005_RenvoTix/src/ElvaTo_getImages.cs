@@ -207,8 +207,7 @@ namespace RenvoTix {
 					}
 				}
 				pos += find.Length;
-				string ret = src.substringUntil(pos, "?&> \"\t\r\n", null, false);
-				return ret;
+				return src.substringUntil(pos, "?&> \"\t\r\n", null, false);
 			}
 			catch {
 				return null;

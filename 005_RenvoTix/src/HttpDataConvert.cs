@@ -80,8 +80,7 @@ namespace RenvoTix {
         long len = KjFile.Size(_srcfile);
         if (len < 0) {return -1;}
         if (_bodyPos < 0) {return -2;}
-        long l = len - _bodyPos;
-        return (int)l;
+        return (int)(len - _bodyPos);
       } catch {}
       return -3;
     }

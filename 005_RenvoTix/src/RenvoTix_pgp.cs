@@ -62,8 +62,7 @@ namespace RenvoTix
         private int getIndex(string user)
         {
             string[] v0 = null;
-            int idx = _userPass.get_byV0_nM(user, ref v0);
-            return idx;
+            return _userPass.get_byV0_nM(user, ref v0);
         }
         /// <summary>
         /// Returns -1 when the user has no entry or it has expired (the entry is then deleted), 0

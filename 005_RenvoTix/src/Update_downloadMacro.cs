@@ -365,8 +365,7 @@ namespace RenvoTix
             if (EncDec.get_MD5hash(url.String, "UTF-8", ref name) == null)
                 return null;
 
-            string fname = _dlMacroDir + "\\" + name + ext;
-            return fname;
+            return _dlMacroDir + "\\" + name + ext;
         }
 
         //Unzip the downloaded file and write its contents

@@ -809,8 +809,7 @@ namespace RenvoTix
 			sb.Append( cnt_o );
 			sb.Append( "件です。\r\n\r\n" );
 
-			string retstr = sb.ToString();
-			return( retstr );
+			return( sb.ToString() );
 		}
 		//
 		// メールリンク(各メールの標題等)の更新
@@ -835,8 +834,7 @@ namespace RenvoTix
 		public int count_midokuMails( DataSet dSet )
 		{
 			KjDataSet kSet = new KjDataSet( dSet );
-			int count      = kSet.countRowsIfEquals( 0, "mark1", "NEW!" );
-			return( count );
+			return( kSet.countRowsIfEquals( 0, "mark1", "NEW!" ) );
 		}
 		//
 		// タイトルを返す
@@ -1519,8 +1517,7 @@ namespace RenvoTix
 				return( ret );
 			}
 
-			string[] rets = deleteSelectedMails_pop3( dSet, sss );
-			return( rets );
+			return( deleteSelectedMails_pop3( dSet, sss ) );
 		}
 		//
 		// Mail Move 本体

@@ -714,8 +714,7 @@ ST: " + st_str + @"" + System.Environment.NewLine + System.Environment.NewLine +
                 // Runs at most once because it returns inside; it only guards against a null
                 // encoding result.
                 while (data != null) {
-                    KjTcpIp.HttpAccess ht2 = this.upnp_sendSoapAction(ctrl_url, st + "#GetExternalIPAddress", data);
-                    return ht2;
+                    return this.upnp_sendSoapAction(ctrl_url, st + "#GetExternalIPAddress", data);
                 }
             }
             catch (Exception e) {

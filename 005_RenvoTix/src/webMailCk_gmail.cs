@@ -344,8 +344,7 @@ namespace RenvoTix
                 string baseUrl = get_baseUrl(page);
                 if (baseUrl == null) return null;
 
-                string url = HttpAccess.createURL(baseUrl, "?");
-                return url;
+                return HttpAccess.createURL(baseUrl, "?");
             }
             catch { }
 
