@@ -262,4 +262,4 @@ namespace KjTcpIp {
         public static string encode( string src_str ) { return "☯☤:" + RijndaelUtil.simpleEncrypt(CommonPassw, src_str, "UTF-8"); }
         public static string encode( string src_str , string passw ) { return "☯☤:" + RijndaelUtil.simpleEncrypt(passw, src_str, "UTF-8"); }
     }
-} //namespace NorsaVel
+} //namespace KjTcpIp
