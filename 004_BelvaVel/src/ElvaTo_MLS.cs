@@ -7,7 +7,6 @@ using System.Security;
 
 using TorveNix;
 using KjUdp;
-using KjPizg;
 using KjTcpIp;
 
 namespace BelvaVel

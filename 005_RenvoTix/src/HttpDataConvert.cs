@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 
 using TorveNix;
 using KjTcpIp;
-using KjPizg;
 using KjString = TorveNix.KjString;
 
 namespace RenvoTix {
@@ -357,10 +356,9 @@ namespace RenvoTix {
       if (cpType == CompressType.Zlib) {
         if (dbglog != null) {dbglog.wLog(fnc + " ZLIB(RFC1950) Mode");}
     #region ZLIB
-        DecompDeflate dd = new DecompDeflate(false);
-        DecompressIS  s  = null;
-        if (m != null) {s = new DecompressIS(m, dd);}
-        else           {s = new DecompressIS(m2, dd);}
+        DeflateStream s = null;
+        if (m != null) {s = new DeflateStream(HttpAccess.skipZlibHeader(m), CompressionMode.Decompress);}
+        else           {s = new DeflateStream(HttpAccess.skipZlibHeader(m2), CompressionMode.Decompress);}
         byte[] bSrc = new byte[4096];
         try {
         for (;;) {
@@ -379,9 +377,9 @@ namespace RenvoTix {
       else if (cpType == CompressType.Gzip) {
         if (dbglog != null) {dbglog.wLog(fnc + " GZIP(RFC1952) Mode");}
     #region GZIP
-        PizgIS gs = null;
-        if (m != null) {gs = new PizgIS(m);}
-        else           {gs = new PizgIS(m2);}
+        GZipStream gs = null;
+        if (m != null) {gs = new GZipStream(m, CompressionMode.Decompress);}
+        else           {gs = new GZipStream(m2, CompressionMode.Decompress);}
         byte[] bSrc = new byte[4096];
         try {
         for (;;) {

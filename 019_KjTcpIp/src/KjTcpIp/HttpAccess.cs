@@ -260,8 +260,8 @@ namespace KjTcpIp
 		{
 			try {
 				Stream s = null;
-				if (enc.IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0) s = new KjPizg.PizgIS(new MemoryStream(bin));
-				else if (enc.IndexOf("deflate", StringComparison.OrdinalIgnoreCase) >= 0) s = new KjPizg.DecompressIS(new MemoryStream(bin), new KjPizg.DecompDeflate(false));
+				if (enc.IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0) s = new GZipStream(new MemoryStream(bin), CompressionMode.Decompress);
+				else if (enc.IndexOf("deflate", StringComparison.OrdinalIgnoreCase) >= 0) s = new DeflateStream(skipZlibHeader(new MemoryStream(bin)), CompressionMode.Decompress);
 				if (s == null) return bin;
 				MemoryStream ms = new MemoryStream();
 				s.CopyTo(ms);
@@ -269,6 +269,15 @@ namespace KjTcpIp
 			} catch {
 				return bin;
 			}
+		}
+
+		// zlib ヘッダ(2 byte)なら読み飛ばす。ヘッダでなければ(読み戻せるとき)そのまま
+		public static Stream skipZlibHeader(Stream src)
+		{
+			long pos = src.CanSeek ? src.Position : -1;
+			int b0 = src.ReadByte(), b1 = src.ReadByte();
+			if (pos >= 0 && !((b0 & 0x0F) == 8 && b1 >= 0 && ((b0 << 8) | b1) % 31 == 0)) src.Position = pos;
+			return src;
 		}
 
 		private static string decode_text(byte[] bin, string cs)

@@ -11,7 +11,6 @@ using SecCert;
 using SecShare;
 using SecBase;
 using KjCrypt;
-using KjPizg;
 
 namespace KjTcpIp {
     public class KjFtpWrap {
