@@ -130,7 +130,7 @@ protected override byte[] getClientHello()
 	Array.Copy(algorithmCompressionMethods, 0, msgbody, 38 + cipherBytes.Length, algorithmCompressionMethods.Length);
 	message.Fragment = msgbody;
 	byte[] HMbytes = message.ToBytes();
-	updateHashes(HMbytes, HasbriroLin.ALL);
+	updateHashes(HMbytes, HandshakeHashes.ALL);
 	//暗号化してバイト配列返す処理
 	byte[] msgall = _recLayer.encryptBytes(HMbytes, 0, HMbytes.Length, ContentType.Handshake);
 	log("[getClientHello] End.");
@@ -156,7 +156,7 @@ protected SslHandshakeStatus ms_ServerHello(HandshakeMessage message)
 		result.exceptionInfo = errorInf;
 		return result;
 	}
-	UpdateHashes(message, HasbriroLin.ALL);
+	UpdateHashes(message, HandshakeHashes.ALL);
 	if( !chkVersion(message) )
 	{
 		errorInf = METHOD_NAME + " protocolVersion UNMATCH.";
@@ -244,7 +244,7 @@ protected SslHandshakeStatus ms_ServerKeyExchange(HandshakeMessage message)
 	{
 		throw new SslException(ErrorEnum.SP_EXPORT_REGULATION, "The ServerKeyExchange message should not be sent because the server certificate public key is of exportable length.");
 	}
-	UpdateHashes(message, HasbriroLin.ALL);
+	UpdateHashes(message, HandshakeHashes.ALL);
 	RSAParameters param = new RSAParameters();
 	int length = message.read_2byteInt(0);
 	param.Modulus = message.extractFragment(2, length);
@@ -340,7 +340,7 @@ protected SslHandshakeStatus ms_CertificateRequest(HandshakeMessage message)
 		result.exceptionInfo = METHOD_NAME + errorInf;
 		return result;
 	}
-	UpdateHashes(message, HasbriroLin.ALL);
+	UpdateHashes(message, HandshakeHashes.ALL);
 	bool supportsRsaCerts = false;
 	int certificateCount = message.read_1byteInt(0);
 	byte[] types = message.extractFragment(1, certificateCount);
@@ -446,7 +446,7 @@ protected SslHandshakeStatus ms_ServerHelloDone(HandshakeMessage msg)
 		result.exceptionInfo = errorInf;
 		return result;
 	}
-	UpdateHashes(msg, HasbriroLin.ALL);
+	UpdateHashes(msg, HandshakeHashes.ALL);
 	//******************** ここまで来たら特に失敗することは無いはず ********************
 	//正常時に返却するバイナリ情報
 	MemoryStream retBytes = new MemoryStream();
@@ -462,7 +462,7 @@ protected SslHandshakeStatus ms_ServerHelloDone(HandshakeMessage msg)
         	eLog(METHOD_NAME + errorInf, null);
 			throw new SslException(ErrorEnum.ERR_UNKNOW, errorInf);
         }
-		UpdateHashes(message, HasbriroLin.ALL);
+		UpdateHashes(message, HandshakeHashes.ALL);
         message = null;
 	}
 	//******************** Key Exchange 処理 ********************
@@ -509,7 +509,7 @@ protected SslHandshakeStatus ms_ServerHelloDone(HandshakeMessage msg)
 		result.exceptionInfo = errorInf;
 		return result;
     }
-	UpdateHashes(write_hm, HasbriroLin.ALL);
+	UpdateHashes(write_hm, HandshakeHashes.ALL);
 	//------- (optional) 相手からのrequestで、且つ証明書がある場合 -------
 	byte[] finished;
 	byte[] signature_raw;
@@ -544,7 +544,7 @@ protected SslHandshakeStatus ms_ServerHelloDone(HandshakeMessage msg)
 			result.exceptionInfo = errorInf;
 			return result;
         }
-		UpdateHashes(write_hm, HasbriroLin.NO_CERTSIGN);
+		UpdateHashes(write_hm, HandshakeHashes.NO_CERTSIGN);
 	}//end if _mutualAuthentication
 	//------- Message送信 -------
 	//******************** CCS(ChangeCipherSpecMessage) 送信 ********************
@@ -555,7 +555,7 @@ protected SslHandshakeStatus ms_ServerHelloDone(HandshakeMessage msg)
 	_recLayer.setStateLocal(_cipherPack.Encryptor, _cipherPack.BulkCipherName, _cipherPack.LocalHasher);
 	//以下到達したとみなしてupdateしちゃう
 	HandshakeMessage finMS = getFinishedMessage();
-	UpdateHashes(finMS, HasbriroLin.NO_MD5SHA);//SSLはupdateする、isPlain=true,
+	UpdateHashes(finMS, HandshakeHashes.NO_MD5SHA);//SSLはupdateする、isPlain=true,
 	//******************** Finish 送信 ********************
 	log(METHOD_NAME + " send FinishedMessage.");
 	if(!_recLayer.writeEncryptedHM(retBytes, finMS))

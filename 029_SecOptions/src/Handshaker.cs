@@ -164,24 +164,24 @@ public abstract class Handshaker
 		return result;
 	}
 
-	protected void UpdateHashes(HandshakeMessage message, HasbriroLin which)
+	protected void UpdateHashes(HandshakeMessage message, HandshakeHashes which)
 	{
 		updateHashes(message.ToBytes(), which);
 	}
 
-	protected void updateHashes(byte[] data, HasbriroLin which)
+	protected void updateHashes(byte[] data, HandshakeHashes which)
 	{
-		if (which == HasbriroLin.All || which == HasbriroLin.LocalRemote || which == HasbriroLin.Local)
+		if (which == HandshakeHashes.All || which == HandshakeHashes.LocalRemote || which == HandshakeHashes.Local)
 		{
 			_MD5HashLocal.TransformBlock(data, 0, data.Length, null, 0);
 			_SHA1HashLocal.TransformBlock(data, 0, data.Length, null, 0);
 		}
-		if (which == HasbriroLin.All || which == HasbriroLin.LocalRemote || which == HasbriroLin.Remote)
+		if (which == HandshakeHashes.All || which == HandshakeHashes.LocalRemote || which == HandshakeHashes.Remote)
 		{
 			_MD5HashRemote.TransformBlock(data, 0, data.Length, null, 0);
 			_SHA1HashRemote.TransformBlock(data, 0, data.Length, null, 0);
 		}
-		if (which == HasbriroLin.All)
+		if (which == HandshakeHashes.All)
 		{
 			_HashCertSign.TransformBlock(data, 0, data.Length, null, 0);
 		}
@@ -249,7 +249,7 @@ public abstract class Handshaker
 			result.exceptionInfo = METHOD_NAME + " Message順序異常";
 			return result;
 		}
-		UpdateHashes(message, HasbriroLin.ALL);
+		UpdateHashes(message, HandshakeHashes.ALL);
 		List<Certificate> certs = new List<Certificate>();
 		int total = message.read_3byteInt(0);
 		int pos = 3;

@@ -37,7 +37,7 @@ namespace SecShare
 
 	} /* class SslHandshakeStatus */
 
-	public enum HasbriroLin
+	public enum HandshakeHashes
 	{
 		Local,
 		Remote,
@@ -47,5 +47,5 @@ namespace SecShare
 		ALL = All,
 		NO_CERTSIGN = LocalRemote,
 		NO_MD5SHA = Remote
-	} // HasbriroLin
+	} // HandshakeHashes
 } // Namespace
