@@ -1037,7 +1037,7 @@ namespace KjUdp
 			StringUtil	messSU	= new StringUtil(null, 0);
 			messSU.split_byString(w_recv, ",:;",	false, null);
 
-			int		len			= (int)  messSU.Length;
+			int		len			= messSU.Length;
 			// Anything other than exactly 5 fields is rejected, including a command that itself
 			// contains ",:;".
 			if (len != 5)

@@ -162,16 +162,16 @@ namespace SecShare
 		/// </summary>
 		public int read_3byteInt(int offset)
 		{
-			int result = (int)_fragment[offset] * 65536 + 
-				(int)_fragment[offset + 1] * 256 + 
-				(int)_fragment[offset + 2];
+			int result = _fragment[offset] * 65536 + 
+				_fragment[offset + 1] * 256 + 
+				_fragment[offset + 2];
 
 			return result;
 		} // read_3byteInt
 
 		public int read_2byteInt(int offset)
 		{
-			int result = (int)_fragment[offset] * 256 + (int)_fragment[offset + 1];
+			int result = _fragment[offset] * 256 + _fragment[offset + 1];
 
 			return result;
 		} // read_2byteInt
@@ -187,7 +187,7 @@ namespace SecShare
 
 		public int read_1byteInt(int offset)
 		{
-			int result = (int)_fragment[offset];
+			int result = _fragment[offset];
 
 			return result;
 		} // read_1byteInt
@@ -264,9 +264,9 @@ namespace SecShare
 		{
 			try
 			{
-				int result = (int)buffer[offset + 1] * 65536 +
-					(int)buffer[offset + 2] * 256 +
-					(int)buffer[offset + 3];
+				int result = buffer[offset + 1] * 65536 +
+					buffer[offset + 2] * 256 +
+					buffer[offset + 3];
 
 				if (buffer.Length < offset + 4 + result)		
 				{                                              
@@ -327,7 +327,7 @@ namespace SecShare
 				}
 				// Byte 34 holds the session ID length; anything above 32 or running past the
 				// fragment gives null.
-				int sz = (int)_fragment[34];
+				int sz = _fragment[34];
 				if (sz > 32 || _fragment.Length < 35 + sz)
 				{
 					return null;
@@ -353,7 +353,7 @@ namespace SecShare
 				{
 					return unchecked((CipherFlags)(-1)); // error
 				}
-				int sess_len = (int)_fragment[34];
+				int sess_len = _fragment[34];
 				// The 2-byte cipher suite follows the session ID.
 				if (_fragment.Length < 35 + sess_len + 2)
 				{

@@ -54,10 +54,10 @@ namespace SecShare
 			contentType = TLSPlaintext.get_contentType(bytes, offset);
 			version = TLSPlaintext.get_protVersion(bytes, offset);
 			length = (ushort)TLSPlaintext.getLength(bytes, offset);
-			byteData = new byte[(int)length];
+			byteData = new byte[length];
 			// The body starts 5 bytes past offset, after the record header; a length past the
 			// buffer end makes Array.Copy throw.
-			Array.Copy(bytes, offset + 5, byteData, 0, (int)length);
+			Array.Copy(bytes, offset + 5, byteData, 0, length);
 		}
 
 		public string get_conTypeStr

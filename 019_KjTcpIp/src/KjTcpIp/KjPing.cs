@@ -215,7 +215,7 @@ namespace KjTcpIp {
         }
         // The checksum is summed over 16-bit words, so an odd byte count is rounded up: 40 bytes
         // give 20 words.
-        Double packetsize = (Double) iPacketSize;
+        Double packetsize = iPacketSize;
         Double pMod = Math.Ceiling(packetsize / 2);
         int sz      = Convert.ToInt32(pMod);
         ushort[] chkSumBuffer = new ushort[sz]; 
@@ -320,8 +320,8 @@ namespace KjTcpIp {
 
         // The raw ICMP socket hands back the IPv4 header too; with a 20-byte header the ICMP type
         // and code sit at offsets 20 and 21, which is why fewer than 24 bytes is refused.
-        _resultType = (Int32)Buffer[20];
-        _resultCode = (Int32)Buffer[21];
+        _resultType = Buffer[20];
+        _resultCode = Buffer[21];
         // On Linux a raw socket also receives the echo request itself when the host is local.
         if ( _resultType == ICMP_ECHO ){ goto rcvAgain; }
         // Type 0 is an echo reply; any other type is reported with its code as an error reply.

@@ -1730,7 +1730,7 @@ namespace KjTcpIp
 				}
 				else
 				{
-					ary1[ j ] = (byte)(0xff & (System.Int32)( exp1[ i ] ));
+					ary1[ j ] = (byte)(0xff & exp1[ i ]);
 					j++;
 					i += 1;
 				}
