@@ -178,7 +178,6 @@ protected SslHandshakeStatus ms_ServerHello(HandshakeMessage message)
 			result.exceptionInfo = errorInf;
 			return result;
 		}
-		int temp = this._sessionID.Length;
 		this._encScheme = message.cipherType;
 		if((int)_encScheme == -1/*ERR*/)
 		{
