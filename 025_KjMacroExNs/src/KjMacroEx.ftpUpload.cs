@@ -464,7 +464,7 @@ namespace KjMacroExNs
 						// FTPサーバを切断
 						ftp.Disconnect();
 						// スクリプトスレッドの戻り値を登録
-						mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, (System.Object)targFullpath);
+						mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, targFullpath);
 						mother.setValue_fromLong(ng_cnt, ng_count_hashkey, ng_countVarType);
 
 						mother.setValue_fromString(dumm, ftp_result, vtype_resut);
@@ -502,7 +502,7 @@ namespace KjMacroExNs
 
 						dumm = "NG:UP: FTPサーバ「" + server + "」に接続できましたが、\"" + rName + "\" にアップロードできません。" + dumm;
 						// 格納NGを記録
-						mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, (System.Object)targFullpath);
+						mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, targFullpath);
 						mother.setValue_fromLong(ng_cnt, ng_count_hashkey, ng_countVarType);
 						// スクリプトスレッドの戻り値を登録
 						mother.setValue_fromString(dumm, ftp_result, vtype_resut);
@@ -510,7 +510,7 @@ namespace KjMacroExNs
 					}
 
 					// 格納OKリスト
-					mother.set_prefixedValue(ok_idx_var, ok_prefix, ref ok_cnt, null, null, ok_KnownType, (System.Object)targFullpath);
+					mother.set_prefixedValue(ok_idx_var, ok_prefix, ref ok_cnt, null, null, ok_KnownType, targFullpath);
 					mother.setValue_fromLong(ok_cnt, ok_count_hashkey, ok_countVarType);
 					okCount++;
 				}
@@ -558,7 +558,7 @@ namespace KjMacroExNs
 							s1.Append(dumm);
 							errorCount++;
 							// 格納NGを記録
-							mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, (System.Object)targFullpath);
+							mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, targFullpath);
 							mother.setValue_fromLong(ng_cnt, ng_count_hashkey, ng_countVarType);
 						}
 						else if (KjFile.Size(targFullpath) > filesMaxSize)
@@ -567,7 +567,7 @@ namespace KjMacroExNs
 							if ((errorCount + okCount + skippedCount) > 0) s1.Append(KjString.CrLf);
 							s1.Append("OK:SKIP: Over " + filesMaxSize + "[byte], " + txProgress);
 							skippedCount++;
-							mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, (System.Object)targFullpath);
+							mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, targFullpath);
 							mother.setValue_fromLong(skipped_cnt, skipped_count_hashkey, skipped_countVarType);
 						}
 						else
@@ -593,7 +593,7 @@ namespace KjMacroExNs
 									if ((errorCount + okCount + skippedCount) > 0) s1.Append(KjString.CrLf);
 									s1.Append(KjString.OK_PREFIX + "SKIP: files.target, " + txProgress);
 									skippedCount++;
-									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, (System.Object)targFullpath);
+									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, targFullpath);
 									mother.setValue_fromLong(skipped_cnt, skipped_count_hashkey, skipped_countVarType);
 									skipThis = true;
 								}
@@ -613,7 +613,7 @@ namespace KjMacroExNs
 									if ((errorCount + okCount + skippedCount) > 0) s1.Append(KjString.CrLf);
 									s1.Append(KjString.OK_PREFIX + "SKIP: files.target.No, " + txProgress);
 									skippedCount++;
-									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, (System.Object)targFullpath);
+									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, targFullpath);
 									mother.setValue_fromLong(skipped_cnt, skipped_count_hashkey, skipped_countVarType);
 									skipThis = true;
 								}
@@ -635,7 +635,7 @@ namespace KjMacroExNs
 									if ((errorCount + okCount + skippedCount) > 0) s1.Append("\r\n");
 									s1.Append("OK:SKIP: Already Exists in 'files.StoredFiles', " + dumm);
 									skippedCount++;
-									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, (System.Object)targFullpath);
+									mother.set_prefixedValue(skipped_idx_var, skipped_prefix, ref skipped_cnt, null, null, skipped_KnownType, targFullpath);
 									mother.setValue_fromLong(skipped_cnt, skipped_count_hashkey, skipped_countVarType);
 									skipThis = true;
 								}
@@ -651,7 +651,7 @@ namespace KjMacroExNs
 									s1.Append(dumm);
 									errorCount++;
 									// 格納NGを記録
-									mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, (System.Object)targFullpath);
+									mother.set_prefixedValue(ng_idx_var, ng_prefix, ref ng_cnt, null, null, ng_KnownType, targFullpath);
 									mother.setValue_fromLong(ng_cnt, ng_count_hashkey, ng_countVarType);
 								}
 								else
@@ -660,7 +660,7 @@ namespace KjMacroExNs
 									s1.Append("OK:UP:" + txProgress);
 									okCount++;
 									// 格納OKリスト
-									mother.set_prefixedValue(ok_idx_var, ok_prefix, ref ok_cnt, null, null, ok_KnownType, (System.Object)targFullpath);
+									mother.set_prefixedValue(ok_idx_var, ok_prefix, ref ok_cnt, null, null, ok_KnownType, targFullpath);
 									mother.setValue_fromLong(ok_cnt, ok_count_hashkey, ok_countVarType);
 									// 格納ファイル名の格納リストが指定されていたら記録する
 									if (filesStored != null)

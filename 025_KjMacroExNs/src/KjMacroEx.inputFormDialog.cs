@@ -744,21 +744,21 @@ namespace KjMacroExNs
 				//
 				KjLog aLog = new KjLog(path, false);
 				stu = aLog.readFile_flags(KjLog.rMode.EnvVAR_OFF, 0);
-				if ((object)stu == null || stu.Length < 1) {
+				if (stu == null || stu.Length < 1) {
 					return null;
 				}
 				//
 				Hashtable clmType = new Hashtable();
 				while(true) {
 					wk = stu.getTop(true);
-					if ((object)wk == null) {
+					if (wk == null) {
 						break;
 					}
 					// The line is split into at most three tokens, with type first and name
 					// second. A later line with the same name overwrites the type but adds the
 					// name to the list again.
 					string[] a = wk.Split(KjString.SpChars, 3, StringSplitOptions.RemoveEmptyEntries);
-					if ((object)a != null && a.Length >= 2) {
+					if (a != null && a.Length >= 2) {
 						clmType[a[1]] = a[0];
 						clmName.add(a[1]);
 					}

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using TorveNix;
 using PellaLin;
 using KjTcpIp;
@@ -11,7 +10,7 @@ namespace KjMacroExNs
     private int comm_regSet(KjMacro mother, KjString comm, int opMode)
     {
       string str1 = "[comm_regSet][Id=" + mother.ExecId + "]";
-      string key1 = (string) null;
+      string key1 = null;
       TripleStr triple;
       object retObj;
       KjMacro.varType retTy;
@@ -47,7 +46,7 @@ namespace KjMacroExNs
             mother.uLog(str1 + " value is " + oodString);
           }
         }
-        string str2 = (string) null;
+        string str2 = null;
         string key2 = triple.get2ndString_igC("key");
         mother.getStringValue(key2, ref str2);
         // An empty key is reported to the macro as an NG result, yet the command still returns 0.
@@ -58,7 +57,7 @@ namespace KjMacroExNs
           mother.setValue_fromString(str3, retObj, retTy);
           return 0;
         }
-        string warnMesg = (string) null;
+        string warnMesg = null;
         if (opMode == 0)
         {
           if (this.Env.Reg.setBool(str2, flag1) < 0)
@@ -93,7 +92,7 @@ namespace KjMacroExNs
           }
           else if (num2 == 2)
           {
-            string str4 = this.Env.plMngr.AppInf.set_appInfo(str2, oodString, (string) null, true);
+            string str4 = this.Env.plMngr.AppInf.set_appInfo(str2, oodString, null, true);
             if (KjString.isNG_prefixed(str4))
               warnMesg = str4;
           }
@@ -163,9 +162,9 @@ namespace KjMacroExNs
       if (ssSutil == null)
         return 2;
       TripleStr triple = new TripleStr(0);
-      object retObj1 = (object) null;
+      object retObj1 = null;
       KjMacro.varType retTy1 = (KjMacro.varType) int.MinValue;
-      object retObj2 = (object) null;
+      object retObj2 = null;
       KjMacro.varType retTy2 = (KjMacro.varType) int.MinValue;
       // Pairs are read until none remain. "O:" keys name output variables; every other key becomes
       // a form field.
@@ -174,7 +173,7 @@ namespace KjMacroExNs
         string[] nMsForward = ssSutil.getTop_nM(true);
         if (nMsForward != null)
         {
-          if (nMsForward[0].StartsWith("O:", true, (CultureInfo) null))
+          if (nMsForward[0].StartsWith("O:", true, null))
           {
             nMsForward[0] = nMsForward[0].Substring(2);
             KjMacro.varType retTy3;
@@ -226,7 +225,7 @@ namespace KjMacroExNs
         mother.uLogError(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
       }
-      TripleStr triple = (TripleStr) null;
+      TripleStr triple = null;
       if (comm != null && comm.useLatter(':'))
         triple = comm.get_elementValue_bsEsc(true);
       if (triple == null)
@@ -237,7 +236,7 @@ namespace KjMacroExNs
       string str2 = mother.getStrValue(triple, "url");
       if (mother.isFlagged(triple, "url.sE"))
         str2 = EncDec.simpleDecrypt(str2);
-      string httpBase = (string) null;
+      string httpBase = null;
       if (KjString.isNOZLS(str2))
       {
         mother.uLogError(str1 + " ? url= , " + comm.String);
@@ -249,11 +248,11 @@ namespace KjMacroExNs
       if (str2.IndexOf("(base=") > 0 && str2[str2.Length - 1] == ')')
       {
         KjString kjString = new KjString(str2);
-        if (kjString.Divide("(base=", (string) null))
+        if (kjString.Divide("(base=", null))
         {
           str2 = kjString.DivFormer;
           kjString.useLatter();
-          kjString.trimTail(1, (string) null, true);
+          kjString.trimTail(1, null, true);
           httpBase = "http:" + kjString.String;
         }
       }
@@ -263,7 +262,7 @@ namespace KjMacroExNs
       {
         httpBase = mother.getStrValue(triple, "base");
         if (KjString.isNOZLS(httpBase))
-          httpBase = (string) null;
+          httpBase = null;
       }
       // The table entry is replaced here so progress notices have a label before the first byte
       // arrives.
@@ -327,13 +326,13 @@ namespace KjMacroExNs
       // The total wait never goes below 30 seconds; the default is 3600.
       if (num3 < 30L)
         num3 = 30L;
-      object retObj1 = (object) null;
-      string oodString1 = (string) null;
+      object retObj1 = null;
+      string oodString1 = null;
       KjMacro.varType retTy1 = (KjMacro.varType) int.MinValue;
       if ((str4 = triple.get2ndString_igC("O:NextLocation")) != null)
         retObj1 = mother.get_varHashkey(str4, out retTy1);
       log(str1 + " GettingNow...");
-      HttpAccess httpAccess = (HttpAccess) null;
+      HttpAccess httpAccess = null;
       // At most 16 requests are made per command, so a redirect loop ends after 16 hops and the
       // last response is used.
       for (int index = 0; index < 16; ++index)
@@ -372,7 +371,7 @@ namespace KjMacroExNs
           // On a transfer failure the result code is written as -1 and the command still returns
           // 0, so the macro goes on running.
           if ((str4 = triple.get2ndString_igC("o:result")) != null)
-            this.setResultCode(mother, str4, (HttpAccess) null);
+            this.setResultCode(mother, str4, null);
           return 0;
         }
         // Cookies from every hop are merged into the shared jar before the next request, so a
@@ -410,7 +409,7 @@ namespace KjMacroExNs
         if (varHashkey != null)
         {
           // An unknown content type is reported to the macro as the "bin" extension.
-          string oodString2 = str4 = MailAnalyze.get_fileExtension(httpAccess.get_replyContentType((string) null));
+          string oodString2 = str4 = MailAnalyze.get_fileExtension(httpAccess.get_replyContentType(null));
           if (KjString.isNOZLS(oodString2))
             oodString2 = "bin";
           mother.setValue_fromString(oodString2, varHashkey, retTy2);
@@ -456,7 +455,7 @@ namespace KjMacroExNs
           }
           else
           {
-            string contentType = httpAccess.get_replyContentType((string) null);
+            string contentType = httpAccess.get_replyContentType(null);
             string extension = MailAnalyze.get_fileExtension(contentType);
             // Other destinations get the body saved to a file in the download directory, and the
             // variable receives that file's path.
@@ -477,14 +476,14 @@ namespace KjMacroExNs
         // file.
         byte[] md5hash = EncDec.get_MD5hash(this._ferrari, "UTF-8", ref str4);
         byte[] numArray = new byte[8];
-        Array.Copy((Array) md5hash, (Array) numArray, 8);
+        Array.Copy(md5hash, numArray, 8);
         KjLog kjLog2 = new KjLog(this.Env.WorkDir, "optd", 0, "tmp");
         kjLog2.setTrunc(true);
-        EncDec.DecryptFile(kjLog1.FileName, kjLog2.FileName, (string) null, numArray);
+        EncDec.DecryptFile(kjLog1.FileName, kjLog2.FileName, null, numArray);
         // The temporary files are kept in debug mode so they can be inspected.
         if (!this.DebugNow)
           KjFile.Delete(kjLog1.FileName);
-        string str8 = KjLog.readFile2(kjLog2.FileName, (string) null, KjString.CrLf, false);
+        string str8 = KjLog.readFile2(kjLog2.FileName, null, KjString.CrLf, false);
         if (!this.DebugNow)
           KjFile.Delete(kjLog2.FileName);
         mother.setValue_fromString(triple, "O:opt-d", str8);
@@ -513,7 +512,7 @@ namespace KjMacroExNs
           if (!mother.setValue_fromString(num.ToString(), varHashkey, retTy))
             return false;
         }
-        else if (!mother.setValue_fromLong((long) num, varHashkey, retTy))
+        else if (!mother.setValue_fromLong(num, varHashkey, retTy))
           return false;
         return true;
       }
@@ -525,7 +524,7 @@ namespace KjMacroExNs
 
     private bool dlg_downloadNotice(int id, int recvSz, int totalSz, object userInfo)
     {
-      string str1 = (string) null;
+      string str1 = null;
       if (this._log != null)
       {
         str1 = "[dlg_downloadNotice][" + id + "]";
@@ -574,7 +573,7 @@ namespace KjMacroExNs
           recvSz = totalSz;
         // Widened to long so recvSz * 100 cannot overflow int; recvSz was first clamped to
         // totalSz, so the result is 0..100. Example: 1500 of 3000 bytes gives 150000 / 3000 = 50%.
-        long num = (long) recvSz * 100L / (long) totalSz;
+        long num = (long) recvSz * 100L / totalSz;
         int num1 = (int) num;
         str3 = "Received " + num1.ToString() + "[%] " + recvSz.ToString() + "[byte] (total=" + totalSz.ToString() + ")";
       }
@@ -595,7 +594,7 @@ namespace KjMacroExNs
         mother.uLog(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
       }
-      TripleStr triple = (TripleStr) null;
+      TripleStr triple = null;
       if (comm != null && comm.useLatter(':'))
         triple = comm.get_elementValue_bsEsc(true);
       if (triple == null)
@@ -606,7 +605,7 @@ namespace KjMacroExNs
       string str2 = mother.getStrValue(triple, "url");
       if (mother.isFlagged(triple, "url.sE"))
         str2 = EncDec.simpleDecrypt(str2);
-      string httpBase = (string) null;
+      string httpBase = null;
       if (KjString.isNOZLS(str2))
       {
         mother.uLogError(str1 + " ? url= , " + comm.String);
@@ -615,11 +614,11 @@ namespace KjMacroExNs
       if (str2.IndexOf("(base=") > 0 && str2[str2.Length - 1] == ')')
       {
         KjString kjString = new KjString(str2);
-        if (kjString.Divide("(base=", (string) null))
+        if (kjString.Divide("(base=", null))
         {
           str2 = kjString.DivFormer;
           kjString.useLatter();
-          kjString.trimTail(1, (string) null, true);
+          kjString.trimTail(1, null, true);
           httpBase = "http:" + kjString.String;
         }
       }
@@ -627,7 +626,7 @@ namespace KjMacroExNs
       {
         httpBase = mother.getStrValue(triple, "base");
         if (KjString.isNOZLS(httpBase))
-          httpBase = (string) null;
+          httpBase = null;
       }
       replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
       KjMacro kjMacro_M = mother;
@@ -701,7 +700,7 @@ namespace KjMacroExNs
       mother.getLongValue(str4, ref num3);
       if (num3 < 30L)
         num3 = 30L;
-      HttpAccess httpAccess = (HttpAccess) null;
+      HttpAccess httpAccess = null;
       bool flag1 = true;
       for (int index2 = 0; index2 < 16; ++index2)
       {
@@ -736,7 +735,7 @@ namespace KjMacroExNs
         {
           mother.uLogError(str1 + " ? getWebPage(), httpUrl=" + str2);
           if ((str4 = triple.get2ndString_igC("O:result")) != null)
-            this.setResultCode(mother, str4, (HttpAccess) null);
+            this.setResultCode(mother, str4, null);
           return 0;
         }
         httpAccess.receivedCookies(ref this._cookie);
@@ -763,7 +762,7 @@ namespace KjMacroExNs
         object varHashkey = mother.get_varHashkey(str4, out retTy);
         if (varHashkey != null)
         {
-          string oodString = str4 = MailAnalyze.get_fileExtension(httpAccess.get_replyContentType((string) null));
+          string oodString = str4 = MailAnalyze.get_fileExtension(httpAccess.get_replyContentType(null));
           if (KjString.isNOZLS(oodString))
             oodString = "bin";
           mother.setValue_fromString(oodString, varHashkey, retTy);
@@ -800,7 +799,7 @@ namespace KjMacroExNs
           }
           else
           {
-            string contentType = httpAccess.get_replyContentType((string) null);
+            string contentType = httpAccess.get_replyContentType(null);
             string extension = MailAnalyze.get_fileExtension(contentType);
             str4 = getMidName(str2, extension);
             KjLog kjLog = new KjLog(this._downloadDir, str4, 0, extension);
@@ -825,7 +824,7 @@ namespace KjMacroExNs
         mother.uLogError(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
       }
-      TripleStr triple = (TripleStr) null;
+      TripleStr triple = null;
       if (comm != null && comm.useLatter(':'))
         triple = comm.get_elementValue_bsEsc(true);
       if (triple == null)
@@ -860,7 +859,7 @@ namespace KjMacroExNs
         eLog(str1 + " Canceled. ExecId=" + mother.ExecId.ToString());
         return 3;
       }
-      TripleStr triple = (TripleStr) null;
+      TripleStr triple = null;
       if (comm != null && comm.useLatter(':'))
         triple = comm.get_elementValue_bsEsc(true);
       if (triple == null)
@@ -875,7 +874,7 @@ namespace KjMacroExNs
       if (num < 0L)
       {
         mother.uLog(str1 + " toutSec=" + num.ToString() + ", Drop current cookie");
-        this._cookie = (TripleStr) null;
+        this._cookie = null;
         return 0;
       }
       string fileFullpath = mother.get_filenameFullpath(triple, true);
