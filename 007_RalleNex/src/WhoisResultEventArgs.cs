@@ -106,7 +106,7 @@ namespace RalleNex
 		}
 		private void log(string str)
 		{
-			if((object)_log==null)
+			if(_log==null)
 			{
 				return;
 			}
@@ -114,7 +114,7 @@ namespace RalleNex
 		}
 		private void eLog(string str, System.Exception ex)
 		{
-			if((object)_log==null)
+			if(_log==null)
 			{
 				return;
 			}
@@ -211,7 +211,7 @@ namespace RalleNex
         // 変更逆方向動作(双方向性)
         public bool changeResult()
         {
-            if ((object)_rslt2 == null)
+            if (_rslt2 == null)
             {
                 return false;
             }
@@ -705,7 +705,7 @@ namespace RalleNex
 					bDisp=true;
 					// Used as a breakable block. Every path ends in break, so it runs at most
 					// once.
-					while((object)Info!=null)
+					while(Info!=null)
 					{
 						if(_rwhois)
 						{
@@ -806,7 +806,7 @@ namespace RalleNex
 							while (idxA != null)
 							{
 								StringUtil sb = Info.fetchNextLines(2, idxA);
-								if ((object)sb == null)
+								if (sb == null)
 								{
 									break;
 								}
