@@ -267,14 +267,7 @@ namespace KjMacroExNs
       // The table entry is replaced here so progress notices have a label before the first byte
       // arrives.
       replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
-      KjMacro kjMacro_M = mother;
-      string[] strArray = new string[5];
-      strArray[0] = str1;
-      strArray[1] = " httpUrl=";
-      strArray[2] = str2;
-      strArray[3] = " base=";
-      strArray[4] = httpBase;
-      kjMacro_M.uLog(string.Concat(strArray));
+      mother.uLog(str1 + " httpUrl=" + str2 + " base=" + httpBase);
       ProxySet _PROXY = this._PROXY;
       string str4 = triple.get2ndString_igC("proxy");
       // The per-command proxy file overrides the shared proxy only for this call. A file that is
@@ -532,8 +525,7 @@ namespace KjMacroExNs
       }
       // Returning false when the exec id is no longer in the table is how a running download
       // learns it was cancelled.
-      string[] strArray = read_IdTable(id);
-      if (strArray == null)
+      if (read_IdTable(id) == null)
         return false;
       string str2 = "";
       if (userInfo == null)
@@ -574,8 +566,7 @@ namespace KjMacroExNs
         // Widened to long so recvSz * 100 cannot overflow int; recvSz was first clamped to
         // totalSz, so the result is 0..100. Example: 1500 of 3000 bytes gives 150000 / 3000 = 50%.
         long num = (long) recvSz * 100L / totalSz;
-        int num1 = (int) num;
-        str3 = "Received " + num1.ToString() + "[%] " + recvSz.ToString() + "[byte] (total=" + totalSz.ToString() + ")";
+        str3 = "Received " + num.ToString() + "[%] " + recvSz.ToString() + "[byte] (total=" + totalSz.ToString() + ")";
       }
       replace_IdTable(id, str2, str3);
       if (this.Notice != null)
@@ -629,14 +620,7 @@ namespace KjMacroExNs
           httpBase = null;
       }
       replace_IdTable(mother.ExecId, this._mac.MacroFilenameShort + ": " + str2, "Connecting...");
-      KjMacro kjMacro_M = mother;
-      string[] strArray = new string[5];
-      strArray[0] = str1;
-      strArray[1] = " httpUrl=";
-      strArray[2] = str2;
-      strArray[3] = " base=";
-      strArray[4] = httpBase;
-      kjMacro_M.uLog(string.Concat(strArray));
+      mother.uLog(str1 + " httpUrl=" + str2 + " base=" + httpBase);
       ProxySet _PROXY = this._PROXY;
       string str4 = triple.get2ndString_igC("proxy");
       if (str4 != null)
@@ -679,14 +663,7 @@ namespace KjMacroExNs
         buf = ByteConv.Uni2Other(Str, ref encodeName);
       if (buf == null)
         buf = new byte[0];
-      KjMacro kjMacro_M1 = mother;
-      string[] strArray1 = new string[5];
-      strArray1[0] = str1;
-      strArray1[1] = " PostData is encoded in ";
-      strArray1[2] = encodeName;
-      strArray1[3] = ", length=";
-      strArray1[4] = buf.Length.ToString();
-      kjMacro_M1.uLog(string.Concat(strArray1));
+      mother.uLog(str1 + " PostData is encoded in " + encodeName + ", length=" + buf.Length.ToString());
       long num1 = 3;
       str4 = triple.get2ndString_igC("autoRefreshSec");
       mother.getLongValue(str4, ref num1);
@@ -838,7 +815,7 @@ namespace KjMacroExNs
         str2 = this.Env.WorkDir + "\\cookie.txt";
       if (this.DebugNow)
       {
-        ((TripleObj) this._cookie).Log = this._log;
+        this._cookie.Log = this._log;
         this._cookie.dump();
       }
       if (!HttpAccess.saveCookie(this._cookie, str2))
