@@ -145,8 +145,7 @@ namespace RalleNex
         //---------------------
         if( kjs.Equals("1.0") ) {
           var recver = new NsReceiver(_log, ns);
-          string str3 = "-" + targetServer + " V-" + kjs.String;
-          recver.sendAscii_withCRLF(str3);
+          recver.sendAscii_withCRLF("-" + targetServer + " V-" + kjs.String);
           ret = recver.waitForRecv_igC("%ok", 1024, 3000);
           log(strFuncName + " 受信物(2行ある筈) \""+ret+"\"");
           if( ret == null ) {
@@ -169,8 +168,7 @@ namespace RalleNex
           //-rwhois://shp3.apnic.net:4321/auth-area=jp,forward=yes
           //%ok
           var recver = new NsReceiver(_log, ns);
-          string str3 = "-"+targetServer+" V-"+kjs.String + " XXX Client";
-          recver.sendAscii_withCRLF(str3);
+          recver.sendAscii_withCRLF("-"+targetServer+" V-"+kjs.String + " XXX Client");
           ret = recver.waitForRecv_igC("%ok", 1024, 3000);
           log(strFuncName + " 受信物(2行ある筈) \""+ret+"\"");
           if( ret == null ) {
@@ -209,8 +207,7 @@ namespace RalleNex
         //---------------------
         if( kjs.Equals("1.0") ) {
           var recver = new NsReceiver(_log, ns);
-          string str3 = "-" + targetServer + " V-" + kjs.String;
-          recver.sendAscii_withCRLF(str3);
+          recver.sendAscii_withCRLF("-" + targetServer + " V-" + kjs.String);
           ret = recver.waitForRecv_igC("%ok", 1024, 3000);
           log(strFuncName + " 受信物(2行ある筈) \""+ret+"\"");
           if( ret == null ) {
@@ -232,8 +229,7 @@ namespace RalleNex
           //-rwhois://shp3.apnic.net:4321/auth-area=jp,forward=yes
           //%ok
           var recver = new NsReceiver(_log, ns);
-          string str3 = "-"+targetServer+" V-"+kjs.String + " XXX Client";
-          recver.sendAscii_withCRLF(str3);
+          recver.sendAscii_withCRLF("-"+targetServer+" V-"+kjs.String + " XXX Client");
           ret = recver.waitForRecv_igC("%ok", 1024, 3000);
           log(strFuncName + " 受信物(2行ある筈) \""+ret+"\"");
           if( ret == null ) {
