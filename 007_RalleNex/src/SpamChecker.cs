@@ -484,7 +484,7 @@ public class SpamChecker
 			{
 				string ip_addr = ipListSu.getTop(true);
 				if(KjString.isNOZLS(ip_addr)){break;}
-				NetInfo tarNetIp = new NetInfo(ip_addr, "", 1);
+				NetInfo tarNetIp = new NetInfo(ip_addr, "", ATTRIB_ALLOWED);
 				int tIdx = this.WhiteIpList.addNetRange_wM(tarNetIp, false);
 				this.log(title +" regist this. \""+ ip_addr +"\" (tIdx="+ tIdx +")");
 			}
@@ -503,7 +503,7 @@ public class SpamChecker
 		{
 			string ip_addr = su.getTop(true);
 			if(KjString.isNOZLS(ip_addr)){break;}
-			NetInfo tarNetIp = new NetInfo(ip_addr, "", 1);
+			NetInfo tarNetIp = new NetInfo(ip_addr, "", ATTRIB_ALLOWED);
 			int tIdx = this.WhiteIpList.addNetRange_wM(tarNetIp, false);
 			this.log("[add_whiteIp_M] regist this IP. \""+ ip_addr +"\" (tIdx="+ tIdx +")");
 		}
@@ -522,7 +522,7 @@ public class SpamChecker
 			return false;
 		}
 
-		NetInfo tarNetIp = new NetInfo(ip_addr, netName, 1);
+		NetInfo tarNetIp = new NetInfo(ip_addr, netName, ATTRIB_ALLOWED);
 		int tIdx = this.WhiteIpList.addNetRange_wM(tarNetIp, false);
 		this.log(title +" Regist this IP. (tIdx="+ tIdx +")");
 		if(tIdx == this.WhiteIpList.NullIndex)
