@@ -956,19 +956,19 @@ namespace KjMacroExNs
 				bool show_dialog = false;
 				bool show_alone = false;
 				int message_autoClose = (int)args[14];
-				if(((int)message_autoClose & 0x00800000) == 0x00800000)
+				if((message_autoClose & 0x00800000) == 0x00800000)
 				{// message__SHOW_DIALOG
 					show_dialog = true;
 				}
-				if(((int)message_autoClose & 0x00400000) == 0x00400000)
+				if((message_autoClose & 0x00400000) == 0x00400000)
 				{// message__TOP_MOST
 					TopMost = true;
 				}
-				if(((int)message_autoClose & 0x00200000) == 0x00200000)
+				if((message_autoClose & 0x00200000) == 0x00200000)
 				{// message__TOP_LEVEL
 					TopLevel = true;
 				}
-				if(((int)message_autoClose & 0x00100000) == 0x00100000)
+				if((message_autoClose & 0x00100000) == 0x00100000)
 				{// message__SHOW_ALONE
 					show_alone = true;
 				}
