@@ -892,7 +892,7 @@ namespace TorveNix
       int rMax, rIdx;
       // Adds each cell's row index with its string. Non-string and DBNull cells are skipped, and
       // an empty string is added only when regZLS is true.
-      StringUtil src = new StringUtil( (StringUtil)null, 0 );
+      StringUtil src = new StringUtil( null, 0 );
       rMax = get_rowCount( _dSet, tbIdx );
       if( rMax < 0 ){ return src; }
       for( rIdx=0; rIdx<rMax; rIdx ++ ) {

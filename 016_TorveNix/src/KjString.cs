@@ -1577,7 +1577,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil convToCSV(char splitChar, char packChar)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			StringBuilder sb = new StringBuilder(1024);
 			bool packed = false;
 			for (int i = 0; i < _orig.Length; i++)
@@ -1641,7 +1641,7 @@ namespace TorveNix
 			string crlf = get_CRLFcode();
 			if (new_desti == null)
 			{
-				new_desti = new StringUtil((StringUtil)null, 0);
+				new_desti = new StringUtil(null, 0);
 			}
 			if (crlf == null)
 			{
@@ -2011,7 +2011,7 @@ namespace TorveNix
 
 		public StringUtil split_byStr(string str)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (string.IsNullOrEmpty(str))
 			{
 				if (!string.IsNullOrEmpty(_orig))
@@ -2028,7 +2028,7 @@ namespace TorveNix
 
 		public StringUtil split(string charArray, int num = 4096, bool returnNullIfVoid = true, bool regVoidYes = false)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (NOZLS)
 			{
 				if (returnNullIfVoid)
@@ -2599,7 +2599,7 @@ namespace TorveNix
 		{
 			if (src == null || emS == null)
 			{
-				StringUtil single = new StringUtil((StringUtil)null, 0);
+				StringUtil single = new StringUtil(null, 0);
 				single.put(src);
 				return single;
 			}
@@ -2608,7 +2608,7 @@ namespace TorveNix
 				emE = emS;
 			}
 			bool inside = false;
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			string rest = src;
 			while (rest != null)
 			{
@@ -2665,7 +2665,7 @@ namespace TorveNix
 		{
 			if (isNOZLS(src) || isNOZLS(emS))
 			{
-				StringUtil single = new StringUtil((StringUtil)null, 0);
+				StringUtil single = new StringUtil(null, 0);
 				single.put(src);
 				return single;
 			}
@@ -2676,7 +2676,7 @@ namespace TorveNix
 			emS = emS.ToLower();
 			emE = emE.ToLower();
 			string lowerSrc = src.ToLower();
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			int pos = 0;
 			while (true)
 			{
@@ -3036,7 +3036,7 @@ namespace TorveNix
 
 		public StringUtil get_nestedEmbracingStrings(char emS, char emE, bool withEmYes, string ifZLS)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			int pos = 0;
 			while (true)
 			{
@@ -3061,7 +3061,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil split_nestedEmbracingStrings(char emS, char emE)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (_orig == null || _orig.Length < 1)
 			{
 				return result;
@@ -3906,7 +3906,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil splitBy_embracingChar_noEsc(char spCharS, char spCharE)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (_orig == null || _orig.Length < 1)
 			{
 				return result;
@@ -3962,7 +3962,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil splitBy_embracingChar(char spCharS, char spCharE, bool bsEscYes)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (_orig == null || _orig.Length < 1)
 			{
 				return null;
@@ -4026,7 +4026,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil splitBy_embracingChar2(char spCharS, char spCharE, bool bsEscYes)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (_orig == null || _orig.Length < 1)
 			{
 				return null;
@@ -4110,11 +4110,11 @@ namespace TorveNix
 					}
 					string original = parts.getString(i);
 					string placeholder = "%%%" + keyID + "::" + keyNo.ToString() + "%%%";
-					keys.putNS_nM(keyNo, original, placeholder, (string)null);
+					keys.putNS_nM(keyNo, original, placeholder, null);
 					parts.replaceOne(i, placeholder);
 				}
 			}
-			String = parts.get_connectedValue((string)null);
+			String = parts.get_connectedValue(null);
 		}
 
 		public void embracingReplacer_reverse(SSSutil keys)
@@ -4306,7 +4306,7 @@ namespace TorveNix
 				{
 					break;
 				}
-				result.put_nM(placeholder, replaced, (string)null);
+				result.put_nM(placeholder, replaced, null);
 			}
 			return result;
 		}
@@ -4678,7 +4678,7 @@ namespace TorveNix
 
 		public StringUtil splitByLength(int len)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (NOZLS)
 			{
 				return result;
@@ -4696,7 +4696,7 @@ namespace TorveNix
 
 		public StringUtil splitBy_chars(bool delNOZLSyes, bool creDummyYes, params char[] separator)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (isNOZLS(_orig))
 			{
 				if (!creDummyYes)
@@ -4734,7 +4734,7 @@ namespace TorveNix
 		/// </summary>
 		public StringUtil splitBy_chars_forParenth(char pS, char pE, bool creDummyYes, string separators)
 		{
-			StringUtil result = new StringUtil((StringUtil)null, 0);
+			StringUtil result = new StringUtil(null, 0);
 			if (isNOZLS(_orig))
 			{
 				if (!creDummyYes)
@@ -4898,7 +4898,7 @@ namespace TorveNix
 				{
 					rightValue = rightValue.ToLower();
 				}
-				result.put_nM(leftKey, rightValue, (string)null);
+				result.put_nM(leftKey, rightValue, null);
 				pos = eqPos + 1;
 			}
 			return result;
@@ -5003,7 +5003,7 @@ namespace TorveNix
 				{
 					rightValue = rightValue.ToLower();
 				}
-				result.put_nM(leftKey, rightValue, (string)null);
+				result.put_nM(leftKey, rightValue, null);
 				pos = k;
 			}
 			return result;
@@ -6241,7 +6241,7 @@ namespace TorveNix
 			try
 			{
 				Regex regex = new Regex(regex_str);
-				StringUtil kept = new StringUtil((StringUtil)null, 0);
+				StringUtil kept = new StringUtil(null, 0);
 				for (int i = 0; i < src_strs.Length; i++)
 				{
 					if (regex.Match(src_strs[i]).Success)
@@ -6436,7 +6436,7 @@ namespace TorveNix
 				{
 					return str1;
 				}
-				StringUtil merged = new StringUtil((StringUtil)null, 0);
+				StringUtil merged = new StringUtil(null, 0);
 				if (allowDup)
 				{
 					for (int i = 0; i < first.Length; i++)

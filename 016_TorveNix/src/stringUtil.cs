@@ -2395,7 +2395,7 @@ public partial class StringUtil
 		}
 
 		log("[getTopKjString] Not Found.") ;
-		kjs = new KjString( (string)null ) ;
+		kjs = new KjString( null ) ;
 		return NullIndex ;
 	}
 
@@ -3633,7 +3633,7 @@ public partial class StringUtil
 				if (kjs.Divide_igC( key_with_separator, null ) == false) {
 					return def ;
 				}
-			} else if (kjs.Divide( key_with_separator, (string)null ) == false) {
+			} else if (kjs.Divide( key_with_separator, null ) == false) {
 				return def ;
 			}
 			kjs.useLatter() ;
@@ -3684,7 +3684,7 @@ public partial class StringUtil
 						}
 					} else if (line.StartsWith( key_sep, sComp )) {
 						KjString kjs = new KjString( line ) ;
-						if (kjs.Divide( Separator, (string)null )) {
+						if (kjs.Divide( Separator, null )) {
 							rt.add( kjs.DivLatter ) ;
 						}
 						if (deleteYes) {
@@ -3695,7 +3695,7 @@ public partial class StringUtil
 					}
 				} else if (line.StartsWith( key_sep, sComp )) {
 					KjString kjs = new KjString( line ) ;
-					if (kjs.Divide( Separator, (string)null )) {
+					if (kjs.Divide( Separator, null )) {
 						rt.add( kjs.DivLatter ) ;
 						inBlock = true ;
 					}
@@ -3788,7 +3788,7 @@ public partial class StringUtil
 			return def ;
 		}
 		KjString kjs = new KjString( line ) ;
-		if (kjs.Divide( key + Separator, (string)null ) == false) {
+		if (kjs.Divide( key + Separator, null ) == false) {
 			return def ;
 		}
 		if (kjs.get_divLatter( true ) == null) {
@@ -3796,7 +3796,7 @@ public partial class StringUtil
 		}
 		if (tMode != trimMode.None) {
 			if (tMode == trimMode.Both) {
-				kjs.Trim( (string)null, new char[] { ' ', '\t', '\u3000' } ) ;
+				kjs.Trim( null, new char[] { ' ', '\t', '\u3000' } ) ;
 			}
 			else if ((tMode & trimMode.Start) == trimMode.Start) {
 				kjs.TrimStart( new char[] { ' ', '\t', '\u3000' } ) ;
@@ -3832,7 +3832,7 @@ public partial class StringUtil
 		}
 		if (tMode != trimMode.None) {
 			if (tMode == trimMode.Both) {
-				kjs.Trim( (string)null, new char[] { ' ', '\t', '\u3000' } ) ;
+				kjs.Trim( null, new char[] { ' ', '\t', '\u3000' } ) ;
 			}
 			else if ((tMode & trimMode.Start) == trimMode.Start) {
 				kjs.TrimStart( new char[] { ' ', '\t', '\u3000' } ) ;
@@ -4218,7 +4218,7 @@ public partial class StringUtil
 			if (kjs.Divide_igC( eKey, null ) == false) {
 				return null ;
 			}
-		} else if (kjs.Divide( eKey, (string)null ) == false) {
+		} else if (kjs.Divide( eKey, null ) == false) {
 			return null ;
 		}
 		string val = _getValue( kjs.String, key_sep, null, ignoreCaseYes, false ) ;
@@ -4455,7 +4455,7 @@ public partial class StringUtil
 		} while (found == false) ;
 
 		// 開始タグと同じ行に終了タグがあれば終わり
-		if (kjs != null && kjs.isIncluding( tagE ) && kjs.Divide( tagS, (string)null )) {
+		if (kjs != null && kjs.isIncluding( tagE ) && kjs.Divide( tagS, null )) {
 			kjs.useLatter() ;
 			if (kjs.isIncluding( tagE )) {
 				return true ;

@@ -1413,7 +1413,7 @@ namespace PellaLin
                 }
                 if (kj == null)
                 {
-                    kj = new KjByte((byte[])null, 0);
+                    kj = new KjByte(null, 0);
                 }
                 kj.append(bin);
 

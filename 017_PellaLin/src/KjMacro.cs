@@ -71,10 +71,10 @@ namespace PellaLin
 
         // Constructer,  Destructor
         public KjMacro(string workDir, DbgLog log)
-        : this(workDir, log, (KjMacro.DLG_plugInComm)null, (Hashtable)null, (Hashtable)null, (Hashtable)null)
+        : this(workDir, log, null, null, null, null)
         {}
         public KjMacro(string workDir, DbgLog log, KjMacro.DLG_plugInComm pIn)
-        : this(workDir, log, pIn, (Hashtable)null, (Hashtable)null, (Hashtable)null)
+        : this(workDir, log, pIn, null, null, null)
         {}
         /// <summary>
         /// Tables passed in are used as they are, so values the script sets land in the caller's
@@ -140,7 +140,7 @@ namespace PellaLin
                             f.Close();
                             return false;
                         }
-                        lin = lin.Trim((char[])(new char[] {' ','\t','\u3000'}));
+                        lin = lin.Trim(new char[] {' ','\t','\u3000'});
                         if(lin.Equals(skipTo)){
                             break;
                         }
@@ -154,7 +154,7 @@ namespace PellaLin
                     {
                         // Lines whose first non-blank character is '#' or '/' are whole-line
                         // comments and are not loaded.
-                        if(lin_ks.TrimStart((char[])(new char[] {' ','\t','\u3000'})) && ! lin_ks.isCharOfAny(0, "#/")){
+                        if(lin_ks.TrimStart(new char[] {' ','\t','\u3000'}) && ! lin_ks.isCharOfAny(0, "#/")){
                             SSSutil org_sv = null;
                             // Quoted text, and then parenthesised text, is swapped for keys so
                             // that "//", braces and ';' inside them are not treated as syntax
@@ -273,7 +273,7 @@ namespace PellaLin
                 KjString lin =	_filt.getAsKjString(_pos, true);
                 if(lin == null){ break; }    // maybe End of File (EOF)
 
-                lin.TrimStart((char[])(new char[] {' ','\t','\u3000'}));
+                lin.TrimStart(new char[] {' ','\t','\u3000'});
 
                 uLog("\r\n\r\n" 
                     + _nm + "[" + _x + "] \""+ lin.String + "\"");
@@ -281,7 +281,7 @@ namespace PellaLin
                 if(lin.StartsWith_igC("stepLimit:"))
                 {
                     if(lin.Divide(":", null)){ lin.useLatter(); }
-                    lin.Trim(null, (char[])(new char[] {' ','\t','\u3000'}));
+                    lin.Trim(null, new char[] {' ','\t','\u3000'});
                     // The default is restored before parsing, so whatever the parse leaves
                     // unchanged is the default rather than an earlier limit.
                     _stepLimit = int.MaxValue - 500;
@@ -769,7 +769,7 @@ namespace PellaLin
 
             StringUtil svE = new StringUtil();
 
-            if(lin.isIncludingAll((char[])(new char[] {'(',')'}))){
+            if(lin.isIncludingAll(new char[] {'(',')'})){
                 StringUtil parts = lin.splitBy_embracingChar('(', ')', true);
                 int pn_max = parts.Length;
                 for(i=0; i< pn_max; i++){
@@ -814,7 +814,7 @@ namespace PellaLin
                 // it is kept, so ":loop1 {" and ":x = loop1 {" both give "loop1".
                 lin.skip_theseChars(" \t:", true, null);
                 if(lin.Divide("=", null)){ lin.useLatter(); }
-                lin.Trim(null, (char[])(new char[] {' ','\t','\u3000'}));
+                lin.Trim(null, new char[] {' ','\t','\u3000'});
                 if(lin.NOZLS){ uLogError(_nm + "[label] Format Error. \"" + org + "\""); return false; }
 
                 v1 = lin.String;

@@ -86,7 +86,7 @@ namespace PellaLin {
                 if ( bin == null ) {
                     // A null array still stores a KjByte built from null with length 0 rather than
                     // failing the store.
-                    kjb = new KjByte((byte[])null, 0);
+                    kjb = new KjByte(null, 0);
                 } else {
                     kjb = new KjByte(bin, bin.Length);
                 }

@@ -78,7 +78,7 @@ namespace proserpineMacro {
 
 			// macro get&exec
 			Console.Write("ro");
-			KjMacro macro = new KjMacro(UserAppDataDir+@"\work", (DbgLog)null);  // 2008.07.14 modified
+			KjMacro macro = new KjMacro(UserAppDataDir+@"\work", null);  // 2008.07.14 modified
 
 			Console.Write("  ver. 1.0");
 			macro.read_filterFile(io_fname, null);
