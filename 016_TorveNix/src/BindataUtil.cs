@@ -621,8 +621,7 @@ namespace TorveNix
 				// Tail is only ever null for a page that has no link to a live first page;
 				// set_tail then rebuilds it from _mother.
 				if (Tail == null) set_tail();
-				int rIdx = _tail._AddDirect(b,len,index);
-				return rIdx;
+				return _tail._AddDirect(b,len,index);
 			}
 			catch
 			{}
@@ -656,8 +655,7 @@ namespace TorveNix
 			try
 			{
 				if (Tail == null) set_tail();
-				int rIdx = _tail._AddDirect(dat,len,nsIdx);
-				return rIdx;
+				return _tail._AddDirect(dat,len,nsIdx);
 			}
 			catch
 			{}
@@ -841,8 +839,7 @@ namespace TorveNix
 			{
 				return "";
 			}
-			string s = ByteConv.Ascii2Uni(data,l);
-			return s;
+			return ByteConv.Ascii2Uni(data,l);
 		}
 
 		public string get_asASCII_wM(int idx)
@@ -1007,8 +1004,7 @@ namespace TorveNix
 		public int getSize(int tIdx)
 		{
 			byte[] b = null;
-			int i = getBindata(tIdx, ref b);
-			return i;
+			return getBindata(tIdx, ref b);
 		}
 
 
@@ -1206,8 +1202,7 @@ namespace TorveNix
 			// Skips an empty first page, which is never unlinked itself.
 			if (_regFlag == 0 && _next != null)
 			{
-				int g = _next.getTop(ref ref_bindat,ref ref_size,deleteYes,def);
-				return g;
+				return _next.getTop(ref ref_bindat,ref ref_size,deleteYes,def);
 			}
 				
 			int i;
@@ -1434,16 +1429,14 @@ namespace TorveNix
 			int r = getIndex_Largest(NullIndex);
 			if (r == NullIndex) 
 			{
-				int re =  putDuplic(bindat,sz);
-				return re;
+				return putDuplic(bindat,sz);
 			}
 			else 
 			{
 				if (!appendTo(r,bindat,sz))
 				{
 					eLog("[appendTo_largestIndexMember] cannot append! maxIndex="+r);
-					int re =  putDuplic(bindat,sz);
-					return re;
+					return putDuplic(bindat,sz);
 				}
 			}
 			return r;
@@ -1486,8 +1479,7 @@ namespace TorveNix
 			}
 			if (_next != null)
 			{
-				int r = _next.getIndex_Largest(minimumN,ref dat,ref leng);
-				return r;
+				return _next.getIndex_Largest(minimumN,ref dat,ref leng);
 			}
 			log("[getIndex_Largest] Last page. minimumN="+minimumN);
 			return minimumN;

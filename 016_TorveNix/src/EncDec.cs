@@ -485,8 +485,7 @@ namespace TorveNix
             if (!ng) { return src_ascii; }
             StringBuilder sb = new StringBuilder(512);
             for (i = 0; i < tmpChar.Length; ++i) { sb.Append(tmpChar[i]); }
-            string o = sb.ToString();
-            return o;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -841,8 +840,7 @@ namespace TorveNix
                 }
             }
 
-            byte[] tmp = KjByte.resizeData(dst, outp, false);
-            return tmp;
+            return KjByte.resizeData(dst, outp, false);
         }
 
         /// <summary>
@@ -1277,8 +1275,7 @@ namespace TorveNix
                 dst.Append(src_a[i + 1]);
                 dst.Append(src_a[i]);
             }
-            string rtn = dst.ToString();
-            return rtn;
+            return dst.ToString();
         }
 
         /// <summary>
@@ -1306,8 +1303,7 @@ namespace TorveNix
                     cn = 0;
                 }
             }
-            string rtn = dst.ToString();
-            return rtn;
+            return dst.ToString();
         }
 
         /// <summary>
@@ -1333,8 +1329,7 @@ namespace TorveNix
                     c = 0;
                 }
             }
-            string rtn = dst.ToString();
-            return rtn;
+            return dst.ToString();
         }
 
         /// <summary>
@@ -1364,8 +1359,7 @@ namespace TorveNix
                 j = ~j;
                 source[i] = (byte)(j & 255);//Javaの「~と&」
             }
-            string dst = utf8.GetString(source);
-            return dst;
+            return utf8.GetString(source);
         }
 
         public static bool isAZaz09Latin(string str, params char[] extend_str)

@@ -1604,8 +1604,7 @@ namespace TorveNix
         /// </summary>
         public static uint read_2byteUintBigEndian(byte[] dat, int offset)
         {
-            uint val = ((uint)dat[offset])* 0x100 + dat[offset + 1];
-            return val;
+            return ((uint)dat[offset])* 0x100 + dat[offset + 1];
         }
         /// <summary>
         /// Reads four big-endian bytes into a uint. For example, { 0x11, 0x22, 0x33, 0x44 } gives
@@ -2034,8 +2033,7 @@ namespace TorveNix
                     struBU.appendTo(p, newKey);
                 }
             }
-            byte[] newSrc = struBU.connectedData;
-            return newSrc;
+            return struBU.connectedData;
         }
         public static void swapChar(byte[] src,byte old_char,byte new_char)
         {
@@ -2758,8 +2756,7 @@ namespace TorveNix
             try
             {
                 getAsMemoryStream_error = null;
-                MemoryStream ms = new System.IO.MemoryStream(_bin, _sPos + offset , Length-offset,false,false);
-                return ms;
+                return new System.IO.MemoryStream(_bin, _sPos + offset , Length-offset,false,false);
             } catch (Exception ex) { getAsMemoryStream_error = ex.ToString(); }
             return null;
         }

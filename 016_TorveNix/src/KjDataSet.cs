@@ -841,8 +841,7 @@ namespace TorveNix
       try {
         DataRow dRow = _dSet.Tables[0].Rows.Find( rowKey );
         if( dRow == null ){ return def; }
-        int ret = (int)dRow[colName];
-        return ret;
+        return (int)dRow[colName];
       } catch{}
       return def;
     }
@@ -858,8 +857,7 @@ namespace TorveNix
       try {
         DataRow dRow = _dSet.Tables[0].Rows.Find( rowKey );
         if( dRow == null ){ return def; }
-        long ret = (long)dRow[colName];
-        return ret;
+        return (long)dRow[colName];
       } catch{}
       return def;
     }
@@ -875,8 +873,7 @@ namespace TorveNix
       try {
         DataRow dRow = _dSet.Tables[0].Rows.Find( intKey );
         if( dRow == null ){ return def; }
-        bool ret = (bool)dRow[colName];
-        return ret;
+        return (bool)dRow[colName];
       } catch{}
       return def;
     }
@@ -1356,8 +1353,7 @@ namespace TorveNix
         // cannot be added to the same DataSet while the original is still present.
         dSet.Tables.RemoveAt( tbIdx );
         dSet.Tables.Add( wTable );
-        int rtn = dSet.Tables.IndexOf( wTable );
-        return rtn;
+        return dSet.Tables.IndexOf( wTable );
       }catch(Exception ex) {
         errMess = ex.ToString();
       }
@@ -1391,8 +1387,7 @@ namespace TorveNix
         }
         dSet.Tables.RemoveAt( tbIdx );
         dSet.Tables.Add( wTable );
-        int rtn = dSet.Tables.IndexOf( wTable );
-        return rtn;
+        return dSet.Tables.IndexOf( wTable );
       }catch(Exception ex) {
         errMess = ex.ToString();
       }
@@ -1473,8 +1468,7 @@ namespace TorveNix
         // after every row has been copied.
         _dSet.Tables.RemoveAt( tbIdx );
         _dSet.Tables.Add( wTable );
-        int rtn = _dSet.Tables.IndexOf( wTable );
-        return rtn;
+        return _dSet.Tables.IndexOf( wTable );
       } catch(Exception ex){ eLog( INTNAME,ex ); }
       return -1;
     } // END.sort

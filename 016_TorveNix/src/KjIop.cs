@@ -1099,8 +1099,7 @@ namespace TorveNix {
 			try{
 				byte[] buf = copyToByte( ptr, offset, 4 );
 				if(buf == null) return uint.MaxValue;
-				uint re = BitConverter.ToUInt32( buf, 0 );
-				return re;
+				return BitConverter.ToUInt32( buf, 0 );
 			}catch{
 				;
 			}
@@ -1117,8 +1116,7 @@ namespace TorveNix {
 				buf[ 2 ] = Marshal.ReadByte( ptr, offset + 1 );
 				buf[ 1 ] = Marshal.ReadByte( ptr, offset + 2 );
 				buf[ 0 ] = Marshal.ReadByte( ptr, offset + 3 );
-				uint re = BitConverter.ToUInt32( buf, 0 );
-				return re;
+				return BitConverter.ToUInt32( buf, 0 );
 			}catch{;
 			}
 			return uint.MaxValue;

@@ -1719,8 +1719,7 @@ string z;
       strs.getTop(true);
     }
     //--vect to str
-    string strRet=strs.get_connectedValue( newCRLFcode );
-    return strRet;
+    return strs.get_connectedValue( newCRLFcode );
   }
   /// Read the first line of the file.
   /// Empty lines are skipped when skipEmpty is true.

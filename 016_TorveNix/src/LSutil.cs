@@ -399,15 +399,13 @@ namespace TorveNix {
             lock (SyncRoot) {
                 LongUtil lu = _lu0.duplicate_nL();
                 StringUtil su = _su0.duplicate();
-                LSutil ls = new LSutil(lu, su);
-                return ls;
+                return new LSutil(lu, su);
             }
         }
         public LSutil duplicate_nM() {
             LongUtil lu = _lu0.duplicate_nL();
             StringUtil su = _su0.duplicate();
-            LSutil ls = new LSutil(lu, su);
-            return ls;
+            return new LSutil(lu, su);
         }
 
         public string getString_byLong(long lv, string def) {

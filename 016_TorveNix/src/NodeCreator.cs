@@ -101,8 +101,7 @@ namespace TorveNix
 					s.Append(apd_after);
 			}
 			//--
-			string str= s.ToString();
-			return str; // return value.
+			return s.ToString(); // return value.
 		} // _concat
 		/// <summary>
 		/// Nodeを得る.
@@ -201,8 +200,7 @@ namespace TorveNix
 			if (_doc == null) return null;
 			//--
 			get_Node();
-			string str= _doc.OuterXml;
-			return str;
+			return _doc.OuterXml;
 		} // ToXmlString
 		/// <summary>
 		/// このクラスのインスタンスを,
@@ -414,8 +412,7 @@ namespace TorveNix
 				// GetElementsByTagName searches all descendants, not only direct children, unlike
 				// the other getters here.
 				xsn= xe2.GetElementsByTagName(elemName);
-				string str= xsn[0].InnerText;
-				return str;
+				return xsn[0].InnerText;
 			} catch {
 			} // End of try/catch
 			return null;

@@ -318,8 +318,7 @@ namespace TorveNix
         /// </summary>
         public int takeOutThreadId()
         {
-            int ret = _takeThis.readAndSet(-1);
-            return ret;
+            return _takeThis.readAndSet(-1);
         }
         /// <summary>
         /// paramIdx must be 0 to 7; an unknown id or an out-of-range index gives null.

@@ -444,8 +444,7 @@ namespace TorveNix
 				mask >>= 1;
 			}
 			i ++;	// 一つ後ろの添え字
-			int x = _put_inThisPage( i, index , objs );
-			return x;
+			return _put_inThisPage( i, index , objs );
 		}
 		//==================================================================
 		public int renumber( int numb , ref int pos , ref int[] prev , ref int[] aftr )
@@ -780,8 +779,7 @@ namespace TorveNix
 			thisPos = null;
 			tIdx = NullIndex;
 			TripleObj to = LastPage;
-			object[] objs = to._getLastObj_nM( ref tIdx , ref thisPos );
-			return objs;
+			return to._getLastObj_nM( ref tIdx , ref thisPos );
 		}
 		//==================================================================
 		// この補助的な関数

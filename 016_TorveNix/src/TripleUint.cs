@@ -249,8 +249,7 @@ namespace TorveNix
 		{
 			object[] cca = { r_from , r_to };
 			object[] objs = getObjectArray(cca);
-			int ret = put_wM(objs);
-			return ret;
+			return put_wM(objs);
 		}/////////////////////
 		public int put_nM(uint a , uint b)
 		{
@@ -830,8 +829,7 @@ namespace TorveNix
 			// Swaps byte order, e.g. 0x11223344 becomes 0x44332211.
 			uint dw = uiv & 0x000000ff;
 			dw <<= 24;
-			uint ur = uu | ud | dd | dw;
-			return ur;
+			return uu | ud | dd | dw;
 		}/////////////////////
 		public static uint uint32Reverse_upper16(uint uiv)
 		{

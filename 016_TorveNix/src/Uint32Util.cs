@@ -311,8 +311,7 @@ namespace TorveNix
                 _next = new Uint32Util(this, -1, _def_value);
             }
 
-            int totalIdx = _next._put(val, index);
-            return totalIdx;
+            return _next._put(val, index);
         }
         private int _put_inThisPage(int localIndex, int totalIndex, uint val)
         {
@@ -905,15 +904,13 @@ namespace TorveNix
             int idx = getIndex_LastPosition();
             if (isInvalidIndex(idx) == true)
             {
-                int tmpTidx = put(val);  // append
-                return tmpTidx;
+                return put(val); // append
             }
             bool succeeded = addTo(idx, val);  // counter up
             if (succeeded == false)
             {
                 log("[?][add_atLast] cannot append!");
-                int tmpTidx = put(val);  // append
-                return tmpTidx;
+                return put(val); // append
             }
             //
             return idx;  // _next null
@@ -1014,8 +1011,7 @@ namespace TorveNix
             }
             else
             {
-                bool ret = _replace(numb, val);
-                return ret;
+                return _replace(numb, val);
             }
         }
         public bool _replace(int numb, uint val)

@@ -372,15 +372,13 @@ public partial class StringUtil
 	// 前方一致部分列(tailedString)を指定して，該当ｲﾝﾃﾞｯｸｽを得る
 	// 見つからなければ，インデックスエラー(NullIndex)
 	public int get_tailedPartialString( string key_str,ref string det_str,bool deleteYes ) {
-		int ri = getEndsWith( true,key_str, ref det_str, deleteYes  ) ;
-		return ri ;
+		return getEndsWith( true,key_str, ref det_str, deleteYes  ) ;
 	}
 	
 	// 後方一致(endsWith)を指定して，該当ｲﾝﾃﾞｯｸｽを得る
 	// 見つからなければ，インデックスエラー(NullIndex)
 	public int get_endsWith( string key_str,ref string det_str,bool deleteYes ) {
-		int ri = getEndsWith( false, key_str, ref det_str, deleteYes  ) ;
-		return ri ;
+		return getEndsWith( false, key_str, ref det_str, deleteYes  ) ;
 	}
 
 	// " 単語の後方一致を指定して，一致した文字列(それを含む文字列）とそのインデックスを得る                       
@@ -498,8 +496,7 @@ public partial class StringUtil
 	
 	public string get_startsWith_igC( string str,bool deleteYes = false ) {
 		int tIdx ;
-		string rt = get_startsWith_igC( str,deleteYes,out tIdx ) ;
-		return rt ;
+		return get_startsWith_igC( str,deleteYes,out tIdx ) ;
 	}
 	
 	// 両側一致の部分列を引数で指定して，対象の文字列とそのインデックスを特定する     locked.
@@ -1227,13 +1224,11 @@ public partial class StringUtil
 	
 	// インデックスを指定して，対象の文字列を置き換える
 	public bool replaceOne( int numb,string str_new ) {
-		bool rt = _replace( numb, str_new, true ) ;
-		return rt ;
+		return _replace( numb, str_new, true ) ;
 	}
 	public bool replaceOne_wM( int numb, string str_new ) {
 		lock( SyncRoot ) { // LockTarget
-		bool rt = _replace( numb, str_new, true ) ;
-		return rt ;
+		return _replace( numb, str_new, true ) ;
 		}
 	}
 	/// <summary>
@@ -1634,8 +1629,7 @@ public partial class StringUtil
 	
 	public int[] getPageIndex( int numb ) {
 		string dummy ;
-		int[] rslt = getPageIndex( numb, out dummy ) ;
-		return rslt ;
+		return getPageIndex( numb, out dummy ) ;
 	}
 	
 	// str は返さなくても良いのだが，気分的に書いておく	
@@ -2014,8 +2008,7 @@ public partial class StringUtil
 				return null ;
 			}
 		}
-		KjString rt = new KjString( dest ) ;
-		return rt ;
+		return new KjString( dest ) ;
 	}
 	public KjString getAsKjString( int tIdx ) {
 		return getAsKjString( tIdx, false ) ;
@@ -2229,8 +2222,7 @@ public partial class StringUtil
 		dest = null ;
 		int tIdx = getTop( ref dest, deleteYes, skipNullYes ) ;
 		if (tIdx != NullIndex) {
-			KjString rt = new KjString( dest ) ;
-			return rt ;
+			return new KjString( dest ) ;
 		}
 		return null ;
 	}
@@ -2270,8 +2262,7 @@ public partial class StringUtil
 	// 先頭のメンバーのインデックスを返す
 	public int getTopIndex( bool deleteYes ){
 		string dummy = null ;
-		int rt = getTop( ref dummy,deleteYes,false ) ;
-		return rt ;
+		return getTop( ref dummy,deleteYes,false ) ;
 	}
 	
 	// 先頭を取得．(値のみ　行を返す).
@@ -2289,8 +2280,7 @@ public partial class StringUtil
 	public int getTopIndex() {
 		string dest ;
 		dest = null ;
-		int tIdx = getTop( ref dest, false, false ) ;
-		return tIdx ;
+		return getTop( ref dest, false, false ) ;
 	}
 
 	// 先頭を取得．
@@ -2523,8 +2513,7 @@ public partial class StringUtil
 	// 削除
 	public bool delete_wM( int numb ) {
 		lock( SyncRoot ) { // LockTarget
-		bool rt = delete( numb ) ;
-		return rt ;
+		return delete( numb ) ;
 		}
 	}
 	/// <summary>
@@ -3143,13 +3132,11 @@ public partial class StringUtil
 		int max = 0 ;
 		if (! getIndex_MinMax( ref min, ref max )) {
 			// 要素なし
-			int inz = put( str ) ;
-			return inz ;
+			return put( str ) ;
 		}
 		if (! appendTo( max, str ) ) {
 			log("[?][appendTo_largestIndexMember] cannot append! maxIndex="+max) ;
-			int inz = put( str ) ;
-			return inz ;
+			return put( str ) ;
 		}
 		return max ;
 	}
@@ -3637,8 +3624,7 @@ public partial class StringUtil
 				return def ;
 			}
 			kjs.useLatter() ;
-			string rt = kjs.skipGet_oneWord( KjString.SpCrLfString, bs_esc, def ) ;
-			return rt ;
+			return kjs.skipGet_oneWord( KjString.SpCrLfString, bs_esc, def ) ;
 		} catch {
 			return def ;
 		}
@@ -4424,8 +4410,7 @@ public partial class StringUtil
 	public int Xml_getIndexByValue( string elemName, string contents, bool igCaseCon ) {
 		string tagS = "<" + elemName + ">" ;
 		string tagE = "</" + elemName + ">" ;
-		int tIdx = getIndex_ByTag( tagS, tagE, contents, false, igCaseCon ) ;
-		return tIdx ;
+		return getIndex_ByTag( tagS, tagE, contents, false, igCaseCon ) ;
 	}
 	// su_src の先頭から，指定要素の開始タグから終了タグまでを自分に移す
 	public bool Xml_moveElementToMe( StringUtil su_src, string elem_name ) {

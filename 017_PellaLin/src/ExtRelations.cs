@@ -421,8 +421,7 @@ public class ExtRelations
 		}
 		catch{;}
 		_appList.mUnlock();
-		string[] empty = new string[0];
-		return empty;
+		return new string[0];
 	} }
 	//
 	// Windows提供の機能

@@ -127,8 +127,7 @@ namespace PellaLin {
 				paramStr.Trim(null, new char[]{'"','\''});
 				string retvv; long retvlng; byte[] retvbin;
 				command_set_var(paramStr.String, out retvlng, out retvv, out retvbin);
-				var _lpos = popLocalVars(retvlng, retvv, retvbin);
-				return _lpos;
+				return popLocalVars(retvlng, retvv, retvbin);
 			}
 
 			TorveNix.KjString jabel = new TorveNix.KjString(lin_src.String);
@@ -661,16 +660,14 @@ namespace PellaLin {
 
 		public TorveNix.KjByte getKjByte_bin(object key) {
 			try {
-				TorveNix.KjByte v = this._bin[key] as TorveNix.KjByte;
-				return v;
+				return this._bin[key] as TorveNix.KjByte;
 			} catch {
 			}
 			return null;
 		}
 		public TorveNix.KjByte getKjByte_binl(object key) {
 			try {
-				TorveNix.KjByte v = this._binl[key] as TorveNix.KjByte;
-				return v;
+				return this._binl[key] as TorveNix.KjByte;
 			} catch {
 			}
 			return null;
@@ -682,16 +679,14 @@ namespace PellaLin {
 		/// </summary>
 		private long getLong_int(object idx) {
 			try {
-				long v = (long) this._long[idx];
-				return v;
+				return (long) this._long[idx];
 			} catch {
 			}
 			return 0;
 		}
 		private long getLong_intl(object idx) {
 			try {
-				long v = (long) this._longl[idx];
-				return v;
+				return (long) this._longl[idx];
 			} catch {
 			}
 			return 0;

@@ -31,8 +31,7 @@ namespace PellaLin
                 // The variable type comes back through typ and decides how setValue_fromString
                 // converts rslt, for example into a long for integer variables.
                 hkey = get_varHashkey(u, out typ);
-                bool b = this.setValue_fromString(rslt, hkey, typ);
-                return b;
+                return this.setValue_fromString(rslt, hkey, typ);
             }
             catch (Exception ex) {
                 this.uLogError("[setResult]" + ex.ToString());
@@ -91,8 +90,7 @@ namespace PellaLin
                 if (pxKind == varKind.STR) {
                     String px = prefix_str_or_long as String;
                     String key = px + "." + suffix;
-                    String strv = this.getStoredValue_asString(vType, key);
-                    return strv;
+                    return this.getStoredValue_asString(vType, key);
                 }
                 if (pxKind == varKind.LONG) {
                     long px = 0;
@@ -102,8 +100,7 @@ namespace PellaLin
                         px = (long)prefix_str_or_long;
                     }catch { }
                     px += suffix;
-                    String strv = this.getStoredValue_asString(vType, px);
-                    return strv;
+                    return this.getStoredValue_asString(vType, px);
                 }
             }
             catch { }
