@@ -130,42 +130,42 @@ namespace PellaLin {
 				return popLocalVars(retvlng, retvv, retvbin);
 			}
 
-			TorveNix.KjString jabel = new TorveNix.KjString(lin_src.String);
+			TorveNix.KjString label = new TorveNix.KjString(lin_src.String);
 			TorveNix.KjString repvar = new TorveNix.KjString(null);
-			jabel.useLatter(':');
+			label.useLatter(':');
 			// "var = label(args)" form: the part before '=' is the variable in the caller that
 			// receives the value given to #return.
-			if(jabel.Divide("=")) {
+			if(label.Divide("=")) {
 				//# gosub_ の場合、'=' で代入先の変数名取得
-				repvar.String = jabel.DivFormer;
+				repvar.String = label.DivFormer;
 				repvar.Trim(null, new char[]{' ','\t','"','\'','　'});
-				jabel.useLatter();
+				label.useLatter();
 			}
 			//# jump用ラベル文字列取得
 			TorveNix.KjString param = null;
 			// LastDivide is used so the last '(' opens the argument list; a label name may itself
 			// contain '('.
-			if(mode == 1 && jabel.LastDivide("(")) {
+			if(mode == 1 && label.LastDivide("(")) {
 				// #Gosub(), #Gosubi()
-				param = new TorveNix.KjString(jabel.DivLatter);
+				param = new TorveNix.KjString(label.DivLatter);
 				param.useFormer(')');
 				param.Trim(null, TorveNix.KjString.SpChars);
 				if(param.NOZLS) {
 					param = null;
 				}
-				jabel.useFormer();
+				label.useFormer();
 			}
-			jabel.Trim(null, TorveNix.KjString.SpChars);
-			jabel.Trim(null, new char[]{'"','\''});
-			if(jabel.NOZLS) {
+			label.Trim(null, TorveNix.KjString.SpChars);
+			label.Trim(null, new char[]{'"','\''});
+			if(label.NOZLS) {
 				this.uLogError(fname + " JumpLabel error! \"" + lin_src.String + "\"");
 				// Errors here do not stop the macro; execution goes on at the following line.
 				return _pos + 1;
 			}
 			//# ラベル名でメンバを取得
-			TorveNix.SSSutil strU = _nestName.collectMembersNS_noM(2, jabel.String);
+			TorveNix.SSSutil strU = _nestName.collectMembersNS_noM(2, label.String);
 			if(strU == null) {
-				this.uLogError(fname + " Label \"" + jabel.String + "\" is NOT found!");
+				this.uLogError(fname + " Label \"" + label.String + "\" is NOT found!");
 				_nestName.dump(this._userLog);
 				_nestName.dump(this._log);
 				// Diagnostics only: every known label entry is dumped to the log to help find a
@@ -191,13 +191,13 @@ namespace PellaLin {
 			// rejected.
 			int tpos = strU.get_byV1_nM("label", out lbl);
 			if(tpos < 0 || lbl == null) {
-				this.uLogError(fname + " Label \"" + jabel.String + "\" is NOT JumpLabel!");
+				this.uLogError(fname + " Label \"" + label.String + "\" is NOT JumpLabel!");
 				return _pos + 1;
 			}
 
 			if(mode == 1) {
 				// #Gosub
-				uLog(fname + " Gosub to _pos=" + tpos + ", LabelName=\"" + jabel.String + "\"");
+				uLog(fname + " Gosub to _pos=" + tpos + ", LabelName=\"" + label.String + "\"");
 				// If the argument setup fails, the frame it pushed is removed and execution goes on
 				// at the following line.
 				int depth = _gosub.Count;
@@ -210,7 +210,7 @@ namespace PellaLin {
 				}
 			} else {
 				// #jump
-				uLog(fname + " Jump to _pos=" + tpos + ", LabelName=\"" + jabel.String + "\"");
+				uLog(fname + " Jump to _pos=" + tpos + ", LabelName=\"" + label.String + "\"");
 			}
 
 			return tpos;

@@ -233,24 +233,24 @@ namespace PellaLin {
 							} else if (strv3.StartsWith("rev",
 								StringComparison.OrdinalIgnoreCase)) {
 								//文字を反転
-								char[] apple = null;
+								char[] chars = null;
 								try {
-									apple = strv2.ToCharArray();
+									chars = strv2.ToCharArray();
 								} catch { }
 								// An empty or null string reverses to an empty string.
-								if (apple == null || apple.Length < 1) {
+								if (chars == null || chars.Length < 1) {
 									strv = "";
 									return varKind.STR;
 								}
 								try {
-									Array.Reverse(apple);
+									Array.Reverse(chars);
 								} catch { }
-								System.Text.StringBuilder kue
+								System.Text.StringBuilder reversed
 									= new System.Text.StringBuilder();
-								for (int x = 0; x < apple.Length; x++) {
-									kue.Append(apple[x]);
+								for (int x = 0; x < chars.Length; x++) {
+									reversed.Append(chars[x]);
 								}
-								strv = kue.ToString();
+								strv = reversed.ToString();
 								return varKind.STR;
 							} else if (strv3.StartsWith("sE", StringComparison.Ordinal)) {
 								// Options starting with "sE" or "sD" are matched case-sensitively.
@@ -366,8 +366,8 @@ namespace PellaLin {
 								}
 								//binv3を、ターゲットから探します。
 
-								KjByte kegarase = new KjByte(binv2, binv2.Length);
-								longv = (int)kegarase.indexOf(binv3, 0);
+								KjByte srcData = new KjByte(binv2, binv2.Length);
+								longv = (int)srcData.indexOf(binv3, 0);
 								return varKind.LONG;
 							}
 
@@ -449,8 +449,8 @@ namespace PellaLin {
 									return varKind.error;
 								}
 								//binv3を、ターゲットから探します。
-								KjByte kegarase3 = new KjByte(binv2, binv2.Length);
-								longv = (int)kegarase3.lastIndexOf(binv3, 0);
+								KjByte srcData = new KjByte(binv2, binv2.Length);
+								longv = (int)srcData.lastIndexOf(binv3, 0);
 								return varKind.LONG;
 							}
 
@@ -727,10 +727,10 @@ namespace PellaLin {
 						}
 
 						if (judge2 == varKind.BIN) {
-							KjByte iama = new KjByte(binv2);
+							KjByte srcData = new KjByte(binv2);
 							// The binary result is a copy starting at the given offset.
-							iama.moveStartPos((int)longv3);
-							binv = iama.Duplicate();
+							srcData.moveStartPos((int)longv3);
+							binv = srcData.Duplicate();
 							return varKind.BIN;
 						} else if (judge2 == varKind.STR) {
 							partA.String = strv2;
@@ -759,8 +759,8 @@ namespace PellaLin {
 							if (strv == null) strv = "";
 							return varKind.STR;
 						} else if (judge2 == varKind.BIN) {
-							KjByte iama = new KjByte(binv2);
-							binv = iama.duplicateBytes(0, (int)longv3);
+							KjByte srcData = new KjByte(binv2);
+							binv = srcData.duplicateBytes(0, (int)longv3);
 							return varKind.BIN;
 						}
 
@@ -801,8 +801,8 @@ namespace PellaLin {
 							if (binv2 == null) {
 								binv = null;
 							} else {
-								KjByte iama = new KjByte(binv2, binv2.Length);
-								binv = iama.duplicateBytes((int)start,
+								KjByte srcData = new KjByte(binv2, binv2.Length);
+								binv = srcData.duplicateBytes((int)start,
 									(int)end);
 							}
 							return varKind.BIN;
@@ -921,40 +921,40 @@ namespace PellaLin {
 
 						// Operands that are text are parsed with 0 as the fallback. Binary
 						// operands count as 0.
-						long bana = 0;
+						long leftValue = 0;
 						if (judge2 == varKind.STR) {
-							bana = KjString.convToLong(strv2, 0);
+							leftValue = KjString.convToLong(strv2, 0);
 						} else if (judge2 == varKind.LONG) {
-							bana = longv2;
+							leftValue = longv2;
 						}
 
-						long kiwi = 0;
+						long rightValue = 0;
 						if (judge3 == varKind.STR) {
-							kiwi = KjString.convToLong(strv3, 0);
+							rightValue = KjString.convToLong(strv3, 0);
 						} else if (judge3 == varKind.LONG) {
-							kiwi = longv3;
+							rightValue = longv3;
 						}
 
 
 						// The operator is the keyword's first character. The result goes back as
 						// decimal text with kind STR, not LONG.
 						if ((keyword)[0] == '+') {
-							bana += kiwi;
+							leftValue += rightValue;
 						} else if ((keyword)[0] == '*') {
-							bana *= kiwi;
+							leftValue *= rightValue;
 						} else if ((keyword)[0] == '/') {
-							if (kiwi == 0) return varKind.error;
-							bana /= kiwi;
+							if (rightValue == 0) return varKind.error;
+							leftValue /= rightValue;
 						} else if ((keyword)[0] == '%') {
-							if (kiwi == 0) return varKind.error;
-							bana %= kiwi;
+							if (rightValue == 0) return varKind.error;
+							leftValue %= rightValue;
 						} else if ((keyword)[0] == '|') {
-							bana |= kiwi;
+							leftValue |= rightValue;
 						} else {
-							bana &= kiwi;
+							leftValue &= rightValue;
 						}
 
-						strv = bana.ToString();
+						strv = leftValue.ToString();
 
 						return varKind.STR;
 					} else if (keyword.Equals("toutcstring")) {
@@ -1057,21 +1057,21 @@ namespace PellaLin {
 							uLogError(logHeader + " judge2=" + judge2 + " judge3=" + judge3);
 							return varKind.error;
 						}
-						string hoge = getString_str(0L);
+						string fromChars = getString_str(0L);
 
 						string zf = strv2;
 						//各文字に対して置換を行います。
-						if (strv3 != null && strv3.Length == hoge.Length) {
+						if (strv3 != null && strv3.Length == fromChars.Length) {
 							if (_userDebug) {
 								uLog(logHeader +
 									" ? " + keyword + " strv2=" + strv2 +
-									" str[0]=" + hoge + " strv3=" + strv3);
+									" str[0]=" + fromChars + " strv3=" + strv3);
 							}
-							for (int ao = 0; ao < hoge.Length; ao++) {
+							for (int ao = 0; ao < fromChars.Length; ao++) {
 								// Mappings apply one after another over the whole string. An
 								// earlier result can therefore be remapped by a later pair: with
-								// hoge "ab" and strv3 "bc", an "a" becomes "b" and then "c".
-								zf = zf.Replace(hoge[ao], strv3[ao]);
+								// fromChars "ab" and strv3 "bc", an "a" becomes "b" and then "c".
+								zf = zf.Replace(fromChars[ao], strv3[ao]);
 							}
 							strv = zf;
 							return varKind.STR;
@@ -1079,7 +1079,7 @@ namespace PellaLin {
 
 						uLogError(logHeader +
 							" ? " + keyword + " strv2=" + strv2 +
-							" str[0]=" + hoge + " strv3=" + strv3);
+							" str[0]=" + fromChars + " strv3=" + strv3);
 						return varKind.error;
 					} else if (keyword.Equals("replaceonceusing0")) {
 						//A = "abcdab";
@@ -1351,28 +1351,28 @@ namespace PellaLin {
 					return varKind.error;
 				} else if (partB.Equals_igC("toChar")) {
 					if (judge2 == varKind.LONG) {
-						byte[] gomi = null;
+						byte[] codeBytes = null;
 						try {
-							gomi = BitConverter.GetBytes(longv2);
+							codeBytes = BitConverter.GetBytes(longv2);
 						} catch {
 						}
-						if (gomi == null) {
+						if (codeBytes == null) {
 							return varKind.error;
 						}
 						// The lowest two bytes form one UTF-16 code unit. For example, 65 gives
 						// "A".
-						if (gomi.Length < 2) {
-							byte byte401 = gomi[0];
-							gomi = new byte[2];
-							gomi[0] = byte401;
-							gomi[1] = 0;
+						if (codeBytes.Length < 2) {
+							byte lowByte = codeBytes[0];
+							codeBytes = new byte[2];
+							codeBytes[0] = lowByte;
+							codeBytes[1] = 0;
 						}
-						char bar = '?';
+						char ch = '?';
 						try {
-							bar = BitConverter.ToChar(gomi, 0);
+							ch = BitConverter.ToChar(codeBytes, 0);
 						} catch {
 						}
-						strv = bar.ToString();
+						strv = ch.ToString();
 						return varKind.STR;
 					} else if (judge2 == varKind.STR) {
 						strv = strv2;
@@ -1383,17 +1383,17 @@ namespace PellaLin {
 						}
 						// A single byte gets a zero high byte before it is read as a char.
 						if (binv2.Length < 2) {
-							byte byte401 = binv2[0];
+							byte lowByte = binv2[0];
 							binv2 = new byte[2];
-							binv2[0] = byte401;
+							binv2[0] = lowByte;
 							binv2[1] = 0;
 						}
-						char bar = '?';
+						char ch = '?';
 						try {
-							bar = BitConverter.ToChar(binv2, 0);
+							ch = BitConverter.ToChar(binv2, 0);
 						} catch {
 						}
-						strv = bar.ToString();
+						strv = ch.ToString();
 						return varKind.STR;
 					}
 					return varKind.error;
@@ -1461,9 +1461,9 @@ namespace PellaLin {
 						if (binv2 == null) {
 							binv = null;
 						} else {
-							KjByte hoge = new KjByte(binv2, binv2.Length);
-							hoge.nextLine(true);
-							binv = hoge.Duplicate();
+							KjByte srcData = new KjByte(binv2, binv2.Length);
+							srcData.nextLine(true);
+							binv = srcData.Duplicate();
 						}
 						return varKind.BIN;
 					}
