@@ -32,13 +32,13 @@ namespace KjTemporaryTableNs
             // Any exception, such as a null key rejected by Hashtable, turns into a false result.
             try
             {
-                Int64 life_sec = 0;				//0: 無期限
+                Int64 deadline = 0;				//0: 無期限
                 if (lifetime_msec > 0)
                 {
                     // Holds an absolute deadline in ticks, the current KjTime.Now plus the
                     // lifetime, so get can compare it directly against Now.
-                    life_sec = KjTime.convMsecToTicks(lifetime_msec);
-                    life_sec += KjTime.Now;
+                    deadline = KjTime.convMsecToTicks(lifetime_msec);
+                    deadline += KjTime.Now;
                 }
 
                 lock (_locker)
@@ -50,7 +50,7 @@ namespace KjTemporaryTableNs
                         _table.Remove(key);
                     }
                     // Stored as "deadline,data", the format get splits on the comma.
-                    _table.Add(key, life_sec.ToString() + "," + str);
+                    _table.Add(key, deadline.ToString() + "," + str);
                 }
                 return true;
             }
