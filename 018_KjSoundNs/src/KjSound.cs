@@ -556,8 +556,8 @@ namespace KjSoundNs
 						// SYNC blocks this worker until the sound has finished, so the go flag
 						// below stays held for the whole playback. NODEFAULT stops the system
 						// default sound from playing in place of a file that cannot be played.
-						sndPlaySoundW(fname, (int)KjSoundNs.KjSound.SYNC 
-							                 | (int)KjSoundNs.KjSound.NODEFAULT);
+						sndPlaySoundW(fname, KjSoundNs.KjSound.SYNC 
+							                 | KjSoundNs.KjSound.NODEFAULT);
 					}catch{}
 					// Reset even when sndPlaySoundW threw, so later threads are not blocked.
 					_playWav_goSign.Value = 0;
@@ -586,8 +586,8 @@ namespace KjSoundNs
 				// ASYNC returns at once while the sound plays on. A result of 0 means the sound
 				// could not be started.
 				r = sndPlaySoundW(fname, 
-					(int)KjSoundNs.KjSound.ASYNC 
-					  | (int)KjSoundNs.KjSound.NODEFAULT);
+					KjSoundNs.KjSound.ASYNC 
+					  | KjSoundNs.KjSound.NODEFAULT);
 			}catch{}
 			if(r < 1) return false;
 			return true;
