@@ -357,7 +357,7 @@ public class KjLog{
   public int fileNameCreatedTime_diff(){
     DateTime dt=DateTime.Now;
     long timeLoc=dt.Ticks- _fullNameTick;
-    timeLoc=timeLoc/10000000;//unit is specified as seconds.
+    timeLoc=timeLoc/TimeSpan.TicksPerSecond;//unit is specified as seconds.
     return (int)timeLoc;
   }
   public string copy_inThisDir(string nameParts, bool appendMode){

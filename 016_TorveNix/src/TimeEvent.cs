@@ -591,7 +591,7 @@ public class TimeEvent{
 			}
 			tNext	= KjTime.NowInSec + sec;
 			// 10,000,000 ticks per second, the DateTime tick unit.
-			tNext *= 10000000; //Sec->Ticks
+			tNext *= TimeSpan.TicksPerSecond; //Sec->Ticks
 		}
 
 		// Go with different TICK

@@ -440,11 +440,11 @@ namespace KjSoundNs
 			public uint cControls;
 			[System.Runtime.InteropServices.MarshalAs(
 			 System.Runtime.InteropServices.UnmanagedType.ByValTStr,
-			 SizeConst = 16)]
+			 SizeConst = (int)MIXER_SHORT_NAME_CHARS)]
 			public string szShortName;
 			[System.Runtime.InteropServices.MarshalAs(
 			 System.Runtime.InteropServices.UnmanagedType.ByValTStr, 
-			 SizeConst = 64)]
+			 SizeConst = (int)MIXER_LONG_NAME_CHARS)]
 			public string szName;
 			/// <summary>
 			/// Not read by this code, but it is part of the native MIXERLINE layout. Removing it
