@@ -698,13 +698,13 @@ namespace KjFormClassNs
                 float w, h;
                 if (enLargePxl > 0)
                 {
-                    w = (float)img.Width * enLargePxl;
-                    h = (float)img.Height * enLargePxl;
+                    w = img.Width * enLargePxl;
+                    h = img.Height * enLargePxl;
                 }
                 else
                 {
-                    w = (float)img.Width;
-                    h = (float)img.Height;
+                    w = img.Width;
+                    h = img.Height;
                 }
                 // pixInf 32 gives ARGB and 24 gives RGB. Any other value gives 16bpp RGB555.
                 PixelFormat pixelFormat = PixelFormat.Format16bppRgb555;

@@ -1897,7 +1897,7 @@ public class KjImageView : System.Windows.Forms.Form
 	{
 		bool commentIsOk = false;
 		string	localParse;
-		int	switch1 = (int)0x07;
+		int	switch1 = 0x07;
 			// OR
 			// 0x01	jfif
 			// 0x02	exif isolated
@@ -1989,7 +1989,7 @@ public class KjImageView : System.Windows.Forms.Form
 						//exifをjfifに置換する
 						byte[]	rep = new byte[]{	// exif rep. to jfif
 							// marker 
-							0xFF, (byte)0xE0,
+							0xFF, 0xE0,
 							// length
 							0x00, 16,
 							// identifier
@@ -2065,7 +2065,7 @@ public class KjImageView : System.Windows.Forms.Form
 				//ここに実際の長さを書いて置かないと、
 				//解析の時に厄介
 				byte[] extHead = new byte[4];
-				extHead[0] = (byte)0xff;
+				extHead[0] = 0xff;
 				extHead[1] = (byte)0xFE;
 				extHead[2] = (byte)(((cb.Length + 2) >> 8) & 0xff);
 				extHead[3] = (byte)((cb.Length + 2) & 0xff);
@@ -2084,7 +2084,7 @@ public class KjImageView : System.Windows.Forms.Form
 			//ここに実際の長さを書いて置かないと、
 			//解析の時に厄介
 			byte[] extHead2 = new byte[4];
-			extHead2[0] = (byte)0xff;
+			extHead2[0] = 0xff;
 			extHead2[1] = (byte)0xFE;
 			extHead2[2] = (byte)(((cb2.Length + 2) >> 8) & 0xff);
 			extHead2[3] = (byte)((cb2.Length + 2) & 0xff);

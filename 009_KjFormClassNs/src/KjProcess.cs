@@ -236,7 +236,7 @@ sss.put_nM("style", style, null);
 sss.put_nM("grUnit", unit, null);
 sss.put_nM("charSet", charSet, null);
 } catch {
-return( (SSSutil)null );
+return( null );
 }
 return( sss );
 }
@@ -299,7 +299,7 @@ try {
 
 sss = regis.collects( reg_key, false, null );
 if ( sss.Length < 1 ){
-  return( (Font)null );
+  return( null );
 }
 
 oSSS = new SSSutil();
@@ -317,7 +317,7 @@ do {
 } while( true );
 
 if ( oSSS.Length < 1 ){
-  return( (Font)null );
+  return( null );
 }
 
 
@@ -328,12 +328,12 @@ if ( font==null ){
   if ( unreg_ifError ){
     regis.unregAllKeys_startsWith( reg_key );
   }
-  return( (Font)null );
+  return( null );
 }
 return( font );
 
 } catch {
-return( (Font)null );
+return( null );
 }
 }
 

@@ -786,8 +786,8 @@ namespace KjFormClassNs
 				{
 					int d2 = Math.Abs(80 - par);
 					int d3 = d2 * 60 / 20;
-					double d4 = ((double)d3 / (double)100);
-					double dW = ((double)1 - d4);
+					double d4 = ((double)d3 / 100);
+					double dW = (1 - d4);
 					
 					if(Opacity != dW) Opacity = dW;
 				}
@@ -939,7 +939,7 @@ namespace KjFormClassNs
 			{
 				uint x = 0;
 				uint y = 0;
-				if(env == null) env = new ColorPack("white",(DbgLog)null);
+				if(env == null) env = new ColorPack("white",null);
 
 				if(form.Left > 0) x = (uint)form.Left;
 				if(form.Top  > 0) y = (uint)form.Top;

@@ -299,7 +299,7 @@ try {
 
   try {
 
-    Clipboard.SetDataObject( ( object )encResult, true );
+    Clipboard.SetDataObject( encResult, true );
 
    _env.playWaveCopy();
 
@@ -356,7 +356,7 @@ try {
 
       try {
         // Passing true keeps the data on the clipboard after the application exits.
-        Clipboard.SetDataObject( ( object )( str.String ), true );
+        Clipboard.SetDataObject( str.String, true );
         clip_sw = true;
 
         _env.playWaveCopy();
@@ -575,7 +575,7 @@ try {
     // The converted text replaces the selection by cutting it, putting the result on the clipboard
     // and pasting it. The clipboard is left holding the converted text, not the original.
     _tBox.Cut();
-    Clipboard.SetDataObject( ( object )res, true );
+    Clipboard.SetDataObject( res, true );
     _env.playWaveCopy();
    _tBox.Paste();
   } catch {
@@ -814,7 +814,7 @@ try {
 
   try {
 
-    Clipboard.SetDataObject( ( object )encResult, true );
+    Clipboard.SetDataObject( encResult, true );
 
    _env.playWaveCopy();
 
@@ -868,7 +868,7 @@ try {
       clip_sw = false;
 
       try {
-        Clipboard.SetDataObject( ( object )( str.String ), true );
+        Clipboard.SetDataObject( str.String, true );
         clip_sw   = true;
 
         _env.playWaveCopy();
@@ -1005,7 +1005,7 @@ try {
       // 切り取る文字列を切り分ける
       String cutter = text.substring( _comBox.SelectionStart,
                                      _comBox.SelectionLength );
-      Clipboard.SetDataObject( ( object )cutter, true );
+      Clipboard.SetDataObject( cutter, true );
 
       String text0;
       text0 = text.substring( 0,
@@ -1038,7 +1038,7 @@ try {
       String cutter = text.substring( _comBox.SelectionStart,
                                       _comBox.SelectionLength );
 
-      Clipboard.SetDataObject( ( object )cutter, true );
+      Clipboard.SetDataObject( cutter, true );
   }
 
 } catch {
@@ -1133,7 +1133,7 @@ try {
     int cutStart = _comBox.SelectionStart;
     textCut_comBox();
     _comBox.Select( cutStart, 0 );
-    Clipboard.SetDataObject( ( object )res, true );
+    Clipboard.SetDataObject( res, true );
     _env.playWaveCopy();
     textPaste_comBox();
   } catch {

@@ -516,7 +516,7 @@ namespace DalteNo.Forms
                 br2 = new SolidBrush(this.pushedFtColor);
                 // Pressed text is shifted 2 px right and down, so with the defaults it lands at
                 // (32,16) instead of (30,14).
-                gr.DrawString(this.Text, this.Font, br2, (float)this._textPosX + 2, (float)this._textPosY + 2);
+                gr.DrawString(this.Text, this.Font, br2, this._textPosX + 2, this._textPosY + 2);
             }
             else if (isMouseOver)//overの時 
             {
@@ -612,7 +612,7 @@ namespace DalteNo.Forms
             {
                 br2 = new SolidBrush(this.pushedFtColor);
                 // This is the same 2 px sunken shift used by the ON face.
-                gr.DrawString(this.Text, this.Font, br2, (float)this._textPosX + 2, (float)this._textPosY + 2);
+                gr.DrawString(this.Text, this.Font, br2, this._textPosX + 2, this._textPosY + 2);
             }
             else if (isMouseOver)//overの時 
             {

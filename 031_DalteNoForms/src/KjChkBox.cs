@@ -315,7 +315,7 @@ namespace DalteNo.Forms {
 
             // Text is placed at the absolute client offsets TextPosX and TextPosY, not relative to
             // the box.
-            gr.DrawString(this.Text, this.Font, sb, (float)_textPosX, (float)_textPosY ) ;
+            gr.DrawString(this.Text, this.Font, sb, _textPosX, _textPosY ) ;
             sb.Dispose();
             sb = null ;
         }
@@ -364,15 +364,15 @@ namespace DalteNo.Forms {
             if (isMouseDown) {
                 sb = new SolidBrush( pushedFtColor ) ;
                 // Pressed text shifts 2 pixels right and down to look pushed in.
-                gr.DrawString(this.Text, this.Font, sb, (float)(_textPosX + 2), (float)(_textPosY + 2) ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX + 2, _textPosY + 2 ) ;
             }
             else if (isMouseOver) {
                 sb = new SolidBrush( hoverFtColor ) ;
-                gr.DrawString(this.Text, this.Font, sb, (float)_textPosX, (float)_textPosY ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX, _textPosY ) ;
             }
             else {
                 sb = new SolidBrush( normalFtColor ) ;
-                gr.DrawString(this.Text, this.Font, sb, (float)_textPosX, (float)_textPosY ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX, _textPosY ) ;
             }
 
             sb.Dispose();
@@ -419,15 +419,15 @@ namespace DalteNo.Forms {
             sb = null ;
             if (isMouseDown) {
                 sb = new SolidBrush( pushedFtColor ) ;
-                gr.DrawString(this.Text, this.Font, sb, (float)(_textPosX + 2), (float)(_textPosY + 2) ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX + 2, _textPosY + 2 ) ;
             }
             else if (isMouseOver) {
                 sb = new SolidBrush( hoverFtColor ) ;
-                gr.DrawString(this.Text, this.Font, sb, (float)_textPosX, (float)_textPosY ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX, _textPosY ) ;
             }
             else {
                 sb = new SolidBrush( normalFtColor ) ;
-                gr.DrawString(this.Text, this.Font, sb, (float)_textPosX, (float)_textPosY ) ;
+                gr.DrawString(this.Text, this.Font, sb, _textPosX, _textPosY ) ;
             }
 
             sb.Dispose();
