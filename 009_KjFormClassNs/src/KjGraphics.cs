@@ -617,7 +617,7 @@ namespace KjFormClassNs
                     //アクティブフレームを選択（保存されているTIFFの何ページ目かを指定する）
                     image.SelectActiveFrame(fd, page);
                     EncoderParameters eParams = new EncoderParameters(1);
-                    eParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, 6L);
+                    eParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionNone);
                     //encoder: .Nameで調べた。「BMP」、「GIF」、「EXIF」、「JPG」 、「PNG」、「TIFF」、「ICON」。
                     //また、category:「image/bmp」、「image/gif」、「image/x-emf」、「image/jpeg」、「image/x-png」、「image/TIFF」、「image/x-icon」
                     ImageCodecInfo encoder = GetEncoderInfo("image/bmp");

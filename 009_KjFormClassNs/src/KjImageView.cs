@@ -1130,7 +1130,7 @@ public class KjImageView : System.Windows.Forms.Form
 			//
 			string[] names = KjFile.get_fInfStrings( this._imageFile );
 			this.statusBarPanel3.Text = names[2].ToUpper()+"ファイル";
-			if( 0 == _opmode ){
+			if( OpMode.Undeletable == _opmode ){
 				menuItem10.Enabled = false;
 				menuItem22.Enabled = false;
 			}
@@ -2639,7 +2639,7 @@ public class KjImageView : System.Windows.Forms.Form
 		string[] base_sa = KjFile.get_fInfStrings( this._imageFile );
 		//----------
 		string oName = null;
-		for( int i=0; i<0x7fffffff; i++ ){
+		for( int i=0; i<int.MaxValue; i++ ){
 			oName = ev.Select2 + @"\" + base_sa[1] + "(" +
 					fnames[2] + " capsule)-" +
 					i.ToString( "000" ) + "." + base_sa[2];
@@ -2772,7 +2772,7 @@ public class KjImageView : System.Windows.Forms.Form
 		string[] base_sa = KjFile.get_fInfStrings( this._imageFile );
 		//----------
 		string oName = null;
-		for( int i=0; i<0x7fffffff; i++ ){
+		for( int i=0; i<int.MaxValue; i++ ){
 			oName = ev.Select2 + @"\" + base_sa[1] + "(XMF embedded)-" +
 					i.ToString( "000" ) + "." + base_sa[2];
 			if( false == KjFile.Exists( oName, true ) ){
