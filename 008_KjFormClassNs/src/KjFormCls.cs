@@ -125,9 +125,8 @@ namespace KjFormClassNs
             // reserved for the name/pattern pairs. For example, "txt|log" with name "Text" gives
             // "Text (*.txt)|*.txt|Text (*.log)|*.log".
             ext_src = ext_src.Replace("|", ",");
-            string ext_all = ext_src;
 
-            string[] names = ext_all.Split(',');
+            string[] names = ext_src.Split(',');
             if (names == null || names.Length < 1) return;
 
             for (int i = 0; i < names.Length; i++)

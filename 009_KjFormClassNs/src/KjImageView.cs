@@ -2258,9 +2258,8 @@ public class KjImageView : System.Windows.Forms.Form
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
 			p.Dispose();
 			g.Dispose();
-			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
-						true, att, true );
+						true, null, true );
 			menuItem33.Enabled = true;
 		}catch{
 		}
@@ -2344,9 +2343,8 @@ public class KjImageView : System.Windows.Forms.Form
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
 			p.Dispose();
 			g.Dispose();
-			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
-						false, att, false );
+						false, null, false );
 			pBox3_w = bmp.Width;	// 幅を保存する
 		}catch{
 		}
@@ -2373,9 +2371,8 @@ public class KjImageView : System.Windows.Forms.Form
 			g.DrawRectangle( p, 0, 0, bmp.Width, bmp.Height );
 			p.Dispose();
 			g.Dispose();
-			ImageAttributes att = null;
 			KjFormCls.drawPicBox( bmp, pictureBox3,
-						false, att, false );
+						false, null, false );
 			pBox3_h = bmp.Height;	// 高さを保存する
 		}catch{
 		}

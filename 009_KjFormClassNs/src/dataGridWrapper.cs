@@ -204,8 +204,7 @@ namespace KjFormClassNs
 	            // Returns def when the column is unknown, the row is out of range or the cell does
 	            // not hold an int.
 	            int colIndex = getColumnIndex(colName); if (colIndex < 0) return def;
-		        int v = (int)_grid[row, colIndex];
-		        return v;
+		        return (int)_grid[row, colIndex];
 		    }
 		    catch{}
 		    return def;
