@@ -757,7 +757,7 @@ namespace KjFormClassNs
                 {
                     extension = "bmp";
                 }
-                var fff = new KjLog(path, fnameM, 0, extension);
+                var outLog = new KjLog(path, fnameM, 0, extension);
                 ImageFormat imgFormat = ImageFormat.Bmp;
                 string extLower = extension.ToLower();
                 if (extLower.Equals("jpg") || extLower.Equals("jpeg") || extLower.Equals("jpe"))
@@ -776,9 +776,9 @@ namespace KjFormClassNs
                 {
                     imgFormat = ImageFormat.Png;
                 }
-                imgs[k].Save(fff.FileName, imgFormat);
+                imgs[k].Save(outLog.FileName, imgFormat);
 
-                sX.put(fff.FileName);
+                sX.put(outLog.FileName);
             }
             return sX;
         }

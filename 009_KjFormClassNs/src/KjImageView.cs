@@ -1668,9 +1668,9 @@ public class KjImageView : System.Windows.Forms.Form
 	{
 		StringUtil	su = new StringUtil();
 		float	zf = this._zoomF * 1000;
-		int	zf256 = (int)zf;
-		zf256 /= 10;
-		su.put( zf256.ToString() + " %" );
+		int	zoomPercent = (int)zf;
+		zoomPercent /= 10;
+		su.put( zoomPercent.ToString() + " %" );
 			su.put( "100 %" );
 			su.put( " 95 %  (少し縮小して印刷)" );
 			su.put( "105 %  (少し拡大して印刷)" );

@@ -384,19 +384,19 @@ if ( KjString.isNOZLS(str) ){
 
 FontStyle ret=FontStyle.Regular;
 KjString kjst;
-StringUtil u8;
+StringUtil words;
 string tk;
 
 str = str.ToLower();
 kjst = new KjString(str);
 
-u8 = kjst.split(" \t,;", 100, true, false );
-if (u8==null){
+words = kjst.split(" \t,;", 100, true, false );
+if (words==null){
   return(ret);
 }
 
 do {
-  if ( (tk=u8.getTop(true))==null ){
+  if ( (tk=words.getTop(true))==null ){
     break;
   }
 
