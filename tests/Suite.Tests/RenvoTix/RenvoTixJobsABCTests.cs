@@ -97,7 +97,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>
-		/// Jobs C20/C22: a request mail is sent and its Message-ID kept (disposition IDs); the
+		/// A request mail is sent and its Message-ID kept (disposition IDs); the
 		/// address-book contact's reply "accept autosend request" to it, when shown, asks to put him
 		/// on the autosend list, which a restart keeps; then a file dropped into a folder of the server's AutosendList.txt
 		/// goes to him by the template on the SMTP thread's own round.
@@ -143,7 +143,7 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
-		/// <summary>Job C20: with smtp-auth="CRAM-MD5" a mail from the compose window logs in by CRAM-MD5, which exim offers in its EHLO reply (its log names the authenticator).</summary>
+		/// <summary>With smtp-auth="CRAM-MD5" a mail from the compose window logs in by CRAM-MD5, which exim offers in its EHLO reply (its log names the authenticator).</summary>
 		[Fact]
 		public void Mail_goes_by_cram_md5_that_the_server_offers()
 		{
@@ -160,7 +160,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("A=cram:smtpuser", File.ReadAllLines("/tmp/suite_exim/mainlog").First(l => l.Contains("id=" + id)));
 		}
 
-		/// <summary>Job B11, 送信済みメール一覧: a mail sent from Form5 is a row of the sent-mail list.</summary>
+		/// <summary>送信済みメール一覧: a mail sent from Form5 is a row of the sent-mail list.</summary>
 		[Fact]
 		public void Mail_sent_from_Form5_is_in_the_sent_mail_list()
 		{
@@ -176,7 +176,7 @@ namespace Suite.Tests.RenvoTix
 			RenvoTixHost.WaitFor(() => _h.Ui(() => _h.Form.MailDataSet != null && _h.Form.MailDataSet.Tables[0].Select("subject = 'sent list " + tag + "'").Length == 1), 10);
 		}
 
-		/// <summary>Job C22: a read receipt that comes back for a mail sent from here is kept, when shown, with that mail's Message-ID.</summary>
+		/// <summary>A read receipt that comes back for a mail sent from here is kept, when shown, with that mail's Message-ID.</summary>
 		[Fact]
 		public void Returned_read_receipt_is_recorded_against_the_sent_id()
 		{
@@ -202,7 +202,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal("<mdn" + tag + "@x.test>", ar[2]);
 		}
 
-		/// <summary>Job C22, 自動送信の解除: the address the user moves up in the KjMultiSelectForm leaves the autosend list, the other stays.</summary>
+		/// <summary>自動送信の解除: the address the user moves up in the KjMultiSelectForm leaves the autosend list, the other stays.</summary>
 		[Fact]
 		public void Autosend_address_moved_up_leaves_the_list()
 		{
@@ -226,7 +226,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.True(_h.Form.AutoSend.isListed(kept));
 		}
 
-		/// <summary>Job C22, PGP パスフレーズ: the passphrase of the first my.address is asked once, kept for the time chosen, and handed on again from the cache without asking.</summary>
+		/// <summary>PGP パスフレーズ: the passphrase of the first my.address is asked once, kept for the time chosen, and handed on again from the cache without asking.</summary>
 		[Fact]
 		public void Pgp_passphrase_is_asked_once_and_reused_from_the_cache()
 		{
@@ -242,7 +242,7 @@ namespace Suite.Tests.RenvoTix
 			RenvoTixHost.WaitFor(() => pgp.use_passw(user) == pass, 10);
 		}
 
-		/// <summary>Job C21: a read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
+		/// <summary>A read receipt for a mail that asks for one, sent through the server chosen in Form6.</summary>
 		[Fact]
 		public void Read_receipt_goes_out_through_the_server_chosen_in_Form6()
 		{
@@ -263,7 +263,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("Final-Recipient: rfc822;renvo@x.test", got);
 		}
 
-		/// <summary>Job C19: an XMF template opens the compose window (as a macro hands it over), which sends its To, subject, body and x-headers.</summary>
+		/// <summary>An XMF template opens the compose window (as a macro hands it over), which sends its To, subject, body and x-headers.</summary>
 		[Fact]
 		public void Xmf_template_is_composed_and_sent()
 		{
@@ -283,7 +283,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("please send " + tag, got);
 		}
 
-		/// <summary>Job B15: the parts of a message/partial mail in the list are joined into the whole mail.</summary>
+		/// <summary>The parts of a message/partial mail in the list are joined into the whole mail.</summary>
 		[Fact]
 		public void Split_mail_parts_in_the_list_are_joined()
 		{
@@ -314,7 +314,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains("line one\r\nline two\r\nline three", all);
 		}
 
-		/// <summary>Job B16: an encrypted block in the text area is decrypted with the key XML its Key: URL serves, after the user confirms.</summary>
+		/// <summary>An encrypted block in the text area is decrypted with the key XML its Key: URL serves, after the user confirms.</summary>
 		[Fact]
 		public void Encrypted_block_is_decrypted_with_the_key_from_its_url()
 		{
@@ -349,7 +349,7 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
-		/// <summary>Job B17: the certificates of an S/MIME-signed mail are saved, named by serial number, into the folder chosen.</summary>
+		/// <summary>The certificates of an S/MIME-signed mail are saved, named by serial number, into the folder chosen.</summary>
 		[Fact]
 		public void Certificates_of_a_signed_mail_are_saved()
 		{
@@ -372,7 +372,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.True(File.Exists(Path.Combine(to, serial + ".cer")));
 		}
 
-		/// <summary>Job B14: a mail's zip attachment is unzipped into the folder chosen, after the list of its entries is confirmed.</summary>
+		/// <summary>A mail's zip attachment is unzipped into the folder chosen, after the list of its entries is confirmed.</summary>
 		[Fact]
 		public void Zip_attachment_is_unzipped_into_the_folder_chosen()
 		{
@@ -399,7 +399,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>
-		/// Jobs A4, E40, E41: an Internet shortcut dropped into the url folder while the window runs is fetched by AntiLink,
+		/// An Internet shortcut dropped into the url folder while the window runs is fetched by AntiLink,
 		/// opened once in the browser (a recording xdg-open first on PATH) and removed; the image the page shows is saved into the folder chosen.
 		/// </summary>
 		[Fact]
@@ -453,7 +453,7 @@ namespace Suite.Tests.RenvoTix
 			}
 		}
 
-		/// <summary>Job A5: データフォルダを新規作成 shows its help; at exit ELVATO_HOME.cfg is put aside (the next start asks for the folder) and the setting zips are put back to be unpacked there.</summary>
+		/// <summary>データフォルダを新規作成 shows its help; at exit ELVATO_HOME.cfg is put aside (the next start asks for the folder) and the setting zips are put back to be unpacked there.</summary>
 		[Fact]
 		public void New_data_folder_option_is_carried_out_at_exit()
 		{
@@ -472,7 +472,7 @@ namespace Suite.Tests.RenvoTix
 			});
 		}
 
-		/// <summary>Job A1: a new folder chosen at the first start gets the shipped config.zip unpacked into its ctrl, and the window opens with no accounts.</summary>
+		/// <summary>A new folder chosen at the first start gets the shipped config.zip unpacked into its ctrl, and the window opens with no accounts.</summary>
 		[Fact]
 		public void New_folder_at_first_start_opens_with_no_accounts()
 		{
@@ -492,7 +492,7 @@ namespace Suite.Tests.RenvoTix
 			_h.Restart(() => { File.Delete(cfg); File.Move(cfg + ".first", cfg); File.Delete(Path.Combine(prof, "config.zip.bak")); });
 		}
 
-		/// <summary>Job A3: the desktop shortcut to the help page (the first start makes it) opens the page shipped beside RenvoTix.exe with the desktop's opener.</summary>
+		/// <summary>The desktop shortcut to the help page (the first start makes it) opens the page shipped beside RenvoTix.exe with the desktop's opener.</summary>
 		[Fact]
 		public void Help_page_shortcut_opens_the_page_beside_the_exe()
 		{
@@ -517,7 +517,7 @@ namespace Suite.Tests.RenvoTix
 			return src;
 		}
 
-		/// <summary>Job B10, メール → 削除: the selected mail's file is deleted.</summary>
+		/// <summary>メール → 削除: the selected mail's file is deleted.</summary>
 		[Fact]
 		public void Deleted_mail_leaves_its_folder()
 		{
@@ -526,7 +526,7 @@ namespace Suite.Tests.RenvoTix
 			RenvoTixHost.WaitFor(() => !File.Exists(src), 10);
 		}
 
-		/// <summary>Job B10, メール → 移動: the selected mail's file goes to the folder chosen in the folder dialog.</summary>
+		/// <summary>メール → 移動: the selected mail's file goes to the folder chosen in the folder dialog.</summary>
 		[Fact]
 		public void Moved_mail_goes_to_the_folder_chosen()
 		{
@@ -539,7 +539,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.False(File.Exists(src));
 		}
 
-		/// <summary>Job B11, the text area's B/Q decode: Base64 that is no encoded word is decoded in the charset chosen (UTF-8).</summary>
+		/// <summary>The text area's B/Q decode: Base64 that is no encoded word is decoded in the charset chosen (UTF-8).</summary>
 		[Fact]
 		public void Base64_text_is_decoded_in_the_charset_chosen()
 		{
@@ -560,7 +560,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Contains(word, shown);
 		}
 
-		/// <summary>Job B17: the mail panel opens with the shown mail in a tab.</summary>
+		/// <summary>The mail panel opens with the shown mail in a tab.</summary>
 		[Fact]
 		public void Mail_panel_shows_the_mail_in_a_tab()
 		{
@@ -587,7 +587,7 @@ namespace Suite.Tests.RenvoTix
 			foreach (Control x in c.Controls) foreach (string s in AllText(x)) yield return s;
 		}
 
-		/// <summary>Job B11, print: the shown mail goes to a PrintDocument; with no printer under Mono the error is reported in the text area.</summary>
+		/// <summary>Print: the shown mail goes to a PrintDocument; with no printer under Mono the error is reported in the text area.</summary>
 		[Fact]
 		public void Print_reports_what_the_printing_system_answers()
 		{

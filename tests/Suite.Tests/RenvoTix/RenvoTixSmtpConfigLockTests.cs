@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Suite.Tests.RenvoTix
 {
-	/// <summary>Job C20: the SMTP thread's reading of ElvaTo.cfg while another holder keeps the config lock.</summary>
+	/// <summary>The SMTP thread's reading of ElvaTo.cfg while another holder keeps the config lock.</summary>
 	[Collection("RenvoTix")]
 	public class RenvoTixSmtpConfigLockTests
 	{

@@ -35,7 +35,7 @@ namespace Suite.Tests.RenvoTix
 			return f;
 		}
 
-		/// <summary>Job A: the data folder comes from ELVATO_HOME.cfg, and the window tells the service its UDP port (STARTUP).</summary>
+		/// <summary>The data folder comes from ELVATO_HOME.cfg, and the window tells the service its UDP port (STARTUP).</summary>
 		[Fact]
 		public void Start_takes_the_data_folder_and_announces_itself_to_the_service()
 		{
@@ -45,7 +45,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.Equal(_h.ViewPort, KjUdp.UdpRecv.portInfoFile_Read(_h.Home, "VIEW"));
 		}
 
-		/// <summary>Job B9: the mail shown in the text area (as a double-click in the list shows it) has its whole Date line.</summary>
+		/// <summary>The mail shown in the text area (as a double-click in the list shows it) has its whole Date line.</summary>
 		[Fact]
 		public void Shown_mail_has_its_whole_date_line()
 		{
@@ -56,7 +56,7 @@ namespace Suite.Tests.RenvoTix
 			Assert.EndsWith("\r\nDate: Fri, 18 Dec 2026 10:00:00 +0900", text.Substring(0, text.IndexOf("\r\n\r\n", StringComparison.Ordinal)));	// the summary above the mail
 		}
 
-		/// <summary>Job B7: the list is asked of the service over UDP and its reply file is shown, unread mails counted.</summary>
+		/// <summary>The list is asked of the service over UDP and its reply file is shown, unread mails counted.</summary>
 		[Fact]
 		public void MailList_from_the_service_is_shown_with_the_unread_count()
 		{
@@ -72,7 +72,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>
-		/// Jobs B9/B10 and the rule they rest on: a mail viewed is registered read (.yonda), a flag
+		/// Viewing and marking a mail, and the rule they rest on: a mail viewed is registered read (.yonda), a flag
 		/// set (.flags) and a deletion (.deleted) go to the list's side files, which the service
 		/// merges into its list: NEW! cleared, flag "*", the deleted mail gone.
 		/// </summary>
@@ -105,7 +105,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>
-		/// Jobs C19/C20: a reply written by the compose window lands as *.mail.txt in server 1's
+		/// A reply written by the compose window lands as *.mail.txt in server 1's
 		/// send folder; the SMTP thread sends it (POP before SMTP, CRAM-MD5) to the exim of .ci/run
 		/// (the mail.txt leaves the queue).
 		/// </summary>
@@ -147,7 +147,7 @@ namespace Suite.Tests.RenvoTix
 		}
 
 		/// <summary>
-		/// Jobs B9/B10 on IMAP (dovecot of .ci/run, a mailbox of its own): a listed IMAP mail is fetched
+		/// On IMAP (dovecot of .ci/run, a mailbox of its own): a listed IMAP mail is fetched
 		/// into imap4.fileDir to be shown, and its deletion is done on the server.
 		/// </summary>
 		[Fact]

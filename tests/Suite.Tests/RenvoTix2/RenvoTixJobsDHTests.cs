@@ -27,7 +27,7 @@ namespace Suite.Tests.RenvoTix2
 			return d;
 		}
 
-		/// <summary>Job D26: a rule moves the mails it matches into its folder; test mode moves none.</summary>
+		/// <summary>A rule moves the mails it matches into its folder; test mode moves none.</summary>
 		[Fact]
 		public void Sorting_rule_moves_matching_mails_and_test_mode_moves_none()
 		{
@@ -65,7 +65,7 @@ namespace Suite.Tests.RenvoTix2
 			Assert.True(File.Exists(Path.Combine(box, "dir_mailList.xml")));
 		}
 
-		/// <summary>Job D27: words learned as spam and as good mail score a new mail; the table is kept in wordDB.txt.</summary>
+		/// <summary>Words learned as spam and as good mail score a new mail; the table is kept in wordDB.txt.</summary>
 		[Fact]
 		public void Learned_words_score_spam_high_and_good_mail_low()
 		{
@@ -90,7 +90,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job D30: an IP is put on the black list with the range whois gives (the stand-in), a
+		/// An IP is put on the black list with the range whois gives (the stand-in), a
 		/// neighbour in that range is then black; allowing the IP switches the same range to allowed.
 		/// </summary>
 		[Fact]
@@ -123,7 +123,7 @@ namespace Suite.Tests.RenvoTix2
 			}
 		}
 
-		/// <summary>Job G53: the proxy's self-signed PFX is made, holds its key and is listed by the dump.</summary>
+		/// <summary>The proxy's self-signed PFX is made, holds its key and is listed by the dump.</summary>
 		[Fact]
 		public void Selfsigned_pfx_is_created_and_dumped()
 		{
@@ -182,7 +182,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job H59: the GT file server, on the window's default folder (no RenvoTix.GtServer.dir), answers public/ with its index.html, a file listed in index.info, and a private
+		/// The GT file server, on the window's default folder (no RenvoTix.GtServer.dir), answers public/ with its index.html, a file listed in index.info, and a private
 		/// folder only to the user whose keyed MD5 comes in From:.
 		/// </summary>
 		[Fact]
@@ -211,7 +211,7 @@ namespace Suite.Tests.RenvoTix2
 			finally { gt.Close(); }
 		}
 
-		/// <summary>Job F52: GTcapture (the stand-in) answers the wake-up and writes the picture asked for.</summary>
+		/// <summary>GTcapture (the stand-in) answers the wake-up and writes the picture asked for.</summary>
 		[Fact]
 		public void Usb_camera_capture_through_gtcapture()
 		{
@@ -255,7 +255,7 @@ namespace Suite.Tests.RenvoTix2
 				return (DataSet)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(fs);
 		}
 
-		/// <summary>Job F45, Ex:DataSet.Create: the table's columns come in the order of the column definition file, the first one the key.</summary>
+		/// <summary>Ex:DataSet.Create: the table's columns come in the order of the column definition file, the first one the key.</summary>
 		[Fact]
 		public void Macro_dataset_columns_follow_the_definition_file()
 		{
@@ -277,7 +277,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Jobs F45/F48: a macro run by the Downloader plug-in (as the run-macro dialog runs it) takes
+		/// A macro run by the Downloader plug-in (as the run-macro dialog runs it) takes
 		/// the macro carried in a JPEG capsule out to a file.
 		/// </summary>
 		[Fact]
@@ -302,7 +302,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job F45, Ex:DataSet.LoadTable: a table file as Ex:DataSet.SaveTable writes it loads back whole: an
+		/// Ex:DataSet.LoadTable: a table file as Ex:DataSet.SaveTable writes it loads back whole: an
 		/// empty string stays empty (its line has no value part) and a UInt32 column keeps its number.
 		/// </summary>
 		[Fact]
@@ -330,7 +330,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job F45, Ex:SelectForm: run for the Downloader by KjMacroEx on the Downloader's wait table; the
+		/// Ex:SelectForm: run for the Downloader by KjMacroEx on the Downloader's wait table; the
 		/// form closes itself by its timer and the Downloader's own InputForm.Wait reads the cancel.
 		/// </summary>
 		[Fact]
@@ -344,7 +344,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job F45, Ex:Ftp.Upload: run for the Downloader by its twin KjMacroEx, on the Downloader's job
+		/// Ex:Ftp.Upload: run for the Downloader by its twin KjMacroEx, on the Downloader's job
 		/// table; the file reaches the loopback vsftpd of .ci/run (127.0.0.1:11021, home /tmp/suite_ftp).
 		/// </summary>
 		[Fact]
@@ -362,7 +362,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job E44: the mixi and Hotmail checkers log in through the site's form (the stand-in),
+		/// The mixi and Hotmail checkers log in through the site's form (the stand-in),
 		/// read the inbox list and write a notice page only when the newest mail changed.
 		/// </summary>
 		[Fact]
@@ -397,7 +397,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job H59: a connection over the GT file server's client limit is closed, and the server goes on
+		/// A connection over the GT file server's client limit is closed, and the server goes on
 		/// accepting: once a place is free, the next request is answered.
 		/// </summary>
 		[Fact]
@@ -424,7 +424,7 @@ namespace Suite.Tests.RenvoTix2
 			finally { gt.Close(); }
 		}
 
-		/// <summary>Job F45, Ex:DataSet.Show: the table view of a DataSet closes by its CLOSE button.</summary>
+		/// <summary>Ex:DataSet.Show: the table view of a DataSet closes by its CLOSE button.</summary>
 		[Fact]
 		public void Macro_dataset_view_closes_by_its_close_button()
 		{

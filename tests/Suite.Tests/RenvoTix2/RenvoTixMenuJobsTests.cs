@@ -57,7 +57,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job D26/D27: 振り分け実行 sorts on its own thread under Form13: the rules' input dialog opens
+		/// 振り分け実行 sorts on its own thread under Form13: the rules' input dialog opens
 		/// while the sorting waits for it, then the Bayesian rule moves the mail that the learned
 		/// words score as spam, and the list comes back without it.
 		/// </summary>
@@ -101,7 +101,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job D28: フィルタ → DNSBL チェック finds the zone bl.test usable (its SOA through nslookup, from the
+		/// フィルタ → DNSBL チェック finds the zone bl.test usable (its SOA through nslookup, from the
 		/// dnsmasq of .ci/run), reports the mail's relay listed there (its range from the whois stand-in),
 		/// and an `if DNSBL` rule sorts that mail. (A block no other test asks: the process keeps whois ranges.)
 		/// </summary>
@@ -138,7 +138,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job G56: Keyed-MD5 takes an SMTP "334" challenge and a user, asks the password in a second
+		/// Keyed-MD5 takes an SMTP "334" challenge and a user, asks the password in a second
 		/// dialog and shows the CRAM-MD5 answer (RFC 2195's example) in a third.
 		/// </summary>
 		[Fact]
@@ -153,7 +153,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job G55: a certificate that 自己署名証明書 作成's code put into Mono's LocalMachine "My" store
+		/// A certificate that 自己署名証明書 作成's code put into Mono's LocalMachine "My" store
 		/// is chosen in 証明書 ストアから削除's dialogs (store, location, the picker) and is gone.
 		/// </summary>
 		[Fact]
@@ -181,7 +181,7 @@ namespace Suite.Tests.RenvoTix2
 			RenvoTixHost.WaitFor(() => !inStore(), 30);
 		}
 
-		/// <summary>Job F47 with ScriptGlobals: Form3's マクロ実行 runs a macro on the shown text, here JScriptEvaluate on it.</summary>
+		/// <summary>With ScriptGlobals: Form3's マクロ実行 runs a macro on the shown text, here JScriptEvaluate on it.</summary>
 		[Fact]
 		public void Macro_on_Form3_text_evaluates_it_as_script()
 		{
@@ -200,7 +200,7 @@ namespace Suite.Tests.RenvoTix2
 			_h.Ui(() => { r.Close(); f3.Close(); return 0; });
 		}
 
-		/// <summary>Job F46: a macro bookmark added from the マクロ menu (kept in ctrl/macroBookmarks.txt) becomes an item that runs its macro with its parameter.</summary>
+		/// <summary>A macro bookmark added from the マクロ menu (kept in ctrl/macroBookmarks.txt) becomes an item that runs its macro with its parameter.</summary>
 		[Fact]
 		public void Macro_bookmark_added_from_the_menu_runs_with_its_parameter()
 		{
@@ -219,7 +219,7 @@ namespace Suite.Tests.RenvoTix2
 
 		/// <summary>Pages by absolute URL, as a forward HTTP proxy on loopback answers them; the URLs asked for are kept.</summary>
 		/// <summary>
-		/// Job F50: while a macro run from マクロ実行 waits in its form, ツール → ダウンロードマクロ状態 lists
+		/// While a macro run from マクロ実行 waits in its form, ツール → ダウンロードマクロ状態 lists
 		/// it, and ダウンロードマクロ中断 (the entry chosen, OK) cancels it: the status then lists none.
 		/// </summary>
 		[Fact]
@@ -243,7 +243,7 @@ namespace Suite.Tests.RenvoTix2
 			_h.Ui(() => { st.Close(); if (!waiting.IsDisposed) waiting.Close(); return 0; });
 		}
 
-		/// <summary>Job H60 (ports): TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program, in one Listen row, though it has just had connections (their sockets in TIME_WAIT, each once with its own state).</summary>
+		/// <summary>TCP/UDP ポート一覧 names the process of each socket, as the Windows table does: a port this process listens on shows its pid and program, in one Listen row, though it has just had connections (their sockets in TIME_WAIT, each once with its own state).</summary>
 		[Fact]
 		public void Port_table_names_the_owning_process()
 		{
@@ -302,7 +302,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job F51: the AntiAd list update reads the info page of each AntiAd.list URL; the newer
+		/// The AntiAd list update reads the info page of each AntiAd.list URL; the newer
 		/// filter that the maker's site offers is refused to an unregistered user (a popup says so,
 		/// nothing is fetched), one from another site is downloaded and unpacked into ctrl/antiAdList.
 		/// </summary>
@@ -331,7 +331,7 @@ namespace Suite.Tests.RenvoTix2
 			finally { _h.Form.PROXY = keep; px.Stop(); }
 		}
 
-		/// <summary>Job H60 (sound): Wave 音量 sets the wave volume (the winmm stand-in keeps it) as the track bar moves; Cancel puts the old volume back.</summary>
+		/// <summary>Wave 音量 sets the wave volume (the winmm stand-in keeps it) as the track bar moves; Cancel puts the old volume back.</summary>
 		[Fact]
 		public void Wave_volume_follows_the_track_bar_and_cancel_restores_it()
 		{
@@ -348,7 +348,7 @@ namespace Suite.Tests.RenvoTix2
 			RenvoTixHost.WaitFor(() => { KjSoundNs.KjSound.waveOutGetVolume(IntPtr.Zero, out v); return v == v0; }, 30);
 		}
 
-		/// <summary>Job H60 (popup help): ポップアップヘルプ asks with the texts of the shipped help/helpDialog_mailFiltering.txt; "don't show again" is kept in the registry file.</summary>
+		/// <summary>ポップアップヘルプ asks with the texts of the shipped help/helpDialog_mailFiltering.txt; "don't show again" is kept in the registry file.</summary>
 		[Fact]
 		public void Popup_help_asks_and_keeps_dont_show_again()
 		{
@@ -363,7 +363,7 @@ namespace Suite.Tests.RenvoTix2
 		}
 
 		/// <summary>
-		/// Job F (Form3_collectImageUrl): a macro run on Form3's text with CollectImageDialog saves the
+		/// Form3_collectImageUrl: a macro run on Form3's text with CollectImageDialog saves the
 		/// images the text links to into the folder chosen (offered: the last one, kept in the registry file).
 		/// </summary>
 		[Fact]

@@ -9,7 +9,7 @@ using Suite.Tests.RenvoTix;
 
 namespace Suite.Tests.RenvoTix2
 {
-	/// <summary>Jobs D27 and H59: what a failed GT request answers, and a score from good mails alone.</summary>
+	/// <summary>What a failed GT request answers, and a score from good mails alone.</summary>
 	[Collection("RenvoTix")]
 	public class RenvoTixStatusAndScoreTests
 	{
@@ -27,7 +27,7 @@ namespace Suite.Tests.RenvoTix2
 			}
 		}
 
-		/// <summary>Job H59: the GT file server answers a missing page 404 and a refused folder 403, not 200.</summary>
+		/// <summary>The GT file server answers a missing page 404 and a refused folder 403, not 200.</summary>
 		[Fact]
 		public void Gt_server_answers_missing_404_and_refused_403()
 		{
@@ -47,7 +47,7 @@ namespace Suite.Tests.RenvoTix2
 			finally { gt.Close(); }
 		}
 
-		/// <summary>Job D27: with good mails learned and no spam yet, a mail of those words scores as good, not the neutral 0.5.</summary>
+		/// <summary>With good mails learned and no spam yet, a mail of those words scores as good, not the neutral 0.5.</summary>
 		[Fact]
 		public void Words_learned_from_good_mails_alone_score_low()
 		{

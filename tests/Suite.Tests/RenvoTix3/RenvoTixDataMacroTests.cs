@@ -7,7 +7,7 @@ using Xunit;
 namespace Suite.Tests.RenvoTix3
 {
 	/// <summary>
-	/// Jobs E35/E43 with the macros the program ships (005_RenvoTix/ctrl/macro), and the service's
+	/// The macros the program ships (005_RenvoTix/ctrl/macro), and the service's
 	/// cautions, against the real ElvaTo service (the fixture of RenvoTixServiceJobsTests).
 	/// </summary>
 	public partial class RenvoTixServiceJobsTests
@@ -22,7 +22,7 @@ namespace Suite.Tests.RenvoTix3
 			foreach (string f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
 		}
 
-		/// <summary>Job E34, 応答キャプチャ ログ: the log page is built from the shipped ctrl/replyCaptureLog_pageTop._html and _pageBottom._html.</summary>
+		/// <summary>応答キャプチャ ログ: the log page is built from the shipped ctrl/replyCaptureLog_pageTop._html and _pageBottom._html.</summary>
 		[Fact]
 		public void Reply_capture_log_page_has_the_shipped_top_and_bottom()
 		{
@@ -34,7 +34,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E35, URL MODE: OK learning of a page's URL runs contentsFilterGetPage.txt, which fetches
+		/// URL MODE: OK learning of a page's URL runs contentsFilterGetPage.txt, which fetches
 		/// the page through the service's proxy and hands the source to the service's learning.
 		/// </summary>
 		[Fact]
@@ -55,7 +55,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E43: ■ Add the Bookmark runs zzSystem-createReferer.txt (the page is fetched, its URL
+		/// ■ Add the Bookmark runs zzSystem-createReferer.txt (the page is fetched, its URL
 		/// kept as the Referer); the new AntiLink bookmark is on the menu and opens the page.
 		/// </summary>
 		[Fact]

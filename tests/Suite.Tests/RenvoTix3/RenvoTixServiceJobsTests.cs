@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Suite.Tests.RenvoTix3
 {
-	/// <summary>Jobs E of RenvoTix, each from the window's menu handler, against the real ElvaTo service.</summary>
+	/// <summary>The service jobs of RenvoTix, each from the window's menu handler, against the real ElvaTo service.</summary>
 	[Collection("RenvoTix")]
 	public partial class RenvoTixServiceJobsTests : IClassFixture<RealService>
 	{
@@ -20,7 +20,7 @@ namespace Suite.Tests.RenvoTix3
 		bool Blocked(string path) { return !_s.Proxied(path).Contains("hello from " + path); }
 
 		/// <summary>
-		/// Job E34: AntiAd stop/start (its dialog), an exception host added and removed, the response
+		/// AntiAd stop/start (its dialog), an exception host added and removed, the response
 		/// capture started and cleared, the common filter edited, reset; each answered by the service
 		/// and seen in what the proxy does.
 		/// </summary>
@@ -67,7 +67,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Jobs E35/E39: the content filter paused and enabled again, a page's source learned as
+		/// The content filter paused and enabled again, a page's source learned as
 		/// bad (the service then blocks the page and sends its caution, shown by the window),
 		/// the dictionary saved and thinned.
 		/// </summary>
@@ -101,7 +101,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 	
 		/// <summary>
-		/// Job E36: AIS stays behind the registration check: the toggle (unregistered) sends
+		/// AIS stays behind the registration check: the toggle (unregistered) sends
 		/// nothing and disables both AIS menus; the status the service answers keeps them disabled.
 		/// </summary>
 		[Fact]
@@ -116,7 +116,7 @@ namespace Suite.Tests.RenvoTix3
 			Assert.False(_h.Ui(() => enable.Enabled || edit.Enabled));
 		}
 
-		/// <summary>Job E37: the hosts the service connected to are listed by the host-name menu.</summary>
+		/// <summary>The hosts the service connected to are listed by the host-name menu.</summary>
 		[Fact]
 		public void Host_names_menu_lists_the_hosts_the_proxy_reached()
 		{
@@ -132,7 +132,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E37: a shorter polling interval for the account sent to the service makes it fetch the
+		/// A shorter polling interval for the account sent to the service makes it fetch the
 		/// account's mail (dovecot) at once instead of at the hour its schedule named.
 		/// </summary>
 		[Fact]
@@ -148,7 +148,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E38: the feed the service fetched is turned into a news page and put on the FTP server
+		/// The feed the service fetched is turned into a news page and put on the FTP server
 		/// (vsftpd); after the feed changes, the service's re-fetch (restartRSS) puts the new news there.
 		/// </summary>
 		[Fact]
@@ -163,7 +163,7 @@ namespace Suite.Tests.RenvoTix3
 			File.Delete(up);
 		}
 
-		/// <summary>Job C25: a change of the page that the service checks (page2, CheckUpdate), reported at the window's fileUpdateInfo poll, is mailed as its update notice through SMTP server 1, the page attached as the part the window writes (its own Content-* lines).</summary>
+		/// <summary>A change of the page that the service checks (page2, CheckUpdate), reported at the window's fileUpdateInfo poll, is mailed as its update notice through SMTP server 1, the page attached as the part the window writes (its own Content-* lines).</summary>
 		[Fact]
 		public void Update_notice_is_mailed_when_the_page_changes()
 		{
@@ -172,7 +172,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job D31: the whois admin of each relay in the shown mail's Received headers, asked of the
+		/// The whois admin of each relay in the shown mail's Received headers, asked of the
 		/// whois stand-in from the filter menu, is written to the message area. (A block no other test
 		/// asks: the ranges whois answered are kept for the process with the server that answered.)
 		/// </summary>
@@ -218,7 +218,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E40: AntiLink from the mail text's context menu fetches the page (through the
+		/// AntiLink from the mail text's context menu fetches the page (through the
 		/// service's proxy) into a local file for the browser.
 		/// </summary>
 		[Fact]
@@ -235,7 +235,7 @@ namespace Suite.Tests.RenvoTix3
 			finally { _h.Form.PROXY = keep; }
 		}
 
-		/// <summary>Job E42: the custom web search runs its entry (a search macro) with the selected words.</summary>
+		/// <summary>The custom web search runs its entry (a search macro) with the selected words.</summary>
 		[Fact]
 		public void Custom_web_search_runs_its_entry_with_the_selected_words()
 		{
@@ -248,7 +248,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E43: bookmarks written with the bookmark menu's editor make the menu; an http bookmark
+		/// Bookmarks written with the bookmark menu's editor make the menu; an http bookmark
 		/// opens by AntiLink, an ftp:// bookmark lists the FTP server's folder (Form1_ftpMenu) and
 		/// fetches the file chosen.
 		/// </summary>
@@ -285,7 +285,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 	
 		/// <summary>
-		/// Job E44: the Gmail checker logs in through the login form (HTTPS through the stand-in),
+		/// The Gmail checker logs in through the login form (HTTPS through the stand-in),
 		/// reads the inbox table and the newest message, and writes a notice page only for a new one.
 		/// </summary>
 		[Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Suite.Tests.RenvoTix3
 {
-	/// <summary>Job E44: the webmail checks, from the window's menu, against the webmail stand-in.</summary>
+	/// <summary>The webmail checks, from the window's menu, against the webmail stand-in.</summary>
 	[Collection("RenvoTix")]
 	public class WebMailCheckTests
 	{
@@ -80,7 +80,7 @@ namespace Suite.Tests.RenvoTix3
 		}
 
 		/// <summary>
-		/// Job E44: an entry due long ago (the machine slept past its interval) is checked once and is
+		/// An entry due long ago (the machine slept past its interval) is checked once and is
 		/// next due an interval from now, not again on each of the following 8-second checks.
 		/// </summary>
 		[Fact]

@@ -34,7 +34,7 @@ namespace Suite.Tests.Twitter
             } finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
 
-        /// <summary>Jobs 48 and 69: File → baseDir and the tab's open-folder item show their folders.</summary>
+        /// <summary>File → baseDir and the tab's open-folder item show their folders.</summary>
         [Fact]
         public void Folder_items_open_their_folders()
         {
@@ -43,7 +43,7 @@ namespace Suite.Tests.Twitter
             Assert.Equal(twitDir + "/Tab/Save", Opened(() => _h.Field<ToolStripMenuItem>("保存フォルダを開くOpenFolderToolStripMenuItem").PerformClick()));
         }
 
-        /// <summary>Job 70: Help → Toppage opens the shipped wt_top.html of the data folder's Help.</summary>
+        /// <summary>Help → Toppage opens the shipped wt_top.html of the data folder's Help.</summary>
         [Fact]
         public void Help_toppage_opens_its_page()
         {
@@ -52,7 +52,7 @@ namespace Suite.Tests.Twitter
             Assert.True(File.Exists(page), page);
         }
 
-        /// <summary>Jobs 33 and 25: Paste of a status URL puts the tweet's text under it in the Write tab.</summary>
+        /// <summary>Paste of a status URL puts the tweet's text under it in the Write tab.</summary>
         [Fact]
         public void Paste_of_a_status_url_shows_the_tweet()
         {
@@ -68,7 +68,7 @@ namespace Suite.Tests.Twitter
             TwitterHost.WaitFor(() => _h.Ui(() => _h.Form.writeTab_srcTbox.Text).Contains("> " + s.Text), 30);
         }
 
-        /// <summary>Job 24: the location box turned Off on the Write tab comes back through its On button.</summary>
+        /// <summary>The location box turned Off on the Write tab comes back through its On button.</summary>
         [Fact]
         public void Location_box_turned_off_comes_back_with_On()
         {
@@ -96,7 +96,7 @@ namespace Suite.Tests.Twitter
         }
 
         /// <summary>
-        /// Job 2: the client started (as the README starts it) on a folder with alice's account gets
+        /// The client started (as the README starts it) on a folder with alice's account gets
         /// keys.example/tw_key.txt and, the keys being new, logs alice in again with them.
         /// </summary>
         [Fact]
