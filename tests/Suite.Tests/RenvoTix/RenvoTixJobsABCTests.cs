@@ -459,7 +459,7 @@ namespace Suite.Tests.RenvoTix
 		{
 			string prof = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JTC", "Proserpine"), cfg = Path.Combine(prof, "ELVATO_HOME.cfg");
 			Directory.CreateDirectory(Path.Combine(_h.Home, "help"));
-			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "help", "elvato_home_createBase.txt"), Path.Combine(_h.Home, "help", "elvato_home_createBase.txt"), true);
+			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "RenvoTix", "help", "elvato_home_createBase.txt"), Path.Combine(_h.Home, "help", "elvato_home_createBase.txt"), true);
 			File.WriteAllText(Path.Combine(prof, "config.zip.bak"), "unpacked before");
 			Menu("menu_exitOption_Click");	// no sender: the 新規作成 item
 			PopupMessage help = Dialog<PopupMessage>(p => AllText(p).Any(t => t.Contains("ELVATO_HOME.cfg")));

@@ -353,7 +353,7 @@ namespace Suite.Tests.RenvoTix2
 		public void Popup_help_asks_and_keeps_dont_show_again()
 		{
 			Directory.CreateDirectory(_h.Form.HelpDir);
-			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "help", "helpDialog_mailFiltering.txt"), Path.Combine(_h.Form.HelpDir, "helpDialog_mailFiltering.txt"), true);
+			File.Copy(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "RenvoTix", "help", "helpDialog_mailFiltering.txt"), Path.Combine(_h.Form.HelpDir, "helpDialog_mailFiltering.txt"), true);
 			Menu("ツール", "ポップアップヘルプ");
 			Form b = Open(x => x is KjMessageBox && x.Text.Contains("メール振り分け"));
 			Assert.True(Shown("furiwake.conf"));

@@ -7,7 +7,7 @@ using Xunit;
 namespace Suite.Tests.RenvoTix3
 {
 	/// <summary>
-	/// The macros the program ships (005_RenvoTix/ctrl/macro), and the service's
+	/// The macros the program ships (RenvoTix/ctrl/macro), and the service's
 	/// cautions, against the real ElvaTo service (the fixture of RenvoTixServiceJobsTests).
 	/// </summary>
 	public partial class RenvoTixServiceJobsTests
@@ -17,7 +17,7 @@ namespace Suite.Tests.RenvoTix3
 		/// <summary>Copies the program's shipped macros into the data folder's ctrl/macro, as the README does.</summary>
 		void ShipMacros()
 		{
-			string src = Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "ctrl", "macro"), dst = Path.Combine(_s.Ctrl, "macro");
+			string src = Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "RenvoTix", "ctrl", "macro"), dst = Path.Combine(_s.Ctrl, "macro");
 			Directory.CreateDirectory(dst);
 			foreach (string f in Directory.GetFiles(src)) File.Copy(f, Path.Combine(dst, Path.GetFileName(f)), true);
 		}
@@ -26,7 +26,7 @@ namespace Suite.Tests.RenvoTix3
 		[Fact]
 		public void Reply_capture_log_page_has_the_shipped_top_and_bottom()
 		{
-			foreach (string f in Directory.GetFiles(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "005_RenvoTix", "ctrl"), "replyCaptureLog_page*"))
+			foreach (string f in Directory.GetFiles(Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "RenvoTix", "ctrl"), "replyCaptureLog_page*"))
 				File.Copy(f, Path.Combine(_s.Ctrl, Path.GetFileName(f)), true);
 			DateTime since = DateTime.Now.AddSeconds(-1);
 			// (asked again while a late reply of another command takes the handler: any @antiAd reply ends them all)

@@ -72,7 +72,7 @@ namespace Suite.Tests.Twitter
             File.WriteAllText(Path.Combine(home, "ctrl", "twitteryGirls.cfg"), "debug.log: " + Path.Combine(home, "twitteryGirls.log") + "\r\n");
             File.WriteAllText(Path.Combine(home, "ctrl", "proxySettings.txt"), "useProxy: true\r\nproxy.http.serv: 127.0.0.1\r\nproxy.http.port: " + port
                 + "\r\nproxy.https.serv: 127.0.0.1\r\nproxy.https.port: " + port + "\r\n");
-            string help = Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "021_twitteryGirls", "Help");	// the help pages (cp -r 021_twitteryGirls/Help $H/)
+            string help = Path.Combine(Suite.Tests.Misc.MiscRepo.Root(), "twitteryGirls", "Help");	// the help pages (cp -r twitteryGirls/Help $H/)
             Directory.CreateDirectory(Path.Combine(home, "Help"));
             foreach (string f in Directory.GetFiles(help)) File.Copy(f, Path.Combine(home, "Help", Path.GetFileName(f)));
         }
