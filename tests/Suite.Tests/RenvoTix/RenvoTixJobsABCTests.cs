@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Suite.Tests.RenvoTix
 {
-	/// <summary>Jobs A-C started from the main window's menu handlers, with their dialogs answered as a user does.</summary>
+	/// <summary>The mail jobs started from the main window's menu handlers, with their dialogs answered as a user does.</summary>
 	[Collection("RenvoTix")]
 	public class RenvoTixJobsABCTests
 	{

@@ -13,7 +13,7 @@ using Suite.Tests.RenvoTix;
 
 namespace Suite.Tests.RenvoTix2
 {
-	/// <summary>Jobs D-H of RenvoTix through the helpers that its main window hands them to.</summary>
+	/// <summary>The filter, proxy and tool jobs of RenvoTix through the helpers that its main window hands them to.</summary>
 	[Collection("RenvoTix")]
 	public class RenvoTixJobsDHTests
 	{

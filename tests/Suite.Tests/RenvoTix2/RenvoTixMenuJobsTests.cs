@@ -16,7 +16,7 @@ using static Suite.Tests.Forms.DialogTests;
 
 namespace Suite.Tests.RenvoTix2
 {
-	/// <summary>Jobs D-H started from the RenvoTix window's menus (Form1.jobsDH.cs), answered through their dialogs.</summary>
+	/// <summary>The filter, proxy and tool jobs started from the RenvoTix window's menus (Form1.filterProxyTools.cs), answered through their dialogs.</summary>
 	[Collection("RenvoTix")]
 	public class RenvoTixMenuJobsTests
 	{

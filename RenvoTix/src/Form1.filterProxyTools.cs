@@ -7,7 +7,7 @@ using TorveNix;
 namespace RenvoTix
 {
 	/// <summary>
-	/// The menus of the filtering, proxy, macro, certificate and network jobs (D-H): each item hands
+	/// The menus of the filtering, proxy, macro, certificate and network jobs: each item hands
 	/// on to the helper class that does the job.
 	/// </summary>
 	public partial class Form1
