@@ -87,6 +87,9 @@ namespace Suite.Tests.RenvoTix3
 			string bin = AppDomain.CurrentDomain.BaseDirectory, d = h.Home + "_svc";
 			Directory.CreateDirectory(d);
 			File.WriteAllText(Path.Combine(d, "ELVATO_HOME.cfg"), h.Home);
+			// the window drops a message number it saw from this port in the last minutes (a resend), and the answerer on the port
+			// used them before the service starts its own at 1 again: the protocol's reset, from the port, makes the window forget them
+			h.Serv.send("<,:;STARTUP+++", "127.0.0.1", h.ViewPort);
 			var psi = new ProcessStartInfo("mono-service", "--no-daemon -l:" + d + "/lock -d:" + d + " " + Path.Combine(bin, "BelvaVel.exe"))
 				{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
 			psi.EnvironmentVariables["MONO_PATH"] = bin;
