@@ -103,7 +103,11 @@ namespace BelvaVel
 				if( _log != null ){ argUrl.log = _log; log( methodName + " prev=" + argUrl.String ); }
 				argUrl.UrlDecode( "utf-8", '%', 16, true );
 				if( _log != null ){ log( methodName + " after=" + argUrl.String ); }
-				if( TorveNix.KjFile.Exists( argUrl.String, true ) == false )
+				// only files of the control folder (the pages' {{CTRL_DIR}}) are served
+				string localPath = argUrl.String;
+				string ctrlPath = System.IO.Path.GetFullPath( ElvaTo.CtrlDir.Replace( '\\', '/' ) + "/" );
+				if( TorveNix.KjFile.Exists( ref localPath, true ) == false
+					|| !System.IO.Path.GetFullPath( localPath.Replace( '\\', '/' )).StartsWith( ctrlPath, StringComparison.Ordinal ))
 				{
 					proxyLocalReply( ref tImg, 0, "File Not Found" );
 					tImg.append( "UTF-8", "Localfile NotFound: " + argUrl.String );

@@ -215,6 +215,15 @@ namespace Suite.Tests.Service
 		}
 
 		[Fact]
+		public void LocalfileControlPageServesFilesOfTheControlFolderOnly()
+		{
+			Func<string, string> local = f => Encoding.UTF8.GetString(ElvaToFixture.Request(ElvaToFixture.HttpPort,
+				Get("http://localhost:" + ElvaToFixture.HttpPort + "/ctrl/localfile/" + Uri.EscapeDataString(f))));
+			Assert.EndsWith("\r\n\r\n<html><body>", local(Path.Combine(_f.Home, "ctrl", "proxyLocalReply_pageTop._html")));
+			Assert.Contains("Localfile NotFound", local(Path.Combine(_f.Home, "mail1", "pop3.cfg")));
+		}
+
+		[Fact]
 		public void ConnectTunnelsTlsWithTheServiceCertificate()
 		{
 			using (var tc = new TcpClient("127.0.0.1", ElvaToFixture.HttpsPort))
