@@ -819,6 +819,20 @@ namespace RenvoTix
 
 
 
+		/// <summary>
+		/// Lets BinaryFormatter build only what comm_dataSet_saveLoad writes: a DataSet, whose stream
+		/// also holds a System.Version. Any other type in the stream throws.
+		/// </summary>
+		private sealed class DataSetTypeBinder : System.Runtime.Serialization.SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (typeName == "System.Data.DataSet" && assemblyName.StartsWith("System.Data,", StringComparison.Ordinal)) return typeof(DataSet);
+				if (typeName == "System.Version" && assemblyName.StartsWith("mscorlib,", StringComparison.Ordinal)) return typeof(Version);
+				throw new System.Runtime.Serialization.SerializationException("type not allowed: " + typeName);
+			}
+		}
+
 		/// <summary>XML保存というよりは、DataSetオブジェクトそのものの保存CDS</summary>
 		private int comm_dataSet_saveLoad(KjMacro mother, KjString comm, bool saveMode)
 		{
@@ -918,6 +932,7 @@ namespace RenvoTix
 				try
 				{
 					bf2 = new BinaryFormatter();
+					bf2.Binder = new DataSetTypeBinder();
 					fs2 = new FileStream(inputFile, FileMode.Open);
 					ds = bf2.Deserialize(fs2) as DataSet;
 					if (ds == null)

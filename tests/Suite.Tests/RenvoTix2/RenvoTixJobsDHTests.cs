@@ -301,6 +301,27 @@ namespace Suite.Tests.RenvoTix2
 			Assert.Equal(File.ReadAllText(Path.Combine(d, "inner.macro")), File.ReadAllText(Path.Combine(out1, "inner.macro")));
 		}
 
+		/// <summary>Ex:DataSet.Load reads back a file that Ex:DataSet.Save wrote, and builds no object of another type from a file.</summary>
+		[Fact]
+		public void Macro_dataset_load_reads_a_saved_dataset_and_no_other_type()
+		{
+			string d = Dir("dsLoad");
+			File.WriteAllText(Path.Combine(d, "cols.txt"), "UTF-8\r\nSystem.String name\r\n");
+			using (FileStream fs = File.Create(Path.Combine(d, "list.bin")))
+				new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(fs, new System.Collections.ArrayList { "a" });
+			string mac = Path.Combine(d, "load.macro");
+			File.WriteAllLines(mac, new[] { "UTF-8", ":Start {", " Ex:DataSet.Create: columns.data=input[0] o:result=str[1];", " put: value=str[1];",
+				" Ex:DataSet.Save: dir=input[1] file=\"ds.bin\" o:result=str[2];", " put: value=str[2];",
+				" Ex:DataSet.Load: dir=input[1] file=\"ds.bin\" o:result=str[3];", " put: value=str[3];",
+				" Ex:DataSet.Load: dir=input[1] file=\"list.bin\" o:result=str[4];", " put: value=str[4];", " end:", " }" });
+			StringUtil param = new StringUtil();
+			param.add(Path.Combine(d, "cols.txt"));
+			param.add(d);
+			string got = RunMacro(mac, param);
+			Assert.StartsWith("OK:|OK:|OK:|NG:", got);
+			Assert.Contains("type not allowed: System.Collections.ArrayList", got);
+		}
+
 		/// <summary>
 		/// Ex:DataSet.LoadTable: a table file as Ex:DataSet.SaveTable writes it loads back whole: an
 		/// empty string stays empty (its line has no value part) and a UInt32 column keeps its number.
