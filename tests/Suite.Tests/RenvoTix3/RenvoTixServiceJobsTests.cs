@@ -235,6 +235,23 @@ namespace Suite.Tests.RenvoTix3
 			finally { _h.Form.PROXY = keep; }
 		}
 
+		/// <summary>AntiLink's local copy of a page keeps the page's event handler attributes, but turned off.</summary>
+		[Fact]
+		public void AntiLink_copy_turns_off_event_handlers()
+		{
+			DateTime since = DateTime.Now.AddSeconds(-1);
+			lock (_s.Pages) _s.Pages["/alon.html"] = "<html><body onload=\"start()\"><p onclick=\"show()\">antilink handlers</p></body></html>";
+			KjTcpIp.ProxySet keep = _h.Form.PROXY;
+			try {
+				_h.Form.PROXY = new KjTcpIp.ProxySet(true, true, "127.0.0.1", _s.HttpPort, "127.0.0.1", _s.HttpPort, null);
+				ContextMenu("http://127.0.0.1:" + _s.WebPort + "/alon.html", 18);
+				RenvoTixHost.WaitFor(() => Hit("/alon.html") && WorkFileWith(since, "antilink handlers"), 60);
+				Assert.True(WorkFileWith(since, "<body noload=\"start()\"><p noclick=\"show()\">antilink handlers"));
+				Assert.False(WorkFileWith(since, "onload="));
+			}
+			finally { _h.Form.PROXY = keep; }
+		}
+
 		/// <summary>The custom web search runs its entry (a search macro) with the selected words.</summary>
 		[Fact]
 		public void Custom_web_search_runs_its_entry_with_the_selected_words()
