@@ -2919,15 +2919,18 @@ namespace TorveNix
 			string after = "";
 			if (parts[modeIdx + 2] != null)
 			{
-				// Substring(1) drops the '=' that closes the "?=" marker, so only the text after
-				// the encoded-word is kept.
-				after = parts[modeIdx + 2].Substring(1);
+				// The parts after the payload are joined back with their '?', and Substring(1)
+				// drops the '=' that closes the "?=" marker, so all the text after the
+				// encoded-word is kept.
+				after = string.Join("?", parts, modeIdx + 2, parts.Length - modeIdx - 2).Substring(1);
 			}
 			string before = "";
 			if (modeIdx >= 2 && parts[modeIdx - 2] != null && parts[modeIdx - 2].Length >= 2)
 			{
-				// Drops the trailing '=' of the "=?" opener from the text before the encoded-word.
-				before = parts[modeIdx - 2].Substring(0, parts[modeIdx - 2].Length - 1);
+				// Drops the trailing '=' of the "=?" opener from the text before the encoded-word,
+				// whose parts are joined back with their '?'.
+				before = string.Join("?", parts, 0, modeIdx - 1);
+				before = before.Substring(0, before.Length - 1);
 			}
 			String = before + decoded + after;
 			return true;

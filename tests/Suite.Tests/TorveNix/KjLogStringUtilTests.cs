@@ -89,6 +89,14 @@ namespace Suite.Tests.TorveNix
         }
 
         [Fact]
+        public void EncodedWordKeepsAllTextAroundIt()
+        {
+            var ks = new KjString("Re: why? =?utf-8?B?QQ==?= ok? yes");
+            Assert.True(ks.decodeBase64());
+            Assert.Equal("Re: why? A ok? yes", ks.String);
+        }
+
+        [Fact]
         public void StreamedCopyDropsLineEndsAndKeepsATrailingCr()
         {
             using (var t = new TorveNixTestDir())
