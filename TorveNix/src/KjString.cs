@@ -5561,10 +5561,10 @@ namespace TorveNix
 				int tagPos = -1;
 				for (int i = 0; i < XmlSeparators.Length; i++)
 				{
-					tagPos = indexOf("<" + eName + XmlSeparators[i], sPos);
-					if (tagPos >= 0)
+					int pos = indexOf("<" + eName + XmlSeparators[i], sPos);
+					if (pos >= 0 && (tagPos < 0 || pos < tagPos))
 					{
-						break;
+						tagPos = pos;
 					}
 				}
 				if (tagPos < 0)
@@ -5713,10 +5713,10 @@ namespace TorveNix
 				int tagPos = -1;
 				for (int i = 0; i < XmlSeparators.Length; i++)
 				{
-					tagPos = indexOf("<" + eName + XmlSeparators[i], sPos);
-					if (tagPos >= 0)
+					int pos = indexOf("<" + eName + XmlSeparators[i], sPos);
+					if (pos >= 0 && (tagPos < 0 || pos < tagPos))
 					{
-						break;
+						tagPos = pos;
 					}
 				}
 				if (tagPos < 0)
@@ -5757,10 +5757,10 @@ namespace TorveNix
 				int tagPos = -1;
 				for (int i = 0; i < XmlSeparators.Length; i++)
 				{
-					tagPos = indexOf("<" + eName + XmlSeparators[i], sPos);
-					if (tagPos >= 0)
+					int pos = indexOf("<" + eName + XmlSeparators[i], sPos);
+					if (pos >= 0 && (tagPos < 0 || pos < tagPos))
 					{
-						break;
+						tagPos = pos;
 					}
 				}
 				if (tagPos < 0)

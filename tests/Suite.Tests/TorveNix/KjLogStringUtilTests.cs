@@ -89,6 +89,17 @@ namespace Suite.Tests.TorveNix
         }
 
         [Fact]
+        public void XmlLookupsTakeTheFirstElementWithOrWithoutAttributes()
+        {
+            var ks = new KjString("<r><t a=\"1\">x</t><t>y</t></r>");
+            int p = 0;
+            Assert.Equal("<t a=\"1\">", ks.Xml_getTag("t", ref p, null));
+            Assert.Equal("x", ks.Xml_getElement("t", null));
+            Assert.True(ks.Xml_delElement("t", 0));
+            Assert.Equal("<r><t>y</t></r>", ks.String);
+        }
+
+        [Fact]
         public void EncodedWordKeepsAllTextAroundIt()
         {
             var ks = new KjString("Re: why? =?utf-8?B?QQ==?= ok? yes");
