@@ -237,9 +237,9 @@ namespace TorveNix
 				if (elemName == null || s == null) break;
 				//--
 				wk= xdoc.CreateElement( elemName );
-				// InnerText escapes the text again, so a value already escaped by append_EC is
-				// written with its entities escaped a second time.
-				wk.InnerText= s;
+				// append_EC stored the value escaped; it is decoded here because InnerText escapes
+				// it again when written.
+				wk.InnerText= decodeXmlEntity(s);
 				//--
 				x_e.AppendChild(wk);
 			} // while
@@ -590,10 +590,10 @@ namespace TorveNix
 			if (str == null) return str;
 			if (str.IndexOf('&') < 0) return str;
 			KjString xa = new KjString(str);
-			// The ampersand is restored first, so "&amp;lt;" decodes to "&lt;", not to "<".
-			xa.swap_str(_entity_amp, '&', true);
+			// The ampersand is restored last, so "&amp;lt;" decodes to "&lt;", not to "<".
 			xa.swap_str(_entity_lt, '<', true);
 			xa.swap_str(_entity_gt, '>', true);
+			xa.swap_str(_entity_amp, '&', true);
 			return xa.String;
 		}
 		/// <summary>
