@@ -1184,9 +1184,9 @@ namespace TorveNix
 				lo= new KjLog( fname, true );
 				lo.writeText_open(encType, true, "\r\n", false);
 				// On failure the file is rewritten as a valid but empty document with the
-				// exception placed in a leading comment, joined onto one line by tabs.
-				lo.writeText_one( "<!-- XML writing exception: "+ xstr +" -->" );
+				// exception placed in a comment after the XML declaration, joined onto one line by tabs.
 				lo.writeText_XmlHeader();
+				lo.writeText_one( "<!-- XML writing exception: "+ xstr +" -->" );
 				lo.writeXml_sTag(rootTagName, null);
 				lo.writeXml_eTag(rootTagName);
 				lo.Close();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Xml;
 using TorveNix;
 using Xunit;
@@ -15,6 +16,19 @@ namespace Suite.Tests.TorveNix
             doc.LoadXml("<list/>");
             Assert.Equal(0, nc.appendMyNodeInto(doc, false));
             Assert.Equal("Q&A <1> &lt;", doc.DocumentElement["rec"]["t"].InnerText);
+        }
+
+        [Fact]
+        public void FailedWriteLeavesAWellFormedFile()
+        {
+            var xdoc = new XmlDataDocument();
+            xdoc.LoadXml("<list><rec>x</rec></list>");
+            xdoc.DocumentElement.FirstChild.InnerText = "a\uD800b";
+            using (var t = new TorveNixTestDir())
+            {
+                Assert.False(NodeCreator.writeXmlFile(t.Dir + "\\out.xml", xdoc, "list", "rec", "UTF-8"));
+                new XmlDocument().Load(Path.Combine(t.Dir.Replace('\\', '/'), "out.xml"));
+            }
         }
     }
 }
