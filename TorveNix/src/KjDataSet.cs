@@ -262,9 +262,8 @@ namespace TorveNix
           sb.Append( '<' );
           sb.Append( cName );
           sb.Append( '>' );
-          // The cell text is written as it is. Characters like < or & are not escaped, and DBNull
-          // becomes an empty element.
-          sb.Append( table.Rows[rowIdx][cIdx].ToString() );
+          // The cell text is written with < > & ' " escaped, and DBNull becomes an empty element.
+          sb.Append( System.Security.SecurityElement.Escape( table.Rows[rowIdx][cIdx].ToString() ) );
           sb.Append( "</" );
           sb.Append( cName );
           sb.Append( '>' );
@@ -322,7 +321,7 @@ namespace TorveNix
             sb.Append( '<' );
             sb.Append( cName );
             sb.Append( '>' );  
-            sb.Append( sss[1] );
+            sb.Append( System.Security.SecurityElement.Escape( sss[1] ) );
             sb.Append( "</" );
             sb.Append( cName );
             sb.Append( '>' );
@@ -330,7 +329,7 @@ namespace TorveNix
             sb.Append( '<' );
             sb.Append( cName );
             sb.Append( '>' );
-            sb.Append( table.Rows[rowIdx][cIdx].ToString() );
+            sb.Append( System.Security.SecurityElement.Escape( table.Rows[rowIdx][cIdx].ToString() ) );
             sb.Append( "</" );
             sb.Append( cName );
             sb.Append( '>' );
@@ -1282,8 +1281,7 @@ namespace TorveNix
         if( _dSet != null ) {
           int iLen = get_rowCount( _dSet, tblIndex );
           for( ix=0; ix<iLen; ix++ ){
-            // getAsXmlString writes the cell text as it is, without escaping characters such as <
-            // or &.
+            // getAsXmlString writes the cell text with characters such as < or & escaped.
             wLine = getAsXmlString( table, ix );
             oLog.writeText_one( wLine );
           }

@@ -258,13 +258,14 @@ namespace twitteryGirls {
 					dtRow ["Num"] = i;
 					dtRow ["id"] = xml.Xml_getElement ("id", "");
 					dtRow ["flag"] = xml.Xml_getElement ("flag", "");
-					// name, scr_name, text and account are read with the _wConv variant; the other
-					// elements are taken as plain element text.
+					// name, scr_name, text, account, img_url, img_file, api and api_link are read with
+					// the _wConv variant, as the cache escapes them; the other elements are taken as
+					// plain element text.
 					dtRow ["name"] = xml.Xml_getElement_wConv ("name", "");
 					dtRow ["scr_name"] = xml.Xml_getElement_wConv ("scr_name", "");
 					dtRow ["text"] = xml.Xml_getElement_wConv ("text", "");
-					dtRow ["img_url"] = xml.Xml_getElement ("img_url", "");
-					str = xml.Xml_getElement ("img_file", "");
+					dtRow ["img_url"] = xml.Xml_getElement_wConv ("img_url", "");
+					str = xml.Xml_getElement_wConv ("img_file", "");
 					// An img_file value shorter than 8 characters, including an empty one, is not
 					// kept; the column is set to null instead.
 					if (str.Length >= 8) dtRow ["img_file"] = str;
@@ -276,8 +277,8 @@ namespace twitteryGirls {
 					dtRow ["account"] = xml.Xml_getElement_wConv ("account", "");
 					dtRow ["reply"] = xml.Xml_getElement ("reply", "");
 					dtRow ["retweet"] = xml.Xml_getElement ("retweet", "");
-					dtRow ["api"] = xml.Xml_getElement ("api", "");
-					dtRow ["api_link"] = xml.Xml_getElement ("api_link", "");
+					dtRow ["api"] = xml.Xml_getElement_wConv ("api", "");
+					dtRow ["api_link"] = xml.Xml_getElement_wConv ("api_link", "");
 					table.Rows.Add (dtRow);
 					i++;
 				} // for ---------

@@ -1,3 +1,4 @@
+using System.Data;
 using System.IO;
 using System.Xml;
 using TorveNix;
@@ -28,6 +29,22 @@ namespace Suite.Tests.TorveNix
             {
                 Assert.False(NodeCreator.writeXmlFile(t.Dir + "\\out.xml", xdoc, "list", "rec", "UTF-8"));
                 new XmlDocument().Load(Path.Combine(t.Dir.Replace('\\', '/'), "out.xml"));
+            }
+        }
+
+        [Fact]
+        public void ExportedTableReadsBackWithItsText()
+        {
+            var ds = new DataSet("mailList");
+            DataTable tb = ds.Tables.Add("mail");
+            tb.Columns.Add("subject", typeof(string));
+            tb.Rows.Add("Q&A <1>");
+            using (var t = new TorveNixTestDir())
+            {
+                Assert.True(new KjDataSet(ds).writeXmlFile(0, t.Dir + "\\list.xml", "UTF-8"));
+                var back = new DataSet();
+                back.ReadXml(Path.Combine(t.Dir.Replace('\\', '/'), "list.xml"));
+                Assert.Equal("Q&A <1>", back.Tables["mail"].Rows[0]["subject"]);
             }
         }
     }
