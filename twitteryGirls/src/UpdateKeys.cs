@@ -30,7 +30,7 @@ namespace twitteryGirls
 			if (_log == null) return;
 			_log.wLog("[!][UpdateKeys]" + str);
 		}
-		private readonly string cKey_URL = "http://keys.example/tw_key.txt";
+		private readonly string cKey_URL = "https://keys.example/tw_key.txt";
 		
 		//----------------------------------------------------------------
 		public UpdateKeys(twGirlsForm f1)
