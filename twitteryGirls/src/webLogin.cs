@@ -1046,7 +1046,7 @@ namespace twitteryGirls
         		if (tw == null) return KjString.NG_PREFIX + "AC:" + ac.LongName;
 
                 string url = "https://api.twitter.com/1/friendships/accept.xml";
-                if (!accept) url = "http://api.twitter.com/1/friendships/deny.xml";
+                if (!accept) url = "https://api.twitter.com/1/friendships/deny.xml";
                 string postData="user_id=" + tg_userid;
 
                 string rsltXmlStr=null, rsltJsonStr=null;
