@@ -2092,8 +2092,8 @@ namespace twitteryGirls
 		}
 		/// <summary>
 		/// Resolves the chosen list's id, uri and owner, and packs {owner, id, target}. The member
-		/// dialog opens only when no target name came in; with a target already given, this method
-		/// adds nothing.
+		/// dialog opens only when no target name came in; a target already given is added at once,
+		/// as if typed into that dialog.
 		/// </summary>
 		private void addsMultipleMembersDialog_th(object[] prms) {
 			string mth = "[addsMultipleMembersDialog_th]";
@@ -2120,6 +2120,11 @@ namespace twitteryGirls
 				str_params[2] = tg_scrname;
 				if(string.IsNullOrEmpty(tg_scrname)) {
 					_f1.execDlg_p1(new twGirlsForm.DLG_p1(addsMultipleMembersSelectTargetDialog), str_params);
+				}
+				else {
+					InputEndEventArgs tg = new InputEndEventArgs(true, tg_scrname, null, null);
+					tg.set_user_values(str_params);
+					addsMultipleMembersSelectTargetDialog_th(new object[] { tg });
 				}
 				log(mth + KjString.str_End);
 			}

@@ -84,5 +84,19 @@ namespace Suite.Tests.Twitter
             End(ul, "deleteMyUserListDialogEv", new SelectOkEventArgs(list.Id + "/" + name, list.Id + "/" + name, "", null, "\t", null));
             TwitterHost.WaitFor(() => !_h.Server.Lists.ToArray().Any(l => l.Name == name), 30);
         }
+
+        /// <summary>The add-member dialog opened for a user adds that user to the list chosen.</summary>
+        [Fact]
+        public void Add_member_dialog_for_a_user_adds_the_user()
+        {
+            AccountContainer ac = _h.Login("alice", "pw-alice");
+            twUserLists ul = _h.Field<twUserLists>("uList");
+            var list = _h.Server.AddList("alice", "tg" + Guid.NewGuid().ToString("N").Substring(0, 6));
+            ul.collect_myUserlists(ac);
+            SelectOkEventArgs ev = new SelectOkEventArgs(list.Id + "/" + list.Slug, list.Id + "/" + list.Slug, "", null, "\t", null);
+            ev.set_user_values(-1, "carol");
+            End(ul, "addsMultipleMembersDialogEv", ev);
+            TwitterHost.WaitFor(() => list.Members.Contains(_h.Server.FindUser("carol").Id), 30);
+        }
     }
 }
