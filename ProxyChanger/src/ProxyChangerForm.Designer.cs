@@ -878,11 +878,11 @@ namespace ProxyChanger
                     }
                     string[] fInf = TorveNix.KjFile.get_fInfStrings(fp);
                     if (TorveNix.KjString.isEquals_igC(fInf[2], "txt")) {
-                        this.comboBox1.Items.Add("【既存の設定】 " + fInf[1]);
+                        this.Invoke(new Action(() => this.comboBox1.Items.Add("【既存の設定】 " + fInf[1])));
                     }
                 }
                 //設定値を現在のレジストリ値から獲得する
-                string rv = this.read_currentSettings(true);//フォームに反映する
+                string rv = (string)this.Invoke(new Func<string>(() => this.read_currentSettings(true)));//フォームに反映する
 
                 //文字列の解析自体から失敗することはない、あるとすれば想定しないレジストリ値に触れた場合
                 if (rv.StartsWith(KjString.NG_PREFIX)) {
