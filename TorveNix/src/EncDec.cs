@@ -1032,7 +1032,7 @@ namespace TorveNix
                 byte[] tmp = new byte[4096];
                 int n = 0;
                 try { n = cs1.Read(tmp, 0, 4096); }
-                catch { }
+                catch { dst = null; }//a wrong key or a corrupt file (bad padding) fails
                 if (n < 1) { break; }
                 dst.AddDirect(tmp, n);
             }

@@ -70,6 +70,18 @@ namespace Suite.Tests.TorveNix
             Assert.Equal("9294727a3638bb1c13f48ef8158bfc9d", ByteConv.toStr_x2(mac));
         }
 
+        [Fact]
+        public void DecryptingWithAWrongKeyGivesNoData()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                string plain = t.Write("acc.txt", "UTF-8", "user1");
+                string crypt = t.Dir + "\\acc.bin";
+                EncDec.EncryptFile(plain, crypt, "ab12cd34");
+                Assert.Null(EncDec.DecryptFile(crypt, "zz99yy88", null));
+            }
+        }
+
         static byte[] Enumerable16(byte b)
         {
             var a = new byte[16];
