@@ -119,7 +119,7 @@ namespace TorveNix
             for (i = 0; i < src.Length; i++)
             {
                 t2 = typeOfChar(src[i]);
-                if (t2 < 0 || t2 == 4) { newType = t2; continue; }//TAB/0x27-0x7E以外の制御文字
+                if (t2 < 0 || t2 == 4) { continue; }//TAB/0x27-0x7E以外の制御文字 (dropped; the text so far keeps its type)
 
                 if (newType == t2) { sb.Append(src[i]); continue; }
                 dst.putNS(newType, sb.ToString());//nsなので大丈夫

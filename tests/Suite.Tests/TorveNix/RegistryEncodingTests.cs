@@ -82,6 +82,13 @@ namespace Suite.Tests.TorveNix
             }
         }
 
+        [Fact]
+        public void TextBeforeAControlCharacterIsKept()
+        {
+            StringUtil su = EncDec.splitByASCIIstring("abc\u0001def");
+            Assert.Equal("abcdef", EncDec.connectToASCIIstring(ref su, "UTF-8", "", false, 0, "\r\n"));
+        }
+
         static byte[] Enumerable16(byte b)
         {
             var a = new byte[16];
