@@ -262,7 +262,8 @@ namespace TorveNix
 
 					if ( KjFile.Size( this._openedLogfile ) >= this.MaxSize )
 					{
-						this.Close();
+						// The write wait is held here, so the stream is dropped without Close's flush.
+						lock ( _fs_locker ) { try { _fs.Close(); } catch { } _fs = null; }
 						Thread.Sleep( 0 );
 						this.Open();
 					}
@@ -313,8 +314,8 @@ namespace TorveNix
 			try
 			{
 				// Flush pending lines before the stream is dropped, since _writeLog needs an open
-				// stream.
-				writeLogfile_forDirectCall();
+				// stream; with none (a roll-over or a failed write dropped it) the lines stay buffered.
+				if ( _fs != null ) writeLogfile_forDirectCall();
 				_openedLogfile = null;
 
 				if ( _fs == null )

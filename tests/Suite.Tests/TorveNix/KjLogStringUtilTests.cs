@@ -26,6 +26,21 @@ namespace Suite.Tests.TorveNix
         }
 
         [Fact]
+        public void DbgLogRollsOverWithoutWaitingOnItself()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                var log = new DbgLog(t.Dir + "\\dbg.log", false) { MaxSize = 1 };
+                log.wLog("first");
+                for (int i = 0; i < 12; i++) { log.wLog(null); System.Threading.Thread.Sleep(100); }
+                string next = t.Dir.Replace('\\', '/') + "/dbg.001.log";
+                for (int i = 0; i < 30 && !System.IO.File.Exists(next); i++) System.Threading.Thread.Sleep(100);
+                Assert.True(System.IO.File.Exists(next));
+                log.Dispose();
+            }
+        }
+
+        [Fact]
         public void WrittenListsReadBackLineForLine()
         {
             using (var t = new TorveNixTestDir())
