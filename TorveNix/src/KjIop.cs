@@ -12,9 +12,9 @@ namespace TorveNix {
 		/* Late binding of native modules and their functions. */
 		{
 		/*Information Processing by Windows system*/
-		[DllImport("kernel32", EntryPoint="LoadLibrary")]      public static extern int LoadLibrary(string lpLibFileName);
-		[DllImport("kernel32", EntryPoint="FreeLibrary")]      public static extern bool FreeLibrary(int hLibModule);
-		[DllImport("kernel32", EntryPoint="GetProcAddress")]   public static extern int GetProcAddress(int hModule, String lpProcName);
+		[DllImport("kernel32", EntryPoint="LoadLibrary")]      public static extern IntPtr LoadLibrary(string lpLibFileName);
+		[DllImport("kernel32", EntryPoint="FreeLibrary")]      public static extern bool FreeLibrary(IntPtr hLibModule);
+		[DllImport("kernel32", EntryPoint="GetProcAddress")]   public static extern IntPtr GetProcAddress(IntPtr hModule, String lpProcName);
 	}
 	/*.===============================.*
 	 * [class] TinyBitOperator                      -
