@@ -95,7 +95,7 @@ namespace KjMacroExNs
 
 				while (true)
 				{	sgl=ss.getTop(true); // ":"を含む行
-					if (!KjString.isNOZLS(sgl)) break;
+					if (KjString.isNOZLS(sgl)) break;
 					
 					if (KjString.StartsWith_igC(sgl, 0, "IV:"))
 					{

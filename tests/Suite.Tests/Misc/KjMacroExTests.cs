@@ -87,6 +87,23 @@ namespace Suite.Tests.Misc
             }
         }
 
+        /// <summary>Rijn.Decrypt of an "Encryption:" block made with a passphrase gives back its text.</summary>
+        [Fact]
+        public void RijnDecryptReadsABlockMadeWithAPassphrase()
+        {
+            string x2 = "x2";
+            byte[] iv = new byte[16];
+            byte[] enc = new KjCrypt.RijndaelUtil(EncDec.get_MD5hash("pass phrase", "UTF-8", ref x2), iv).encrypt(Encoding.UTF8.GetBytes("secret"));
+            string block = "Hi\r\n---\r\nEncryption: Rijndael\r\nIV: " + Convert.ToBase64String(iv) + "\r\n\r\n" + Convert.ToBase64String(enc) + "\r\n---\r\n";
+            using (var t = new TorveNixTestDir())
+            {
+                StringUtil o = Run(t, null, Input(block, "pass phrase"),
+                    " Ex:Rijn.Decrypt: src=input[0] key=input[1] o:result=str[1];",
+                    " put: value=str[1];");
+                Assert.Equal("secret", o.getString(0));
+            }
+        }
+
         /// <summary>A table file with a UInt32 column (as RenvoTix saves it) keeps that column through LoadTable and SaveTable.</summary>
         [Fact]
         public void TableLoadKeepsUInt32Columns()
