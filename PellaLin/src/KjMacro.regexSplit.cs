@@ -60,15 +60,16 @@ namespace PellaLin {
 				byte[] md5_hash=EncDec.get_MD5hash(key_in,"UTF-8",ref lin_key);
 				byte[] md5_hash_half8=new byte[8];
 				Array.Copy(md5_hash,0,md5_hash_half8,0,8);
+				bool done=true;
 				if(decMode == true) {
 					if(_userDebug) { uLog(F+" Decode \""+fullpath_src+"\""); }
-					EncDec.DecryptFile(fullpath_src,fullpath_dst,null,md5_hash_half8);
+					done=EncDec.DecryptFile(fullpath_src,fullpath_dst,null,md5_hash_half8);
 				}
 				else {
 					if(_userDebug) { uLog(F+" Encode \""+fullpath_src+"\""); }
 					EncDec.EncryptFile(fullpath_src,fullpath_dst,null,md5_hash_half8);
 				}
-				if(KjFile.Exists(fullpath_dst,true) == false) {
+				if(done == false || KjFile.Exists(fullpath_dst,true) == false) {
 					lin_key="NG: file Not Created, to="+fullpath_dst;
 					uLogError(F+lin_key);
 					setValue_fromString(lin_key,htab,resultVarType);

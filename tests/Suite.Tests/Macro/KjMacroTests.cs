@@ -171,6 +171,21 @@ namespace Suite.Tests.Macro
         }
 
         [Fact]
+        public void DecryptingWithAWrongKeyBesideThePlainFileFails()
+        {
+            using (var t = new TorveNixTestDir())
+            {
+                t.Write("a.txt", "plain");
+                var r = MacroRun.Of(t, new[] {
+                    "file encrypt: dir=input[0] file=\"a.txt\" key=\"right\" O:result=str[\"e\"]",
+                    "file decrypt: dir=input[0] file=\"a.txt.enc\" key=\"wrong\" O:result=str[\"d\"]",
+                    "put: str[\"e\"] \",\" str[\"d\"]",
+                }, t.Dir);
+                Assert.Equal(new[] { "OK:,NG: file Not Created, to=" + t.Dir + "\\a.txt" }, r.Output);
+            }
+        }
+
+        [Fact]
         public void ErrorsStopTheRunOrThePreparation()
         {
             using (var t = new TorveNixTestDir())
