@@ -1573,7 +1573,7 @@ namespace TorveNix
 		/// <summary>
 		/// packChar toggles a quoted state in which splitChar is kept as data, and packChar itself
 		/// is dropped. a,"b,c" with ',' and '"' gives "a" and "b,c". A trailing splitChar adds no
-		/// final empty item.
+		/// final empty item, and empty text gives no items.
 		/// </summary>
 		public StringUtil convToCSV(char splitChar, char packChar)
 		{
@@ -1597,7 +1597,7 @@ namespace TorveNix
 					sb.Append(ch);
 				}
 			}
-			if (_orig[_orig.Length - 1] != splitChar)
+			if (_orig.Length > 0 && _orig[_orig.Length - 1] != splitChar)
 			{
 				result.add(sb.ToString());
 			}
