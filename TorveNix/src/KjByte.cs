@@ -2307,9 +2307,6 @@ namespace TorveNix
             int divCodePos = 0;
             for(p= 0;p < srcLen; p++)
             {
-                // The matcher restarts at 0 on a mismatch without rechecking the current byte as a
-                // new start. Overlapping prefixes such as "aab" against "ab" can therefore miss a
-                // match.
                 if(src[p] == divCode[divCodePos])
                 {
                     //divCodeの始まりの位置
@@ -2320,6 +2317,7 @@ namespace TorveNix
                     has_code = true; break;
                 } else 
                 {
+                    p -= divCodePos;	// a partial match fails: the search goes on one byte after its start
                     divCodePos = 0;
                 }
             }
@@ -2380,6 +2378,7 @@ namespace TorveNix
                 }
                 else
                 {
+                    p -= divCodePos;	// a partial match fails: the search goes on one byte after its start
                     divCodePos = 0;
                 }
             }
@@ -2438,6 +2437,7 @@ namespace TorveNix
                 }
                 else
                 {
+                    p -= divCodePos;	// a partial match fails: the search goes on one byte after its start
                     divCodePos = 0;
                 }
             }

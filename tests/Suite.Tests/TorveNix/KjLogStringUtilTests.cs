@@ -123,6 +123,26 @@ namespace Suite.Tests.TorveNix
         }
 
         [Fact]
+        public void EmptyTextGivesNoCsvItems()
+        {
+            Assert.Equal(0, new KjString("").convToCSV(',', '"').Length);
+        }
+
+        [Fact]
+        public void SplitsFindTheKeyRightAfterAPartOfIt()
+        {
+            byte[] src = { (byte)'a', 13, 13, 10, (byte)'b' }, crlf = { 13, 10 }, o1 = null, o2 = null;
+            int rest = 0;
+            Assert.True(KjByte.divideBy(src, src.Length, crlf, ref o1, ref o2));
+            Assert.Equal(new byte[] { (byte)'a', 13 }, o1);
+            Assert.Equal(new byte[] { (byte)'b' }, o2);
+            Assert.True(KjByte.divideBy(src, 0, src.Length, crlf, ref o1, ref rest));
+            Assert.Equal(4, rest);
+            Assert.True(KjByte.divideByW(src, 0, src.Length, "\r\n", ref o1, ref rest));
+            Assert.Equal(4, rest);
+        }
+
+        [Fact]
         public void StreamedCopyDropsLineEndsAndKeepsATrailingCr()
         {
             using (var t = new TorveNixTestDir())
