@@ -1339,13 +1339,12 @@ namespace BelvaVel
 			string useFname = ip4u.get_dotUseFilename(mailBox_u8, ".use", cfg, dir);
 			Mutex useF_mt = KjLog.UseMutex(useFname, 5000);
 			if(useF_mt != null){
-				// The new list is copied over the .use file only when that file does not exist, so
-				// an existing .use is left untouched.
-				if(! KjFile.Exists(useFname, false)){
+				// An existing .use is kept as .bak, and the new list is copied over it.
+				if(KjFile.Exists(useFname, false)){
 					KjFile.Rename(useFname, useFname +".bak", true);
-					KjFile.copyFileAtoB(tempFl +".use", useFname, true);
-					log(logH +" Copy \""+ tempFl +".use\" → \"" + useFname +"\"");
 				}
+				KjFile.copyFileAtoB(tempFl +".use", useFname, true);
+				log(logH +" Copy \""+ tempFl +".use\" → \"" + useFname +"\"");
 				KjLog.FreeMutex(useF_mt); useF_mt = null;
 			}
 			

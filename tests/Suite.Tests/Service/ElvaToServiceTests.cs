@@ -35,6 +35,7 @@ namespace Suite.Tests.Service
 			string ctrl = Path.Combine(Home, "ctrl");
 			Directory.CreateDirectory(Path.Combine(ctrl, "antiAdList"));
 			Directory.CreateDirectory(Path.Combine(Home, "mail1"));
+			Directory.CreateDirectory(Path.Combine(Home, "imap1"));
 			File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ELVATO_HOME.cfg"), Home);
 			File.WriteAllText(Path.Combine(ctrl, "ElvaTo.cfg"),
 				"ElvaTo.Recv.port: " + Suite.Tests.RenvoTix.RenvoTixHost.FreeUdpPort() + "\nProxyServer.port.http: " + HttpPort + "\nProxyServer.port.https: " + HttpsPort
@@ -53,7 +54,9 @@ namespace Suite.Tests.Service
 			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageTop._html"), "<html><body>");
 			File.WriteAllText(Path.Combine(ctrl, "proxyLocalReply_pageBottom._html"), "</body></html>");
 			File.WriteAllText(Path.Combine(ctrl, "pop3_dir.txt"),
-				"# schedule\n//POP3 \nmail1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\n");
+				"# schedule\n//POP3 \nmail1, NOW(+1hour)\n//---\n//IMAP4 \nimap1, NOW(+1hour)\n//---\nmail1.dir: " + Home + "/mail1\nimap1.dir: " + Home + "/imap1\n");
+			File.WriteAllText(Path.Combine(Home, "imap1", "imap4.cfg"), "imap4.server: 127.0.0.1\nimap4.port: 11143\nimap4.user: svcimap\nimap4.pass: testpass\n"
+				+ "imap4.mailList: \"" + Home + "/imap1/mailList.xml\"\nimap4.fileDir: \"" + Home + "/imap1/fileDir\"\n");
 			File.WriteAllText(Path.Combine(Home, "mail1", "pop3.cfg"),
 				"pop3.server: 127.0.0.1\npop3.port: 11110\npop3.user: svcuser\npop3.pass: testpass\npop3.deleteMail: no\n"
 				+ "pop3.fileDir: \"" + Home + "/mail1/fileDir\"\npop3.mailList: \"" + Home + "/mail1/mailList.xml\"\n");
@@ -283,6 +286,35 @@ namespace Suite.Tests.Service
 			string list = File.ReadAllText(p[3].Replace('\\', '/'));
 			Assert.Contains("<mail>", list);
 			Assert.Contains("<subject>svc-test</subject>", list);
+		}
+
+		/// <summary>
+		/// IMAP mail list of a mailbox: when the kept session has dropped, the list is built afresh,
+		/// and that list replaces the stored .use file.
+		/// </summary>
+		[Fact]
+		public void ImapMailListBuiltAfreshAfterADroppedSessionIsStored()
+		{
+			string box = "svc" + Guid.NewGuid().ToString("N").Substring(0, 8), later = "imap-" + Guid.NewGuid().ToString("N");
+			var i4 = new KjTcpIp.Imap4("127.0.0.1", 11143, SecBase.SecuProtoFlags.None, null);
+			Assert.StartsWith("OK:", i4.connect(10000));
+			Assert.StartsWith("OK:", i4.login_cramMD5("svcimap", "testpass"));
+			Assert.StartsWith("OK:", i4.createMailBox(box, 5000));
+			Action<string> upload = subject =>
+			{
+				string up = Path.GetTempFileName();
+				File.WriteAllText(up, "From: s@example.com\r\nSubject: " + subject + "\r\n\r\nbody\r\n");
+				int t = 10000; var files = new global::TorveNix.SSSutil(); files.put_nM(up, "", null);
+				i4.uploadMails(ref files, -1, "+0900", box, ref t);
+			};
+			upload("imap-first");
+			string req = "mailList+++imap1+++" + box + "+++";
+			Assert.StartsWith("@mailList+++OK+++imap1+++", _f.Command(req, "@mailList+++"));	// built afresh: no .use yet
+			Assert.StartsWith("@mailList+++OK+++imap1+++", _f.Command(req, "@mailList+++"));	// synced on the session kept
+			upload(later);
+			Process.Start("doveadm", "-c /tmp/suite_dovecot/run/dovecot.conf kick svcimap").WaitForExit();
+			Assert.StartsWith("@mailList+++OK+++imap1+++", _f.Command(req, "@mailList+++"));
+			Assert.Contains(later, File.ReadAllText(Path.Combine(_f.Home, "imap1", "mailList." + box + ".xml.use")));
 		}
 
 		string Proxied(string path, string referer = null)
